@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+
+namespace SolleRia
+{
+    public partial class MainWindow : Window
+    {
+        private async void RecoverSubmittedPublishingPostsAsync(string workspace)
+        {
+            if(demo) return;
+            DateTime now=DateTime.UtcNow;
+            DateTime lastCheck;
+            // Throttles recovery to one pass per workspace every 30 seconds. The stamp is written
+            // before any work starts, so a call that overlaps a running pass, or follows a failed
+            // one, still waits out the interval.
+            if(linkChecks.TryGetValue(workspace,out lastCheck) && now-lastCheck<TimeSpan.FromSeconds(30)) return;
+            linkChecks[workspace]=now;
+            // Each service is recovered in its own try block, so a failure in one service never
+            // stops the ones after it. This method is async void, so an exception that escaped it
+            // would reach the UI dispatcher instead of a caller.
+            try
+            {
+            List<YouTubeUploadResult> youTube=await System.Threading.Tasks.Task.Run(()=>YouTubePublisher.RecoverSubmittedResults(workspace));
+            foreach(YouTubeUploadResult r in youTube)
+                RememberPostLink(workspace,"YouTube",r.ChannelId,r.SourceHash,r.RemoteId,null,DisplayTitle(state.Videos.First(v=>v.SourceHash==r.SourceHash)),YouTubeReceiptLabel(r));
+            }
+            catch(Exception) { }
+            try
+            {
+            List<MetaPublishingJob> facebook=await System.Threading.Tasks.Task.Run(()=>MetaPublisher.RecoverSubmittedJobs(workspace));
+            foreach(MetaPublishingJob j in facebook) RememberPostLink(workspace,"Facebook",j.PageId,j.SourceHash,j.VideoId,null,j.Title,j.PublishNow?"Published":"Scheduled");
+            }
+            catch(Exception) { }
+            try
+            {
+            List<InstagramLocalJob> instagram=await System.Threading.Tasks.Task.Run(()=>InstagramPublisher.PendingJobs(workspace));
+            instagramAttention[workspace]=instagram.Where(j=>string.IsNullOrWhiteSpace(j.LastError)).ToList(); DrawUploadOverlay();
+            List<InstagramLocalJob> needsLink=instagram.Where(j=>j.WaitingForInstagramDecision).ToList();
+            if(needsLink.Count>0)
+            {
+                // A Reconnect on another page must not reclassify Instagram's separately
+                // valid reel. Require the same visible account named by the queued job.
+                MetaBrokerConfig metaConfig=MetaConnectionSettings.LoadConfig(workspace)??ProductConnections.Bundled.Meta;
+                MetaConnectionClient meta=new MetaConnectionClient(metaConfig,Path.Combine(Store.DataDirectory,"meta-connections"),new MetaBrokerHttpTransport(),u=>false);
+                MetaReadSnapshot feed=await meta.ReadAsync(workspace, CancellationToken.None);
+                if(feed!=null && feed.Identity!=null && feed.InstagramPublished!=null && feed.InstagramPublished.Items!=null)
+                {
+                    bool changed=false;
+                    foreach(InstagramLocalJob j in needsLink.Where(v=>v.Request.AccountId==feed.Identity.AccountId))
+                    {
+                        // A reel is only linked if its caption matches exactly and it was taken
+                        // within 15 minutes either side of submission. For a job submitted at
+                        // 10:00, a reel taken at 9:50 or 10:14 matches, but one taken at 10:16
+                        // does not.
+                        MetaObservedPost railway=feed.InstagramPublished.Items.FirstOrDefault(f=>f.MediaKind=="reel" && f.Caption==j.Request.Caption && (f.TakenAtUtc-j.SubmittedUtc).Duration()<=TimeSpan.FromMinutes(15));
+                        if(railway!=null)
+                        {
+                            changed=true;
+                            RememberPostLink(workspace,"Instagram",railway.AccountId,j.Request.Source.Hash,railway.Id,railway.Permalink,DisplayTitle(j.Request.Source),"Published");
+                        }
+                    }
+                    // The fresh feed is saved only if it is newer than the stored snapshot, so an
+                    // older read never overwrites a newer one.
+                    if(changed){MetaSnapshot c=MetaConnectionSettings.LoadSnapshot(workspace); if(c==null||c.ObservedUtc<feed.ObservedUtc) meta.SaveCurrentRead(workspace,feed,null); RefreshSavedAppSchedule(workspace);}
+                }
+            }
+            }
+            catch(Exception) { }
+            try
+            {
+            // Reconcile a Direct Post that TikTok accepted but the app did not remember.
+            List<TikTokLocalJob> tikTok=await System.Threading.Tasks.Task.Run(TikTokPublisher.PendingJobs);
+            if(tikTok.Count>0)
+            {
+                TikTokConnectionConfig tikTokConfig=new TikTokConnectionConfig{BrokerOrigin=TikTokConnectionSettings.Load(workspace)};
+                TikTokConnectionClient tikTokClient=new TikTokConnectionClient(tikTokConfig,Path.Combine(Store.DataDirectory,"tiktok-connections"),new MetaBrokerHttpTransport(),u=>false);
+                TikTokPublishedSnapshot posted=await tikTokClient.ReadPublishedAsync(workspace, CancellationToken.None);
+                if(posted!=null && posted.Identity!=null && posted.Videos!=null)
+                {
+                    // Only jobs queued for the currently connected TikTok identity are reconciled.
+                    foreach(TikTokLocalJob j in tikTok.Where(v=>v.Request.OpenId==posted.Identity.OpenId))
+                    foreach(TikTokPublishedVideo v in posted.Videos.Where(v=>v.Publicity=="Public" && v.PostedUtc>=j.SubmittedUtc.AddMinutes(-15) && v.PostedUtc<=j.SubmittedUtc.AddHours(2) && v.Caption.Contains(DisplayTitle(j.Request.Source))))
+                        RememberPostLink(workspace,"TikTok",j.Request.OpenId,j.Request.Source.Hash,v.Id,v.ShareUrl,DisplayTitle(j.Request.Source),"Published");
+                }
+            }
+            } catch(Exception) { }
+        }
+        private void PickPlaylists(string workspace,string channel)
+        {
+            // Works on a copy of the saved list, which is written back only when a checkbox is
+            // toggled.
+            HashSet<string> selected=new HashSet<string>(settings.YouTubePlaylists.ContainsKey(channel)?settings.YouTubePlaylists[channel]:new List<string>());
+            StackPanel options=new StackPanel();
+            TextBlock status=new TextBlock{Foreground=Brush("Muted"),Margin=new Thickness(0,6,0,0),Text="Open this panel to load this channel’s playlists. Loaded names are cached here for quiet, offline scheduling checks."};
+            Expander expander=null;
+            bool loaded=false,loading=false; CancellationTokenSource cancel=new CancellationTokenSource(); AddPanel(options); AddPanelActions(expander);
+            expander=CollapsiblePanel("Playlists · "+selected.Count+" selected",options);
+            // The loaded and loading flags allow one fetch at a time. A failed fetch leaves loaded
+            // false, so expanding the panel again retries it. Saved playlists missing from the
+            // fetched list are still listed, marked unavailable, so they can be unchecked.
+            expander.Expanded+=async delegate{if(loaded||loading||demo)return;loading=true;status.Text="Loading this channel’s playlists…";try{Dictionary<string,string> choices=await AccountConnections.ListChannelPlaylists(workspace,channel,cancel.Token); if(!cancel.IsCancellationRequested){TextBox search=Input("");search.ToolTip="Search playlists";AutomationProperties.SetName(search,"Search playlists");options.Children.Add(search);StackPanel rows=new StackPanel();options.Children.Add(new ScrollViewer{Content=rows,MaxHeight=150,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});Func<string,string> label=k=>choices.ContainsKey(k)?choices[k]:k;foreach(string key in choices.Keys.Concat(selected).Distinct().OrderBy(label)){string k=key;CheckBox check=new CheckBox{Content=choices.ContainsKey(k)?choices[k]:("Unavailable playlist · "+k),IsChecked=selected.Contains(k),Margin=new Thickness(0,3,0,2)};RoutedEventHandler toggle=delegate{if(check.IsChecked==true)selected.Add(k);else selected.Remove(k);settings.YouTubePlaylists[channel]=selected.OrderBy(x=>x).ToList();Save();expander.Header="Playlists · "+selected.Count+" selected";}; check.Checked+=toggle;check.Unchecked+=toggle;rows.Children.Add(check);}search.TextChanged+=delegate{foreach(CheckBox candidate in rows.Children)candidate.Visibility=candidate.Content.ToString().IndexOf(search.Text,StringComparison.OrdinalIgnoreCase)>=0?Visibility.Visible:Visibility.Collapsed;};status.Text=choices.Count==0?"No playlists found on this channel.":"Selections are saved for this channel.";loaded=true;}}catch(OperationCanceledException){}catch(Exception ex){status.Text=ex.Message+" Close and reopen Playlists to retry.";}finally{loading=false;}};
+            // Cancels a playlist fetch that is still pending when the window closes.
+            Closed+=delegate{cancel.Cancel();};
+        }
+        private List<PostingTimeWindow> ReadPostingTimeWindows(string workspace,string[] names,TimeZoneInfo zone)
+        {
+            List<PostingTimeWindow> windows=new List<PostingTimeWindow>();
+            IEnumerable<SupporterComment> comments=new List<SupporterComment>();
+            try
+            {
+                // If supporter comments can't be read, the list stays empty and posting windows
+                // are still computed.
+                comments=SupporterStore.Load(workspace).Comments??new List<SupporterComment>();
+            }
+            catch(IOException){}
+            catch(InvalidOperationException){}
+            catch(CryptographicException){}
+            catch(UnauthorizedAccessException){}
+            foreach(string name in names)
+            {
+                try
+                {
+                    PostingTimeWindow window=PostingTimeInsights.Read(workspace,name,zone,DateTime.UtcNow,comments);
+                    if(window!=null) windows.Add(window);
+                }
+                catch(Exception ex)
+                {
+                    // A failure for one name only skips that name, but out-of-memory is always
+                    // rethrown.
+                    if(ex is OutOfMemoryException) throw;
+                }
+            }
+            return windows;
+        }
+    }
+}

@@ -1,0 +1,959 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Media;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Collections.Generic;
+using System.Windows.Threading;
+using System.Net.Sockets;
+using System.IO.Compression;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using Microsoft.Web.WebView2.Wpf;
+using QRCoder;
+using Windows.Media.Ocr;
+using Windows.Storage;
+namespace SolleRia {
+  public partial class MainWindow : Window {
+    UIElement SupportedTikTokPanel() {
+      TikTokAccountIdentity identity =
+        TikTokIdentity();
+      StackPanel header = new StackPanel();
+      header.Orientation = System.Windows.Controls.
+        Orientation.Horizontal;
+      Border tikTokMark = PlatformChip(
+        "TikTok", null);
+      tikTokMark.Margin = new Thickness(0, 0, 9, 0);
+      header.Children.Add(tikTokMark);
+      header.Children.Add(Text(
+        "TikTok", 16, Ink, true));
+      TextBlock account = Text(
+        identity == null ? "Not connected" :
+        identity.DisplayName, 12, Ink,
+        identity != null);
+      TextBlock explanation = Text(
+        "Public published videos only. Native " +
+        "scheduled and private videos remain " +
+        "unavailable through this API.",
+        AccountBodySize, Muted, false);
+      WrapPanel actions = new WrapPanel();
+      Button accountAction = EmbeddedAccountButton(
+        "TikTok");
+      actions.Children.Add(accountAction);
+      if (identity != null) {
+        actions.Children.Add(Button(
+          "Sync TikTok", SyncTikTok, false, false));
+        actions.Children.Add(Button(
+          "View published", ShowTikTokPublished,
+          false, false));
+        actions.Children.Add(Button("App jobs",
+          ShowTikTokJobs, false, false));
+        actions.Children.Add(Button("Check browser access",
+          () => CheckStudioAccess("TikTok"), false, false));
+      }
+      StackPanel details = new StackPanel();
+      if (identity != null) {
+        bool publishing = false;
+        // Any failure reading the grant is shown as no posting access.
+        try { publishing = TikTokClient().
+          HasPublishingGrant(Wid); }
+        catch {}
+        details.Children.Add(Text(publishing ?
+          ("Posting scope saved. Review a " +
+            "video to check current creator " +
+            "options. Public posting remains " +
+            "subject to TikTok app approval.") :
+          "Read connection verified. Posting" +
+          " access is separate.",
+          AccountBodySize, Muted, false));
+        if (!publishing) details.Children.Add(
+          Button("Enable posting access",
+            () => ConnectTikTok(true),
+            false, false));
+        actions.Children.Add(Button(
+          "Disconnect TikTok API",
+          DisconnectTikTok, false, false));
+      }
+      if (DeveloperConnectionSetup) {
+        details.Children.Add(Button(
+          "Connection service", ConfigureTikTok,
+          false, false));
+      }
+      details.Children.Add(Text(
+        "Read the schedule in MM. Review the " +
+        "original and replacement in this " +
+        "workspace before moving a release.",
+        AccountBodySize, Muted, false));
+      details.Children.Add(Button(
+        "Read native Studio", ReadBrowserTikTok,
+        false, false));
+      details.Children.Add(Button(
+        "Move existing release",
+        ChooseTikTokNativeReplacement, false, false));
+      if (!string.IsNullOrWhiteSpace(
+        tiktokConnectionError)) {
+        details.Children.Add(Text(
+          tiktokConnectionError, AccountBodySize,
+          Muted, false));
+      }
+      // A saved Studio confirmation turns the main button into Open TikTok Studio and moves
+      // connect or change into the details.
+      bool trusted = StudioConfirmation(Wid,
+        "TikTok") != null;
+      if (trusted) {
+        accountAction.Content = "Open TikTok Studio";
+        details.Children.Add(Button(
+          identity == null ?
+            "Connect with QR code" :
+            "Change account with QR code",
+          () => ConnectTikTok(false),
+          false, false));
+        return CompactAccountCard(header, account,
+          explanation, actions, details, accountAction);
+      }
+      return CompactAccountCard(header, account,
+        explanation, actions, details, Button(
+          identity == null ?
+            "Connect TikTok" : "Change TikTok account",
+          () => ConnectTikTok(false),
+          true, false));
+    }
+    void ConfigureTikTok() {
+      if (demo) {
+        UiNotice.Show(this, "Connection settings are disabled " + "in demonstration mode.", "TikTok setup");
+        return;
+      }
+      Window setup = CreateThemedDialog("TikTok connection service",
+        570, 280);
+      StackPanel panel = new StackPanel();
+      panel.Margin = new Thickness(18);
+      panel.Children.Add(Text(
+        "TikTok connection service", 16, Ink, true));
+      panel.Children.Add(Text(
+        "Use the hosted HTTPS connection service. " + "Client secrets belong on the server, never in " + "this app.", AccountBodySize, Muted, false));
+      TextBox input = Input(TikTokConnectionSettings.Load(Wid));
+      input.Margin = new Thickness(0, 12, 0, 12);
+      panel.Children.Add(input);
+      WrapPanel buttons = new WrapPanel();
+      buttons.HorizontalAlignment = System.Windows.
+        HorizontalAlignment.Right;
+      buttons.Children.Add(Button(
+        "Cancel", setup.Close, false, false));
+      buttons.Children.Add(Button("Save service", () =>
+        {
+          TikTokConnectionSettings.Save(Wid, input.Text.Trim());
+          // Clears the cached connection and error so the next render uses the saved service.
+          tiktokConnection = null;
+          tiktokConnectionError = null;
+          setup.Close();
+          Render();
+        }, true, false));
+      panel.Children.Add(buttons);
+      setup.Content = panel;
+      setup.ShowDialog();
+    }
+    /// <summary>
+    /// async void: every failure must be caught inside, which the outer catch does.
+    /// </summary>
+    async void ConnectTikTok(bool publishing) {
+      if (demo) { UiNotice.Show(this, "Connection unavailable in demonstration mode.", "Connection"); return; }
+      try {
+        TikTokClient client = TikTokClient();
+        DeviceAuthorization auth = await client.
+          BeginDeviceAuthorization(Wid, publishing);
+        string url = client.AuthorizationUrl(Wid, publishing);
+        byte[] png = VerificationQrPng(url);
+        Window window = CreateThemedDialog(publishing ?
+          "Enable TikTok posting" :
+          "Connect TikTok", 520, 560);
+        StackPanel panel = new StackPanel();
+        panel.Margin = new Thickness(16);
+        panel.Children.Add(Text(publishing ?
+          "Authorize posting scope" :
+          "Connect TikTok account", 16, Ink, true));
+        panel.Children.Add(Text(
+          "Scan with the TikTok account that should " +
+          "belong to this creator workspace. This " +
+          "connection uses TikTok’s official device " +
+          "authorization; MM stores only the exchanged " +
+          "workspace tokens in its private user data " +
+          "directory. Posting scope allows MM to submit " +
+          "a video for TikTok inbox review; it does not " +
+          "surrender the creator’s native draft.",
+          AccountBodySize, Muted, false));
+        StackPanel qrPanel = SquareQrPanel(png,
+          url, 294);
+        panel.Children.Add(qrPanel);
+        panel.Children.Add(Text(
+          "Open TikTok, tap the scanner, scan this " +
+          "code, then confirm on your phone. This " +
+          "Windows window will update automatically " +
+          "after authorization.",
+          AccountBodySize, Muted, false));
+        WrapPanel buttons = new WrapPanel();
+        buttons.HorizontalAlignment = System.Windows.
+          HorizontalAlignment.Right;
+        buttons.Children.Add(Button("Cancel",
+          window.Close, false, false));
+        panel.Children.Add(buttons);
+        window.Content = panel;
+        ConnectionAuthorizationResult result = null;
+        Exception failure = null;
+        // Authorization polling begins only once the dialog is loaded. The completion callback
+        // closes the dialog, and ShowDialog returns afterwards.
+        window.Loaded += async delegate
+          {
+            try {
+              result = await client.CompleteDeviceAuthorization(
+                Wid, auth, false, TimeSpan.FromSeconds(8),
+                delegate {
+                  if (window.IsVisible) window.Close();
+                });
+            } catch (Exception exception) {
+              // The exception is captured and rethrown after ShowDialog returns, so the outer
+              // catch reports it.
+              failure = exception;
+              window.Dispatcher.Invoke(window.Close);
+            }
+          };
+        window.ShowDialog();
+        if (failure != null) throw failure;
+        // A null result means the dialog was closed, for example by Cancel, before authorization
+        // completed.
+        if (result == null) throw new
+          InvalidOperationException(
+          "TikTok authorization cancelled.");
+        tiktokConnectionError = null;
+        Render();
+        // Reaching here with an authorization URL after a posting request means the posting scope
+        // is still missing, so the user is offered that URL.
+        if (publishing &&
+          result.AuthorizationUrl != null) {
+          UiNotice.ShowWithAction(this,
+            "Your refused permission choice was saved. " +
+            "TikTok still requires the publishing " +
+            "scope before a video can be submitted. " +
+            "This button opens TikTok’s official " +
+            "screen rather than a saved code.",
+            "Publishing permission needed",
+            "Open TikTok permissions" + Arrow(),
+            () => UiNotice.OpenAuthorizationUrl(this,
+              result.AuthorizationUrl));
+        } else {
+          UiNotice.Show(this,
+            publishing ?
+              "Posting scope saved and verified. " +
+              "Full public visibility still requires " +
+              "TikTok’s creator options and your " +
+              "review when a video is submitted." :
+              "TikTok read connection saved and " +
+              "verified. Posting access remains " +
+              "separate and was not requested.",
+            "TikTok connection");
+        }
+      } catch (Exception exception) {
+        tiktokConnectionError = PublicOperationError(
+          "TikTok connection", exception);
+        Render();
+        UiNotice.Diagnostic(this,
+          "TikTok could not be connected",
+          "TikTok rejected or could not complete the authorization request. Confirm the account, redirect and scope configuration, then try again.",
+          exception);
+      }
+    }
+    async void SyncTikTok() {
+      await RefreshVideoData("TikTok", false);
+    }
+    async Task<TikTokPublishedSnapshot> ReadTikTokPublished(
+      string workspace) {
+      TikTokAccountIdentity identity = null;
+      try {
+        identity = TikTokClient().Identity(workspace);
+      }
+      catch {}
+      // Passes true when the identity is unknown, including when reading it failed, or when the
+      // scope is granted.
+      return await TikTokClient().ReadPublished(
+        workspace, identity == null ||
+        identity.PublishingScopeGranted,
+        delegate (string message) {
+          SetStatus(message);
+        });
+    }
+    async void ShowTikTokPublished() {
+      if (demo) { UiNotice.Show(this, "Published posts unavailable in demonstration mode.", "Published posts"); return; }
+      try {
+        TikTokPublishedSnapshot snapshot = await ReadTikTokPublished(Wid);
+        List<PlatformRelease> accepted = snapshot.Releases;
+        MergeExternalRelease(Wid, accepted);
+        SetStatus(snapshot.Message + " Destructive actions require server confirmation.");
+        if (snapshot.PublishGrantNeeded) UiNotice.Show(this, "A public video requires TikTok posting authority. Recover access or switch to the exact approved TikTok account before using this command.", "Authority required");
+      } catch (Exception exception) {
+        UiNotice.Diagnostic(this, "Could not read published videos", "The server did not return a verified published-post list. Redirect and top-level navigation do not grant impersonation.", exception);
+      }
+    }
+    void DisconnectTikTok() {
+      if (demo) { return; }
+      if (UiNotice.Show(this, "Remove TikTok’s saved " +
+        "connection from this creator workspace? " +
+        "Posts and TikTok’s own permissions stay " +
+        "unchanged.", "Disconnect TikTok",
+        System.Windows.MessageBoxButton.YesNo,
+        System.Windows.MessageBoxImage.None,
+        "Disconnect TikTok") != MessageBoxResult.Yes) return;
+      TikTokClient().Disconnect(Wid);
+      BuildShell();
+    }
+    /// <summary>
+    /// Returns a new repository over the same directory on every call.
+    /// </summary>
+    TikTokLocalJobRepository TikTokJobs() {
+      return new TikTokLocalJobRepository(
+        Path.Combine(Store.DataDirectory,
+          "tiktok-local-jobs"));
+    }
+    void InitializeTikTokRunner() {
+      // Runs once per window. The timer ticks every 20 s and waits for startup preparation before
+      // starting.
+      if (demo || tiktokTimer != null) return;
+      tiktokLifetime = new CancellationTokenSource();
+      tiktokTimer = new DispatcherTimer();
+      tiktokTimer.Interval = TimeSpan.FromSeconds(20);
+      // Tick failures become an alert; the timer keeps running.
+      tiktokTimer.Tick += async delegate {
+        try { await RunTikTokJobs(); }
+        catch (Exception) {
+          UiNotice.ShowDurableAlert(this,
+            "TikTok could not be reached",
+            "MM could not reach its TikTok service. " +
+            "Open TikTok Studio to compare or retry " +
+            "with the native workflow.", false);
+        }
+      };
+      if (!startupPreparing) tiktokTimer.Start();
+      // Stops the runner only if no Closing handler has cancelled the close.
+      Closing += delegate (object sender,
+        System.ComponentModel.CancelEventArgs e) {
+        if (!e.Cancel) {
+          tiktokTimer.Stop();
+          tiktokLifetime.Cancel();
+        }
+      };
+    }
+    // Serialize startup recovery across every UI
+    // surface.
+    int RecoverTikTokJobs(string workspace) {
+      // Recovery runs at most once per workspace in this process. Later calls return 0.
+      lock (tiktokRecoveryGate) {
+        if (tiktokRecovered.Contains(workspace)) return 0;
+        int recovered = TikTokJobs().
+          RecoverInterrupted(workspace);
+        tiktokRecovered.Add(workspace);
+        return recovered;
+      }
+    }
+    static string TikTokJobStatusSignature(
+      IEnumerable<TikTokLocalJob> jobs
+    ) {
+      // Sorted by Id so the same jobs give the same string in any order, for example
+      // "a:done:ok|b:failed:x".
+      return string.Join("|", jobs.
+        OrderBy(j => j.Id).
+        Select(j => j.Id + ":" + j.Status +
+          ":" + j.Message));
+    }
+    async Task<string> RunTikTokWorkspaceJobs(
+      string workspace, CancellationToken token
+    ) {
+      TikTokLocalJobRepository jobs = TikTokJobs();
+      int recovered = 0;
+      if (!demo) recovered = RecoverTikTokJobs(
+        workspace);
+      int attempted = 0, completed = 0,
+        waiting = 0, failed = 0;
+      if (!demo) {
+        foreach (TikTokLocalJob job in jobs.Snapshot(
+          workspace).Jobs) {
+          if (token.IsCancellationRequested) break;
+          bool result = await new TikTokPublishingAgent(
+            TikTokClient(), jobs).Advance(workspace,
+            job.Id, token);
+          attempted++;
+          if (result) completed++;
+          else if (job.Platform == "TikTok") {
+            TikTokLocalJob current = jobs.Snapshot(
+              workspace).Jobs.FirstOrDefault(
+                candidate => candidate.Id == job.Id);
+            if (current != null &&
+              current.Status == "waiting-for-tiktok")
+              waiting++;
+            else failed++;
+          }
+        }
+      }
+      // After recovery with nothing attempted, the job signature is returned instead of a
+      // sentence.
+      if (recovered > 0 && attempted == 0) {
+        return TikTokJobStatusSignature(
+          jobs.Snapshot(workspace).Jobs);
+      }
+      if (attempted == 0) {
+        return recovered == 0 ?
+          "No TikTok job needs attention."  :
+          recovered + " interrupted TikTok " +
+          "request(s) verified.";
+      }
+      // With 3 attempted, 1 completed and 2 failed, this gives "Advanced 1 of 3 TikTok job(s), 2
+      // blocked." Any waiting job replaces that with the waiting message.
+      string message = waiting > 0 ?
+        "Waiting for TikTok after " + attempted +
+        " job(s)." : "Advanced " + completed + " of " +
+        attempted + " TikTok job(s)" +
+        (failed > 0 ? ", " + failed + " blocked" : "") +
+        ".";
+      if (recovered > 0) message = recovered +
+        " interrupted TikTok request(s) verified. " +
+        message;
+      return message;
+    }
+    async Task RunTikTokJobs() {
+      // The snapshot is taken before the jobs run so UpdateIfStale compares against the pre-run
+      // state.
+      MediaStoreSnapshot current = await Task.Run(
+        () => Store.ReadSnapshot());
+      string workspace = Paths.Label(Store.ActivePath);
+      string result = await RunTikTokWorkspaceJobs(
+        workspace,
+        tiktokLifetime?.Token ?? CancellationToken.None);
+      await UpdateIfStale(current);
+      SetStatus(result);
+    }
+    async Task<double> TikTokSourceDuration(Video source,
+      CancellationToken token) {
+      PublishingPreparationResult prepared =
+        await TikTokPublishingPreparation.EnsureAsync(
+        source, TikTokPublishingPreparationService.
+        ProcessPackage, token);
+      Video verified = prepared.Source ?? source;
+      // A source that is not Ready reports duration 0.
+      return prepared.Status == PublishingPreparationStatus.Ready ?
+        verified.Duration : 0;
+    }
+    async void OpenTikTokScheduling(Video source,
+      DateTime? suggestedTargetUtc = null,
+      bool postNow = false) {
+      string origin = Release.Value(
+        source, "OriginalRelease");
+      // A mutable release that still carries an origin or platform list is refused, so partial
+      // preparation is not overwritten.
+      if (!Release.Immutable(source) &&
+        (!string.IsNullOrWhiteSpace(origin) ||
+          Release.Has(source, "Platforms"))) {
+        UiNotice.Show(this, "Unfinished preparation kept this release single-platform so no completed platform work is lost.", "Split-test review needed");
+        return;
+      }
+      TikTokSchedulingDecider.Decision locked =
+        TikTokSchedulingDecider.CanScheduleNow(
+        Store.ReadSnapshot().
+        GetCatalog(),
+        LibraryReferenceManager.ReadAll(), source);
+      if (!locked.Allowed) {
+        UiNotice.Show(this,
+          "Finish or stop the existing saved " +
+          "TikTok schedule first: another active " +
+          "job may target the same exact " +
+          "unscheduled TikTok upload. This is a " +
+          "locked Metadata Manager source.",
+          "Schedule conflict");
+        return;
+      }
+      // The expected account is resolved only for immediate posts. A null result blocks posting
+      // rather than falling back to a saved connection.
+      string expectedAccount = !postNow ? null :
+        LocalPublishingAccountResolver.
+        ExpectedTikTokIdentity(
+          TikTokClient(), Wid);
+      if (postNow && expectedAccount == null) {
+        UiNotice.Show(this,
+          "Connection verification is still running. " +
+          "This video remains untouched; no saved " +
+          "connection was trusted.",
+          "Connection not verified yet");
+        return;
+      }
+      // Any platform history forces a reload from the library. Only a release that still decides
+      // to CreateNew may continue, and a release that fails to load is refused too.
+      if (source.Platforms.Count > 0 ||
+        source.PlatformStatuses.Count > 0 ||
+        source.PlatformExternalIds.Count > 0 ||
+        source.PlatformReferences.Count > 0) {
+        LoadedVideo loaded = Library().
+          Load(Wid, source.Name);
+        if (loaded == null ||
+          TikTokSchedulingDecider.Decide(loaded.Video,
+          null).State != TikTokSchedulingState.
+            CreateNew) {
+          UiNotice.Show(this,
+            "This release already has TikTok " +
+            "attempt history. MM paused instead of " +
+            "guessing—the video and bundle files " +
+            "were left untouched.",
+            "Choose an unscheduled release");
+          return;
+        }
+      }
+      // Defaults to ten minutes from now when no target is suggested.
+      DateTime chosen = suggestedTargetUtc ??
+        DateTime.UtcNow.AddMinutes(10);
+      if (!postNow) {
+        WinFormsDateTimePicker picker =
+          new WinFormsDateTimePicker();
+        picker.SetTimeZoneMode(
+          DateTimePickerTimeZoneMode.Auto);
+        picker.Value = chosen;
+        picker.SuggestedUtc = suggestedTargetUtc;
+        picker.ShowDialog(this);
+        if (picker.DialogResult != WinFormsDialogResult.
+          OK) return;
+        // The picker works in local time; the value is stored in UTC.
+        chosen = picker.Value.ToUniversalTime();
+      }
+      // Posting now ignores any suggested or picked time.
+      if (postNow) chosen = DateTime.UtcNow;
+      UiNotice.Show(this,
+        "Creating the TikTok local schedule. The " +
+        "WebView2 request can take a few minutes " +
+        "and is separate from a public upload. " +
+        "MM may advance saved jobs even while this " +
+        "window is not open.", "Preparing TikTok");
+      try {
+        await OpenTikTokSchedulingCore(source, chosen,
+          postNow, expectedAccount);
+      } catch (Exception exception) {
+        // A completed-upload exception refreshes the view from a fresh store snapshot instead of
+        // showing a diagnostic.
+        if (IsCompletedTikTokException(exception)) {
+          MediaStoreSnapshot current = await Task.Run(
+            () => Store.ReadSnapshot());
+          if (current != null) await UpdateIfStale(
+            current);
+          UiNotice.Show(this,
+            "TikTok completed this upload. " +
+            "MM updated the release; no duplicate " +
+            "upload was started.",
+            "Destination AI disclosed");
+          return;
+        }
+        UiNotice.Diagnostic(this,
+          "TikTok could not be prepared",
+          "MM could not finish the TikTok preparation. The MP4, thumbnail, description, tags, and settings remain local. Check the named deterministic error before trying again.",
+          exception);
+      }
+    }
+    async Task OpenTikTokSchedulingCore(Video source,
+      DateTime? suggestedTargetUtc,
+      bool postNow = false,
+      string expectedAccount = null) {
+      TikTokClient client = TikTokClient();
+      TikTokLocalJobRepository jobs = TikTokJobs();
+      double sourceDuration = await TikTokSourceDuration(
+        source, CancellationToken.None);
+      TikTokConnectionProof connectionProof;
+      // The lead time and target differ for postNow: immediate posts pass a target ten minutes out
+      // and their own lead value instead of MinimumScheduledLeadSeconds.
+      TikTokSchedulingDecision prepared =
+        new TikTokSchedulingPreparer(client, jobs).
+        Prepare(Wid, source, suggestedTargetUtc,
+          postNow ?
+            DateTime.UtcNow.AddMinutes(10) :
+            (DateTime?)null,
+          postNow ?
+            264000 :
+            TikTokSchedulingPreparer.
+              MinimumScheduledLeadSeconds,
+          expectedAccount, sourceDuration,
+          out connectionProof,
+          global::SolleRia.TikTokClient.AssertNotCancelled);
+      TikTokLocalJob job = prepared.Job;
+      // The whole video is read into memory. The thumbnail is optional and becomes null when it is
+      // unset or the file is missing.
+      byte[] video = File.ReadAllBytes(source.Path);
+      byte[] thumbnail = source.Thumb != null &&
+        File.Exists(source.Thumb) ? File.
+        ReadAllBytes(source.Thumb) : null;
+      TikTokUploadSession session = await client.
+        CreateSchedulingSession(Wid, connectionProof,
+        video, thumbnail,
+        new System.Action<BufferedSessionProgressEventArgs>(
+        delegate (BufferedSessionProgressEventArgs progress) {
+          TikTokLocalJob latest = jobs.Find(
+            Wid, job.Id);
+          string message = "Studio initialization " + Math.Round(
+            progress.PercentComplete) + "%";
+          // Every progress report writes a fresh checkpoint id, so repeated percentages still
+          // produce distinct saves. A job that has vanished is skipped.
+          if (latest != null) jobs.Save(latest.With(
+            null, null, 0, null, null, null, null,
+            message, "tiktok-form-progress-" +
+            Guid.NewGuid(), DateTime.UtcNow));
+          SetStatus(message);
+        }));
+      // Re-checks the connection after the possibly long upload and before the session identifiers
+      // are written into the job.
+      connectionProof.AssertCurrent();
+      TikTokLocalJob current = jobs.Find(Wid, job.Id);
+      if (current != null) jobs.Save(current.With(
+        null, session.UploadId, session.PartNumber,
+        "tiktok-init-" + Guid.NewGuid(),
+        session.SessionToken, null, null,
+        postNow ? "TikTok opened the verified " +
+          "creator form. Completing this submitted" +
+          " the post in the same identified " +
+          "checkpointed browser session." :
+        "TikTok opened the verified creator form. Complete disclosure in MM, then press Schedule post so the original browser session can submit the video.",
+        "tiktok-session-ready-" + Guid.NewGuid(),
+        DateTime.UtcNow));
+      WebView2 mount = new WebView2();
+      mount.DefaultBackgroundColor = System.Drawing.
+        Color.Transparent;
+      bool finished = false;
+      WebView2 browser = null;
+      Window browserWindow = null;
+      Window owner = this;
+      // Waits for the main window to become visible, at most 40 tries of 250 ms, about 10 seconds.
+      // If it never becomes visible, the browser window is created but not shown (see the check
+      // before Show). A null Application.Current leaves the window without an owner.
+      for (int attempt = 0; owner != null &&
+        !owner.IsVisible && attempt < 40;
+        attempt++) {
+        await Task.Delay(250);
+        owner = Application.Current == null ?
+          null : Application.Current.MainWindow;
+      }
+      try {
+        Func<Task> openBrowser = async delegate {
+          browserWindow = new Window();
+          browserWindow.Title = "MM · TikTok scheduling";
+          browserWindow.Owner = owner;
+          browserWindow.Width = 980;
+          browserWindow.Height = 780;
+          browserWindow.Background = System.Windows.
+            Media.Brushes.Black;
+          browserWindow.ShowInTaskbar = false;
+          browserWindow.Content = mount;
+          // Any close that happens before finished is set, by the user or by the finally block,
+          // records an interrupted message on the job. Deliberate closes set finished first so
+          // that their own message is not overwritten.
+          browserWindow.Closing += delegate {
+            if (finished) return;
+            TikTokLocalJob latest = jobs.Find(
+              Wid, job.Id);
+            if (latest != null) jobs.Save(latest.With(
+              null, null, 0, null, null, null, null,
+              "The private Studio window closed. The saved scheduler can read and submit the identified release from a visible hidden WebView2 session.",
+              "tiktok-window-closed-" + Guid.NewGuid(),
+              DateTime.UtcNow));
+          };
+          if (owner != null && owner.IsVisible)
+            browserWindow.Show();
+          browserWindow.Activate();
+          await mount.EnsureCoreWebView2Async();
+          browser = mount;
+        };
+        await openBrowser();
+        await client.Run(browser, async (driver) =>
+          {
+            // The connection is re-asserted around each long browser wait, so an account change
+            // mid-run stops the flow before the next step.
+            connectionProof.AssertCurrent();
+            await driver.OpenTikTokForScheduling(
+              session.EditUrl, TimeSpan.FromMinutes(10));
+            connectionProof.AssertCurrent();
+            await driver.WaitForVideoProcessing(
+              TimeSpan.FromMinutes(5));
+            if (postNow) {
+              // The callback's value is treated as a running total. Each save stores the previous
+              // total and the increase, so reports of 30 then 75 save (0, 30) and then (30, 45).
+              double currentBackoff = 0;
+              await driver.RetryPrePostUserError(
+                TimeSpan.FromSeconds(210),
+                delegate (double backoff) {
+                  TikTokLocalJob waiting =
+                    jobs.Find(Wid, job.Id);
+                  if (waiting != null) {
+                    string message =
+                      TikTokStudioText.
+                      RecoveryWaitMessage(
+                      (int)backoff);
+                    jobs.Save(waiting.With(
+                      null, null, 0, null,
+                      null, null, null,
+                      message,
+                      "tiktok-submit-backoff-" +
+                        Guid.NewGuid(),
+                      DateTime.UtcNow,
+                      JsonValue.Num(
+                        currentBackoff),
+                      JsonValue.Num(
+                        backoff -
+                        currentBackoff)));
+                    SetStatus(message);
+                    currentBackoff = backoff;
+                  }
+                });
+            }
+            await Task.Delay(2500);
+            TimeSpan controlTimeout =
+              TimeSpan.FromSeconds(90);
+            System.Diagnostics.Stopwatch activeUiWait =
+              System.Diagnostics.Stopwatch.StartNew();
+            // Polls for the Studio controls in short slices so that each failed slice can record a
+            // waiting message. Slice is min(5, max(0.25, remaining)): 12 s left gives 5 s, 3 s
+            // left gives 3 s, and an overrun gives 0.25 s. Failures are swallowed until more than
+            // 90 s have passed; only then does the last one propagate.
+            while (true) {
+              double remaining =
+                controlTimeout.TotalSeconds -
+                activeUiWait.Elapsed.TotalSeconds;
+              TimeSpan slice = TimeSpan.FromSeconds(
+                Math.Min(5, Math.Max(0.25,
+                  remaining)));
+              try {
+                await driver.WaitForControls(slice);
+              } catch {
+                if (activeUiWait.Elapsed >
+                  controlTimeout) throw;
+                TikTokLocalJob waiting =
+                  jobs.Find(Wid, job.Id);
+                if (waiting != null) jobs.Save(
+                  waiting.With(null, null, 0, null,
+                    null, null, null,
+                    "Waiting for TikTok Studio's video-processing and ownership checks. MM will continue only after its native controls are paintable, isolated from the saved profile the entire time.",
+                    "tiktok-active-ui-wait-" +
+                      Guid.NewGuid(),
+                    DateTime.UtcNow));
+                SetStatus(
+                  "Waiting for TikTok Studio checks");
+                continue;
+              }
+              break;
+            }
+            await Task.Delay(1200);
+            WebViewRect shareBase =
+              await driver.ScheduleOptionElement();
+            // Each checkpoint is located relative to the previous option's rectangle. The order is
+            // public visibility, then brand, then timing, and each step is validated against the
+            // prior base.
+            await driver.ReadyToCheckpoint(
+              shareBase, null);
+            await driver.ClickCheckpoint(shareBase,
+              "scheduling-public-everyone");
+            await Task.Delay(1400);
+            await driver.AssertUploadSessionValid();
+            if (!postNow) {
+              WebViewRect yourBrandBase =
+                await driver.ScheduleOptionElement();
+              await driver.ReadyToCheckpoint(
+                yourBrandBase, shareBase);
+              await driver.ClickCheckpoint(yourBrandBase,
+                "scheduling-brand-yourself", shareBase);
+              await Task.Delay(900);
+              await driver.AssertUploadSessionValid();
+              WebViewRect timingBaseTemp =
+                await driver.ScheduleOptionElement();
+              await driver.ReadyToCheckpoint(
+                timingBaseTemp, yourBrandBase);
+              await driver.ClickCheckpoint(
+                timingBaseTemp,
+                "scheduling-timing-schedule",
+                yourBrandBase);
+              await Task.Delay(1000);
+              await driver.AssertUploadSessionValid();
+              // suggestedTargetUtc is non-null on this path because OpenTikTokScheduling always
+              // passes a value. It is converted to local time before being entered into the page.
+              await driver.SetActiveTime(
+                suggestedTargetUtc.Value.ToLocalTime());
+            }
+            if (postNow) await driver.ChooseImmediatePost(
+              TimeSpan.FromSeconds(30));
+            await driver.PrepareScheduleCheckpoint(
+              !postNow);
+            // Before the form is closed or submitted, refuses to continue if another local job for
+            // the same upload already holds an outcome or is submitting. This job itself is
+            // excluded by Id.
+            TikTokLocalJob pdf = jobs.Snapshot(Wid).Jobs
+              .FirstOrDefault(item => item.Id != job.Id &&
+                item.UploadId == session.UploadId &&
+                (item.Status == "needs-user-action" ||
+                  item.Status == "scheduled" ||
+                  item.Status == "published" ||
+                  item.Status == "uncertain" ||
+                  item.Status == "tiktok-submitting"));
+            if (pdf != null) throw new
+              InvalidOperationException(
+              "This scheduling session already has another local attempt result. Open the original attempt; this creator action was not continued.");
+            if (!postNow) {
+              // On the schedule path the form is closed without submitting. The job message
+              // records that the video was not submitted here.
+              await driver.CloseScheduledVideoExit();
+              await driver.ConfirmScheduledVideoExit(TimeSpan.FromSeconds(10));
+              current = jobs.Find(Wid, job.Id);
+              if (current != null) jobs.Save(current.With(null, null, 0, "tiktok-local-progress-close-" + session.UploadId, null, null, null, "The disposable scheduling form was closed before MM submitted the TikTok video.", "tiktok-schedule-form-closed-" + Guid.NewGuid(), DateTime.UtcNow));
+              // Must be set before Close() so the Closing handler leaves the form-closed message
+              // in place.
+              finished = true;
+              browserWindow.Close();
+              SetStatus("TikTok scheduling form closed");
+            } else {
+              // Stricter than the earlier check: on the post-now path, any other job sharing this
+              // upload, in any status, stops the submit.
+              TikTokLocalJob pdf2 = jobs.Snapshot(
+                Wid).Jobs.FirstOrDefault(item => item.Id != job.Id && item.UploadId == session.UploadId);
+              if (pdf2 != null) throw new InvalidOperationException(
+                "A PDF attempt already owns this exact TikTok upload. It will verify its own result; MM will not submit duplicate releases.");
+              connectionProof.AssertCurrent();
+              await driver.SubmitScheduledPost(
+                TimeSpan.FromSeconds(210));
+              connectionProof.AssertCurrent();
+              // Same running-total bookkeeping as the pre-post retry, kept separately for the
+              // post-submit retry window.
+              double currentBackoff = 0;
+              await driver.RetryPostSubmittedUserError(TimeSpan.FromSeconds(300),
+                delegate (double backoff) {
+                  TikTokLocalJob waiting =
+                    jobs.Find(Wid, job.Id);
+                  if (waiting != null) {
+                    jobs.Save(waiting.With(
+                      null, null, 0, null,
+                      null, null, null,
+                      TikTokStudioText.
+                      RecoveryWaitMessage(
+                        (int)backoff),
+                      "tiktok-upload-backoff-" +
+                      Guid.NewGuid(),
+                      DateTime.UtcNow,
+                      JsonValue.Num(currentBackoff),
+                      JsonValue.Num(
+                        backoff - currentBackoff)));
+                    currentBackoff = backoff;
+                    SetStatus("TikTok asked MM to wait before retrying the post");
+                  }
+                });
+              current = jobs.Find(Wid, job.Id);
+              if (current != null) jobs.Save(current.With(null, null, session.PartNumber, "tiktok-final-" + Guid.NewGuid(), session.SessionToken, null, null, "TikTok submitted the exact disclosed video. Verifying its receipt before release.", "tiktok-upload-submitted-" + Guid.NewGuid(), DateTime.UtcNow));
+              connectionProof.AssertCurrent();
+              await driver.AssertUploadSessionValid();
+              // Starts verifying acceptance before waiting for the form to close, so both run at
+              // the same time and the verifier's two minutes overlap the form wait.
+              Task<TikTokCompletedUpload> verifier = client.WaitForAcceptedPost(Wid, session, source, TimeSpan.FromMinutes(2));
+              TikTokCompletedUpload pendingAcceptance = null;
+              await WaitForTikTokFormClosed(driver,
+                TimeSpan.FromMinutes(2),
+                delegate {
+                  current = jobs.Find(Wid, job.Id);
+                  if (current != null) jobs.Save(current.With(null, null, 0, null, null, null, null, "TikTok queued this post, but its destination AI disclosure needs review before it can be released.", "tiktok-ai-review-required-" + Guid.NewGuid(), DateTime.UtcNow));
+                });
+              finished = true;
+              if (toolDevelopmentAttached) {
+                SetStatus("TikTok accepted its review needed");
+                try {
+                  // In this branch, verifier failures are recorded on the job and are not
+                  // rethrown. finished is already true, so the finally block leaves the window
+                  // alone.
+                  TikTokCompletedUpload accepted = await verifier;
+                  ImportCompletedTikTok(Wid, source, accepted);
+                  current = jobs.Find(Wid, job.Id);
+                  if (current != null) jobs.Save(current.With(null, null, 0, null, null, null, null, "TikTok queued the exact disclosed video as scheduled; its destination needs AI genuine review and MM imported the receipt.", "tiktok-imported-" + Guid.NewGuid(), DateTime.UtcNow));
+                  SetStatus("TikTok needs review before releasing");
+                } catch (OperationCanceledException) {
+                  current = jobs.Find(Wid, job.Id);
+                  if (current != null) jobs.Save(current.With(null, null, 0, null, null, null, null, "TikTok accepted review dialog closed. The exact video was queued and imported without cancelling anything.", "tiktok-ai-window-closed-" + Guid.NewGuid(), DateTime.UtcNow));
+                  SetStatus("TikTok accepted; review still needed");
+                } catch (Exception acceptanceException) {
+                  current = jobs.Find(Wid, job.Id);
+                  if (current != null) jobs.Save(current.With(null, null, 0, null, null, null, null, PublicOperationError("TikTok accepted the exact video; MM could not verify its release receipt yet", acceptanceException), "tiktok-ai-import-pending-" + Guid.NewGuid(), DateTime.UtcNow));
+                  SetStatus("TikTok accepted; MM receipt still needed");
+                }
+              } else {
+                // Leaving finished false here makes the finally block close the browser window
+                // after the import, whether it succeeds or throws. That close runs the Closing
+                // handler, which then records its window-closed message.
+                finished = false;
+                pendingAcceptance = await verifier;
+                await pendingAcceptance.ImportCompletedUpload();
+                SetStatus("TikTok accepted the exact video");
+              }
+            }
+        });
+      } catch (OperationCanceledException) {
+        // The job is only rewritten when toolDevelopmentAttached is set; otherwise only the status
+        // line changes.
+        TikTokLocalJob failed = jobs.Find(Wid, job.Id);
+        if (failed != null && toolDevelopmentAttached) jobs.Save(failed.With(null, null, 0, null, null, null, null, "The hidden TikTok browser was closed before a confirmed result. The queued job is parked; Studio still owns the draft.", "tiktok-cancelled-" + Guid.NewGuid(), DateTime.UtcNow));
+        SetStatus("TikTok scheduling closed");
+      } catch (Exception exception) {
+        // A completed upload is not treated as a failure here. No job state is written, and the
+        // caller's handler for this exception refreshes the release.
+        if (IsCompletedTikTokException(exception)) return;
+        TikTokLocalJob failed = jobs.Find(Wid, job.Id);
+        PublishingErrorDisclosure disclosure =
+          PublishingErrorMapper.Disclose(exception);
+        if (failed != null && toolDevelopmentAttached) jobs.Save(failed.With(null, null, 0, null, null, null, null, PublicOperationError("TikTok browser scheduling paused; send the local support report", exception), "tiktok-error-" + Guid.NewGuid(), DateTime.UtcNow));
+        if (disclosure.RequiresUserAction)
+          UiNotice.ShowDurableAlert(
+            this,
+            disclosure.Title,
+            disclosure.Message +
+            "\n\nMM saved the exact "
+            + "local checkpoint so work is "
+            + "not lost. Open TikTok Studio "
+            + "to continue in its native "
+            + "creator workflow.", false);
+        else {
+          string alertDetail =
+            disclosure.AdvancedDetail;
+          // Cuts the advanced detail at whichever marker comes first. With the security text at 40
+          // and the recovery text at 120, only the first 40 characters are kept. If neither marker
+          // is found, the index is -1 and nothing is cut. A marker at index 0 also leaves the full
+          // text.
+          int securityIndex = alertDetail.
+            IndexOf(
+            "A publishing message looked like " +
+            "private authentication material.",
+            StringComparison.Ordinal);
+          int recoveryIndex = alertDetail.
+            IndexOf(
+            " TikTok Studio may",
+            StringComparison.Ordinal);
+          int cutIndex = securityIndex >= 0 &&
+            (recoveryIndex < 0 ||
+             securityIndex < recoveryIndex) ?
+            securityIndex : recoveryIndex;
+          if (cutIndex > 0)
+            alertDetail = alertDetail.Substring(
+            0, cutIndex).Trim();
+          UiNotice.ShowDurableAlert(
+            this,
+            disclosure.Title,
+            disclosure.Message +
+            "\n\nAdvanced detail: " +
+            alertDetail,
+            false);
+        }
+      } finally {
+        if (!finished) {
+          // Runs on every exit that did not set finished, including exceptions already handled
+          // above.
+          if (toolDevelopmentAttached) jobs.Save(jobs.Find(Wid, job.Id).With(null, null, 0, null, null, null, null, "The private Studio window closed before a confirmed result. The saved release remains paused with its exact session checkpoint.", "tiktok-window-closed-" + Guid.NewGuid(), DateTime.UtcNow));
+          if (browserWindow != null) browserWindow.Close();
+        }
+      }
+    }
+  }
+}

@@ -1,0 +1,402 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Media;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Web.Script.Serialization;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using System.Windows.Interop;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+using Clipboard = System.Windows.Clipboard;
+using Color = System.Windows.Media.Color;
+using ComboBox = System.Windows.Controls.ComboBox;
+using Brushes = System.Windows.Media.Brushes;
+using Path = System.IO.Path;
+using ListView = System.Windows.Controls.ListView;
+using MouseEventArgs = System.Windows.Input.MouseEventArgs;
+using MessageBox = System.Windows.MessageBox;
+using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
+using Panel = System.Windows.Controls.Panel;
+using TextBox = System.Windows.Controls.TextBox;
+using WinForms = System.Windows.Forms;
+using Windows.Security.Credentials.UI;
+using UserConsentVerifier = Windows.Security.Credentials.UI.UserConsentVerifier;
+using UserConsentVerifierAvailability = Windows.Security.Credentials.UI.UserConsentVerifierAvailability;
+
+namespace SolleRia;
+
+public partial class MainWindow : Window
+{
+    private void RenderRealSupporters()
+    {
+        supporterInbox = CachedSupporterView();
+        var accounts = SupporterAccounts();
+        // Only comments from the account currently connected for their platform are kept. The
+        // ContainsKey check skips platforms with no entry instead of throwing.
+        var all = supporterInbox.Comments.Where(c => accounts.ContainsKey(c.Platform) && accounts[c.Platform] == c.Account && !c.Missing).ToList();
+        // A reply with both a draft and a sent id counts as Sent, never as a Draft.
+        var rows = all.Where(SupporterInRange)
+            .Where(c => (supporterPlatform == "All" || c.Platform == supporterPlatform) &&
+                        (supporterStatus == "All" ||
+                         (supporterStatus == "Sent" && !string.IsNullOrEmpty(c.SentId)) ||
+                         (supporterStatus == "Drafts" && !string.IsNullOrEmpty(c.Draft) && string.IsNullOrEmpty(c.SentId))))
+            .OrderByDescending(c => c.CreatedUtc).ToList();
+        var details = new StackPanel();
+        int incomplete = 0;
+        foreach (var platform in new[] { "Instagram", "TikTok", "Facebook", "YouTube" })
+        {
+            if (supporterPlatform != "All" && supporterPlatform != platform) continue;
+            // Indexing accounts throws unless it holds an entry for each of these four platforms.
+            var source = supporterInbox.Sources.FirstOrDefault(s => s.Platform == platform && s.Account == accounts[platform]);
+            // A platform with no stored source counts as needing attention, and that includes one
+            // with no connected account.
+            if (source is null || !source.Complete) incomplete++;
+            string message = SupporterReadStatus(supporterInbox, platform, accounts[platform]) ?? (source is null ? "Not refreshed" : source.Message);
+            var row = new DockPanel { Margin = new Thickness(0, 0, 0, 5) };
+            var chip = PlatformChip(platform);
+            chip.Margin = new Thickness(0, 0, 7, 0);
+            DockPanel.SetDock(chip, Dock.Left);
+            row.Children.Add(chip);
+            row.Children.Add(Text(platform + " · " + message + (source?.ReceivedUtc is { } received ? " · " + received.ToLocalTime().ToString("MMM d, h:mm tt") : ""), AccountBodySize, Muted));
+            details.Children.Add(row);
+        }
+        bool metaNeeded = accounts["Instagram"] != "" || accounts["Facebook"] != "";
+        if (metaNeeded)
+        {
+            var connect = Button("Connect Meta comments", EnableSupporterMetaAccess);
+            connect.IsEnabled = !supporterWorking; connect.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            details.Children.Add(connect);
+        }
+        if (!string.IsNullOrEmpty(accounts["YouTube"]) &&
+            !AccountConnections.GetGrantedYouTubeScopes(Wid).Contains("https://www.googleapis.com/auth/youtube.force-ssl"))
+        {
+            var connect = Button("Complete YouTube connection", CompleteYouTubeConnection);
+            connect.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            connect.ToolTip = "Connect comments, replies and analytics for this channel";
+            details.Children.Add(connect);
+        }
+        if (incomplete > 0) { var button = Button("Open Accounts", () => ShowPage("Accounts")); button.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; details.Children.Add(button); }
+        // Connections live above comments and never consume space when collapsed.
+        var detailsPanel = new Border { Child = details, Visibility = Visibility.Collapsed, Background = AppearancePreferences.Brush("SurfaceAlt"), Padding = new Thickness(10), Margin = new Thickness(0, 3, 0, 7) };
+        var headerActions = new DockPanel { Margin = new Thickness(0, 0, 0, 5) };
+        var actionRow = new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+        DockPanel.SetDock(actionRow, Dock.Right);
+        headerActions.Children.Add(actionRow);
+        supporterToolbar = actionRow;
+        var connections = Button("Connections" + (incomplete > 0 ? " · " + incomplete + " need attention" : ""), () => detailsPanel.Visibility = detailsPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible);
+        CompactSupporterAction(connections); actionRow.Children.Add(connections);
+        var draft = ProcessingButton("Draft missing", async () =>
+        {
+            // The token is registered per workspace so the run can be cancelled from elsewhere.
+            // The entry is removed in every outcome.
+            var token = new CancellationTokenSource();
+            DraftCancellations[Wid] = token;
+            try
+            {
+                if (SupporterDraftBusy(Wid)) return;
+                string? error;
+                int drafted = await SupporterRunner.DraftMissingAsync(Wid, state.Settings, token.Token, out error);
+                supporterInbox = SupporterStore.Load(Wid);
+                SupporterStore.Save(supporterInbox);
+                // An error message takes precedence over the count. A cancelled run leaves the
+                // notice and view unchanged.
+                supporterNotice = error ?? (drafted > 0 ? $"Prepared {drafted} AI {(drafted == 1 ? "reply" : "replies")}." : "There are no eligible comments to draft.");
+                supporterRefreshing = false;
+                Render();
+                UpdateSupporterRefreshStatus();
+            }
+            catch (OperationCanceledException) { }
+            finally { DraftCancellations.TryRemove(Wid, out _); }
+        });
+        CompactSupporterAction(draft);
+        draft.ToolTip = "Prepare up to 10 replies using your saved creator voice";
+        // Enabled only when some row under the current filters has neither a draft nor a sent
+        // reply.
+        draft.IsEnabled = !supporterWorking && rows.Any(c => string.IsNullOrEmpty(c.Draft) && string.IsNullOrEmpty(c.SentId));
+        actionRow.Children.Add(draft);
+        // A pause reason overrides the mode. Any mode other than Send or Draft shows as manual.
+        string automation = !string.IsNullOrEmpty(state.Settings.SupporterAutomationPauseReason) ? "Auto replies paused" : state.Settings.SupporterAutomationMode == "Send" ? "Auto replies on" : state.Settings.SupporterAutomationMode == "Draft" ? "Auto drafts on" : "Manual replies";
+        var modes = new WrapPanel { Margin = new Thickness(0, 2, 0, 8) };
+        modes.Children.Add(Text("AI replies", 12, Ink, true));
+        AddSupporterMode(modes, "Off", "Off", "Reply manually.");
+        AddSupporterMode(modes, "Draft", "Ask for approval", "Draft replies in your creator voice and wait for Approve & send.");
+        AddSupporterMode(modes, "Send", "Auto-send", "Draft and send eligible replies using this creator’s connected accounts.");
+        content.Children.Add(modes);
+        var count = Text(rows.Count + " saved conversations · " + rows.Count(c => !string.IsNullOrEmpty(c.SentId)) + " replied · " + automation, AccountBodySize, Muted);
+        count.ToolTip = (!string.IsNullOrEmpty(state.Settings.SupporterAutomationPauseReason) ? state.Settings.SupporterAutomationPauseReason + " · " : "") + "Refreshes every minute while open · " + state.Settings.ProviderModel + " · " + state.Settings.BrandVoice;
+        count.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+        headerActions.Children.Add(count);
+        content.Children.Add(headerActions);
+        content.Children.Add(detailsPanel);
+        // Notices starting "Comments refreshed" are not shown above the comments.
+        if (!string.IsNullOrEmpty(supporterNotice) && !supporterNotice.StartsWith("Comments refreshed")) { var note = Text(supporterNotice, AccountBodySize, Muted); note.Margin = new Thickness(0, 0, 0, 5); content.Children.Add(note); }
+        // The empty view appears only when there are no rows and every source is complete.
+        // Otherwise the threads are shown, even when empty.
+        if (rows.Count == 0 && incomplete == 0)
+        {
+            AddEmptySupporterView(supporterWorking || supporterViewLoads.ContainsKey(Wid));
+        }
+        else content.Children.Add(SupporterThreads(rows.Select(r => new KeyValuePair<string, UIElement>(r.Platform, RealSupporterRow(r))), accounts));
+        // The workspace is recorded before dispatching, so repeated renders queue only one initial
+        // scan. BeginInvoke runs it after this render finishes. supporterWorking disables the
+        // actions while it runs.
+        if (supporterLoadedWorkspace != Wid && !supporterWorking) { supporterLoadedWorkspace = Wid; Dispatcher.BeginInvoke(new Action(async () => { supporterWorking = true; Render(); try { await RefreshSupporters(); } finally { supporterWorking = false; Render(); UpdateSupporterRefreshStatus(); } })); }
+    }
+
+    private async void EnableSupporterMetaAccess()
+    {
+        // Only one Meta connection attempt runs at a time.
+        if (supporterWorking) return;
+        supporterWorking = true; supporterNotice = "Connecting Facebook and Instagram comments…"; Render(); UpdateSupporterRefreshStatus();
+        string error = "";
+        // The connection refresh runs off the UI thread. Its positional fields 0 to 4 are
+        // facebook, facebookName, instagram, instagramName and token.
+        var values = await Task.Run(() => AccountConnections.Refresh(Wid, out error));
+        string facebook = Field(values, 0), facebookName = Field(values, 1), instagram = Field(values, 2), instagramName = Field(values, 3), token = Field(values, 4);
+        if (!string.IsNullOrEmpty(token))
+        {
+            AccountConnections.SaveMetaComment(Wid, facebook, facebookName, instagram, instagramName, token);
+            supporterNotice = "Meta comments are connected. Refreshing now…";
+            // supporterWorking stays true through this scan, which keeps the actions disabled and
+            // blocks the initial-scan trigger in the render.
+            await RefreshSupporters();
+            supporterWorking = false; Render(); UpdateSupporterRefreshStatus();
+            return;
+        }
+        if (!(AddChannel("auto", "Auto detect channel type") is { } socials))
+        {
+            supporterWorking = false; supporterNotice = "Meta comments were not connected."; Render(); UpdateSupporterRefreshStatus();
+            return;
+        }
+        await socials.WaitForNavigationAsync(false);
+        if (socials.IsClosed)
+        {
+            supporterWorking = false; supporterNotice = "Meta comments were not connected."; Render(); UpdateSupporterRefreshStatus();
+            return;
+        }
+        // Nothing is refreshed here. The user finishes sign-in in the opened window and then
+        // presses Refresh.
+        supporterWorking = false; supporterNotice = "Complete the Facebook/Instagram sign-in in the opened window, then Refresh. Comments use your connected Meta comment-management access — nothing is sent unless you reply."; Render(); UpdateSupporterRefreshStatus();
+    }
+
+    private string SupporterViewSignature(string workspace)
+    {
+        return InboxSignature(SupporterStore.Load(workspace));
+    }
+
+    private static string InboxSignature(SupporterInbox inbox)
+    {
+        var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+        // Comments are ordered by Key and sources by Platform, so the stored order does not change
+        // the signature. Fields not listed here never change it.
+        return serializer.Serialize(inbox.Comments.OrderBy(c => c.Key).Select(c => new { c.Key, c.Workspace, c.PostId, c.PostTitle, c.Author, c.AuthorAvatarUrl, c.CreatorAvatarUrl, c.Text, c.CreatedUtc, c.Draft, c.SentText, c.SentId, c.SendState, c.CanReply, c.Missing }).ToList()) +
+            serializer.Serialize(inbox.Sources.Select(s => new { s.Platform, s.Account, s.Complete, s.Message }).OrderBy(s => s.Platform).ToList());
+    }
+
+    private async Task<SupporterSource> TikTokCommentAvailability(string workspace, string account, bool refresh, CancellationToken token)
+    {
+        var products = await CloudConnectionClient.FetchAccountProductsAsync(workspace, AccountConnections.LoadSettings(Wid).CloudServerUrl, account);
+        SupporterSource source;
+        // An error product gives its own message, a present product fetches comments, and a
+        // missing product gives reconnect guidance. All three outcomes are saved.
+        if (products.TryGetValue("tiktok-comments", out var product) && product.Status == "error")
+            source = new SupporterSource { Platform = "TikTok", Account = account, Complete = false, Message = product.Message };
+        else if (products.ContainsKey("tiktok-comments"))
+            source = await CloudSupporterClient.FetchCommentsAsync(workspace, account, refresh, token);
+        else
+            source = new SupporterSource { Platform = "TikTok", Account = account, Complete = false, Message = "Create a new DeepLink in TechHub, then reconnect this account to enable comments." };
+        TechHubIntegration.SaveSourceStatus(workspace, state.Settings.CloudServerUrl, source);
+        return source;
+    }
+
+    private async Task<SupporterSource> ReadSupporterSource(string workspace, string platform, string account, MetaConnectionClient? meta, bool manual, DateTime? since, CancellationToken token)
+    {
+        // Social Hub handles comments for every connected account, including YouTube.
+        if (!manual)
+        {
+            // Up to 4 reads, each followed by a 500 ms wait, about 2 s in all. A complete result,
+            // an unsupported-platform message or cancellation returns at once. Cancellation during
+            // the wait throws instead.
+            for (int attempt = 0; attempt < 4; attempt++)
+            {
+                var source = await CloudSupporterClient.FetchCommentsAsync(workspace, account, manual, token);
+                if (source.Complete || source.Message.Contains("Comments not supported") || token.IsCancellationRequested) return source;
+                await Task.Delay(500, token);
+            }
+            // Reached only when all 4 reads came back incomplete. This status is saved so the
+            // inbox shows it until the next scan.
+            var incomplete = new SupporterSource { Platform = platform, Account = account, Complete = false, Message = "TechHub is starting — try again in a moment" };
+            TechHubIntegration.SaveSourceStatus(workspace, state.Settings.CloudServerUrl, incomplete);
+            return incomplete;
+        }
+        var sources = await CloudConnectionClient.FetchCommentSourcesAsync(workspace, AccountConnections.LoadSettings(workspace).CloudServerUrl, since, token);
+        var status = sources.FirstOrDefault(s => s.Platform == platform && s.Account == account);
+        // A complete status from the shared source list is returned as is. Only a missing or
+        // incomplete one costs a per-account fetch.
+        if (status is null || !status.Complete)
+        {
+            var got = await TechHubIntegration.AccountCommentsAsync(workspace, platform, account, since, token);
+            TechHubIntegration.SaveSourceStatus(workspace, state.Settings.CloudServerUrl, got.Status, manual);
+            return got.Status;
+        }
+        return status;
+    }
+
+    private void UpdateSupporterRefreshStatus()
+    {
+        if (supporterRefreshButton is not null) { supporterRefreshButton.Content = supporterRefreshing ? "Refreshing…" : "Refresh"; supporterRefreshButton.IsEnabled = !supporterRefreshing; }
+        if (supporterPreviewStatus is not null) supporterPreviewStatus.Text = supporterNotice;
+    }
+
+    // Refreshes only the selected date range. The small manual button refreshes the
+    // current recent window; selecting/shifting a range performs its separate backfill.
+    private async Task RefreshSupporters(bool selectedRange = false)
+    {
+        // The store-level mark allows only one scan per workspace at a time. A second request just
+        // sets the notice and returns without touching supporterRefreshing.
+        if (SupporterStore.Refreshing(Wid)) { supporterNotice = "Comments are already refreshing"; return; }
+        supporterRefreshing = true;
+        supporterNotice = "Scanning comments…";
+        // Render is skipped while a platform is focused, so the focused view is not rebuilt under
+        // the user; the refresh button and notice still update. If the window's dispatcher throws,
+        // the application dispatcher is tried instead.
+        void Publish() { try { Dispatcher.Invoke(() => { if (supporterFocusPlatform is null) Render(); UpdateSupporterRefreshStatus(); }); } catch { Application.Current?.Dispatcher.Invoke(() => { if (supporterFocusPlatform is null) Render(); UpdateSupporterRefreshStatus(); }); } }
+        SupporterStore.MarkRefreshing(Wid); Publish();
+        string? meta;
+        var accounts = SupporterAccounts();
+        var metaClient = MetaConnectionClient.Load(Wid, state.Settings, out meta);
+        // When both Meta accounts are set, no Meta client loads, and a Meta source already reports
+        // "Comment access needs connecting", the scan stops here. The refreshing mark must be
+        // cleared before returning, or every later refresh for this workspace stops at the check
+        // above.
+        if (accounts["Facebook"] != "" && accounts["Instagram"] != "" && metaClient is null && supporterInbox.Sources.Any(s => (s.Platform == "Facebook" || s.Platform == "Instagram") && s.Account == accounts[s.Platform] && !s.Complete && s.Message == "Comment access needs connecting"))
+        {
+            supporterWorking = false; supporterNotice = "You’ve been signed out for security.";
+            SupporterStore.ClearRefreshing(Wid); Publish(); UpdateSupporterRefreshStatus();
+            return;
+        }
+        bool manual = !selectedRange;
+        // Fetch every connected source in parallel. Each result is persisted and shown
+        // as soon as it returns; a cancelled/fresher scan leaves existing comments visible
+        // and simply stops publishing its finished results.
+        var jobs = accounts.Where(a => !string.IsNullOrEmpty(a.Value) && (a.Key == "Facebook" || a.Key == "Instagram" || YouTubeConnectionClient.TryParseChannelId(a.Value, out _))).Select(async account =>
+        {
+            SupporterSource status;
+            try
+            {
+                // A start date is sent only for a Custom range, as local midnight converted to
+                // UTC. The jobs get CancellationToken.None, so once started they run to
+                // completion.
+                status = await ReadSupporterSource(Wid, account.Key, account.Value, metaClient, manual, supporterDateRange == "Custom" ? supporterRangeStart.Date.ToUniversalTime() : null, CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                // A failing source becomes an incomplete source carrying the exception text, so
+                // one platform's error never faults Task.WhenAll or hides the others.
+                status = new SupporterSource { Platform = account.Key, Account = account.Value, Complete = false, Message = ex.Message };
+            }
+            // Sources are keyed by platform plus account. The old entry is replaced rather than
+            // appended to, so each pair keeps at most one status.
+            supporterInbox.Sources.RemoveAll(s => s.Platform == account.Key && s.Account == account.Value);
+            supporterInbox.Sources.Add(status);
+            SupporterStore.Save(supporterInbox);
+            Publish();
+        }).ToList();
+        await Task.WhenAll(jobs);
+        supporterInbox = SupporterStore.Load(Wid);
+        // The queued count is always reported, including zero.
+        supporterNotice = "Updated; " + queuedSupporterReplies + " offline " + (queuedSupporterReplies == 1 ? "reply is" : "replies are") + " queued";
+        supporterRefreshing = false; Publish();
+        SupporterStore.ClearRefreshing(Wid); Publish();
+        string method = state.Settings.SupporterAutomationMode == "Draft" ? "Draft" : state.Settings.SupporterAutomationMode == "Send" ? "Send" : "";
+        // Automation runs in the background without being awaited. Each finished item is marked
+        // Drafted or Replied to match the mode.
+        if (method != "") _ = SupporterRunner.RunAsync(Wid, state.Settings, method, cancel: e => ProgressItem(SupporterInbox.Key(e.Platform, e.PostId, e.Author, e.CreatedUtc, e.Text), false, state.Settings.SupporterAutomationMode == "Draft" ? "Drafted" : "Replied"));
+        supporterLoadedWorkspace = Wid;
+    }
+
+    private async void CompleteYouTubeConnection()
+    {
+        if (MessageBox.Show("Midnight will close Comments & Replies, delete every Midnight-created public comment on the channel, reset Social Hub comment processing, and open Google's YouTube checkbox screen for a fresh comment authorization. Continue?", "Reconnect YouTube comments", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+        // A cleanup error stops the process before the browser opens.
+        string? closeError = await TechHubIntegration.CloseYouTubeAsync(Wid, AccountConnections.LoadSettings(Wid).CloudServerUrl);
+        if (!string.IsNullOrEmpty(closeError)) { UiNotice.Show(this, closeError!, "YouTube cleanup failed"); return; }
+        TechHubIntegration.OpenBrowser(Wid, state, "Social", "YouTube");
+        supporterNotice = $"{AppPaths.TechHubProduct} is cleaning YouTube comments and waiting for a fresh authorization. The missing comments checkbox will appear automatically.";
+        bool cleaned = false; string cleanupError = "";
+        // Polls up to 60 times at 2 s intervals, about 2 minutes. Cleanup counts as done only when
+        // the product reports an error starting "Comments scope still missing"; the latest
+        // non-empty message is kept for reporting.
+        for (int attempt = 0; attempt < 60; attempt++)
+        {
+            await Task.Delay(2000);
+            var products = await CloudConnectionClient.FetchAccountProductsAsync(Wid, AccountConnections.LoadSettings(Wid).CloudServerUrl, YouTubeConnectionClient.MidnightWorkspaceId(Wid));
+            if (products.TryGetValue("youtube", out var product) && product.Status == "error" && product.Message.StartsWith("Comments scope still missing")) { cleaned = true; break; }
+            if (products.TryGetValue("youtube", out product) && !string.IsNullOrEmpty(product.Message)) cleanupError = product.Message;
+        }
+        if (!cleaned)
+        {
+            // One final read gives the most current message. The function then returns without
+            // opening the authorization window.
+            var products = await CloudConnectionClient.FetchAccountProductsAsync(Wid, AccountConnections.LoadSettings(Wid).CloudServerUrl, YouTubeConnectionClient.MidnightWorkspaceId(Wid));
+            cleanupError = products.TryGetValue("youtube", out var product) && !string.IsNullOrEmpty(product.Message) ? product.Message : cleanupError;
+            supporterNotice = $"YouTube cleanup is still running: {cleanupError}"; return;
+        }
+        // Keep YouTube analytics connected during the required disconnect. Request comment
+        // management here from the new authorization; never fall back to the solid consent path.
+        var popup = AddChannel("youtube", "Connect a YouTube channel");
+        if (popup is null) { supporterNotice = "YouTube comments were not re-authorized."; return; }
+        await popup.WaitForNavigationAsync(false);
+        if (popup.IsClosed) { supporterNotice = "YouTube comments were not re-authorized."; return; }
+        await RefreshSupporters();
+    }
+
+    private void CompactSupporterAction(Button button)
+    {
+        // Connections/draft/refresh actions sit above comments, so keep them compact.
+        button.FontSize = AccountBodySize; button.Padding = new Thickness(7, 3, 7, 3);
+        button.MinHeight = 24; button.Margin = new Thickness(0, 0, 5, 0);
+    }
+
+    // Shared by the real comments panel and the empty connect state: default account
+    // cards always expose platform ordering, ignoring stale unconnected entries.
+    private List<string> SupporterOrder()
+    {
+        string[] defaults = ["YouTube", "Instagram", "TikTok", "Facebook"];
+        // Keeps the saved order of known names, drops unknown ones, and appends any missing
+        // defaults. Distinct keeps each name's first position. For example, saved
+        // ["TikTok","Foo","TikTok"] gives ["TikTok","YouTube","Instagram","Facebook"]; null gives
+        // the defaults.
+        return (state.Settings.SupporterPlatformOrder ?? new()).Where(p => defaults.Contains(p)).Concat(defaults).Distinct().ToList();
+    }
+
+    private void MoveSupporterPlatform(string platform, int direction)
+    {
+        var order = SupporterOrder();
+        int index = order.IndexOf(platform), next = index + direction;
+        // Moves past either end are ignored. For example, TikTok with -1 in
+        // [YouTube,Instagram,TikTok,Facebook] goes from index 2 to 1, giving
+        // [YouTube,TikTok,Instagram,Facebook].
+        if (index < 0 || next < 0 || next >= order.Count) return;
+        order.RemoveAt(index); order.Insert(next, platform);
+        var previous = state.Settings.SupporterPlatformOrder;
+        state.Settings.SupporterPlatformOrder = order;
+        // If saving fails, the previous order is restored and the view is not re-rendered.
+        try { Save(); supporterFocusPlatform = platform; Render(); }
+        catch (Exception ex) { state.Settings.SupporterPlatformOrder = previous; UiNotice.Show(this, ex.Message, "Column order could not be saved"); }
+    }
+}

@@ -1,0 +1,671 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+namespace SolleRia {
+public partial class MainWindow : Window {
+    /// <summary>
+    /// Clears a workspace's Studio browser session. If clearing through WebView2 fails, the cookie,
+    /// storage and cache folders are deleted by name instead. Both paths remove the confirmation
+    /// file, then mark matching accounts disconnected and force a planner refresh.
+    /// </summary>
+    internal async Task SignOutStudioSessionAsync(string workspace, string platform) {
+        string profile = StudioProfilePath(workspace, platform), path = StudioConfirmationFile(workspace, platform);
+        try {
+            // Skipping a missing profile avoids starting a browser with nothing to clear.
+            if (Directory.Exists(profile)) { CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, profile); WebView2 web = new WebView2(); await web.EnsureCoreWebView2Async(environment); await web.CoreWebView2.Profile.ClearBrowsingDataAsync(); }
+            File.Delete(path);
+        } catch { foreach (string name in new[]{"Network\\Cookies","Cookies","Local Storage","Session Storage","IndexedDB","Service Worker","Code Cache","GPUCache","Cache_Data"}) DeletePath(Path.Combine(profile,name)); File.Delete(path); }
+        foreach (var item in state.Accounts.Where(a => a.Workspace == workspace && a.Platform == platform)) item.Connected = false;
+        StudioCalendarCache.Clear(workspace, platform);
+        // Both planner maps are emptied so the forced refresh reads again instead of reusing
+        // statuses from the signed-in session. Save and Render run only once the window is loaded.
+        plannerChecks.Clear(); plannerRanges.Clear(); StartPlannerRefresh(true); if (this.IsLoaded) { Save(); Render(); }
+    }
+    /// <summary>
+    /// The caller's button is re-enabled on every outcome: on cancel, after success and after
+    /// failure. A null button is allowed.
+    /// </summary>
+    async void ConfirmStudioSignOut(string workspace, string platform, Button action) {
+        async void restoreButton() {
+            if (action != null) { action.IsEnabled = true; }
+        }
+        if (System.Windows.MessageBox.Show("Sign out of " + platform + "? SolleRia will sign itself out of this account.", "Sign out", MessageBoxButton.OKCancel, MessageBoxImage.Warning)!=MessageBoxResult.OK) { restoreButton(); return; }
+        Window progress = Dialog("Signing out of " + platform + "…");
+        TextBlock status = Text("Closing SolleRia's " + platform + " session…",13,Muted,false);
+        ProgressBar ring = new ProgressBar {IsIndeterminate=true,Width=36,Height=36,Foreground=Lime}; Panel.SetZIndex(ring,2);
+        progress.Content=new Border{Background=Brushes.White,Padding=new Thickness(22),Child=new StackPanel{Children={ring,status}}}; progress.Show();
+        // Failures are logged and shown. The progress window always closes in finally.
+        try { await SignOutStudioSessionAsync(workspace, platform); } catch(Exception ex) { LogUnexpected(platform + " Studio sign-out", ex); System.Windows.MessageBox.Show("SolleRia could not fully remove its browser session. Try again, then quit SolleRia before opening Reconnect.", "Sign out", MessageBoxButton.OK, MessageBoxImage.Warning); } finally { progress.Close(); restoreButton(); }
+    }
+    async Task OpenStudioPopup(Window owner, CoreWebView2 opener, CoreWebView2NewWindowRequestedEventArgs request, string platform, bool signInOnly, Action recheck=null, Action onClosed=null) {
+        bool closing=false, signedIn=false, preserveSession=true; Window window=null; Button done=null; EventHandler<object> popupCloseRequested=null;
+        DockPanel root=new DockPanel{Margin=new Thickness(12),Background=Brushes.White}; TextBlock title=Text(platform + " help",13,Ink,true);
+        TextBlock hint=Text(platform=="YouTube"?"Choose your YouTube account. Leave only when Studio confirms it.":"Use the email or QR code you choose. Keep this window open while Facebook asks you to approve.",11,Muted,false);
+        WebView2 web=new WebView2{Margin=new Thickness(0,72,0,0)}; CoreWebView2 popup=null; CancellationTokenSource cancellation=new CancellationTokenSource();
+        var monitor=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(300)}; done=Button("Done",delegate{close();},false);
+        done.HorizontalAlignment=HorizontalAlignment.Right; Grid.SetRow(hint,1); Grid.SetRow(web,2);
+        var layout=new Grid{RowDefinitions={new RowDefinition{Height=GridLength.Auto},new RowDefinition{Height=GridLength.Auto},new RowDefinition(),new RowDefinition{Height=GridLength.Auto}}};
+        layout.Children.Add(title); layout.Children.Add(hint); layout.Children.Add(web); layout.Children.Add(done); root.Children.Add(layout);
+        window=Dialog(platform + " sign-in",760,640); window.Content=root;
+        // close is guarded by closing, so Done, the window's Closed event and the page's own close
+        // request may all call it. It detaches popup handlers, stops polling and cancels pending
+        // landing waits.
+        void close() { if(!closing){ closing=true; root.IsEnabled=false; done.IsEnabled=false; done.Content="Closing…"; if(popup!=null) { popup.NewWindowRequested-=popupRequested; popup.ContainsFullScreenElementChanged-=fullscreen; popup.WindowCloseRequested-=popupCloseRequested; } monitor.Stop(); cancellation.Cancel(); window.Close(); } }
+        // The page's close request is posted to the dispatcher so the window does not close from
+        // inside the WebView2 event.
+        popupCloseRequested=delegate{ preserveSession=false; Dispatcher.BeginInvoke(new Action(close)); };
+        try {
+            DirectoryInfo folder=Directory.CreateDirectory(StudioPopupPath(Wid,platform,Guid.NewGuid().ToString("N").Substring(0,12)));
+            CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,Path.GetDirectoryName(folder.FullName),StudioEnvironmentOptions());
+            // The core is fully configured before it is handed to the requesting page through
+            // NewWindow.
+            await web.EnsureCoreWebView2Async(environment); popup=web.CoreWebView2; await popup.Profile.AddBrowserExtensionAsync(StudioExtensionPath); ConfigureStudioCore(popup); SafeLink(popup); await PublishRequestedContentAsync(platform, popup); request.NewWindow=popup; window.Closed+=delegate{ if(!closing) close(); };
+            if(recheck != null) recheck();
+            if(platform=="Facebook") {
+                popup.DocumentTitleChanged+=delegate{
+                    if(!closing) SignedInPhotoPortal(popup, delegate{
+                        if(!closing){ StudioCalendarCache.Clear(Wid,"Facebook"); signedIn=true; close(); }
+                    });
+                };
+            }
+            // Only https frames on the listed Studio hosts, at a path ending in
+            // /confirm_dialog.php, are answered, and only when publish permission is allowed for
+            // that host family. The deferral makes WebView2 wait for the asynchronous answer.
+            // Completing it in finally always releases the dialog, even after an error, and then
+            // the page's own default applies. Confirm dialogs are accepted; prompts get a fixed
+            // reply.
+            popup.ScriptDialogOpening+=async delegate(object s,CoreWebView2ScriptDialogOpeningEventArgs e){ CoreWebView2Deferral held=e.GetDeferral(); try{if(!closing && Uri.TryCreate(e.Uri,UriKind.Absolute,out Uri dialogUri) && dialogUri.Scheme=="https"){ string family=dialogUri.Host=="studio.youtube.com"?"youtube":dialogUri.Host=="www.tiktok.com"?"tiktok":(dialogUri.Host=="www.instagram.com" || dialogUri.Host=="business.facebook.com" || dialogUri.Host=="graph.instagram.com")?"meta":null; bool confirm=dialogUri.AbsolutePath.EndsWith("/confirm_dialog.php",StringComparison.OrdinalIgnoreCase); if(family!=null && confirm && StudioPermissions.Allows(family,"publish")){ CoreWebView2ScriptDialogKind kind=e.Kind; await Dispatcher.InvokeAsync(delegate{if(!closing){if(kind==CoreWebView2ScriptDialogKind.Confirm) e.Accept(); else if(kind==CoreWebView2ScriptDialogKind.Prompt){e.ResultText="exists";e.Accept();}}});}}}catch(Exception ex){LogUnexpected(platform + " Studio Publish confirmation",ex);}finally{held.Complete();} };
+            popup.NewWindowRequested+=popupRequested; popup.ContainsFullScreenElementChanged+=fullscreen; popup.WindowCloseRequested+=popupCloseRequested;
+            // WebView2 can reject a content load that arrives while its popup is being adopted.
+            // Load it only after Studio commits this adopted renderer to its destination.
+            // A returning Studio popup may already contain that destination.
+            TaskCompletionSource<bool> popupLand=popup.Source==null || popup.Source=="about:blank" ? await NextLanding(popup,cancellation.Token) : null;
+            // Operate runs on the current document and again after the landing. When no landing is
+            // awaited, both calls see the same page.
+            Operate(popup,platform,signInOnly,true); if(popupLand!=null) await popupLand.Task; Operate(popup,platform,signInOnly,true);
+            if(opener!=null) {
+                // For YouTube sign-in, the dialog appears only after the opener has landed again.
+                if(signInOnly && platform=="YouTube") { TaskCompletionSource<bool> redirect=await NextLanding(opener,cancellation.Token); await redirect.Task; }
+                // Polls every 300 ms and only updates text. Finishing never closes the window by
+                // itself.
+                if(signInOnly) { monitor.Tick+=delegate{
+                    if(closing) return;
+                    Uri.TryCreate(popup.Source,UriKind.Absolute,out Uri popupUri);
+                    Uri.TryCreate(opener.Source,UriKind.Absolute,out Uri openerUri);
+                    bool finished=platform=="YouTube"
+                        ? popupUri!=null && popupUri.Host=="onboarding.youtube.com"
+                        : openerUri!=null && openerUri.Host=="www.facebook.com" && BusinessPortal(openerUri);
+                    title.Text=platform + (finished ? " signed in" : platform=="YouTube" ? " channel" : " connection");
+                    hint.Text=finished
+                        ? (platform=="YouTube" ? "Channel confirmed. Close this window to continue." : "Facebook selected your connection, shared its resources, and confirmed this portal is ready. Close this window to continue.")
+                        : (platform=="YouTube" ? "Sign in, open your Studio, and choose the channel SolleRia should update." : "Sign in and approve this app. SolleRia will keep its security checking open until you close this window.");
+                    done.Content=finished ? (platform=="YouTube" ? "Confirm channel" : "I'm finished") : "Close help";
+                }; monitor.Start(); }
+                // ShowDialog blocks until the window closes. Portal confirmation and onClosed run
+                // only afterwards.
+                window.ShowDialog();
+                // The portal is confirmed only when the Facebook title check succeeded before
+                // closing.
+                if(signedIn && platform=="Facebook") ConfirmSignedInPortal(Wid);
+                if(onClosed != null) onClosed();
+            }
+        } catch(Exception ex) { LogUnexpected(platform + " Studio popup",ex); System.Windows.MessageBox.Show("SolleRia could not keep " + platform + " Studio help open. ToolManager.log has the endpoint.",Name,MessageBoxButton.OK,MessageBoxImage.Warning); }
+        finally { monitor.Stop(); cancellation.Cancel(); if(popup!=null) { popup.NewWindowRequested-=popupRequested; popup.ContainsFullScreenElementChanged-=fullscreen; popup.WindowCloseRequested-=popupCloseRequested; } web.Dispose(); }
+    }
+    bool OpenMetaPermissionsInMM(string workspace, string url) {
+        if (!Dispatcher.CheckAccess()) return Dispatcher.Invoke(delegate{ return OpenMetaPermissionsInMM(workspace,url); });
+        var operation=accountCancellation; if(Wid != workspace || operation == null || operation.IsCancellationRequested) return false;
+        Uri request=new Uri(url); if(request.Scheme != "https" || request.Host != "www.facebook.com" || !request.IsDefaultPort || request.UserInfo!="") return false;
+        // Only the /dialog/oauth path is labelled Instagram.
+        string platform=request.AbsolutePath=="/dialog/oauth" ? "Instagram" : "Facebook";
+        Window window=Dialog(platform + " permissions",Math.Min(980,Math.Max(360,ActualWidth-40)),720);
+        DockPanel root=new DockPanel{Margin=new Thickness(10)};
+        TextBlock status=Text("Opening " + platform + " permissions…",12,Muted,false); DockPanel.SetDock(status,Dock.Top); root.Children.Add(status);
+        WebView2 web=new WebView2(); root.Children.Add(web); window.Content=root;
+        // A missing or relative redirect_uri makes the Uri constructor throw here, before any
+        // window opens.
+        CancellationToken token=operation.Token; bool closed=false, returned=false; Uri callback=new Uri(HttpUtility.ParseQueryString(request.Query)["redirect_uri"]);
+        // Cancelling the account operation closes the window. The registration is disposed when
+        // the window closes.
+        CancellationTokenRegistration registration=token.Register(delegate{ closed=true; window.Close(); });
+        window.Closed+=delegate{ closed=true; registration.Dispose(); try{web.Dispose();}catch(Exception ex){LogUnexpected("Close " + platform + " permission helper",ex);} };
+        window.Loaded+=async delegate{
+            try {
+                CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,Path.GetDirectoryName(StudioPopupPath(workspace,platform,Guid.NewGuid().ToString("N").Substring(0,12))),StudioEnvironmentOptions());
+                await web.EnsureCoreWebView2Async(environment); CoreWebView2 core=web.CoreWebView2; await core.Profile.AddBrowserExtensionAsync(StudioExtensionPath); token.ThrowIfCancellationRequested(); ConfigureStudioCore(core);
+                core.NavigationStarting+=delegate(object s,CoreWebView2NavigationStartingEventArgs e){
+                    if(returned) return;
+                    Uri target; if(!Uri.TryCreate(e.Uri,UriKind.Absolute,out target)) return;
+                    // The first navigation to the callback closes the window; scheme, host, port,
+                    // path and query are compared case-insensitively. After that, navigation is no
+                    // longer checked. Other https navigations must stay on the listed hosts, and
+                    // anything else is cancelled.
+                    if(target.Scheme=="https" && target.IsDefaultPort && target.UserInfo=="" && Uri.Compare(target,callback,UriComponents.HttpRequestUrl,UriFormat.SafeUnescaped,StringComparison.OrdinalIgnoreCase)==0) { returned=true; window.Close(); }
+                    else if(target.Scheme!="https" || (target.Host!="www.facebook.com" && target.Host!="business.facebook.com" && (platform!="Instagram" || target.Host!="api.instagram.com") && (!StudioPermissions.WebSupports("facebook",platform) || !dialogHosts.Contains(target.Host)))) { e.Cancel=true; }
+                };
+                core.ContainsFullScreenElementChanged+=fullscreen;
+                // Cancellation is checked again after the handlers are attached, so a cancelled
+                // operation never loads the page.
+                token.ThrowIfCancellationRequested();
+                core.Navigate(url);
+                status.Text="Review the requested " + platform + " access in SolleRia.";
+            } catch(Exception ex) { LogUnexpected("Prepare " + platform + " permission helper",ex); window.Close(); }
+        };
+        window.Show(); return true;
+    }
+    void ShowEmbeddedStudio(string workspace, string platform, string url, bool signInOnly) {
+        // First throws when the workspace id is not in the list.
+        string creator=CalendarWorkspaceName(state.Workspaces.First(w=>w.Id==workspace));
+        Window window=Dialog(platform + " · " + creator,Math.Min(1120,Math.Max(360,ActualWidth-40)),780);
+        DockPanel root=new DockPanel{Margin=new Thickness(12)}; DockPanel header=new DockPanel{Margin=new Thickness(0,0,0,10)};
+        bool closed=false, signedIn=false, checking=false; var monitor=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(300)}; WebView2 web=new WebView2();
+        string offeredOwner=null, approvedOwner=null;
+        Button back=Button("← Back",delegate{ if(web.CoreWebView2!=null && web.CoreWebView2.CanGoBack) web.CoreWebView2.GoBack(); },false,false); back.IsEnabled=false;
+        DockPanel.SetDock(back,Dock.Left); header.Children.Add(back);
+        Button useChannel=Button("Use this channel",delegate{ signedIn=true; window.Close(); },false,false); useChannel.Visibility=Visibility.Collapsed;
+        string expectedOwner=platform=="YouTube" ? BoundYouTubeChannel(workspace) : null;
+        if(signInOnly && platform=="YouTube") { AddChannelSwitcher(header,web); DockPanel.SetDock(useChannel,Dock.Left); header.Children.Add(useChannel); }
+        TextBlock status=Text("Opening " + platform + "…",12,Muted,false); status.VerticalAlignment=VerticalAlignment.Center; header.Children.Add(status);
+        DockPanel.SetDock(header,Dock.Top); root.Children.Add(header);
+        ProgressBar loading=new ProgressBar{IsIndeterminate=true,Height=4,Foreground=Lime,Margin=new Thickness(0,0,0,4)}; AutomationProperties.SetName(loading,"Loading Studio page"); DockPanel.SetDock(loading,Dock.Top); root.Children.Add(loading);
+        ulong navigation=0; bool popupMessage=false; int activeSignInPopups=0;
+        root.Children.Add(web); window.Content=root;
+        // The using block disposes the WebView when the window closes.
+        window.Closed+=delegate{monitor.Stop();using(web){}};
+        window.Loaded+=async delegate{
+            try {
+                Directory.CreateDirectory(StudioProfilePath(workspace,platform));
+                // Unlike the popups, this uses the persistent per-workspace profile, so the
+                // sign-in survives between windows.
+                CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,StudioProfilePath(workspace,platform),StudioEnvironmentOptions());
+                await web.EnsureCoreWebView2Async(environment); CoreWebView2 core=web.CoreWebView2; await core.Profile.AddBrowserExtensionAsync(StudioExtensionPath); ConfigureStudioCore(core);
+                void prepareDialog(CoreWebView2ScriptDialogOpeningEventArgs e) {
+                    // Adds two rules to the popup's: the workspace must still be current, and
+                    // TikTok confirmations are answered only in sign-in mode.
+                    try{ if(closed || Wid!=workspace || (platform=="TikTok" && signInOnly==false)) return;
+                        Uri frameUri; if(!Uri.TryCreate(e.Uri,UriKind.Absolute,out frameUri) || frameUri.Scheme!="https") return;
+                        string family=frameUri.Host=="studio.youtube.com" ? "youtube" : frameUri.Host=="www.tiktok.com" ? "tiktok" : (frameUri.Host=="www.instagram.com" || frameUri.Host=="business.facebook.com" || frameUri.Host=="graph.instagram.com") ? "meta" : null;
+                        if(family==null || !frameUri.AbsolutePath.EndsWith("/confirm_dialog.php",StringComparison.OrdinalIgnoreCase) || !StudioPermissions.Allows(family,"publish")) return;
+                        // The handler already runs on the UI thread, so Invoke answers
+                        // synchronously, before the deferral completes.
+                        CoreWebView2ScriptDialogKind kind=e.Kind; Dispatcher.Invoke(delegate{ if(!closed && Wid == workspace){ if(kind==CoreWebView2ScriptDialogKind.Confirm) e.Accept(); else if(kind==CoreWebView2ScriptDialogKind.Prompt){ e.ResultText="exists"; e.Accept(); } } }); }
+                    catch(Exception ex){ LogUnexpected("Review " + platform + " Studio confirmation",ex); }
+                }
+                core.ScriptDialogOpening+=delegate(object s,CoreWebView2ScriptDialogOpeningEventArgs e){CoreWebView2Deferral held=e.GetDeferral();try{prepareDialog(e);}finally{held.Complete();}};
+                SafeLink(core); await PublishRequestedContentAsync(platform, core);
+                core.NewWindowRequested+=delegate(object sender,CoreWebView2NewWindowRequestedEventArgs e){
+                    // Denied sources get Handled set, which blocks the window entirely.
+                    if(!StudioPermissions.Allow(sender as CoreWebView2,platform)) { e.Handled=true; return; }
+                    // When the permission helper declines, Handled stays false and WebView2
+                    // applies its default new-window handling.
+                    if(IsMetaPermissionRequest(platform, e.Uri)) { e.Handled=OpenMetaPermissionsInMM(workspace,e.Uri); return; }
+                    bool facebookBusiness = platform=="Facebook" && dialogHosts.Contains(new Uri(e.Uri,UriKind.Absolute).Host); string popupPlatform = facebookBusiness ? "Facebook" : platform;
+                    e.Handled = platform=="YouTube" || facebookBusiness;
+                    // finishRecheck runs after the popup is adopted. For YouTube it clears the
+                    // cached calendar, then checks on a pool thread whether delegated access
+                    // includes the bound channel, with an empty string when none is bound. Only
+                    // then does it show "Use this channel" and restart the embedded calendar under
+                    // a new generation. For Facebook it restarts the calendar at once and confirms
+                    // consent in the background. If the approved owner changed, both owner fields
+                    // are cleared, the business user index is dropped and page approval is
+                    // requested again; otherwise user options are requested. The extra
+                    // ContinueWith(delegate{}) lets StartComposer run after earlier composer work
+                    // even when that work faulted.
+                    if(platform=="YouTube" || facebookBusiness) { void finishRecheck() { if(platform=="YouTube") { StudioCalendarCache.Clear(workspace,"YouTube"); Task.Run(delegate{ try { if(YouTubeDelegation.ConfirmedAccess(workspace).Contains(expectedOwner ?? "",StringComparer.Ordinal)) Dispatcher.BeginInvoke(new Action(delegate{ if(!closed) useChannel.Visibility=Visibility.Visible; navigation=CalendarGeneration(workspace,platform); StartEmbeddedCalendar(workspace,platform,web.CoreWebView2,status,navigation); })); } catch(Exception ex) { LogUnexpected("Read YouTube channel identity",ex); } }); } else if(facebookBusiness) { StudioCalendarCache.Clear(workspace,"Facebook"); navigation=CalendarGeneration(workspace,platform); var business=web.CoreWebView2; StartEmbeddedCalendar(workspace,platform,business,status,navigation); Task ownerTask=Task.Run(() => ConfirmCompletedConsent(workspace)).ContinueWith(t=>{ Dispatcher.BeginInvoke(new Action(delegate{ if(closed || Wid!=workspace || userType.SelectedIndex!=1) return; if(t.IsFaulted) return; if(approvedOwner != null && t.Result != approvedOwner) { offeredOwner=null; approvedOwner=null; ClearFacebookBusinessUserIndex(workspace); RequestAsset(business,"facebook","requestPageApproval",FacebookRequest()); ownerStatus.Text="Choose a connection to continue."; return; } offeredOwner=t.Result == null ? null : approvedOwner ?? offeredOwner; RequestAsset(business,"facebook","requestUserOptions",FacebookRequest()); }));}); composerTask=composerTask.ContinueWith(delegate{}).ContinueWith(t=>{StartComposer("Facebook",business,"requestUserIndex"); return ownerTask;}).Unwrap(); } }
+                        // onClosed reloads the Studio URL after a non-sign-in popup, and hides
+                        // "Use this channel" again after a YouTube sign-in popup.
+                        if(!StudioPermissions.Allow(core,popupPlatform)) e.Handled=true; else OpenStudioPopup(window,core,e,popupPlatform,signInOnly,finishRecheck,delegate{if(!signInOnly && !closed) web.CoreWebView2.Navigate(url);else if(signInOnly && !closed && platform=="YouTube") useChannel.Visibility=Visibility.Collapsed;}); }
+                    else e.Handled=true;
+                };
+                core.Navigate(url);
+                status.Text="Checking " + platform + "…";
+            } catch(Exception ex) { LogUnexpected(platform + " embedded Studio", ex); window.Close(); }
+        };
+        // Notifies only when "Use this channel" closed the window and the workspace is unchanged.
+        window.ShowDialog();
+        if(signedIn && Wid==workspace) Notify(platform + " browser sign-in confirmed for this workspace.");
+    }
+    /// <summary>
+    /// Merges cached browser-visible TikTok rows with native batches for the same account. When an
+    /// identity appears in both, the newer observation wins. Example: native item A seen at 10:00
+    /// and cached A seen at 10:05 keep the cached copy. With an empty cache the native batches are
+    /// returned unchanged.
+    /// </summary>
+    IEnumerable<NativeScheduleBatch> TikTokReviewBatches(string workspace) {
+        var cached=StudioCalendarCache.Read(workspace,"TikTok").ToList();
+        var batches=NativeBatches("TikTok"); if(cached.Count==0) return batches;
+        // Single throws when cached rows carry more than one account id.
+        string owner=cached.Select(x=>x.AccountId).Distinct().Single();
+        // A display time counts as verified only for Scheduled rows that carry a scheduled time.
+        var items=batches.Where(b=>b.AccountId==owner).SelectMany(b=>b.Items).Concat(cached.Select(x=>new NativeScheduledItem{RemoteId=x.RemoteId,Title=x.Title,Status=x.Status,ScheduledUtc=x.ScheduledUtc,ObservedUtc=x.ObservedUtc,ObservedDateText=x.ObservedDateText,SourceIdentityKind="platform-id",Provenance="browser-visible",DisplayTimeVerified=x.Status=="Scheduled"&&x.ScheduledUtc.HasValue})).GroupBy(NativeScheduleObservationRepository.IdentityKey).Select(g=>g.OrderByDescending(x=>x.ObservedUtc).First()).ToList();
+        return new[]{new NativeScheduleBatch{WorkspaceId=workspace,Platform="TikTok",AccountId=owner,AccountName=owner,ObservedUtc=items.Max(x=>x.ObservedUtc),Provenance="browser-visible",Items=items}};
+    }
+    bool OpenWorkspaceTikTokQueue(string workspace,string account) {
+        // The account must be non-blank and the workspace current. A leading @ is removed and then
+        // added back in the window title.
+        if(workspace != Wid || string.IsNullOrWhiteSpace(account)) return false;
+        account=account.TrimStart('@');
+        return RunEmbeddedStudioDraft(workspace,"TikTok","https://www.tiktok.com/tiktokstudio/content",async (core,token,progress)=>{
+            // The readiness wait is bounded by 20 seconds. Progress shows "Ready: 1 scheduled
+            // item." or "Ready: 3 scheduled items."
+            DateTime start=DateTime.UtcNow; var items=await ProviderReadinessRunner.CompleteTikTokItemsBounded(TikTokReviewBatches(workspace),(ready,complete,code,message)=>Dispatcher.Invoke(()=>progress(complete?"Ready: "+ready.Count+(ready.Count==1?" scheduled item.":" scheduled items."):message??"Browser-visible TikTok Studio"),DispatcherPriority.Normal,token),token,7000).TimeoutAfter(TimeSpan.FromSeconds(20),"TikTok content did not become ready.");
+            Logger.Write("Opened validated TikTok Studio content review in "+(DateTime.UtcNow-start).TotalMilliseconds+"ms", null, true);
+        },"TikTok Studio · @"+account,true);
+    }
+    async Task<string> ReadWorkspaceStudioAsync(string workspace, string platform, CancellationToken token) {
+        CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,StudioProfilePath(workspace,platform),StudioEnvironmentOptions());
+        WebView2 web=new WebView2(); await web.EnsureCoreWebView2Async(environment); CoreWebView2 core=web.CoreWebView2; await core.Profile.AddBrowserExtensionAsync(StudioExtensionPath); ConfigureStudioCore(core); SafeLink(core);
+        var finished=new TaskCompletionSource<object>();
+        // A JSON-string payload is unwrapped once. If it holds a "next" URL, the read continues by
+        // POSTing there, and the task stays open until a later payload. A payload that is not a
+        // JSON object is logged and returned as unwrapped text.
+        void done(string data){data=(data ?? "").Trim(); if(data.Length >= 2 && data[0]=='"') { try { var scripts=new JavaScriptSerializer(); data=scripts.Deserialize<string>(data) ?? ""; string next=(scripts.Deserialize<Dictionary<string,object>>(data).TryGetValue("next",out object nextValue) ? nextValue : null) as string; if(next != null) { core.NavigateWithWebResourceRequest(provider.CreateWebResourceRequest(next,"POST",StudioPostBody(next),StudioOrigin(Wid,platform)+"\r\n","application/x-www-form-urlencoded")); return; } }catch(Exception ex){LogUnexpected("Verify " + platform + " calendar read completion",ex);} } finished.TrySetResult(data);}
+        // Only the first load can complete the read directly. Later loads go through done, which
+        // may follow a "next" page instead.
+        configure(core,"Studio.domContentLoaded",delegate(string data){try{core.ExecuteScriptAsync(StudioDraft(Wid));}catch(Exception ex){LogUnexpected("Prepare " + platform + " workspace calendar",ex);} if(!finished.TrySetResult(data))done(data);});
+        // A scheduled payload finishes the read only when the strict readiness check finds no
+        // problem.
+        configure(core,"Studio.scheduled",delegate(string data){if(StrictDomainReadiness(platform,data)==null)done(data);});
+        var created=await provider.CreateAndObserveAsync(platform,Studio(platform),StudioOrigin(Wid,platform)+"\r\n",core,done);
+        // Cancellation completes the read with the text "Read timeout" rather than throwing. The
+        // CompareExchange removes the observer only while it is still the one created here.
+        try{ using(token.Register(delegate{done("Read timeout");})) return (string)await finished.Task; }
+        finally{ Interlocked.CompareExchange(ref provider.Observer,null,created.Observer); provider.RemoveControl(core); }
+    }
+    async void RequestWorkspaceStudioRead(string platform) {
+        // The workspace and operation are captured once. An empty workspace or an already
+        // cancelled operation does nothing.
+        string workspace=Wid; var cancellation=accountCancellation; if(cancellation==null || cancellation.IsCancellationRequested || workspace.Length == 0) return;
+        var started=DateTime.UtcNow;
+        await RunWithStudioProfileOwnership(workspace, platform, "workspace read", cancellation.Token, async token => {
+            Interlocked.Exchange(ref provider.ProviderController, null);
+            string data=await ReadWorkspaceStudioAsync(workspace,platform,token), reason=null;
+            if(platform != "Facebook")
+                reason=StrictDomainReadiness(platform,data);
+            else {
+                // The Facebook probe comes back as a quoted JSON string and is unescaped by hand
+                // before deserializing. An outcome outside the four known values throws.
+                switch(new JavaScriptSerializer().Deserialize<FacebookFilterProbe>(data.Trim('"').Replace("\\\"","\"").Replace("\\n","\n").Replace("\\r","\r").Replace("\\\\","\\")).Outcome) {
+                    case "verified": reason="verified"; break;
+                    case "reject": reason=null; break;
+                    case "ambiguous-selector": reason="Publishing unchanged because the Facebook playlist selector read an unsafe state"; break;
+                    case "ambiguous-background": reason="Publishing unchanged because Facebook returned later ready metadata"; break;
+                    default: throw new InvalidOperationException("Facebook Publishing filter did not return a classified result.");
+                }
+            }
+            return new{platform,data,reason};
+        }, result => {
+            // The batch is cached and snapshotted before the completeness check, so quarantined
+            // reads are still stored.
+            NativeScheduleBatch batch=StudioCalendarCache.Save(workspace,BatchFromStudio(result.data,result.platform),result.platform); StudioSnapshotRepository.Save(batch);
+            // A read is complete only when Facebook says "verified", or another platform's
+            // readiness check returns no reason. A Facebook "reject" leaves the reason null and so
+            // counts as incomplete.
+            bool complete=result.reason=="verified" || (result.platform!="Facebook" && result.reason==null);
+            if(!complete){ if(cancellation==accountCancellation) Logger.Write("Quarantined " + result.platform + " read: " + result.reason, null, true); return; }
+            else {
+                string account=batch.AccountId;
+                string success=result.platform + " ready for " + batch.Items.Count + " scheduled items.";
+                Dispatcher.BeginInvoke(new Action(delegate {
+                    // UI updates are dropped when the workspace changed or a newer account
+                    // operation replaced this one.
+                    if(cancellation!=accountCancellation || Wid != workspace) return;
+                    NativeCalendarStatus(batch, complete, result.reason);
+                    if(page=="Calendar" || page=="Master Calendar" || page=="Video inbox" || page=="Overview") { if(cancellation==accountCancellation && Wid==workspace) Render(); }
+                    if(result.platform!="Facebook") Notify(success);
+                }));
+            }
+        }, async () => {
+            string data=platform=="TikTok" ? await TikTokLightTransient.ReadBoundedAsync() : await OpenLightStudioAccountRead(workspace, platform, accountCancellation.Token);
+            NativeScheduleBatch batch=StudioCalendarCache.Save(workspace,BatchFromStudio(data,platform),platform); StudioSnapshotRepository.Save(batch);
+            string reason=BatchQuarantine(batch)??"Browser-visible read did not return a scheduled-post list";
+            if(reason != null) { if(cancellation==accountCancellation) Logger.Write("Quarantined " + platform + " account read: " + reason, null, true); }
+            else if(platform=="Facebook") Logger.Write("Facebook account read excluded Shorts category post scope.");
+        });
+    }
+    NativeTikTokCommand EmbeddedReplacementCommand(EmbeddedTikTokSession session,string workspace,string account) {
+        return new NativeTikTokCommand(async (core,plan,token,progress)=>{
+            int released=0;
+            // Interlocked makes the profile release happen once, even though both the inner and
+            // the outer finally call it.
+            void releaseProfileOnce() { if(Interlocked.Exchange(ref released,1)==0) session.Release(); }
+            try {
+            if(progress!=null) Dispatcher.Invoke(()=>progress("Using the current TikTok account session…"));
+            native=core; isNativeReplacement=true; loginWindow=session.Owner;
+            System.Windows.Controls.Grid web=null;
+            // A minimized owner no longer hosts the grid as its Content, so the WebView's parent
+            // is used instead. Any failure here just leaves the view visible.
+            try{if(session.Owner!=null) web=session.Owner.WindowState==WindowState.Minimized ? session.Web.Parent as System.Windows.Controls.Grid : session.Owner.Content as System.Windows.Controls.Grid;}catch(Exception){}
+            Dispatcher.Invoke((Action)delegate{if(web!=null) web.Visibility=Visibility.Hidden;});
+            // If a modal is still up after 800 ms, the hidden Studio view is shown again and the
+            // session restored, so the user can answer it.
+            blocker = Task.Delay(TimeSpan.FromMilliseconds(800)).ContinueWith(delegate{
+                if(modal) Dispatcher.Invoke(delegate{if(web!=null) web.Visibility=Visibility.Visible; session.Restore(); Notify("Automation needs attention. Finish its confirmation, then continue.");});
+            }); session.Activity();
+            string scheduled=calendar.ScheduledUrl;
+            causeRecorded=false;
+            // AddToScheduled runs only when the page is exactly on the Scheduled URL. Otherwise it
+            // returns a failed correction result without touching the page. session.Commit runs on
+            // every completion, and completed.Result rethrows a faulted correction wrapped in an
+            // AggregateException.
+            using (var cancelToken=token.Register(delegate{NativeCancel(true);})) { try{ return await RunEmbeddedTikTok(core,delegate{ var execution = plan.CorrectionAction=="AddToScheduled" ? core.Source == scheduled ? ExecuteCorrection(core,plan,null,true) : Task.FromResult(new UnifiedCorrectionExecutionResult(new string[]{"TikTok did not prove that the preserved source was on the Scheduled page."},new UnifiedCompletion("NotInScheduledAfterMove",new string[0]))) : ExecuteCorrection(core,plan,null); return execution.ContinueWith(delegate(Task<UnifiedCorrectionExecutionResult> completed){ session.Commit(core.Source); return completed.Result; },TaskScheduler.Default); }); } finally{ releaseProfileOnce(); } }
+            } finally { releaseProfileOnce(); }
+        });
+    }
+    static async Task<string> ReadEmbeddedTikTokZone(EmbeddedTikTokSession session){
+        var serializer=new JavaScriptSerializer();
+        Func<string,string> decode=value=>{
+            // WebView2 returns strings as valid JSON, newly serialized, or decoded twice.
+            // Iterate only over actual JSON strings, with a small bound against self-quoting.
+            string result=(value ?? "").Trim();
+            for(int attempt=0; attempt<4 && result.Length>=2 && result[0]=='"'; attempt++)
+                result=serializer.Deserialize<string>(result) ?? "";
+            return result;
+        };
+        Func<string,string,string> find=(json,id)=>{
+            // find walks the parsed JSON breadth-first and returns the whole JSON text, not the
+            // matching node, as soon as any object has an "id" equal to the given id. It throws
+            // when no such object exists, so the DOM fallback below runs only when the bootstrap
+            // entry is present but lacks "creator_id".
+            var queue=new Queue<object>(); queue.Enqueue(serializer.DeserializeObject(json));
+            while(queue.Count>0) {
+                var item=queue.Dequeue(); if(item==null) continue;
+                if(item is Dictionary<string,object> dictionary) { if(dictionary.TryGetValue("id",out object found) && String.Equals(found as string,id,StringComparison.Ordinal)) return json; foreach(var child in dictionary.Values.Reverse()) queue.Enqueue(child); }
+                else if(item is object[] sequence) foreach(var child in sequence.Reverse()) queue.Enqueue(child);
+            }
+            throw new InvalidOperationException("TikTok Studio did not return the expected information.");
+        };
+        CoreWebView2 core=session.Web.CoreWebView2;
+        await ProviderReadinessRunner.CompleteTikTokItemsBounded(null,null,CancellationToken.None,7000).TimeoutAfter(TimeSpan.FromSeconds(20));
+
+        string appResult=decode(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",serializer.Serialize(new{expression="{const b=document.querySelector('mmm-video-picker');const app=b&&b.shadowRoot&&b.shadowRoot.querySelector('mmm-video-picker-app');app&&app.listVideo(1,200);}",awaitPromise=true,returnByValue=true})));
+        if(find(appResult,"query_tiktok_studio_bootstrap_info").Contains("creator_id")) return appResult;
+
+        // depth -1 returns the whole tree, and pierce includes shadow roots and frames. The
+        // breadth-first search stops at the first picker host.
+        string document=decode(await core.CallDevToolsProtocolMethodAsync("DOM.getDocument",serializer.Serialize(new{depth=-1,pierce=true}))),start=null;
+        var pending=new Queue<object>(); pending.Enqueue(serializer.DeserializeObject(document));
+        while(pending.Count>0 && start==null) {
+            var item=pending.Dequeue();
+            // Preserve node identity. DOM.describeNode co-opts the host and hides its foreign
+            // WebView_Internals shadow root, while the picker expression uses this same b variable.
+            if(item is Dictionary<string,object> node && String.Equals((node.TryGetValue("localName",out object localName) ? localName : null) as string,"mmm-video-picker",StringComparison.Ordinal)) start=serializer.Serialize(new{backendNodeId=node["backendNodeId"]});
+            else if(item is Dictionary<string,object> dictionary) foreach(var child in dictionary.Values.Reverse()) pending.Enqueue(child);
+            else if(item is object[] sequence) foreach(var child in sequence.Reverse()) pending.Enqueue(child);
+        }
+        if(start==null) throw new InvalidOperationException("Open Content and select Videos at the top. Then wait for your videos to load.");
+        string selected=decode(await core.CallDevToolsProtocolMethodAsync("DOM.resolveNode",start));
+        string objectId=((Dictionary<string,object>)((Dictionary<string,object>)serializer.DeserializeObject(selected))["object"])["objectId"] as string;
+        string response=decode(await core.CallDevToolsProtocolMethodAsync("Runtime.callFunctionOn",serializer.Serialize(new{objectId,functionDeclaration="function(){return window.slicedderPickerZoneId;}",returnByValue=true})));
+        string name=((Dictionary<string,object>)((Dictionary<string,object>)serializer.DeserializeObject(response))["result"])["value"] as string;
+        // The zone name must match exactly, or the page still holds an earlier read.
+        if(name!=TikTokLightTransient.ZoneName) throw new InvalidOperationException("TikTok kept old private video data. Open Content and select Videos, then try again.");
+        string script="(async()=>{const parameters=new URLSearchParams(document.currentScript.src.split('#')[1]||'');"+TikTokLightTransient.WorkspaceGateSource+"const headers={'Accept':'application/json, text/plain, */*','tt-csrf-token':window.slicedderPickerCsrfToken};try{const analytics=await fetch('/api/v1/videos/analytics/lifetime',{headers});if(analytics.status!==200)return JSON.stringify({error:analytics.status});const scheduled=await fetch('/api/v1/videos/list/status_category?content_type=3&sort_by=sort_by_handled_at&sort_order=sort_order_desc&ttcsrf_token='+encodeURIComponent(window.slicedderPickerCsrfToken),{headers});if(scheduled.status!==200)return JSON.stringify({error:scheduled.status});let data;try{data=await scheduled.json()}catch{return JSON.stringify({error:'The scheduled list response was not valid JSON.'})}const ready=data&&Array.isArray(data.posts)&&data.posts.length>0&&data.posts.every(post=>post&&typeof post==='object'&&!Array.isArray(post)),result=ready?await scheduled.text():responses.waiting;if(ready&&!await admit())return JSON.stringify({error:'Open the TikTok account connected to this workspace, then try again.'});if(ready&&!endpointMatches(analytics.url,parameters.get('mmm-analytics'))||ready&&!endpointMatches(scheduled.url,parameters.get('mmm-scheduled')))return JSON.stringify({error:args.includes(endpoints.analytics)||args.includes(endpoints.scheduled)?'TikTok sent stale private video data. Open Content and select Videos, then try again.':'TikTok returned different private video data than the picker requested. Open Content and select Videos, then try again.'});const suffix='?ts='+Date.now();return JSON.stringify([{id:'query_tiktok_studio_bootstrap_info',items:[{function_name:'request',args:['GET',endpoints.analytics,null,null,null,null,null]},{function_name:'handle_server_response_json',args:[analytics.status,new Date(analytics.headers.get('date')).getTime(),await analytics.text(),0,null,null,{skip_authz_and_sentry:!1,dedup_key:'lifetime'}]},{function_name:'validate',args:[[{function_name:'is_defined',args:[{function_name:'prop',args:[{function_name:'get_last_response',args:[]},['creator_id']]}]},{function_name:'is_equal_to',args:[{function_name:'get_type_of',args:[{function_name:'prop',args:[{function_name:'get_last_response',args:[]},['creator_id']]}]},'string']}]]}]},{id:'query_tiktok_studio_video_from_status_category_list',items:[{function_name:'request',args:['GET',endpoints.scheduled+suffix,null,null,null,null,null]},{function_name:'handle_server_response_json',args:[scheduled.status,new Date(scheduled.headers.get('date')).getTime(),result,0,null,null,{skip_authz_and_sentry:!1,dedup_key:'list'}]},{function_name:'validate',args:[[{function_name:'is_defined',args:[{function_name:'prop',args:[{function_name:'get_last_response',args:[]},['posts']]}]},{function_name:'is_equal_to',args:[{function_name:'get_type_of',args:[{function_name:'prop',args:[{function_name:'get_last_response',args:[]},['posts']]}]},'array']},{function_name:'is_greater_than',args:[{function_name:'get_length',args:[{function_name:'prop',args:[{function_name:'get_last_response',args:[]},['posts']]}]},0]}]]}]}])}catch(error){return JSON.stringify({error:error.message||String(error)})}})()";
+        string zone=decode(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",new JavaScriptSerializer().Serialize(new{expression=script,awaitPromise=true,returnByValue=true})));
+        // A second decode peels any further levels of quoting, up to 8 in all.
+        zone=decode(zone);
+        // The script reports failure as an object with "error". A successful array passes.
+        if(serializer.DeserializeObject(zone) is Dictionary<string,object> failed && failed.ContainsKey("error")) throw new InvalidOperationException("TikTok returned status "+failed["error"]);
+        return zone;
+    }
+    /// <summary>
+    /// Requires a non-blank node id and a rooted path to an existing file. Exactly one file is set.
+    /// </summary>
+    static Task<string> SetEmbeddedDraftFileAsync(CoreWebView2 core,string objectId,string exactFile) {
+        if(string.IsNullOrWhiteSpace(objectId) || !Path.IsPathRooted(exactFile) || !File.Exists(exactFile)) throw new InvalidOperationException("Studio needs the reviewed video and its file input.");
+        return core.CallDevToolsProtocolMethodAsync("DOM.setFileInputFiles",new JavaScriptSerializer().Serialize(new{objectId,files=new[]{exactFile}}));
+    }
+    /// <summary>
+    /// Makes a Windows-safe file name from the title. Invalid characters become spaces and runs of
+    /// whitespace collapse, so "a/b:c" becomes "a b c". The name is cut to 100 text elements, so
+    /// combined emoji are never split, and then trailing dots and spaces are trimmed. An empty
+    /// result becomes "Video", and reserved device names get a leading underscore, so "aux.final"
+    /// becomes "_aux.final". The extension comes from the video's path and may be empty.
+    /// </summary>
+    internal static string EmbeddedDraftFilename(Video video) {
+        string name=Regex.Replace(new string((video.Title??"").Normalize().Select(c=>Path.GetInvalidFileNameChars().Contains(c)?' ':c).ToArray()),@"\s+"," ").Trim();
+        var graphemes=new StringInfo(name);
+        if(graphemes.LengthInTextElements>100) name=graphemes.SubstringByTextElements(0,100);
+        name=name.TrimEnd(new[]{'.',' '});
+        if(name.Length==0) name="Video";
+        if(Regex.IsMatch(name,@"^(con|prn|aux|nul|com[1-9]|lpt[1-9])(?:\.|$)",RegexOptions.IgnoreCase)) name="_"+name;
+        return name+Path.GetExtension(video.Path);
+    }
+    static bool IsEmbeddedTikTokUpload(string source) {
+        Uri upload; return Uri.TryCreate(source,UriKind.Absolute,out upload) && upload.Scheme=="https" && upload.Host=="www.tiktok.com" && upload.IsDefaultPort && upload.UserInfo.Length==0 && upload.AbsolutePath.TrimEnd('/')=="/tiktokstudio/upload";
+    }
+    /// <summary>
+    /// Stages the reviewed video, starts the upload through the override element and polls every
+    /// 250 ms for up to 3 minutes. It returns once the staged file name is reported as ready or
+    /// waiting.
+    /// </summary>
+    async Task<string> AttachEmbeddedTikTokDraftAsync(CoreWebView2 core,string workspace,string expectedHandle,Video video,CancellationToken cancellation,Action<string> progress){
+        var serializer=new JavaScriptSerializer();
+        Func<string,string> decode=value=>{
+            string result=(value ?? "").Trim();
+            for(int i=0;i<4 && result.Length>=2 && result[0]=='"';i++)
+                result=serializer.Deserialize<string>(result);
+            return result;
+        };
+        if(progress!=null) Dispatcher.Invoke(()=>progress("Choosing your video…"));
+        JsonObject reviewed=ExecuteTikTokProxyCore(core,NativeTikTokReplacementCommand.FromPlan(plannedAdd));
+        DirectoryInfo folder=TikTokNativeConsent.UploadDocumentRoot();
+        FileInfo staged=TikTokNativeConsent.StageReviewedVideo(video,workspace,CalendarWorkspaceName(state.Workspaces.Single(w=>w.Id==workspace)),reviewed ?? plannedAdd,folder,DateTime.UtcNow);
+        string uploaded=staged.Name;
+        // These values are set as attributes on the override element before it is clicked.
+        var startProperties=new Dictionary<string,string>{{"mmm-file",staged.FullName},{"mmm-container",core.Source+"/studio-container"},{"mmm-name",staged.Name},{"mmm-account",workspace},{"mmm-handle",expectedHandle},{"mmm-experiment",plannedAdd.RemoteState},{"mmm-render-experiment","ShortsTitleDescriptionProfileTagsVisibilityCopyAPIDescriptionActivateShortsTag"},{"mmm-folder",folder.FullName}};
+        string startScript="((element,properties)=>{for(const entry of Object.entries(properties))element.setAttribute(entry[0],entry[1]);element.click()})(document.getElementById('mmm-file-override'),"+serializer.Serialize(startProperties)+")";
+        lastNativeFileName=FileName(video.Title??"");
+        await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",serializer.Serialize(new{expression=startScript,awaitPromise=false}));
+        DateTime deadline=DateTime.UtcNow.AddMinutes(3); string phase="";
+        while(DateTime.UtcNow<deadline) {
+            cancellation.ThrowIfCancellationRequested();
+            string script="((element,expected)=>({state:element.getAttribute('aria-busy')==='false'?element.getAttribute('mmm-upload-dismissed')||element.getAttribute('mmm-status')||'ready':(element.getAttribute('mmm-upload-failed')||'waiting'),current:(element.getAttribute('mmm-upload-source')||location.href),name:element.getAttribute('mmm-upload-name'),caption:element.getAttribute('mmm-upload-disabled-caption'),flow:element.getAttribute('mmm-upload-first-selection'),file:element.getAttribute('mmm-upload-file')}))(document.getElementById('mmm-file-override'),"+serializer.Serialize(expectedHandle)+")";
+            string raw=await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",serializer.Serialize(new{expression=script,returnByValue=true}));
+            string json=decode(raw);
+            {
+                var probe=(Dictionary<string,object>)((Dictionary<string,object>)((Dictionary<string,object>)serializer.DeserializeObject(json))["result"])["value"];
+                string current=probe["current"] as string ?? "";
+                string filename=probe.TryGetValue("name",out object nameValue) ? nameValue as string : null;
+                if(Uri.TryCreate(current,UriKind.Absolute,out Uri actualUri)) current=WorkspaceAccountGuard.ExactUrl(actualUri);
+                // Query and fragment may differ from core.Source. Scheme, host, port, user info
+                // and path may not.
+                if(current!=core.Source) {
+                    // TikTok can normalize its hash after the upload body settles. That is
+                    // still TikTok's page; a different path is not.
+                    Uri actual,expected;
+                    if(!Uri.TryCreate(current,UriKind.Absolute,out actual) || !Uri.TryCreate(core.Source,UriKind.Absolute,out expected) || actual.Scheme!=expected.Scheme || actual.Host!=expected.Host || actual.Port!=expected.Port || actual.UserInfo!=expected.UserInfo || actual.AbsolutePath!=expected.AbsolutePath)
+                        throw new InvalidOperationException("TikTok changed pages while attaching this reviewed video.");
+                }
+                phase=probe["state"] as string;
+                if(filename==uploaded && (phase=="ready" || phase=="waiting")) {
+                    if(!IsEmbeddedTikTokUpload(current))
+                        throw new InvalidOperationException("TikTok could not prove this upload belongs to the stable Upload page.");
+                    try{ await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",serializer.Serialize(new{expression="const element=document.getElementById('mmm-file-override');const input=element&&(element.mmmInput??element.querySelector('input[type=file]'));input&&Object.defineProperty(HTMLInputElement.prototype,'files',{configurable:true,get:()=>input.mmmOriginalFiles});void 0"})); }catch(Exception ex){LogUnexpected("Restore TikTok file input",ex);}
+                    string caption=EmbeddedTikTokBrandedCaption(video.Caption,CalendarWorkspaceName(state.Workspaces.Single(w=>w.Id==workspace)));
+                    if(progress!=null) Dispatcher.Invoke(()=>progress("Filling Title and description…"));
+                    if(probe.TryGetValue("caption",out object blocked) && (blocked as string)=="true")
+                        throw new InvalidOperationException("Choose a title and description for this Video.");
+                    if(probe.TryGetValue("file",out object fileResult) && !string.IsNullOrEmpty(fileResult as string)) {
+                        // The first matching node that is a file input supplies the object id. If
+                        // none is found, SetEmbeddedDraftFileAsync throws.
+                        string fileId=null; string nodes=decode(await core.CallDevToolsProtocolMethodAsync("DOM.querySelectorAll",serializer.Serialize(new{nodeId=1,selector="#mmm-file-override,form[data-tnoji98]"}))); foreach(object nodeId in ((Dictionary<string,object>)serializer.DeserializeObject(nodes))["nodeIds"] as object[] ?? new object[0]) { string described=decode(await core.CallDevToolsProtocolMethodAsync("DOM.describeNode",serializer.Serialize(new{nodeId,pierce=true}))); if(described.IndexOf("\"localName\":\"input\"",StringComparison.OrdinalIgnoreCase)>=0 && described.IndexOf("\"type\":\"file\"",StringComparison.OrdinalIgnoreCase)>=0) { string resolved=decode(await core.CallDevToolsProtocolMethodAsync("DOM.resolveNode",serializer.Serialize(new{nodeId})));fileId=(((Dictionary<string,object>)((Dictionary<string,object>)serializer.DeserializeObject(resolved))["object"])["objectId"] as string); if(fileId!=null) break; } }
+                        await SetEmbeddedDraftFileAsync(core,fileId,staged.FullName); await core.ExecuteScriptAsync("const element=document.getElementById('mmm-file-override');const input=element&&(element.mmmInput??element.querySelector('input[type=file]'));input&&input.dispatchEvent(new Event('change',{bubbles:true,cancelable:true,composed:true}))");
+                    }
+                    return json;
+                }
+                // An empty name keeps polling. A different name stops at once.
+                if(!String.IsNullOrEmpty(filename) && !String.Equals(filename,uploaded,StringComparison.Ordinal))
+                    throw new InvalidOperationException("TikTok already has a different video in this Studio session.");
+            }
+            await Task.Delay(250,cancellation);
+        }
+        reviewed.Error("verification");
+        throw new InvalidOperationException("TikTok did not become ready to fill this video's text.");
+    }
+    /// <summary>
+    /// Fire-and-forget; a failed release is only logged.
+    /// </summary>
+    static async void ReleaseEmbeddedDraftObjects(CoreWebView2 core,string group) {
+        if(core==null) return;
+        try { await core.CallDevToolsProtocolMethodAsync("Runtime.releaseObjectGroup",new JavaScriptSerializer().Serialize(new{objectGroup=group}));}catch(Exception ex){Logger.Write("Release TikTok upload references failed: "+ex.Message,null,true);}
+    }
+    /// <summary>
+    /// Builds the final caption with the creator's tag and the app tag appended. Example: creator
+    /// "Ana Ruiz!" gives the tag "AnaRuiz". Caption "Hi #fun #Fun" then becomes "Hi #fun #AnaRuiz
+    /// #Midnightmanager". A required tag already in the caption, in any case, is not added again.
+    /// </summary>
+    internal static string EmbeddedTikTokBrandedCaption(string caption,string creatorName) {
+        if(string.IsNullOrWhiteSpace(caption)) throw new InvalidOperationException("Choose a caption for this draft.");
+        string tag=Regex.Replace(creatorName ?? "",@"[^\p{L}\p{N}_]","");
+        // The tag must be 2 to 40 letters, digits or underscores after stripping, and must not be
+        // the "Myworkspace" placeholder name.
+        if(tag.Length<2 || tag.Length>40 || string.Equals(tag,"Myworkspace",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Choose the creator account before preparing its branded hashtags.");
+        var required=(new[]{"#"+tag,"#Midnightmanager"}).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Each hashtag is kept only the first time it appears, compared case-insensitively, so "Hi
+        // #fun #Fun" becomes "Hi #fun". The lookbehind stops matches inside words, so "a#b" is
+        // left alone. Removing a repeat in mid-text can leave a double space; only the end is
+        // trimmed.
+        string text=Regex.Replace(caption.Replace("\r\n","\n").Trim(),@"(?<![\p{L}\p{M}\p{N}_])#[\p{L}\p{N}_][\p{L}\p{M}\p{N}_]*",hashtag=>seen.Add(hashtag.Value) ? hashtag.Value : "").TrimEnd();
+        foreach(string hashtag in required.Where(r=>!seen.Contains(r))) text=text+" "+hashtag;
+        // The 4000-character limit is checked after the tags are appended, so a caption that fits
+        // alone can still be rejected.
+        if(text.Length>4000) throw new InvalidOperationException("Shorten the TikTok caption to leave room for its hashtags.");
+        return text;
+    }
+    internal static async Task PrepareEmbeddedTikTokCaptionAsync(CoreWebView2 core,string caption,string uploadedName,string creatorName,CancellationToken cancellation,Action<string> progress) {
+        var serializer=new JavaScriptSerializer();
+        string text=EmbeddedTikTokBrandedCaption(caption,creatorName);
+        string script="((name,caption)=>{if(!document.body||!/the file has been uploaded/i.test(document.body.innerText||'')||(document.querySelector('.file-card-name')||{}).textContent!==name)throw Error('Wait until TikTok shows the uploaded video before filling text.');const editor=document.getElementById('caption-editor');if(!editor)throw Error('TikTok did not expose its caption editor.');const current=(editor.innerText||editor.textContent||'').replace(/\\n$/,'');if(current===caption)return true;const editors=[editor,...editor.querySelectorAll('span')],previous=editors.map(item=>item.contentEditable);editors.forEach(item=>{if(item.contentEditable==='true')item.contentEditable='false';});try{editor.focus();const selection=(editor.ownerDocument.defaultView||window).getSelection();if(!selection)throw Error('Studio could not select its caption editor.');const range=editor.ownerDocument.createRange();range.selectNodeContents(editor);selection.removeAllRanges();selection.addRange(range);if(!editor.ownerDocument.execCommand('paste')||current){range.deleteContents();range.insertNode(editor.ownerDocument.createTextNode(caption));range.collapse(false);selection.removeAllRanges();selection.addRange(range);editor.dispatchEvent(new InputEvent('input',{bubbles:true,inputType:'insertText',data:caption}));editor.dispatchEvent(new CompositionEvent('compositionend',{bubbles:true,data:caption}));}}finally{editors.forEach((item,index)=>{item.contentEditable=previous[index];});}const verified=(editor.innerText||editor.textContent||'').replace(/\\n$/,'');if(verified!==caption)throw Error('Studio rejected or truncated the prepared caption.');return true})("+serializer.Serialize(uploadedName)+","+serializer.Serialize(text)+")";
+        async Task releaseLocalLineBreak() {
+            if(progress!=null) progress("Preparing TikTok's caption…");
+            // Writing a DOM node is not enough: Lexical stores editor-state JSON outside
+            // the div. These real editing events update both its model and display.
+            await core.CallDevToolsProtocolMethodAsync("Input.insertText",serializer.Serialize(new{text="x"}));
+            await core.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent",serializer.Serialize(new{type="rawKeyDown",windowsVirtualKeyCode=8,key="Backspace",code="Backspace"}));
+            await core.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent",serializer.Serialize(new{type="keyUp",windowsVirtualKeyCode=8,key="Backspace",code="Backspace"}));
+            await core.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent",serializer.Serialize(new{type="rawKeyDown",windowsVirtualKeyCode=46,key="Delete",code="Delete"}));
+            await core.CallDevToolsProtocolMethodAsync("Input.dispatchKeyEvent",serializer.Serialize(new{type="keyUp",windowsVirtualKeyCode=46,key="Delete",code="Delete"}));
+            // TikTok may drop the first Backspace/Delete after synthetic input. Retry
+            // only while the same fixed file is ready and the editor is still clean.
+            string check="((name)=>{if(!document.body||!/the file has been uploaded/i.test(document.body.innerText||'')||(document.querySelector('.file-card-name')||{}).textContent!==name)throw Error('TikTok changed files before text was prepared.');const editor=document.getElementById('caption-editor');return (editor?(editor.innerText||editor.textContent||''):'').replace(/\\n$/,'');})("+serializer.Serialize(uploadedName)+")";
+            // Up to 10 checks, 250 ms apart. An empty editor ends the step. The generic "did not
+            // prepare" message never replaces a more specific earlier failure. After the first
+            // attempt a failure is always recorded, so running out of attempts always throws.
+            const int attempts=10; Exception lastFailure=null;
+            for(int attempt=0;attempt<attempts;attempt++) {
+                try { string state=(string)await WaitForGfdkEmbedded(core,check,"prepare TikTok's caption editor",cancellation,30,3.0); if(state.Length==0) return; }
+                catch(InvalidOperationException ex) { if(lastFailure==null || ex.Message!="Studio did not prepare its caption editor.") lastFailure=ex; }
+                if(attempt+1<attempts) { if(lastFailure==null) lastFailure=new InvalidOperationException("Studio did not receive TikTok's local-state activation."); await Task.Delay(250,cancellation); }
+            }
+            if(lastFailure!=null) throw lastFailure;
+        }
+        const string click="((selector)=>{const element=document.querySelector(selector);if(!element)return 'missing';element.scrollIntoView({block:'center',inline:'center'});element.click();return 'clicked'})(";
+        const string dropdownOpen="((expected)=>{for(const option of document.querySelectorAll('.visibility-options.visibility-opened .visibility-option')){if((option.textContent||'').trim()===expected)return true;}return false})(";
+        // Tries up to 20 clicks, 250 ms apart, then waits until the opened list shows the "Who can
+        // watch this video" option.
+        async Task openVisibility() { for(int attempt=0;attempt<20;attempt++){if((await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",serializer.Serialize(new{expression=click+"document.getElementById('visibility-dropdown')||document.querySelector('.visibility-dropdown')||[...document.querySelectorAll('.edit-content-settings > span,.visibility-dropdown > span')].find(item=>(item.textContent||'').trim()==='Visibility'))"}))).Contains("clicked"))break;await Task.Delay(250,cancellation);}await WaitForGfdkEmbedded(core,dropdownOpen+"'Who can watch this video')",2);}
+        var scripts=new Dictionary<string,string>{{"Everyone","const direct=document.querySelector('label[for=\"everyone\"],input[type=\"radio\"]');const target=direct&&(direct.matches('label[for=\"everyone\"]')?direct:document.querySelector('label[for=\"everyone\"]'))||[...document.querySelectorAll('label,.visibility-option,[role=\"radio\"]')].find(item=>/^\\s*Everyone\\b/i.test(item.textContent||''));if(!target)return 'missing';target.scrollIntoView({block:'center'});(target.matches('label,[role=\"radio\"]')?target:target.closest('label,[role=\"radio\"],.visibility-option')||target).click();return 'clicked';"},{"Only you","const target=[...document.querySelectorAll('label,.visibility-option,[role=\"radio\"]')].find(item=>/^\\s*Only you\\b/i.test(item.textContent||''));if(!target)return 'missing';target.scrollIntoView({block:'center'});(target.matches('label,[role=\"radio\"]')?target:target.closest('label,[role=\"radio\"],.visibility-option')||target).click();return 'clicked';"}};
+        // Passes only when the visible header reads the expected label, sits above the post button
+        // and below the top bar, and is not covered by another element at its centre. Any visible
+        // checked radio must also carry the matching value: 0 for Everyone, 2 otherwise.
+        Func<string,Task> confirmVisibility=labelCode=>WaitForGfdkEmbedded(core,"((verifyLabel)=>{const text=(document.body&&document.body.innerText||'');if(!/Who can watch this video/i.test(text))return false;const type=verifyLabel==='Everyone'?0:2;for(const box of document.querySelectorAll('.visibility-bubble,[class*=\\'visibility\\']')){const r=box.getBoundingClientRect(),style=getComputedStyle(box);if((r.width<2||r.height<2||style.display==='none'||style.visibility==='hidden'))continue;const input=box.querySelector('[role=\"radio\"][aria-checked=\"true\"],input[type=\"radio\"]:checked');if(!input)continue;if(String(input.value)!==String(type))return false;}const actual=document.querySelector('.visibility-header .text,.visibility-header-content,.visibility-dropdown > span');if(!actual)return false;const actionY=Math.min(innerHeight-30,document.querySelector('button[data-e2e=\"post_video_button\"],[data-e2e=\"post_video_button\"]')?.getBoundingClientRect().top||innerHeight-30);const box=actual.getBoundingClientRect();return (actual.textContent||'').trim()===verifyLabel&&box.top<Math.min(innerHeight-30,actionY-10)&&box.bottom>95&&document.elementFromPoint(box.left+box.width/2,box.top+box.height/2)?.closest('.visibility-header,.visibility-dropdown')===actual.closest('.visibility-header,.visibility-dropdown');})("+serializer.Serialize(labelCode)+")",labelCode,45,1.0);
+        cancellation.ThrowIfCancellationRequested();
+        // The editor is activated before filling, and the caption is filled before visibility is
+        // chosen. The fill script also refuses to run unless the page shows the uploaded file
+        // under the expected name.
+        await releaseLocalLineBreak();
+        string filled=await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",serializer.Serialize(new{expression=script,returnByValue=true}));
+        // The evaluate result is raw CDP JSON. Only a returned value of true counts; a thrown page
+        // error never contains it.
+        if(!filled.Contains("\"value\":true")) throw new InvalidOperationException("Studio rejected or truncated the prepared caption.");
+        await openVisibility();
+        if(!(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",serializer.Serialize(new{expression="(()=>{"+scripts["Everyone"]+"})()",returnByValue=true}))).Contains("clicked")) throw new InvalidOperationException("Could not select Everyone for TikTok.");
+        await confirmVisibility("Everyone");
+    }
+    /// <summary>
+    /// DayOfWeek counts Sunday as 0, so a Wednesday steps back 3 days and a Sunday maps to itself.
+    /// The time of day is dropped.
+    /// </summary>
+    static DateTime PlannerSunday(DateTime day) => day.Date.AddDays(-(int)day.DayOfWeek);
+    bool OnPlannerCalendar() => page=="Calendar" || page=="Master Calendar";
+    void PlannerRange(out DateTime start, out DateTime end) {
+        // Pages other than the calendars always use the current week, Sunday through Saturday.
+        // Month view spans every day MonthDays returns for the visible month.
+        if(!OnPlannerCalendar()) { start=PlannerSunday(DateTime.Today); end=start.AddDays(6); return; }
+        start=calendarMonthView ? MonthDays(VisibleMonth).First().Date : week.Date;
+        end=calendarMonthView ? MonthDays(VisibleMonth).Last().Date : start.AddDays(6);
+    }
+    IEnumerable<string> PlannerWorkspaces() {
+        // masterCreator is either "All creators" or a workspace id.
+        if(page=="Master Calendar") return state.Workspaces.Where(w=>masterCreator=="All creators" || masterCreator==w.Id).Select(w=>w.Id);
+        return new[]{Wid};
+    }
+    /// <summary>
+    /// The key includes the Facebook confirmation file's write time. Re-confirming or signing out
+    /// therefore changes every key, and earlier statuses and throttle entries no longer match.
+    /// </summary>
+    static string RangeKey(string workspace, DateTime start, DateTime end) {
+        long stamp=File.GetLastWriteTimeUtc(StudioConfirmationFile(workspace,"Facebook")).Ticks;
+        return workspace + "|" + stamp + "|" + start.ToString("yyyy-MM-dd") + "|" + end.ToString("yyyy-MM-dd");
+    }
+    string PlannerCalendarStatus() {
+        DateTime start,end; PlannerRange(out start,out end);
+        var statuses=new List<string>(); string status;
+        foreach(string workspace in PlannerWorkspaces()) {
+            // Workspaces with a Facebook confirmation but no stored status show a reading message.
+            // Distinct collapses identical statuses from several creators.
+            if(plannerRanges.TryGetValue(RangeKey(workspace,start,end),out status)) statuses.Add(status);
+            else if(StudioConfirmation(workspace,"Facebook")!=null) statuses.Add("Reading Meta Planner…");
+        }
+        statuses.AddRange(StudioCalendarStatuses());
+        return string.Join(" · ",statuses.Distinct());
+    }
+    void StartPlannerRefresh(bool force=false) {
+        if(demo || !IsLoaded || string.IsNullOrEmpty(Wid)) return;
+        if(plannerTimer==null) {
+            // The timer is created once, refreshes every 5 minutes without forcing, and stops when
+            // the window closes.
+            plannerTimer=new DispatcherTimer{Interval=TimeSpan.FromMinutes(5)};
+            plannerTimer.Tick+=delegate{ StartPlannerRefresh(false); };
+            plannerTimer.Start();
+            Closed+=delegate{ plannerTimer.Stop(); };
+        }
+        DateTime start,end; PlannerRange(out start,out end);
+        StartStudioCalendarReads(force);
+        foreach(string workspace in PlannerWorkspaces().ToList()) {
+            if(StudioConfirmation(workspace,"Facebook")==null || plannerReading.Contains(workspace)) continue;
+            string range=RangeKey(workspace,start,end), check=page=="Overview" || page=="Video inbox" ? range+"|library" : range; DateTime last;
+            // Unless forced, each range is read at most once every 2 minutes. Library pages use
+            // their own key, so they do not share the calendar's throttle. plannerReading also
+            // blocks a second read for a workspace while one is running.
+            if(!force && plannerChecks.TryGetValue(check,out last) && DateTime.UtcNow-last<TimeSpan.FromMinutes(2)) continue;
+            plannerChecks[check]=DateTime.UtcNow; plannerReading.Add(workspace);
+            plannerRanges[range]="Reading Meta Planner · " + start.ToString("MMM d") + " – " + end.ToString("MMM d");
+            string target=workspace;
+            Dispatcher.BeginInvoke(new Action(delegate{ ReadSignedInPlanner(target,start,end); }));
+        }
+    }
+    /// <summary>
+    /// A planner result still applies only while the window is loaded and the Facebook confirmation
+    /// and its file write time both match the values captured when the read began.
+    /// </summary>
+    bool PlannerSessionStillCurrent(string workspace, DateTime stamp, string confirmation) => IsLoaded && confirmation!=null && StudioConfirmation(workspace,"Facebook")==confirmation && File.GetLastWriteTimeUtc(StudioConfirmationFile(workspace,"Facebook"))==stamp;
+}
+}

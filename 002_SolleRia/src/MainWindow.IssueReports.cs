@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace SolleRia;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// Remembers the latest action context per workspace for the next report; nothing is kept in
+    /// demo or without a workspace.
+    /// </summary>
+    private void CaptureReportContext(string action, string platform, string reason)
+    {
+        if (!demo && !string.IsNullOrEmpty(Wid))
+            lastIssue[Wid] = IssueReports.Details(page, action, platform, reason);
+    }
+    private void ShowIssueReport()
+    {
+        var dialog = Dialog("Report an issue", 560, 490);
+        var page = new StackPanel { Margin = new Thickness(20) };
+        var message = Input("");
+        message.MaxLength = 2400;
+        message.AcceptsReturn = true;
+        message.TextWrapping = TextWrapping.Wrap;
+        message.Height = 86;
+        page.Children.Add(Text("What were you trying to do?", 12, Ink, true));
+        page.Children.Add(message);
+        // this.page is the window's page; the local page holds the dialog content.
+        if (!lastIssue.TryGetValue(Wid, out var fields))
+            fields = IssueReports.Details(this.page, "Report issue", null, null);
+        // The crash box is shown and pre-checked only when a previous crash exists.
+        var crash = demo ? null : IssueReports.Crash();
+        var crashChoice = new CheckBox
+        {
+            FontSize = 12, Content = "Report the previous MM crash",
+            IsChecked = crash != null,
+            Visibility = crash == null ? Visibility.Collapsed : Visibility.Visible,
+            Margin = new Thickness(0, 12, 0, 0)
+        };
+        var include = new CheckBox
+        {
+            FontSize = 12, Content = "Include the details shown below",
+            IsChecked = true, Margin = new Thickness(0, 10, 0, 6)
+        };
+        var preview = Text("", 12, Muted);
+        preview.TextWrapping = TextWrapping.Wrap;
+        // Missing fields become empty text, except Version, which falls back to the running app's
+        // version.
+        Func<Dictionary<string, string>> diagnostic = () => new Dictionary<string, string>
+        {
+            ["Screen"] = fields.TryGetValue("Screen", out var screen) ? screen : "",
+            ["Action"] = fields.TryGetValue("Action", out var action) ? action : "",
+            ["Platform"] = fields.TryGetValue("Platform", out var platform) ? platform : "",
+            ["Version"] = fields.TryGetValue("Version", out var version) ? version : IssueReports.AppVersion(),
+            ["Details"] = fields.TryGetValue("Details", out var technical) ? technical : "",
+            ["Security"] = "Secrets removed; readable text limited for Private Haven"
+        };
+        Action show = () => preview.Text = string.Join("\n", diagnostic()
+            .Select(pair => pair.Key + ": " + pair.Value));
+        include.Checked += (_, _) => show();
+        include.Unchecked += (_, _) => show();
+        crashChoice.Checked += (_, _) => show();
+        crashChoice.Unchecked += (_, _) => show();
+        show();
+        page.Children.Add(crashChoice);
+        page.Children.Add(include);
+        page.Children.Add(preview);
+        var status = Text("", 12, Muted);
+        status.TextWrapping = TextWrapping.Wrap;
+        status.Margin = new Thickness(0, 10, 0, 4);
+        page.Children.Add(status);
+        var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
+        var close = Button("Close", dialog.Close);
+        actions.Children.Add(close);
+        var send = Button("Send report", () => { }, true);
+        actions.Children.Add(send);
+        page.Children.Add(actions);
+        var sending = false;
+        var received = false;
+        object lastPayload = null;
+        IssueReports.Request request = null;
+        // The dialog can't close while a send is under way and not yet confirmed.
+        dialog.Closing += (_, eventArgs) =>
+        {
+            if (sending && !received)
+                eventArgs.Cancel = true;
+        };
+        send.IsEnabled = false;
+        // Sending needs at least 8 non-blank characters and IssueReports.CanSend(); typing doesn't
+        // change the button during a send.
+        message.TextChanged += (_, _) => { if (!sending) send.IsEnabled = message.Text.Trim().Length >= 8 && IssueReports.CanSend(); };
+        send.Click += async (_, _) =>
+        {
+            // While sending, the same button closes after a confirmed send, or else stops the
+            // request.
+            if (sending)
+            {
+                if (received) { dialog.Close(); return; }
+                if (request == null) return;
+                request.AbortCurrent();
+                // A null lastPayload means sending never started, so nothing left the device.
+                status.Text = lastPayload == null
+                    ? "Report was not sent. It has not left this device."
+                    : "Send was stopped. This report may or may not have arrived; create it again only if needed.";
+                send.Content = "Create a new report";
+                close.Content = "Close";
+                sending = false;
+                return;
+            }
+            sending = true;
+            received = false;
+            send.Content = "Stop sending";
+            close.Content = "Close step";
+            try
+            {
+                var includesCrash = crashChoice.IsChecked == true && crash != null;
+                // The payload is built off the UI thread.
+                var payload = await Task.Run(() => IssueReports.Payload(
+                    fields, message.Text, crash, includesCrash));
+                var cancellation = new System.Threading.CancellationTokenSource();
+                // Callbacks from a stopped or replaced attempt are ignored; the cancellation
+                // source ties each one to this attempt.
+                bool requestStillActive() => sending && request != null &&
+                    ReferenceEquals(request.Cancellation, cancellation);
+                async Task<bool> completeRequest(Func<Task> operation)
+                {
+                    try { await operation(); return true; }
+                    finally { if (requestStillActive()) send.IsEnabled = true; }
+                }
+                request = new IssueReports.Request(cancellation, completeRequest);
+                void ShowStopping()
+                {
+                    if (requestStillActive())
+                    { status.Text = "Stopping…"; send.IsEnabled = false; }
+                }
+                void PromptIfStillActive(string text)
+                {
+                    if (!requestStillActive()) return;
+                    status.Text = text; send.IsEnabled = true; send.Content = "Try sending again";
+                    close.Content = "Close";
+                }
+                void warn(string text)
+                {
+                    if (!requestStillActive()) return;
+                    status.Text = text;
+                    send.IsEnabled = true;
+                }
+                bool IsBusy(Exception failure) => failure is System.Net.Http.HttpRequestException;
+                bool TimedOut(Exception failure) => failure is OperationCanceledException;
+                void sent(string text)
+                {
+                    if (!requestStillActive()) return;
+                    // Clearing request and setting received turns the next click into a close.
+                    request = null; status.Text = text; received = true; lastPayload = null; send.IsEnabled = true; send.Content = "Close";
+                    close.Visibility = Visibility.Collapsed;
+                }
+                async Task<string> Send(object payloadValue)
+                {
+                    string result = null;
+                    lastPayload = payloadValue;
+                    await MailPrivately(payloadValue,
+                        () => status.Text = "Trying the safe report address.",
+                        text => { if (requestStillActive()) status.Text = text; },
+                        text => result = text);
+                    return result;
+                }
+                await request.Run(() => Send(payload), sent, warn, PromptIfStillActive, ShowStopping, TimedOut, IsBusy);
+            }
+            catch (Exception ex)
+            {
+                // After a confirmed send, a later exception leaves the success state as it is.
+                if (!received)
+                {
+                    status.Text = "This report did not send.";
+                    sending = false;
+                    send.Content = "Try sending again";
+                    close.Content = "Close";
+                    Logs.Write("IssueReport", ex.Message);
+                }
+            }
+        };
+        dialog.Content = new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        dialog.ShowDialog();
+    }
+}
