@@ -50,7 +50,7 @@ namespace SolleRia
         {
             return new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 };
         }
-        private static void Save(string path, UpdateTransaction tx)
+        internal static void Save(string path, UpdateTransaction tx)
         {
             // Writes to a temporary file, flushes it to disk, then swaps it in, so a crash leaves
             // either the old or the new journal and never a partial one.
