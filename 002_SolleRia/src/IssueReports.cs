@@ -15,7 +15,7 @@ internal static string Crash(){try{string c=System.IO.File.ReadAllText(CrashPath
 /// Only known platform names and extracted status and code numbers leave the machine, never the
 /// reason text. For example, "HTTP/1.1 503 ... code -2/17" becomes "HTTP 503 · Code -2/17".
 /// </summary>
-internal static Dictionary<string,string> Details(string screen,string action,string platform,string reason){string commit=typeof(IssueReports).Module.ModuleVersionId.ToString("N");var d=new Dictionary<string,string>{{"screen",screen},{"action",action},{"build","0.1.14 ("+2026110901+") "+commit}};if(new[]{"Instagram","Facebook","TikTok","YouTube"}.Contains(platform))d["platform"]=platform;var http=Regex.Match(reason??"",@"\bHTTP(?:/[0-9]+(?:\.[0-9]+)?)?\s+([1-5][0-9]{2})\b",RegexOptions.IgnoreCase);var code=Regex.Match(reason??"",@"\bcode\s+(-?\d{1,8}(?:/\d{1,10})?)\b",RegexOptions.IgnoreCase);if(http.Success||code.Success)d["result"]=String.Join(" · ",new[]{http.Success?"HTTP "+http.Groups[1].Value:null,code.Success?"Code "+code.Groups[1].Value:null}.Where(v=>v!=null));return d;}
+internal static Dictionary<string,string> Details(string screen,string action,string platform,string reason){string commit=typeof(IssueReports).Module.ModuleVersionId.ToString("N");var d=new Dictionary<string,string>{{"screen",screen},{"action",action},{"build",AppVersion()+" "+commit}};if(new[]{"Instagram","Facebook","TikTok","YouTube"}.Contains(platform))d["platform"]=platform;var http=Regex.Match(reason??"",@"\bHTTP(?:/[0-9]+(?:\.[0-9]+)?)?\s+([1-5][0-9]{2})\b",RegexOptions.IgnoreCase);var code=Regex.Match(reason??"",@"\bcode\s+(-?\d{1,8}(?:/\d{1,10})?)\b",RegexOptions.IgnoreCase);if(http.Success||code.Success)d["result"]=String.Join(" · ",new[]{http.Success?"HTTP "+http.Groups[1].Value:null,code.Success?"Code "+code.Groups[1].Value:null}.Where(v=>v!=null));return d;}
 /// <summary>
 /// The address must be absolute, with path exactly "/v1/reports" and no user info, query or
 /// fragment. It must use https, or plain http only on a loopback host. The environment variable
@@ -28,4 +28,45 @@ internal static Uri Receiver(){string env=Environment.GetEnvironmentVariable("MM
 /// non-success status, a non-string ticket or a malformed one throws IOException.
 /// </summary>
 internal static async Task<string> Send(Uri address,string json){using(var body=new StringContent(json,Encoding.UTF8,"application/json"))using(var response=await Client.PostAsync(address,body).ConfigureAwait(false)){if(!response.IsSuccessStatusCode)throw new System.IO.IOException("Issue Desk returned HTTP "+(int)response.StatusCode+".");var json2=new System.Web.Script.Serialization.JavaScriptSerializer();var parsed=json2.Deserialize<Dictionary<string,object>>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));object ticket;if(parsed==null||!parsed.TryGetValue("ticket",out ticket)||!Regex.IsMatch(ticket as string??"",@"\AMM-[1-9]\d{0,18}\z"))throw new System.IO.IOException("No valid ticket receipt was returned.");return (string)ticket;}}
+/// <summary>
+/// The running app's version and build number, as the "build" detail starts.
+/// </summary>
+internal static string AppVersion(){return "0.1.14 ("+2026110901+")";}
+/// <summary>
+/// A report can be sent only when a valid receiver is configured.
+/// </summary>
+internal static bool CanSend(){try{Receiver();return true;}catch(InvalidOperationException){return false;}}
+/// <summary>
+/// The JSON body: the trimmed message, the details, and the previous crash line only when the
+/// user chose to include it.
+/// </summary>
+internal static string Payload(Dictionary<string,string> details,string message,string crash,bool includesCrash){var payload=new Dictionary<string,object>{{"message",(message??"").Trim()},{"diagnostics",details??new Dictionary<string,string>()}};if(includesCrash&&crash!=null)payload["crash"]=crash;return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(payload);}
+/// <summary>
+/// One send attempt. Cancellation identifies the attempt; AbortCurrent stops waiting for it, so
+/// its later callbacks are ignored by the dialog. The outcome is reported through exactly one of
+/// the callbacks passed to Run.
+/// </summary>
+internal sealed class Request{
+internal readonly System.Threading.CancellationTokenSource Cancellation;
+readonly Func<Func<Task>,Task<bool>> complete;
+internal Request(System.Threading.CancellationTokenSource cancellation,Func<Func<Task>,Task<bool>> complete){Cancellation=cancellation;this.complete=complete;}
+internal void AbortCurrent(){try{Cancellation.Cancel();}catch(ObjectDisposedException){}}
+/// <summary>
+/// A ticket goes to sent as "Received · ticket"; no ticket is a warning. A timeout, an unreachable
+/// receiver or a refused report (IOException) prompts a retry; any other failure is thrown.
+/// </summary>
+internal async Task Run(Func<Task<string>> send,Action<string> sent,Action<string> warn,Action<string> prompt,Action stopping,Func<Exception,bool> timedOut,Func<Exception,bool> busy){
+string ticket=null;var stopped=new TaskCompletionSource<bool>();
+using(Cancellation.Token.Register(()=>stopped.TrySetResult(true))){
+try{await complete(async()=>{var sending=send();if(await Task.WhenAny(sending,stopped.Task).ConfigureAwait(true)==sending)ticket=await sending;});}
+catch(Exception ex){
+if(Cancellation.IsCancellationRequested){stopping();return;}
+if(timedOut(ex)){prompt("The receiver did not answer in time. This report may or may not have arrived; send it again only if needed.");return;}
+if(busy(ex)){prompt("The report receiver could not be reached. Nothing was confirmed; try sending again.");return;}
+if(ex is System.IO.IOException){prompt("The report was not accepted. "+ex.Message);return;}
+throw;}}
+if(Cancellation.IsCancellationRequested){stopping();return;}
+if(ticket==null){warn("No receipt was returned. This report may or may not have arrived.");return;}
+sent("Received · "+ticket);}
+}
 }}

@@ -54,6 +54,8 @@ namespace SolleRia
         public List<string> HeldReasons { get; private set; }
     }
 
+    public sealed class YouTubeOwnerFile { public string WorkspaceId { get; set; } public string ChannelId { get; set; } public string RemoteId { get; set; } public string Title { get; set; } public string FileName { get; set; } public long? FileSize { get; set; } public DateTime ObservedUtc { get; set; } }
+
     public static class OwnerFileReconciliation
     {
         public static bool MeaningfulTitle(string value)

@@ -338,11 +338,6 @@ namespace SolleRia
             Grid g = poster.Child as Grid;
             if (g != null) { TextBlock t = g.Children.OfType<TextBlock>().LastOrDefault(); if (t != null) t.Text = message; }
         }
-        private async void ApplyFrame(Border poster, Video video, bool fillStage = false)
-        {
-            FrameState state = await invalidationState.ApplyFrame(poster, video, fillStage);
-            if (state == FrameState.Prepared) PreviewMessage(poster, "Loading preview…");
-        }
         public async Task<string> RunRemoteHoverTest(string source)
         {
             FrameState state = await invalidationState.RunRemoteHoverTest(source);
@@ -352,67 +347,6 @@ namespace SolleRia
         {
             FrameState state = await invalidationState.RunHoverTest(source);
             return state == FrameState.Passed ? "PASS hover, touch/stationary, poster, keyboard focus and player state" : state == FrameState.NoVideo ? "BLOCKED no local video source selected" : "FAIL hover run did not settle filled→empty→filled";
-        }
-        private async Task<BitmapSource> ExtractFrame(string path, Func<bool> needed = null)
-        {
-            // The hover handler catches this exception and puts the placeholder grid back on the
-            // poster.
-            if (!await EnsureTool(false, true)) throw new InvalidOperationException("FFmpeg is unavailable");
-            string cache = Path.Combine(Root, "FrameCache"); Directory.CreateDirectory(cache);
-            // The cache key changes whenever the file's path, size or last write time changes, so
-            // an edited video never reuses an old frame. The hash is written as eight hex digits,
-            // and the file is that key plus ".jpg".
-            FileInfo f = new FileInfo(path); string key = (path + "|" + f.Length + "|" + f.LastWriteTimeUtc.Ticks).GetHashCode().ToString("X8"); string jpg = Path.Combine(cache, key + ".jpg");
-            if (!File.Exists(jpg))
-            {
-                // Do not treat an empty/partial leftover file as a reusable frame.
-                // A failed extraction must not leave a black tile "cached" forever.
-                string temporary = jpg + ".extracting"; if (File.Exists(temporary)) File.Delete(temporary);
-                string work = await PreviewWorkingPath(path, needed);
-                var r = await Run(ffmpeg, "-hide_banner -loglevel error -i " + Quote(work) + " -frames:v 1 -f image2 -c:v mjpeg -y " + Quote(temporary));
-                if (r.Code != 0 || !File.Exists(temporary) || new FileInfo(temporary).Length == 0)
-                {
-                    if (File.Exists(temporary)) File.Delete(temporary);
-                    // Some local recordings produce a zero-byte image or fail at
-                    // 00:00:00 while still exposing duration metadata. Use a tiny
-                    // presentation-only sample rather than a black/empty 8×8 image.
-                    string diagnostic = ((r.StandardError ?? "") + " " + (r.StandardOutput ?? "")).Trim();
-                    // This keeps the substitute readable. A 250-character ffmpeg error becomes its
-                    // first 180 characters plus "…", and it wraps at 244 px inside the 320×180
-                    // image.
-                    if (diagnostic.Length > 180) diagnostic = diagnostic.Substring(0, 180) + "…";
-                    string output = Path.Combine(work + ".frame.png");
-                    try {
-                        DrawingGroup vectors = new DrawingGroup();
-                        vectors.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromRgb(15,22,36)), null, new RectangleGeometry(new Rect(0,0,320,180))));
-                        FormattedText title = new FormattedText("Video frame unavailable", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 14, System.Windows.Media.Brushes.White, 1);
-                        vectors.Children.Add(new GeometryDrawing(System.Windows.Media.Brushes.White, null, title.BuildGeometry(new Point(40,50))));
-                        FormattedText reason = new FormattedText(diagnostic.Length == 0 ? "No image data returned." : diagnostic, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 11, System.Windows.Media.Brushes.Gainsboro, 1);
-                        reason.MaxTextWidth = 244;
-                        vectors.Children.Add(new GeometryDrawing(System.Windows.Media.Brushes.Gainsboro, null, reason.BuildGeometry(new Point(40,91))));
-                        Brush sourceBrush = new SolidColorBrush(Color.FromArgb(180,255,255,255));
-                        FormattedText source = new FormattedText("Source: " + Path.GetFileName(path), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 10, sourceBrush, 1);
-                        source.MaxTextWidth = 244;
-                        vectors.Children.Add(new GeometryDrawing(sourceBrush, null, source.BuildGeometry(new Point(40,145))));
-                        DrawingVisual visual = new DrawingVisual(); using (DrawingContext dc = visual.RenderOpen()) dc.DrawDrawing(vectors);
-                        RenderTargetBitmap target = new RenderTargetBitmap(320,180,96,96,PixelFormats.Pbgra32); target.Render(visual); target.Freeze();
-                        using (FileStream file = File.Open(output, FileMode.Create, FileAccess.Write, FileShare.Read)) {
-                            PngBitmapEncoder encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(target)); encoder.Save(file);
-                        }
-                    } catch (Exception) {}
-                    if (!File.Exists(output) || new FileInfo(output).Length == 0) throw new InvalidOperationException("Video frame unavailable");
-                    // The cached file then holds PNG data under a ".jpg" name. It still loads
-                    // below, because BitmapImage detects the format from the stream content, not
-                    // the extension.
-                    File.Copy(output, temporary, true); File.Delete(output);
-                }
-                // The rename happens only after a non-empty frame or the rendered substitute
-                // exists, so a file at the ".jpg" path always holds a finished image.
-                File.Move(temporary, jpg);
-            }
-            // OnLoad decodes the whole image before the stream closes, so the cache file is not
-            // left locked. Freeze makes the bitmap read-only and usable from other threads.
-            using (var stream = File.OpenRead(jpg)) { BitmapImage image = new BitmapImage(); image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad; image.StreamSource = stream; image.EndInit(); image.Freeze(); return image; }
         }
     }
 }

@@ -11,8 +11,36 @@ namespace SolleRia
 {
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// Closure of an older BuildSchedulerVideoPicker (the live one is in MainWindow.40.cs); the
+    /// fields are that method's parameters and locals.
+    /// </summary>
     sealed partial class SchedulerPickerScope
     {
+        public MainWindow owner;
+        public string workspace;
+        public Window dialog;
+        public Action<Video> selected;
+        public Func<Task<List<InboxVideoCoverage>>> load;
+        public Func<string, System.Threading.CancellationToken, Task<PickerMetricReport>> read;
+        public Func<MetaObservedPost, Video, Task<string>> link;
+        public string tab;
+        public ComboBox platform;
+        public TextBlock hint;
+        public TextBox search;
+        public ListBox list;
+        public Button next;
+        public MetaObservedPost linking;
+        public bool writing, closed, cacheFailed;
+        public System.Threading.CancellationTokenSource lifetime;
+        public Action<bool> render;
+        public Action activate;
+        public Func<string, bool, Task> refresh;
+        public Dictionary<string, InboxVideoCoverage> cached;
+        public Dictionary<string, PickerMetricReport> fresh;
+        public Dictionary<string, string> errors;
+        public HashSet<string> running, attempted;
+
         /// <summary>
         /// Event handler, so failures cannot escape. A failed load sets cacheFailed and keeps the
         /// previous cache.

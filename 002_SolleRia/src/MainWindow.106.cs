@@ -11,13 +11,30 @@ namespace SolleRia
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Closure of an older ShowEmbeddedStudio (the live one is in MainWindow.42.cs); the
+        /// fields are that method's parameters and locals.
+        /// </summary>
         private sealed partial class StudioWindowSession
         {
+            public MainWindow mainWindow;
+            public string workspace, platform, url, creator;
+            public bool signInOnly, closed, signedIn, checking, popupMessage;
+            public Window window;
+            public Microsoft.Web.WebView2.Wpf.WebView2 view;
+            public System.Windows.Controls.Button back, useChannel;
+            public System.Windows.Controls.TextBlock status;
+            public System.Windows.Controls.ProgressBar loading;
+            public System.Windows.Threading.DispatcherTimer monitor;
+            public string expectedOwner, offeredOwner, approvedOwner;
+            public ulong navigation;
+            public int activeSignInPopups;
+
             public async void OnLoaded(object sender, RoutedEventArgs e)
             {
                 try
                 {
-                    var environment = await mainWindow.StudioEnvironment(workspace, platform);
+                    var environment = await mainWindow.StudioEnvironmentAsync(workspace, platform);
                     // The window can close during either await.
                     if (closed) return;
                     await view.EnsureCoreWebView2Async(environment);

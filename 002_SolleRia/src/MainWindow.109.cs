@@ -30,7 +30,7 @@ namespace SolleRia
             NativeWindow host = null;
             try
             {
-                var environment = await StudioEnvironment(workspace, platform);
+                var environment = await StudioEnvironmentAsync(workspace, platform);
                 if (platform == "TikTok") tiktokDetails = new TikTokStudioCalendarDetails(environment);
                 host = new NativeWindow();
                 // The controller needs a parent window handle. This NativeWindow is never shown,

@@ -261,20 +261,6 @@ public partial class MainWindow : Window {
   if(view=="Local plans")return hasLocalPlan;
   return false;
  }
- async void LoadInboxCoverage(AppState snapshot,string workspace,int request,List<string> requiredPlatforms,Action<List<InboxVideoCoverage>,string> complete){
-  List<InboxVideoCoverage> result=new List<InboxVideoCoverage>();
-  string error=null;
-  try{
-   // The same read runs twice. Only the second result is kept.
-   await Session.Instance.GetInboxCoverage(snapshot,requiredPlatforms,true); // warm media metadata cache
-   result=await Session.Instance.GetInboxCoverage(snapshot,requiredPlatforms,true);
-  }catch(Exception exception){
-   error=exception.Message;  // old local cache must not masquerade as a new answer
-  }
-  // A reply for an older request or another workspace is dropped, and complete is never called for
-  // it.
-  if(request==inboxReadRequest&&workspace==CurrentWorkspace)complete(result,error);
- }
  UIElement LibraryTile(Video v,double width,InboxVideoCoverage coverage=null,bool checking=false){
   return CreateRetainedLibraryTile(v,width,coverage,checking);
  }

@@ -106,7 +106,7 @@ namespace SolleRia
         /// denied and popups are swallowed.
         /// </summary>
         async Task<T> WithStudioReportBrowser<T>(string workspace,string platform,Func<CoreWebView2,Task<T>> read)
-        { var environment=await StudioEnvironment(workspace,platform); var native=new System.Windows.Forms.NativeWindow(); CoreWebView2Controller viewer=null; try{ native.CreateHandle(new System.Windows.Forms.CreateParams()); viewer=await environment.CreateCoreWebView2ControllerAsync(native.Handle); viewer.IsVisible=true; viewer.Bounds=new System.Drawing.Rectangle(0,0,1500,950); var core=viewer.CoreWebView2; core.IsMuted=true; core.Settings.AreHostObjectsAllowed=false; core.Settings.IsWebMessageEnabled=false; core.PermissionRequested+=(s,e)=>e.State=CoreWebView2PermissionState.Deny; core.NewWindowRequested+=(s,e)=>e.Handled=true; return await read(core); } finally { viewer?.Close(); native.DestroyHandle(); } }
+        { var environment=await StudioEnvironmentAsync(workspace,platform); var native=new System.Windows.Forms.NativeWindow(); CoreWebView2Controller viewer=null; try{ native.CreateHandle(new System.Windows.Forms.CreateParams()); viewer=await environment.CreateCoreWebView2ControllerAsync(native.Handle); viewer.IsVisible=true; viewer.Bounds=new System.Drawing.Rectangle(0,0,1500,950); var core=viewer.CoreWebView2; core.IsMuted=true; core.Settings.AreHostObjectsAllowed=false; core.Settings.IsWebMessageEnabled=false; core.PermissionRequested+=(s,e)=>e.State=CoreWebView2PermissionState.Deny; core.NewWindowRequested+=(s,e)=>e.Handled=true; return await read(core); } finally { viewer?.Close(); native.DestroyHandle(); } }
 
         async Task<List<StudioPeriodReport>> ReadYouTubeStudioAnalytics(string w,int days,Func<bool> active)
         {

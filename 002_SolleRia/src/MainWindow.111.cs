@@ -23,6 +23,8 @@ using Drawing = System.Drawing;
 using System.Windows.Interop;
 namespace SolleRia {
     public partial class MainWindow : Window {
+        // The report form's send handler; its state is the form's (MainWindow.IssueReports.cs).
+        sealed partial class IssueReportForm {
         async void SendReportClick(object sender, RoutedEventArgs e) {
             if (sending || received || string.IsNullOrWhiteSpace(message.Text)) return;
             if (demo) {
@@ -61,6 +63,7 @@ namespace SolleRia {
                 // be sent twice.
                 send.IsEnabled = message.IsEnabled = include.IsEnabled = crashChoice.IsEnabled = !received;
             }
+        }
         }
         async System.Threading.Tasks.Task<List<YouTubeUploadResult>> VerifyYouTubeUploadsAsync() {
             var r = new List<YouTubeUploadResult>();

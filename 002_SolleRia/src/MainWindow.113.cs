@@ -24,10 +24,38 @@ namespace SolleRia
 {
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// Lifted closure of PostingTimePanel (MainWindow.PostingUi.cs): pda is the window, the other
+    /// fields are that method's locals and parameters.
+    /// </summary>
     private sealed partial class asr
     {
+        public MainWindow pda;
+        public string[] names;
+        public StackPanel panel;
+        public string workspace;
+        public TimeZoneInfo zone;
+        public DateTime? initial;
+        public bool started;
+        public Func<DateTime?> current;
+        public Action<DateTime> apply;
+        public bool allowAutomatic;
+        public PostingTimeSource source;
+        public bool compactPicker;
+
         internal sealed partial class ass
         {
+            public asr pdc;
+            public List<PostingTimeWindow> results;
+            public TextBlock message;
+            public StackPanel choices;
+            public Func<HashSet<DateTime>> reservations;
+            public Func<PostingTimeWindow, DateTime?, bool> select;
+            public Action<PostingTimeWindow> use;
+            public Action render;
+            public DateTime? displayed;
+            public List<PostingTimeWindow> pdg() => pdc.pda.ReadPostingTimeWindows(pdc.workspace, pdc.names, pdc.zone);
+
             public System.Collections.Generic.HashSet<System.DateTime> CollectReservations()
             {
                 var reserved = new System.Collections.Generic.HashSet<System.DateTime>();
@@ -250,7 +278,9 @@ public partial class MainWindow : Window
 
         /// <summary>
         /// State 0 means it is waiting for the history loader, -1 means it is running and -2 means
-        /// it is finished.
+        /// it is finished. This is the posting-time suggestions loader of PostingTimePanel's
+        /// Loaded handler; nothing starts it while that handler uses its later design (left for
+        /// the analytics issue). Start it with state -1, because Step treats 0 as resuming.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         internal struct SuggestionsLoader : IAsyncStateMachine
@@ -404,172 +434,33 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class CompanionScope
-    {
-        public MainWindow window;
-        public string workspace;
-        public string proof;
-    }
-
-    private sealed class CompanionClient
-    {
-        public MainWindow.CompanionScope scope;
-        public TcpClient client;
-        public void Serve()
-        {
-            this.scope.window.CompanionRequest(this.client, this.scope.workspace, this.scope.proof);
-        }
-    }
-
     /// <summary>
-    /// Accept loop for one workspace. State 0 waits for a connection, 1 waits for a request to
-    /// finish, -1 is running and -2 is done.
+    /// Accept loop for one workspace. It runs only while this exact listener is still the one
+    /// registered for the workspace; replacing or removing the registration ends the loop after
+    /// the current client is handled. Clients are served one at a time, because the next accept
+    /// waits until the request finishes.
     /// </summary>
-    [StructLayout(LayoutKind.Auto)]
-    private struct CompanionListener : IAsyncStateMachine
+    private async void ServeWebCompanion(TcpListener listener, string workspace, string proof)
     {
-        public int state;
-        public System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder;
-        public MainWindow window;
-        public System.Net.Sockets.TcpListener listener;
-        public string workspace;
-        public string proof;
-        public TcpListener registered;
-        public Action serve;
-        public MainWindow.CompanionClient connection;
-        public MainWindow.CompanionScope scope;
-        private System.Runtime.CompilerServices.TaskAwaiter<TcpClient> acceptAwaiter;
-        private object stashed;
-        private System.Runtime.CompilerServices.TaskAwaiter serveAwaiter;
-
-        void IAsyncStateMachine.MoveNext()
+        // When the listener is stopped, the pending accept fails with ObjectDisposedException or
+        // SocketException, which ends the loop without an error. These catches enclose the serve
+        // step too, so a SocketException there also stops accepting.
+        try
         {
-            try
+            TcpListener registered;
+            while (companionListeners.TryGetValue(workspace, out registered) && listener == registered)
             {
-                if (this.Step())
-                {
-                    return;
-                }
+                TcpClient client = await listener.AcceptTcpClientAsync();
+                // CompanionRequest blocks, so it runs on the thread pool. The client is disposed
+                // only after the request has run to the end.
+                using (client) await Task.Run(() => CompanionRequest(client, workspace, proof));
             }
-            catch (Exception exception)
-            {
-                this.state = -2;
-                this.builder.SetException(exception);
-                return;
-            }
-            this.state = -2;
-            this.builder.SetResult();
         }
-
-        private bool Step()
+        catch (ObjectDisposedException)
         {
-            if (this.state != 0 && this.state != 1)
-            {
-                this.scope = new MainWindow.CompanionScope();
-                this.scope.workspace = this.workspace;
-                this.scope.proof = this.proof;
-                this.scope.window = this.window;
-            }
-            // When the listener is stopped, the pending accept fails with ObjectDisposedException
-            // or SocketException, which ends the loop without an error. These catches enclose the
-            // serve step too, so a SocketException there also stops accepting.
-            try
-            {
-                bool resuming = this.state == 0 || this.state == 1;
-                // The loop runs only while this exact listener is still the one registered for the
-                // workspace. Replacing or removing the registration ends the loop after the
-                // current client is handled. Clients are served one at a time, because the next
-                // accept waits until Serve finishes.
-                while (resuming || (this.window.companionListeners.TryGetValue(this.scope.workspace, out this.registered) && this.listener == this.registered))
-                {
-                    resuming = false;
-                    if (this.state != 1)
-                    {
-                        MainWindow.CompanionClient accepted;
-                        TaskAwaiter<TcpClient> accepting;
-                        if (this.state != 0)
-                        {
-                            // Each connection gets its own holder, so the request delegate is
-                            // bound again for every client.
-                            this.serve = null;
-                            this.connection = new MainWindow.CompanionClient();
-                            this.connection.scope = this.scope;
-                            accepted = this.connection;
-                            accepting = this.listener.AcceptTcpClientAsync().GetAwaiter();
-                            if (!accepting.IsCompleted)
-                            {
-                                this.stashed = accepted;
-                                this.state = 0;
-                                this.acceptAwaiter = accepting;
-                                this.builder.AwaitUnsafeOnCompleted(ref accepting, ref this);
-                                return true;
-                            }
-                        }
-                        else
-                        {
-                            accepted = (MainWindow.CompanionClient)this.stashed;
-                            this.stashed = null;
-                            accepting = this.acceptAwaiter;
-                            this.acceptAwaiter = default(TaskAwaiter<TcpClient>);
-                            this.state = -1;
-                        }
-                        accepted.client = accepting.GetResult();
-                    }
-                    bool suspended = false;
-                    try
-                    {
-                        TaskAwaiter serving;
-                        if (this.state != 1)
-                        {
-                            if (this.serve == null)
-                            {
-                                this.serve = this.connection.Serve;
-                            }
-                            // CompanionRequest blocks, so it runs on the thread pool.
-                            serving = Task.Run(this.serve).GetAwaiter();
-                            if (!serving.IsCompleted)
-                            {
-                                this.state = 1;
-                                this.serveAwaiter = serving;
-                                // This flag stops the finally block from disposing the client
-                                // while the request is still running on the pool thread. The
-                                // client is disposed only after the resumed pass has awaited Serve
-                                // to the end.
-                                suspended = true;
-                                this.builder.AwaitUnsafeOnCompleted(ref serving, ref this);
-                                return true;
-                            }
-                        }
-                        else
-                        {
-                            serving = this.serveAwaiter;
-                            this.serveAwaiter = default(TaskAwaiter);
-                            this.state = -1;
-                        }
-                        serving.GetResult();
-                    }
-                    finally
-                    {
-                        if (!suspended && this.connection.client != null)
-                        {
-                            ((IDisposable)this.connection.client).Dispose();
-                        }
-                    }
-                }
-            }
-            catch (ObjectDisposedException)
-            {
-            }
-            catch (SocketException)
-            {
-            }
-            return false;
         }
-
-        [DebuggerHidden]
-        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+        catch (SocketException)
         {
-            this.builder.SetStateMachine(stateMachine);
         }
     }
 
@@ -590,7 +481,7 @@ public partial class MainWindow : Window
         {
             return v.WorkspaceId == this.workspace && !v.RemovedFromLibrary;
         }
-        public atb<string, string, string, string, string, string, bool, ata<string, string>[]> ToWebVideo(Video v)
+        public object ToWebVideo(Video v)
         {
             InboxVideoCoverage inboxVideoCoverage;
             this.coverage.TryGetValue(v.Id, out inboxVideoCoverage);
@@ -605,7 +496,7 @@ public partial class MainWindow : Window
             }
             // A blank title falls back to the file name without its extension. The hash is
             // lowercased, and a video with no coverage entry passes null to SourceBadges.
-            return new atb<string, string, string, string, string, string, bool, ata<string, string>[]>(v.Id, title, MainWindow.WebThumb(v), v.Hash == null ? null : v.Hash.ToLowerInvariant(), MainWindow.WebVideoVersion(v), MainWindow.StudioCaption(v, false, null), v.AiGenerated, System.Linq.Enumerable.ToArray<ata<string, string>>(System.Linq.Enumerable.Select<InboxPlatformCoverage, ata<string, string>>(MainWindow.SourceBadges(inboxVideoCoverage), (InboxPlatformCoverage b) => new ata<string, string>(b.Platform, b.Status))));
+            return new { id = v.Id, title, thumb = MainWindow.WebThumb(v), hash = v.Hash == null ? null : v.Hash.ToLowerInvariant(), version = MainWindow.WebVideoVersion(v), caption = MainWindow.StudioCaption(v, false, null), aiGenerated = v.AiGenerated, badges = MainWindow.SourceBadges(inboxVideoCoverage).Select(b => new { platform = b.Platform, status = b.Status }).ToArray() };
         }
         public bool IsActiveItem(WorkspaceScheduleItem r)
         {
@@ -628,7 +519,7 @@ public partial class MainWindow : Window
             string time = dateTime.ToString("HH:mm", CultureInfo.InvariantCulture);
             // A null title becomes "Video", and labels are limited to 500 characters.
             string label = new string((title ?? "Video").Take(500).ToArray<char>());
-            this.entries.Add(new atc<string, string, string, string, string, string, string>(videoId, date, time, label, group, p, status));
+            this.entries.Add(new { videoId, date, time, title = label, group, platform = p, status });
         }
         public bool IsPendingPost(ScheduledPost p)
         {
@@ -668,115 +559,26 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class WebUploadScope
+    /// <summary>
+    /// A reviewed posting request from the web companion (JSON, see WebPostResult). expires and
+    /// target are Unix milliseconds; id is the request id, video the library video id, and
+    /// version the WebVideoVersion the page reviewed.
+    /// </summary>
+    internal sealed class WebIntent
     {
-        public Video video;
-        public CancellationToken token;
-        public MainWindow window;
-        public string workspace;
-        public MainWindow.WebIntent q;
-        public bool IsRequestedVideo(Video v)
-        {
-            // The requested video must be in this workspace and still in the library.
-            return v.WorkspaceId == this.workspace && v.Id == this.q.video && !v.RemovedFromLibrary;
-        }
-        public bool IsRequestedDestination(MainWindow.WebDestination d)
-        {
-            return d.platform == this.q.platform && d.id == this.q.account;
-        }
-        public bool IsVideoCoverage(InboxVideoCoverage v)
-        {
-            return v.VideoId == this.video.Id;
-        }
-        public bool IsRequestedPlatform(InboxPlatformCoverage b)
-        {
-            return b.Platform == this.q.platform;
-        }
-        public Task<double> SourceDuration()
-        {
-            return this.window.TikTokSourceDuration(this.video, this.token);
-        }
-        public bool IsFacebookAccountItem(WorkspaceScheduleItem x)
-        {
-            return x.AccountId == this.q.account && x.Platform == "Facebook";
-        }
-        public UploadExistingFact ToExistingFact(WorkspaceScheduleItem x)
-        {
-            // A published time is known only for published items, and it is taken from the
-            // scheduled time.
-            DateTime? published;
-            if (!(x.Status == "Published"))
-            {
-                published = null;
-            }
-            else
-            {
-                published = x.ScheduledUtc;
-            }
-            UploadExistingFact fact = new UploadExistingFact
-            {
-                Platform = x.Platform,
-                AccountId = x.AccountId,
-                WorkspaceId = this.workspace,
-                Status = x.Status,
-                ScheduledUtc = x.ScheduledUtc
-            };
-            fact.PublishedUtc = published;
-            fact.ObservedUtc = x.ObservedUtc;
-            return fact;
-        }
+        public string workspace, id, mode, version, platform, account, video, privacy;
+        public bool reviewed, music;
+        public bool? kids;
+        public long expires, target;
     }
 
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct atm : IAsyncStateMachine
+    /// <summary>
+    /// A connected publishing account offered to the web companion: platform, account id and
+    /// display label.
+    /// </summary>
+    internal sealed class WebDestination
     {
-        public int pgy;
-        public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<string> pgz;
-        public MainWindow pha;
-        public string workspace;
-        public MainWindow.WebIntent q;
-        public DateTime phb;
-        public Guid phc;
-        public bool phd;
-        public DateTime phe;
-        public AppState phf;
-        public Settings phg;
-        public string phh;
-        public InboxVideoCoverage phi;
-        public string phj;
-        public YouTubeUploadRequest phk;
-        public UploadEligibilityResult phl;
-        public YouTubeUploadResult phm;
-        public YouTubeUploadRequest phn;
-        public InstagramPublishingGrant pho;
-        public InstagramLocalJobRepository php;
-        public InstagramJobRequest phq;
-        public TikTokPublishingGrant phr;
-        public TikTokPublishingService phs;
-        public TikTokCreatorInfo pht;
-        public double phu;
-        public TikTokLocalJobRepository phv;
-        public TikTokPostRequest phw;
-        public MetaPageGrant phx;
-        public List<UploadExistingFact> phy;
-        public FacebookPublishReviewResult phz;
-        public MetaPublishingJournal pia;
-        public MetaPublishingJob pib;
-        public MetaBrokerConfig pic;
-        public MetaReelPublishingService pie;
-        public MetaPublishingJob pif;
-        public FacebookPublishReviewInput pig;
-        public Func<Task<double>> pih;
-        public MainWindow.WebUploadScope pii;
-        private TaskAwaiter<YouTubeSyncResult> pij;
-        private object pik;
-        private TaskAwaiter<YouTubeUploadResult> pil;
-        private TaskAwaiter<InstagramPublishingGrant> pim;
-        private TaskAwaiter<TikTokPublishingGrant> pio;
-        private TaskAwaiter<TikTokCreatorInfo> pip;
-        private TaskAwaiter<double> piq;
-        private TaskAwaiter<MetaPageGrant> pir;
-        private TaskAwaiter<MetaPublishingJob> pis;
+        public string platform, id, label;
     }
 
 }

@@ -9,8 +9,25 @@ namespace SolleRia
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Closure of an older SetupMetadataPage (the live one is in MainWindow.46.cs): pka is the
+        /// window, owner the setup overlay, the other fields are that method's locals.
+        /// </summary>
         private sealed partial class atx
         {
+            public MainWindow pka;
+            public Grid owner;
+            public Video video;
+            public StackPanel fields;
+            public TextBox title, caption, tags, keywords;
+            public string firstTitle, firstCaption, firstTags, firstKeywords;
+            public string draftProvider;
+            public TextBlock feedback;
+            public Action<bool> setWorking;
+            public Button desktop;
+            public Action<VideoReviewMetadata> fill;
+            public Action saveMetadata;
+
             public bool TryApplyDesktopDraft(Video source, string newTitle, string newCaption)
             {
                 // A desktop draft is applied only to the same video object, while the editor is
@@ -307,7 +324,7 @@ namespace SolleRia
             }
         }
 
-        private sealed partial class auh
+        private sealed partial class TikTokDeletion
         {
             public ImportedSchedule target;
             public TikTokConnectionClient client;

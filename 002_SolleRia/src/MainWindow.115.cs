@@ -79,7 +79,7 @@ namespace SolleRia {
         }
 
         private async Task<bool> RunEmbeddedCalendarDeleteAsync(System.Windows.Window owner, string workspace, string username, string remoteId, bool scheduled, DateTime approved, Action verify) {
-            using (var session = await OpenEmbeddedTikTokOperationAsync(owner, workspace, username, System.Threading.CancellationToken.None)) {
+            using (var session = await OpenEmbeddedTikTokAsync(owner, workspace, username, System.Threading.CancellationToken.None)) {
                 // The proof is checked both before and after the native call. A failure throws and
                 // the delete is not confirmed.
                 verify();

@@ -41,15 +41,15 @@ using DiaIo = System.IO;
 
 namespace SolleRia {
     public partial class MainWindow : Window {
-        private sealed partial class StudioDraftPreparation {
+        private sealed partial class StudioWindowState {
             internal async void Run() {
                 const string cancelMessage = "Draft preparation cancelled.";
                 CoreWebView2Environment studio; CoreWebView2 core; Uri target; string href; bool signInPage;
                 // Host objects and web messages are off, so page script cannot reach the app.
-                try { studio = await window.StudioEnvironment(workspace, platform); lifetime.Token.ThrowIfCancellationRequested(); await view.EnsureCoreWebView2Async(studio); lifetime.Token.ThrowIfCancellationRequested(); core=view.CoreWebView2; core.Settings.AreHostObjectsAllowed=false; core.Settings.IsWebMessageEnabled=false;
+                try { studio = await owner.StudioEnvironmentAsync(workspace, platform); lifetime.Token.ThrowIfCancellationRequested(); await view.EnsureCoreWebView2Async(studio); lifetime.Token.ThrowIfCancellationRequested(); core=view.CoreWebView2; core.Settings.AreHostObjectsAllowed=false; core.Settings.IsWebMessageEnabled=false;
                     // Popups are swallowed so every page stays in this view.
                     core.NewWindowRequested += (_,e)=>{e.Handled=true;return;}; core.NavigationStarting += OnNavigationStarting; core.Navigate(url);
-                    while(!closed && workspace==window.Wid) { await Task.Delay(350,lifetime.Token); var signInState=await ReadStudioDocument(core,StudioSignedIn); href=signInState; lifetime.Token.ThrowIfCancellationRequested();
+                    while(!closed && workspace==owner.Wid) { await Task.Delay(350,lifetime.Token); var signInState=await ReadStudioDocument(core,StudioSignedIn); href=signInState; lifetime.Token.ThrowIfCancellationRequested();
                         // The script result arrives as JSON, so a signed-in TikTok state reads as
                         // "\"TikTok\"" with its quotes.
                         if(href == "\"" + platform + "\"") {
@@ -64,9 +64,9 @@ namespace SolleRia {
                         enable(signInPage); status.Text=signInPage?"Sign in to "+platform+" here to continue.":"Checking the "+platform+" session…"; }
                     lifetime.Token.ThrowIfCancellationRequested();
                     // A workspace switch ends the run quietly, without preparing anything.
-                    if(workspace!=window.Wid)return;
+                    if(workspace!=owner.Wid)return;
                     preparing=true; enable(false); status.Text=queue?"Checking the scheduled posts…":"Preparing your draft…";
-                    await prepare(core,lifetime.Token,ReportProgress); lifetime.Token.ThrowIfCancellationRequested();
+                    await prepare(core,lifetime.Token,ReportStatus); lifetime.Token.ThrowIfCancellationRequested();
                     preparing=false; ready=true; enable(true); progress.Visibility=Visibility.Collapsed; status.Text=readyLabel;
                 } catch (OperationCanceledException) { if(!closed)status.Text=cancelMessage;
                 } catch (Exception ex) { if(!closed){enable(false);progress.Visibility=Visibility.Collapsed;status.Text=(queue?"Studio check stopped. ":"Draft preparation stopped. ")+ex.Message;}

@@ -48,7 +48,7 @@ public partial class MainWindow : Window {
             string pageId=StudioConfirmedFacebookPage(workspace) ?? (identity!=null?identity.PageId:knownPages.Count==1?knownPages[0]:null);
             if(identity!=null&&!string.IsNullOrEmpty(identity.PageId)&&pageId!=identity.PageId)identity=null;
             if(pageId==null&&knownPages.Count>1)throw new InvalidOperationException("Choose a Facebook Page to sync Planner.");
-            CoreWebView2Environment environment=await StudioEnvironment(workspace,"Facebook");
+            CoreWebView2Environment environment=await StudioEnvironmentAsync(workspace,"Facebook");
             // The unshown native window only gives the controller a window handle to attach to.
             host=new NativeWindow();host.CreateHandle(new CreateParams());
             controller=await environment.CreateCoreWebView2ControllerAsync(host.Handle);

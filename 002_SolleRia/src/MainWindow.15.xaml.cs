@@ -15,7 +15,7 @@ namespace SolleRia
         /// in MM" or "Check delivery". Each WebRequire pairs a condition with the message used when
         /// it fails, and every check runs before anything is uploaded or queued.
         /// </summary>
-        private async System.Threading.Tasks.Task<string> CompleteWebPostingAsync(string workspace, WebIntent q)
+        private async System.Threading.Tasks.Task<string> ExecuteWebPost(string workspace, WebIntent q)
         {
             // Captured once so the expiry and immediate-window checks compare against the same
             // instant.
@@ -38,13 +38,13 @@ namespace SolleRia
             AppState state = Store.Load();
             Settings settings = state.SettingsFor(workspace);
             string timeZone = settings.TimeZoneId;
-            Video v = state.Videos.SingleOrDefault(x => x.Id == q.id);
+            Video v = state.Videos.SingleOrDefault(x => x.WorkspaceId == workspace && x.Id == q.video && !x.RemovedFromLibrary);
             // The request's version and the source hash must still match the library copy. A video
             // edited after review is refused rather than posted with stale metadata.
             WebRequire(v != null && q.version == WebVideoVersion(v) && CurrentSourceMatches(v, v.Hash),
                 "The video or its metadata changed. Refresh the library and review it again.");
             v.CheckMetadataSource();
-            WebRequire(WebDestinations(workspace).Any(x => x.Platform == q.platform && x.Account == q.account),
+            WebRequire(WebDestinations(workspace).Any(x => x.platform == q.platform && x.id == q.account),
                 "The connected publishing account changed. Refresh and choose the destination again.");
             if (!publishNow)
             {
@@ -54,11 +54,10 @@ namespace SolleRia
                 WebRequire(block == null, block);
             }
             InboxVideoCoverage coverage = new InboxCoverageCacheReader(Store.DataDirectory)
-                .ReadForDisplay(state, workspace, q.platform).FirstOrDefault(x => x.VideoId == q.id);
-            // A matching "Already on" badge for this platform stops the post, so a second copy is
-            // never started from the web.
-            WebRequire(!SourceBadges(coverage).Any(badge => badge.State == "Already on" &&
-                                                            badge.Platform == q.platform), "This video already has a destination record. Review the existing copy in MM.");
+                .ReadForDisplay(state, workspace, new[] { q.platform }).FirstOrDefault(x => x.VideoId == v.Id);
+            // A badge for this platform stops the post, so a second copy is never started from
+            // the web.
+            WebRequire(!SourceBadges(coverage).Any(badge => badge.Platform == q.platform), "This video already has a destination record. Review the existing copy in MM.");
             // Derived from the request id, so the same request always produces the same operation
             // id.
             string operation = "web-" + q.id;
@@ -145,40 +144,10 @@ namespace SolleRia
                 TikTokCreatorInfo creator = await service.QueryCreatorAsync(grant, token);
                 WebRequire(creator.OpenId == q.account && creator.PrivacyOptions.Contains(q.privacy),
                     "This privacy choice is unavailable for this TikTok account.");
-                // The duration is read on the UI thread because MediaElement is a WPF control.
-                // Unwrap turns the dispatched Task<double> into the awaited double.
-                double duration = await Dispatcher.InvokeAsync(async () =>
-                {
-                    var playback = new MediaElement
-                    {
-                        Source = new Uri(v.Path),
-                        LoadedBehavior = MediaState.Manual,
-                        UnloadedBehavior = MediaState.Manual,
-                        Volume = 0,
-                        IsMuted = true
-                    };
-                    try
-                    {
-                        // With Manual loaded behavior the media opens only on Play. It is paused
-                        // at once and kept muted.
-                        playback.Play();
-                        playback.Pause();
-                        // Returns 0 when there is no video track or the duration is unknown. The
-                        // check below rejects 0.
-                        return playback.HasVideo && playback.NaturalDuration.HasTimeSpan
-                            ? playback.NaturalDuration.TimeSpan.TotalSeconds : 0;
-                    }
-                    catch (Exception failure)
-                    {
-                        throw new InvalidOperationException(
-                            "MM could not confirm this video’s TikTok duration.", failure);
-                    }
-                    finally
-                    {
-                        // Runs on every path, so the media is closed even when reading it fails.
-                        playback.Close();
-                    }
-                }).Task.Unwrap();
+                // The duration comes from the prepared TikTok source, read on the UI thread; a
+                // source that is not ready reports 0, which the check below rejects. Unwrap turns
+                // the dispatched Task<double> into the awaited double.
+                double duration = await Dispatcher.InvokeAsync(() => TikTokSourceDuration(v, token)).Task.Unwrap();
                 WebRequire(duration > 0 && duration <= creator.MaxDurationSeconds,
                     "The video exceeds the TikTok account’s duration limit.");
                 var repo = new TikTokLocalJobRepository(
@@ -214,15 +183,20 @@ namespace SolleRia
                 .GetFacebookPublishingGrantAsync(workspace, token);
             WebRequire(grantFacebook.PageId == q.account && grantFacebook.HasContentCreationAccess,
                 "The selected Facebook Page cannot publish.");
-            // Existing scheduled Facebook items are passed to the review as known facts.
+            // This Page's existing Facebook items are passed to the review as known facts. A
+            // published time is known only for published items, and it is taken from the
+            // scheduled time.
             List<UploadExistingFact> facts = WorkspaceScheduleReader.Read(workspace, timeZone).Items
-                .Where(x => x.Platform == "Facebook" && (x.State == "Scheduled" || x.Scheduled))
+                .Where(x => x.AccountId == q.account && x.Platform == "Facebook")
                 .Select(x => new UploadExistingFact
                 {
                     Platform = x.Platform,
-                    ShortLabel = x.ShortLinkLabel,
-                    At = x.UploadedAt,
-                    TargetUtc = x.ScheduledAtUtc
+                    AccountId = x.AccountId,
+                    WorkspaceId = workspace,
+                    Status = x.Status,
+                    ScheduledUtc = x.ScheduledUtc,
+                    PublishedUtc = x.Status == "Published" ? x.ScheduledUtc : null,
+                    ObservedUtc = x.ObservedUtc
                 }).ToList();
             var review = new FacebookPublishReviewInput
             {

@@ -15,44 +15,55 @@ namespace SolleRia
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class avo
+        /// <summary>
+        /// Per-destination "open in Studio" closure of an older AddMasterVideoActions
+        /// (MainWindow.47.cs): owner is the window, copy and close that method's parameters, and
+        /// key the first row of the destination group, whose link is MasterPostUrl(key).
+        /// </summary>
+        private sealed partial class StudioPostOpener
         {
+            public MainWindow owner;
+            public FrameworkElement copy;
+            public Action close;
+            public MasterEntry key;
+
+            private bool IsPostWorkspace(Workspace w) => w.Id == key.WorkspaceId;
+
+            // The post must still be on its workspace's calendar under the same account.
+            private bool IsPostItem(WorkspaceScheduleItem i) => i.Platform == key.Platform && i.AccountId == key.AccountId && i.RemoteId == key.RemoteId;
+
             internal async void OpenInStudio()
             {
                 // Demo mode and posts whose workspace no longer matches open nothing.
-                if (ptl.ptj.demo || !ptl.ptj.state.Workspaces.Any(ptn))
+                if (owner.demo || !owner.state.Workspaces.Any(IsPostWorkspace))
                 {
                     return;
                 }
                 try
                 {
-                    var lookup = new avp();
-                    lookup.ptp = this;
-                    lookup.ptq = ptk;
-                    lookup.ptr = ptl;
-                    lookup.zone = ptl.ptj.state.Settings.TimeZoneId;
-                    WorkspaceScheduleView schedule = await Task.Run<WorkspaceScheduleView>(lookup.pts);
+                    string zone = owner.state.Settings.TimeZoneId;
+                    WorkspaceScheduleView schedule = await Task.Run(() => WorkspaceScheduleReader.Read(key.WorkspaceId, zone));
                     // The result is dropped if the preview closed while the schedule loaded.
-                    if (!ptl.copy.IsLoaded)
+                    if (!copy.IsLoaded)
                     {
                         return;
                     }
                     // The thrown message reaches the user through the notice below.
-                    if (!schedule.Items.Any(pto))
+                    if (!schedule.Items.Any(IsPostItem))
                     {
                         throw new InvalidOperationException("This post’s connection changed. Refresh the calendar before opening it.");
                     }
                     // The URL's platform must match the post's, otherwise nothing opens.
-                    if (MainWindow.EmbeddedMediaPlatform(key.Url) != key.Platform)
+                    if (MainWindow.EmbeddedMediaPlatform(MasterPostUrl(key)) != key.Platform)
                     {
                         return;
                     }
-                    ptl.close();
-                    ptl.ptj.ShowEmbeddedStudio(key.WorkspaceId, key.Platform, key.Url, false);
+                    close();
+                    owner.ShowEmbeddedStudio(key.WorkspaceId, key.Platform, MasterPostUrl(key), false);
                 }
                 catch (Exception ex)
                 {
-                    UiNotice.Show(ptl.ptj, ex.Message, "Open " + key.Platform + " post");
+                    UiNotice.Show(owner, ex.Message, "Open " + key.Platform + " post");
                 }
             }
         }
@@ -300,7 +311,7 @@ namespace SolleRia
             }
         }
 
-        private sealed partial class awa
+        private sealed partial class CalendarPlayer
         {
             public Grid tile;
             public TextBlock feedback;

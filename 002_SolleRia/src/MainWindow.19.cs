@@ -164,7 +164,7 @@ namespace SolleRia {
     async void ConnectTikTok(bool publishing) {
       if (demo) { UiNotice.Show(this, "Connection unavailable in demonstration mode.", "Connection"); return; }
       try {
-        TikTokClient client = TikTokClient();
+        TikTokConnectionClient client = TikTokClient();
         DeviceAuthorization auth = await client.
           BeginDeviceAuthorization(Wid, publishing);
         string url = client.AuthorizationUrl(Wid, publishing);
@@ -270,34 +270,6 @@ namespace SolleRia {
     async void SyncTikTok() {
       await RefreshVideoData("TikTok", false);
     }
-    async Task<TikTokPublishedSnapshot> ReadTikTokPublished(
-      string workspace) {
-      TikTokAccountIdentity identity = null;
-      try {
-        identity = TikTokClient().Identity(workspace);
-      }
-      catch {}
-      // Passes true when the identity is unknown, including when reading it failed, or when the
-      // scope is granted.
-      return await TikTokClient().ReadPublished(
-        workspace, identity == null ||
-        identity.PublishingScopeGranted,
-        delegate (string message) {
-          SetStatus(message);
-        });
-    }
-    async void ShowTikTokPublished() {
-      if (demo) { UiNotice.Show(this, "Published posts unavailable in demonstration mode.", "Published posts"); return; }
-      try {
-        TikTokPublishedSnapshot snapshot = await ReadTikTokPublished(Wid);
-        List<PlatformRelease> accepted = snapshot.Releases;
-        MergeExternalRelease(Wid, accepted);
-        SetStatus(snapshot.Message + " Destructive actions require server confirmation.");
-        if (snapshot.PublishGrantNeeded) UiNotice.Show(this, "A public video requires TikTok posting authority. Recover access or switch to the exact approved TikTok account before using this command.", "Authority required");
-      } catch (Exception exception) {
-        UiNotice.Diagnostic(this, "Could not read published videos", "The server did not return a verified published-post list. Redirect and top-level navigation do not grant impersonation.", exception);
-      }
-    }
     void DisconnectTikTok() {
       if (demo) { return; }
       if (UiNotice.Show(this, "Remove TikTok’s saved " +
@@ -367,60 +339,6 @@ namespace SolleRia {
         OrderBy(j => j.Id).
         Select(j => j.Id + ":" + j.Status +
           ":" + j.Message));
-    }
-    async Task<string> RunTikTokWorkspaceJobs(
-      string workspace, CancellationToken token
-    ) {
-      TikTokLocalJobRepository jobs = TikTokJobs();
-      int recovered = 0;
-      if (!demo) recovered = RecoverTikTokJobs(
-        workspace);
-      int attempted = 0, completed = 0,
-        waiting = 0, failed = 0;
-      if (!demo) {
-        foreach (TikTokLocalJob job in jobs.Snapshot(
-          workspace).Jobs) {
-          if (token.IsCancellationRequested) break;
-          bool result = await new TikTokPublishingAgent(
-            TikTokClient(), jobs).Advance(workspace,
-            job.Id, token);
-          attempted++;
-          if (result) completed++;
-          else if (job.Platform == "TikTok") {
-            TikTokLocalJob current = jobs.Snapshot(
-              workspace).Jobs.FirstOrDefault(
-                candidate => candidate.Id == job.Id);
-            if (current != null &&
-              current.Status == "waiting-for-tiktok")
-              waiting++;
-            else failed++;
-          }
-        }
-      }
-      // After recovery with nothing attempted, the job signature is returned instead of a
-      // sentence.
-      if (recovered > 0 && attempted == 0) {
-        return TikTokJobStatusSignature(
-          jobs.Snapshot(workspace).Jobs);
-      }
-      if (attempted == 0) {
-        return recovered == 0 ?
-          "No TikTok job needs attention."  :
-          recovered + " interrupted TikTok " +
-          "request(s) verified.";
-      }
-      // With 3 attempted, 1 completed and 2 failed, this gives "Advanced 1 of 3 TikTok job(s), 2
-      // blocked." Any waiting job replaces that with the waiting message.
-      string message = waiting > 0 ?
-        "Waiting for TikTok after " + attempted +
-        " job(s)." : "Advanced " + completed + " of " +
-        attempted + " TikTok job(s)" +
-        (failed > 0 ? ", " + failed + " blocked" : "") +
-        ".";
-      if (recovered > 0) message = recovered +
-        " interrupted TikTok request(s) verified. " +
-        message;
-      return message;
     }
     async Task RunTikTokJobs() {
       // The snapshot is taken before the jobs run so UpdateIfStale compares against the pre-run
@@ -560,7 +478,7 @@ namespace SolleRia {
       DateTime? suggestedTargetUtc,
       bool postNow = false,
       string expectedAccount = null) {
-      TikTokClient client = TikTokClient();
+      TikTokConnectionClient client = TikTokClient();
       TikTokLocalJobRepository jobs = TikTokJobs();
       double sourceDuration = await TikTokSourceDuration(
         source, CancellationToken.None);

@@ -105,22 +105,6 @@ namespace SolleRia
             }
         }
 
-        async Task ReadDraftBalance()
-        {
-            string scope=null;
-            // The scope arrives through a callback, so it may be set even when the call later
-            // throws.
-            try{DesktopLicense.Reply reply=await Task.Run(()=>DesktopLicense.ScopedDraftBalance(s=>scope=s));lastDraftBalance=reply;balanceError=null;verifiedBalanceScope=scope;lastVerifiedVip=ShowVipIndicator;}
-            catch(Exception ex){
-                lastDraftBalance=null;
-                balanceError=ex.Message;
-                // The last verified VIP status survives only a temporary failure within the same
-                // verified scope. Any other error clears it.
-                if(!(ex is DesktopLicense.TemporaryBalanceException)||scope==null||scope!=verifiedBalanceScope){verifiedBalanceScope=null;lastVerifiedVip=false;}
-            }
-            PaintCreditRing();
-        }
-
         sealed class CreditPanel
         {
             public Grid badge;

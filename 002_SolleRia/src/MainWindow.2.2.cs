@@ -138,8 +138,8 @@ namespace SolleRia
 
                 if (Wid != wid) return;
                 var page = MetaPagePicker(dialogPages);
-                // A Page found through the lookup gets an "id:" prefix. It is then verified with
-                // SelectAuthorizedPageAsync, and Substring(3) strips the prefix again.
+                // A Page found through the lookup gets an "id:" prefix. Substring(3) strips the
+                // prefix again before SelectPageAsync verifies it.
                 if (page != null && page == provenPage) page = "id:" + page;
                 if (Wid != wid || page == null) return;
 
@@ -152,7 +152,7 @@ namespace SolleRia
                 }
 
                 pendingMetaRead.Cancel();
-                var account = await MetaOperation<MetaReadIdentity>("Verify selected Page", "Checking the selected Page and any linked professional Instagram identity through Meta.", workspace => page.StartsWith("id:", StringComparison.Ordinal) ? client.SelectAuthorizedPageAsync(wid, page.Substring(3), workspace) : client.SelectPageAsync(wid, page, workspace));
+                var account = await MetaOperation<MetaReadIdentity>("Verify selected Page", "Checking the selected Page and any linked professional Instagram identity through Meta.", workspace => page.StartsWith("id:", StringComparison.Ordinal) ? client.SelectPageAsync(wid, page.Substring(3), workspace) : client.SelectPageAsync(wid, page, workspace));
                 if (account != null && Wid == wid) { BuildShell(); SyncMeta(); }
                 return;
             }

@@ -97,7 +97,7 @@ namespace SolleRia
             linked = CancellationTokenSource.CreateLinkedTokenSource(token, Token);
             try
             {
-                cancel = delegate { egc(); };
+                cancel = delegate { StopWorker(); };
                 registration = linked.Token.Register(cancel);
                 linked.Token.ThrowIfCancellationRequested();
                 await Start();
@@ -136,7 +136,7 @@ namespace SolleRia
                             object replyResult = null; string replyError = null;
                             // A failing page command is reported back to the helper as error text
                             // instead of ending the loop.
-                            try { replyResult = await PageCommand(msg); } catch (Exception pageError) { replyError = pageError.Message; }
+                            try { replyResult = await Execute(msg); } catch (Exception pageError) { replyError = pageError.Message; }
                             linked.Token.ThrowIfCancellationRequested(); await Write(new { type = "reply", id = msg["id"], result = replyResult, error = replyError });
                             break;
                         default: throw new IOException("Invalid embedded browser response.");

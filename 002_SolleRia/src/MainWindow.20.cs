@@ -8,10 +8,6 @@ using System.Windows.Media;
 
 namespace SolleRia {
 public partial class MainWindow : Window {
-  const double AccountBodySize = 11;
-  Brush Ink;
-  Brush Muted;
-  StackPanel content;
   string Wid { get; }
 
   void ReviewSavedInstagramCopies() {

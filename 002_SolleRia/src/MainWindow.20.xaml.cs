@@ -252,4 +252,3 @@ public static class YouTubeAlignmentReview
         return result;
     }
 }
-public sealed class YouTubeOwnerFile { public string WorkspaceId { get; set; } public string ChannelId { get; set; } public string RemoteId { get; set; } public string Title { get; set; } public string FileName { get; set; } public long? FileSize { get; set; } public DateTime ObservedUtc { get; set; } }

@@ -25,8 +25,6 @@ namespace SolleRia
 {
     public partial class MainWindow
     {
-        private bool updateInstalling;
-
         private async Task<List<IUnifiedCorrectionAdapter>> LoadSavedTikTokCorrectionAdapters(string workspace, UnifiedCorrectionPlan plan, CancellationToken token, IEnumerable<string> selected, List<EmbeddedTikTokSession> sessions)
         {
             List<IUnifiedCorrectionAdapter> adapters = new List<IUnifiedCorrectionAdapter>();

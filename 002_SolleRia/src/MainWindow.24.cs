@@ -94,12 +94,12 @@ public partial class MainWindow : Window {
  static NativeScheduleReplacementRequest MakeTikTokReplacementRequest(UnifiedCorrectionAction action,Video source,Dictionary<string,object> known,string operation,string workspace,string username,TikTokNativeReplacementPolicy policy){
   // Only a policy bound to this workspace and the lowercased username qualifies. It must allow
   // server saving, carry the commercial acknowledgement, and have no commercial disclosure.
-  // Because of that last rule, isBranded below is always false.
+  // Because of that last rule, commercialDisclosure below is always false.
   if(policy==null||policy.WorkspaceId!=workspace||policy.AccountId!=username.ToLowerInvariant()||!policy.AllowServerSave||!policy.CommercialAcknowledged||policy.CommercialDisclosure)throw new InvalidOperationException("Review this creator’s replacement defaults first.");
   var serializer=new JavaScriptSerializer();
   // Title and Caption both come from the known "caption" value. The AI flag is copied from the
   // source, while comment and reuse come from the policy.
-  return new NativeScheduleReplacementRequest{OperationId=operation,WorkspaceId=workspace,Platform="TikTok",AccountId=username,OldRemoteId=action.RemoteId,OldTargetUtc=action.OldUtc.Value,NewTargetUtc=action.NewUtc.Value,SourcePath=source.Path,SourceSha256=source.Hash.ToLowerInvariant(),Title=InspectionText(known,"caption"),Caption=InspectionText(known,"caption"),DisclosureJson=serializer.Serialize(new{aiGenerated=NativeBool(known,"aiGenerated")}),KnownOriginalJson=serializer.Serialize(known),ReplacementSettingsJson=serializer.Serialize(new{privacyLevel=InspectionText(known,"privacyLevel"),allowComment=policy.AllowComment,allowReuse=policy.AllowReuse,aiGenerated=NativeBool(known,"aiGenerated"),isBranded=false}),ReplacementSettingsReviewed=true,ReplacementSettingsPolicyRevision=policy.Revision};
+  return new NativeScheduleReplacementRequest{OperationId=operation,WorkspaceId=workspace,Platform="TikTok",AccountId=username,OldRemoteId=action.RemoteId,OldTargetUtc=action.OldUtc.Value,NewTargetUtc=action.NewUtc.Value,SourcePath=source.Path,SourceSha256=source.Hash.ToLowerInvariant(),Title=InspectionText(known,"caption"),Caption=InspectionText(known,"caption"),DisclosureJson=serializer.Serialize(new{aiGenerated=NativeBool(known,"aiGenerated")}),KnownOriginalJson=serializer.Serialize(known),ReplacementSettingsJson=serializer.Serialize(new{privacyLevel=InspectionText(known,"privacyLevel"),allowComment=policy.AllowComment,allowReuse=policy.AllowReuse,aiGenerated=NativeBool(known,"aiGenerated"),commercialDisclosure=false}),ReplacementSettingsReviewed=true,ReplacementSettingsPolicyRevision=policy.Revision};
  }
  NativeScheduleReplacementRequest ReviewTikTokReplacementSettings(Window owner,UnifiedCorrectionAction action,Video source,Dictionary<string,object> known,string operation,string workspace,string username){
   NativeScheduleReplacementRequest result=null;
@@ -134,71 +134,6 @@ public partial class MainWindow : Window {
    }catch(Exception e){UiNotice.Show(w,e.Message,"Replacement defaults need attention");}
   },true);go.IsEnabled=false;RoutedEventHandler check=(_,__)=>go.IsEnabled=saving.IsChecked==true&&approved.IsChecked==true;saving.Checked+=check;saving.Unchecked+=check;approved.Checked+=check;approved.Unchecked+=check;
   row.Children.Add(NativeReplacementDialogButton("Cancel",w.Close,false));row.Children.Add(go);Grid.SetRow(row,1);root.Children.Add(row);w.ShowDialog();return result;
- }
- Task ShowTikTokReplacementExecution(Window owner,NativeScheduleReplacementCoordinator coordinator,TikTokNativeReplacementProvider provider,NativeScheduleReplacementRecord record,string workspace,CancellationToken cancellation){
-  var w=CreateThemedDialog("TikTok replacement result",620,400);w.Owner=owner;var root=new Grid{Margin=new Thickness(18)};root.RowDefinitions.Add(new RowDefinition());root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});w.Content=root;var panel=new StackPanel();
-  root.Children.Add(new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
-  panel.Children.Add(Text("TikTok replacement",16,Ink,true));
-  panel.Children.Add(Text("@"+record.Request.AccountId+" · old "+record.Request.OldRemoteId+"\n"+CorrectionTime(record.Request.OldTargetUtc,state.SettingsFor(workspace).TimeZoneId)+" → "+CorrectionTime(record.Request.NewTargetUtc,state.SettingsFor(workspace).TimeZoneId),AccountBodySize,Muted,false));
-  var status=Text("",12,Muted,false);panel.Children.Add(status);var technical=Text("",AccountBodySize,Muted,false);panel.Children.Add(new Expander{Header="Technical details",Content=technical,Margin=new Thickness(0,10,0,0)});var controls=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,12,0,0)};Grid.SetRow(controls,1);root.Children.Add(controls);Action render=null;bool working=false;
-  // Closing is refused while an operation runs, so its result is still applied to this dialog.
-  w.Closing+=(_,e)=>{if(working)e.Cancel=true;};
-  Action log=()=>{
-   // Step times use the machine's local zone in en-GB short format, not the workspace zone shown
-   // elsewhere.
-   var steps=(record.Progress??new List<NativeScheduleReplacementStep>()).Where(s=>!string.IsNullOrWhiteSpace(s.Phase)).Select(s=>NativeReplacementPhaseLabel(s.Phase)+" · "+s.Outcome+" · "+s.Details+" · "+s.ObservedUtc.ToLocalTime().ToString("g",CultureInfo.GetCultureInfo("en-GB")));
-   technical.Text=string.Join(Environment.NewLine,steps.Any()?steps.ToArray():new[]{"No native replacement steps are available."});
-  };
-  render=()=>{
-   controls.Children.Clear();
-   status.Text=NativeReplacementPhaseLabel(record.Phase);status.Foreground=ReplacementPhaseNeedsAttention(record.Phase)?Brushes.DarkOrange:new SolidColorBrush(WinMedia.Color.FromRgb(37,122,68));
-   log();
-   Action<Func<Task<NativeScheduleReplacementRecord>>,string> action=(operation,failure)=>{
-    // The working flag and the disabled buttons stop a second provider call from starting before
-    // the first finishes.
-    if(working)return;working=true;w.Cursor=Cursors.AppStarting;foreach(UIElement child in controls.Children)child.IsEnabled=false;
-    // The continuation runs off the UI thread, so all updates are marshalled back through the
-    // dispatcher.
-    operation().ContinueWith(t=>Dispatcher.BeginInvoke(new Action(()=>{
-     working=false;w.Cursor=null;
-     // render() resets the status text, so it runs first and the cancellation message is written
-     // afterwards. The record keeps its previous phase.
-     if(t.IsCanceled){render();status.Text="Replacement operation was cancelled before it finished. Midnight checks for uncertain state when you reopen.";status.Foreground=Brushes.DarkOrange;return;}
-     // GetBaseException unwraps the AggregateException, so the user sees the provider's own
-     // message.
-     if(t.IsFaulted){var e=t.Exception!=null?t.Exception.GetBaseException():new InvalidOperationException("The replacement provider became unavailable.");render();status.Text=failure+" "+e.Message;status.Foreground=Brushes.DarkOrange;return;}
-     record=t.Result;render();
-    })));
-   };
-   // Removal is offered only once the later copy has reached a verified phase.
-   if(record.Phase=="ReplacementVerified"||record.Phase=="AwaitingDeleteApproval"){
-    controls.Children.Add(NativeReplacementDialogButton("Review exact removal",()=>{
-     var deleteWindow=CreateThemedDialog("Exact TikTok old-copy approval",520,270);deleteWindow.Owner=w;var deleteStack=new StackPanel{Margin=new Thickness(20)};deleteWindow.Content=deleteStack;
-     deleteStack.Children.Add(Text("This will permanently remove only the old TikTok video. The later copy was confirmed before this check opened.",15,Ink,true));
-     deleteStack.Children.Add(Text("@"+record.Request.AccountId+" · "+record.Request.OldRemoteId+"\n"+CorrectionTime(record.Request.OldTargetUtc,state.SettingsFor(workspace).TimeZoneId),12,Muted,false));
-     deleteStack.Children.Add(Text("Type the quoted video ID to enable",12,Ink,false));
-     var deleteConfirm=Input("");deleteStack.Children.Add(deleteConfirm);
-     var deleteControls=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,20,0,0)};deleteStack.Children.Add(deleteControls);
-     deleteControls.Children.Add(NativeReplacementDialogButton("Cancel",deleteWindow.Close,false));
-     // The typed text, trimmed, must equal the old remote ID exactly. Otherwise the click does
-     // nothing and the approval dialog stays open.
-     deleteControls.Children.Add(NativeReplacementDialogButton("Remove only this video",()=>{if(deleteConfirm.Text.Trim()==record.Request.OldRemoteId){deleteWindow.Close();action(()=>coordinator.ApproveOldRemovalAsync(workspace,"TikTok",record.OperationId,record.DuplicateSuppressionKey,provider,cancellation),"This exact deletion was not completed.");}},true));
-     deleteWindow.ShowDialog();
-    },true));
-   }
-   // These phases fall to the default "Check needed" label, and only they can resume.
-   if(record.Phase=="Failed"||record.Phase=="PolicyBlocked"||record.Phase=="AwaitingResume"){
-    controls.Children.Add(NativeReplacementDialogButton("Resume exact verification",()=>action(()=>coordinator.ResumeAsync(workspace,"TikTok",record.OperationId,record.DuplicateSuppressionKey,cancellation),"Verification could not finish yet. Your original release remains intact."),false));
-   }
-   controls.Children.Add(NativeReplacementDialogButton("Close",w.Close,false));
-  };
-  render();w.ShowDialog();
-  // ShowDialog blocks, so this runs after the dialog closes. The schedule views are refreshed only
-  // if the same workspace is still active.
-  if(workspace==Wid){ReloadScheduleViewsFromCache(workspace);Notify(record.Phase=="Complete"?"Exact TikTok replacement and old-copy removal verified.":"TikTok replacement: "+NativeReplacementPhaseLabel(record.Phase)+". Your saved result is retained.");}
-  // The returned task is already complete, because all the work finished while the dialog was
-  // modal.
-  return Task.FromResult(0);
  }
  void ShowTikTokReplacementDefaults(){
   if(demo){UiNotice.Show(this,"Creator replacement defaults are disabled in demonstration mode.","Demonstration mode");return;}

@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrEmpty(accounts["YouTube"]) &&
             !AccountConnections.GetGrantedYouTubeScopes(Wid).Contains("https://www.googleapis.com/auth/youtube.force-ssl"))
         {
-            var connect = Button("Complete YouTube connection", CompleteYouTubeConnection);
+            var connect = Button("Complete YouTube connection", ConnectYouTubeCommentsAndAnalytics);
             connect.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             connect.ToolTip = "Connect comments, replies and analytics for this channel";
             details.Children.Add(connect);
@@ -223,110 +223,10 @@ public partial class MainWindow : Window
         return source;
     }
 
-    private async Task<SupporterSource> ReadSupporterSource(string workspace, string platform, string account, MetaConnectionClient? meta, bool manual, DateTime? since, CancellationToken token)
-    {
-        // Social Hub handles comments for every connected account, including YouTube.
-        if (!manual)
-        {
-            // Up to 4 reads, each followed by a 500 ms wait, about 2 s in all. A complete result,
-            // an unsupported-platform message or cancellation returns at once. Cancellation during
-            // the wait throws instead.
-            for (int attempt = 0; attempt < 4; attempt++)
-            {
-                var source = await CloudSupporterClient.FetchCommentsAsync(workspace, account, manual, token);
-                if (source.Complete || source.Message.Contains("Comments not supported") || token.IsCancellationRequested) return source;
-                await Task.Delay(500, token);
-            }
-            // Reached only when all 4 reads came back incomplete. This status is saved so the
-            // inbox shows it until the next scan.
-            var incomplete = new SupporterSource { Platform = platform, Account = account, Complete = false, Message = "TechHub is starting — try again in a moment" };
-            TechHubIntegration.SaveSourceStatus(workspace, state.Settings.CloudServerUrl, incomplete);
-            return incomplete;
-        }
-        var sources = await CloudConnectionClient.FetchCommentSourcesAsync(workspace, AccountConnections.LoadSettings(workspace).CloudServerUrl, since, token);
-        var status = sources.FirstOrDefault(s => s.Platform == platform && s.Account == account);
-        // A complete status from the shared source list is returned as is. Only a missing or
-        // incomplete one costs a per-account fetch.
-        if (status is null || !status.Complete)
-        {
-            var got = await TechHubIntegration.AccountCommentsAsync(workspace, platform, account, since, token);
-            TechHubIntegration.SaveSourceStatus(workspace, state.Settings.CloudServerUrl, got.Status, manual);
-            return got.Status;
-        }
-        return status;
-    }
-
     private void UpdateSupporterRefreshStatus()
     {
         if (supporterRefreshButton is not null) { supporterRefreshButton.Content = supporterRefreshing ? "Refreshing…" : "Refresh"; supporterRefreshButton.IsEnabled = !supporterRefreshing; }
         if (supporterPreviewStatus is not null) supporterPreviewStatus.Text = supporterNotice;
-    }
-
-    // Refreshes only the selected date range. The small manual button refreshes the
-    // current recent window; selecting/shifting a range performs its separate backfill.
-    private async Task RefreshSupporters(bool selectedRange = false)
-    {
-        // The store-level mark allows only one scan per workspace at a time. A second request just
-        // sets the notice and returns without touching supporterRefreshing.
-        if (SupporterStore.Refreshing(Wid)) { supporterNotice = "Comments are already refreshing"; return; }
-        supporterRefreshing = true;
-        supporterNotice = "Scanning comments…";
-        // Render is skipped while a platform is focused, so the focused view is not rebuilt under
-        // the user; the refresh button and notice still update. If the window's dispatcher throws,
-        // the application dispatcher is tried instead.
-        void Publish() { try { Dispatcher.Invoke(() => { if (supporterFocusPlatform is null) Render(); UpdateSupporterRefreshStatus(); }); } catch { Application.Current?.Dispatcher.Invoke(() => { if (supporterFocusPlatform is null) Render(); UpdateSupporterRefreshStatus(); }); } }
-        SupporterStore.MarkRefreshing(Wid); Publish();
-        string? meta;
-        var accounts = SupporterAccounts();
-        var metaClient = MetaConnectionClient.Load(Wid, state.Settings, out meta);
-        // When both Meta accounts are set, no Meta client loads, and a Meta source already reports
-        // "Comment access needs connecting", the scan stops here. The refreshing mark must be
-        // cleared before returning, or every later refresh for this workspace stops at the check
-        // above.
-        if (accounts["Facebook"] != "" && accounts["Instagram"] != "" && metaClient is null && supporterInbox.Sources.Any(s => (s.Platform == "Facebook" || s.Platform == "Instagram") && s.Account == accounts[s.Platform] && !s.Complete && s.Message == "Comment access needs connecting"))
-        {
-            supporterWorking = false; supporterNotice = "You’ve been signed out for security.";
-            SupporterStore.ClearRefreshing(Wid); Publish(); UpdateSupporterRefreshStatus();
-            return;
-        }
-        bool manual = !selectedRange;
-        // Fetch every connected source in parallel. Each result is persisted and shown
-        // as soon as it returns; a cancelled/fresher scan leaves existing comments visible
-        // and simply stops publishing its finished results.
-        var jobs = accounts.Where(a => !string.IsNullOrEmpty(a.Value) && (a.Key == "Facebook" || a.Key == "Instagram" || YouTubeConnectionClient.TryParseChannelId(a.Value, out _))).Select(async account =>
-        {
-            SupporterSource status;
-            try
-            {
-                // A start date is sent only for a Custom range, as local midnight converted to
-                // UTC. The jobs get CancellationToken.None, so once started they run to
-                // completion.
-                status = await ReadSupporterSource(Wid, account.Key, account.Value, metaClient, manual, supporterDateRange == "Custom" ? supporterRangeStart.Date.ToUniversalTime() : null, CancellationToken.None);
-            }
-            catch (Exception ex)
-            {
-                // A failing source becomes an incomplete source carrying the exception text, so
-                // one platform's error never faults Task.WhenAll or hides the others.
-                status = new SupporterSource { Platform = account.Key, Account = account.Value, Complete = false, Message = ex.Message };
-            }
-            // Sources are keyed by platform plus account. The old entry is replaced rather than
-            // appended to, so each pair keeps at most one status.
-            supporterInbox.Sources.RemoveAll(s => s.Platform == account.Key && s.Account == account.Value);
-            supporterInbox.Sources.Add(status);
-            SupporterStore.Save(supporterInbox);
-            Publish();
-        }).ToList();
-        await Task.WhenAll(jobs);
-        supporterInbox = SupporterStore.Load(Wid);
-        // The queued count is always reported, including zero.
-        supporterNotice = "Updated; " + queuedSupporterReplies + " offline " + (queuedSupporterReplies == 1 ? "reply is" : "replies are") + " queued";
-        supporterRefreshing = false; Publish();
-        SupporterStore.ClearRefreshing(Wid); Publish();
-        string method = state.Settings.SupporterAutomationMode == "Draft" ? "Draft" : state.Settings.SupporterAutomationMode == "Send" ? "Send" : "";
-        // Automation runs in the background without being awaited. Each finished item is marked
-        // Drafted or Replied to match the mode.
-        if (method != "") _ = SupporterRunner.RunAsync(Wid, state.Settings, method, cancel: e => ProgressItem(SupporterInbox.Key(e.Platform, e.PostId, e.Author, e.CreatedUtc, e.Text), false, state.Settings.SupporterAutomationMode == "Draft" ? "Drafted" : "Replied"));
-        supporterLoadedWorkspace = Wid;
     }
 
     private async void CompleteYouTubeConnection()

@@ -122,35 +122,6 @@ void SelectDashboardPlatform(string platform) {
     DrawAnalyticsDashboard();
 }
 
-async void LoadAnalyticsDashboard(StackPanel host) {
-    // The shell draws instantly. Cached analytics are read away from the UI thread.
-    AnalyticsDashboardData opened = null;
-    try { opened = await Task.Run(delegate { return LoadAnalyticsDashboardState(); }); }
-    catch { }
-    ApplyDashboardResult(opened ?? AnalyticsData.Unavailable("Loading", false, "Saved analytics could not be read."));
-    // If the saved state could not be read, opened is null and the first refresh loads live data.
-    StartAnalyticsDashboard(opened);
-}
-
-async void EnableHistoricalAnalyticsAccess() {
-    if (Prompt("Scan a code to enable historical analytics", "Admin signup/login will open. Only reporting access will be requested. Existing Journal and Open Library grants are reused.", "Enable Analytics", "") == null) return;
-    // Stopping first keeps timer ticks from refreshing during authorization and discards results
-    // already in flight.
-    StopAnalyticsDashboard();
-    SetStatus("Open the Analytics security page, then enter each one-time code.");
-    Render();
-    try {
-        await Task.Run(delegate {
-            AuthorizeLibraryAnalytics(); AuthorizeGeniusAnalytics();
-            AuthorizeTikTokAnalytics("business.get.basic,business.insights"); AuthorizeMetaAnalytics();
-        });
-        SetStatus("Analytics access is ready. Checking rolling historical data…");
-    } catch (Exception ex) { SetStatus("Analytics setup stopped: " + ex.Message); }
-    // Reloads historical reports with forced requests, but only if the user is still on the
-    // Analytics page.
-    if (analyticsDashboardOpen && mode == "Analytics") RefreshAnalyticsDashboard(true, true);
-}
-
 void StopAnalyticsDashboard() {
     // Bumping the generation makes any refresh still in flight drop its result and error when it
     // finishes.
@@ -182,52 +153,6 @@ void StartAnalyticsDashboard(AnalyticsDashboardData openedSnapshot = null) {
     // Refreshes immediately rather than waiting a minute. A snapshot that was already read is
     // reused instead of being loaded again.
     RefreshAnalyticsDashboard(false, false, openedSnapshot);
-}
-
-async void RefreshAnalyticsDashboard(bool historical = false, bool forceReports = false, AnalyticsDashboardData openedSnapshot = null) {
-    // Only one refresh runs at a time. A tick that arrives during a refresh is dropped, not
-    // queued.
-    if (dashboardRefreshing || demo) return;
-    SetProcessingFlag(ref dashboardRefreshing, true);
-    UpdateDashboardStatus();
-    // Captured before the await. After it, a mismatch means the dashboard was stopped or restarted
-    // meanwhile.
-    long generation = dashboardGeneration;
-    try {
-        AnalyticsDashboardData result;
-        if (openedSnapshot != null) {
-            result = openedSnapshot;
-        }
-        else if (historical) {
-            result = await Task.Run(delegate {
-                AnalyticsDashboardData data = LoadAnalyticsDashboardState();
-                // Report status is threaded through each connected source in turn, so later
-                // sources see earlier updates.
-                foreach (AnalyticsSourceData source in data.Sources) if (source.Connected) data.ReportStatus = LoadAnalyticsData(source, data.ReportStatus, forceReports);
-                return data;
-            });
-        }
-        else {
-            result = await Task.Run(delegate {
-                string status = HistoricalReportStatus();
-                // A MinValue receipt time makes the status read "Waiting for account data" unless
-                // a studio report is newer.
-                AnalyticsDashboardData data = new AnalyticsDashboardData {
-                    WorkspaceId = WorkspaceId(),
-                    ReportStatus = status,
-                    ReportReceivedUtc = DateTime.MinValue,
-                    Sources = new[] { LibraryAnalytics(status), GeniusAnalytics(status), TikTokAnalytics(status), MetaAnalytics(status) }
-                };
-                foreach (AnalyticsSourceData source in data.Sources) if (source.Connected) data.ReportStatus = LoadAnalyticsData(source, data.ReportStatus, false);
-                return data;
-            });
-        }
-        // Results apply only if no stop happened meanwhile and the Analytics page is still the one
-        // shown.
-        if (generation == dashboardGeneration && analyticsDashboardOpen && mode == "Analytics") ApplyDashboardResult(result);
-    } catch (Exception ex) {
-        if (generation == dashboardGeneration && analyticsDashboardOpen && mode == "Analytics") SetStatus("Saved analytics could not be updated: " + ex.Message);
-    } finally { SetProcessingFlag(ref dashboardRefreshing, false); if (generation == dashboardGeneration) UpdateDashboardStatus(); }
 }
 
 double DashboardTrendHeight(ScrollViewer viewport) {

@@ -52,81 +52,6 @@ public partial class MainWindow : Window {
         // Failures are logged and shown. The progress window always closes in finally.
         try { await SignOutStudioSessionAsync(workspace, platform); } catch(Exception ex) { LogUnexpected(platform + " Studio sign-out", ex); System.Windows.MessageBox.Show("SolleRia could not fully remove its browser session. Try again, then quit SolleRia before opening Reconnect.", "Sign out", MessageBoxButton.OK, MessageBoxImage.Warning); } finally { progress.Close(); restoreButton(); }
     }
-    async Task OpenStudioPopup(Window owner, CoreWebView2 opener, CoreWebView2NewWindowRequestedEventArgs request, string platform, bool signInOnly, Action recheck=null, Action onClosed=null) {
-        bool closing=false, signedIn=false, preserveSession=true; Window window=null; Button done=null; EventHandler<object> popupCloseRequested=null;
-        DockPanel root=new DockPanel{Margin=new Thickness(12),Background=Brushes.White}; TextBlock title=Text(platform + " help",13,Ink,true);
-        TextBlock hint=Text(platform=="YouTube"?"Choose your YouTube account. Leave only when Studio confirms it.":"Use the email or QR code you choose. Keep this window open while Facebook asks you to approve.",11,Muted,false);
-        WebView2 web=new WebView2{Margin=new Thickness(0,72,0,0)}; CoreWebView2 popup=null; CancellationTokenSource cancellation=new CancellationTokenSource();
-        var monitor=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(300)}; done=Button("Done",delegate{close();},false);
-        done.HorizontalAlignment=HorizontalAlignment.Right; Grid.SetRow(hint,1); Grid.SetRow(web,2);
-        var layout=new Grid{RowDefinitions={new RowDefinition{Height=GridLength.Auto},new RowDefinition{Height=GridLength.Auto},new RowDefinition(),new RowDefinition{Height=GridLength.Auto}}};
-        layout.Children.Add(title); layout.Children.Add(hint); layout.Children.Add(web); layout.Children.Add(done); root.Children.Add(layout);
-        window=Dialog(platform + " sign-in",760,640); window.Content=root;
-        // close is guarded by closing, so Done, the window's Closed event and the page's own close
-        // request may all call it. It detaches popup handlers, stops polling and cancels pending
-        // landing waits.
-        void close() { if(!closing){ closing=true; root.IsEnabled=false; done.IsEnabled=false; done.Content="Closing…"; if(popup!=null) { popup.NewWindowRequested-=popupRequested; popup.ContainsFullScreenElementChanged-=fullscreen; popup.WindowCloseRequested-=popupCloseRequested; } monitor.Stop(); cancellation.Cancel(); window.Close(); } }
-        // The page's close request is posted to the dispatcher so the window does not close from
-        // inside the WebView2 event.
-        popupCloseRequested=delegate{ preserveSession=false; Dispatcher.BeginInvoke(new Action(close)); };
-        try {
-            DirectoryInfo folder=Directory.CreateDirectory(StudioPopupPath(Wid,platform,Guid.NewGuid().ToString("N").Substring(0,12)));
-            CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,Path.GetDirectoryName(folder.FullName),StudioEnvironmentOptions());
-            // The core is fully configured before it is handed to the requesting page through
-            // NewWindow.
-            await web.EnsureCoreWebView2Async(environment); popup=web.CoreWebView2; await popup.Profile.AddBrowserExtensionAsync(StudioExtensionPath); ConfigureStudioCore(popup); SafeLink(popup); await PublishRequestedContentAsync(platform, popup); request.NewWindow=popup; window.Closed+=delegate{ if(!closing) close(); };
-            if(recheck != null) recheck();
-            if(platform=="Facebook") {
-                popup.DocumentTitleChanged+=delegate{
-                    if(!closing) SignedInPhotoPortal(popup, delegate{
-                        if(!closing){ StudioCalendarCache.Clear(Wid,"Facebook"); signedIn=true; close(); }
-                    });
-                };
-            }
-            // Only https frames on the listed Studio hosts, at a path ending in
-            // /confirm_dialog.php, are answered, and only when publish permission is allowed for
-            // that host family. The deferral makes WebView2 wait for the asynchronous answer.
-            // Completing it in finally always releases the dialog, even after an error, and then
-            // the page's own default applies. Confirm dialogs are accepted; prompts get a fixed
-            // reply.
-            popup.ScriptDialogOpening+=async delegate(object s,CoreWebView2ScriptDialogOpeningEventArgs e){ CoreWebView2Deferral held=e.GetDeferral(); try{if(!closing && Uri.TryCreate(e.Uri,UriKind.Absolute,out Uri dialogUri) && dialogUri.Scheme=="https"){ string family=dialogUri.Host=="studio.youtube.com"?"youtube":dialogUri.Host=="www.tiktok.com"?"tiktok":(dialogUri.Host=="www.instagram.com" || dialogUri.Host=="business.facebook.com" || dialogUri.Host=="graph.instagram.com")?"meta":null; bool confirm=dialogUri.AbsolutePath.EndsWith("/confirm_dialog.php",StringComparison.OrdinalIgnoreCase); if(family!=null && confirm && StudioPermissions.Allows(family,"publish")){ CoreWebView2ScriptDialogKind kind=e.Kind; await Dispatcher.InvokeAsync(delegate{if(!closing){if(kind==CoreWebView2ScriptDialogKind.Confirm) e.Accept(); else if(kind==CoreWebView2ScriptDialogKind.Prompt){e.ResultText="exists";e.Accept();}}});}}}catch(Exception ex){LogUnexpected(platform + " Studio Publish confirmation",ex);}finally{held.Complete();} };
-            popup.NewWindowRequested+=popupRequested; popup.ContainsFullScreenElementChanged+=fullscreen; popup.WindowCloseRequested+=popupCloseRequested;
-            // WebView2 can reject a content load that arrives while its popup is being adopted.
-            // Load it only after Studio commits this adopted renderer to its destination.
-            // A returning Studio popup may already contain that destination.
-            TaskCompletionSource<bool> popupLand=popup.Source==null || popup.Source=="about:blank" ? await NextLanding(popup,cancellation.Token) : null;
-            // Operate runs on the current document and again after the landing. When no landing is
-            // awaited, both calls see the same page.
-            Operate(popup,platform,signInOnly,true); if(popupLand!=null) await popupLand.Task; Operate(popup,platform,signInOnly,true);
-            if(opener!=null) {
-                // For YouTube sign-in, the dialog appears only after the opener has landed again.
-                if(signInOnly && platform=="YouTube") { TaskCompletionSource<bool> redirect=await NextLanding(opener,cancellation.Token); await redirect.Task; }
-                // Polls every 300 ms and only updates text. Finishing never closes the window by
-                // itself.
-                if(signInOnly) { monitor.Tick+=delegate{
-                    if(closing) return;
-                    Uri.TryCreate(popup.Source,UriKind.Absolute,out Uri popupUri);
-                    Uri.TryCreate(opener.Source,UriKind.Absolute,out Uri openerUri);
-                    bool finished=platform=="YouTube"
-                        ? popupUri!=null && popupUri.Host=="onboarding.youtube.com"
-                        : openerUri!=null && openerUri.Host=="www.facebook.com" && BusinessPortal(openerUri);
-                    title.Text=platform + (finished ? " signed in" : platform=="YouTube" ? " channel" : " connection");
-                    hint.Text=finished
-                        ? (platform=="YouTube" ? "Channel confirmed. Close this window to continue." : "Facebook selected your connection, shared its resources, and confirmed this portal is ready. Close this window to continue.")
-                        : (platform=="YouTube" ? "Sign in, open your Studio, and choose the channel SolleRia should update." : "Sign in and approve this app. SolleRia will keep its security checking open until you close this window.");
-                    done.Content=finished ? (platform=="YouTube" ? "Confirm channel" : "I'm finished") : "Close help";
-                }; monitor.Start(); }
-                // ShowDialog blocks until the window closes. Portal confirmation and onClosed run
-                // only afterwards.
-                window.ShowDialog();
-                // The portal is confirmed only when the Facebook title check succeeded before
-                // closing.
-                if(signedIn && platform=="Facebook") ConfirmSignedInPortal(Wid);
-                if(onClosed != null) onClosed();
-            }
-        } catch(Exception ex) { LogUnexpected(platform + " Studio popup",ex); System.Windows.MessageBox.Show("SolleRia could not keep " + platform + " Studio help open. ToolManager.log has the endpoint.",Name,MessageBoxButton.OK,MessageBoxImage.Warning); }
-        finally { monitor.Stop(); cancellation.Cancel(); if(popup!=null) { popup.NewWindowRequested-=popupRequested; popup.ContainsFullScreenElementChanged-=fullscreen; popup.WindowCloseRequested-=popupCloseRequested; } web.Dispose(); }
-    }
     bool OpenMetaPermissionsInMM(string workspace, string url) {
         if (!Dispatcher.CheckAccess()) return Dispatcher.Invoke(delegate{ return OpenMetaPermissionsInMM(workspace,url); });
         var operation=accountCancellation; if(Wid != workspace || operation == null || operation.IsCancellationRequested) return false;
@@ -266,26 +191,6 @@ public partial class MainWindow : Window {
             DateTime start=DateTime.UtcNow; var items=await ProviderReadinessRunner.CompleteTikTokItemsBounded(TikTokReviewBatches(workspace),(ready,complete,code,message)=>Dispatcher.Invoke(()=>progress(complete?"Ready: "+ready.Count+(ready.Count==1?" scheduled item.":" scheduled items."):message??"Browser-visible TikTok Studio"),DispatcherPriority.Normal,token),token,7000).TimeoutAfter(TimeSpan.FromSeconds(20),"TikTok content did not become ready.");
             Logger.Write("Opened validated TikTok Studio content review in "+(DateTime.UtcNow-start).TotalMilliseconds+"ms", null, true);
         },"TikTok Studio · @"+account,true);
-    }
-    async Task<string> ReadWorkspaceStudioAsync(string workspace, string platform, CancellationToken token) {
-        CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,StudioProfilePath(workspace,platform),StudioEnvironmentOptions());
-        WebView2 web=new WebView2(); await web.EnsureCoreWebView2Async(environment); CoreWebView2 core=web.CoreWebView2; await core.Profile.AddBrowserExtensionAsync(StudioExtensionPath); ConfigureStudioCore(core); SafeLink(core);
-        var finished=new TaskCompletionSource<object>();
-        // A JSON-string payload is unwrapped once. If it holds a "next" URL, the read continues by
-        // POSTing there, and the task stays open until a later payload. A payload that is not a
-        // JSON object is logged and returned as unwrapped text.
-        void done(string data){data=(data ?? "").Trim(); if(data.Length >= 2 && data[0]=='"') { try { var scripts=new JavaScriptSerializer(); data=scripts.Deserialize<string>(data) ?? ""; string next=(scripts.Deserialize<Dictionary<string,object>>(data).TryGetValue("next",out object nextValue) ? nextValue : null) as string; if(next != null) { core.NavigateWithWebResourceRequest(provider.CreateWebResourceRequest(next,"POST",StudioPostBody(next),StudioOrigin(Wid,platform)+"\r\n","application/x-www-form-urlencoded")); return; } }catch(Exception ex){LogUnexpected("Verify " + platform + " calendar read completion",ex);} } finished.TrySetResult(data);}
-        // Only the first load can complete the read directly. Later loads go through done, which
-        // may follow a "next" page instead.
-        configure(core,"Studio.domContentLoaded",delegate(string data){try{core.ExecuteScriptAsync(StudioDraft(Wid));}catch(Exception ex){LogUnexpected("Prepare " + platform + " workspace calendar",ex);} if(!finished.TrySetResult(data))done(data);});
-        // A scheduled payload finishes the read only when the strict readiness check finds no
-        // problem.
-        configure(core,"Studio.scheduled",delegate(string data){if(StrictDomainReadiness(platform,data)==null)done(data);});
-        var created=await provider.CreateAndObserveAsync(platform,Studio(platform),StudioOrigin(Wid,platform)+"\r\n",core,done);
-        // Cancellation completes the read with the text "Read timeout" rather than throwing. The
-        // CompareExchange removes the observer only while it is still the one created here.
-        try{ using(token.Register(delegate{done("Read timeout");})) return (string)await finished.Task; }
-        finally{ Interlocked.CompareExchange(ref provider.Observer,null,created.Observer); provider.RemoveControl(core); }
     }
     async void RequestWorkspaceStudioRead(string platform) {
         // The workspace and operation are captured once. An empty workspace or an already

@@ -389,108 +389,6 @@ namespace SolleRia
                     Sha256Hex(Encoding.UTF8.GetBytes(video.ShareUrl)) + ".png"));
         }
 
-        private static async Task<BitmapSource> TryTikTokCover(string url, string cacheFile)
-        {
-            using (var chooser = new TikTokPreviewCoverChooser(url))
-            return await Task.Run(async () =>
-            {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(cacheFile));
-                var readLock = new object();
-                while (true)
-                {
-                    if (File.Exists(cacheFile))
-                        using (var read = new FileStream(cacheFile, FileMode.Open, FileAccess.Read, FileShare.Read))
-                        {
-                            var bitmap = new BitmapImage();
-                            bitmap.BeginInit(); bitmap.CreateOptions = BitmapCreateOptions.DelayCreation;
-                            bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.StreamSource = read;
-                            // DelayCreation with OnLoad reads the whole stream during EndInit, so
-                            // the file can close when the using block ends. Freeze lets the pool
-                            // thread hand the bitmap to the UI. A bitmap still downloading is not
-                            // returned, and the cover is fetched again.
-                            bitmap.EndInit(); if (!bitmap.IsDownloading) { bitmap.Freeze(); return (BitmapSource)bitmap; }
-                        }
-                    var part = cacheFile + ".part";
-                    File.Delete(part);
-                    // Redirects and cookies are off, so only the checked CDN URL is fetched and
-                    // nothing is stored between calls. MaxResponseHeadersLength is in kilobytes,
-                    // so 16 means 16 KB of headers.
-                    using (var client = new HttpClient(new HttpClientHandler {
-                        AllowAutoRedirect = false, CookieContainer = new CookieContainer(),
-                        UseCookies = false,
-                        MaxConnectionsPerServer = 1, MaxResponseHeadersLength = 16,
-                        SslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13
-                    }) { Timeout = TimeSpan.FromSeconds(12) })
-                    {
-                        client.DefaultRequestHeaders.ConnectionClose = true;
-                        client.DefaultRequestHeaders.Referrer = new Uri("https://www.tiktok.com/");
-                        using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
-                        {
-                            // 16777216 bytes is 16 MiB. The header check rejects early, but
-                            // ContentLength may be missing, so the running total below enforces
-                            // the same cap.
-                            if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength > 16777216
-                                || !chooser.SelectsContentType(response.Content.Headers.ContentType == null
-                                    ? null : response.Content.Headers.ContentType.MediaType)) throw new InvalidDataException();
-                            using (var source = await response.Content.ReadAsStreamAsync())
-                            using (var target = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None,
-                                65536, FileOptions.Asynchronous | FileOptions.SequentialScan))
-                            {
-                                var buffer = new byte[65536]; long total = 0;
-                                while (true)
-                                {
-                                    int read = await source.ReadAsync(buffer, 0, buffer.Length);
-                                    if (read == 0) break;
-                                    total += read; if (total > 16777216) throw new InvalidDataException();
-                                    chooser.Inspect(buffer, read); await target.WriteAsync(buffer, 0, read);
-                                }
-                            }
-                        }
-                    }
-                    // An empty body, or one the chooser did not accept as complete, is thrown
-                    // away. The loop then fetches again; it ends only by returning a cached bitmap
-                    // or by an exception.
-                    if (new FileInfo(part).Length == 0 || !chooser.Complete) { File.Delete(part); continue; }
-                    // File.Move throws if the target exists, so the part file is moved only when
-                    // no cache file is present yet.
-                    lock (readLock) { if (!File.Exists(cacheFile)) File.Move(part, cacheFile); }
-                    // Reached when the cache already existed; the leftover part file is removed
-                    // and the next pass reads the cache.
-                    File.Delete(part);
-                }
-            });
-        }
-
-        private static async Task<BitmapSource> ReadCalendarPoster(Uri uri, string cacheFile = null)
-        {
-            return await Task.Run(async () =>
-            {
-                bool cached = false;
-                // The cache is used only when it is at most 16 MiB; otherwise the CDN stream is
-                // read with the same cap.
-                var stream = cacheFile != null && File.Exists(cacheFile)
-                    && new FileInfo(cacheFile).Length <= 16777216
-                        ? File.Open(cacheFile, FileMode.Open, FileAccess.Read, FileShare.Read)
-                        : await MetaMedia.OpenCdnResponseStream(uri, 16777216);
-                try
-                {
-                    cached = stream is FileStream;
-                    var bitmap = new BitmapImage();
-                    bitmap.BeginInit(); bitmap.CreateOptions = BitmapCreateOptions.DelayCreation;
-                    bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.StreamSource = stream; bitmap.EndInit();
-                    if (bitmap.IsDownloading) throw new InvalidOperationException();
-                    bitmap.Freeze(); return bitmap;
-                }
-                finally
-                {
-                    stream.Dispose();
-                    // The cache is committed only after a network read, whether or not decoding
-                    // succeeded, and only after the stream is closed.
-                    if (cacheFile != null && !cached) CommitCalendarPreviewCache(uri, cacheFile);
-                }
-            });
-        }
-
         private static async Task<BitmapSource> CalendarPoster(MasterEntry row)
         {
             // Rows other than TikTok and Instagram end with null, because InstagramPreview accepts
@@ -550,20 +448,6 @@ namespace SolleRia
                 || snapshot.InstagramPublished == null || snapshot.InstagramPublished.Items == null) return null;
             return snapshot.InstagramPublished.Items.FirstOrDefault(post => post.Platform == "Instagram"
                 && post.AccountId == row.AccountId && post.Id == row.RemoteId && post.IsPublished == true);
-        }
-
-        private static async Task DownloadCalendarPreview(Uri video, string path, CancellationToken cancel)
-        {
-            // Blocking HTTP and file awaits otherwise resume on the UI
-            // dispatcher, where they can block every subsequent frame.
-            await Task.Run(async () =>
-            {
-                // 268435456 bytes is a 256 MiB cap on a downloaded preview video.
-                using (var source = await MetaMedia.OpenCdnResponseStream(video, 268435456, cancel).ConfigureAwait(false))
-                using (var target = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None,
-                    65536, FileOptions.Asynchronous | FileOptions.SequentialScan))
-                    await source.CopyToAsync(target, 65536, cancel).ConfigureAwait(false);
-            });
         }
 
         private static void ReleaseCalendarPreview(string path)

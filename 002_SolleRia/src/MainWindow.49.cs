@@ -163,28 +163,6 @@ namespace SolleRia
             if (job.Status == "NeedsAttention" && (!string.IsNullOrWhiteSpace(job.FailureCode) || (job.LastDispatchStage == null && job.PublishId == null)) || job.Status == "Cancelled") return "Needs attention · " + (job.Message ?? "TikTok could not publish this job.");
             return job.Status == "Published" ? "Check delivery · TikTok completed the upload. A public post ID is unavailable." : "Check delivery · TikTok has not verified this release.";
         }
-        async Threading.Task<string> CheckInstagramDelivery(string workspace, Video source, string account, DateTime target, CancellationToken token)
-        {
-            var job = InstagramJobs().GetForDispatch(workspace, account, source.Hash);
-            // When job is null, the null-conditional comparison is null != length, which is true.
-            // So a missing job returns here before any member is dereferenced.
-            if (job?.Request.Source.Length != source.Length || job.Request.SourcePath != source.Path || !MainWindow.ExactAppSource(job.Request.Source, workspace, source)) return "Review · Instagram does not show this local job as the exact workspace video.";
-            try { return InstagramDelivery(await new InstagramClient(MetaConfig.Load()).RefreshJobAsync(InstagramJobs(), Meta(), source, job.RemoteId, workspace, account, token)); } catch (OperationCanceledException) { return "Check delivery · the Instagram check timed out locally. Midnight cannot prove whether publication happened."; }
-        }
-        async Threading.Task<string> CheckTikTokDelivery(string workspace, Video source, string account, DateTime target, CancellationToken token)
-        {
-            var job = TikTokJobs().GetForDispatch(workspace, account, source.Hash);
-            if (job == null) return "Review · Midnight cannot find a local TikTok job for this exact file in the creator workspace.";
-            if (!MainWindow.ExactAppSource(job.Request.Source, workspace, source)) return "Review · Midnight cannot prove this TikTok job belongs to the exact source file.";
-            // A numeric post ID takes priority over the local status, so both Processing and
-            // Published jobs are reported through TikTokDelivery.
-            if ((job.Status == "Published" || job.Status == "Processing") && job.RemoteIds != null && job.RemoteIds.Any(MainWindow.PostId)) return TikTokDelivery(job);
-            if (job.Status == "AppScheduled") return "Scheduled in MM · TikTok private release selection cannot be read back through its public API. It stays not yet public before release.";
-            if (job.Status == "Published" || job.Status == "Processing") return "Check delivery · TikTok did not return a queryable public post ID for this upload.";
-            // Only a job without a post ID and outside the local states above is refreshed
-            // remotely. A local timeout is reported, not thrown.
-            try { return "Midnight preserved the local outcome. " + TikTokDelivery(await new TikTokClient(TikTokConfig.Load()).RefreshJobAsync(TikTokJobs(), source, StudioCaption(source, true, "TikTok"), job.RemoteId, workspace, account, token)); } catch (OperationCanceledException) { return "Check delivery · TikTok status refresh timed out locally."; }
-        }
         /// <summary>
         /// The observed time must equal the requested PublishAtUtc exactly, so a schedule moved on
         /// the platform side does not count as confirmed.
@@ -290,21 +268,5 @@ namespace SolleRia
         /// </summary>
         YouTubeUploadRequest SyncYouTubeRequest(string workspace, Video source, string channel, DateTime target, Settings settings) => new YouTubeUploadRequest
         { OperationId = MainWindow.CommandSyncOperation(workspace, "YouTube", channel, source.Hash, target), WorkspaceId = workspace, ChannelId = channel, SourcePath = source.Path, SourceHash = source.Hash, SourceLength = source.Length, PublishAtUtc = target, Title = (source.Title ?? "").Trim(), Description = MainWindow.StudioCaption(source, false, "YouTube"), MadeForKids = settings.AutoPublishMadeForKids, AiGenerated = source.AiGenerated, Tags = new List<string>(source.SeoTags ?? new List<string>()) };
-        async Threading.Task<string> DispatchSyncYouTube(string workspace, Video source, string channel, DateTime target, CancellationToken token)
-        {
-            return "YouTube publishing has no live implementation in this build.";
-        }
-        async Threading.Task<string> RememberSyncYouTube(Video source, YouTubeUploadResult result, CancellationToken token)
-        {
-            // Without an API key or a remote ID, nothing is cached. The platform's own
-            // confirmation is still reported.
-            var apiKey = state.SettingsFor(Wid).YouTubeDataApiKey; if (string.IsNullOrWhiteSpace(apiKey) || result == null || string.IsNullOrWhiteSpace(result.RemoteId)) return "YouTube confirmed the schedule. Add an API key only to enable Midnight’s exact public title/tag verification.";
-            var remote = await new PublicYouTubeClient(apiKey).FindExactAsync(source, result.RemoteId, token); if (remote == null) return "YouTube confirmed the schedule. Midnight’s public verification is pending, so no exact remote metadata was cached.";
-            var page = AccountConnections.AllForPlatform("YouTube").FirstOrDefault(row => row.ChannelId == result.ChannelId);
-            // Recording, binding, saving the video and persisting all run in this order. Any
-            // failure among them reports that the group destination needs review.
-            if (page != null) try { AutomaticMatchVerification.RecordRemote(Wid, "ScheduledUploadCommandSync", new PublishingAccountTarget { Platform = "YouTube", AccountId = page.Id, AccountName = page.Name }, source, true, page.ChannelId); remote.Video.IsUpload = true; NativeMediaGroups.Bind(Wid, source, "YouTube", page.Id, remote.Video.Id, source.Title, result.ObservedUtc); AccountConnections.SaveVideos("YouTube", new[] { remote.Video }, Wid); DataPersistence.Save(); } catch { return "YouTube confirmed the schedule, but its group destination needs review."; }
-            return "Published · the scheduled YouTube video ID was verified through Google.";
-        }
     }
 }

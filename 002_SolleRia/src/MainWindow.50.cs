@@ -107,18 +107,21 @@ namespace SolleRia {
     /// last one has finished, so the ring, panel and editor never issue overlapping balance
     /// requests.
     /// </summary>
-    Task ReadDraftBalance() {if(creditRead==null || creditRead.IsCompleted) creditRead=FetchDraftBalance();return creditRead;}
+    Task<DesktopLicense.Reply> ReadDraftBalance() {if(creditRead==null || creditRead.IsCompleted) creditRead=FetchDraftBalance();return creditRead;}
     /// <summary>
-    /// On failure only lastDraftBalance is cleared. lastVerifiedVip keeps its last value, so the
-    /// VIP badge stays visible from the last good read. The ring is repainted on both paths.
+    /// Returns the fresh balance, or null on failure. On failure lastDraftBalance is cleared and
+    /// balanceError keeps the message. lastVerifiedVip keeps its last value only after a temporary
+    /// failure, so the VIP badge stays visible from the last good read; any other error clears
+    /// it. The ring is repainted on both paths.
     /// </summary>
-    async Task FetchDraftBalance() {
+    async Task<DesktopLicense.Reply> FetchDraftBalance() {
       try {
         var balance=await DesktopLicense.ReadCreditBalance(new DesktopLicense.OwnerSecret(browserWorker));
         lastVerifiedVip=balance.tier=="studio" || balance.tier=="owner";
-        lastDraftBalance=balance;
-      }catch(Exception ex){LogSanitized("Credit balance",ex);lastDraftBalance=null;}
+        lastDraftBalance=balance;balanceError=null;
+      }catch(Exception ex){LogSanitized("Credit balance",ex);lastDraftBalance=null;balanceError=ex.Message;if(!(ex is DesktopLicense.TemporaryBalanceException))lastVerifiedVip=false;}
       PaintCreditRing();
+      return lastDraftBalance;
     }
     string CreditStatus() {
       if(lastDraftBalance==null) return "Balance unavailable";

@@ -31,7 +31,7 @@ namespace SolleRia
         /// <summary>
         /// Chart state; Selected is -1 while no point is selected.
         /// </summary>
-        private sealed class DashboardTrendInteraction
+        private sealed partial class DashboardTrendInteraction
         {
             public List<AnalyticsObservation> Points = new List<AnalyticsObservation>();
             public List<DateTime> Dates = new List<DateTime>();
@@ -226,7 +226,7 @@ namespace SolleRia
                 Check();
                 window.Show();
                 if (environment == null)
-                    environment = await app.StudioEnvironment(workspace, "TikTok");
+                    environment = await app.StudioEnvironmentAsync(workspace, "TikTok");
                 PageId = await NewPage();
                 await Navigate(Core, queueUrl);
                 // Polls up to 40 times with 250 ms between tries, about 10 seconds plus script

@@ -122,16 +122,5 @@ namespace SolleRia
             });
         if(result!=null){status.Text="Connected";status.Foreground=SolleRia.UI.Success;}
     }
-
-
-    /// <summary>
-    /// Depth-first and recursive, and it includes the root itself when the root matches.
-    /// </summary>
-    static IEnumerable<T> VisualDescendants<T>(DependencyObject root) where T:DependencyObject
-    {
-        if(root is T) yield return (T)root;
-        for(var i=0;i<VisualTreeHelper.GetChildrenCount(root);i++)
-            foreach(var child in VisualDescendants<T>(VisualTreeHelper.GetChild(root,i))) yield return child;
-    }
     }
 }

@@ -179,8 +179,5 @@ namespace SolleRia {
                 player.Close();
             }
         }
-        private async void OpenTikTokScheduling(Video source, DateTime? suggestedTargetUtc = null, bool postNow = false) {
-            await OpenTikTokSchedulingCore(source, suggestedTargetUtc, postNow, null);
-        }
     }
 }

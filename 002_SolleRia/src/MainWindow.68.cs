@@ -73,7 +73,7 @@ public partial class MainWindow : Window {
   // the default style.
   if(Application.Current != null) disclosureStyle = Application.Current.TryFindResource("NoWindowDrag") as Style;
   bool privacySelected = false;
-  foreach(string value in creator.PrivacyLevelOptions) if(TikTokPrivacyPolicy.Permitted(value)) {
+  foreach(string value in creator.PrivacyOptions) if(TikTokPrivacyPolicy.Permitted(value)) {
    privacy.Items.Add(new ComboBoxItem { Content = TikTokPrivacyPolicy.Label(value), Tag = value, IsEnabled = TikTokPrivacyPolicy.Selectable(value)});
    privacySelected = privacySelected || TikTokPrivacyPolicy.Selectable(value);
   }
@@ -358,7 +358,7 @@ public partial class MainWindow : Window {
       TikTokCreatorReuseIsResolved(latest, true) &&
       !TikTokExternallyTerminalAttention(latest.LastCode)) {
       string zone = WorkspaceTimeZone(state.SettingsFor(workspace));
-      TikTokLocalJobStore store = TikTokJobs();
+      TikTokLocalJobRepository store = TikTokJobs();
       // The update is applied only if the stored job still matches latest. Fields are copied from
       // next onto the current record.
       LocalSideEffects.CompareAndSwapTikTokJob(store, workspace, latest, current => {
@@ -389,18 +389,6 @@ public partial class MainWindow : Window {
   Grid.SetRow(close,1);root.Children.Add(close);
   // Modal, so the caller continues only after the list closes.
   w.Content = root; w.ShowDialog(); }
-
- /// <summary>
- /// Each recoverable checking job is recovered and its active schedule marked unknown. One log line
- /// is written if any job changed.
- /// </summary>
- void RecoverTikTokJobs(string workspace) {
-  var store = TikTokJobs(); int changed = 0;
-  foreach(var item in store.Read(workspace)) {
-   if(!IsRecoverableTikTokChecking(item)) continue; store.RecoverChecking(workspace, item);
-   MarkActiveScheduleUnknownIfNeeded(workspace, "tiktok", item.SourceId, "Midnight stopped while checking TikTok before this time. The server upload will not be repeated.");
-   changed++; }
-  if(changed > 0) Store.Log(state, "Midnight finished checking TikTok immediately after startup.", workspace); }
 
  async Task ReadTikTokPrivacy(string workspace) {
   try {

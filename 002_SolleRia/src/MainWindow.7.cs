@@ -119,8 +119,6 @@ public partial class MainWindow : Window {
     // share 12:00.
     int fixture=0;foreach(var hour in new[]{7,12,12,19}){fixture++;fixtureView.Items.Add(new WorkspaceScheduleItem{WorkspaceId=Wid,Platform=fixture%2==0?"Instagram":"TikTok",AccountId="fixture-account",RemoteId="fixture-"+fixture,Title="Example scheduled video "+fixture,Status="Scheduled",ScheduledUtc=Engine.ToUtc(thisWeek.AddHours(hour).ToString("yyyy-MM-dd HH:mm"),state.Settings.TimeZoneId),ObservedUtc=DateTime.UtcNow,Partial=true,Provenance="Explicit UI fixture"});}
     demoMasterViews.Clear();demoMasterViews.Add(fixtureView);}
-  static IEnumerable<DependencyObject>LogicalItems(DependencyObject root){yield return root;
-    foreach(var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())foreach(var item in LogicalItems(child))yield return item;}
   public void SmokePlatformSelector(){ if(!demo)throw new InvalidOperationException("Selector rendering is demo-only.");
     // Open the actual control's popup and capture it back-to-back.
     Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,(Action)delegate{var box=LogicalItems(content).OfType<ComboBox>().FirstOrDefault(b=>b.Items.OfType<string>().Contains("All platforms"));

@@ -10,7 +10,7 @@ namespace SolleRia
 {
     public partial class MainWindow
     {
-        private sealed partial class qk
+        private sealed partial class CorrectionReviewState
         {
             public void Render()
             {
@@ -82,15 +82,15 @@ namespace SolleRia
                     if ((groupSample.MediaKey ?? "").StartsWith("source-sha256:", StringComparison.Ordinal))
                     {
                         var hash = groupSample.MediaKey.Substring("source-sha256:".Length);
-                        var video = izk.Videos.FirstOrDefault(v => string.Equals(v.Hash, hash, StringComparison.OrdinalIgnoreCase));
+                        var video = host.Videos.FirstOrDefault(v => string.Equals(v.Hash, hash, StringComparison.OrdinalIgnoreCase));
                         if (video != null)
                         {
-                            var preview = izk.Thumbnail(video, 30, false, true, false, false);
+                            var preview = host.Thumbnail(video, 30, false, true, false, false);
                             preview.Margin = new Thickness(0, 0, 8, 0);
                             groupTitle.Children.Add(preview);
                         }
                     }
-                    var titleText = izk.Text(groupSample.Title ?? "Video", 14, izk.Ink, true);
+                    var titleText = host.Text(groupSample.Title ?? "Video", 14, host.Ink, true);
                     titleText.MaxHeight = 40;
                     titleText.TextTrimming = TextTrimming.CharacterEllipsis;
                     titleText.ToolTip = groupSample.Title;
@@ -122,15 +122,15 @@ namespace SolleRia
                         Grid.SetColumn(details, 1);
                         row.Children.Add(details);
                         var header = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
-                        var platformChip = izk.PlatformChip(item.Platform, null);
+                        var platformChip = host.PlatformChip(item.Platform, null);
                         platformChip.Margin = new Thickness(0, 3, 6, 2);
                         header.Children.Add(platformChip);
-                        var platformText = izk.Text(item.Platform, 12, izk.Ink, true);
+                        var platformText = host.Text(item.Platform, 12, host.Ink, true);
                         platformText.Margin = new Thickness(0, 2, 10, 0);
                         header.Children.Add(platformText);
                         // Any kind not listed here is labelled as a platform review.
                         var actionName = item.Kind == "ScheduleUpdate" ? "Move" : item.Kind == "MetadataUpdate" ? "Metadata" : item.Kind == "RequiresUpload" ? "Upload" : "Platform review";
-                        var status = izk.Text(actionName + " · " + MainWindow.ProposalStatus(item, now), 12, izk.Muted, false);
+                        var status = host.Text(actionName + " · " + MainWindow.ProposalStatus(item, now), 12, host.Muted, false);
                         status.Margin = new Thickness(0, 2, 0, 0);
                         header.Children.Add(status);
                         details.Children.Add(header);
@@ -138,7 +138,7 @@ namespace SolleRia
                         // verified.
                         if (!string.IsNullOrWhiteSpace(item.BlockedReason) && !MainWindow.PendingReadback(item) && item.Status != "Verified")
                         {
-                            var reason = izk.Text(item.BlockedReason, 12, izk.Ink, false);
+                            var reason = host.Text(item.BlockedReason, 12, host.Ink, false);
                             reason.Margin = new Thickness(0, 2, 0, 0);
                             reason.TextTrimming = TextTrimming.CharacterEllipsis;
                             reason.MaxHeight = 36;
@@ -149,13 +149,13 @@ namespace SolleRia
                         var times = new WrapPanel();
                         if (item.OldUtc != null)
                         {
-                            var current = izk.Text("Current  " + izk.CorrectionTime(item.OldUtc, zone), 12, izk.Muted, false);
+                            var current = host.Text("Current  " + host.CorrectionTime(item.OldUtc, zone), 12, host.Muted, false);
                             current.Margin = new Thickness(0, 3, 14, 3);
                             times.Children.Add(current);
                         }
                         if (item.NewUtc != null)
                         {
-                            var proposed = izk.Text("Proposed  " + izk.CorrectionTime(item.NewUtc, zone), 12, izk.Ink, true);
+                            var proposed = host.Text("Proposed  " + host.CorrectionTime(item.NewUtc, zone), 12, host.Ink, true);
                             proposed.Margin = new Thickness(0, 3, 0, 3);
                             times.Children.Add(proposed);
                         }
@@ -169,9 +169,9 @@ namespace SolleRia
                         {
                             if (MainWindow.CanRetargetProposal(item, now))
                             {
-                                commandLine.Children.Add(izk.ScheduleReviewButton("Choose time", delegate
+                                commandLine.Children.Add(host.ScheduleReviewButton("Choose time", delegate
                                 {
-                                    if (izk.EditCorrectionTarget(window, plan, item))
+                                    if (host.EditCorrectionTarget(window, plan, item))
                                     {
                                         // A new target can change which proposals are applicable,
                                         // so the selection is cleared before rebuilding.
@@ -184,7 +184,7 @@ namespace SolleRia
                         }
                         // Routine moves and retarget-only rows get Details only in choose mode.
                         if (choosing || (!routineMove && !editableProblem))
-                            commandLine.Children.Add(izk.ScheduleReviewButton("Details", delegate { izk.ShowProposalDetails(window, item, zone, refresh); }, false));
+                            commandLine.Children.Add(host.ScheduleReviewButton("Details", delegate { host.ShowProposalDetails(window, item, zone, refresh); }, false));
                         timeRow.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                         timeRow.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                         timeRow.ColumnDefinitions.Add(new ColumnDefinition());
@@ -212,17 +212,17 @@ namespace SolleRia
                 }
                 // This separates a check with no proposals from one where the search or filter
                 // excluded every proposal.
-                if (groups.Count == 0) body.Children.Add(izk.Text(actions.Count == 0 ? "No changes proposed for this check." : "No changes match your search and filter.", 13, izk.Muted, false));
+                if (groups.Count == 0) body.Children.Add(host.Text(actions.Count == 0 ? "No changes proposed for this check." : "No changes match your search and filter.", 13, host.Muted, false));
                 if (pageCount > 1)
                 {
-                    var previous = izk.ScheduleReviewButton("Previous", delegate { currentPage--; render(); list.ScrollToTop(); }, false);
+                    var previous = host.ScheduleReviewButton("Previous", delegate { currentPage--; render(); list.ScrollToTop(); }, false);
                     previous.IsEnabled = currentPage > 0;
                     pages.Children.Add(previous);
-                    var pageText = izk.Text("Page " + (currentPage + 1) + " of " + pageCount, 12, izk.Muted, false);
+                    var pageText = host.Text("Page " + (currentPage + 1) + " of " + pageCount, 12, host.Muted, false);
                     pageText.VerticalAlignment = VerticalAlignment.Center;
                     pageText.Margin = new Thickness(2, 0, 9, 0);
                     pages.Children.Add(pageText);
-                    var next = izk.ScheduleReviewButton("Next", delegate { currentPage++; render(); list.ScrollToTop(); }, false);
+                    var next = host.ScheduleReviewButton("Next", delegate { currentPage++; render(); list.ScrollToTop(); }, false);
                     next.IsEnabled = currentPage + 1 < pageCount;
                     pages.Children.Add(next);
                 }
@@ -301,7 +301,7 @@ namespace SolleRia
             }
             internal sealed class SelectionScope
             {
-                public qk scope;
+                public CorrectionReviewState scope;
                 public List<string> ids;
                 public Func<List<UnifiedCorrectionAction>> candidates;
                 public SelectionScope()
@@ -325,12 +325,12 @@ namespace SolleRia
                 {
                     // Metadata updates have no times to show, so a fixed label replaces the arrow
                     // line.
-                    return a.Platform + " · " + (string.IsNullOrWhiteSpace(a.Title) ? "Video" : a.Title) + "\n" + (a.Kind == "MetadataUpdate" ? "Update post details" : scope.izk.CorrectionTime(a.OldUtc, scope.zone) + " → " + scope.izk.CorrectionTime(a.NewUtc, scope.zone));
+                    return a.Platform + " · " + (string.IsNullOrWhiteSpace(a.Title) ? "Video" : a.Title) + "\n" + (a.Kind == "MetadataUpdate" ? "Update post details" : scope.host.CorrectionTime(a.OldUtc, scope.zone) + " → " + scope.host.CorrectionTime(a.NewUtc, scope.zone));
                 }
             }
             internal sealed class RenderScope
             {
-                public qk scope;
+                public CorrectionReviewState scope;
                 public DateTime now;
                 public List<UnifiedCorrectionAction> actions;
                 public string query;
@@ -411,8 +411,8 @@ namespace SolleRia
             }
             internal sealed class HashMatch
             {
-                public qk.RenderScope renderScope;
-                public qk scope;
+                public CorrectionReviewState.RenderScope renderScope;
+                public CorrectionReviewState scope;
                 public string hash;
                 public HashMatch()
                 {
@@ -422,15 +422,15 @@ namespace SolleRia
                     return string.Equals(v.Hash, hash, StringComparison.OrdinalIgnoreCase);
                 }
             }
-            internal sealed partial class qs
+            internal sealed partial class ProposalRow
             {
-                public qk.RenderScope renderScope;
-                public qk scope;
+                public CorrectionReviewState.RenderScope renderScope;
+                public CorrectionReviewState scope;
                 public UnifiedCorrectionAction item;
                 public WrapPanel times;
                 public WrapPanel commandLine;
                 public Action<bool> compact;
-                public qs()
+                public ProposalRow()
                 {
                 }
                 public void OnUnchecked(object sender, RoutedEventArgs e)

@@ -14,9 +14,9 @@ namespace SolleRia
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class qk
+        private sealed partial class CorrectionReviewState
         {
-            internal sealed partial class qs
+            internal sealed partial class ProposalRow
             {
                 /// <summary>
                 /// Changes the plan only through the dialog; the selection and view are touched
@@ -24,19 +24,19 @@ namespace SolleRia
                 /// </summary>
                 public void EditTarget()
                 {
-                    if (jbz.izk.EditCorrectionTarget(jbz.window, jbz.plan, item))
+                    if (scope.host.EditCorrectionTarget(scope.window, scope.plan, item))
                     {
                         // The selection is dropped after an edit, so nothing chosen against the
                         // old times stays checked.
-                        jbz.selected.Clear();
-                        jbz.tell("Proposed time updated.");
-                        jbz.render();
+                        scope.selected.Clear();
+                        scope.tell("Proposed time updated.");
+                        scope.render();
                     }
                 }
 
                 public void ShowDetails()
                 {
-                    jbz.izk.ShowProposalDetails(jbz.window, item, jbz.zone, jbz.refresh);
+                    scope.host.ShowProposalDetails(scope.window, item, scope.zone, scope.refresh);
                 }
 
                 /// <summary>
@@ -66,9 +66,9 @@ namespace SolleRia
 
             internal sealed class ProposalSelection
             {
-                public qs proposal;
-                public qp section;
-                public qk owner;
+                public ProposalRow proposal;
+                public HashMatch section;
+                public CorrectionReviewState owner;
                 public CheckBox select;
 
                 /// <summary>
@@ -95,7 +95,7 @@ namespace SolleRia
             public async void VerifyPending()
             {
                 // Returns before work(true), so an ignored call never toggles the busy state.
-                if (running || workspace != izk.Wid || verify == null)
+                if (running || workspace != host.Wid || verify == null)
                 {
                     return;
                 }
@@ -125,9 +125,9 @@ namespace SolleRia
             /// </summary>
             public async void ApplyChanges()
             {
-                qn scope = new qn();
-                scope.jay = this;
-                if (running || workspace != izk.Wid || apply == null)
+                SelectionScope scope = new SelectionScope();
+                scope.scope = this;
+                if (running || workspace != host.Wid || apply == null)
                 {
                     return;
                 }
@@ -136,10 +136,10 @@ namespace SolleRia
                 {
                     return;
                 }
-                scope.candidates = scope.jaz;
+                scope.candidates = scope.SelectedCandidates;
                 // The ids are checked against the current plan twice, before and after the review
                 // dialog, because the plan can change while the dialog is open.
-                Func<bool> current = scope.jba;
+                Func<bool> current = scope.SelectionCurrent;
                 if (!current())
                 {
                     expire(DateTime.UtcNow);
@@ -152,7 +152,7 @@ namespace SolleRia
                     // isn't routine at this moment.
                     if (list.Any(a => !UnifiedScheduleCorrection.IsRoutineMove(a, DateTime.UtcNow)))
                     {
-                        string details = string.Join("\n\n", scope.candidates().Select(scope.jbb));
+                        string details = string.Join("\n\n", scope.candidates().Select(scope.Describe));
                         if (UiNotice.Show(window,
                                 "Review your selected changes (" + zone + ").\n\n" + details,
                                 "Apply reviewed changes", MessageBoxButton.YesNo, MessageBoxImage.None,
@@ -164,7 +164,7 @@ namespace SolleRia
                 }
                 // The workspace is checked again because it may have switched while the dialog was
                 // shown.
-                if (workspace != izk.Wid || !current())
+                if (workspace != host.Wid || !current())
                 {
                     expire(DateTime.UtcNow);
                     return;

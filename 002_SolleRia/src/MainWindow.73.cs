@@ -17,12 +17,12 @@ namespace SolleRia
         /// returns null when no candidate does. Only cancellation escapes; other per-candidate
         /// failures are logged and the loop moves on.
         /// </summary>
-        private async Task<MetaPlannerTimeZoneProof> ProveFacebookPlannerTimeZoneAsync(string workspace, string browserPage, MetaNativeScheduleEnvelope evidence, string zone, CancellationToken token, Action<string> diagnostic, string preferredNativeId)
+        private async Task<MetaPlannerTimeZoneProof> ReadFacebookPlannerTimeZoneProof(string workspace, string browserPage, MetaNativeScheduleEnvelope evidence, string zone, CancellationToken token, Action<string> diagnostic = null, string preferredNativeId = null)
         {
-            ro context = new ro();
+            PlannerProofScope context = new PlannerProofScope();
             context.evidence = evidence;
             context.diagnostic = diagnostic;
-            Action<string> log = context.jif;
+            Action<string> log = context.Log;
             // The evidence must belong to this workspace. Otherwise nothing that follows would be
             // comparing the same account.
             if (context.evidence == null || context.evidence.WorkspaceId != workspace)
@@ -59,12 +59,12 @@ namespace SolleRia
             // A native post id that appears more than once is dropped entirely, not deduplicated.
             // For example, two records sharing one id leave neither as a candidate.
             List<MetaNativeScheduleRecord> stored = context.evidence.Records
-                .Where(context.jig)
+                .Where(context.IsPageRecord)
                 .GroupBy(record => record.NativePostId)
                 .Where(group => group.Count() == 1)
                 .Select(group => group.First())
                 .ToList();
-            List<MetaPlannerCardObservation> fresh = context.planner.Cards.Where(context.jih).ToList();
+            List<MetaPlannerCardObservation> fresh = context.planner.Cards.Where(context.IsCandidateCard).ToList();
             List<MetaNativeScheduleRecord> candidates = FacebookPlannerTimeZoneCalibration.Candidates(stored, fresh, context.identity.PageId, preferredNativeId);
             // The cards figure counts every Facebook card before filtering, so it can exceed
             // fresh.
@@ -127,8 +127,8 @@ namespace SolleRia
                     // UTC time exists.
                     if (proof == null && observation != null && observation.ScheduledUtc.HasValue)
                     {
-                        rq slot = new rq();
-                        slot.jik = context;
+                        PlannerSlotScope slot = new PlannerSlotScope();
+                        slot.scope = context;
                         // An unknown zone id throws here and is logged as CALIBRATION_FAILED_
                         // followed by the exception type.
                         DateTime local = TimeZoneInfo.ConvertTimeFromUtc(observation.ScheduledUtc.Value, TimeZoneInfo.FindSystemTimeZoneById(zone));
@@ -136,7 +136,7 @@ namespace SolleRia
                         // Invariant culture keeps the AM/PM marker fixed; local 14:05 becomes
                         // "2:05 PM".
                         slot.localTime = local.ToString("h:mm tt", CultureInfo.InvariantCulture);
-                        List<MetaPlannerCardObservation> matches = fresh.Where(slot.jil).ToList();
+                        List<MetaPlannerCardObservation> matches = fresh.Where(slot.MatchesSlot).ToList();
                         // Zero or several matching cards are ambiguous, so this candidate gets no
                         // second attempt.
                         if (matches.Count == 1)
@@ -175,6 +175,40 @@ namespace SolleRia
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Closure of ReadFacebookPlannerTimeZoneProof: the evidence, the log sink and the
+        /// identity and planner read from it.
+        /// </summary>
+        private sealed class PlannerProofScope
+        {
+            public MetaNativeScheduleEnvelope evidence;
+            public Action<string> diagnostic;
+            public MetaReadIdentity identity;
+            public MetaPlannerObservation planner;
+            public void Log(string code) => diagnostic?.Invoke(code);
+            // Stored Facebook records of this Page that carry a native post id, as Candidates
+            // takes them.
+            public bool IsPageRecord(MetaNativeScheduleRecord r) =>
+                r != null && r.Platform == "Facebook" && r.AccountId == identity.PageId && !string.IsNullOrWhiteSpace(r.NativePostId);
+            // Facebook cards that can still be a scheduled post, the kinds Prove accepts.
+            public bool IsCandidateCard(MetaPlannerCardObservation c) =>
+                c != null && c.Platform == "Facebook" && (c.Kind == "scheduled" || c.Kind == "unknown");
+        }
+
+        /// <summary>
+        /// Per-candidate closure: the Graph time in the proof's zone, as planner date and clock.
+        /// </summary>
+        private sealed class PlannerSlotScope
+        {
+            public PlannerProofScope scope;
+            public string localDate;
+            public string localTime;
+            // The clock is compared with whitespace collapsed and a leading zero dropped, so
+            // "09:05 PM" matches "9:05 PM".
+            public bool MatchesSlot(MetaPlannerCardObservation c) =>
+                c.Date == localDate && Regex.Replace(c.TimeText ?? "", "\\s+", " ").Trim().TrimStart('0') == localTime;
         }
 
         private sealed class ScheduleRefreshScope

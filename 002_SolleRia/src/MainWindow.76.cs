@@ -40,7 +40,7 @@ namespace SolleRia
                 EmbeddedTikTokSession s;
                 // The session joins the caller's list as soon as it opens, so the caller still
                 // holds it if a later correction throws.
-                if (!opened.TryGetValue(request.AccountId, out s)) { s = await OpenEmbeddedTikTokOperationAsync(this, workspace, request.AccountId, token); sessions.Add(s); opened.Add(request.AccountId, s); }
+                if (!opened.TryGetValue(request.AccountId, out s)) { s = await OpenEmbeddedTikTokAsync(this, workspace, request.AccountId, token); sessions.Add(s); opened.Add(request.AccountId, s); }
                 var command = EmbeddedReplacementCommand(s, workspace, request.AccountId);
                 var page = s.PageId; var zone = await ReadEmbeddedTikTokZone(s);
                 // This is checked after the awaits above, because the active workspace can change

@@ -68,7 +68,7 @@ namespace SolleRia
                 // The workspace changed while the file was read, so stop before opening any TikTok
                 // session.
                 if (workspace != Wid) return;
-                session = await OpenEmbeddedTikTokOperationAsync(owner, workspace, resolvedUsername, cancellationSource.Token);
+                session = await OpenEmbeddedTikTokAsync(owner, workspace, resolvedUsername, cancellationSource.Token);
                 var cdpValue = EmbeddedReplacementCommand(session, workspace, resolvedUsername);
                 var pageId = session.PageId;
                 var tikTokZone = state.SettingsFor(workspace).TimeZoneId;

@@ -74,8 +74,22 @@ namespace SolleRia
             if (page == "Video inbox" && refreshInboxBadges != null) refreshInboxBadges();
         }
 
+        /// <summary>
+        /// Closure of an older ShowTikTokReplacementExecution (the live one is in
+        /// MainWindow.80.cs); the fields are that method's locals and parameters.
+        /// </summary>
         private sealed partial class ReplacementReviewContext
         {
+            public Window w;
+            public NativeScheduleReplacementCoordinator coordinator;
+            public NativeScheduleReplacementRecord record;
+            public string workspace;
+            public CancellationToken cancellation;
+            public bool working;
+            public WrapPanel controls;
+            public TextBlock status, technical;
+            public Action log, render;
+
             private async void BtnApproveReplacementDelete_Click(object sender, RoutedEventArgs e)
             {
                 // The same text is shown to the user and sent as ApprovalText.

@@ -113,6 +113,9 @@ namespace SolleRia
 
         void ShowSharedMetaBatch(SharedPublishingBatch plan)
         {
+            // Plans from another workspace are ignored, so a stale plan cannot be shown after the
+            // creator switches.
+            if (plan == null || plan.WorkspaceId != Wid) return;
             var w = new Window { Title = "Review shared destinations", Width = 980, Height = 720, MinWidth = 700, MinHeight = 560,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, ResizeMode = ResizeMode.CanResize };
             var body = new StackPanel { Margin = new Thickness(16) };

@@ -67,7 +67,7 @@ namespace SolleRia
             }
         }
 
-        private async Task RefreshSupporters(bool selectedRange)
+        private async Task RefreshSupporters(bool selectedRange = false)
         {
             EnsureSupporterTimer();
 
@@ -262,7 +262,7 @@ namespace SolleRia
             }
         }
 
-        private async void SyncYouTube()
+        private async void ConnectYouTubeCommentsAndAnalytics()
         {
             // Sign-in never starts in demo mode or while other work or reply automation is
             // running.

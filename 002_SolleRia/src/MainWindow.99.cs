@@ -190,7 +190,7 @@ public partial class MainWindow
         if (openAccounts && Wid == workspace) ShowPage("Accounts");
     }
 
-    private async void RefreshAnalyticsDashboard(bool historical, bool forceReports, AnalyticsDashboardData openedSnapshot)
+    private async void RefreshAnalyticsDashboard(bool historical = false, bool forceReports = false, AnalyticsDashboardData openedSnapshot = null)
     {
         // This runs only for auto refresh or an explicit historical request, and never alongside
         // another refresh.

@@ -152,19 +152,6 @@ static bool CurrentSourceMatches(Video? video,string hash){
         return current==hash && before.Exists && before.Length==video.Length && before.LastWriteTimeUtc==writeTime;
     }catch{return false;}
 }
-async Task<Video?> ResolveNativeSource(string workspace,string platform,string account,string remote,string observation){
-    // Only Instagram (false) and TikTok (true) are mapped. Any other platform throws, and since
-    // the method is async the exception surfaces when the task is awaited.
-    bool system=platform=="Instagram"?false:platform=="TikTok"?true:throw new InvalidOperationException("Native preview supports Instagram and TikTok only");
-    // A workspace that is not a GUID resolves to no source.
-    if(!Guid.TryParse(workspace,out var workspaceId))return null;
-    var linkage=await Task.Run(()=>Database.AlreadyLinkedPayload(Db.Portable,workspaceId,system,remote));
-    // An existing link is used only if its file still hashes to the linked content hash. Otherwise
-    // the remote evidence is tried instead.
-    if(linkage!=null && CurrentSourceMatches(linkage.Video,linkage.Linkup.ContentHash))return linkage.Video;
-    var evidence=await Task.Run(()=>AccountRemoteEvidenceMatcher.Read(SupportDirectory,Db.Portable,workspaceId,platform,account,remote,observation));
-    return evidence!=null && CurrentSourceMatches(evidence.Video,evidence.Observation.ContentHash)?evidence.Video:null;
-}
 Border NativeMediaThumbnail(string workspace,string platform,string account,string remote,string observation,double height){
     var viewWorkspace=Wid;
     Func<Task<Video?>> resolve=()=>ResolveNativeSource(workspace,platform,account,remote,observation);
@@ -233,39 +220,6 @@ async Task<System.Windows.Media.Imaging.BitmapSource?> YouTubeThumbnail(string w
     // the same key.
     return await DownloadYouTubeThumbnail(key,post.ThumbnailUrl)
         ?? (await VerifyYouTubePostedThumbnail(workspace,post) is {} verified ? await DownloadYouTubeThumbnail(key,verified) : null);
-}
-async Task<System.Windows.Media.Imaging.BitmapSource?> DownloadYouTubeThumbnail(string key,string url){
-    // Failed downloads are cached as null too. A bad URL is not fetched again until its entry is
-    // evicted.
-    if(!_youTubeThumbnails.TryGetValue(key,out var cached)){
-        try{
-            var response=await Http.GetAsync(url);
-            var length=response.Content.Headers.ContentLength;
-            // When Content-Length is missing, the lifted comparison with null is false, so the
-            // response is refused. The limit is 5 * 1024 * 1024 = 5,242,880 bytes.
-            if(response.IsSuccessStatusCode && length<=5*1024*1024L){
-                using var stream=new MemoryStream();
-                var buffer=new byte[16*1024];long total=0;int count;var input=await response.Content.ReadAsStreamAsync();
-                while((count=await input.ReadAsync(buffer,0,buffer.Length))>0){
-                    // The header alone is not enough, because a body can be longer than it claims.
-                    // The same limit is checked again while reading.
-                    total+=count;if(total>5*1024*1024L)throw new InvalidDataException("Thumbnail too large");
-                    stream.Write(buffer,0,count);
-                }
-                // Rewind the stream so the decoder reads from the start.
-                stream.Position=0;
-                var image=new System.Windows.Media.Imaging.BitmapImage();image.BeginInit();
-                // OnLoad decodes everything at EndInit, so the stream can be disposed afterwards.
-                // Freeze lets the image cross threads, and a width of 360 limits decoded memory.
-                image.CacheOption=System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;image.DecodePixelWidth=360;
-                image.StreamSource=stream;image.EndInit();image.Freeze();cached=image;
-            }
-        }catch{cached=null;}
-        // One entry is dropped before adding, so the cache holds at most 500 keys.
-        if(_youTubeThumbnails.Count>=500)_youTubeThumbnails.Remove(_youTubeThumbnails.Keys.First());
-        _youTubeThumbnails[key]=cached;
-    }
-    return cached;
 }
 async Task<Video?> ResolveRemoteSource(RemoteScheduledPost post,bool recoverUpload=false){
     // An existing link is preferred, but either path must still pass the hash check against the

@@ -49,14 +49,14 @@ public partial class MainWindow
         var preview = Text("", 12, Muted);
         preview.TextWrapping = TextWrapping.Wrap;
         // Missing fields become empty text, except Version, which falls back to the running app's
-        // version.
+        // version. The fields carry IssueReports.Details' keys.
         Func<Dictionary<string, string>> diagnostic = () => new Dictionary<string, string>
         {
-            ["Screen"] = fields.TryGetValue("Screen", out var screen) ? screen : "",
-            ["Action"] = fields.TryGetValue("Action", out var action) ? action : "",
-            ["Platform"] = fields.TryGetValue("Platform", out var platform) ? platform : "",
-            ["Version"] = fields.TryGetValue("Version", out var version) ? version : IssueReports.AppVersion(),
-            ["Details"] = fields.TryGetValue("Details", out var technical) ? technical : "",
+            ["Screen"] = fields.TryGetValue("screen", out var screen) ? screen : "",
+            ["Action"] = fields.TryGetValue("action", out var action) ? action : "",
+            ["Platform"] = fields.TryGetValue("platform", out var platform) ? platform : "",
+            ["Version"] = fields.TryGetValue("build", out var version) ? version : IssueReports.AppVersion(),
+            ["Details"] = fields.TryGetValue("result", out var technical) ? technical : "",
             ["Security"] = "Secrets removed; readable text limited for Private Haven"
         };
         Action show = () => preview.Text = string.Join("\n", diagnostic()
@@ -119,8 +119,10 @@ public partial class MainWindow
             {
                 var includesCrash = crashChoice.IsChecked == true && crash != null;
                 // The payload is built off the UI thread.
+                // Unchecking "Include the details" sends none of them.
+                var details = include.IsChecked == true ? fields : new Dictionary<string, string>();
                 var payload = await Task.Run(() => IssueReports.Payload(
-                    fields, message.Text, crash, includesCrash));
+                    details, message.Text, crash, includesCrash));
                 var cancellation = new System.Threading.CancellationTokenSource();
                 // Callbacks from a stopped or replaced attempt are ignored; the cancellation
                 // source ties each one to this attempt.
@@ -185,5 +187,39 @@ public partial class MainWindow
         };
         dialog.Content = new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         dialog.ShowDialog();
+    }
+    /// <summary>
+    /// Posts the report body to the configured receiver only; trying reports the start, progress
+    /// the confirmed receipt and result the ticket. A refused or unconfirmed send throws.
+    /// </summary>
+    private async Task MailPrivately(object payload, Action trying, Action<string> progress, Action<string> result)
+    {
+        var receiver = IssueReports.Receiver();
+        trying();
+        var ticket = await IssueReports.Send(receiver, (string)payload);
+        progress("Received · " + ticket);
+        result(ticket);
+    }
+    /// <summary>
+    /// The report form's controls and send state, read by SendReportClick (MainWindow.111.cs).
+    /// </summary>
+    sealed partial class IssueReportForm
+    {
+        readonly MainWindow owner;
+        readonly TextBox message;
+        readonly TextBlock status;
+        readonly Button send, close;
+        readonly CheckBox include, crashChoice;
+        readonly string crash;
+        readonly Func<Dictionary<string, string>> diagnostic;
+        bool sending, received;
+        string lastPayload, request;
+        bool demo => owner.demo;
+        internal IssueReportForm(MainWindow owner, TextBox message, TextBlock status, Button send, Button close,
+            CheckBox include, CheckBox crashChoice, string crash, Func<Dictionary<string, string>> diagnostic)
+        {
+            this.owner = owner; this.message = message; this.status = status; this.send = send; this.close = close;
+            this.include = include; this.crashChoice = crashChoice; this.crash = crash; this.diagnostic = diagnostic;
+        }
     }
 }

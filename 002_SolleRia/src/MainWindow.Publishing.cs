@@ -33,45 +33,6 @@ namespace SolleRia
         {
             return new SharedBatchRepository(Path.Combine(Store.DataDirectory, "shared-publishing-batches"));
         }
-        private void ShowSharedMetaBatch(SharedPublishingBatch plan)
-        {
-            // Plans from another workspace are ignored, so a stale plan cannot be shown after the
-            // creator switches.
-            if (plan == null || plan.WorkspaceId != Wid) return;
-            // Height grows 112 per video from 280 and is capped at 650 and by the window. For
-            // example, three videos give 616, and a window 500 high gives Max(360, 455) = 455.
-            Window w = CreateThemedDialog("Shared publishing batch", 850, Math.Min(650, Math.Min(Math.Max(360, ActualHeight - 45), 280 + plan.Videos.Count * 112)));
-            var root = new Grid{Margin=new Thickness(18)}; w.Content=root;
-            root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});root.RowDefinitions.Add(new RowDefinition());root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
-            root.Children.Add(Stack(Text("One video · matched destinations",16,Ink,true),Text("Exact titles, captions and source files follow the confirmed YouTube release. Existing destination copies are skipped.",AccountBodySize,Muted,false)));
-            var rows=new StackPanel{Margin=new Thickness(0,12,0,12)};
-            foreach(var destinationVideo in plan.Videos){var row=new Grid();row.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(65)});row.ColumnDefinitions.Add(new ColumnDefinition());var th=Thumbnail(destinationVideo.Source,62,false,true,false,false);th.MaxWidth=60;row.Children.Add(th);
-                var text=Stack(Text(destinationVideo.Title,12,Ink,true),Text(CorrectionTime(destinationVideo.TargetUtc,plan.TimeZoneId)+" · YouTube reference "+destinationVideo.YouTubeId,AccountBodySize,Muted,false));
-                foreach(var destination in destinationVideo.Destinations){var line=new DockPanel{Margin=new Thickness(0,4,0,0)};Border chip=PlatformChip(destination.Platform);chip.Margin=new Thickness(0,1,6,0);chip.VerticalAlignment=VerticalAlignment.Top;DockPanel.SetDock(chip,Dock.Left);line.Children.Add(chip);var message=Text(destination.Platform + " · " + destination.State + " · " + destination.Message,12,Muted,false);message.TextWrapping=TextWrapping.Wrap;line.Children.Add(message);text.Children.Add(line);
-                    // Review is offered only for destinations whose outcome is unknown or still
-                    // running, never for prepared or finished ones.
-                    if(destination.State=="NeedsVerification"||destination.State=="Executing"){var source=destinationVideo.Source;var verify=Button("Review saved "+destination.Platform+" operation",async()=>{await VerifySharedMetaDestination(destinationVideo,destination,source);},false);verify.HorizontalAlignment=HorizontalAlignment.Left;text.Children.Add(verify);}
-                }
-                // The save is started without being awaited, so the dialog stays responsive and
-                // the edited draft is already on the plan object.
-                var caption=Button("Caption & tags",()=>{var save=ShowMetadataDialog(destinationVideo.CaptionDraft,state.HidePreviewVisuals);if(save!=null){destinationVideo.CaptionDraft=save;Task ignored=SharedBatches().Save(plan);}},false);caption.HorizontalAlignment=HorizontalAlignment.Left;text.Children.Add(caption);Grid.SetColumn(text,1);row.Children.Add(text);
-                rows.Children.Add(Card(row,new Thickness(8)));
-            }
-            var scroll=new ScrollViewer{Content=rows,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};Grid.SetRow(scroll,1);root.Children.Add(scroll);
-            var foot=new StackPanel();
-            // Shown only while some destination is still Prepared, since only then is there
-            // anything left to schedule.
-            var nativeReviewed=new CheckBox{Content=Text("I reviewed every listed date in the selected accounts' native schedules for duplicates and a maximum of two distinct videos per day.",AccountBodySize,Ink,false),Margin=new Thickness(0,3,0,6),Visibility=plan.Videos.Any(v=>v.Destinations.Any(d=>d.State=="Prepared"))?Visibility.Visible:Visibility.Collapsed};foot.Children.Add(nativeReviewed);
-            var appJobsReviewed=new CheckBox{Content=Text("For Instagram I accept an app-managed release: Midnight stays open, this creator active and this PC awake.",AccountBodySize,Ink,false),Margin=new Thickness(0,3,0,6),Visibility=plan.Videos.Any(v=>v.Destinations.Any(d=>d.Platform=="Instagram"&&d.State=="Prepared"))?Visibility.Visible:Visibility.Collapsed};foot.Children.Add(appJobsReviewed);
-            // NeedsVerification and Blocked are both counted as "need attention".
-            var status=Text(plan.Videos.Any(v=>v.Destinations.Any(d=>d.State=="Prepared"))?"Review native capacity before starting. An app job is not a native scheduled post.":"Saved results: "+plan.Videos.SelectMany(v=>v.Destinations).Count(d=>d.State=="Confirmed")+" platform confirmed · "+plan.Videos.SelectMany(v=>v.Destinations).Count(d=>d.State=="AppScheduled")+" app scheduled · "+plan.Videos.SelectMany(v=>v.Destinations).Count(d=>d.State=="NeedsVerification"||d.State=="Blocked")+" need attention.",AccountBodySize,Muted,false);foot.Children.Add(status);
-            var actions=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right};actions.Children.Add(Button("Close",w.Close,false));
-            if(plan.Videos.Any(v=>v.Destinations.Any(d=>d.State=="NeedsVerification"||d.State=="Executing")))actions.Children.Add(ProcessingButton("Verify saved outcomes",async()=>{await VerifySharedBatch(plan);status.Text="Saved outcomes were reviewed. No duplicate was created.";},false));
-            // Nothing starts until at least one of the shown confirmations is checked. The counts
-            // are rebuilt from the plan after the run finishes.
-            if(plan.Videos.Any(v=>v.Destinations.Any(d=>d.State=="Prepared")))actions.Children.Add(ProcessingButton("Schedule selected destinations",async()=>{if(!(nativeReviewed.IsChecked==true||appJobsReviewed.IsChecked==true)){ShowThemedInput("Review required","Check the selected confirmation before scheduling.","OK");return;}status.Text="Starting shared outcomes…";await RunSharedMetaBatch(plan);status.Text="Saved results: "+plan.Videos.SelectMany(v=>v.Destinations).Count(d=>d.State=="Confirmed")+" platform confirmed · "+plan.Videos.SelectMany(v=>v.Destinations).Count(d=>d.State=="AppScheduled")+" app scheduled · "+plan.Videos.SelectMany(v=>v.Destinations).Count(d=>d.State=="NeedsVerification"||d.State=="Blocked")+" need attention.";},true));
-            foot.Children.Add(actions);Grid.SetRow(foot,2);root.Children.Add(foot);w.ShowDialog();
-        }
         private BatchRepository BatchStore()
 		{
 			// Created lazily once and then reused through the batchRepository field.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
@@ -12,6 +13,31 @@ namespace SolleRia
 {
     public partial class MainWindow
     {
+        /// <summary>
+        /// A client for the active workspace's saved connection service. The app connects by QR
+        /// code, so no browser is launched.
+        /// </summary>
+        private TikTokConnectionClient TikTokClient()
+        {
+            string workspace = Wid;
+            return new TikTokConnectionClient(new TikTokConnectionConfig { BrokerOrigin = TikTokConnectionSettings.Load(workspace) },
+                Path.Combine(Store.DataDirectory, "tiktok-connections"), new MetaBrokerHttpTransport(), url => false);
+        }
+        /// <summary>
+        /// The connected account of the active workspace; an unreadable connection counts as none.
+        /// </summary>
+        private TikTokAccountIdentity TikTokIdentity()
+        {
+            if (demo) return null;
+            try { return TikTokClient().GetIdentity(Wid); } catch (Exception) { return null; }
+        }
+        private sealed partial class EmbeddedTikTokSession
+        {
+            /// <summary>
+            /// The workspace this session was opened for.
+            /// </summary>
+            public string OwnerWorkspaceId { get { return workspace; } }
+        }
         private async Task<TikTokLocalJob> VerifyTikTokRecoveryAsync(string workspace, TikTokLocalJob item, CancellationToken token)
         {
             var grant = await TikTokClient().GetPublishingGrantAsync(workspace, token);

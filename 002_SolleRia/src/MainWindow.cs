@@ -500,7 +500,7 @@ namespace SolleRia {
     DesktopLicense.Reply lastDraftBalance;
     string verifiedBalanceScope;
     bool lastVerifiedVip;
-    Task creditRead;
+    Task<DesktopLicense.Reply> creditRead;
     string balanceError;
 }
 }

@@ -50,7 +50,7 @@ namespace SolleRia
             return zone;
         }
 
-        private sealed class StudioWindowState
+        private sealed partial class StudioWindowState
         {
             public Window window;
             public TextBlock status;

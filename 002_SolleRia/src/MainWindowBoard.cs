@@ -132,35 +132,6 @@ namespace SolleRia
         }
         bool VisualRemoteMovesPending=>boardMoves.Any(m=>m.Workspace==Wid);
         void ClearVisualRemoteMoves()=>StoreBoardMoves(boardMoves.Where(m=>m.Workspace!=Wid).ToList());
-        async Task ReviewPendingVisualMovesAsync()
-        {
-            List<BoardMoveRequest> pending=boardMoves.Where(m=>m.Workspace==Wid).ToList();if(pending.Count==0)return;
-            BoardWait Wait=BoardBusy("Checking "+pending.Count+" scheduled change"+(pending.Count==1?"":"s"));
-            // When saved plans changed externally, the issues are recorded and the calendar
-            // refreshed without checking or clearing the pending moves.
-            try{List<string> stale=VisualScheduleDraft.PendingMoveIssues(Wid,pending,state.SettingsFor(Wid).TimeZoneId);if(stale.Count>0){state.AddIssues(Wid,stale,Store.Save);BoardNotice($"{stale.Count} saved plan{(stale.Count==1?"":"s")} changed externally."+BoardDiagnosticSuffix());await RefreshCalendarAsync();return;}
-                List<BoardMoveRequest> failed=new List<BoardMoveRequest>(),changed=new List<BoardMoveRequest>();Wait.Update("Checking "+pending.Count+" scheduled change"+(pending.Count==1?"":"s"),0,pending.Count);
-                for(int i=0;i<pending.Count;i++)
-                {
-                    BoardMoveRequest move=pending[i];
-                    // Only an "applied" outcome counts as changed. A read or parse exception
-                    // counts as failed, the same as any other outcome.
-                    try{CalendarMoveResult result=CalendarMoveResult.Parse(await NativeBridge.ReadCalendarMoveAsync(Wid,move.Payload),move.Identity);if(result.Outcome!="applied")failed.Add(move);else changed.Add(move);}catch{failed.Add(move);}
-                    Wait.Update("Checking "+pending.Count+" scheduled change"+(pending.Count==1?"":"s"),i+1,pending.Count);
-                }
-                // Applied moves are marked in local state and saved before the calendar refresh,
-                // so the refreshed view reflects them.
-                Wait.Dispose();MovePending=false;StoreBoardMoves(failed);foreach(BoardMoveRequest move in changed)VisualScheduleDraft.MarkRemoteApplied(state,Wid,move.Identity);Store.Save(state);SettleAuthorsUpdate(Wid);
-                await RefreshCalendarAsync();
-                if(failed.Count>0){BoardNotice($"{failed.Count} changed{BoardDiagnosticSuffix()}");return;}
-                if(pending.Any(m=>m.Outcome=="Manual"))BoardNotice("Instagram was changed manually. Review it in Instagram Professional Dashboard.");
-            }finally
-            {
-                // The success path has already disposed Wait, so Dispose runs twice there and must
-                // tolerate that.
-                Wait.Dispose();MovePending=false;BoardBusy(null);
-            }
-        }
         void StageVisualRemoteMove(IEnumerable<ImportedSchedule> records,DateTime newTime)
         {
             List<ImportedSchedule> selected=records.ToList();

@@ -45,30 +45,6 @@ namespace SolleRia
     }
 
     /// <summary>
-    /// Reads are serialized through ReportGate. Workspace, page and lock state are checked after
-    /// the wait because they may have changed while queued, and the signed-in Google account is
-    /// verified before read runs.
-    /// </summary>
-    private async Task<T> WithStudioReportBrowser<T>(string workspace, string platform, Func<Microsoft.Web.WebView2.Core.CoreWebView2, Task<T>> read)
-    {
-        await YouTubeCalendarClient.ReportGate.WaitAsync();
-        try
-        {
-            if (Wid != workspace || page != "Analytics" || demo || state.SettingsFor(workspace).CredentialsLocked) throw new OperationCanceledException();
-            var read_task = studioBrowser.Read(() =>
-            {
-                string logged = EncryptedLog.Read(System.IO.Path.Combine(studioReportDirectories[platform], "youtube-export-webview.log"));
-                string signedIn = YouTubeCalendarExport.SignedInAccountEmail(logged);
-                if (!YouTubeCalendarExport.SignedInForAccount(signedIn, YouTubeCalendarAccount.Email(state, workspace)))
-                    throw new InvalidDataException("Your Google account changed while loading Calendar. Reconnect Calendar and YouTube in Accounts & sync.");
-            }, () => read(studioBrowser.View.CoreWebView2));
-            try { await read_task; } catch (Exception) { if (!read_task.IsCompleted) _ = read_task.ContinueWith(_ => { }, TaskScheduler.Default); throw; }
-            return read_task.Result;
-        }
-        finally { YouTubeCalendarClient.ReportGate.Release(); }
-    }
-
-    /// <summary>
     /// Returns reports for every connected YouTube account id. On a paid plan with no connected
     /// account, ids stored in credentials are used instead. Throws when the browser session does
     /// not match or the Studio account cannot be identified.

@@ -9,7 +9,7 @@ namespace SolleRia{
         public string GraphVersion { get; set; }
     }
 
-    internal sealed class MetaConnectionVault{
+    public sealed class MetaConnectionVault{
         public string[] InstagramScopes { get; set; }
         public bool PublishingAuthorized { get; set; }
         public string Workspace { get; set; }
@@ -20,5 +20,7 @@ namespace SolleRia{
         public long? DataAccessExpiresAt { get; set; }
         public string SelectedPageToken { get; set; }
         public MetaReadIdentity Identity { get; set; }
+        /// <summary>Address of the direct Instagram account's profile picture, when read.</summary>
+        public string InstagramProfile { get; set; }
     }
 }

@@ -65,7 +65,7 @@ namespace SolleRia
             // through the Page checks below.
             if (HasStandaloneInstagram(workspace))
                 return await InstagramClient()
-                    .DirectPublishingGrantAsync(workspace, cancel)
+                    .CreatePublishingGrantAsync(workspace, cancel)
                     .ConfigureAwait(false);
             Key(workspace);
             // One verification per workspace at a time; the matching Release is in the finally
@@ -81,7 +81,7 @@ namespace SolleRia
                 MetaConnectionVault vault = await RequireFreshAsync(
                     workspace,
                     cancel,
-                    forceRefresh: true
+                    true
                 ).ConfigureAwait(false);
                 if (
                     !vault.PublishingAuthorized ||
@@ -99,8 +99,8 @@ namespace SolleRia
                 await ValidatePublishingScopes(
                     vault.UserToken,
                     cancel,
-                    fresh: true,
-                    requireDiscovery: false
+                    requireInstagram: true,
+                    readOnly: false
                 ).ConfigureAwait(false);
                 MetaReadCollection<MetaPageGrant> pages =
                     await new MetaReadService(
@@ -188,7 +188,7 @@ namespace SolleRia
             }
         }
 
-        private async Task<Dictionary<string, object>> PostAsync(
+        private async Task<Dictionary<string, object>> Request(
             string method,
             string route,
             string proof,

@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 namespace SolleRia {
     public sealed partial class MetaConnectionClient {
         /// <summary>Creates a hosted OAuth handoff and waits for a one-use redirected credential.</summary>
-        public async Task<MetaConnectionVault> ConnectAsync(string workspace, string purpose, CancellationToken cancel) {
+        public async Task<MetaConnectionVault> AuthorizeAsync(string workspace, string purpose, CancellationToken cancel) {
             byte[] verifierBytes = new byte[48];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(verifierBytes);
             // Base64url without padding: 48 random bytes give a 64-character verifier.
@@ -66,7 +66,7 @@ namespace SolleRia {
         }
 
         /// <summary>Enumerates the pages of the existing grant and stores it again without rotating credentials.</summary>
-        public async Task<MetaReadCollection<MetaPageGrant>> ChoosePageAsync(string workspace, CancellationToken cancellation) {
+        public async Task<MetaReadCollection<MetaPageGrant>> ConnectAsync(string workspace, CancellationToken cancellation) {
             // The workspace gate keeps connects and saves for the same workspace from
             // interleaving.
             await ConnectionGate(workspace).WaitAsync(cancellation).ConfigureAwait(false);

@@ -81,7 +81,7 @@ namespace SolleRia
             }
             finally { ConnectionGate(workspace).Release(); }
         }
-        private async Task<MetaPageGrant> FindAuthorizedPageAsync(MetaConnectionVault vault, CancellationToken cancel)
+        private async Task<MetaPageGrant> ReadPreviouslySelectedPublishingPage(MetaConnectionVault vault, CancellationToken cancel)
         {
             var pageId = vault.Identity.PageId;
             // The id is put straight into the request path, so only 1 to 40 digits are accepted.
@@ -118,7 +118,7 @@ namespace SolleRia
             catch (OperationCanceledException) { throw; }
             catch { throw new InvalidOperationException("The already selected Page did not return a verifiable publishing grant. Reconnect; no public Page lookup can authorize publishing."); }
         }
-        public async Task<MetaConnectionVault> ReadFreshAsync(string workspace, CancellationToken cancel, bool instagram)
+        public async Task<MetaConnectionVault> RequireFreshAsync(string workspace, CancellationToken cancel, bool instagram = false)
         {
             var generation = Generation(workspace);
             var vault = Load(workspace);

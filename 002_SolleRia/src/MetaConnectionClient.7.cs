@@ -50,7 +50,7 @@ namespace SolleRia
                     object data;
                     if(body.TryGetValue("data",out data)&&data is IEnumerable&&!(data is string)){
                         var rows=((IEnumerable)data).Cast<object>().OfType<Dictionary<string,object>>().ToList();item["count"]=rows.Count;
-                        if(path[0]=="permissions")item["permissions"]=rows.Select(row=>new bga<string,string>(Text(row,"permission"),Text(row,"status"))).ToArray();
+                        if(path[0]=="permissions")item["permissions"]=rows.Select(row=>new{permission=Text(row,"permission"),status=Text(row,"status")}).ToArray();
                         else{item["authorizedTargetPresent"]=rows.Any(row=>Text(row,"id")==authorizedPageId);item["rowsWithPageToken"]=rows.Count(row=>!string.IsNullOrEmpty(Text(row,"access_token")));item["rowsWithInstagram"]=rows.Count(row=>row.ContainsKey("instagram_business_account"));}
                         object paging;item["hasMorePages"]=body.TryGetValue("paging",out paging)&&paging is Dictionary<string,object>&&((Dictionary<string,object>)paging).ContainsKey("next");
                     }else if(path[0]=="selectedAsset"||path[0]=="selectedPageGrant"){
@@ -138,30 +138,6 @@ namespace SolleRia
                 if(now==null||(now.Identity==null?null:now.Identity.PageId)!=(v.Identity==null?null:v.Identity.PageId)||(now.Identity==null?null:now.Identity.InstagramId)!=(v.Identity==null?null:v.Identity.InstagramId))throw new InvalidOperationException("The Meta account changed during this read.");
             }
             return result;
-        }
-
-        public async Task<MetaReadIdentity> SelectPageAsync(string workspace,string pageId,CancellationToken cancel)
-        {
-            await ConnectionGate(workspace).WaitAsync(cancel).ConfigureAwait(false);
-            try{
-                MetaConnectionVault v=await RequireFreshAsync(workspace,cancel,false).ConfigureAwait(false);
-                // Cached grants are reused when present, and the page list is only fetched when
-                // nothing was stored.
-                var collection=v.SelectedPageGrants==null?await ReadPageGrantsAsync(workspace,cancel).ConfigureAwait(false):v.SelectedPageGrants;
-                MetaPageGrant grant=collection.Items.FirstOrDefault(p=>p.PageId==pageId);
-                if(grant==null)throw new ArgumentException("Select one current Page.");
-                MetaReadIdentity identity=await ResolveIdentityAsync(workspace,pageId,v.UserToken,cancel).ConfigureAwait(false);
-                lock(Coordination(workspace).Persistence){
-                    // The generation is checked again under the persistence lock before anything
-                    // is written. The token, grants and identity are then saved together only if
-                    // no reconnect replaced the vault since it was read.
-                    if(Generation(workspace)!=v.ConnectionGeneration)throw new InvalidOperationException("The Meta connection changed during this read.");
-                    // The vault is reloaded with Require rather than reusing v, so fields written
-                    // by other paths since the fresh read are kept.
-                    MetaConnectionVault now=Require(workspace);now.SelectedPageGrants=collection;now.SelectedPageToken=grant.PageToken;now.Identity=identity;SaveLocked(workspace,now);
-                }
-                return identity;
-            }finally{ConnectionGate(workspace).Release();}
         }
     }
 }

@@ -99,7 +99,7 @@ namespace SolleRia
             // Both generations are read before the network calls, so the snapshot carries the
             // connection state that existed when the read began, not when it finished.
             int pageGeneration = Generation(workspace), igGeneration = InstagramClient().Generation(workspace);
-            MetaReadSnapshot result = await ReadCombinedSnapshotAsync(async vault =>
+            MetaReadSnapshot result = await ReadConnectionSnapshotAsync(workspace, cancel, async vault =>
             {
                 MetaReadService read = new MetaReadService(transport, version, 20);
                 // This verifies the linked photo account with the user token instead of the
@@ -108,7 +108,7 @@ namespace SolleRia
                 MetaReadSnapshot snapshot = new MetaReadSnapshot { Identity = identity, ObservedUtc = DateTime.UtcNow };
                 snapshot.InstagramPublished = await read.InstagramMediaAsync(identity, vault.UserToken, cancel).ConfigureAwait(false);
                 return snapshot;
-            }, cancel).ConfigureAwait(false);
+            }).ConfigureAwait(false);
             // Stamping the workspace and generations lets a caller discard the snapshot if either
             // connection changed while it was read.
             result.ReadWorkspace = workspace; result.PageGeneration = pageGeneration; result.InstagramGeneration = igGeneration;

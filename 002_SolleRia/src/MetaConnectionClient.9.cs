@@ -88,10 +88,5 @@ namespace SolleRia
             }
             finally { ConnectionGate(workspace).Release(); }
         }
-
-        public async Task<MetaAnalyticsData> ReadAnalyticsAsync(string workspace, DateTime start, DateTime end, CancellationToken token)
-        {
-            return await ReadStandaloneInstagram(workspace, token, vault => new MetaReadService(transport, version, 20).ReadAnalyticsAsync(StandaloneGrant(vault.Identity.InstagramId, vault.UserToken), start, end, token)).ConfigureAwait(false);
-        }
     }
 }

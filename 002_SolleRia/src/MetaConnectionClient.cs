@@ -25,61 +25,13 @@ namespace SolleRia
             // The generation is captured before the vault is read. If Disconnect bumps it while
             // the read is in flight, the result is thrown away as a cancellation rather than
             // returned for an account that is gone.
-            try { int generation = gate.Generation; MetaConnectionVault vault = MetaConnectionSettings.LoadVaultDurable(workspace); if (vault == null || vault.ExpiresUtc <= DateTime.UtcNow) throw new InvalidOperationException("Meta connection is missing or expired. Refresh to connect."); T result = await read(vault).ConfigureAwait(false); if (cancel.IsCancellationRequested || generation != gate.Generation) throw new OperationCanceledException(); return result; }
+            try { int generation = gate.Generation; MetaConnectionVault vault = Load(workspace); if (vault == null || vault.ExpiresUtc <= DateTime.UtcNow) throw new InvalidOperationException("Meta connection is missing or expired. Refresh to connect."); T result = await read(vault).ConfigureAwait(false); if (cancel.IsCancellationRequested || generation != gate.Generation) throw new OperationCanceledException(); return result; }
             finally { gate.Gate.Release(); }
         }
 
         public Task<MetaReadCollection<MetaPageGrant>> DiscoverPagesAsync(string workspace, CancellationToken cancel)
         {
             return ReadConnectionSnapshotAsync(workspace, cancel, delegate(MetaConnectionVault vault) { return new MetaReadService(transport, version, 20).DiscoverPagesAsync(new MetaUserGrant(vault.UserToken), cancel); });
-        }
-
-
-        public async Task<MetaReadIdentity> SelectPageAsync(string workspace, string pageId, CancellationToken cancel)
-        {
-            ConnectionCoordination gate = Coordination(workspace); await gate.Gate.WaitAsync(cancel).ConfigureAwait(false);
-            try
-            {
-                int generation = gate.Generation; MetaConnectionVault vault = MetaConnectionSettings.LoadVaultDurable(workspace);
-                if (vault == null || vault.ExpiresUtc <= DateTime.UtcNow) throw new InvalidOperationException("Meta sign-in expired. Connect again.");
-                MetaReadCollection<MetaPageGrant> pages = await new MetaReadService(transport, version, 20).DiscoverPagesAsync(new MetaUserGrant(vault.UserToken), cancel).ConfigureAwait(false);
-                // A null pageId is matched as an empty string, which no discovered Page id equals.
-                MetaPageGrant requested = pages.Items.FirstOrDefault(delegate(MetaPageGrant item) { return item.PageId == (pageId ?? ""); });
-                // The Page must be in the user's current grant list and must have a linked
-                // Instagram account.
-                if (requested == null || string.IsNullOrEmpty(requested.InstagramId)) throw new InvalidOperationException("Choose one of the Pages you authorized.");
-                MetaReadIdentity identity = await new MetaReadService(transport, version, 20).VerifySelectedPageAsync(new MetaPageGrant(requested.PageId, requested.PageName, requested.InstagramId, requested.Permissions, vault.UserToken), cancel).ConfigureAwait(false);
-                // The user token is stored as the selected Page token. Saving goes through the
-                // generation check, so a disconnect during verification discards the selection.
-                vault.Identity = identity; vault.SelectedPageToken = vault.UserToken; SaveCurrent(workspace, vault, generation, cancel);
-                return identity;
-            }
-            finally { gate.Gate.Release(); }
-        }
-
-        /// <summary>Selects only a Page returned by Meta for the current user.</summary>
-        public async Task<MetaReadIdentity> SelectAuthorizedPageAsync(string workspace, string pageId, CancellationToken cancel)
-        {
-            ConnectionCoordination gate = Coordination(workspace); await gate.Gate.WaitAsync(cancel).ConfigureAwait(false);
-            try
-            {
-                int generation = gate.Generation; MetaConnectionVault vault = MetaConnectionSettings.LoadVaultDurable(workspace);
-                if (vault == null || vault.ExpiresUtc <= DateTime.UtcNow) throw new InvalidOperationException("Meta sign-in expired. Connect again.");
-                MetaReadService reads = new MetaReadService(transport, version, 20); MetaReadCollection<MetaPageGrant> pages = await reads.DiscoverPagesAsync(new MetaUserGrant(vault.UserToken), cancel).ConfigureAwait(false);
-                MetaPageGrant requested = pages.Items.FirstOrDefault(delegate(MetaPageGrant item) { return item.PageId == (pageId ?? ""); }); if (requested == null || string.IsNullOrEmpty(requested.InstagramId)) throw new InvalidOperationException("Choose one of the Pages you authorized.");
-                MetaReadIdentity identity = await reads.VerifySelectedPageAsync(new MetaPageGrant(requested.PageId, requested.PageName, requested.InstagramId, requested.Permissions, vault.UserToken), cancel).ConfigureAwait(false);
-                vault.Identity = identity; vault.SelectedPageToken = vault.UserToken; SaveCurrent(workspace, vault, generation, cancel);
-                return identity;
-            }
-            finally { gate.Gate.Release(); }
-        }
-
-        async Task<MetaPageGrant> ReadAuthorizedPageGrant(MetaConnectionVault vault, string pageId, CancellationToken cancel)
-        {
-            MetaReadService reads = new MetaReadService(transport, version, 20);
-            MetaReadCollection<MetaPageGrant> pages = await reads.DiscoverPagesAsync(new MetaUserGrant(vault.UserToken), cancel).ConfigureAwait(false);
-            MetaPageGrant requested = pages.Items.FirstOrDefault(delegate(MetaPageGrant item) { return item.PageId == (pageId ?? ""); }); if (requested == null || string.IsNullOrEmpty(requested.InstagramId)) throw new InvalidOperationException("Choose one of the Pages you authorized.");
-            return new MetaPageGrant(requested.PageId, requested.PageName, requested.InstagramId, requested.Permissions, vault.UserToken);
         }
 
         public Task<MetaPageGrant> FindPlannerPageAsync(string workspace, string pageId, CancellationToken cancel)
@@ -94,7 +46,7 @@ namespace SolleRia
             ConnectionCoordination gate = Coordination(workspace); await gate.Gate.WaitAsync(cancel).ConfigureAwait(false);
             try
             {
-                MetaConnectionVault storedVault = MetaConnectionSettings.LoadVaultDurable(workspace); MetaReadIdentity foundIdentity = (storedVault != null) ? storedVault.Identity : null;
+                MetaConnectionVault storedVault = Load(workspace); MetaReadIdentity foundIdentity = (storedVault != null) ? storedVault.Identity : null;
                 // A missing vault or unselected identity gives null instead of an error. The
                 // expiry check applies only once a selection exists.
                 if (storedVault == null || foundIdentity == null) return null;
@@ -113,7 +65,7 @@ namespace SolleRia
             try
             {
                 if (instagramClient.Generation(workspace) != instagramGeneration) throw new InvalidOperationException("The Instagram account changed. Refresh again.");
-                instagramVault = MetaConnectionSettings.LoadInstagramVaultDurable(workspace);
+                instagramVault = instagramClient.Load(workspace);
                 identity = (instagramVault != null) ? instagramVault.Identity : null;
                 // The account must include the Reporting flow. All of its flag bits are required,
                 // not just one.
@@ -126,6 +78,7 @@ namespace SolleRia
                 MetaReadSnapshot instagram = await new MetaReadService(transport, version, 20).ReadStandaloneInstagramAsync(StandaloneGrant(identity.InstagramId, instagramVault.UserToken), cancel).ConfigureAwait(false);
                 // The fresh read is always returned. It is persisted only if the caller did not
                 // cancel and no disconnect happened during the network call.
+                instagram.ReadWorkspace = workspace; instagram.PageGeneration = instagram.InstagramGeneration = instagramGeneration;
                 if (!cancel.IsCancellationRequested && instagramClient.Generation(workspace) == instagramGeneration) instagramClient.SaveCurrentRead(workspace, instagram); return instagram;
             }
             finally { instagramClient.ConnectionGate(workspace).Release(); }
@@ -139,20 +92,6 @@ namespace SolleRia
             // saved only if its workspace, both generations and both account ids still match the
             // stored identity.
             lock (pageGate.Persistence) lock (instagramGate.Persistence) { MetaReadIdentity identity = GetIdentity(workspace); if (identity == null || snapshot == null || snapshot.Identity == null || snapshot.ReadWorkspace != workspace || snapshot.PageGeneration != pageGate.Generation || snapshot.InstagramGeneration != instagramGate.Generation || identity.PageId != snapshot.Identity.PageId || identity.InstagramId != snapshot.Identity.InstagramId) throw new InvalidOperationException("The connected Meta account changed. Refresh to read the current account."); if (save == null) MetaConnectionSettings.SaveSnapshot(workspace, snapshot); else save(workspace, snapshot); }
-        }
-
-        async Task<MetaReadSnapshot> ReadCombinedSnapshotAsync(string workspace, CancellationToken cancel)
-        {
-            MetaReadSnapshot page = await ReadPageSnapshotAsync(workspace, cancel).ConfigureAwait(false);
-            // Without a standalone Instagram connection, only the Page snapshot is returned.
-            if (!HasStandaloneInstagram(workspace)) return page;
-            MetaReadSnapshot instagram = await InstagramClient().ReadConnectionSnapshotAsync(workspace, cancel, delegate(MetaConnectionVault vault) { return new MetaReadService(transport, version, 20).ReadStandaloneInstagramAsync(StandaloneGrant(vault.Identity.InstagramId, vault.UserToken), cancel); }).ConfigureAwait(false);
-            // The combined identity comes from the Page. Page entries are listed before Instagram
-            // entries in every list.
-            MetaReadSnapshot combined = new MetaReadSnapshot(); combined.Age = MetaMediaCachedMinutes(); combined.Identity = page.Identity; combined.Identities().AddRange(page.Identities()); combined.Identities().AddRange(instagram.Identities());
-            combined.Items().AddRange(page.Items()); combined.Items().AddRange(instagram.Items());
-            combined.Diagnostics().AddRange(page.Diagnostics()); combined.Diagnostics().AddRange(instagram.Diagnostics());
-            return combined;
         }
 
         Task<MetaReadSnapshot> ReadPageSnapshotAsync(string workspace, CancellationToken cancel)
@@ -189,96 +128,6 @@ namespace SolleRia
             lock (Coordination(workspace).Persistence) { Coordination(workspace).Generation++; foreach (string path in new string[] { PathFor(key), PathFor(key) + ".bak" }) if (File.Exists(path)) File.Delete(path); }
         }
 
-        async Task<HashSet<string>> CommentPermissions(MetaConnectionVault vault, CancellationToken token)
-        {
-            MetaCapabilitySnapshot directory = await transport.GetGraphAsync(Json(), "https://graph.facebook.com/me/permissions", new Dictionary<string, string> { { "access_token", vault.UserToken } }, token).ConfigureAwait(false);
-            // Anything other than 200 is a failure. An unconfirmed or revalidation-needed snapshot
-            // also fails, rather than being treated as an empty permission set.
-            if (directory.Status != 200) throw new InvalidOperationException("Permissions could not be read from Meta.");
-            MetaCapabilitySnapshot snapshot = MetaCapability.Parse(directory.Body, MetaClock.NowUnixSeconds());
-            if (snapshot == null || snapshot.Revalidate) throw new InvalidOperationException("Permissions could not be confirmed.");
-            return snapshot.Permissions;
-        }
-
-        public Task<SupporterSource> ReadCommentsAsync(string workspace, string platform, CancellationToken token, DateTime? sinceUtc = null)
-        {
-            if (platform != "Instagram" && platform != "Facebook") throw new ArgumentException("Unsupported platform.");
-            // The request goes to the standalone client, which runs this same method under its own
-            // connection.
-            if (platform == "Instagram" && HasStandaloneInstagram(workspace)) return InstagramClient().ReadCommentsAsync(workspace, platform, token, sinceUtc);
-            return ReadConnectionSnapshotAsync(workspace, token, async delegate(MetaConnectionVault vault)
-            {
-                HashSet<string> permissions = await CommentPermissions(vault, token).ConfigureAwait(false);
-                // Reading comments on either platform requires pages_read_user_content. Instagram
-                // additionally needs instagram_manage_comments.
-                if (!permissions.Contains("pages_read_user_content")) throw new InvalidOperationException("Meta Page-content permission is required to read supporter comments.");
-                if (platform == "Instagram" && !permissions.Contains("instagram_manage_comments")) throw new InvalidOperationException("Instagram comment permission is missing. Disconnect and connect again.");
-                MetaPageGrant grant = new MetaPageGrant(vault.Identity.PageId, vault.Identity.PageName, vault.Identity.InstagramId, new string[0], vault.SelectedPageToken);
-                return await new MetaReadService(transport, version, 20).ReadCommentsAsync(grant, platform, token, sinceUtc).ConfigureAwait(false);
-            });
-        }
-
-        public async Task<string> SendCommentReplyAsync(string workspace, SupporterComment row, string message, CancellationToken token)
-        {
-            if (row == null || (row.Platform != "Facebook" && row.Platform != "Instagram"))
-                throw new ArgumentException("Unsupported supporter source.");
-            if (row.Platform == "Instagram" && HasStandaloneInstagram(workspace))
-                return await InstagramClient().SendCommentReplyAsync(workspace, row, message, token).ConfigureAwait(false);
-            // A null workspace is treated as empty. The comment must belong to this exact
-            // workspace, compared case-sensitively.
-            if (row.CommentId.Length == 0 || !string.Equals(row.OwnerScope, workspace ?? "", StringComparison.Ordinal))
-                throw new InvalidOperationException("The supporter comment scope is unavailable.");
-
-            // The vault is looked up by the generation recorded on the comment row, not by the
-            // workspace. A reply therefore uses the token of the connection the comment was read
-            // under.
-            MetaConnectionVault vault = MetaConnectionSettings.LoadVaultForSnapshotRead(row.ConnectionSnapshot.AccountGeneration);
-            if (vault == null || vault.ExpiresUtc <= DateTime.UtcNow || vault.Identity == null
-                || vault.Identity.PageId != row.ProviderAccountId || string.IsNullOrEmpty(vault.SelectedPageToken))
-                throw new InvalidOperationException("Reconnect the Page before replying.");
-            ConnectionCoordination gate = Coordination(workspace);
-            lock (gate.Persistence)
-            {
-                MetaConnectionVault current = MetaConnectionSettings.LoadVault(workspace);
-                // When no vault is stored, the generation compares as an empty string. The reply
-                // is allowed only when the stored connection is the same generation that produced
-                // the comment row.
-                if ((current != null ? current.GenerationToken() : ""
-                    ) != row.ConnectionSnapshot.AccountGeneration)
-                    throw new InvalidOperationException("The selected Page changed. Refresh before replying.");
-            }
-            HashSet<string> permissions = await CommentPermissions(vault, token).ConfigureAwait(false);
-            // Replying requires pages_manage_engagement, checked against the live permission list
-            // rather than a cached one.
-            if (!permissions.Contains("pages_manage_engagement"))
-                throw new InvalidOperationException("Meta comment-management permission is missing.");
-            if (row.Platform == "Instagram" && !permissions.Contains("instagram_manage_comments")) throw new InvalidOperationException("Instagram comment permission is missing. Disconnect and connect again.");
-            MetaPageGrant grant = new MetaPageGrant(vault.Identity.PageId, vault.Identity.PageName, vault.Identity.InstagramId, new string[0], vault.SelectedPageToken);
-            return await new MetaReadService(transport, version, 20).HideCommentAsync(grant, row, token).ConfigureAwait(false);
-        }
-
-        public async Task<MetaAnalyticsData> ReadAnalyticsAsync(string workspace, DateTime start, DateTime end, CancellationToken token)
-        {
-            if (!HasStandaloneInstagram(workspace)) return await ReadPageAnalyticsAsync(workspace, start, end, token).ConfigureAwait(false);
-            MetaConnectionClient metaClient = this; MetaConnectionClient instagramClient = InstagramClient();
-            MetaAnalyticsData data = await metaClient.ReadPageAnalyticsAsync(workspace, start, end, token).ConfigureAwait(false);
-            MetaAnalyticsData instagram = await instagramClient.ReadConnectionSnapshotAsync(workspace, token, delegate(MetaConnectionVault vault)
-            {
-                if (vault.Identity == null || string.IsNullOrEmpty(vault.Identity.InstagramId)) throw new InvalidOperationException("Connect an eligible Instagram account to read insights.");
-                return new MetaReadService(transport, version, 20).ReadAnalyticsAsync(StandaloneGrant(vault.Identity.InstagramId, vault.UserToken), start, end, token);
-            }).ConfigureAwait(false);
-            data.Items.AddRange(instagram.Items);
-            // If Instagram insights are not Available, its summary replaces the whole summary. The
-            // Instagram items have already been appended to the list.
-            if (instagram.Summary.Status != "Available") { data.Summary = instagram.Summary; return data; }
-            MetricsSummary merged = new MetricsSummary { Demographics = data.Summary.Demographics.Combine(instagram.Summary.Demographics), Status = "Available" };
-            // Counts are summed. For example, a Page reach of 100 and an Instagram reach of 40
-            // give 140. EngagementUnits is true if either side reports it.
-            foreach (MetricsSummary part in new MetricsSummary[] { data.Summary, instagram.Summary }) { merged.Reach += part.Reach; merged.Impressions += part.Impressions; merged.ProfileViews += part.ProfileViews; merged.LinkClicks += part.LinkClicks; merged.Engagements += part.Engagements; merged.Views += part.Views; merged.EngagementUnits = merged.EngagementUnits || part.EngagementUnits; merged.FollowersAttribution = merged.FollowersAttribution.Combine(part.FollowersAttribution); }
-            data.Summary = merged;
-            return data;
-        }
-
         Task<MetaAnalyticsData> ReadPageAnalyticsAsync(string workspace, DateTime start, DateTime end, CancellationToken token)
         {
             return ReadConnectionSnapshotAsync(workspace, token, delegate(MetaConnectionVault vault)
@@ -299,7 +148,7 @@ namespace SolleRia
             try
             {
                 int generation = gate.Generation;
-                MetaConnectionVault vault = MetaConnectionSettings.LoadVaultDurable(workspace); if (vault == null || vault.ExpiresUtc <= DateTime.UtcNow || vault.Identity == null || vault.Identity.PageId != page || string.IsNullOrEmpty(vault.SelectedPageToken)) throw new InvalidOperationException("Reconnect Facebook before deleting posts.");
+                MetaConnectionVault vault = Load(workspace); if (vault == null || vault.ExpiresUtc <= DateTime.UtcNow || vault.Identity == null || vault.Identity.PageId != page || string.IsNullOrEmpty(vault.SelectedPageToken)) throw new InvalidOperationException("Reconnect Facebook before deleting posts.");
                 MetaCapability capability = new MetaCapability(transport, version); MetaCapabilitySnapshot snapshot = await capability.ReadAsync(o => MetaCapability.ReadPermissions(new MetaUserGrant(vault.UserToken), o), token).ConfigureAwait(false);
                 // Deleting requires pages_manage_posts, read fresh from Meta.
                 if (!snapshot.Permissions.Contains("pages_manage_posts")) throw new InvalidOperationException("Allow Page-content management before deleting a post.");
@@ -361,6 +210,7 @@ namespace SolleRia
                 if (vault.ExpiresUtc <= DateTime.UtcNow) throw new InvalidOperationException("Instagram sign-in expired. Connect again.");
                 MetaReadIdentity identity = await new MetaReadService(transport, version, 20).VerifySelectedPageAsync(StandaloneGrant(id, vault.UserToken), cancel).ConfigureAwait(false);
                 vault.Identity = identity;
+                identity.Flows = MetaReadIdentity.FlowsFor(vault.InstagramScopes);
                 // Publishing is enabled only when the granted scopes include
                 // instagram_content_publish.
                 vault.PublishingAuthorized = vault.InstagramScopes.Contains("instagram_content_publish");
@@ -377,7 +227,7 @@ namespace SolleRia
             {
                 if (!vault.InstagramScopes.Contains("instagram_content_publish")) throw new InvalidOperationException("Reconnect Instagram before publishing.");
                 MetaReadIdentity identity = await new MetaReadService(transport, version, 20).VerifySelectedPageAsync(StandaloneGrant(vault.Identity.InstagramId, vault.UserToken), cancel).ConfigureAwait(false);
-                return StandaloneGrant(identity.InstagramId, vault.UserToken);
+                return new InstagramPublishingGrant(workspace, null, identity.InstagramId, vault.UserToken, vault.ExpiresUtc, DateTime.UtcNow);
             }).ConfigureAwait(false);
         }
 
@@ -409,7 +259,7 @@ namespace SolleRia
                 Task<AccountHttpReply> requested = null;
                 try
                 {
-                    requested = InstagramClient().transport.Send(new AccountHttpRequest { Verb = AccountHttpVerb.Delete, Url = url, Headers = new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } }, Body = "access_token=" + WebUtility.UrlEncode(await InstagramPublishingAccessAsync(workspace, account, cancel).ConfigureAwait(false)) });
+                    requested = InstagramClient().transport.SendAsync("DELETE", new Uri(url), new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } }, "access_token=" + WebUtility.UrlEncode(await InstagramPublishingAccessAsync(workspace, account, cancel).ConfigureAwait(false)), cancel);
                     AccountHttpReply reply = await requested.ConfigureAwait(false);
                     // A reply that arrives after cancellation is not treated as success.
                     if (requested.IsCanceled || requested.IsFaulted || cancel.IsCancellationRequested) throw new OperationCanceledException(cancel);

@@ -367,6 +367,15 @@ namespace SolleRia
             return new MetaReadSnapshot { Identity = identity, FacebookScheduled = scheduled.Result, FacebookPublished = pagePublished.Result, InstagramPublished = instagramPublished.Result, ObservedUtc = DateTime.UtcNow };
         }
 
+        /// <summary>Reads a directly connected Instagram account's published media; it has no Page, so both Facebook collections are empty with their reason.</summary>
+        public async Task<MetaReadSnapshot> ReadStandaloneInstagramAsync(MetaPageGrant selected, CancellationToken cancellation)
+        {
+            MetaReadIdentity identity = await VerifySelectedPageAsync(selected, cancellation).ConfigureAwait(false);
+            MetaReadCollection<MetaObservedPost> published = await InstagramMediaAsync(identity, selected.Token, cancellation).ConfigureAwait(false);
+            Func<MetaReadCollection<MetaObservedPost>> none = () => new MetaReadCollection<MetaObservedPost> { Items = new List<MetaObservedPost>(), UnavailableReason = "No Facebook Page is connected to this Instagram account." };
+            return new MetaReadSnapshot { Identity = identity, FacebookScheduled = none(), FacebookPublished = none(), InstagramPublished = published, ObservedUtc = DateTime.UtcNow };
+        }
+
         /// <summary>Reads supporter comments separately because each endpoint has distinct metric availability. Supply only the verified selected Page grant.</summary>
         public async Task<SupporterSource> ReadCommentsAsync(string workspace, MetaPageGrant grant, string platform, bool canReply, CancellationToken token, DateTime? sinceUtc = null)
         {

@@ -67,7 +67,23 @@ namespace SolleRia
         public string InstagramId { get; set; }
         public string InstagramUsername { get; set; }
         public DateTime ObservedUtc { get; set; }
+        /// <summary>What the granted Instagram scopes let this account be used for.</summary>
+        public InstagramFlows Flows { get; set; }
+        internal static InstagramFlows FlowsFor(IEnumerable<string> scopes)
+        {
+            InstagramFlows flows = InstagramFlows.None;
+            foreach (string scope in scopes ?? new string[0])
+            {
+                if (scope == "instagram_basic" || scope == "instagram_business_basic") flows |= InstagramFlows.Profile;
+                if (scope == "instagram_manage_insights" || scope == "instagram_business_manage_insights") flows |= InstagramFlows.Insights;
+                if (scope == "instagram_content_publish" || scope == "instagram_business_content_publish") flows |= InstagramFlows.Publishing;
+            }
+            return flows;
+        }
     }
+    /// <summary>Reporting needs both the profile and the insights grant.</summary>
+    [Flags]
+    public enum InstagramFlows { None = 0, Profile = 1, Insights = 2, Reporting = Profile | Insights, Publishing = 4 }
     public sealed class MetaObservedPost
     {
         public string Id { get; set; }
@@ -102,6 +118,9 @@ namespace SolleRia
         /// </summary>
         public bool InstagramNativeFutureQueueSupported { get { return false; } }
         public DateTime ObservedUtc { get; set; }
+        /// <summary>The direct Instagram account's granted scopes and profile picture, when it is connected.</summary>
+        public string[] InstagramScopes { get; set; }
+        public string InstagramProfile { get; set; }
         /// <summary>
         /// Workspace and generation counters record which read produced this snapshot, for
         /// comparison by internal code.

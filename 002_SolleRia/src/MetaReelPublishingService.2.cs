@@ -42,6 +42,8 @@ namespace SolleRia
         public MetaPublishingJob Job { get; internal set; }
         internal string Token;
         internal string ImmutableDigest;
+        /// <summary>The subject of a reviewed delete: the published post or draft, its address and the new state.</summary>
+        internal string FacebookPostIdem, Idem, LatestBound, DraftPost, BatchState;
     }
 
     /// <summary>Protects publishing intent and cross-app exclusion with encrypted per-operation state, a named mutex and an exclusively opened lock file.</summary>

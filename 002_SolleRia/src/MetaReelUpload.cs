@@ -8,9 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace SolleRia {
-public interface IMetaBinaryUploadTransport {
-    Task<AccountHttpReply> UploadAsync(Uri uri, string pageToken, Stream source, long length, CancellationToken cancellation);
-}
 public sealed class MetaBinaryUploadTransport : IMetaBinaryUploadTransport {
     public async Task<AccountHttpReply> UploadAsync(Uri uri, string pageToken, Stream source, long length, CancellationToken cancellation) {
         MetaReelPublishingService.ValidateUploadUri(uri); MetaReadService.ValidateToken(pageToken);

@@ -625,6 +625,61 @@ namespace SolleRia
         }
     }
 
+    public sealed class CommandReleaseDestination
+    {
+        public string WorkspaceId { get; set; }
+        public string SourceHash { get; set; }
+        public string VideoId { get; set; }
+        public string Platform { get; set; }
+        public string AccountId { get; set; }
+        public long OriginalUtcTicks { get; set; }
+        public long TargetUtcTicks { get; set; }
+        public string Status { get; set; }
+        public string Detail { get; set; }
+        public string LastAttempt { get; set; }
+        public int SubmissionAttempts { get; set; }
+        public DateTime UpdatedUtc { get; set; }
+        public int Checks { get; set; }
+        public DateTime NextCheckUtc { get; set; }
+        public bool Moving { get; set; }
+        public string MoveActionId { get; set; }
+        public bool ExplicitRelease { get; set; }
+        public bool KeepExistingTime { get; set; }
+        public bool RecoveryPaused { get; set; }
+        internal bool Finished { get { return Status == "Covered" || Status == "Scheduled" || Status == "Published"; } }
+
+        internal static string PendingSummary(IEnumerable<CommandReleaseDestination> rows, string empty)
+        {
+            // Finished rows are skipped; paused rows count as review whatever their status, and
+            // unknown statuses fall into review too.
+            var groups = rows.Where(r => !r.Finished).GroupBy(r =>
+                r.RecoveryPaused ? "need review" :
+                r.Status == "Scheduled in MM" ? "scheduled in MM" :
+                r.Status == "Dispatching" ? "in progress" :
+                r.Status == "Held" ? "on hold" : "need review");
+            // A single review item reads "1 needs review"; other labels stay as they are, e.g. "2
+            // need review · 1 on hold".
+            var parts = groups.Select(g => g.Count() + " " +
+                (g.Key == "need review" && g.Count() == 1 ? "needs review" : g.Key)).ToList();
+            // empty is returned when nothing is pending.
+            return parts.Count == 0 ? empty : string.Join(" · ", parts);
+        }
+        internal bool CheckFirst
+        {
+            get
+            {
+                return Status == "Dispatching" || Status == "Check delivery" ||
+                    Status == "Manual" || Status == "Scheduled in MM";
+            }
+        }
+
+        internal bool CanStartManualHandoff
+        {
+            // A manual handoff is allowed only for a held row never submitted and not being moved.
+            get { return Status == "Held" && SubmissionAttempts == 0 && !Moving; }
+        }
+    }
+
     public class ExternalScheduleReservation
     {
         public string ReservationKey { get; set; }

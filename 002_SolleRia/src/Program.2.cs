@@ -216,7 +216,7 @@ namespace SolleRia{
         public void ForgetSnapshot(string workspace){lock(gate){foreach(var file in new[]{FilePath(workspace,"snapshot"),FilePath(workspace,"snapshot")+".bak"})if(File.Exists(file))File.Delete(file);}}
     }
 
-    public static class MetaConnectionSettings{
+    public static partial class MetaConnectionSettings{
         static readonly MetaConnectionSettingsRepository store=new MetaConnectionSettingsRepository(Path.Combine(Store.DataDirectory,"meta-settings"));
         public static void RetainIndependentSnapshot(string workspace,MetaReadIdentity current,bool keepFacebook){store.RetainIndependentSnapshot(workspace,current,keepFacebook);}
         public static MetaBrokerConfig ReuseConfig(string workspace,IEnumerable<string> creators){return store.ReuseConfig(workspace,creators);}

@@ -50,6 +50,24 @@ namespace SolleRia
         public string Message { get; set; }
         public string LastDispatchStage { get; set; }
         public string FailureCode { get; set; }
+        /// <summary>
+        /// The code TikTok refused with; the same value as FailureCode.
+        /// </summary>
+        [ScriptIgnore] public string LastCode { get { return FailureCode; } set { FailureCode = value; } }
+        /// <summary>
+        /// The dispatch stage reached; the same value as LastDispatchStage, null until a request
+        /// may have left.
+        /// </summary>
+        [ScriptIgnore] public string Phase { get { return LastDispatchStage; } set { LastDispatchStage = value; } }
+        /// <summary>
+        /// A job is sent only within the minute after its target, so the target is its send time.
+        /// </summary>
+        [ScriptIgnore] public DateTime SubmittedUtc { get { return Request == null ? DateTime.MinValue : Request.TargetUtc; } }
+        /// <summary>
+        /// True once TikTok returned a publish ID: TikTok carries that operation on by itself, so
+        /// another upload would post the video again.
+        /// </summary>
+        [ScriptIgnore] public bool WillRepeatExternally { get { return PublishId != null; } }
     }
 
     /// <summary>

@@ -65,6 +65,7 @@ namespace SolleRia
         public string Stage { get; set; }
         public long BytesConfirmed { get; set; }
         public long TotalBytes { get; set; }
+        public RemoteVideo Updated { get; set; }
     }
     public sealed class YouTubeUploadReply
     {

@@ -211,7 +211,7 @@ namespace SolleRia
             return b;
         }
 
-        public static Button DialogAction(string label, Action action, bool primary)
+        public static Button DialogAction(string label, Action action, bool primary = false)
         {
             // Reuses the icon button template, then replaces the icon content with the text label.
             var b = FocusAction("check", label, action);

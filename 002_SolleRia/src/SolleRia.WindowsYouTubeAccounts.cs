@@ -20,6 +20,7 @@ namespace SolleRia
         public long Views { get; set; } public bool ViewsAvailable { get; set; }
         public long VideoCount { get; set; } public bool VideoCountAvailable { get; set; }
         public string AvatarUrl { get; set; } public string UploadsPlaylistId { get; set; } public DateTime ConnectedUtc { get; set; } public DateTime LastSyncUtc { get; set; }
+        public string Status { get; set; } public string LastError { get; set; }
     }
     public class RemoteVideo
     {
@@ -61,7 +62,7 @@ namespace SolleRia
     }
     public class RemoteScheduledPost
     {
-        public string WorkspaceId { get; set; } public string Platform { get; set; } public string RemoteId { get; set; }
+        public string WorkspaceId { get; set; } public string Platform { get; set; } public string RemoteId { get; set; } public string AccountId { get; set; }
         public string ChannelId { get; set; } public string Title { get; set; } public string ThumbnailUrl { get; set; }
         public DateTime PublishAtUtc { get; set; } public string LocalTime { get; set; } public string TimeZoneId { get; set; }
         public int UTCOffsetMinutes { get; set; } public string Status { get; set; } public bool Verified { get; set; } public DateTime VerifiedUtc { get; set; }

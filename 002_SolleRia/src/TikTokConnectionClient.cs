@@ -634,4 +634,10 @@ namespace SolleRia
             finally { gate.Release(); }
         }
     }
+    public sealed class TikTokConnectionConfig { public string BrokerOrigin { get; set; } }
+    public sealed class TikTokAccountIdentity { public string OpenId { get; set; } public string DisplayName { get; set; } public string AvatarUrl { get; set; } public DateTime VerifiedUtc { get; set; } }
+    public sealed class TikTokPublishedVideo { public string Id { get; set; } public string Title { get; set; } public string Description { get; set; } public string CoverUrl { get; set; } public string ShareUrl { get; set; } public DateTime? PublishedUtc { get; set; } public long? Views { get; set; } public long? Likes { get; set; } public long? Comments { get; set; } public long? Shares { get; set; } }
+    public sealed class TikTokPublishedSnapshot { public TikTokAccountIdentity Identity { get; set; } public List<TikTokPublishedVideo> Videos { get; set; } public bool Complete { get; set; } public DateTime ObservedUtc { get; set; } public string Limitation { get { return "Public published videos only. TikTok's native scheduled/private queue is not exposed by this API."; } } }
+
+    internal sealed class TikTokVault { public bool PublishingAuthorized { get; set; } public string Workspace { get; set; } public string Broker { get; set; } public string AccessToken { get; set; } public string RefreshToken { get; set; } public DateTime ExpiresUtc { get; set; } public DateTime RefreshExpiresUtc { get; set; } public List<string> Scopes { get; set; } public TikTokAccountIdentity Identity { get; set; } public TikTokPublishedSnapshot Snapshot { get; set; } }
 }

@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Microsoft.Web.WebView2.Core;
+using Brush = System.Windows.Media.Brush;
+using Button = System.Windows.Controls.Button;
+using FontFamily = System.Windows.Media.FontFamily;
+
+namespace SolleRia {
+    public partial class MainWindow : Window {
+        /// <summary>
+        /// Colours of the dark chart frames that are not theme tokens.
+        /// </summary>
+        static readonly Dictionary<string, string> FramePalette = new Dictionary<string, string>(StringComparer.Ordinal) {
+            { "Amber", "#F2A93B" }, { "CharcoalBorder", "#2B3338" }, { "FrameMuted", "#8A99A6" },
+            { "FrameSoft", "#C9D3DB" }, { "Line", "#243036" }
+        };
+        Window workDialog;
+        TextBlock workDialogDetail, workDialogNote, workDialogEstimate;
+
+        /// <summary>
+        /// A light-theme colour; in Dark mode the known light neutrals map to their theme tokens.
+        /// </summary>
+        static Brush Hex(string hex) { return AppearancePreferences.Neutral(hex); }
+
+        /// <summary>
+        /// A fixed colour shared by every window, so it is frozen.
+        /// </summary>
+        static Brush FrozenBrush(string hex) {
+            var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
+            brush.Freeze();
+            return brush;
+        }
+
+        /// <summary>
+        /// 0xRRGGBB as an opaque brush.
+        /// </summary>
+        static Brush Brush(int rgb) { return FrozenBrush("#" + (rgb & 0xFFFFFF).ToString("X6")); }
+
+        /// <summary>
+        /// A chart-frame colour by name, otherwise the theme token of that name.
+        /// </summary>
+        static Brush Brush(string name) { return FramePalette.TryGetValue(name, out string hex) ? FrozenBrush(hex) : AppearancePreferences.Brush(name); }
+
+        static Brush BrushFrom(string hex) { return FrozenBrush(hex); }
+
+        Brush Ash { get { return AppearancePreferences.Brush("Muted"); } }
+        Brush PanelBg { get { return AppearancePreferences.Brush("Surface"); } }
+        Brush Accent { get { return AppearancePreferences.Brush("Accent"); } }
+        Brush Line { get { return AppearancePreferences.Brush("Border"); } }
+
+        /// <summary>
+        /// The bundled brand fonts beside the executable, with the system UI font as fallback.
+        /// </summary>
+        static FontFamily BrandFont(string name) {
+            return new FontFamily(new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "fonts") + System.IO.Path.DirectorySeparatorChar), "./#" + name + ", Segoe UI");
+        }
+
+        /// <summary>
+        /// A label above its input.
+        /// </summary>
+        UIElement Field(string label, UIElement input) {
+            var field = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
+            var caption = Text(label, 12, Muted, true); caption.Margin = new Thickness(0, 0, 0, 4);
+            field.Children.Add(caption); field.Children.Add(input);
+            return field;
+        }
+
+        /// <summary>
+        /// The value at index, or empty text when there is none.
+        /// </summary>
+        static string Field(IEnumerable<string> values, int index) { return values == null ? "" : values.ElementAtOrDefault(index) ?? ""; }
+
+        TextBox TextField(string value) { return Input(value); }
+
+        /// <summary>
+        /// Text limited to width units, trimmed with an ellipsis on one line.
+        /// </summary>
+        TextBlock Text(string value, double size, Brush color, bool bold, double width) {
+            var text = Text(value, size, color, bold);
+            text.MaxWidth = width; text.TextWrapping = TextWrapping.NoWrap; text.TextTrimming = TextTrimming.CharacterEllipsis;
+            return text;
+        }
+
+        /// <summary>
+        /// A page notice card; attention notices get the warning edge, and an action button when
+        /// a label and action are given.
+        /// </summary>
+        UIElement Notice(string message, bool attention, string actionLabel, Action action) {
+            var body = new DockPanel();
+            if (!string.IsNullOrEmpty(actionLabel) && action != null) {
+                var button = Button(actionLabel, action);
+                button.VerticalAlignment = VerticalAlignment.Center; button.Margin = new Thickness(12, 0, 0, 0);
+                DockPanel.SetDock(button, Dock.Right); body.Children.Add(button);
+            }
+            body.Children.Add(Text(message, 12, attention ? AppearancePreferences.Brush("Warning") : Muted, attention));
+            return new Border { Background = AppearancePreferences.Brush("SurfaceAlt"), BorderBrush = attention ? AppearancePreferences.Brush("Warning") : AppearancePreferences.Brush("Border"), BorderThickness = new Thickness(attention ? 3 : 1, 1, 1, 1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 10), Margin = new Thickness(0, 0, 0, 12), Child = body };
+        }
+
+        /// <summary>
+        /// The status line under the page.
+        /// </summary>
+        void SetStatus(string message) { Notify(message); }
+
+        /// <summary>
+        /// Status of a running step; a working step also shows in the processing strip.
+        /// </summary>
+        void SetStatus(string title, string message, bool working) {
+            string text = string.IsNullOrEmpty(title) ? message : title + " · " + message;
+            if (working) ProcessingStatus = text;
+            Notify(text);
+        }
+
+        void Say(string message) { Notify(message); }
+        void Toast(string message) { Notify(message); }
+        void ShowSavedToast(string message) { Notify((message ?? "").Trim()); }
+
+        /// <summary>
+        /// A background problem: kept in the log and shown on the status line, without a dialog.
+        /// </summary>
+        void Shadow(string message) { Logs.Write("Background", message); Notify(message); }
+
+        /// <summary>
+        /// Records an unexpected failure for the log and the next issue report.
+        /// </summary>
+        void LogUnexpected(string context, Exception error) {
+            Logs.Write("Unexpected", context + ": " + (error == null ? "" : error.GetType().Name + ": " + error.Message));
+            CaptureReportContext(context, null, error?.Message);
+        }
+
+        static string Plural(int count, string noun) { return count + " " + noun + (count == 1 ? "" : "s"); }
+
+        bool Confirm(string message, string title) {
+            return UiNotice.Show(this, message, title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        }
+
+        /// <summary>
+        /// Opens a local file or folder with its default program.
+        /// </summary>
+        void OpenFile(string path) {
+            if (string.IsNullOrWhiteSpace(path) || (!System.IO.File.Exists(path) && !System.IO.Directory.Exists(path))) { Notify("That file or folder is no longer there."); return; }
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        }
+
+        /// <summary>
+        /// Opens a web address in the default browser; only http and https addresses are opened.
+        /// </summary>
+        void OpenUrl(string url) {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri address) || (address.Scheme != Uri.UriSchemeHttps && address.Scheme != Uri.UriSchemeHttp)) { Notify("That address can't be opened."); return; }
+            Process.Start(new ProcessStartInfo(address.AbsoluteUri) { UseShellExecute = true });
+        }
+
+        void CopyClipboard(string text) {
+            if (string.IsNullOrEmpty(text)) return;
+            try { System.Windows.Clipboard.SetText(text); Notify("Copied."); }
+            catch (System.Runtime.InteropServices.COMException) { Notify("The clipboard is busy. Try copying again."); }
+        }
+
+        /// <summary>
+        /// Keeps an embedded page in its own window: new windows open in the default browser
+        /// instead, and only https navigation is allowed.
+        /// </summary>
+        void SafeLink(CoreWebView2 core) {
+            core.NewWindowRequested += (_, e) => { e.Handled = true; OpenUrl(e.Uri); };
+            core.NavigationStarting += (_, e) => { if (!e.Uri.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && e.Uri != "about:blank") e.Cancel = true; };
+        }
+
+        /// <summary>
+        /// The small "working" window of a long step. Empty title and texts close it; each call
+        /// otherwise updates the one open window.
+        /// </summary>
+        void WorkDialog(string title, string detail, string note, string estimate) {
+            if (string.IsNullOrEmpty(title) && string.IsNullOrEmpty(detail)) {
+                if (workDialog != null) { var closing = workDialog; workDialog = null; closing.Close(); }
+                return;
+            }
+            if (workDialog == null) {
+                workDialog = Dialog(title, 420, 220);
+                workDialog.SizeToContent = SizeToContent.Height; workDialog.ShowActivated = false;
+                var body = new StackPanel { Margin = new Thickness(20) };
+                workDialogDetail = Text("", 13, Ink, true); workDialogNote = Text("", 12, Muted); workDialogEstimate = Text("", 11, Muted);
+                workDialogNote.Margin = new Thickness(0, 8, 0, 0); workDialogEstimate.Margin = new Thickness(0, 8, 0, 0);
+                body.Children.Add(workDialogDetail); body.Children.Add(ProcessingMeter(double.NaN)); body.Children.Add(workDialogNote); body.Children.Add(workDialogEstimate);
+                ((FrameworkElement)body.Children[1]).Margin = new Thickness(0, 10, 0, 0); ((FrameworkElement)body.Children[1]).Width = double.NaN;
+                workDialog.Content = body;
+                var opened = workDialog;
+                workDialog.Closed += delegate { if (workDialog == opened) workDialog = null; };
+                workDialog.Show();
+            }
+            workDialog.Title = title;
+            workDialogDetail.Text = detail ?? ""; workDialogNote.Text = note ?? ""; workDialogEstimate.Text = estimate ?? "";
+        }
+
+        /// <summary>
+        /// The saved posts of one video or time slot: platform, time, state and any problem.
+        /// </summary>
+        void PostDialog(List<ScheduledPost> posts) {
+            var dialog = Dialog(posts.Count == 1 ? posts[0].Platform + " post" : "Posts", 520, 420);
+            var list = new StackPanel { Margin = new Thickness(20) };
+            foreach (var post in posts) {
+                var row = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
+                row.Children.Add(Text(post.Platform + " · " + post.LocalTime, 13, Ink, true));
+                row.Children.Add(Text(post.Status ?? "", 12, Muted));
+                if (!string.IsNullOrWhiteSpace(post.Error)) row.Children.Add(Text(post.Error, 12, AppearancePreferences.Brush("Warning")));
+                list.Children.Add(Card(row, new Thickness(14)));
+            }
+            var close = Button("Close", dialog.Close); close.HorizontalAlignment = HorizontalAlignment.Right;
+            list.Children.Add(close);
+            dialog.Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            dialog.ShowDialog();
+        }
+
+        /// <summary>
+        /// The answer of a StyledDialog choice. Nested so that it is found before Window's
+        /// DialogResult property inside the window's code.
+        /// </summary>
+        new enum DialogResult { None, Yes, No, Tertiary }
+
+        /// <summary>
+        /// One button of a StyledDialog; the cancel action also answers Escape and closing.
+        /// </summary>
+        sealed class DialogAction {
+            internal readonly string Label, Detail;
+            internal readonly Func<DialogResult> Choose;
+            internal readonly bool Cancel;
+            internal DialogAction(string label, string detail, Func<DialogResult> choose, bool cancel = false) { Label = label; Detail = detail; Choose = choose; Cancel = cancel; }
+        }
+
+        /// <summary>
+        /// A themed question with a heading, a detail line and several labelled answers.
+        /// </summary>
+        static class StyledDialog {
+            internal static DialogResult ShowDialog(string title, string message, Window owner, string heading, string detail, params DialogAction[] actions) {
+                var dialog = UiNotice.BuildWindow(owner, "", title);
+                var answer = DialogResult.None;
+                var cancel = actions.FirstOrDefault(a => a.Cancel);
+                if (cancel != null) answer = cancel.Choose();
+                var panel = new StackPanel();
+                var header = UiNotice.CreateHeader(title, dialog.Close, "Close " + title); header.Margin = new Thickness(0, 0, 0, 12);
+                panel.Children.Add(header);
+                panel.Children.Add(new TextBlock { Text = heading, FontSize = 14, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Foreground = AppearancePreferences.Brush("Text") });
+                foreach (var text in new[] { detail, message }.Where(t => !string.IsNullOrWhiteSpace(t)))
+                    panel.Children.Add(new TextBlock { Text = text, FontSize = 12, Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap, Foreground = AppearancePreferences.Brush("Muted") });
+                var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
+                foreach (var action in actions.OrderBy(a => a.Cancel ? 0 : 1)) {
+                    var chosen = action;
+                    var button = UiIcons.DialogAction(chosen.Label, () => { answer = chosen.Choose(); dialog.Close(); }, chosen == actions.FirstOrDefault(a => !a.Cancel));
+                    if (!string.IsNullOrEmpty(chosen.Detail)) button.ToolTip = chosen.Detail;
+                    button.Margin = new Thickness(8, 0, 0, 8);
+                    buttons.Children.Add(button);
+                }
+                panel.Children.Add(buttons);
+                dialog.Content = UiNotice.CreateFrame(panel);
+                dialog.ShowDialog();
+                return answer;
+            }
+        }
+    }
+}

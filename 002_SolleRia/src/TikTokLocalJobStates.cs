@@ -1,0 +1,78 @@
+using System;
+
+namespace SolleRia
+{
+    /// <summary>
+    /// The Status values a saved TikTok job passes through, named for the screens that read them.
+    /// </summary>
+    public static class TikTokLocalJobState
+    {
+        public const string Scheduled = "AppScheduled";
+        /// <summary>Initialization or bytes may be in flight.</summary>
+        public const string Applying = "Uploading";
+        /// <summary>TikTok accepted the bytes; publication is not confirmed yet.</summary>
+        public const string PublishedUnverified = "Processing";
+        public const string Published = "Published";
+        /// <summary>A request may have reached TikTok; only readback may go on.</summary>
+        public const string ReconciliationRequired = "NeedsVerification";
+        public const string NeedsAttention = "NeedsAttention";
+        public const string DeletedLocally = "Cancelled";
+    }
+
+    /// <summary>
+    /// Ordering and phase values of saved TikTok jobs.
+    /// </summary>
+    public static class TikTokLocalJobStore
+    {
+        /// <summary>
+        /// No dispatch stage recorded: nothing was sent to TikTok.
+        /// </summary>
+        public const string None = null;
+        public const string NeedsAttention = TikTokLocalJobState.NeedsAttention;
+        static readonly string[] Order = new[]
+        {
+            "AppScheduled", "Checking", "Initializing", "Uploading", "Processing",
+            "NeedsAttention", "NeedsVerification", "Published", "Cancelled"
+        };
+        /// <summary>
+        /// How far a job has moved through its statuses; of two copies of one job, the higher rank
+        /// is the later one. An unknown status ranks lowest.
+        /// </summary>
+        public static int TransitionRank(TikTokLocalJob job)
+        {
+            return job == null ? -1 : Array.IndexOf(Order, job.Status);
+        }
+    }
+
+    /// <summary>
+    /// The privacy levels TikTok offers a creator, and which of them the app lets a user choose.
+    /// </summary>
+    public static class TikTokPrivacyPolicy
+    {
+        /// <summary>
+        /// One of the four levels TikTok's posting API names.
+        /// </summary>
+        public static bool Permitted(string value)
+        {
+            return value == "PUBLIC_TO_EVERYONE" || value == "MUTUAL_FOLLOW_FRIENDS" || value == "FOLLOWER_OF_CREATOR" || value == "SELF_ONLY";
+        }
+        /// <summary>
+        /// A level someone other than the creator can see; Only me stays listed but disabled.
+        /// </summary>
+        public static bool Selectable(string value)
+        {
+            return Permitted(value) && value != "SELF_ONLY";
+        }
+        public static string Label(string value)
+        {
+            switch (value)
+            {
+                case "PUBLIC_TO_EVERYONE": return "Everyone";
+                case "MUTUAL_FOLLOW_FRIENDS": return "Friends";
+                case "FOLLOWER_OF_CREATOR": return "Followers";
+                case "SELF_ONLY": return "Only me";
+                default: throw new ArgumentException("Unknown TikTok privacy level.");
+            }
+        }
+    }
+}
