@@ -72,7 +72,7 @@ namespace SolleRia {
             AnalyticsDashboardData result = new AnalyticsDashboardData { WorkspaceId = workspace };
             string[] platforms = { "YouTube", "Instagram", "TikTok", "Facebook" };
             // The order of this list fixes the indexes used below: 0 is YouTube and 2 is TikTok.
-            foreach (string platform in platforms) result.Sources.Add(new AnalyticsSourceData { Platform = platform, Status = "Not connected" });
+            foreach (string platform in platforms) result.Sources.Add(new AnalyticsSourceData { Platform = platform, Status = "Not connected", WorkspaceId = workspace });
             // Read only the cached snapshot written by the AccountConnections client.
             try {
                 YouTubeReadSnapshot cached = AccountConnections.GetCachedYouTubeSnapshot(workspace);
@@ -245,7 +245,7 @@ namespace SolleRia {
             // The sources are copied, so that follower values applied from a Meta report never
             // change the caller's snapshot. RefreshAsync applies reports to the same sources more
             // than once.
-            AnalyticsDashboardData result = new AnalyticsDashboardData { WorkspaceId = workspace, Studio = sources.Studio, ReportStatus = sources.ReportStatus, History = sources.History, Sources = sources.Sources.Select(s => new AnalyticsSourceData{Platform=s.Platform,AccountId=s.AccountId,AccountName=s.AccountName,ObservedUtc=s.ObservedUtc,Views=s.Views,Followers=s.Followers,Likes=s.Likes,Comments=s.Comments,Status=s.Status,Connected=s.Connected,StudioOnly=s.StudioOnly,Complete=s.Complete}).ToList() };
+            AnalyticsDashboardData result = new AnalyticsDashboardData { WorkspaceId = workspace, Studio = sources.Studio, ReportStatus = sources.ReportStatus, History = sources.History, Sources = sources.Sources.Select(s => new AnalyticsSourceData{Platform=s.Platform,AccountId=s.AccountId,AccountName=s.AccountName,ObservedUtc=s.ObservedUtc,Views=s.Views,Followers=s.Followers,Likes=s.Likes,Comments=s.Comments,Status=s.Status,Connected=s.Connected,StudioOnly=s.StudioOnly,Complete=s.Complete,WorkspaceId=s.WorkspaceId,Observed=sources.History.Where(p => s.Connected && p.Platform == s.Platform && p.AccountId == s.AccountId).ToList()}).ToList() };
             DateTime reportUtc = DateTime.UtcNow;
             lock (reportLock) {
                 AnalyticsReportData report;

@@ -89,4 +89,13 @@ namespace SolleRia
             internal static readonly XmlSerializer Serializer = new XmlSerializer(typeof(SavedAnalyticsReport<T>));
         }
     }
+    public sealed class SavedAnalyticsReport<T>
+    {
+        public string Workspace { get; set; }
+        public string Account { get; set; }
+        public string Instagram { get; set; }
+        public int Days { get; set; }
+        public string EndDate { get; set; }
+        public T Report { get; set; }
+    }
 }

@@ -245,6 +245,17 @@ namespace SolleRia
                 await Task.Delay(1500, token).ConfigureAwait(false);
             }
         }
+        /// <summary>
+        /// Imports one chosen file as an explicit import, waiting while it is still being written.
+        /// Returns the library video, or null when the workspace already holds this content.
+        /// </summary>
+        internal static async Task<Video> Import(AppState state, string path, string workspaceId, CancellationToken token)
+        {
+            var file = await WaitForSelectedVideo(path, token, percent => { }).ConfigureAwait(false);
+            token.ThrowIfCancellationRequested();
+            if (!RegisterImport(state, workspaceId, new FileInfo(file.Path), file.Length, file.ModifiedUtc, file.Hash, true, null)) return null;
+            return state.Videos.First(v => v.WorkspaceId == workspaceId && v.Hash == file.Hash);
+        }
         public static int ScanFolder(AppState state, string workspaceId)
         {
             return ScanFolder(state, workspaceId, null);
@@ -386,6 +397,7 @@ namespace SolleRia
             }
             return issues;
         }
+        public static void Save(AppState state) { Store.Save(state); }
         public static string SelfTest()
         {
             int passed = 0;

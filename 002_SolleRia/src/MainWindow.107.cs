@@ -107,10 +107,10 @@ namespace SolleRia
                                 if (string.IsNullOrEmpty(json) || json == "null") continue;
                                 List<StudioAudienceBreakdown> decoded = runScript.Deserialize<List<StudioAudienceBreakdown>>(json);
                                 // A null decode keeps the existing breakdowns but still ends
-                                // polling. Rows that fail Valid for this platform and owner are
-                                // dropped.
+                                // polling. Rows that fail ValidFor this report (its platform and
+                                // period) are dropped.
                                 if (decoded != null) report.Breakdowns = decoded
-                                    .Where(b => b.Valid(report.Platform, report.Owner)).ToList();
+                                    .Where(b => b.ValidFor(report)).ToList();
                                 break;
                             }
                         }

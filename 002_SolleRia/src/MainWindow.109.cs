@@ -256,7 +256,7 @@ namespace SolleRia
                 studioReadStatus[rangeKey] = platform + " Studio · " + start.ToString("MMM d") + " – " + end.ToString("MMM d") + " · "
                     + count + " visible posts" + (complete ? "" : " · partial read");
                 boardEvidenceRows = null;
-                if (IsLoaded && workspace == Wid && page == "Analytics") UpdateStudioAnalytics(workspace);
+                if (IsLoaded && workspace == Wid && page == "Analytics") RefreshSignedInStudios(workspace);
                 if (IsLoaded && workspace == Wid && (page == "Overview" || page == "Video inbox"))
                     ReloadScheduleViewsFromCache(workspace);
             }

@@ -278,9 +278,8 @@ public partial class MainWindow : Window
 
         /// <summary>
         /// State 0 means it is waiting for the history loader, -1 means it is running and -2 means
-        /// it is finished. This is the posting-time suggestions loader of PostingTimePanel's
-        /// Loaded handler; nothing starts it while that handler uses its later design (left for
-        /// the analytics issue). Start it with state -1, because Step treats 0 as resuming.
+        /// it is finished. This is the posting-time suggestions loader that PostingTimePanel's
+        /// Loaded handler starts. Start it with state -1, because Step treats 0 as resuming.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
         internal struct SuggestionsLoader : IAsyncStateMachine

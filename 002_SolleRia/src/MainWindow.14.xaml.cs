@@ -58,7 +58,7 @@ public partial class MainWindow : Window {
             core.Navigate("https://business.facebook.com/latest/content_calendar"+(pageId==null?"":"?asset_id="+Uri.EscapeDataString(pageId)));
             string script;
             using(var reader=new StreamReader(typeof(MainWindow).Assembly.GetManifestResourceStream("Midnight.FacebookPlanner.js")))script=reader.ReadToEnd();
-            PlannerSample sample=await StablePlannerWeek(core,script,workspace,pageId,null,confirmedAt,confirmation);
+            PlannerSample sample=await ReadSettledPlannerSample(core,script,workspace,pageId,null,confirmedAt,confirmation);
             // From here on, the page is the asset that Planner actually shows, not the one that
             // was requested.
             pageId=sample.assetId;
@@ -96,7 +96,7 @@ public partial class MainWindow : Window {
                     string move=WeekMove.Replace("DIRECTION",direction<0?"0":"2").Replace("EXPECTED",new JavaScriptSerializer().Serialize(pageId));
                     if(await ReadStudioDocument(core,move)!="true")throw new InvalidOperationException("Planner week navigation is unavailable.");
                     shownWeek=shownWeek.AddDays(7*direction);
-                    sample=await StablePlannerWeek(core,script,workspace,pageId,shownWeek,confirmedAt,confirmation);
+                    sample=await ReadSettledPlannerSample(core,script,workspace,pageId,shownWeek,confirmedAt,confirmation);
                 }
                 string instagramId=sample.instagramId;
                 // The identity's Instagram id wins when the page shows none or the same one. If

@@ -182,7 +182,7 @@ namespace SolleRia
                             // ConfigureAwait(false) lets the rest of the loop run off the UI
                             // thread. Every later change to the UI or to the counters is therefore
                             // routed through Dispatcher.Invoke.
-                            video = await Task.Run(() => Engine.Import(paths[index], workspace, cancel.Token)).ConfigureAwait(false);
+                            video = await Task.Run(() => Engine.Import(state, paths[index], workspace, cancel.Token)).ConfigureAwait(false);
                             if (video != null) await AutoInspectImportedVideo(video, workspace);
                         }
                         catch (OperationCanceledException) { break; }
@@ -377,7 +377,7 @@ namespace SolleRia
 
         void Plan()
         {
-            CommandFillDates("All platforms");
+            FillEmptyDates("All platforms");
         }
 
         void Audit()

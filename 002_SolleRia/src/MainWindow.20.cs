@@ -8,7 +8,7 @@ using System.Windows.Media;
 
 namespace SolleRia {
 public partial class MainWindow : Window {
-  string Wid { get; }
+  string Wid { get { return state?.ActiveWorkspaceId; } }
 
   void ReviewSavedInstagramCopies() {
     var identity = MetaIdentity();

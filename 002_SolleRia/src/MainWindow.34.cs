@@ -144,7 +144,7 @@ async void RefreshConnectedCalendar(string scope)
         {
             // After a workspace switch, the titles are not applied. The stored rows are only
             // rebuilt and saved.
-            SaveBoardRows(workspace,Build(ReadBoardRows(workspace),settingsForWorkspace(workspace)).items);
+            SaveBoardRows(workspace,Build(ReadBoardRows(workspace),state.SettingsFor(workspace)).items);
             return;
         }
         var current=state.Workspaces.First(w=>w.Id==workspace);
@@ -178,7 +178,7 @@ async void RefreshConnectedCalendar(string scope)
 async void RefreshBoardInStudio()
 {
     string workspace=Wid;
-    var row=Build(ReadBoardRows(workspace),settingsForWorkspace(workspace)).items.FirstOrDefault(i=>i.InPlan&&i.When==selectedBoardDay);
+    var row=Build(ReadBoardRows(workspace),state.SettingsFor(workspace)).items.FirstOrDefault(i=>i.InPlan&&i.When==selectedBoardDay);
     if(row==null)return;
     if(row.Status=="Publishing"){ShowBoardSaveStatus("We are finishing that post. Refresh after it is saved.",false);return;}
     if(row.Status=="Needs Attention"){ShowBoardSaveStatus("Review this post first. Refresh will not change it.",false);return;}
@@ -188,7 +188,7 @@ async void RefreshBoardInStudio()
     try
     {
         var result=await Task.Run(()=>ConnectedProfiles.ReconcilePlannedTitles(new[]{row},null)??new CalendarRefreshResult());
-        if(workspace!=Wid){SaveBoardRows(workspace,Build(ReadBoardRows(workspace),settingsForWorkspace(workspace)).items);return;}
+        if(workspace!=Wid){SaveBoardRows(workspace,Build(ReadBoardRows(workspace),state.SettingsFor(workspace)).items);return;}
         var current=state.Workspaces.First(w=>w.Id==workspace);
         var rows=ApplyPlannedTitles(Build(ReadBoardRows(workspace),current.Settings).items,result.TitlesByPayload);
         int manual=ApplyManualCalendar(ref rows,current.Settings);

@@ -324,10 +324,10 @@ namespace SolleRia
             if (option.Video != null)
             {
                 string workspace = Wid;
-                Video video = option.Video;
+                RemoteVideo video = option.Video;
                 // The workspace is captured now, so the thumbnail loads for the workspace that
                 // built this row.
-                thumb.Loaded += (sender, e) => LoadAnalyticsThumb(workspace, video, thumb);
+                thumb.Loaded += (sender, e) => ShowThumbnail(thumb, workspace, video);
             }
             return row;
         }

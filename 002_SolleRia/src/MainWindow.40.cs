@@ -127,7 +127,7 @@ namespace SolleRia
             // views disabled.
             Func<Task<List<InboxVideoCoverage>>> load = () => demo ? Task.FromResult(new List<InboxVideoCoverage>()) : Task.Run(() => InboxCoverageReader.Read(stateSnapshot, workspace, BoardPlatformNames));
             Func<string, CancellationToken, Task<PickerMetricReport>> read = null;
-            if (!demo) read = (p, ct) => ReadPickerMetricReportAsync(stateSnapshot, workspace, p, ct);
+            if (!demo) read = (p, ct) => LoadPickerRankingsAsync(stateSnapshot, workspace, p, ct);
             var dialog = BuildSchedulerVideoPicker(title, selected, workspace, videos, load, read,
                 (post, file) => LinkPickerOriginalAsync(workspace, post.Platform, post, file));
             dialog.ShowDialog();

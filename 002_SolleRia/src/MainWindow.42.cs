@@ -24,7 +24,7 @@ public partial class MainWindow : Window {
     /// file, then mark matching accounts disconnected and force a planner refresh.
     /// </summary>
     internal async Task SignOutStudioSessionAsync(string workspace, string platform) {
-        string profile = StudioProfilePath(workspace, platform), path = StudioConfirmationFile(workspace, platform);
+        string profile = StudioProfileFolder(workspace,platform), path = StudioConfirmationFile(workspace, platform);
         try {
             // Skipping a missing profile avoids starting a browser with nothing to clear.
             if (Directory.Exists(profile)) { CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, profile); WebView2 web = new WebView2(); await web.EnsureCoreWebView2Async(environment); await web.CoreWebView2.Profile.ClearBrowsingDataAsync(); }
@@ -108,16 +108,16 @@ public partial class MainWindow : Window {
         TextBlock status=Text("Opening " + platform + "…",12,Muted,false); status.VerticalAlignment=VerticalAlignment.Center; header.Children.Add(status);
         DockPanel.SetDock(header,Dock.Top); root.Children.Add(header);
         ProgressBar loading=new ProgressBar{IsIndeterminate=true,Height=4,Foreground=Lime,Margin=new Thickness(0,0,0,4)}; AutomationProperties.SetName(loading,"Loading Studio page"); DockPanel.SetDock(loading,Dock.Top); root.Children.Add(loading);
-        ulong navigation=0; bool popupMessage=false; int activeSignInPopups=0;
+        ulong navigation=0; bool popupMessage=false; int activeSignInPopups=0; Task composerTask=Task.FromResult(true);
         root.Children.Add(web); window.Content=root;
         // The using block disposes the WebView when the window closes.
         window.Closed+=delegate{monitor.Stop();using(web){}};
         window.Loaded+=async delegate{
             try {
-                Directory.CreateDirectory(StudioProfilePath(workspace,platform));
+                Directory.CreateDirectory(StudioProfileFolder(workspace,platform));
                 // Unlike the popups, this uses the persistent per-workspace profile, so the
                 // sign-in survives between windows.
-                CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,StudioProfilePath(workspace,platform),StudioEnvironmentOptions());
+                CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,StudioProfileFolder(workspace,platform),StudioEnvironmentOptions());
                 await web.EnsureCoreWebView2Async(environment); CoreWebView2 core=web.CoreWebView2; await core.Profile.AddBrowserExtensionAsync(StudioExtensionPath); ConfigureStudioCore(core);
                 void prepareDialog(CoreWebView2ScriptDialogOpeningEventArgs e) {
                     // Adds two rules to the popup's: the workspace must still be current, and
@@ -475,7 +475,7 @@ public partial class MainWindow : Window {
             // attempt a failure is always recorded, so running out of attempts always throws.
             const int attempts=10; Exception lastFailure=null;
             for(int attempt=0;attempt<attempts;attempt++) {
-                try { string state=(string)await WaitForGfdkEmbedded(core,check,"prepare TikTok's caption editor",cancellation,30,3.0); if(state.Length==0) return; }
+                try { string state=(string)await WaitForGfdkEmbedded(core,check,"prepare its caption editor",cancellation,30,3.0); if(state.Length==0) return; }
                 catch(InvalidOperationException ex) { if(lastFailure==null || ex.Message!="Studio did not prepare its caption editor.") lastFailure=ex; }
                 if(attempt+1<attempts) { if(lastFailure==null) lastFailure=new InvalidOperationException("Studio did not receive TikTok's local-state activation."); await Task.Delay(250,cancellation); }
             }

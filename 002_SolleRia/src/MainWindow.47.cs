@@ -379,12 +379,12 @@ namespace SolleRia
         {
             var video = CalendarTikTokVideo(row);
             // The cover must be https on the default port on a subdomain of tiktokcdn.com.
-            if (video == null || !Uri.TryCreate(video.CoverImageUrl, UriKind.Absolute, out var uri)
+            if (video == null || !Uri.TryCreate(video.CoverUrl, UriKind.Absolute, out var uri)
                 || uri.Scheme != Uri.UriSchemeHttps || !uri.IsDefaultPort
                 || !uri.Host.EndsWith(".tiktokcdn.com", StringComparison.OrdinalIgnoreCase)) return null;
             // The cache name is the SHA-256 of the share URL, so a post keeps its cache file when
             // its cover URL changes.
-            return await TryTikTokCover(video.CoverImageUrl,
+            return await TryTikTokCover(video.CoverUrl,
                 System.IO.Path.Combine(Store.DataDirectory, "tiktok-preview-cache", row.WorkspaceId,
                     Sha256Hex(Encoding.UTF8.GetBytes(video.ShareUrl)) + ".png"));
         }

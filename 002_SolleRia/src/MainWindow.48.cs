@@ -604,18 +604,18 @@ public partial class MainWindow : Window {
         foreach (string platform in platforms) {
             string key = ReleaseKey(video.Hash, platform);
             CommandReleaseDestination row = CommandDeliveries.FirstOrDefault(existing =>
-                existing.WorkspaceId == Wid && ReleaseKey(existing.Hash, existing.Platform) == key);
+                existing.WorkspaceId == Wid && ReleaseKey(existing.SourceHash, existing.Platform) == key);
             // Skip only a resolved receipt for this exact target/scope.
             // A differing reservation is stale and may identify the replacement.
             if (row != null && row.Finished && row.TargetUtcTicks == utc.Ticks) continue;
             List<CommandReleaseDestination> sameMedia = CommandDeliveries.Where(existing =>
                 existing.WorkspaceId == Wid &&
-                existing.Hash.Equals(video.Hash, StringComparison.OrdinalIgnoreCase)).ToList();
+                existing.SourceHash.Equals(video.Hash, StringComparison.OrdinalIgnoreCase)).ToList();
             // A different target time is a deliberate new time. Free only this
             // platform's ambiguous prior attempt so the fresh target is not
             // blocked by its old receipt.
             CommandReleaseDestination prior = sameMedia.FirstOrDefault(existing =>
-                ReleaseKey(existing.Hash, existing.Platform) == key && !existing.Finished && existing.TargetUtcTicks != utc.Ticks);
+                ReleaseKey(existing.SourceHash, existing.Platform) == key && !existing.Finished && existing.TargetUtcTicks != utc.Ticks);
             if (prior != null) {
                 released.Remove(prior.ReservationToken);
                 CommandDeliveries.Remove(prior);
@@ -623,17 +623,17 @@ public partial class MainWindow : Window {
             // A different platform of the same media with an unfinished command at exactly this
             // time blocks this platform. The blocked platform is skipped with a message and is not
             // queued.
-            if (sameMedia.Any(existing => ReleaseKey(existing.Hash, existing.Platform) != key &&
+            if (sameMedia.Any(existing => ReleaseKey(existing.SourceHash, existing.Platform) != key &&
                 existing.TargetUtcTicks == utc.Ticks && !existing.Finished)) {
                 SetProgress(null, Localization.DisplayPlatform(platform) + " already has another unresolved command at this exact time. Wait for its receipt before retrying.");
                 continue;
             }
             if (row == null) {
-                row = new CommandReleaseDestination { Hash = video.Hash, Platform = platform };
+                row = new CommandReleaseDestination { SourceHash = video.Hash, Platform = platform };
                 CommandDeliveries.Add(row);
             }
             row.WorkspaceId = Wid;
-            row.Hash = video.Hash;
+            row.SourceHash = video.Hash;
             row.Title = video.DisplayName;
             row.Platform = platform;
             row.TargetUtcTicks = utc.Ticks;
@@ -669,7 +669,7 @@ public partial class MainWindow : Window {
         // RunCommandRelease stores), and one of the platforms.
         CommandReleaseDestination rollbackRow = automatic
             ? CommandDeliveries.FirstOrDefault(row => recoveryOnly &&
-                row.WorkspaceId == Wid && row.Hash.Equals(single.Hash, StringComparison.OrdinalIgnoreCase) &&
+                row.WorkspaceId == Wid && row.SourceHash.Equals(single.Hash, StringComparison.OrdinalIgnoreCase) &&
                 row.TargetUtcTicks == new DateTime(requested.Value.Ticks, DateTimeKind.Utc).Ticks &&
                 platforms.Contains(row.Platform, StringComparer.OrdinalIgnoreCase))
             : null;
@@ -1065,7 +1065,7 @@ public partial class MainWindow : Window {
                 "Check this release" : "Scheduled in MM", rollbackRecovered == null || rollbackRecovered.Count < platforms.Length ?
                 dualRollbackMessage : "Both verified platform receipts are recorded.");
             await Task.Run(() => Engine.Save(snapshot));
-            ShowCommandReleaseRecovery(rollbackRow.Hash + ":" + snapshot.Settings.Scope);
+            ShowCommandReleaseRecovery(rollbackRow.SourceHash + ":" + snapshot.Settings.Scope);
         }
         if (ReferenceEquals(state, snapshot)) Refresh();
         ShowModifyImportedPostsNotice();
@@ -1086,7 +1086,7 @@ public partial class MainWindow : Window {
                 SetReleaseResult(rollbackRow, "Check this release",
                     accountSessionProblem ? AccountSessionRecoveryMessage : dualRollbackSettlementNeedsAttentionMessage);
                 snapshot.Save();
-                ShowCommandReleaseRecovery(rollbackRow.Hash + ":" + snapshot.Settings.Scope);
+                ShowCommandReleaseRecovery(rollbackRow.SourceHash + ":" + snapshot.Settings.Scope);
             }
             // Automatic commands report through progress. Only manual commands open a dialog.
             if (requested != null) SetProgress(0, WorkerProblemMessage(ex), true);

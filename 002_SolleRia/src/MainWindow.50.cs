@@ -26,11 +26,11 @@ namespace SolleRia {
   public partial class MainWindow {
     void AddHostedCaptionChoice(Window editor,Video video,TextBox brief,Expander briefSection,StackPanel body,WrapPanel actions,TextBlock status,Button save,Action<DesktopLicense.HostedDraft> apply) {
       editor.ContentRendered += async delegate {
-        if(state.SelectedWorkspace?.AiCaptionExplanationShown==true) return;
+        if(state.ActiveWorkspace?.AiCaptionExplanationShown==true) return;
         await M.Show(editor,MM.Strings.GetString("AI_Credits_First_Draft_Explanation"),MM.Strings.GetString("AI_Credits_First_Draft_Title"),MessageBoxButton.OK,MessageBoxImage.Information);
-        // SelectedWorkspace is read again after the await because the selection can change while
+        // ActiveWorkspace is read again after the await because the selection can change while
         // the message is open. The flag is saved so the explanation shows once per workspace.
-        var w=state.SelectedWorkspace;
+        var w=state.ActiveWorkspace;
         if(w!=null && w.AiCaptionExplanationShown!=true){w.AiCaptionExplanationShown=true;Store.Save(state);}
       };
       var preview=new StackPanel{Visibility=Visibility.Collapsed,Margin=new Thickness(0,4,0,8)};

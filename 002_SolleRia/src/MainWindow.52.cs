@@ -228,7 +228,7 @@ namespace SolleRia
                 if (environment == null)
                     environment = await app.StudioEnvironmentAsync(workspace, "TikTok");
                 PageId = await NewPage();
-                await Navigate(Core, queueUrl);
+                await NavigateFixedPage(Core, queueUrl);
                 // Polls up to 40 times with 250 ms between tries, about 10 seconds plus script
                 // time.
                 for (int i = 0; i < 40; i++)

@@ -50,7 +50,7 @@ namespace SolleRia
                 Dictionary<string, object> args = (Dictionary<string, object>)msg["args"];
                 if (method == "goto")
                 {
-                    await Navigate(core, EmbeddedTikTokSession.Field(args, "url"));
+                    await NavigateFixedPage(core, EmbeddedTikTokSession.Field(args, "url"));
                     return core.Source;
                 }
                 // The main page cannot be closed this way. Its close request falls through to the

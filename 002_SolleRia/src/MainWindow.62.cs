@@ -108,7 +108,7 @@ namespace SolleRia
                 var first=LocalNow().Date.AddDays(1);
                 Notify("Checking saved schedules before preparing local plans…");
                 var reservations=await Task.Run(()=>ReadExternalSchedules(snapshot,workspace));
-                await Task.Run(()=>Engine.FillEmptyDates(snapshot,workspace,first,reservations));
+                await Task.Run(()=>Engine.AutoFill(snapshot,workspace,30,reservations));
                 // Results are thrown away without saving if the workspace switched or its posts
                 // changed.
                 if(Wid!=workspace||postsBefore!=serializer.Serialize(state.Posts.Where(p=>p.WorkspaceId==workspace))){Notify("The calendar changed. Run Fill empty dates again to use the latest plans.");return;}

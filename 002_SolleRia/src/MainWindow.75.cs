@@ -22,7 +22,7 @@ namespace SolleRia
 {
     public partial class MainWindow : System.Windows.Window
     {
-        async void RunScheduleCheck(string request, string scope = null, bool runReady = false)
+        async void StartAllPlatformScheduleCheck(string request = null, string scope = null, bool runReady = false)
         {
             if (busy || automaticMetadataRunning
                 || sourceReviewTasks.Values.Any(task => !task.IsCompleted))

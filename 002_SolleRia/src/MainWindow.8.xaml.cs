@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         return inventory;
     }
 
-    private async Task<string> RunUnifiedCorrectionActionsAsync(
+    private async Task<string> ExecuteCheckedScheduleMoves(
         AppState snapshot, string workspace, string zone,
         UnifiedCorrectionPlan plan, IList<string> ids,
         bool routineOnly, CancellationToken token)

@@ -41,7 +41,7 @@ namespace SolleRia
     source=CopyReviewSource(source);
     var progress=new Progress<YouTubeUploadProgress>(value=>
     {
-     job.Stage=value.Stage;job.Uploaded=value.Uploaded;job.Total=value.Total;
+     job.Stage=value.Stage;job.Uploaded=value.BytesConfirmed;job.Total=value.TotalBytes;
      if(value.Updated!=null)job.Thumbnail=LoadCachedImage(value.Updated.ThumbnailUrl,240);
      job.Paint();
     });

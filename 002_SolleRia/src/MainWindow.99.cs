@@ -43,7 +43,7 @@ public partial class MainWindow
                 if (current()) DrawAnalyticsDashboard();
                 List<StudioPeriodReport> reports = platform == "YouTube" ? await ReadYouTubeStudioPeriods(w, days, current)
                     : platform == "TikTok" ? await ReadTikTokStudioPeriods(w, days, current)
-                    : await ReadMetaStudioPeriods(w, days, current);
+                    : await MetaExport(w, days, current);
                 if (!current()) return;
                 foreach (StudioPeriodReport report in reports ?? new List<StudioPeriodReport>())
                 {

@@ -3,7 +3,6 @@ using Native=NativeMediaPreview;
 using MediaKey = MediaPreviewKey;
 using System;using System.Collections.Generic;using System.Diagnostics;using System.IO;using System.Linq;using System.Text;using System.Threading.Tasks;
 using System.Windows;using System.Windows.Controls;using System.Windows.Controls.Primitives;using System.Windows.Input;using System.Windows.Media;using System.Windows.Threading;
-using SolleRia.Linkups;using SolleRia.YouTube;
 public partial class MainWindow:Window{
 Border ImportedGroupPanel(List<ImportedSchedule> posts){
     // posts must be non-empty. The title comes from a YouTube entry when there is one.

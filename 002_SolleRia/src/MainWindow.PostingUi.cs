@@ -381,156 +381,17 @@ public partial class MainWindow
         var workspace = Wid;
         var settings = state.SettingsFor(workspace);
         var zone = TimeZoneInfo.FindSystemTimeZoneById(settings.TimeZoneId);
-        var initial = current();
-        var started = false;
-        // Loaded can fire again when the panel is re-added to the tree; started keeps the load to
-        // one run.
-        panel.Loaded += async (_, _) =>
+        // The suggestions loader (MainWindow.113.cs) reads the account history behind the
+        // analytics licence and offers the free times of each window on the picked date.
+        var owner = new asr { pda = this, names = names, panel = panel, workspace = workspace, zone = zone,
+            initial = current(), current = current, apply = apply, allowAutomatic = allowAutomatic,
+            source = source, compactPicker = compactPicker };
+        // Loaded can fire again when the panel is re-added to the tree; the owner's started flag
+        // keeps the load to one run.
+        panel.Loaded += (_, _) =>
         {
-            if (started) return;
-            started = true;
-            DateTime[] requestedUtc;
-            if (initial.HasValue)
-            {
-                // An Unspecified time is taken as wall time in the workspace zone; any other kind
-                // is converted into that zone first.
-                var localTime = initial.Value.Kind == DateTimeKind.Unspecified ?
-                    initial.Value : TimeZoneInfo.ConvertTime(initial.Value, zone);
-                requestedUtc = new[] { new DateTimeOffset(DateTime.SpecifyKind(localTime, DateTimeKind.Unspecified),
-                    PostingTimeResolver.WallTimeOffset(localTime, zone)).UtcDateTime };
-            }
-            else
-            {
-                // With no typed time, the current job's target is used, or five minutes from now.
-                requestedUtc = new[] { (currentJob?.TargetUtc).GetValueOrDefault(
-                    DateTime.UtcNow.AddMinutes(5)) };
-            }
-            var state = await OptimalPostingTime.LoadAsync(workspace, names, requestedUtc);
-            // Results for a workspace the user has left are not shown.
-            if (Wid != workspace) return;
-            void Use(PostingCandidate candidate)
-            {
-                // The slot comes from the selected platform first in ordinal order.
-                var platform = state.SelectedPlatforms.OrderBy(p => p).First();
-                apply(candidate.Slot(platform, CurrentTimeSettings()).LocalTime);
-                source.MarkPostedDefault(candidate.Time);
-            }
-            void ApplyBest()
-            {
-                var candidate = state.Best;
-                if (candidate == null) return;
-                Use(candidate);
-            }
-            void Select(PostingCandidate candidate)
-            {
-                OptimalPostingTime.Select(state, candidate.Time);
-                source.MarkPostedDefault(candidate.Time);
-            }
-            void SelectAt(DateTime? value)
-            {
-                if (value.HasValue && OptimalPostingTime.SelectAt(state, value.Value))
-                    source.MarkPostedDefault(value.Value);
-                else Notify("No optimized posting time is available at that hour.");
-            }
-            if (allowAutomatic) ApplyBest();
-            var summary = ConnectivityState.MainText(ConnectivityState.Native,
-                state.Status, TruthPalette.Brush(TruthState.Direct));
-            summary.FontWeight = FontWeights.SemiBold;
-            panel.Children.Add(summary);
-            if (state.Problem != null)
-            {
-                var problem = ConnectivityState.MainText(ConnectivityState.Native,
-                    state.Problem, TruthPalette.Brush(TruthState.NeedsAction));
-                problem.Margin = new Thickness(0, 2, 0, 6);
-                panel.Children.Add(problem);
-            }
-            var controls = new WrapPanel();
-            if (state.Best != null)
-                AddGlassAction(controls, CompactPostingTime(state.Best.Time, zone), () => Use(state.Best));
-            // Offsets 0, 1 and 2 give today, tomorrow and the day after.
-            for (var offset = 0; offset < 3; offset++)
-            {
-                var date = DateTime.Today.AddDays(offset);
-                controls.Children.Add(Button(offset == 0 ? "Today" : offset == 1 ? "Tom" : "Next",
-                    () => state.Date = date, state.Date == date));
-            }
-            controls.Children.Add(Button("◀ Prev", () => state.PrevHour()));
-            controls.Children.Add(Button("Next ▶", () => state.NextHour()));
-            controls.Children.Add(Button("Slip +5", () => { state.Queue(); Notify("Scheduling 5 minutes after the latest post."); }));
-            controls.Children.Add(Button("Now", () => state.FirstAvailable()));
-            var custom = DateTimePickers.Create("Custom time", compactPicker,
-                initial ?? state.Best?.Time ?? DateTime.Now.AddMinutes(5));
-            custom.Validation.HorizontalAlignment = HorizontalAlignment.Left;
-            custom.TimeChanged += localTime => state.SelectCustomLocal(localTime);
-            controls.Children.Add(Button("Custom", () => SelectAt(custom.SelectedTime)));
-            controls.Children.Add(Button("Clear", state.Clear));
-            panel.Children.Add(controls);
-            // A single platform gets named-hour shortcuts; several platforms get per-platform
-            // candidates and a queue.
-            if (names.Length == 1)
-            {
-                var typed = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
-                var platform = names[0];
-                var engaged = PostingTimeOptimizer.CreatorEngagedHour(platform);
-                var confirmed = PostingTimeOptimizer.ConfirmedEngagementHour(platform);
-                var method = string.IsNullOrWhiteSpace(state.ConfidenceMethod)
-                    ? confirmed == null
-                        ? "using day, creator timezone, and platform habits"
-                        : "using saved posts and measured engagement"
-                    : state.ConfidenceMethod;
-                panel.Children.Add(Text(
-                    PostingTimeExplanations.NotEnoughData(platform) + "; " + method,
-                    11, Muted));
-                // Instagram and TikTok use two letters; other platforms use their first letter.
-                typed.Children.Add(Text(platform == "Instagram" ? "IG" : platform == "TikTok" ? "TT" : platform[0].ToString(), 12, Ink));
-                void AddNamedTime(string label, int? hour)
-                {
-                    // A shortcut appears only when its hour is known.
-                    if (!hour.HasValue) return;
-                    typed.Children.Add(Button(label,
-                        () => SelectAt(new DateTime(state.Date.Year, state.Date.Month,
-                            state.Date.Day, hour.Value, 0, 0, DateTimeKind.Unspecified))));
-                }
-                AddNamedTime("Creator engaged", engaged);
-                AddNamedTime("Confirmed engaged", confirmed);
-                panel.Children.Add(typed);
-            }
-            else
-            {
-                var individual = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-                foreach (var platform in names.OrderBy(PostingTimeOptimizer.Rank))
-                {
-                    individual.Children.Add(new TextBlock { Text = platform + ":", Foreground = Muted, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) });
-                    individual.Children.Add(Button("Fixed", () =>
-                        Select(OptimalPostingTime.Candidates(state).First(c => c.Label == platform)),
-                        state.SelectedPlatforms.Count == 1 && state.UsesCandidate(platform)));
-                    foreach (var candidate in OptimalPostingTime.Candidates(state).Where(c => c.Label != platform))
-                    {
-                        var chosen = state.SelectedPlatforms.Count == 1 && state.UsesCandidate(candidate.Label);
-                        var option = Button(candidate.Label + " " + CompactPostingTime(candidate.Time, zone), () => Select(candidate), chosen);
-                        option.Margin = new Thickness(0, 2, 6, 2);
-                        individual.Children.Add(option);
-                    }
-                }
-                panel.Children.Add(individual);
-                if (names.Length > 1)
-                {
-                    var queued = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-                    queued.Children.Add(new TextBlock { Text = "Queued:", Foreground = Muted, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) });
-                    foreach (var platform in names.OrderBy(PostingTimeOptimizer.Rank))
-                    {
-                        queued.Children.Add(Button(platform, () =>
-                        {
-                            state.ToggleQueued(platform);
-                            // With one platform or none left queued, the best time is applied
-                            // again.
-                            if (state.Queued.Count <= 1) ApplyBest();
-                        }, state.Queued.Contains(platform)));
-                    }
-                    queued.Children.Add(Button("Delivery order", () => { state.Queue(); Notify("Delivery order optimized."); }));
-                    panel.Children.Add(queued);
-                }
-            }
+            var loader = new asr.SuggestionsLoader { owner = owner, state = -1, builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
+            loader.builder.Start(ref loader);
         };
         return panel;
     }

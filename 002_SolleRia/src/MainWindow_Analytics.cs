@@ -76,7 +76,7 @@ namespace SolleRia
                 {
                     if (Wid != w || !active()) throw new OperationCanceledException("Studio analytics refresh was canceled.");
                     foreach (var report in await YouTubeStudioReport.Read(core, state, w, id, days, (a, b) => true, () => Wid == w && active()))
-                    { report.LoadedUtc = DateTime.UtcNow; returned.Add(report); }
+                    { report.ReceivedUtc = DateTime.UtcNow; returned.Add(report); }
                 }
                 return returned;
             }
@@ -91,43 +91,7 @@ namespace SolleRia
     {
         if (demo || page != "Analytics") return;
         foreach (string p in new[] { "YouTube", "TikTok", "Facebook" })
-            ReadStudioPeriodGroup(Wid, p, dashboardDays, force);
-    }
-    /// <summary>
-    /// async void, so every exception is caught here. gen0 snapshots the dashboard generation, and
-    /// results are dropped if the dashboard reloaded, the page changed or the workspace switched.
-    /// </summary>
-    private async void ReadStudioPeriodGroup(string w, string platform, int days, bool force)
-    {
-        if (!await studioBrowser.Initialization) return;
-        if (Wid != w || page != "Analytics" || demo || !StudioPeriodPolicy.RefreshDue(CurrentStudioPeriod(platform), days, DateTime.UtcNow, force)) return;
-        int gen0 = dashboardGeneration;
-        // The refreshing flag is cleared only while workspace and generations still match, so a
-        // newer refresh keeps its indicator.
-        dashboardRefreshing = true; UpdateDashboardChartProgress();
-        bool finished = false;
-        try
-        {
-            List<StudioPeriodReport> reports = platform == "YouTube"
-                ? await ReadYouTubeStudioPeriods(w, days, () => gen0 == dashboardGeneration)
-                : await (platform == "TikTok" ? TikTokStudioClient.ReadPeriods(studioBrowser.View.CoreWebView2, state, w, days, () => Wid == w && gen0 == dashboardGeneration && page == "Analytics")
-                    : FacebookStudioClient.ReadPeriods(studioBrowser.View.CoreWebView2, state, w, days, () => Wid == w && gen0 == dashboardGeneration && page == "Analytics"));
-            if (Wid == w && gen0 == dashboardGeneration && page == "Analytics")
-            {
-                long gen = StudioCalendarCache.Generation(Wid, ProviderProfile(platform)); var report = reports.FirstOrDefault(r => string.Equals(r.Platform, platform, StringComparison.OrdinalIgnoreCase));
-                // Cache metadata is saved for any report, empty or not. Only non-empty reports are
-                // stored and kept in memory, keyed by the days the report itself covers.
-                if (gen > 0 && report != null) StudioCalendarCache.Save(w, report.ProviderPlatform, report.Owner, report.Days, (DateTime?)report.LoadedUtc, gen);
-                if (gen > 0 && report != null && !report.IsEmpty) { PeriodStore(report.ProviderPlatform).Save(new[] { report }); studioPeriods[PeriodKey(w, platform, report.Days, gen)] = report; }
-                if (gen > 0 && report != null) StudioCalendarCache.MarkSuccess(gen, report.Platform);
-                finished = true;
-            }
-        }
-        catch (Exception) { }
-        finally { if (Wid == w && studioGeneration == StudioCalendarCache.Generation(Wid, "YouTube") && dashboardGeneration == gen0) dashboardRefreshing = false; UpdateDashboardChartProgress(); }
-        // Reopens the dashboard only after a completed read, and only when nothing else is still
-        // refreshing.
-        if (finished && page == "Analytics" && Wid == w && dashboardGeneration == gen0 && !dashboardRefreshing) { AnalyticsDashboardReopen(); }
+            LoadStudioPeriodReports(Wid, p, dashboardDays, force);
     }
     /// <summary>
     /// Hidden rather than Collapsed keeps the bar's layout space, so the charts don't shift when it
@@ -137,42 +101,6 @@ namespace SolleRia
     {
         if (dashboardChartProgress != null)
             dashboardChartProgress.Visibility = dashboardLoading || dashboardRefreshing ? Visibility.Visible : Visibility.Hidden;
-    }
-    /// <summary>
-    /// When there is no YouTube Studio data, the summary is rebuilt from the cached TikTok export.
-    /// A read or parse failure clears the stored data.
-    /// </summary>
-    private async void UpdateStudioAnalytics(string workspace)
-    {
-        var studio = new List<StudioAnalyticsSummary> { YouTubeStudioData.Read(workspace) };
-        if (StudioAnalyticsData.WorkspaceId != workspace || StudioAnalyticsData.LockedContext(state.SettingsFor(workspace)))
-            studio.Clear();
-        if (studio.Count == 0 || studio[0] == null)
-        {
-            var tikTokCache = StudioCalendarCache.Read(workspace, "TikTok");
-            var active = YouTubeCalendarAccount.Email(state, workspace);
-            if (active != null && tikTokCache != null && File.Exists(tikTokCache.CsvPath))
-                try
-                {
-                    TikTokCalendarExport.TikTokExportSnapshot source = ReadExport(workspace, "TikTok", System.IO.Path.GetDirectoryName(tikTokCache.CsvPath), File.ReadAllText(tikTokCache.CsvPath, Encoding.UTF8));
-                    var series = new List<CalendarChartPoint>();
-                    // One point per day from today minus (dashboardDays - 1) through today; with 7
-                    // days that is today-6 through today. Days missing from the totals are left
-                    // out rather than set to zero.
-                    for (var day = DateTime.Today.AddDays(1 - dashboardDays); day <= DateTime.Today; day = day.AddDays(1)) if (source.Totals.TryGetValue(day, out int x)) series.Add(new CalendarChartPoint { Day = day, Views = x });
-                    YouTubeStudioData.Write(workspace, new CalendarMetrics { Series = series, Expected = dashboardDays }, new StudioDemographics(), source.Account);
-                }
-                catch (Exception) { YouTubeStudioData.Clear(workspace); }
-            StudioAnalyticsData.WorkspaceId = workspace;
-            StudioAnalyticsData.Sources = new List<StudioAnalyticsSummary>() { YouTubeStudioData.Read(workspace) };
-        }
-        studio = new List<StudioAnalyticsSummary> { YouTubeStudioData.Read(workspace) };
-        if (StudioAnalyticsData.WorkspaceId != workspace || StudioAnalyticsData.LockedContext(state.SettingsFor(workspace))) studio.Clear();
-        bool includeTikTok = state.Features.TikTok && state.Accounts.Any(a => string.Equals(a.Platform, "TikTok", StringComparison.OrdinalIgnoreCase) && a.Connected);
-        bool includeFacebook = state.Features.Facebook && state.Accounts.Any(a => string.Equals(a.Platform, "Facebook", StringComparison.OrdinalIgnoreCase) && a.Connected)
-            && CredentialStore.Inspect(workspace).Hosted;
-        SupporterDashboard();
-        if (page == "Analytics" && Wid == workspace) Render();
     }
 
     private void AnalyticsDashboard()

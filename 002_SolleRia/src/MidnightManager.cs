@@ -49,7 +49,7 @@ namespace SolleRia
                 var recoveredFrom = new Dictionary<string, string>();
                 var scanTask = Task.Run(delegate
                 {
-                    return ResumeScanBackup(snapshot, recoveredFrom) + LibraryStore.ScanFolder(snapshot, workspaceId);
+                    return ResumeScanBackup(snapshot, recoveredFrom) + Engine.ScanFolder(snapshot, workspaceId, recoveredFrom);
                 });
                 int imported = await scanTask, merged = MergeFolderScan(state, snapshot, workspaceId, initialActivityCount, recoveredFrom);
                 if (imported > 0 || merged > 0)

@@ -134,6 +134,17 @@ namespace SolleRia
         public string CaptionSource { get; set; }
         public string CaptionSourceDigest { get; set; }
         public DateTime ModifiedUtc { get; set; }
+        // The duration is saved as ticks, null while unknown; Duration is its TimeSpan form.
+        public long? DurationTicks { get; set; }
+        [ScriptIgnore]
+        public TimeSpan? Duration
+        {
+            get { return DurationTicks.HasValue ? TimeSpan.FromTicks(DurationTicks.Value) : (TimeSpan?)null; }
+            set { DurationTicks = value.HasValue ? value.Value.Ticks : (long?)null; }
+        }
+        /// <summary>The title when one is set, otherwise the imported file name.</summary>
+        [ScriptIgnore]
+        public string DisplayName { get { return !string.IsNullOrWhiteSpace(Title) ? Title.Trim() : Name ?? System.IO.Path.GetFileNameWithoutExtension(Path ?? ""); } }
     }
 
     public class ScheduledPost
@@ -149,6 +160,10 @@ namespace SolleRia
         public bool Verified { get; set; }
         public string RemoteId { get; set; }
         public string Error { get; set; }
+        // The SHA-256 of the source video this post sends, and the lower-case state the
+        // publishing command records ("scheduled") beside the display Status.
+        public string Sha256 { get; set; }
+        public string State { get; set; }
     }
 
     public class Settings
@@ -225,6 +240,8 @@ namespace SolleRia
         public DateTime Utc { get; set; }
         public string Message { get; set; }
         public string WorkspaceId { get; set; }
+        public string Platform { get; set; }
+        public string PlatformLink { get; set; }
     }
 
     public class BoardMoveRequest
@@ -295,8 +312,14 @@ namespace SolleRia
         public List<BoardMoveRequest> PendingCalendarMoves { get; set; }
         public List<CommandReleaseDestination> CommandReleaseDestinations { get; set; }
         public List<ActivityEntry> Activity { get; set; }
+        // The media worker's last report for a post.
+        public WorkerResult Worker { get; set; }
         public Settings Settings { get; set; }
         public Dictionary<string, Settings> WorkspaceSettings { get; set; }
+        /// <summary>The folder the library and its per-workspace data live in.</summary>
+        [ScriptIgnore] public string WorkspaceRoot { get { return Store.DataDirectory; } }
+        [ScriptIgnore] public Workspace ActiveWorkspace { get { return Workspaces.FirstOrDefault(w => w.Id == ActiveWorkspaceId); } }
+        public void Save() { Store.Save(this); }
         public Settings SettingsFor(string workspaceId)
         {
             Settings result;
@@ -385,6 +408,30 @@ namespace SolleRia
         }
 
         public static string StatePath { get { return Path.Combine(DataDirectory, "state.json"); } }
+
+        /// <summary>
+        /// The saved library as it is on disk now, read without changing anything; null when
+        /// nothing is saved yet. A caller compares it with a later read to see whether the store
+        /// changed meanwhile.
+        /// </summary>
+        public static MediaStoreSnapshot ReadSnapshot()
+        {
+            lock (Gate)
+            {
+                using (new StoreLease(DataDirectory))
+                {
+                    string path = StatePath;
+                    string json;
+                    try { json = File.ReadAllText(path, System.Text.Encoding.UTF8); }
+                    catch (FileNotFoundException) { return null; }
+                    catch (DirectoryNotFoundException) { return null; }
+                    var state = Serializer().Deserialize<AppState>(json);
+                    if (state == null) return null;
+                    state.LoadedFingerprint = Fingerprint(path);
+                    return new MediaStoreSnapshot(state);
+                }
+            }
+        }
 
         private static JavaScriptSerializer Serializer()
         {
@@ -678,6 +725,14 @@ namespace SolleRia
             // A manual handoff is allowed only for a held row never submitted and not being moved.
             get { return Status == "Held" && SubmissionAttempts == 0 && !Moving; }
         }
+    }
+
+    public sealed class MediaStoreSnapshot
+    {
+        private readonly AppState state;
+        public MediaStoreSnapshot(AppState state) { this.state = state; }
+        public string Fingerprint { get { return state.LoadedFingerprint; } }
+        public List<Video> GetCatalog() { return state.Videos ?? new List<Video>(); }
     }
 
     public class ExternalScheduleReservation

@@ -232,12 +232,4 @@ namespace SolleRia {
             Refresh();
         }
     }
-    public sealed class SavedAnalyticsReport<T> {
-        public string Workspace { get; set; }
-        public string Account { get; set; }
-        public string Instagram { get; set; }
-        public int Days { get; set; }
-        public string EndDate { get; set; }
-        public T Report { get; set; }
-    }
 }

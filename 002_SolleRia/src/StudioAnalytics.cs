@@ -7,8 +7,21 @@ using System.Web.Script.Serialization;
 using System.Linq;
 
 namespace SolleRia {
-    public class AnalyticsSourceData { public bool StudioOnly { get; set; } public string Platform { get; set; } public string AccountId { get; set; } public string AccountName { get; set; } public DateTime ObservedUtc { get; set; } public long? Views { get; set; } public long? Followers { get; set; } public long? Likes { get; set; } public long? Comments { get; set; } public string Status { get; set; } public bool Connected { get; set; } public bool Complete { get; set; } }
-    public sealed class AnalyticsObservation : AnalyticsSourceData { public string WorkspaceId { get; set; } }
+    public class AnalyticsSourceData { public bool StudioOnly { get; set; } public string Platform { get; set; } public string AccountId { get; set; } public string AccountName { get; set; } public DateTime ObservedUtc { get; set; } public long? Views { get; set; } public long? Followers { get; set; } public long? Likes { get; set; } public long? Comments { get; set; } public string Status { get; set; } public bool Connected { get; set; } public bool Complete { get; set; } public string WorkspaceId { get; set; }
+        /// <summary>
+        /// The recorded history of this source's account, filled when the dashboard result is
+        /// assembled. It is never stored with an observation.
+        /// </summary>
+        [ScriptIgnore] public List<AnalyticsObservation> Observed { get { return observed ?? (observed = new List<AnalyticsObservation>()); } set { observed = value; } }
+        List<AnalyticsObservation> observed;
+        // Lifetime totals observed on this computer for a connected account.
+        [ScriptIgnore] public bool ObservedTotals { get { return Connected && Views.HasValue; } }
+        // Daily report points count only for a connected account.
+        [ScriptIgnore] public bool ConfirmedDaily { get { return Connected; } } }
+    public sealed class AnalyticsObservation : AnalyticsSourceData {
+        // Views were observed together with the sibling metrics likes and comments.
+        [ScriptIgnore] public bool Tracked { get { return Likes.HasValue && Comments.HasValue; } }
+    }
     /// <summary>
     /// The stale copy is shallow, so the copy and the original share the same property values, and
     /// the original is unchanged.
@@ -33,6 +46,27 @@ namespace SolleRia {
             // The file name is the SHA-256 hex of the workspace, so any workspace string gives a
             // fixed-length name that stays inside the root.
             using (var sha = SHA256.Create()) return Path.Combine(root, BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(workspace))).Replace("-", "") + ".json");
+        }
+        /// <summary>
+        /// Adds one observation per source that carries an account and an observation time, and
+        /// returns the workspace's whole history. A source already recorded at the same time is
+        /// not added again, so reloading the same cached snapshot adds no points.
+        /// </summary>
+        public List<AnalyticsObservation> Record(string workspace, List<AnalyticsSourceData> sources) {
+            lock (gate) {
+                List<AnalyticsObservation> rows = Read(workspace);
+                foreach (AnalyticsSourceData s in sources.Where(s => !string.IsNullOrEmpty(s.AccountId) && s.ObservedUtc != default(DateTime))) {
+                    if (rows.Any(p => p.Platform == s.Platform && p.AccountId == s.AccountId && p.ObservedUtc == s.ObservedUtc)) continue;
+                    rows.Add(new AnalyticsObservation { WorkspaceId = workspace, Platform = s.Platform, AccountId = s.AccountId, AccountName = s.AccountName, ObservedUtc = s.ObservedUtc, Views = s.Views, Followers = s.Followers, Likes = s.Likes, Comments = s.Comments, Status = s.Status, Connected = s.Connected, StudioOnly = s.StudioOnly, Complete = s.Complete });
+                }
+                string f = FileFor(workspace), temp = f + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                Directory.CreateDirectory(root);
+                // The whole history is written to a temp file and swapped in, so a reader never
+                // sees a half-written file.
+                try { File.WriteAllText(temp, new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 }.Serialize(rows)); if (File.Exists(f)) File.Replace(temp, f, null); else File.Move(temp, f); }
+                finally { if (File.Exists(temp)) File.Delete(temp); }
+                return rows;
+            }
         }
         public List<AnalyticsObservation> Read(string workspace) {
             // Rows are filtered by workspace again, so a file holding other data still returns

@@ -48,7 +48,7 @@ namespace SolleRia
             // media group of each other card on that day.
             foreach (var c in envelope.Range.Observation.Cards.Where(c => c.Platform == "Facebook" && c.Date == localDay && c.RemoteId != action.RemoteId))
             {
-                if (!string.IsNullOrEmpty(action.MediaKey) && !string.IsNullOrEmpty(c.RemoteId) && NativeMediaGroups.Lookup(workspace, "Facebook", page, c.RemoteId) == action.MediaKey) return false;
+                if (!string.IsNullOrEmpty(action.MediaKey) && !string.IsNullOrEmpty(c.RemoteId) && NativeMediaGroups.Lookup(workspace, "Facebook", page, c.RemoteId, null) == action.MediaKey) return false;
             }
             return true;
         }

@@ -1,4 +1,3 @@
-using SolleRia.OAuth;
 using System;
 using System.Linq;
 using System.Net.Http;

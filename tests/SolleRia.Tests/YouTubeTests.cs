@@ -10,12 +10,26 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
 using System.Web.Script.Serialization;
 using Xunit;
 
 namespace SolleRia.Tests
 {
+    static class Forms
+    {
+        /// <summary>Reads a query string or a form body, as Google reads them.</summary>
+        public static NameValueCollection Parse(string text)
+        {
+            var values = new NameValueCollection();
+            foreach (var pair in (text ?? "").TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = pair.Split(new[] { '=' }, 2);
+                values[Uri.UnescapeDataString(parts[0].Replace('+', ' '))] = parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace('+', ' ')) : "";
+            }
+            return values;
+        }
+    }
+
     /// <summary>
     /// Google's OAuth, Data API and resumable upload endpoints as the account transports see them:
     /// one channel with its uploads playlist and videos, answering in Google's shapes.
@@ -55,11 +69,11 @@ namespace SolleRia.Tests
         public Task<AccountHttpReply> SendAsync(string method, Uri uri, Dictionary<string, string> headers, string body, CancellationToken cancellation)
         {
             Calls.Add(method + " " + uri.GetLeftPart(UriPartial.Path));
-            if (uri.AbsoluteUri == "https://oauth2.googleapis.com/token") return Task.FromResult(Token(HttpUtility.ParseQueryString(body)));
-            if (uri.AbsoluteUri == "https://oauth2.googleapis.com/revoke") { Revoked.Add(HttpUtility.ParseQueryString(body)["token"]); return Task.FromResult(Reply(200, new { })); }
+            if (uri.AbsoluteUri == "https://oauth2.googleapis.com/token") return Task.FromResult(Token(Forms.Parse(body)));
+            if (uri.AbsoluteUri == "https://oauth2.googleapis.com/revoke") { Revoked.Add(Forms.Parse(body)["token"]); return Task.FromResult(Reply(200, new { })); }
             if (!Authorized(headers)) return Task.FromResult(Reply(401, new { error = new { code = 401, message = "Request had invalid authentication credentials.", errors = new[] { new { reason = "authError", message = "Invalid Credentials" } } } }));
             if (QuotaUsed) return Task.FromResult(Reply(403, Error(403, "quotaExceeded", "The request cannot be completed because you have exceeded your quota.")));
-            var query = HttpUtility.ParseQueryString(uri.Query);
+            var query = Forms.Parse(uri.Query);
             switch (uri.AbsolutePath)
             {
                 case "/youtube/v3/channels":
@@ -110,7 +124,7 @@ namespace SolleRia.Tests
         {
             Calls.Add(method + " " + uri.GetLeftPart(UriPartial.Path));
             if (!Authorized(headers)) return Task.FromResult(new YouTubeUploadReply { StatusCode = 401, Body = "{}" });
-            var query = HttpUtility.ParseQueryString(uri.Query);
+            var query = Forms.Parse(uri.Query);
             if (method == "POST" && query["upload_id"] == null)
             {
                 Assert.Equal("resumable", query["uploadType"]);
@@ -166,7 +180,7 @@ namespace SolleRia.Tests
             return new AccountConnectionService(Path.Combine(root, "accounts"), google, (workspace, url) =>
             {
                 if (opened != null) opened.Add(url);
-                var query = HttpUtility.ParseQueryString(new Uri(url).Query);
+                var query = Forms.Parse(new Uri(url).Query);
                 google.Challenge = query["code_challenge"]; google.RedirectUri = query["redirect_uri"];
                 Task.Run(async () => { using (var client = new HttpClient()) await client.GetAsync(query["redirect_uri"] + "?state=" + Uri.EscapeDataString(query["state"]) + "&code=" + Uri.EscapeDataString(google.Code) + "&scope=" + Uri.EscapeDataString(query["scope"])); });
                 return true;
@@ -202,7 +216,7 @@ namespace SolleRia.Tests
             var opened = new List<string>();
             var identity = await Service(opened).ConnectYouTubeAsync("ws1", config, CancellationToken.None);
 
-            var consent = HttpUtility.ParseQueryString(new Uri(opened.Single()).Query);
+            var consent = Forms.Parse(new Uri(opened.Single()).Query);
             Assert.StartsWith("https://accounts.google.com/o/oauth2/v2/auth?", opened[0]);
             Assert.Equal("S256", consent["code_challenge_method"]);
             Assert.Equal("offline", consent["access_type"]);

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using Xunit;
+
+namespace SolleRia.Tests
+{
+    /// <summary>
+    /// The calendar jobs: the visual scheduler's draft, filling empty dates, batch planning with its
+    /// saved release times, the command delivery record written ahead, and the posting rules.
+    /// </summary>
+    public class CalendarTests : IDisposable
+    {
+        const string Workspace = "creator-1", Zone = "Eastern Standard Time";
+        readonly string root = Path.Combine(Path.GetTempPath(), "calendar-tests-" + Guid.NewGuid().ToString("N"));
+        readonly TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(Zone);
+
+        public CalendarTests() { Directory.CreateDirectory(root); }
+        public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
+
+        /// <summary>A reviewed library video backed by a real file, as an import records it.</summary>
+        Video Source(string id, int minutesOld = 0)
+        {
+            string path = Path.Combine(root, id + ".mp4");
+            File.WriteAllBytes(path, System.Text.Encoding.UTF8.GetBytes("video " + id));
+            File.SetLastWriteTimeUtc(path, new DateTime(2024, 1, 1, 12, 0, 0, DateTimeKind.Utc).AddMinutes(-minutesOld));
+            string hash;
+            using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLowerInvariant();
+            return new Video { Id = id, WorkspaceId = Workspace, Path = path, Name = id + ".mp4", Title = id, Hash = hash,
+                Length = new FileInfo(path).Length, ModifiedUtc = File.GetLastWriteTimeUtc(path) };
+        }
+
+        AppState State(params Video[] videos)
+        {
+            var state = new AppState { ActiveWorkspaceId = Workspace };
+            state.Workspaces.Add(new Workspace { Id = Workspace, Name = "Creator" });
+            state.Settings.TimeZoneId = Zone; state.Settings.Slots = new List<string> { "09:00", "18:00" };
+            state.Settings.MaxPerDay = 1; state.Settings.Platforms = new List<string> { "YouTube" };
+            state.Videos.AddRange(videos);
+            return state;
+        }
+
+        /// <summary>A local day a few days ahead in the workspace zone.</summary>
+        DateTime Day(int ahead) { return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, zone).Date.AddDays(ahead); }
+        static string Local(DateTime time) { return time.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture); }
+
+        [Fact]
+        public void BoardPlanIsMadeMovedUndoneAndSaved()
+        {
+            var video = Source("clip");
+            var state = State(video);
+            var draft = new VisualScheduleDraft(state, Workspace);
+            draft.Add(video.Id, Day(3).AddHours(9), new[] { "YouTube", "TikTok" });
+            var ids = draft.Rows.Select(r => r.Id).ToList();
+            draft.Move(ids, Day(4).AddHours(18), null);
+            Assert.All(draft.Rows, r => Assert.Equal(Local(Day(4).AddHours(18)), r.LocalTime));
+            draft.Undo();
+            Assert.All(draft.Rows, r => Assert.Equal(Local(Day(3).AddHours(9)), r.LocalTime));
+            Assert.True(draft.HasChanges);
+            // Nothing reaches the state until Save, and Save writes through the persist step.
+            Assert.Empty(state.Posts);
+            AppState persisted = null;
+            var saved = draft.Save(state, s => persisted = s);
+            Assert.NotNull(persisted);
+            Assert.Equal(2, saved.Count);
+            Assert.Equal(new[] { "TikTok", "YouTube" }, state.Posts.Select(p => p.Platform).OrderBy(p => p));
+            Assert.All(state.Posts, p => { Assert.Equal("Prepared", p.Status); Assert.Equal(Local(Day(3).AddHours(9)), p.LocalTime); Assert.Equal(Zone, p.TimeZoneId); });
+            Assert.False(draft.HasChanges);
+            Assert.False(draft.CanUndo);
+        }
+
+        [Fact]
+        public void EmptyDatesAreFilledWithinThePostingRules()
+        {
+            var planned = Source("planned", 30); var oldest = Source("oldest", 20); var newer = Source("newer", 10);
+            var unreviewed = Source("unreviewed", 40); unreviewed.NeedsReview = true;
+            var state = State(planned, oldest, newer, unreviewed);
+            // Tomorrow already holds a plan, so it is not topped up.
+            state.Posts.Add(new ScheduledPost { Id = "p0", WorkspaceId = Workspace, VideoId = planned.Id, Platform = "YouTube",
+                LocalTime = Local(Day(1).AddHours(18)), TimeZoneId = Zone, Status = "Prepared", RemoteId = "" });
+            int created = Engine.AutoFill(state, Workspace, 3);
+            Assert.Equal(2, created);
+            var added = state.Posts.Where(p => p.Id != "p0").OrderBy(p => p.LocalTime).ToList();
+            // One post a day at the first slot, oldest source first; the unreviewed one is left out.
+            Assert.Equal(new[] { Local(Day(2).AddHours(9)), Local(Day(3).AddHours(9)) }, added.Select(p => p.LocalTime));
+            Assert.Equal(new[] { oldest.Id, newer.Id }, added.Select(p => p.VideoId));
+            Assert.All(added, p => { Assert.Equal("Prepared", p.Status); Assert.False(p.Verified); });
+        }
+
+        [Fact]
+        public void BatchOfVideosIsPlannedAndPersistedWithItsReleaseTimes()
+        {
+            var now = new DateTime(2030, 1, 10, 12, 0, 0, DateTimeKind.Utc);
+            var sources = new[] { "a", "b", "c", "d" }.Select((id, i) => Source(id, i)).ToList();
+            var duplicate = Source("a-copy"); duplicate.Hash = sources[0].Hash;
+            var input = new BatchStartInput {
+                WorkspaceId = Workspace, ChannelId = "UC" + new string('x', 22), IdentityCurrent = true, NowUtc = now,
+                QueueComplete = true, QueueObservedUtc = now, TimeZoneId = Zone, Days = 4, MaxPerDay = 2,
+                AudienceAuthorized = true, AiDisclosureAuthorized = true, SourceAssociationCoverageComplete = true,
+                SourceCandidates = sources.Concat(new[] { duplicate }).ToList()
+            };
+            var plan = BatchPublishingPlanner.Create(input);
+            // Each day's 07:00 is used before any 19:00, starting tomorrow in the channel's zone.
+            var expected = new[] {
+                new DateTime(2030, 1, 11, 12, 0, 0, DateTimeKind.Utc), new DateTime(2030, 1, 12, 12, 0, 0, DateTimeKind.Utc),
+                new DateTime(2030, 1, 13, 12, 0, 0, DateTimeKind.Utc), new DateTime(2030, 1, 12, 0, 0, 0, DateTimeKind.Utc) };
+            Assert.Equal(expected, plan.Items.Select(i => i.TargetUtc));
+            Assert.Equal(new[] { "a", "b", "c", "d" }, plan.Items.Select(i => i.SourceVideoId));
+            Assert.Contains(plan.Notes, n => n.Contains("a-copy"));
+
+            var folder = Path.Combine(root, "batches");
+            new BatchRepository(folder).Create(plan);
+            // Another session (a restart) reads the saved batch back and must resume it explicitly.
+            var reloaded = new BatchRepository(folder).LoadLatest(Workspace);
+            Assert.Equal(plan.Id, reloaded.Id);
+            Assert.Equal(expected, reloaded.Items.Select(i => i.TargetUtc));
+            Assert.All(reloaded.Items, i => Assert.Equal("Queued", i.State));
+            Assert.True(reloaded.RequiresUserResume);
+        }
+
+        [Fact]
+        public void CommandDeliveryRecordWrittenAheadIsRecoveredAfterAnInterruption()
+        {
+            var record = Path.Combine(root, "delivery.vault");
+            Assert.False(CommandWriteAhead.HasPrimary(record));
+            // A write cut off before its swap leaves only the side file: no second attempt starts.
+            var side = record + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            File.WriteAllText(side, "{}");
+            File.WriteAllText(record + ".lock", "");
+            var refused = Assert.Throws<IOException>(() => CommandWriteAhead.HasPrimary(record));
+            Assert.Contains("needs recovery", refused.Message);
+            // Recovery completes the swap; the record then stands and is read for delivery.
+            File.Move(side, record);
+            Assert.True(CommandWriteAhead.HasPrimary(record));
+            // An emptied record counts as damaged rather than absent.
+            File.WriteAllText(record, "");
+            Assert.Throws<IOException>(() => CommandWriteAhead.HasPrimary(record));
+        }
+
+        [Fact]
+        public void PostingRulesRefuseOffGridTimesFullDaysAndNonexistentTimes()
+        {
+            var first = Source("first"); var second = Source("second");
+            var state = State(first, second);
+            state.Posts.Add(new ScheduledPost { Id = "p1", WorkspaceId = Workspace, VideoId = first.Id, Platform = "YouTube",
+                LocalTime = Local(Day(2).AddHours(9)), TimeZoneId = Zone, Status = "Prepared", RemoteId = "" });
+            var offGrid = Assert.Throws<ArgumentException>(() => Engine.ValidateNewPlan(state, Workspace, second.Id, "YouTube", Local(Day(3).AddHours(9).AddMinutes(7)), Zone));
+            Assert.Equal(Engine.PostingIntervalHint, offGrid.Message);
+            var full = Assert.Throws<InvalidOperationException>(() => Engine.ValidateNewPlan(state, Workspace, second.Id, "YouTube", Local(Day(2).AddHours(18)), Zone));
+            Assert.Contains("daily posting limit", full.Message);
+            // 2:30 on the morning clocks spring forward does not exist in the zone.
+            var missing = Assert.Throws<ArgumentException>(() => Engine.ValidateNewPlan(state, Workspace, second.Id, "YouTube", "2030-03-10 02:30", Zone));
+            Assert.Contains("does not exist", missing.Message);
+            // The board refuses the same full day when a move would exceed it.
+            var draft = new VisualScheduleDraft(state, Workspace);
+            draft.Add(second.Id, Day(3).AddHours(9), new[] { "YouTube" });
+            var id = draft.Rows.Single(r => r.VideoId == second.Id).Id;
+            var refused = Assert.Throws<InvalidOperationException>(() => draft.Move(new[] { id }, Day(2).AddHours(18), null));
+            Assert.Contains("maximum number of videos", refused.Message);
+            Assert.Equal(Local(Day(3).AddHours(9)), draft.Rows.Single(r => r.Id == id).LocalTime);
+        }
+    }
+}
