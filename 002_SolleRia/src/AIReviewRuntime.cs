@@ -25,6 +25,10 @@ namespace SolleRia {
         public bool AudioReviewed { get; set; }
         public bool AiGeneratedDisclosure { get; set; }
         public DateTime ReviewedUtc { get; set; }
+        // The proposals offered to the editor, best first; Title and Description hold the one
+        // chosen.
+        public List<string> Titles { get; set; }
+        public List<string> Captions { get; set; }
     }
 
     /// <summary>

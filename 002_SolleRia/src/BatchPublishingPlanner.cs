@@ -63,9 +63,15 @@ namespace SolleRia {
         public string RemoteId { get; set; }
         public DateTime? VerifiedUtc { get; set; }
         public string ReasonCode { get; set; }
+        // What the steps after the upload itself reported, shown under the item's details.
+        public BatchPostExecution PostX { get; set; }
         public BatchPublishingItem() {
             Hashtags = new List<string>(); SeoTags = new List<string>();
         }
+    }
+
+    public sealed class BatchPostExecution {
+        public string Message { get; set; }
     }
 
     public sealed class BatchPublishingPlan {

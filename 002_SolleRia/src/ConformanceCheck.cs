@@ -34,6 +34,11 @@ public sealed class ConformanceCoverage
     public bool Complete { get; set; }
     public bool IdentityCurrent { get; set; }
     public DateTime ObservedUtc { get; set; }
+    /// <summary>
+    /// A row for an account that is connected now.
+    /// </summary>
+    public bool Active { get { return IdentityCurrent && !string.IsNullOrWhiteSpace(AccountId); } }
+    public bool HasRequirement(string platform) { return Platform == platform; }
 }
 
 public sealed class ConformanceDayCount

@@ -37,7 +37,7 @@ namespace SolleRia
             if (answer == null || !answer.Accepted || string.IsNullOrWhiteSpace(answer.Token) || string.IsNullOrWhiteSpace(answer.Account))
             {
                 lock (gate) { licence = null; refusal = answer?.Reason ?? "The licence service gave no answer."; workspaces.Clear(); }
-                if (interactive) System.Windows.MessageBox.Show(refusal, "Midnight licence", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                if (interactive) ShowRefusal(refusal);
                 return false;
             }
             lock (gate)
@@ -47,6 +47,13 @@ namespace SolleRia
                 foreach (var w in answer.Workspaces ?? new List<LicensedWorkspace>()) if (!string.IsNullOrWhiteSpace(w.Id)) workspaces.Add(w.Id);
             }
             return true;
+        }
+
+        // Kept apart from Start, so a start without UI never loads WPF.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void ShowRefusal(string reason)
+        {
+            System.Windows.MessageBox.Show(reason, "Midnight licence", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
         }
 
         /// <summary>

@@ -87,6 +87,24 @@ namespace SolleRia
         public static void Fail(string workspace, string hash, string attemptId, string code)
         { Repository().Fail(workspace, hash, attemptId, code); }
 
+        /// <summary>
+        /// True when a video is held back from automatic review: automatic review is off, the
+        /// source is not a verified version, or an earlier attempt for it is unresolved or
+        /// unreadable, which must never be charged again unasked. A completed review is reused.
+        /// </summary>
+        public static bool NeedsReview(Video video, Settings settings)
+        {
+            if (settings == null || !settings.AutoInspectVideos || video == null || video.NeedsReview ||
+                string.IsNullOrWhiteSpace(video.WorkspaceId) || !Regex.IsMatch(video.Hash ?? "", "^[a-fA-F0-9]{64}$"))
+                return true;
+            try
+            {
+                var record = Load(video.WorkspaceId, video.Hash);
+                return record != null && record.Status != "Complete";
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException) { return true; }
+        }
+
         public static void Verify(Video video)
         {
             if (video == null ||
@@ -426,6 +444,46 @@ namespace SolleRia
         public bool Missing { get; set; }
         public DateTime ObservedUtc { get; set; }
         public string Key { get { return Platform + "|" + Account + "|" + Id; } }
+        // The Page or account the comment was read through, and the comment a reply goes under:
+        // the comment itself unless the platform reported a thread parent.
+        public string PageId { get; set; }
+        string parentCommentId;
+        public string ParentCommentId { get { return string.IsNullOrEmpty(parentCommentId) ? Id : parentCommentId; } set { parentCommentId = value; } }
+        // Draft bookkeeping: which service and prompt version wrote it, and why a row waits.
+        public int DraftVersion { get; set; }
+        public string DraftProvider { get; set; }
+        public string DraftModel { get; set; }
+        public string DraftContext { get; set; }
+        public string RetryReason { get; set; }
+        public bool NeedsAttention { get; set; }
+        // One send at a time: the claim is the id of the send under way.
+        public string SendClaim { get; set; }
+        public string SendRoute { get; set; }
+        public string DeliveryError { get; set; }
+        public string Error { get; set; }
+        public bool Responded { get; set; }
+        public bool Success { get; set; }
+        public string Response { get; set; }
+        /// <summary>
+        /// Changes whenever the comment text, its draft or its send state changes, so work begun
+        /// on one version can tell that the row moved on meanwhile.
+        /// </summary>
+        [ScriptIgnore]
+        public string Edited
+        {
+            get
+            {
+                using (var sha = System.Security.Cryptography.SHA256.Create())
+                    return AutoMetadataReviewStore.Hex(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(
+                        string.Join("\u0001", Text ?? "", Draft ?? "", SentId ?? "", SendState ?? "", Missing ? "1" : "0"))));
+            }
+        }
+        /// <summary>Missing, Sent, the send state under way, else Queued for a reply.</summary>
+        [ScriptIgnore]
+        public string Status
+        {
+            get { return Missing ? "Missing" : !string.IsNullOrEmpty(SentId) ? "Sent" : !string.IsNullOrEmpty(SendState) ? SendState : "Queued"; }
+        }
     }
 
     public sealed class SupporterSource
@@ -549,6 +607,69 @@ namespace SolleRia
             // Only a send still in progress with no id moves to Unconfirmed; a reply already given
             // an id keeps its state.
             if (string.IsNullOrEmpty(current.SentId) && current.SendState == "Sending") current.SendState = "Unconfirmed";
+        }
+
+        /// <summary>The outcome of a send that may or may not have reached the platform.</summary>
+        public const string DeliveryUnknown = "The platform did not confirm delivery. Refresh comments before sending again.";
+
+        /// <summary>
+        /// Reply text as it may be posted: control characters other than line breaks and tabs
+        /// removed, trimmed, and cut to the 2200 characters the platforms accept.
+        /// </summary>
+        public static string SanitizeDraft(string draft)
+        {
+            var text = new string((draft ?? "").Where(c => !char.IsControl(c) || c == '\n' || c == '\t').ToArray()).Trim();
+            return text.Length > 2200 ? text.Substring(0, 2200).TrimEnd() : text;
+        }
+
+        public static string GenerationFailure(Exception error)
+        {
+            if (error is SecureFetch.Security) return "The AI address is not secure. Use HTTPS, or a model on this PC.";
+            if (error is SecureFetch.LimitExceeded) return "The AI service's answer was too large to use as a reply.";
+            return error.Message;
+        }
+
+        public static string SendFailure(Exception error)
+        {
+            return error.Message + " Nothing was sent.";
+        }
+
+        // The manual send: the row must still be current and replyable from the connected account.
+        public static void Prepare(SupporterComment current, string connectedAccount)
+        {
+            if (current.Missing) throw new InvalidOperationException("This comment is no longer on the platform. Refresh comments.");
+            if (!string.IsNullOrEmpty(current.SentId) || !string.IsNullOrEmpty(current.SendState))
+                throw new InvalidOperationException("This reply was already sent or is being checked. Refresh before continuing.");
+            if (!current.CanReply || string.IsNullOrWhiteSpace(current.Draft) ||
+                string.IsNullOrEmpty(connectedAccount) || current.Account != connectedAccount)
+                throw new InvalidOperationException("Reply access or the connected account changed. Reconnect before sending.");
+            current.SendState = "Sending";
+        }
+
+        public static void Confirm(SupporterComment current, string sentId)
+        {
+            MarkSent(current, current.Draft, sentId);
+        }
+
+        // The automatic send: the exact text is kept with the row before the platform call.
+        public static void MarkSending(SupporterComment current, string text, string route)
+        {
+            if (current.Missing) throw new InvalidOperationException("This comment is no longer on the platform. Refresh comments.");
+            if (!string.IsNullOrEmpty(current.SentId) || !string.IsNullOrEmpty(current.SendState))
+                throw new InvalidOperationException("This reply was already sent or is being checked. Refresh before continuing.");
+            current.Draft = text;
+            current.SendRoute = route;
+            current.SendState = "Sending";
+        }
+
+        public static void MarkSent(SupporterComment current, string text, string sentId)
+        {
+            if (string.IsNullOrEmpty(sentId)) throw new InvalidOperationException("The platform did not confirm the reply. Refresh comments before sending again.");
+            current.SentId = sentId;
+            current.SentText = text;
+            current.SendState = "Sent";
+            current.NeedsAttention = false;
+            current.DeliveryError = "";
         }
     }
 }

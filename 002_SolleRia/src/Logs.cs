@@ -43,6 +43,26 @@ namespace SolleRia {
         internal static void Write(string message, object detail = null, bool diagnostic = false) {
             Logs.Write(diagnostic ? "Diagnostic" : "App", detail == null ? message : message + " · " + detail);
         }
+
+        /// <summary>
+        /// Opens the record of one platform copy being prepared: a small file under logs/copies
+        /// that names the video, its destinations and length. Returns the record's path.
+        /// </summary>
+        internal static string GeneratedPreview(string name, string label, TimeSpan? duration) {
+            string path = Path.Combine(Path.GetDirectoryName(Logs.FilePath), "copies", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".log");
+            string entry = "Prepared copy of “" + name + "” for " + label + (duration.HasValue ? " (" + duration.Value.ToString(@"h\:mm\:ss") + ")" : "");
+            try { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.AppendAllText(path, DateTime.UtcNow.ToString("o") + " " + entry + Environment.NewLine); } catch (Exception) { }
+            Write(entry, Path.GetFileName(path), true);
+            return path;
+        }
+
+        /// <summary>
+        /// Adds the copy's final state ("posted", "replaced") to its record.
+        /// </summary>
+        internal static void TransitionCopy(string path, string state) {
+            try { if (!string.IsNullOrEmpty(path)) File.AppendAllText(path, DateTime.UtcNow.ToString("o") + " " + state + Environment.NewLine); } catch (Exception) { }
+            Write("Copy " + state, path == null ? null : Path.GetFileName(path), true);
+        }
     }
 
     /// <summary>

@@ -70,7 +70,7 @@ namespace SolleRia
         void OpenSupporterAutomationSetup()
         {
             var settings = this.settings;
-            var window = new ThemedDialog(page == "Supporters" ? "Supporter Responder setup" : "Enable community replies", 580, page == "Supporters" ? 300 : 220);
+            var window = new ThemedDialog(this, page == "Supporters" ? "Supporter Responder setup" : "Enable community replies", 580, page == "Supporters" ? 300 : 220);
             var aiReady = SupporterAI.Available();
             var modes = new ComboBox { Height = 34, Width = 260, Margin = new Thickness(24, 18, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ItemsSource = new[] { "Off", "Draft for review", "Auto-send when ready" } };
             // "Send" maps to index 2 and "Draft" to 1. Any other stored value, including null,

@@ -51,7 +51,7 @@ namespace SolleRia {
                     if (moveAfterWake != null) {
                         var timeZoneAfterWake = snapshot.SettingsFor(workspace).TimeZoneId;
                         var hostAfterWake = row.Platform == "Instagram" ? await LoadReviewedInstagramHost(workspace, timeZoneAfterWake, token) : null;
-                        var adaptersAfterWake = CorrectionAdapters(snapshot, workspace, timeZoneAfterWake, null, hostAfterWake, row.Platform);
+                        var adaptersAfterWake = CorrectionAdapters(snapshot, workspace, timeZoneAfterWake, null, hostAfterWake, new[] { row.Platform });
                         var wakeVerification = await correctionsAfterWake.VerifyOnlyAsync(planAfterWake, new[] { moveAfterWake.Id }, adaptersAfterWake, token);
                         var wakeOutcome = wakeVerification.Outcomes.FirstOrDefault(o => o.ActionId == moveAfterWake.Id);
                         if (wakeOutcome != null && wakeOutcome.Status == "Verified") { SetReleaseResult(row, "Scheduled", wakeOutcome.Message); return; }

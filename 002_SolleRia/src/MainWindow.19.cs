@@ -17,6 +17,7 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Microsoft.Web.WebView2.Wpf;
 using QRCoder;
+using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 using Windows.Media.Ocr;
 using Windows.Storage;
 namespace SolleRia {

@@ -247,7 +247,7 @@ namespace SolleRia
                         await PollStudioReadAsync(read.Workspace, read.View);
                         return;
                     }
-                    await RunReadyPostsAsync(false);
+                    await RunAppJobsAsync();
                     if (!demo) await CheckConfiguredLinksOnceAsync();
                     // lastScan is stamped before scanning, so a failing scan still waits the full
                     // 240 seconds, about every eighth tick.

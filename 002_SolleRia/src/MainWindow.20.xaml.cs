@@ -17,7 +17,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using QRCoder;
-using WpfMediaState = System.Windows.Media.MediaState;
+using WpfMediaState = System.Windows.Controls.MediaState;
 using Windows.Graphics.Imaging;
 using Windows.Media.Control;
 using Windows.Media.Ocr;

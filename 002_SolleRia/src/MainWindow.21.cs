@@ -223,7 +223,7 @@ namespace SolleRia
             // The deferred list is taken and cleared first, so the review starts at most once.
             // ApplicationIdle queues it behind the work the UI still has pending.
             startupDeferredCoverage = null;
-            if (pending != null) Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(delegate { StartAutomaticMetadataReview(pending); }));
+            if (pending != null) Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(delegate { StartAutomaticImportMetadata(pending); }));
         }
 
         public void AbortStartup()

@@ -91,10 +91,10 @@ public partial class MainWindow {
             (state.Settings.Provider == "None" && (!state.Settings.DesktopChatEnabled || !state.Settings.AutoDraftWithDesktopChat))) return;
         // Only the latest workspace is kept, and the drain runs later on the dispatcher.
         pendingImportWorkspace = workspace;
-        Dispatcher.BeginInvoke(new Action(DrainImportedMetadata));
+        Dispatcher.BeginInvoke(new Action(BeginImportCoverageRefresh));
     }
     private void ScheduleImportDrain() {
-        Dispatcher.BeginInvoke(new Action(DrainImportedMetadata));
+        Dispatcher.BeginInvoke(new Action(BeginImportCoverageRefresh));
     }
     internal static List<Video> AutomaticDraftCandidates(IEnumerable<Video> videos, List<InboxVideoCoverage> coverage, Func<Video, bool> held) {
         HashSet<string> matched = new HashSet<string>(coverage.Where(c => !string.IsNullOrWhiteSpace(c.MatchedTitle) && !c.SourceNeedsReview).Select(c => c.VideoId));
@@ -188,9 +188,9 @@ public partial class MainWindow {
         // Refreshes when the snapshot changed or when this workspace was never loaded.
         return before != after || !supporterViewLoaded.Contains(workspace);
     }
-    private void RefreshSupporterViews() { RefreshSupporterViewsCore(true); }
+    private void RefreshSupporterViews() { PollActiveSupporterView(true); }
     private void RefreshSupporterViewsCached() {
-        RefreshSupporterViewsCore(false);
+        PollActiveSupporterView(false);
     }
     private SupporterInbox CachedSupporterView() {
         string current = Wid;
@@ -222,7 +222,7 @@ public partial class MainWindow {
         supporterTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         // The null check stops a tick queued before StopSupporters from running automation. The
         // run gets CancellationToken.None, so supporterCancellation does not stop it.
-        supporterTimer.Tick += async delegate { if (supporterTimer != null) await AutomateSupporterReplies(Wid, SupporterAccounts(), CancellationToken.None); };
+        supporterTimer.Tick += async delegate { if (supporterTimer != null) await DraftSupporterBatch(Wid, SupporterAccounts(), CancellationToken.None); };
         supporterTimer.Start();
     }
 

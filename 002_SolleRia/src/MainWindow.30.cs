@@ -121,9 +121,9 @@ namespace SolleRia
                     // A click moves the lane to the front. If the lane is already first, it moves
                     // to second place.
                     bool promote = SupporterOrder().FirstOrDefault() == lanePlatform;
-                    state.Settings.SupporterPlatforms = new List<string>(SupporterOrder());
-                    state.Settings.SupporterPlatforms.Remove(lanePlatform);
-                    state.Settings.SupporterPlatforms.Insert(promote ? 1 : 0, lanePlatform);
+                    state.Settings.SupporterPlatformOrder = new List<string>(SupporterOrder());
+                    state.Settings.SupporterPlatformOrder.Remove(lanePlatform);
+                    state.Settings.SupporterPlatformOrder.Insert(promote ? 1 : 0, lanePlatform);
                     // Saved offsets point at column positions in the old order, so they are
                     // dropped before the rebuild.
                     supporterOffsets.Clear();

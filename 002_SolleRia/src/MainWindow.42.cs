@@ -45,7 +45,7 @@ public partial class MainWindow : Window {
             if (action != null) { action.IsEnabled = true; }
         }
         if (System.Windows.MessageBox.Show("Sign out of " + platform + "? SolleRia will sign itself out of this account.", "Sign out", MessageBoxButton.OKCancel, MessageBoxImage.Warning)!=MessageBoxResult.OK) { restoreButton(); return; }
-        Window progress = Dialog("Signing out of " + platform + "…");
+        Window progress = Dialog("Signing out of " + platform + "…", 420, 220);
         TextBlock status = Text("Closing SolleRia's " + platform + " session…",13,Muted,false);
         ProgressBar ring = new ProgressBar {IsIndeterminate=true,Width=36,Height=36,Foreground=Lime}; Panel.SetZIndex(ring,2);
         progress.Content=new Border{Background=Brushes.White,Padding=new Thickness(22),Child=new StackPanel{Children={ring,status}}}; progress.Show();

@@ -252,7 +252,7 @@ namespace SolleRia {
                 var draft = VideoReviewAnalyzer.ParseDraft(raw);
                 // An unparseable result is still accepted and saved, with a warning asking for
                 // manual review.
-                if (draft == null) { draft = new VideoReviewMetadata { ProviderName = "ChatGPT" }; draft.Warnings.Add("ChatGPT returned an incomplete draft; review everything manually."); }
+                if (draft == null) { draft = new VideoReviewMetadata { Provider = "ChatGPT" }; draft.Warnings.Add("ChatGPT returned an incomplete draft; review everything manually."); }
                 fill(draft);
                 save();
                 if (feedback != null) feedback.Text = "ChatGPT's draft is ready.";

@@ -688,6 +688,9 @@ public partial class MainWindow : Window {
         Task previous = operation;
         cancellationSource = new CancellationTokenSource();
         CancellationToken token = cancellationSource.Token;
+        // The clock at the start of this run; finishing is set while the last step verifies the post.
+        DateTime physicalNow = DateTime.Now, physicalCurrentTime = physicalNow; bool finishing = false;
+        string dualRollbackMessage = "Only one of the two platforms confirmed its receipt. Review both posts before trying again.";
         snapshot = CommandPlanningSnapshot();
         Scope = ProviderScope.Normalize(Scope);
         // stale() compares operationRun with runId, so any newer command started after this point

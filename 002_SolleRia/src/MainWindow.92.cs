@@ -20,6 +20,8 @@ namespace SolleRia
             // not be built for a stale workspace.
             if (Wid != workspace || busy) return;
             var settings = state.SettingsFor(workspace); var selected = new HashSet<string>();
+            // The first selected video's release slot, the time given to each video and the last time assigned.
+            TimeSpan? preferredSlot = null; var assignment = new Dictionary<string, string>(); DateTime? batchReleaseTime = null;
             // The dialog grows with its content up to its initial height of 740.
             var w = CreateThemedDialog(BatchScheduleLabel, 970, 740); w.MaxHeight = w.Height; w.SizeToContent = System.Windows.SizeToContent.Height;
             var root = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(20, 16, 20, 16) }; w.Content = root;

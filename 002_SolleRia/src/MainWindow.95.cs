@@ -55,7 +55,7 @@ namespace SolleRia
                 libraryBadgeDisplays[LibraryBadgeScope(platforms)] = projection.ToDictionary(c => c.VideoId);
             // On a failed read, complete still runs, but with null.
             complete?.Invoke(projection);
-            if (projection != null) StartAutomaticMetadataReview(projection);
+            if (projection != null) StartAutomaticImportMetadata(projection);
         }
         private async void BeginImportCoverageRefresh()
         {
@@ -78,7 +78,7 @@ namespace SolleRia
                     // A review started during the read takes priority. This workspace is queued
                     // again instead of starting a second review.
                     if (automaticMetadataRunning) pendingImportWorkspace = workspace;
-                    else StartAutomaticMetadataReview(projection);
+                    else StartAutomaticImportMetadata(projection);
                 }
             }
             catch (Exception ex)

@@ -47,7 +47,7 @@ namespace SolleRia {
             if(setupAutomaticDraft!=null)setupAutomaticDraft(video,review);
             Log("Prepared visual title, caption, hashtags and search tags for "+video.Name+". Four sampled frames; audio not reviewed.");prepared++;
           }else{need++;if(Videos.Contains(video)&&video.Hash==source.Hash){video.AutomaticDraftConflictHash=video.Hash;Save();}}
-          if(OwnedWindows.Count==0&&!busy&&page=="Video inbox"){var focused=Keyboard.FocusedElement as TextBox;if(focused==null||String.IsNullOrWhiteSpace(focused.Text))RefreshMetadataPresentation();}
+          if(OwnedWindows.Count==0&&!busy&&page=="Video inbox"){var focused=Keyboard.FocusedElement as TextBox;if(focused==null||String.IsNullOrWhiteSpace(focused.Text))Render();}
         }catch(Exception ex){
           if(metadataClosing)break;need++;
           sourceReviewFailures.Add(workspace+"|"+video.Hash);
@@ -64,7 +64,7 @@ namespace SolleRia {
         if(pendingImportWorkspace!=null&&!metadataClosing)ScheduleImportDrain();
         if(!metadataClosing&&Wid==workspace){Notify(prepared+" video review(s) prepared · "+need+" need attention."+(serviceUnavailable?" Provider review paused; check the AI connection in Settings.":" Other sources were checked.")+" No posts were sent.");
           var focused=Keyboard.FocusedElement as TextBox;
-          if(prepared>0&&setupOverlay==null&&OwnedWindows.Count==0&&!busy)if(focused==null||String.IsNullOrWhiteSpace(focused.Text))RefreshMetadataPresentation();
+          if(prepared>0&&setupOverlay==null&&OwnedWindows.Count==0&&!busy)if(focused==null||String.IsNullOrWhiteSpace(focused.Text))Render();
         }
       }
     }

@@ -28,7 +28,7 @@ namespace SolleRia
             string mode = settings.SupporterAutomationMode;
             if (mode != "Draft" && mode != "Send") return;
             DesktopLicense.Feature(workspace, "autoReply");
-            SupporterInbox inbox = await Task.Run(() => SupporterStore.Read(workspace));
+            SupporterInbox inbox = await Task.Run(() => SupporterStore.Load(workspace));
             // At most the ten newest queued comments are taken per batch. Rows held back for
             // missing context are skipped.
             List<SupporterComment> rows = inbox.Comments
@@ -60,7 +60,7 @@ namespace SolleRia
                     if (Wid != workspace || !SupporterViewActive || settings.SupporterAutomationMode != mode) break;
                     SupporterStore.Edit(workspace, row.Key, c =>
                     {
-                        c.Draft = text; c.DraftProvider = settings.AIProvider; c.DraftModel = Integrations.AIModelFor(settings);
+                        c.Draft = text; c.DraftProvider = settings.Provider; c.DraftModel = Integrations.AIModelFor(settings);
                         c.DraftContext = "Full source context used"; c.RetryReason = "";
                     });
                     if (mode == "Send")

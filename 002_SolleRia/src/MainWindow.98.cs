@@ -195,7 +195,7 @@ namespace SolleRia
                     try
                     {
                         supporterNotice = finalNotice;
-                        await AutomateSupporterReplies(workspace, accounts, token);
+                        await DraftSupporterBatch(workspace, accounts, token);
                         finalNotice = supporterNotice;
                     }
                     finally

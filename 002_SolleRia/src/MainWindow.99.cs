@@ -41,7 +41,7 @@ public partial class MainWindow
                         studioPeriods[PeriodKey(w, provider, days, marker)] = cached;
                 }
                 if (current()) DrawAnalyticsDashboard();
-                List<StudioPeriodReport> reports = platform == "YouTube" ? await ReadYouTubeStudioPeriods(w, days, current)
+                List<StudioPeriodReport> reports = platform == "YouTube" ? await ReadYouTubeStudioAnalytics(w, days, current)
                     : platform == "TikTok" ? await ReadTikTokStudioPeriods(w, days, current)
                     : await MetaExport(w, days, current);
                 if (!current()) return;

@@ -20,6 +20,23 @@ namespace SolleRia {
         public double Value { get { return System.Threading.Volatile.Read(ref value); } set { System.Threading.Volatile.Write(ref this.value, Math.Max(0, Math.Min(1, value))); } }
     }
 
+    /// <summary>
+    /// The upload worker's browser download: bytes so far (negative when the WebView2 runtime is
+    /// missing) and percent done.
+    /// </summary>
+    sealed class WorkerDownloadStatus { public long BytesReceived; public double Percent; }
+    delegate void DownloadProgress(WorkerDownloadStatus progress);
+    /// <summary>
+    /// A step of preparing the upload worker, with its percent and label.
+    /// </summary>
+    sealed class WorkerStartupStatus { public double Percent; public string Label; }
+    delegate void StartupProgress(WorkerStartupStatus progress);
+
+    /// <summary>
+    /// The small window of a folder or account step in progress; closing it cancels the step.
+    /// </summary>
+    sealed class FolderProgress : Window { }
+
     public partial class MainWindow : Window {
         /// <summary>
         /// A foreground operation is running: Guard refuses other actions and the workspace
@@ -175,6 +192,30 @@ namespace SolleRia {
             try { await work(); }
             catch (Exception ex) { CaptureReportContext("Workspace action", null, ex.Message); Notify(ex.Message); }
             finally { SetBusy(false); if (action != null) action.IsEnabled = true; }
+        }
+
+        /// <summary>
+        /// Shows the refresh in the processing strip while it runs.
+        /// </summary>
+        async Task RefreshWithProgress(Func<Task> refresh) {
+            SetProgress(null, "Refreshing…");
+            try { await refresh(); }
+            finally { processingPercent = null; ProcessingStatus = null; }
+        }
+
+        readonly System.Collections.Generic.HashSet<string> processingConsents = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+
+        /// <summary>
+        /// Runs work after the user agreed, once per session, to what it reads or sends
+        /// (description). Declining leaves everything as it was.
+        /// </summary>
+        async Task RequireProcessingConsent(string area, string description, Func<Task> work) {
+            string key = area + "|" + description;
+            if (!processingConsents.Contains(key)) {
+                if (!Confirm(description + "?", area)) return;
+                processingConsents.Add(key);
+            }
+            await work();
         }
 
         /// <summary>

@@ -194,6 +194,8 @@ namespace SolleRia {
         /// session, and callers treat 0 as "do not use".
         /// </summary>
         internal static long Generation(string workspace,string platform){var account=Path.Combine(MainWindow.StudioProfileFolder(workspace,platform),"mm-session-check.txt");return File.Exists(account)?File.GetLastWriteTimeUtc(account).Ticks:0L;}
+        // Drops the saved studio calendar, so the next read starts from a fresh studio scan.
+        internal static void Clear(string workspace,string platform){var file=PathFor(workspace,platform);if(File.Exists(file))File.Delete(file);}
         // Rows hidden from the calendar are kept on disk but never returned to readers.
         internal static IEnumerable<WorkspaceScheduleItem> Read(string workspace,string platform){return LoadRows(workspace,platform).Where(x=>!x.HiddenFromCalendar);}
         private static IEnumerable<WorkspaceScheduleItem> LoadRows(string workspace,string platform){

@@ -156,7 +156,7 @@ public partial class MainWindow
                 // Provisional — confirmed via GoToSetupStep(4) on success, so "paused mid-wizard
                 // restores Page 3" still holds if the user never actually connects.
                 state.Settings.SetupStep = 3;
-                await Save();
+                Save();
                 // If the provider flow reports failure, the guide stays on step 3 with the
                 // provisional save.
                 if (!await AppWindow.Current.StartProviderFlow(state.Settings.Provider == "OpenAI" ? "openai" : "local"))

@@ -21,6 +21,7 @@ namespace SolleRia {
         };
         Window workDialog;
         TextBlock workDialogDetail, workDialogNote, workDialogEstimate;
+        ProgressBar workDialogMeter;
 
         /// <summary>
         /// A light-theme colour; in Dark mode the known light neutrals map to their theme tokens.
@@ -132,6 +133,157 @@ namespace SolleRia {
             CaptureReportContext(context, null, error?.Message);
         }
 
+        /// <summary>
+        /// An activity entry in the given workspace; the event code goes to the diagnostic log.
+        /// </summary>
+        void Log(string workspace, string code, string message) { Store.Log(state, message, workspace); Logs.Write(code, message); Save(); }
+
+        /// <summary>
+        /// A failure told in words that are safe to show and to save beside a job; the full error
+        /// is logged.
+        /// </summary>
+        string PublicOperationError(string context, Exception error) {
+            LogUnexpected(context, error);
+            string text = UserFacingMessage.PlainText(error);
+            return string.IsNullOrWhiteSpace(text) ? context : context + " · " + text;
+        }
+
+        /// <summary>
+        /// The media worker's failure as one line for the progress strip.
+        /// </summary>
+        string WorkerProblemMessage(Exception error) { return ErrorLog.UserMessage(error); }
+
+        /// <summary>
+        /// An account authorization state ("active", "reconnect_required", "not_connected") in
+        /// words.
+        /// </summary>
+        static string ProviderStatus(string status) {
+            switch (status) {
+                case "active": return "the connection is active.";
+                case "reconnect_required": return "the connection has expired; reconnect the account.";
+                case "not_connected": return "no account is connected.";
+                default: return string.IsNullOrEmpty(status) ? "the connection state is unknown." : status + ".";
+            }
+        }
+
+        /// <summary>
+        /// Runs a UI action; a failure is shown instead of thrown. True when the action finished.
+        /// </summary>
+        bool UiError(Action action) {
+            try { action(); return true; }
+            catch (Exception ex) { UiNotice.Show(this, UserFacingMessage.PlainText(ex), "M&M", MessageBoxButton.OK, MessageBoxImage.Warning); return false; }
+        }
+
+        /// <summary>
+        /// Asks before a second copy of a video goes to a platform that already has one (existing
+        /// names its state). With openExisting the existing copy can be opened instead. True only
+        /// for "Post another copy".
+        /// </summary>
+        bool ConfirmAnotherPlatformCopy(string platform, string title, string existing, Action openExisting) {
+            var actions = new List<DialogAction> { new DialogAction("Cancel", null, () => DialogResult.No, true) };
+            actions.Add(new DialogAction("Post another copy", "Creates a second copy on " + platform + ".", () => DialogResult.Yes));
+            if (openExisting != null) actions.Add(new DialogAction("Open existing", "Shows the earlier " + platform + " upload.", () => DialogResult.Tertiary));
+            string detail = string.IsNullOrEmpty(existing) ? platform + " already has a copy of this video." : "An earlier " + platform + " upload of this video is " + existing + ".";
+            var answer = StyledDialog.ShowDialog(platform + " copy", "", this, "Post “" + title + "” again?", detail, actions.ToArray());
+            if (answer == DialogResult.Tertiary) openExisting();
+            return answer == DialogResult.Yes;
+        }
+
+        /// <summary>
+        /// A job list dialog's content: the list scrolls, Close stays below it.
+        /// </summary>
+        UIElement JobListLayout(StackPanel list, Window dialog) {
+            var root = new DockPanel { Margin = new Thickness(20) };
+            var close = Button("Close", dialog.Close); close.HorizontalAlignment = HorizontalAlignment.Right; close.Margin = new Thickness(0, 12, 0, 0);
+            DockPanel.SetDock(close, Dock.Bottom); root.Children.Add(close);
+            root.Children.Add(new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            return root;
+        }
+
+        /// <summary>
+        /// After content grew or shrank, fits the dialog's height to it inside the work area.
+        /// </summary>
+        void ResizeDialogForContent(Window dialog, FrameworkElement content) {
+            dialog.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() => {
+                if (!dialog.IsLoaded) return;
+                double frame = Math.Max(0, dialog.ActualHeight - content.ActualHeight);
+                content.Measure(new Size(content.ActualWidth > 0 ? content.ActualWidth : double.PositiveInfinity, double.PositiveInfinity));
+                var area = UiNotice.DialogWorkArea(dialog);
+                dialog.Height = Math.Max(dialog.MinHeight, Math.Min(area.Height - 24, content.DesiredSize.Height + frame));
+            }));
+        }
+
+        /// <summary>
+        /// Longer text in a read-only box that can be selected and copied, with one closing button.
+        /// </summary>
+        void ShowThemedInput(string title, string text, string closeLabel) {
+            var dialog = Dialog(title, 560, 380);
+            var root = new DockPanel { Margin = new Thickness(20) };
+            var close = Button(closeLabel, dialog.Close, true); close.HorizontalAlignment = HorizontalAlignment.Right; close.Margin = new Thickness(0, 12, 0, 0);
+            DockPanel.SetDock(close, Dock.Bottom); root.Children.Add(close);
+            var box = Input(text ?? ""); box.IsReadOnly = true; box.TextWrapping = TextWrapping.Wrap; box.AcceptsReturn = true; box.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; box.VerticalContentAlignment = VerticalAlignment.Top;
+            root.Children.Add(box);
+            dialog.Content = root;
+            dialog.ShowDialog();
+        }
+
+        /// <summary>
+        /// A labelled input added to fields; returns the input.
+        /// </summary>
+        TextBox AddField(StackPanel fields, string label, string value) {
+            var input = Input(value);
+            fields.Children.Add(Field(label, input));
+            return input;
+        }
+
+        Expander CollapsiblePanel(string title, StackPanel content) {
+            return new Expander { Header = title, Content = content, Margin = new Thickness(0, 0, 0, 12), Foreground = Ink };
+        }
+
+        Button ThemedPrimaryButton(string label) { return Button(label, () => { }, true); }
+
+        /// <summary>
+        /// The emphasized form of BoardSmallButton: the same name and action, drawn as a primary
+        /// button.
+        /// </summary>
+        Button SecondaryButton(string label, string name, Action click) {
+            var button = BoardSmallButton(label, name, click);
+            button.Background = Lime; button.Foreground = AppearancePreferences.Brush("AccentText");
+            return button;
+        }
+
+        /// <summary>
+        /// The date and time typed in a dialog, read in the workspace zone; null when either can't
+        /// be read, and the unreadable field is marked.
+        /// </summary>
+        DateTime? ReadDialogLocal(Grid form, TextBox day, TextBox time, string zone) {
+            DateTime date, clock;
+            bool dayOk = DateTime.TryParseExact(day.Text.Trim(), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date);
+            bool timeOk = DateTime.TryParseExact(time.Text.Trim(), "HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out clock);
+            day.BorderBrush = dayOk ? Line : AppearancePreferences.Brush("Danger");
+            time.BorderBrush = timeOk ? Line : AppearancePreferences.Brush("Danger");
+            if (!dayOk || !timeOk) return null;
+            return DateTime.SpecifyKind(date.Date + clock.TimeOfDay, DateTimeKind.Unspecified);
+        }
+
+        /// <summary>
+        /// A square QR code from its PNG bytes, with the address below it for copying.
+        /// </summary>
+        StackPanel SquareQrPanel(byte[] png, string url, int size) {
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            using (var stream = new System.IO.MemoryStream(png)) {
+                image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.StreamSource = stream; image.EndInit();
+            }
+            image.Freeze();
+            var panel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 12) };
+            var code = new Image { Source = image, Width = size, Height = size, Stretch = Stretch.Uniform };
+            RenderOptions.SetBitmapScalingMode(code, BitmapScalingMode.NearestNeighbor);
+            panel.Children.Add(new Border { Background = Brushes.White, Padding = new Thickness(12), CornerRadius = new CornerRadius(8), Child = code, HorizontalAlignment = HorizontalAlignment.Center });
+            var link = Text(url, 11, Muted, false, size + 24); link.HorizontalAlignment = HorizontalAlignment.Center; link.Margin = new Thickness(0, 8, 0, 0); link.ToolTip = url;
+            panel.Children.Add(link);
+            return panel;
+        }
+
         static string Plural(int count, string noun) { return count + " " + noun + (count == 1 ? "" : "s"); }
 
         bool Confirm(string message, string title) {
@@ -184,7 +336,8 @@ namespace SolleRia {
                 var body = new StackPanel { Margin = new Thickness(20) };
                 workDialogDetail = Text("", 13, Ink, true); workDialogNote = Text("", 12, Muted); workDialogEstimate = Text("", 11, Muted);
                 workDialogNote.Margin = new Thickness(0, 8, 0, 0); workDialogEstimate.Margin = new Thickness(0, 8, 0, 0);
-                body.Children.Add(workDialogDetail); body.Children.Add(ProcessingMeter(double.NaN)); body.Children.Add(workDialogNote); body.Children.Add(workDialogEstimate);
+                workDialogMeter = ProcessingMeter(double.NaN);
+                body.Children.Add(workDialogDetail); body.Children.Add(workDialogMeter); body.Children.Add(workDialogNote); body.Children.Add(workDialogEstimate);
                 ((FrameworkElement)body.Children[1]).Margin = new Thickness(0, 10, 0, 0); ((FrameworkElement)body.Children[1]).Width = double.NaN;
                 workDialog.Content = body;
                 var opened = workDialog;
@@ -193,6 +346,16 @@ namespace SolleRia {
             }
             workDialog.Title = title;
             workDialogDetail.Text = detail ?? ""; workDialogNote.Text = note ?? ""; workDialogEstimate.Text = estimate ?? "";
+        }
+
+        /// <summary>
+        /// The working window with a measured step: fraction (0–1) fills its meter and progress
+        /// tells what is being waited for. May be called from a worker thread.
+        /// </summary>
+        void WaitDialog(string title, string detail, string note, string estimate, double fraction, string progress) {
+            if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(new Action(() => WaitDialog(title, detail, note, estimate, fraction, progress))); return; }
+            WorkDialog(title, detail, note, string.IsNullOrEmpty(progress) ? estimate : estimate + " · " + progress);
+            if (workDialogMeter != null) { workDialogMeter.IsIndeterminate = false; workDialogMeter.Value = Math.Max(0, Math.Min(1, fraction)) * 100; }
         }
 
         /// <summary>

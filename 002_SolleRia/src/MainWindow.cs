@@ -328,24 +328,22 @@ namespace SolleRia {
     static readonly Thickness LibraryTileMargin = new Thickness(11, 11, 11, 4);
 
     /// <summary>
-    /// Static and shared by every window. Each action receives the window and the clicked button
-    /// rather than capturing instance state. The batch card passes BatchScheduleLabel, which is its
-    /// own title without the "...", so both stay in step through the constant. Review planner
-    /// disables its button before StartVerify runs, so a second click cannot start another pass
-    /// while that button stays disabled.
+    /// Static and shared by every window. Each action receives the window and the chosen platform
+    /// ("All platforms" or one name) rather than capturing instance state. The batch card's title is
+    /// BatchScheduleLabel with "...", so both stay in step through the constant.
     /// </summary>
     static readonly CommandCard[] CommandCards = {
-        new CommandCard("Import files", "Add existing videos to review.", "New", Icon("M5,7 L10,2 L19,2 L19,21 L5,21 Z M5,7 L10,7 L10,2"), 0, false, (w,b)=>w.Import()),
-        new CommandCard("Connect Instagram", "Sign in to Instagram Professional Dashboard.", "Account", Icon("M4,18 L17,4 M3,19 L19,3 M12,11 L20,11 M16,7 L16,15"), 1, true, (w,b)=>StartBrowserConnect(w,b,"Instagram","Sign in to Instagram Professional Dashboard. When the connection is established, SolleRia will continue programmatically.")),
-        new CommandCard("Connect YouTube", "Sign in to YouTube Studio.", "Account", Icon("M4,18 L17,4 M3,19 L19,3 M12,11 L20,11 M16,7 L16,15"), 1, true, (w,b)=>StartBrowserConnect(w,b,"YouTube","Sign in to YouTube Studio. When the connection is established, SolleRia will continue programmatically.")),
-        new CommandCard("Connect TikTok", "Sign in to TikTok Studio.", "Account", Icon("M4,18 L17,4 M3,19 L19,3 M12,11 L20,11 M16,7 L16,15"), 1, true, (w,b)=>StartBrowserConnect(w,b,"TikTok","Sign in to TikTok Studio. When the connection is established, SolleRia will continue programmatically.")),
-        new CommandCard("Connect Facebook", "Sign in to Facebook Business Suite.", "Account", Icon("M4,18 L17,4 M3,19 L19,3 M12,11 L20,11 M16,7 L16,15"), 1, true, (w,b)=>StartBrowserConnect(w,b,"Facebook","Sign in to Facebook Business Suite. When the connection is established, SolleRia will continue programmatically.")),
-        new CommandCard("Prepare schedule", "Choose videos and destinations.", "Schedule", Icon("M5,5 L19,5 L19,19 L5,19 Z M9,5 L9,19 M15,5 L15,19 M5,10 L19,10 M5,15 L19,15"), 2, true, (w,b)=>w.Plan(b)),
-        new CommandCard(BatchScheduleLabel + "...", "Distribute the chosen videos over a date range.", "Batch wizard", Icon("M4,8 L16,8 L16,12 L4,12 Z M8,12 L8,18 L17,18 L17,12 M4,16 L17,16"), 2, true, (w,b)=>w.Plan(b, BatchScheduleLabel)),
-        new CommandCard(ShareBatchRunner.UploadVerb + "...", ShareBatchRunner.UploadGlossary, "Account routine", Icon("M12,4 L12,16 M7,9 L12,4 L17,9 M6,17 L18,17 L17,20 L7,20 Z"), 2, true, (w,b)=>w.ImportBatch(ShareBatchRunner.Upload)),
-        new CommandCard(ShareBatchRunner.ShareVerb + "...", ShareBatchRunner.ShareGlossary, "Account routine", Icon("M6,10 A4,4 0 0 1 14,10 L14,14 A4,4 0 0 1 6,14 Z M12,6 L20,6 L20,14 L12,14 M16,10 L20,6 M20,10 L20,14"), 2, true, (w,b)=>w.ImportBatch(ShareBatchRunner.Share)),
-        new CommandCard("Review planner", "Confirm the shown records really exist.", "Verification", Icon("M3,12 C7,5 17,5 21,12 C17,19 7,19 3,12 Z M9,12 A3,3 0 1 0 15,12 A3,3 0 1 0 9,12"), 3, true, (w,b)=>{ b.IsEnabled=false; w.StartVerify(); }),
-        new CommandCard("Review and save", "Check drafts before saving them.", "Schedule", Icon("M5,5 L19,5 L19,19 L5,19 Z M9,5 L9,19 M15,5 L15,19 M5,10 L19,10 M5,15 L19,15"), 4, true, (w,b)=>w.Go("Overview"))
+        new CommandCard("upload", "Import files", "Add existing videos to review.", (w,p)=>w.Import(), false),
+        new CommandCard("accounts", "Connect Instagram", "Sign in to Instagram Professional Dashboard.", (w,p)=>w.OpenLibraryStudio(w.Wid, "Instagram", null, true), true),
+        new CommandCard("accounts", "Connect YouTube", "Sign in to YouTube Studio.", (w,p)=>w.OpenLibraryStudio(w.Wid, "YouTube", null, true), true),
+        new CommandCard("accounts", "Connect TikTok", "Sign in to TikTok Studio.", (w,p)=>w.OpenLibraryStudio(w.Wid, "TikTok", null, true), true),
+        new CommandCard("accounts", "Connect Facebook", "Sign in to Facebook Business Suite.", (w,p)=>w.OpenLibraryStudio(w.Wid, "Facebook", null, true), true),
+        new CommandCard("plan", "Prepare schedule", "Choose videos and destinations.", (w,p)=>w.Plan(), true),
+        new CommandCard("calendar", BatchScheduleLabel + "...", "Distribute the chosen videos over a date range.", (w,p)=>w.OpenVideoBatch(PlatformsInScope(p)), true),
+        new CommandCard("upload", ShareBatchRunner.UploadVerb + "...", ShareBatchRunner.UploadGlossary, (w,p)=>w.ImportBatch(ShareBatchRunner.Upload), true),
+        new CommandCard("share", ShareBatchRunner.ShareVerb + "...", ShareBatchRunner.ShareGlossary, (w,p)=>w.ImportBatch(ShareBatchRunner.Share), true),
+        new CommandCard("check", "Review planner", "Confirm the shown records really exist.", (w,p)=>w.StartPlannerRefresh(true), true),
+        new CommandCard("edit", "Review and save", "Check drafts before saving them.", (w,p)=>w.ShowPage("Overview"), true)
     };
     // Tokenizable command phrases; anything else sends normally.
     static readonly string[] ChatCommands = { "import", "save captions", "connect instagram", "connect meta business", "connect facebook", "connect tiktok", "connect youtube", "prepare schedule" };

@@ -45,45 +45,6 @@ namespace SolleRia
     }
 
     /// <summary>
-    /// Returns reports for every connected YouTube account id. On a paid plan with no connected
-    /// account, ids stored in credentials are used instead. Throws when the browser session does
-    /// not match or the Studio account cannot be identified.
-    /// </summary>
-    private async Task<List<StudioPeriodReport>> ReadYouTubeStudioPeriods(string w, int days, Func<bool> active)
-    {
-        var uri = new Uri("https://studio.youtube.com/");
-        var domains = new[] { ".youtube.com", ".google.com", ".accounts.google.com" };
-        return await WithStudioReportBrowser(w, "YouTube", async core =>
-        {
-            if (!YouTubeCalendarClient.CookiesLikelyForAccount(core, state, w)) { throw new OperationCanceledException("The built-in browser is not signed in to the connected Google account for this workspace."); }
-            var owner = new TaskCompletionSource<string>(); var guard = new YouTubeOwnerGuard(core);
-            EventHandler<Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs> complete = (_, __) => guard.Changed(CoreWebView2AccountReader.ChannelIdWithoutError());
-            core.NavigationCompleted += complete; guard.Changed(CoreWebView2AccountReader.ChannelIdWithoutError());
-            // The finally always unhooks the navigation handler and invalidates the guard, and
-            // stops navigation when no owner was found.
-            try
-            {
-                await core.Navigation(uri, owner);
-                // Rechecks the channel id up to 60 times while no owner is known, stopping early
-                // on cancellation.
-                for (int i = 0; i < 60 && Wid == w && active() && string.IsNullOrEmpty(owner.Task.Result); i++) guard.Changed(CoreWebView2AccountReader.ChannelIdWithoutError());
-                if (Wid != w || !active()) throw new OperationCanceledException("Studio analytics refresh was canceled.");
-                if (string.IsNullOrEmpty(owner.Task.Result)) throw new InvalidOperationException("YouTube did not identify the Studio account.");
-                var ids = state.Accounts.Where(a => string.Equals(a.Platform, "YouTube", StringComparison.OrdinalIgnoreCase) && a.Connected && !string.IsNullOrWhiteSpace(a.AccountId)).Select(a => a.AccountId).Distinct().ToList();
-                if (ids.Count == 0 && state.Billing.IsPaid) ids = CredentialStore.Load(Wid).Tokens.Where(t => string.Equals(t.Platform, "YouTube", StringComparison.OrdinalIgnoreCase)).Select(t => t.AccountId).Where(id => !string.IsNullOrWhiteSpace(id)).Distinct().ToList();
-                var returned = new List<StudioPeriodReport>();
-                foreach (string id in ids)
-                {
-                    if (Wid != w || !active()) throw new OperationCanceledException("Studio analytics refresh was canceled.");
-                    foreach (var report in await YouTubeStudioReport.Read(core, state, w, id, days, (a, b) => true, () => Wid == w && active()))
-                    { report.ReceivedUtc = DateTime.UtcNow; returned.Add(report); }
-                }
-                return returned;
-            }
-            finally { try { core.NavigationCompleted -= complete; } catch (Exception) { } guard.Invalidate(); if (owner.Task.IsCompleted && string.IsNullOrEmpty(owner.Task.Result)) core.Stop(); }
-        });
-    }
-    /// <summary>
     /// Starts one read per platform without awaiting. Each read decides for itself whether a
     /// refresh is due.
     /// </summary>

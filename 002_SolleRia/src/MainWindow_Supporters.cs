@@ -123,11 +123,11 @@ namespace SolleRia
             // && binds tighter than ||, so this takes every comment that needs attention plus
             // every unsent comment without a draft; TikTok is skipped. Rows needing attention come
             // first, then the oldest, with at most 100 per run.
-            var comments = SupporterStore.Load(workspace).Where(c => c.Platform != "TikTok" && (c.NeedsAttention || string.IsNullOrEmpty(c.SentId) && string.IsNullOrEmpty(c.Draft))).OrderBy(c => c.NeedsAttention ? 0 : 1).ThenBy(c => c.CreatedUtc).Take(100).ToList();
+            var comments = SupporterStore.Load(workspace).Comments.Where(c => c.Platform != "TikTok" && (c.NeedsAttention || string.IsNullOrEmpty(c.SentId) && string.IsNullOrEmpty(c.Draft))).OrderBy(c => c.NeedsAttention ? 0 : 1).ThenBy(c => c.CreatedUtc).Take(100).ToList();
             int complete = 0;
             foreach (var row in comments)
             {
-                supporterDraftKey = workspace + "|" + row.Key; supporterNotice = row.NeedsAttention ? "Fixing failed automatic reply…" : "Preparing AI replies…"; SupporterDashboard(); Render();
+                supporterDraftKey = workspace + "|" + row.Key; supporterNotice = row.NeedsAttention ? "Fixing failed automatic reply…" : "Preparing AI replies…"; UpdateSupporterRefreshStatus(); Render();
                 try
                 {
                     var authorization = SupporterDraftAssistant.Snapshot(row, settings, workspace);
@@ -227,7 +227,7 @@ namespace SolleRia
         // sanitized draft read from the store here, not the text of the row the button was built
         // from.
         SupporterStore.Edit(workspace, comment, c => { if (string.IsNullOrEmpty(c.SendClaim)) { shouldSend = true; c.Draft = SupporterReplyState.SanitizeDraft(c.Draft); c.SendClaim = claim = Guid.NewGuid().ToString("N"); c.SendState = "Sending"; text = c.Draft ?? ""; } }); if (!shouldSend) { supporterWorking = false; if (SupporterViewActive && Wid == workspace) { RefreshSupporterViews(); Render(); } return; }
-        SupporterDashboard(); Render();
+        UpdateSupporterRefreshStatus(); Render();
         try
         {
             var settings = state.SettingsFor(workspace);
@@ -317,7 +317,7 @@ namespace SolleRia
         var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 22, 0, 0) };
         // Turning automation on runs one batch at once for the current workspace, or opens AI
         // settings if no provider is set.
-        var save = ProcessingButton("Save changes", async () => { settings.SupporterAutomationMode = modes.SelectedIndex == 2 ? "Send" : modes.SelectedIndex == 1 ? "Draft" : "Off"; settings.SupporterAutomationPauseReason = null; Save(); supporterNotice = settings.SupporterAutomationMode == "Off" ? "Automatic replies are off." : settings.SupporterAutomationMode == "Draft" ? "New AI drafts will wait for your approval." : "Automatic sending is on."; Render(); window.Close(); if (settings.SupporterAutomationMode != "Off") { if (string.IsNullOrWhiteSpace(settings.Provider) || settings.Provider == "None") Voice(); else await AutoSupporterBatch(Wid); } }, true);
+        var save = ProcessingButton("Save changes", async () => { settings.SupporterAutomationMode = modes.SelectedIndex == 2 ? "Send" : modes.SelectedIndex == 1 ? "Draft" : "Off"; settings.SupporterAutomationPauseReason = null; Save(); supporterNotice = settings.SupporterAutomationMode == "Off" ? "Automatic replies are off." : settings.SupporterAutomationMode == "Draft" ? "New AI drafts will wait for your approval." : "Automatic sending is on."; Render(); window.Close(); if (settings.SupporterAutomationMode != "Off") { if (string.IsNullOrWhiteSpace(settings.Provider) || settings.Provider == "None") Voice(); else await DraftSupporterBatch(Wid, SupporterAccounts(), System.Threading.CancellationToken.None); } }, true);
         // Without a provider, only Manual can be saved.
         save.IsEnabled = aiReady || modes.SelectedIndex == 0; modes.SelectionChanged += (_, __) => save.IsEnabled = aiReady || modes.SelectedIndex == 0;
         var extra = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };

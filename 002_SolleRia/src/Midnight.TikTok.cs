@@ -336,8 +336,8 @@ namespace SolleRia
                     TikTokCreatorInfo current = await service.QueryCreatorAsync(grant, ct).ConfigureAwait(false);
                     service.ValidateDue(grant, job.Request, current);
                     ct.ThrowIfCancellationRequested();
-                    Update(workspace, job.Id, j => { j.Status = "Initializing"; j.LastDispatchStage = "Initialize"; j.Message = "TikTok initialization may be in flight. Recovery must not repeat it."; });
                     DesktopLicense.Post(workspace, "TikTok", job.Request.OpenId, job.Request.OperationId, "reserve");
+                    Update(workspace, job.Id, j => { j.Status = "Initializing"; j.LastDispatchStage = "Initialize"; j.Message = "TikTok initialization may be in flight. Recovery must not repeat it."; });
                     dispatched = true;
                     var session = await service.InitializeDueAsync(grant, job.Request, current, ct).ConfigureAwait(false);
                     Update(workspace, job.Id, j =>

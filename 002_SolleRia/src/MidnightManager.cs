@@ -57,7 +57,7 @@ namespace SolleRia
                     Save(); Render();
                     if (imported > 0) { Notify(imported + " new videos found in the watched folder."); QueueImportedMetadata(workspaceId); }
                 }
-                if (!activeUploads.Any(delegate(UploadActivity work) { return string.Equals(work.WorkspaceId, workspaceId, StringComparison.OrdinalIgnoreCase) && !work.Done; }))
+                if (!activeUploads.Any(delegate(UploadActivity work) { return string.Equals(work.Workspace, workspaceId, StringComparison.OrdinalIgnoreCase) && !work.Delivered; }))
                     await RefreshConnectedEvidence(workspaceId);
                 var sourceActivity = snapshot.Activity.Skip(initialActivityCount).Where(delegate(ActivityEntry entry)
                 {

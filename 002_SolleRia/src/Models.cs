@@ -164,13 +164,24 @@ namespace SolleRia
         // publishing command records ("scheduled") beside the display Status.
         public string Sha256 { get; set; }
         public string State { get; set; }
+        // Set when the user fixed this post's time by hand on the platform; the command run
+        // prefers that row for the same source and platform.
+        public bool ManuallyScheduled { get; set; }
+        // The screenshot taken once the platform showed the final scheduled post, and whether the
+        // command's signed outcome checked out.
+        public string FinalVerifiedScreenshotPath { get; set; }
+        public bool SignatureVerified { get; set; }
     }
 
     public class Settings
     {
         public Dictionary<string, List<string>> YouTubePlaylists { get; set; }
         public string Folder { get; set; }
+        // Source folders the user chose to ignore.
+        public List<string> IgnoredSourceFolders { get; set; }
         public string TimeZoneId { get; set; }
+        // The library page last shown (zero-based).
+        public int InboxPage { get; set; }
         public List<string> Slots { get; set; }
         public int MaxPerDay { get; set; }
         public List<string> Platforms { get; set; }

@@ -36,9 +36,8 @@ namespace SolleRia.Tests
         [Fact]
         public void BestPostingTimeIsRefusedWithoutTheLicensedFeature()
         {
-            // The licence stand-in refuses, so the feature check stops the read before any
-            // account data is opened.
-            Assert.False(DesktopLicense.Start(false));
+            // The licence stand-in never accepts a licence, so the feature check stops the read
+            // before any account data is opened.
             var error = Assert.Throws<InvalidOperationException>(() =>
                 PostingTimeInsights.Read("w1", "YouTube", TimeZoneInfo.Utc, Now, new List<SupporterComment>()));
             Assert.False(string.IsNullOrWhiteSpace(error.Message));

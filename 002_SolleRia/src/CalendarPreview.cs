@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+
+namespace SolleRia
+{
+    /// <summary>
+    /// The poster cell of a calendar tile. Its own type lets playback status walk up to it.
+    /// </summary>
+    public sealed class CalendarPreviewSlot : Border
+    {
+    }
+
+    /// <summary>
+    /// A small placeholder for a post that only opens on its platform, named for screen readers.
+    /// </summary>
+    public sealed class CalendarMini : Border
+    {
+        public CalendarMini(string label)
+        {
+            ToolTip = label;
+            AutomationProperties.SetName(this, label);
+            Child = new TextBlock { Text = "▶", FontSize = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        }
+    }
+
+    /// <summary>What a calendar refresh read back from the connected accounts.</summary>
+    public sealed class CalendarRefreshResult
+    {
+        public int Checked { get; set; }
+        public int Updated { get; set; }
+        // Platform titles keyed by the planned post's payload.
+        public Dictionary<string, string> TitlesByPayload { get; set; }
+        public List<string> Warnings { get; set; }
+        public CalendarRefreshResult() { TitlesByPayload = new Dictionary<string, string>(); Warnings = new List<string>(); }
+    }
+
+    /// <summary>
+    /// The time a native schedule settled on, as the platform showed it. Only a reliable identity
+    /// is used for readiness; an empty one is not.
+    /// </summary>
+    public sealed class CalendarSnapshotIdentity
+    {
+        public bool Reliable { get; set; }
+        public DateTime? ScheduledUtc { get; set; }
+        public TimeSpan? ScheduledUtcOffset { get; set; }
+        public DateTime? ComposeCommittedAt { get; set; }
+        public DateTime? VisibleObservedAt { get; set; }
+        public string TimezoneId { get; set; }
+        public string TimezoneFingerprint { get; set; }
+    }
+}
