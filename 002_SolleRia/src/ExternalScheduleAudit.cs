@@ -37,16 +37,6 @@ namespace SolleRia
         public string Provenance { get { return "current-visible-page"; } }
     }
 
-    public sealed class RemoteSourceLink
-    {
-        public string WorkspaceId { get; set; }
-        public string ChannelId { get; set; }
-        public string RemoteId { get; set; }
-        public string VideoId { get; set; }
-        public string SourceHash { get; set; }
-        public DateTime LinkedUtc { get; set; }
-    }
-
     /// <summary>
     /// Keeps one encrypted observation per workspace and platform, with the previous copy kept as
     /// .bak.

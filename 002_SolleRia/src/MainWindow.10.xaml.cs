@@ -86,7 +86,7 @@ namespace SolleRia
                                 selectionChanged = true;
                                 var title = OverviewBadgeReport.Normalize(selectedVideo.Title);
                                 var opening = OverviewBadgeReport.CaptionOpening(selectedVideo.Caption);
-                                if (newPosts.Any(post => OverviewBadgeReport.MatchesVideoProof(post, title, opening)))
+                                if (newPosts.Any(post => OverviewBadgeReport.MatchesPublishedCopy(OverviewBadgeReport.Normalize(post.Title), OverviewBadgeReport.Normalize(post.Description), title, opening)))
                                 {
                                     watches.Remove(pair.Key);
                                 }

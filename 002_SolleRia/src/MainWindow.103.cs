@@ -187,7 +187,7 @@ namespace SolleRia
                             AiGenerated = source.AiGenerated,
                             Tags = new List<string>(source.SeoTags ?? new List<string>())
                         };
-                        await RunYouTubeUpload(source, request,
+                        Upload(source, request,
                             settings.AutoPublishAllowUnlinked, false);
                         return;
                     }
@@ -207,7 +207,7 @@ namespace SolleRia
                 }
                 else if (platform == "Instagram") OpenInstagramScheduling(source, false, target);
                 else if (platform == "Facebook") await OpenFacebookPublishingCore(source, target, false);
-                else if (platform == "TikTok") await OpenTikTokSchedulingCore(source, target, false, null);
+                else if (platform == "TikTok") await QueryReviewedTikTokCreator(source, target, false, null);
                 else throw new InvalidOperationException("Choose a supported platform.");
             }
             catch (Exception ex)

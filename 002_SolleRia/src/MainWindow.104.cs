@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             await ReviewTikTokNativeReplacementAsync(this, action, false, null);
             var saved = NativeScheduleReplacementCoordinator.ReadSaved(Path.Combine(Store.DataDirectory, "native-replacements"), workspace);
             // Throws if more than one saved record matches the same account and original ID.
-            var record = saved.SingleOrDefault(r => r.AccountId == account && r.OriginalRemoteId == remoteId);
+            var record = saved.SingleOrDefault(r => r.Request.AccountId == account && r.Request.OldRemoteId == remoteId);
             if (VerifiedTikTokCalendarMove(record))
             {
                 Notify("TikTok confirmed the later copy and removal of the original.");
@@ -66,8 +66,8 @@ public partial class MainWindow : Window
             // range matches the calendar the user sees.
             var targetDay = TimeZoneInfo.ConvertTimeFromUtc(target, TimeZoneInfo.FindSystemTimeZoneById(zone)).Date;
             var sourceDay = TimeZoneInfo.ConvertTimeFromUtc(oldUtc, TimeZoneInfo.FindSystemTimeZoneById(zone)).Date;
-            var read = await Task.Run(() => ConformanceSnapshot.Read(snapshot, workspace, zone), token);
-            var facts = await Task.Run(() => UnifiedScheduleAdapters.Facts(snapshot, read, workspace, zone, sourceDay), token);
+            var read = await Task.Run(() => ScheduleConformanceReader.Read(snapshot, workspace, sourceDay < targetDay ? sourceDay : targetDay, sourceDay < targetDay ? targetDay : sourceDay), token);
+            var facts = await Task.Run(() => AllPlatformFacts(snapshot, workspace, read), token);
             // The original time must match exactly. A post refreshed since its time changed is not
             // found and has to be refreshed again.
             var fact = facts.SingleOrDefault(f => f.Platform == platform && f.AccountId == account && f.RemoteId == remoteId && f.ScheduledUtc == oldUtc);

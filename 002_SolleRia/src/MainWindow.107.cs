@@ -142,11 +142,11 @@ namespace SolleRia
                 .Replace("__PRESET__", (days == 90 ? 365 : days).ToString(CsvCulture));
             return await WithStudioReportBrowser(workspace, "TikTok", async core =>
             {
-                StudioPeriodReport overview = await TikTokExport(core, script, owner, days, active, null);
+                StudioPeriodReport overview = await ReadTikTokPeriodReportAsync(core, script, owner, days, active, null);
                 if (overview == null || !active()) return empty;
                 // The second pass runs only for 7 and 28 days. Its IO, data and COM failures are
                 // ignored so the overview is still returned.
-                if (days == 7 || days == 28) try { await TikTokExport(core, script, owner, days, active, overview); } catch (IOException) { } catch (InvalidDataException) { } catch (COMException) { }
+                if (days == 7 || days == 28) try { await ReadTikTokPeriodReportAsync(core, script, owner, days, active, overview); } catch (IOException) { } catch (InvalidDataException) { } catch (COMException) { }
                 return !active() ? empty : new List<StudioPeriodReport> { overview };
             });
         }

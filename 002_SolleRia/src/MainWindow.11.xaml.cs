@@ -69,9 +69,11 @@ namespace SolleRia
 
         void OpenSupporterAutomationSetup()
         {
-            var settings = this.settings;
+            var settings = state.Settings;
+            var supporterAutomation = settings.SupporterAutomationMode;
+            Brush bodyText = Muted, success = Hex("#138F80");
             var window = new ThemedDialog(this, page == "Supporters" ? "Supporter Responder setup" : "Enable community replies", 580, page == "Supporters" ? 300 : 220);
-            var aiReady = SupporterAI.Available();
+            var aiReady = !string.IsNullOrWhiteSpace(settings.Provider) && settings.Provider != "None";
             var modes = new ComboBox { Height = 34, Width = 260, Margin = new Thickness(24, 18, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ItemsSource = new[] { "Off", "Draft for review", "Auto-send when ready" } };
             // "Send" maps to index 2 and "Draft" to 1. Any other stored value, including null,
             // shows as Off.
@@ -90,6 +92,14 @@ namespace SolleRia
                 content = panel;
             }
             else content = new TextBlock { Text = "🤖  Existing scheduled-post replies use exactly the same safe behaviour. There are no new identity permissions.", Foreground = success, FontSize = 12, FontWeight = FontWeights.SemiBold, Margin = new Thickness(24, 20, 24, 0) };
+            // The content above the dialog's Cancel and Save row.
+            Func<UIElement, UIElement> ThemedDialogFrame = body => {
+                var frame = new DockPanel();
+                var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(24, 18, 24, 18) };
+                buttons.Children.Add(Button("Cancel", window.Close, false, false)); buttons.Children.Add(save);
+                DockPanel.SetDock(buttons, Dock.Bottom); frame.Children.Add(buttons); frame.Children.Add(body);
+                return frame;
+            };
             window.Content = ThemedDialogFrame(content);
             save.Click += async (s,e) => {
                 settings.SupporterAutomationMode = modes.SelectedIndex == 2 ? "Send" : modes.SelectedIndex == 1 ? "Draft" : "Off";

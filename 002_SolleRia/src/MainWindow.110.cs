@@ -123,67 +123,12 @@ namespace SolleRia
         }
         private async void StartDesktopChatBridge(string pipeName)
         {
-            // This guard keeps a second accept loop from starting while one is running. The
-            // finally block below clears chatPipe so the loop can be restarted later.
+            // This guard keeps a second accept loop from starting while one is running. The loop
+            // clears chatPipe when it ends, so it can be restarted later.
             if (closingChatPipe || chatPipe != null) return;
-            var user = System.Security.Principal.WindowsIdentity.GetCurrent().User;
-            var security = new System.IO.Pipes.PipeSecurity();
-            // This drops inherited ACL entries, so only the two rules below apply.
-            security.SetAccessRuleProtection(true, false);
-            // An explicit deny overrides the allow below, so remote connections are refused even
-            // for the same user.
-            security.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.NetworkSid, null), System.IO.Pipes.PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
-            security.AddAccessRule(new System.IO.Pipes.PipeAccessRule(user, System.IO.Pipes.PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-            var json = new JavaScriptSerializer { MaxJsonLength = 65536, RecursionLimit = 12 };
-            while (!closingChatPipe)
-            {
-                try
-                {
-                    // maxNumberOfServerInstances is 1, so one client is served at a time per pipe.
-                    using (chatPipe = new System.IO.Pipes.NamedPipeServerStream(pipeName, System.IO.Pipes.PipeDirection.InOut, 1, System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous, 8192, 8192, security))
-                    {
-                        await Task.Factory.FromAsync(chatPipe.BeginWaitForConnection, chatPipe.EndWaitForConnection, null);
-                        var pipe = chatPipe;
-                        var readTask = Task.Run(() =>
-                        {
-                            using (var reader = new BinaryReader(pipe, Encoding.UTF8, true))
-                            {
-                                // The frame is a 4-byte little-endian length followed by UTF-8
-                                // JSON. A length of 2 is the smallest object, "{}". 32768 bytes is
-                                // the cap.
-                                var length = reader.ReadInt32();
-                                if (length < 2 || length > 32768) throw new InvalidDataException();
-                                var body = reader.ReadBytes(length);
-                                if (body.Length != length) throw new EndOfStreamException();
-                                return json.Deserialize<Dictionary<string, string>>(Encoding.UTF8.GetString(body));
-                            }
-                        });
-                        // A client that does not send a full frame within 5 seconds is dropped.
-                        // Disposing the pipe ends the blocked read, and the loop then opens a new
-                        // pipe.
-                        if (await Task.WhenAny(readTask, Task.Delay(5000)) != readTask)
-                        {
-                            pipe.Dispose();
-                            try { await readTask; } catch (IOException) { }
-                            continue;
-                        }
-                        var request = await readTask;
-                        string response;
-                        // Only InvalidOperationException becomes an error reply. Any other
-                        // exception skips the reply and reaches the outer catch.
-                        try { response = json.Serialize(new { ok = true, result = HandleDesktopChat(request) }); }
-                        catch (InvalidOperationException ex) { response = json.Serialize(new { ok = false, error = ex.Message }); }
-                        var bytes = Encoding.UTF8.GetBytes(response);
-                        // The reply uses the same length-prefixed framing as the request.
-                        await pipe.WriteAsync(BitConverter.GetBytes(bytes.Length), 0, 4);
-                        await pipe.WriteAsync(bytes, 0, bytes.Length);
-                    }
-                }
-                catch (Exception) { if (closingChatPipe) return; }
-                finally { chatPipe = null; }
-                // The short pause stops a failing pipe from spinning in a tight loop.
-                if (!closingChatPipe) await Task.Delay(100);
-            }
+            // The pipe loop itself lives in DesktopChatPipe; requests are answered here on the UI
+            // thread, because the awaits there resume on this dispatcher.
+            await DesktopChatPipe.ServeAsync(pipeName, DesktopChatPipe.CurrentUserOnly(), HandleDesktopChat, () => closingChatPipe, pipe => chatPipe = pipe);
         }
 
         private sealed class DesktopChatOptions

@@ -67,10 +67,15 @@ namespace SolleRia {
         }
         async System.Threading.Tasks.Task<List<YouTubeUploadResult>> VerifyYouTubeUploadsAsync() {
             var r = new List<YouTubeUploadResult>();
+            string workspace = Wid; var now = DateTime.UtcNow;
             var i = AccountConnections.GetIdentity(workspace, "YouTube");
             if (i == null) return r;
+            // Remote videos the channel read already holds, and those YouTube is still processing.
+            var cached = AccountConnections.GetCachedYouTubeVideos(workspace);
+            var known = new HashSet<string>(cached.Select(v => "YouTube|" + (v.ChannelId ?? i.ChannelId) + "|" + v.Id));
+            var processing = new HashSet<string>(cached.Where(v => v.UploadStatus == "uploaded").Select(v => v.Id));
             // Sources with the same hash are checked once, keeping the first.
-            var sources = this.sources.GroupBy(s => s.Hash).Select(g => g.First());
+            var sources = Videos.GroupBy(s => s.Hash).Select(g => g.First());
             foreach (var v in sources) {
                 var e = AccountConnections.GetPendingUpload(workspace, i.ChannelId, v.Hash);
                 // Skip incomplete uploads and those with no remote id. Also skip uploads whose

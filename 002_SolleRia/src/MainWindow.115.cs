@@ -11,11 +11,13 @@ using Microsoft.Web.WebView2.Wpf;
 namespace SolleRia {
     public partial class MainWindow : System.Windows.Window {
         /// <summary>
-        /// Runs only when the open workspace is still the one shown, nothing else is in progress
-        /// and removal is enabled.
+        /// Deletes the TikTok video of the delete dialog's calendar row. Runs only when the open
+        /// workspace is still the one shown, nothing else is in progress and the dialog's actions
+        /// are enabled.
         /// </summary>
-        async void OpenDelete() {
-            if (workspace != Wid || busy || !remove.IsEnabled) return;
+        async void RunTikTokUploadDeletion(string workspace, TikTokConnectionClient client, string account, string video,
+            System.Windows.Controls.TextBlock instruction, System.Windows.Controls.WrapPanel actions, System.Windows.Window dialog, ImportedSchedule target) {
+            if (workspace != Wid || busy || !actions.IsEnabled) return;
             // Captured once, before any await, and sent as approvedUtc with milliseconds and a Z
             // suffix.
             DateTime approved = DateTime.UtcNow;
@@ -35,7 +37,8 @@ namespace SolleRia {
                 // The lowercased form is sent to the page and must come back unchanged for the
                 // delete to count.
                 username = username.ToLowerInvariant();
-                Action verify = VerifyTikTokProof;
+                // The connected creator is checked again around the native call.
+                Action verify = () => { var current = client.GetIdentity(workspace); if (current == null || current.OpenId != account) throw new InvalidOperationException("The connected TikTok creator changed. Reopen the post."); };
                 // Read before the delete so the retirement below refers to the cache generation
                 // seen at that point.
                 long cacheGeneration = StudioCalendarCache.Generation(workspace, "TikTok");
@@ -45,13 +48,13 @@ namespace SolleRia {
                     var affected = NativeScheduleObservations.LoadAll(workspace, "TikTok")
                         .Where(batch => batch.Items.Any(item => item.ScheduledUtc.HasValue
                             && item.ScheduledUtc.Value > DateTime.UtcNow
-                            && PublishVerification.MatchFilename(item.Title ?? item.Filename) == video.FileName
-                            && PublishVerification.RecordKey("TikTok", username) == batch.Key))
+                            && item.RemoteId == video
+                            && string.Equals(batch.AccountId, username, StringComparison.OrdinalIgnoreCase)))
                         .ToList();
                     foreach (var batch in affected) {
                         var missing = batch.Items.Where(item => item.ScheduledUtc.HasValue
                             && item.ScheduledUtc.Value > DateTime.UtcNow
-                            && PublishVerification.MatchFilename(item.Title ?? item.Filename) == video.FileName).ToList();
+                            && item.RemoteId == video).ToList();
                         // Batches were picked by an earlier clock read, so an item may no longer
                         // be in the future. Skip saving a batch with nothing to mark.
                         if (missing.Count == 0) continue;
@@ -91,7 +94,7 @@ namespace SolleRia {
                     { "scheduled", scheduled },
                     { "approvedUtc", approved.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture) }
                 };
-                var result = await session.NativeAsync("nativeTikTokCalendarDelete", workspace, session.PageId, username, payload, session.Token);
+                var result = await session.InvokeAsync("nativeTikTokCalendarDelete", workspace, session.PageId, username, payload, session.Token);
                 verify();
                 // Success only when the page reports Absent and echoes the same remote id, account
                 // and workspace. Any other result counts as unconfirmed.

@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         // The token only stops the read if it has not started yet. Once it is running, the read
         // completes.
         var jobs = await Task.Run(() => repo.ReadForDelivery(workspace), token);
-        var candidates = jobs.Where(j => j.Request.WorkspaceId == workspace && j.Request.AccountId == account &&
+        var candidates = jobs.Where(j => j.Request.WorkspaceId == workspace && j.Request.InstagramId == account &&
             ExactAppSource(j.Request.Source, workspace, source)).ToList();
         if (candidates.Count == 0) {
             return "Needs attention · No dispatch was recorded. MM can try on the next check.";

@@ -376,7 +376,7 @@ namespace SolleRia
                     row.Children.Add(details);
                     // Wraps the video as a scheduled post so the library uses the same thumbnail
                     // path as calendar entries. It is built at 56 and shown 42 wide.
-                    var thumbnail = RemoteMediaThumbnail(new RemoteScheduledPost { WorkspaceId = Wid, ChannelId = identity.ChannelId, RemoteId = video.Id, ThumbnailUrl = video.ThumbnailUrl }, 56);
+                    var thumbnail = ScheduledFrame(Wid, new RemoteScheduledPost { WorkspaceId = Wid, ChannelId = identity.ChannelId, RemoteId = video.Id, ThumbnailUrl = video.ThumbnailUrl }, 56);
                     thumbnail.Width = 42;
                     thumbnail.HorizontalAlignment = HorizontalAlignment.Left;
                     row.Children.Add(thumbnail);

@@ -452,7 +452,7 @@ namespace SolleRia {
         "MM may advance saved jobs even while this " +
         "window is not open.", "Preparing TikTok");
       try {
-        await OpenTikTokSchedulingCore(source, chosen,
+        await QueryReviewedTikTokCreator(source, chosen,
           postNow, expectedAccount);
       } catch (Exception exception) {
         // A completed-upload exception refreshes the view from a fresh store snapshot instead of

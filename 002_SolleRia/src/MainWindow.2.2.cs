@@ -24,7 +24,7 @@ namespace SolleRia
             var choice = await MetaOperation<MetaConnectionClient.InstagramChoice>(
                 "Connect with Instagram",
                 "In this workspace’s browser, choose Instagram and sign in with your Creator or Business account.",
-                workspace => client.BeginInstagramAsync(wid, workspace));
+                workspace => client.PrepareInstagramSelectionAsync(wid, workspace));
             if (choice == null || Wid != wid) return;
             var profiles = choice.Accounts;
             if (profiles == null || profiles.Length == 0) { Notify("Instagram returned no profiles for this workspace."); return; }
@@ -61,7 +61,7 @@ namespace SolleRia
             var account = await MetaOperation(
                 "Verify Instagram",
                 "Checking access to @" + selected.InstagramUsername + ".",
-                workspace => client.SelectInstagramAsync(wid, choice, selected.InstagramId, workspace));
+                workspace => client.CommitInstagramSelectionAsync(wid, choice, selected.InstagramId, workspace));
             if (account != null && Wid == wid)
             {
                 MetaConnectionSettings.RetainIndependentSnapshot(wid, client.GetIdentity(wid), true);
@@ -182,29 +182,15 @@ namespace SolleRia
             catch (Exception ex) { UiNotice.Show(this, ex.Message, "Personal connections"); return; }
             var snapshot = await MetaOperation("Read your profile", "Loading the current status and history for your independent connections.", work => client.ReadAsync(wid, work));
             if (snapshot == null) return;
-            var current = MetaConnectionSettings.Load(wid) ?? new MetaReadIdentity();
-            // If the saved Page has no exact entry in the publish registry, an attention identity
-            // is saved instead and the read stops.
-            if (current.FacebookPageId != null && NorneLiaPublishAdmission.FindExact(SchedulePublishSettings.LoadRegistry(), current.FacebookPageId) == null) { MetaConnectionSettings.Save(wid, client.GetAttentionIdentity(wid, MetaAttentionReason.StudioPublishingUnavailable)); BuildShell(); return; }
+            var current = client.GetIdentity(wid) ?? new MetaReadIdentity();
             // The Instagram readback is applied first. A false result means the connection or jobs
             // changed during the read, or the save failed.
             if (!ApplyInstagramReadback(wid, current, snapshot, InstagramJobs())) return;
-            // The first reachable Facebook credential is used. If none is reachable, the read
-            // stops after the Instagram readback.
-            var page = snapshot.Credentials?.Facebook?.FirstOrDefault(r => r.Reachable);
+            // The read stops if the workspace changed or the read named no account.
+            var page = snapshot.Identity;
             if (Wid != wid || page == null) return;
-            var account = await MetaOperation<int>(
-                "Count Instagram feed",
-                "Counting the linked Instagram professional account’s recent Media API posts. Page products are counted once below.",
-                work => client.CountInstagramFeedAsync(wid, work));
-            // The identity is loaded again after the count. A changed Page discards the result,
-            // and the registry check is repeated because it may have changed during the await.
-            var currentIdentity = MetaConnectionSettings.Load(wid) ?? new MetaReadIdentity();
-            if (account == null || !SameFacebookConnection(current, currentIdentity)) return;
-            if (currentIdentity.FacebookPageId != null && NorneLiaPublishAdmission.FindExact(SchedulePublishSettings.LoadRegistry(), currentIdentity.FacebookPageId) == null) { MetaConnectionSettings.Save(wid, client.GetAttentionIdentity(wid, MetaAttentionReason.StudioPublishingUnavailable)); BuildShell(); return; }
-            MetaConnectionSettings.Save(wid, client.GetVerifiedWorkspaceIdentity(wid, snapshot, MetaPublishSupport.Unavailable, account, Jobs()));
             BuildShell();
-            Notify("Checked independent connections for " + (page.Name ?? page.Id) + ".");
+            Notify("Checked independent connections for " + (page.PageName ?? "@" + page.InstagramUsername) + ".");
         }
 
         private void SyncMeta() => ReadMetaAsync();
@@ -213,19 +199,21 @@ namespace SolleRia
         {
             // Only the Page id is compared, so a change to the Instagram identity alone still
             // counts as the same connection.
-            return current.FacebookPageId == candidate.FacebookPageId;
+            return current.PageId == candidate.PageId;
         }
 
-        private bool ApplyInstagramReadback(string wid, MetaReadIdentity current, MetaReadSnapshot snapshot, Dictionary<string, object> jobs)
+        private bool ApplyInstagramReadback(string wid, MetaReadIdentity current, MetaReadSnapshot snapshot, InstagramLocalJobRepository jobs)
         {
-            // The dictionaries are compared by reference. The readback is applied only while
+            // The repositories are compared by reference. The readback is applied only while
             // InstagramJobs() still returns the instance the caller captured.
-            if (!SameFacebookConnection(current, MetaConnectionSettings.Load(wid) ?? new MetaReadIdentity()) || InstagramJobs() != jobs) return false;
-            var result = MetaConnectionSettings.Save(wid, MetaReadbackIdentity.WithInstagram(wid, current, snapshot, jobs));
-            BuildShell();
+            if (!SameFacebookConnection(current, MetaClient().GetIdentity(wid) ?? new MetaReadIdentity()) || InstagramJobs() != jobs) return false;
+            // Browser-shared reels found in the read feed are recorded as published.
+            bool saved = true;
+            try { jobs.ReconcileBrowserShares(wid, current.InstagramId, snapshot.InstagramPublished); }
+            catch (Exception ex) { saved = false; Dispatcher.Invoke(() => UiNotice.Show(this, ex.Message, "Connection update couldn’t be saved")); }
             // A failed save is shown to the user and returned as false, so the caller stops.
-            if (!result.Success) UiNotice.Show(this, result.Message, "Connection update couldn’t be saved");
-            return result.Success;
+            Dispatcher.Invoke(BuildShell);
+            return saved;
         }
     }
 }

@@ -125,7 +125,6 @@ namespace SolleRia
             studioReadAt = new Dictionary<string, DateTime>();
             studioReadStatus = new Dictionary<string, string>();
             studioFileChecks = new Dictionary<string, DateTime>();
-            chatCommandActions = new Dictionary<string, Action>(StringComparer.Ordinal);
             activeUploads = new List<UploadActivity>(); lastIssue = new Dictionary<string, Dictionary<string, string>>();
             linkChecks = new Dictionary<string, DateTime>();
             instagramAttention = new Dictionary<string, List<InstagramLocalJob>>();

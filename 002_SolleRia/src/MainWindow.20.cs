@@ -217,7 +217,7 @@ public partial class MainWindow : Window {
       // excluded as well.
       if(item.Status!="Verified" && NativeTikTokReviewable(item) &&
          (item.Status!="Prepared" || !(item.ObservationKey??"").StartsWith("native-replacement:",StringComparison.Ordinal)))
-        detailAction(item.Status=="CleanupPending"?"Continue old-copy cleanup":"Review native replacement",()=>{if(recovery || future())ReviewTikTokNativeReplacement(owner,item,!recovery,()=>{owner.Close();if(refresh!=null)refresh();});});
+        detailAction(item.Status=="CleanupPending"?"Continue old-copy cleanup":"Review native replacement",()=>{if(recovery || future())ReviewTikTokReplacement(item,owner,!recovery,()=>{owner.Close();if(refresh!=null)refresh();});});
     }
     if(actionRow.Children.Count>0)stack.Children.Add(actionRow);
     ArrangeScheduleDialog(details,stack,UiIcons.DialogAction("Done",details.Close));

@@ -80,7 +80,7 @@ namespace SolleRia
             StackPanel controls = new StackPanel();
             pane.Children.Add(Card(controls));
             controls.Children.Add(Text("Application updates", 13, Ink, true));
-            TextBlock current = Text("Version 0.1.14 · build " + 2026110901, AccountBodySize, Muted, false);
+            TextBlock current = Text("Version " + UpdateTrust.CurrentVersion + " · build " + UpdateTrust.CurrentBuild, AccountBodySize, Muted, false);
             current.Margin = new Thickness(0, 4, 0, 12);
             controls.Children.Add(current);
             TextBlock status = Text(UpdateTrust.IsConfigured ? "Check for a signed update from Midnight." : "Update publishing is not ready yet. No update availability has been checked.", 12, Ink, false);
@@ -88,78 +88,34 @@ namespace SolleRia
             WrapPanel actions = new WrapPanel{ Margin = new Thickness(0, 12, 0, 8) };
             controls.Children.Add(actions);
             controls.Children.Add(Text("No customer username or password is needed. Workspace files and account connections stay separate from the application update.", AccountBodySize, Muted, false));
-            Button check = null, download = null, import = null, cancel = null;
-            Action enabled = null;
-            Func<Func<CancellationToken, Task>, Task> run = null;
-            // The null check covers calls made before the buttons exist. Download is enabled only
-            // once a release has been checked.
-            enabled = () => { if (check != null) { check.IsEnabled = true; download.IsEnabled = checkedUpdate != null; import.IsEnabled = true; cancel.Visibility = updateCancellation != null ? Visibility.Visible : Visibility.Collapsed; } };
-            run = async operation => {
-                // Only one update operation runs at a time. A second click while one is running
-                // returns without doing anything.
-                if (updateCancellation != null) return;
-                // The finally block clears updateCancellation before enabled() runs, so the Cancel
-                // button hides again whether the operation succeeded, failed or was cancelled.
-                updateCancellation = new CancellationTokenSource(); enabled(); try { await operation(updateCancellation.Token); } catch (OperationCanceledException) { status.Text = "The update check was cancelled. Your existing version remains installed."; } catch (Exception exception) { status.Text = "No update was installed. " + exception.Message; } finally { updateCancellation.Dispose(); updateCancellation = null; enabled(); }
-            };
-            check = ProcessingButton("Check updates", async () => { await run(async token => {
-                using (HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) }) {
-                    UpdateClient client = new UpdateClient(http, new UpdateTrust());
-                    // Failures here are handled inside the operation and never reach run's
-                    // handlers. InvalidOperationException is reported as "newest", and any other
-                    // error as unverifiable. Both clear the checked release.
-                    try { SetCheckedUpdate(await client.CheckCurrent(token)); status.Text = checkedUpdate == null ? "You are using the newest available version." : checkedUpdate.Version + " is available. Midnight verified the update details."; }
-                    catch (InvalidOperationException) { SetCheckedUpdate(null); status.Text = "You are using the newest available version."; }
-                    catch (Exception) { SetCheckedUpdate(null); status.Text = "Midnight could not verify update availability. Your existing version is still available."; }
-                }
-            }); }, false, false);
-            actions.Children.Add(check);
-            download = ProcessingButton("Download & restart", async () => { await run(async token => {
-                if (checkedUpdate == null) throw new InvalidOperationException("Check for an update first.");
-                // Staging is reused only when the staged build belongs to the checked release. A
-                // null staging, or one for another release, makes the null-conditional yield null
-                // and the "?? true" starts a fresh download.
-                if (!stagedUpdate?.For(checkedUpdate) ?? true) {
-                    status.Text = "Downloading and checking " + checkedUpdate.Name + "…";
-                    // The updater may ask for more than one client. Each one is kept so that all
-                    // of them are disposed after staging, even when it fails.
-                    var clients = new List<HttpClient>();
-                    try { stagedUpdate = await new SignedUpdater(delegate { var http = new HttpClient { Timeout = TimeSpan.FromSeconds(145) }; clients.Add(http); return http; }).StageAsync(checkedUpdate, UpdateLocation.Staging, CleanApps(), token); }
-                    finally { foreach (var client in clients) client.Dispose(); }
-                }
-                // This runs after staging and before the install is prepared. A busy app therefore
-                // throws before anything is handed to the installer, and the staged package stays
-                // available.
-                EnsureUpdateCanRestart();
-                status.Text = "Preparing a transfer-only install and restart. Your data and settings will follow…";
-                // Each app data location is handed to the install so it is carried over to the new
-                // build.
-                preparedUpdateLaunch = await stagedUpdate.PrepareInstallAndRestartAsync(new[] { App.Data, App.Settings, App.Workspaces, App.Accounts, App.Security, App.Queue, App.StudioReturn, App.PlannerStudy }, token);
-                status.Text = "The update is ready. Closing Midnight only confirms an install you can see…";
-                updateInstalling = true;
-                Close();
-            }); }, true, false);
-            actions.Children.Add(download);
-            import = ProcessingButton("Import signed patch", async () => { await run(async token => {
-                WinForms.OpenFileDialog dialog = new WinForms.OpenFileDialog { Filter = "Midnight patch (*.zip)|*.zip", Title = "Choose a Midnight update you already trust" };
-                if (dialog.ShowDialog() != WinForms.DialogResult.OK) { status.Text = "Import cancelled."; return; }
-                status.Text = "Checking that signed patch…";
-                // A local patch replaces any checked release. Clearing it disables Download until
-                // the next check, and the new staging also drops any earlier prepared launch.
+            // The panel's operations run through UpdateClient: check the signed feed, stage the
+            // package beside the install, then hand the journal to the updater and close.
+            UpdatesPanel panel = new UpdatesPanel { owner = this, status = status };
+            panel.run = panel.RunUpdateOperationAsync;
+            panel.enabled = panel.RefreshUpdatePanel;
+            // The operations touch the panel's controls, so they start on the UI thread; each
+            // reports its own failure in the status line.
+            panel.check = Button("Check updates", () => { _ = panel.RunCheckAsync(); }, false, false);
+            actions.Children.Add(panel.check);
+            panel.download = Button("Download & restart", () => { _ = panel.run(panel.DownloadCheckedUpdateAsync); }, true, false);
+            actions.Children.Add(panel.download);
+            panel.import = Button("Import signed patch", async () => {
+                UpdatesPanel.SignedPackageImport package = new UpdatesPanel.SignedPackageImport {
+                    panel = panel,
+                    manifest = new Microsoft.Win32.OpenFileDialog { Filter = "Signed update manifest (*.json)|*.json", Title = "Choose the signed manifest of a Midnight update you already trust" },
+                    zip = new Microsoft.Win32.OpenFileDialog { Filter = "Midnight patch (*.zip)|*.zip", Title = "Choose the patch that manifest signs" } };
+                if (package.manifest.ShowDialog(this) != true || package.zip.ShowDialog(this) != true) { status.Text = "Import cancelled."; return; }
+                // A local patch replaces any checked release; the new staging also drops any
+                // earlier prepared launch.
                 SetCheckedUpdate(null);
-                SetStagedUpdate(await new SignedUpdater().StageLocalAsync(dialog.FileName, UpdateLocation.Staging, CleanApps(), token));
-                EnsureUpdateCanRestart();
-                status.Text = "Patch build " + stagedUpdate.Build + " was verified. Preparing a transfer-only install and restart. Your data and settings will follow…";
-                updateInstalling = true;
-                preparedUpdateLaunch = await stagedUpdate.PrepareInstallAndRestartAsync(new[] { App.Data, App.Settings, App.Workspaces, App.Accounts, App.Security, App.Queue, App.StudioReturn, App.PlannerStudy }, token);
-                Close();
-            }); }, false, false);
-            actions.Children.Add(import);
-            cancel = new Button { Background = AppearancePreferences.Brush("Surface"), Foreground = Ink, Visibility = Visibility.Collapsed, Content = "Cancel", Style = DialogButtonStyle(), Padding = new Thickness(9,5,9,5), Margin = new Thickness(0,5,8,0) }; cancel.Click += delegate { if (updateCancellation != null) updateCancellation.Cancel(); }; actions.Children.Add(cancel);
+                await panel.run(package.StagePackageAsync);
+            }, false, false);
+            actions.Children.Add(panel.import);
+            panel.cancel = new Button { Background = AppearancePreferences.Brush("Surface"), Foreground = Ink, Visibility = Visibility.Collapsed, Content = "Cancel", Style = DialogButtonStyle(), Padding = new Thickness(9,5,9,5), Margin = new Thickness(0,5,8,0) }; panel.cancel.Click += panel.CancelUpdate; actions.Children.Add(panel.cancel);
             // This sets one margin on every child, Cancel included, and replaces the margins given
             // above. Every child must be a Button or the cast throws.
             foreach (Button button in actions.Children) button.Margin = new Thickness(0,0,8,6);
-            enabled();
+            panel.enabled();
         }
 
         private void StartupCoverageStarted(int request)

@@ -43,7 +43,7 @@ public partial class MainWindow : Window {
    // The workspace is captured when the dialog opens. If the active workspace changes while the
    // dialog is open, nothing is reviewed. The dialog closes before the review opens, and the
    // staged callback runs the TikTok schedule check afterwards.
-   try{if(Wid!=workspace)throw new InvalidOperationException("The creator workspace changed.");var a=(UnifiedCorrectionAction)((ComboBoxItem)choices.SelectedItem).Tag;a.NewUtc=Engine.ToUtc(target.Text.Trim(),zone);if(!NativeTikTokReviewable(a))throw new InvalidOperationException("Choose a date later than the existing release.");w.Close();Action staged=()=>{commandPlatform="TikTok";StartAllPlatformScheduleCheck(null,null,false);};ReviewTikTokNativeReplacement(this,a,true,staged);}
+   try{if(Wid!=workspace)throw new InvalidOperationException("The creator workspace changed.");var a=(UnifiedCorrectionAction)((ComboBoxItem)choices.SelectedItem).Tag;a.NewUtc=Engine.ToUtc(target.Text.Trim(),zone);if(!NativeTikTokReviewable(a))throw new InvalidOperationException("Choose a date later than the existing release.");w.Close();Action staged=()=>{commandPlatform="TikTok";StartAllPlatformScheduleCheck(null,null,false);};ReviewTikTokReplacement(a,this,true,staged);}
    catch(Exception exc){UiNotice.Show(w,exc.Message,"Check later release");}
   },true));
   row.Children.Add(NativeReplacementDialogButton("Cancel",w.Close,false));

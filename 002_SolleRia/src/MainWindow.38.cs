@@ -27,7 +27,7 @@ using Windows.Security.Credentials;
 namespace SolleRia {
 public partial class MainWindow : Window {
 
-        private UIElement BoardTile(VisualBoardCard card, bool singleTarget, bool first, Action preview = null) {
+        private UIElement BoardTile(VisualBoardCard card, bool singleTarget = true, bool first = true, Action preview = null) {
             Border outer = new Border {
                 Margin = new Thickness(0, 1, 1, 2), Padding = new Thickness(3),
                 Background = Brushes.Transparent, BorderBrush = AppearancePreferences.Brush("Border"),
@@ -56,10 +56,10 @@ public partial class MainWindow : Window {
             bool exactTimesByPlatform = card.Destinations.Count > 0 && card.Destinations.All(r => !r.Utc.HasValue && StudioCalendarCache.Day(r.Provenance, r.DateText).HasValue);
             // Two or more distinct Studio clock labels mean the destinations post at different
             // times.
-            if (exactTimesByPlatform && card.Destinations.Select(r => this.StudioClockLabel(r.StudioClock)).Distinct().Skip(1).Any()) immediate = true;
+            if (exactTimesByPlatform && card.Destinations.Select(r => StudioClockLabel(r.StudioClock)).Distinct().Skip(1).Any()) immediate = true;
             // Label priority is mixed or overdue times, then the Studio clock, then "Post now",
             // then the card's local time.
-            string label = immediate ? "Multiple times" : exactTimesByPlatform ? this.StudioClockLabel(card.Destinations[0].StudioClock) : timesByPlatform ? "Post now" : card.Local.ToString("h:mm tt");
+            string label = immediate ? "Multiple times" : exactTimesByPlatform ? StudioClockLabel(card.Destinations[0].StudioClock) : timesByPlatform ? "Post now" : card.Local.ToString("h:mm tt");
             text.Children.Add(Text((first ? label + " · " : "") + status, 12.0, ink, !past));
             // The first non-empty line of the title is used. A null title or one with only line
             // breaks shows "Video".

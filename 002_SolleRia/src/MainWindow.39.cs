@@ -186,7 +186,7 @@ namespace SolleRia
             }
         }
 
-        private void BoardDayTimes(DateTime day, System.Collections.Generic.IEnumerable<DateTime> preferred, VisualBoardDrag drag)
+        private void BoardDayTimes(DateTime day, System.Collections.Generic.IEnumerable<DateTime> preferred, VisualBoardDrag drag = null)
         {
             calendarFocusDay = day.Date;
             boardInspector.Visibility = Visibility.Collapsed;

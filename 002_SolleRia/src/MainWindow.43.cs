@@ -141,7 +141,8 @@ public partial class MainWindow : Window {
     // segment.
     return uri.Host == "studio.youtube.com" && Regex.IsMatch(uri.AbsolutePath, "^/channel/UC[A-Za-z0-9_-]{22}/videos(?:/(?:upload|short|shorts))?/?$");
   }
-  void ListenForDesktopChat() { }
+  // The chat server relays each tool call to the pipe named for this Windows user.
+  void ListenForDesktopChat() { StartDesktopChatBridge("Midnight.Chat." + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value); }
   internal void OpenCalendarDate(string mode, DateTime day) {
     calendarMonthView = mode == "month";
     calendarFocusDay = day.Date;

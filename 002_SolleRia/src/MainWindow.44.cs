@@ -245,16 +245,19 @@ namespace SolleRia
             var detail=Text("Read schedules and draft captions in ChatGPT. Review changes in Midnight.",AccountBodySize,Muted,false);detail.Margin=new Thickness(0,6,0,12);content.Children.Add(detail);
             var autoChat=new CheckBox{Content=Text("Use ChatGPT for automatic video drafts",12,Ink,false),IsChecked=settings.AutoDraftWithDesktopChat,IsEnabled=settings.DesktopChatEnabled,Margin=new Thickness(0,0,0,8),ToolTip="Automatic drafting sends four frames per new video using this PC’s ChatGPT account."};
             content.Children.Add(autoChat);
-            autoChat.Click+=delegate{Save(delegate(){settings.AutoDraftWithDesktopChat=autoChat.IsChecked==true;});};
+            string catalog=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"ChatGPT");
+            // Auto-drafting goes through DesktopChatOptions, which also turns on video inspection
+            // and queues the workspace's imported videos.
+            var options=new DesktopChatOptions{allow=allow,autoChat=autoChat,catalog=catalog,owner=this,settings=settings};
+            autoChat.Click+=options.OnDesktopChatCheckChanged;
             // Turning access off disables the auto-draft box but leaves its saved value unchanged.
             allow.Click+=delegate{Save(delegate(){settings.DesktopChatEnabled=allow.IsChecked==true;});autoChat.IsEnabled=settings.DesktopChatEnabled;};
-            string catalog=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"ChatGPT");
             // Install controls appear only when a ChatGPT folder sits next to the executable.
             if(Directory.Exists(catalog))
             {
                 var status=Text("Checking plugin…",12,Muted,false);content.Children.Add(status);
                 var row=new WrapPanel{Margin=new Thickness(0,8,0,0)};
-                var install=SettingsAction("Install desktop plugin",delegate{},false);var folder=SettingsAction("Show plugin folder",delegate{},false);install.Visibility=folder.Visibility=WinVisibility.Collapsed;
+                var install=SettingsAction("Install desktop plugin",delegate{},false);var folder=SettingsAction("Show plugin folder",options.OpenCatalog,false);install.Visibility=folder.Visibility=WinVisibility.Collapsed;
                 // Reports installed only when the catalog lists the plugin as installed and
                 // enabled and the local AI status reports available true.
                 Func<Task<bool>> check=async delegate{

@@ -244,17 +244,13 @@ namespace SolleRia {
                 if (draft.SeoTags != null && draft.SeoTags.Count > 0) keywords.Text = string.Join(", ", draft.SeoTags);
             };
             setupAutomaticDraft = (sample, draft) => ApplierSetupMetadata(this, meter, feedback, sample, draft, fill);
-            acceptSetupChatDraft = delegate (Video sample, string jobId, string result) {
-                // A missing result, or one that cannot be claimed for this video, returns false
-                // without filling or saving.
-                var raw = MonthlyChatGpt.MetadataResult(state, jobId, result); if (raw == null) return false;
-                if (!MonthlyChatGpt.ClaimMetadata(sample, jobId, raw)) return false;
-                var draft = VideoReviewAnalyzer.ParseDraft(raw);
-                // An unparseable result is still accepted and saved, with a warning asking for
-                // manual review.
-                if (draft == null) { draft = new VideoReviewMetadata { Provider = "ChatGPT" }; draft.Warnings.Add("ChatGPT returned an incomplete draft; review everything manually."); }
-                fill(draft);
-                save();
+            acceptSetupChatDraft = delegate (Video sample, string newTitle, string newCaption) {
+                // A chat draft fills this page only for the same video, while the page is still
+                // in the shell and its title and caption are untouched, so it never overwrites the
+                // creator's typing. The creator saves it here.
+                if (!ReferenceEquals(sample, video) || (owner != null && !ReferenceEquals(owner.Parent, shell)) || title.Text != firstTitle || caption.Text != firstCaption) return false;
+                title.Text = newTitle;
+                caption.Text = newCaption;
                 if (feedback != null) feedback.Text = "ChatGPT's draft is ready.";
                 return true;
             };
@@ -453,7 +449,7 @@ namespace SolleRia {
                 " TikTok video from " + (account.DisplayName ?? "this creator") + "? Video ID " + video + ".";
             var remove = UiIcons.DialogAction("Delete from TikTok",
                 () => RunTikTokUploadDeletion(workspace, client, accountId,
-                    video, instruction, actions, dialog, false), false);
+                    video, instruction, actions, dialog, target), false);
             remove.Margin = new Thickness(0, 0, 8, 0);
             actions.Children.Add(remove);
         }

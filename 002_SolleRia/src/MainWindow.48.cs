@@ -106,20 +106,20 @@ public partial class MainWindow : Window {
             foreach (var row in candidates) {
                 // Only rows with Id 0 look up a library file, by caption hash ignoring case and
                 // skipping items that need review.
-                if (row.Id == 0) {
-                    var source = Engine.UniqueMedia(state).FirstOrDefault(v => !v.NeedsReview && v.Hash != null &&
-                        v.Hash.Equals(row.CaptionHash, StringComparison.OrdinalIgnoreCase));
+                if (row.LocalVideo == null) {
+                    var source = state.Videos.FirstOrDefault(v => v.WorkspaceId == row.WorkspaceId && !v.RemovedFromLibrary && !v.NeedsReview && v.Hash != null &&
+                        ("source-sha256:" + v.Hash).Equals(row.Group, StringComparison.OrdinalIgnoreCase));
                     // Calendar rows are account/platform observations. Share one
                     // physical-file lease among those observations, but keep the
                     // per-item receipt and never reassign another target's media.
-                    if (source != null) row.DisplayCopy = source;
+                    if (source != null) row.LocalVideo = source;
                 }
             }
-            if (candidates.Any(row => row.DisplayCopy == null) && fallback != null) {
+            if (candidates.Any(row => row.LocalVideo == null) && fallback != null) {
                 // TikTok isolates the same generated .mov in more than one guild.
                 // This private-beta calendar only offers the receipt's exact local
                 // copy as a labelled fallback, avoiding an apparently loading tile.
-                foreach (var row in candidates.Where(row => row.DisplayCopy == null)) row.DisplayCopy = fallback;
+                foreach (var row in candidates.Where(row => row.LocalVideo == null)) row.LocalVideo = fallback;
             }
             posterSlot.Cursor = Cursors.Wait;
             posterSlot.ToolTip = "Loading remote poster…";
@@ -127,14 +127,14 @@ public partial class MainWindow : Window {
             // BitmapSource. As a read-only mirror it may deliberately fall back
             // to the poster URL already returned by TikTok.
             var localTikTok = candidates.FirstOrDefault(row =>
-                row.Platform.Equals("TikTok", StringComparison.OrdinalIgnoreCase) && row.DisplayCopy != null);
+                row.Platform.Equals("TikTok", StringComparison.OrdinalIgnoreCase) && row.LocalVideo != null);
             // A local TikTok copy plays in place, and buttons are offered only for the other
             // platforms.
             if (localTikTok != null) {
                 // Prefer the exact sent/tested file to the remote cover. Local
                 // .mov files still need a decoded frame, but <video> cannot.
                 bool showed = false;
-                sourceArea.Children.Add(CreateLocalCalendarPlayer(posterSlot, localTikTok.DisplayCopy, false));
+                sourceArea.Children.Add(CreateLocalCalendarPlayer(posterSlot, localTikTok.LocalVideo, false));
                 foreach (var row in candidates.Where(row => !row.Platform.Equals("TikTok", StringComparison.OrdinalIgnoreCase))) {
                     var button = new Button {
                         Content = "▶ " + row.Platform,
@@ -144,10 +144,10 @@ public partial class MainWindow : Window {
                     button.Click += (s, a) => {
                         // A loaded TikTok page owns the commanded Preview label.
                         // Do not cover it with an unavailable item from a sibling.
-                        if (showed && current != null && current.Running) return;
+                        if (showed && activePreview != null && activePreview.Opened) return;
                         showed = true;
                         Media.ImageSource source = null;
-                        if (Uri.TryCreate(row.CoverUrl, UriKind.Absolute, out Uri uri)) {
+                        if (Uri.TryCreate(row.StudioCoverUrl ?? row.PlannerCoverUrl, UriKind.Absolute, out Uri uri)) {
                             try {
                                 var decoded = new BitmapImage();
                                 decoded.BeginInit();
@@ -181,12 +181,12 @@ public partial class MainWindow : Window {
                     button.Click += (s, a) => {
                         // A loaded TikTok page owns the commanded Preview label.
                         // Do not cover it with an unavailable item from a sibling.
-                        if (showed && current != null && current.Running) return;
+                        if (showed && activePreview != null && activePreview.Opened) return;
                         showed = true;
-                        if (row.DisplayCopy != null) {
-                            sourceArea.Children.Add(CreateLocalCalendarPlayer(posterSlot, row.DisplayCopy, true));
+                        if (row.LocalVideo != null) {
+                            sourceArea.Children.Add(CreateLocalCalendarPlayer(posterSlot, row.LocalVideo, true));
                         }
-                        if (Uri.TryCreate(row.CoverUrl, UriKind.Absolute, out Uri uri)) {
+                        if (Uri.TryCreate(row.StudioCoverUrl ?? row.PlannerCoverUrl, UriKind.Absolute, out Uri uri)) {
                             try {
                                 var decoded = new BitmapImage();
                                 decoded.BeginInit();
@@ -200,7 +200,7 @@ public partial class MainWindow : Window {
                             } catch {
                                 posterSlot.Child = new CalendarMini(row.Platform + ": open post");
                             }
-                        } else if (row.DisplayCopy == null || !row.DisplayCopy.Path.ToLowerInvariant().EndsWith(".mov")) {
+                        } else if (row.LocalVideo == null || !row.LocalVideo.Path.ToLowerInvariant().EndsWith(".mov")) {
                             posterSlot.Child = new CalendarMini(row.Platform + ": open post");
                         }
                     };
@@ -208,7 +208,7 @@ public partial class MainWindow : Window {
                 }
                 // The first candidate with a local copy starts playing without waiting for a
                 // click.
-                candidates.FirstOrDefault(r => r.DisplayCopy != null)?.Play(posterSlot);
+                candidates.FirstOrDefault(r => r.LocalVideo != null)?.Play(posterSlot);
             }
         };
     }
@@ -254,15 +254,14 @@ public partial class MainWindow : Window {
         var delay = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
         // A surface that never reports playback within 25 s is treated as failed.
         var timeout = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(25) };
-        object player = null;
-        FrameworkElement surface = null;
+        // The WebView surface itself is built and disposed by the calendar player scope.
+        var scope = new CalendarPlayer { tile = tile, feedback = feedback, delay = delay, timeout = timeout, row = row, actions = actions };
         Action start = null;
-        Action stop = () => { if (surface != null) Native.DisposePreviewSurface(); };
+        Action stop = scope.StopPlayer;
         Action failed = () => {
             stop?.Invoke();
             // Clearing player lets a later hover or focus try again. The feedback text stays in
             // the tile.
-            player = null;
             tile.Children.Clear();
             feedback.Text = "TikTok preview unavailable. Use View post or add its video's local file.";
             tile.Children.Add(feedback);
@@ -271,24 +270,15 @@ public partial class MainWindow : Window {
         timeout.Tick += (s, e) => { timeout.Stop(); failed(); };
         delay.Tick += (s, e) => start();
         start = () => {
-            delay.Stop();
-            // Guards against a second start while a surface already exists.
-            if (player != null) return;
-            // The post id is taken as the last path segment of the permalink.
-            surface = Native.PreviewSurface(row.Platform, row.Permalink.Split('/').Last(),
-                new Action<string, string>((title, message) => { stop(); failed(); }),
-                new Action<TimeSpan, TimeSpan>((elapsed, duration) => timeout.Stop()), () => failed());
-            // A null surface leaves the cover in place and player unset, so the next hover
-            // retries.
-            if (surface == null) return;
-            player = surface;
-            actions.Children.Add(surface);
-            // The timeout starts only once the surface is attached.
-            timeout.Start();
+            // Guards against a second start while a surface already exists; the scope stops the
+            // delay, attaches the surface and starts the timeout.
+            if (scope.player != null) { delay.Stop(); return; }
+            scope.DelayElapsed(delay, EventArgs.Empty);
         };
-        tile.MouseEnter += (s, e) => { if (player == null) delay.Start(); };
+        scope.start = start; scope.stop = stop; scope.failed = failed;
+        tile.MouseEnter += (s, e) => { if (scope.player == null) delay.Start(); };
         tile.MouseLeave += (s, e) => delay.Stop();
-        tile.GotKeyboardFocus += (s, e) => { if (player == null) delay.Start(); };
+        tile.GotKeyboardFocus += (s, e) => { if (scope.player == null) delay.Start(); };
         tile.LostKeyboardFocus += (s, e) => delay.Stop();
         // Virtualized lists and account changes detach the visual without
         // disposing WPF.

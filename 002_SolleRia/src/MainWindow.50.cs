@@ -27,7 +27,7 @@ namespace SolleRia {
     void AddHostedCaptionChoice(Window editor,Video video,TextBox brief,Expander briefSection,StackPanel body,WrapPanel actions,TextBlock status,Button save,Action<DesktopLicense.HostedDraft> apply) {
       editor.ContentRendered += async delegate {
         if(state.ActiveWorkspace?.AiCaptionExplanationShown==true) return;
-        await M.Show(editor,MM.Strings.GetString("AI_Credits_First_Draft_Explanation"),MM.Strings.GetString("AI_Credits_First_Draft_Title"),MessageBoxButton.OK,MessageBoxImage.Information);
+        UiNotice.Show(editor,MM.Strings.GetString("AI_Credits_First_Draft_Explanation"),MM.Strings.GetString("AI_Credits_First_Draft_Title"),MessageBoxButton.OK,MessageBoxImage.Information);
         // ActiveWorkspace is read again after the await because the selection can change while
         // the message is open. The flag is saved so the explanation shows once per workspace.
         var w=state.ActiveWorkspace;
@@ -119,7 +119,7 @@ namespace SolleRia {
         var balance=await DesktopLicense.ReadCreditBalance(new DesktopLicense.OwnerSecret(browserWorker));
         lastVerifiedVip=balance.tier=="studio" || balance.tier=="owner";
         lastDraftBalance=balance;balanceError=null;
-      }catch(Exception ex){LogSanitized("Credit balance",ex);lastDraftBalance=null;balanceError=ex.Message;if(!(ex is DesktopLicense.TemporaryBalanceException))lastVerifiedVip=false;}
+      }catch(Exception ex){LogUnexpected("Credit balance",ex);lastDraftBalance=null;balanceError=ex.Message;if(!(ex is DesktopLicense.TemporaryBalanceException))lastVerifiedVip=false;}
       PaintCreditRing();
       return lastDraftBalance;
     }

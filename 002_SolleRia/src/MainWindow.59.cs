@@ -120,7 +120,7 @@ namespace SolleRia {
                 post.Verified = true;
                 post.ReadOnly = true;
                 CloseActivePreview();
-                Border card = RemoteMediaThumbnail(post, 180);
+                Border card = ScheduledFrame(Wid, post, 180);
                 content.Children.Clear();
                 content.Children.Add(card);
                 UpdateLayout();

@@ -58,9 +58,9 @@ public partial class MainWindow : Window
         right.Children.Add(workspaceRules);
         var refresh = Button("", () => RefreshScheduleConnections(calendarPlatform), false); refresh.Content = UiIcons.Create("sync", 14, Ink); refresh.Width = 28; refresh.Padding = new Thickness(8); refresh.Margin = new Thickness(0, 0, 6, 0); refresh.ToolTip = "Read current connected account data; native queues may require their separate browser check"; AutomationProperties.SetName(refresh, "Refresh accounts");
         right.Children.Add(refresh);
-        // The action is supplied through Click rather than the constructor so that MoreActions
+        // The action is supplied through Click rather than the constructor so that ShowCalendarMenu
         // receives the button itself.
-        var more = Button("", () => { }, false); more.Content = UiIcons.Create("more", 16, Ink); more.Padding = new Thickness(8); more.Margin = new Thickness(0); more.ToolTip = "Schedule actions"; more.Click += (_, __) => MoreActions(calendarPlatform, more);
+        var more = Button("", () => { }, false); more.Content = UiIcons.Create("more", 16, Ink); more.Padding = new Thickness(8); more.Margin = new Thickness(0); more.ToolTip = "Schedule actions"; more.Click += (_, __) => ShowCalendarMenu(more);
         right.Children.Add(more);
         // Only imported entries without a UTC time are kept here. Those with an EarlierReason
         // become earlier observations, and the rest count as unverified.
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         top.Children.Add(right);
         content.Children.Add(top);
         // Month and remote views share the toolbar above but build their own body.
-        if (calendarMonthView) { MonthCalendarBody(); return; }
+        if (calendarMonthView) { MonthCalendarBody(false); return; }
         else if (calendarRemote) { RemoteCalendarBody(); return; }
         var calendarCompact = (ActualWidth > 0 ? ActualWidth : Width) < 1380;
         var body = new Grid();

@@ -103,24 +103,8 @@ namespace SolleRia
     async void TestBrokerConnection(MetaBrokerConfig config,TextBlock status)
     {
         var result=await AccountActionAsync("Test account connection","Checking the SaaS health endpoint.",
-            async (token) => {
-                var health=await new MetaBrokerHttpTransport().SendAsync("GET",
-                    new Uri(new Uri(config.BaseUrl),"/healthz"),
-                    new Dictionary<string,string>(),null,token);
-                // Only a 200 counts. The body must also report status "ok" and the expected
-                // service name.
-                if(health.StatusCode!=200)
-                    throw new InvalidOperationException("The connection service is not ready. Check its address or retry after it starts.");
-                var response=new System.Web.Script.Serialization.JavaScriptSerializer()
-                    .DeserializeObject(health.Body) as Dictionary<string,object>;
-                object statusValue,serviceValue;
-                if(response==null || !response.TryGetValue("status",out statusValue) ||
-                    Convert.ToString(statusValue)!="ok" || !response.TryGetValue("service",out serviceValue) ||
-                    Convert.ToString(serviceValue)!="mivitro-connection-broker")
-                    throw new InvalidOperationException("This address did not return the expected connection service health response.");
-                return response;
-            });
-        if(result!=null){status.Text="Connected";status.Foreground=SolleRia.UI.Success;}
+            token => MetaConnectionClient.CheckServiceAsync(config,token));
+        if(result!=null){status.Text="Connected";status.Foreground=AppearancePreferences.Brush("Success");}
     }
     }
 }

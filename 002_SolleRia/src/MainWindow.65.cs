@@ -65,9 +65,9 @@ namespace SolleRia
                 if (!copy)
                 {
                     List<InboxVideoCoverage> storedCoverage = await Task.Run(() =>
-                        InboxVideoCoverageRepository.ReadStore(activeWorkspace));
+                        new InboxCoverageCacheReader(Store.DataDirectory).ReadForDisplay(state, activeWorkspace, new[] { "Instagram" }));
                     InboxVideoCoverage existing = storedCoverage.FirstOrDefault(row =>
-                        InboxVideoCoverageRepository.Matches(row, activeWorkspace, source));
+                        row.WorkspaceId == activeWorkspace && row.VideoId == source.Id);
                     if (existing != null && SourceBadges(existing).Any(item => item.Platform == "Instagram"))
                         throw new InvalidOperationException("Midnight already shows an Instagram copy. Review that copy before allowing another.");
                 }

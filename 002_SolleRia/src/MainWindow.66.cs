@@ -46,10 +46,10 @@ namespace SolleRia {
    var date=new DatePicker{SelectedDate=Local(job.Request.TargetUtc,zone).Date,Width=160,HorizontalAlignment=System.Windows.HorizontalAlignment.Left};
    var time=new TextBox{Width=160,Text=Local(job.Request.TargetUtc,zone).ToString("HH:mm"),HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Margin=new Thickness(0,6,0,14)};
    var review=new CheckBox{Content="I checked this Instagram account.",Margin=new Thickness(0,0,0,14)};
-   var cancel=RoundedButton(VerticalAlignment.Center);var save=RoundedButton(VerticalAlignment.Center);
+   var cancel=new Button{Content="Cancel",Style=RoundedButton(VerticalAlignment.Center)};var save=new Button{Content="Save new time",Style=RoundedButton(VerticalAlignment.Center)};
    var status=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,10),Foreground=new SolidColorBrush(System.Windows.Media.Color.FromRgb(130,59,59))};
    var root=new StackPanel{Margin=new Thickness(24)};
-   root.Children.Add(new TextBlock{Text=job.Request.Text,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,10)});
+   root.Children.Add(new TextBlock{Text=job.Request.Caption,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,10)});
    root.Children.Add(new TextBlock{Text="Date"});root.Children.Add(date);
    root.Children.Add(new TextBlock{Text="24-hour time"});root.Children.Add(time);root.Children.Add(review);
    root.Children.Add(status);root.Children.Add(new WrapPanel{HorizontalAlignment=System.Windows.HorizontalAlignment.Right,

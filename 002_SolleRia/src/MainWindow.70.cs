@@ -198,7 +198,7 @@ namespace SolleRia
         /// Returns null whenever any prerequisite is missing: config, identity, qualification, or a
         /// Facebook page id from the tools.
         /// </summary>
-        private async Task<InstagramReviewedHost> PrepareInstagramReviewedHost(string workspace, string zone, CancellationToken token)
+        private async Task<InstagramReviewedHost> LoadReviewedInstagramHost(string workspace, string zone, CancellationToken token)
         {
             string profiles = Path.Combine(Store.DataDirectory, "browser-profiles");
             MetaBrokerConfig config = MetaConnectionSettings.LoadConfig(workspace);

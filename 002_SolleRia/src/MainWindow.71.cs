@@ -140,7 +140,7 @@ namespace SolleRia
         /// Returns null when any prerequisite is missing: the policy file, broker, identity, a
         /// valid binding or a page id from the browser tools.
         /// </summary>
-        async Task<InstagramDisposableHost> LoadInstagramDisposableHost(string workspace, string zone, CancellationToken token) {
+        async Task<InstagramDisposableHost> LoadDisposableInstagramHost(string workspace, string zone, CancellationToken token) {
             string browserProfileRoot = System.IO.Path.Combine(Store.DataDirectory, "browser-profiles");
             if (!System.IO.File.Exists(System.IO.Path.Combine(browserProfileRoot, "instagram-native-test-policy.json"))) return null;
             MetaBrokerConfig broker = MetaConnectionSettings.LoadConfig(workspace);

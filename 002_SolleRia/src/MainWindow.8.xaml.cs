@@ -22,27 +22,27 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using QRCoder;
 using System.Windows.Threading;
-using MarkdownWindow = MarkdownPreview.MarkdownWindow;
-using LabelSideBySideStrip = CurationSurface.LabelSideBySideStrip;
 
 namespace SolleRia;
 
 public partial class MainWindow : Window
 {
-    private async Task<List<string>> RunScheduleCorrectionRoutineAsync(
+    private async Task<List<string>> RefreshAllPlatformReadCaches(
         string workspace,
         CancellationToken token,
         string scope,
-        IEnumerable<string>? selected,
-        IProgress<int>? progress)
+        IEnumerable<string>? selected = null,
+        IProgress<int>? progress = null)
     {
-        var include = ConnectedScheduleRefresh.Sites(scope, selected);
+        var refresh = new ScheduleRefreshScope { workspace = workspace, scope = scope, selected = selected };
+        refresh.include = refresh.Includes;
+        var include = refresh.include;
         var x = new Dictionary<string, Func<CancellationToken, Task>>(StringComparer.Ordinal);
-        if (include("YouTube")) x["YouTube"] = ct => RunYouTubeCorrectionRoutineAsync(trigger: "schedule refresh", workspace: workspace, cancellationToken: ct);
+        if (include("YouTube")) x["YouTube"] = refresh.SyncYouTubeAsync;
         // Facebook and Instagram share one Meta routine, so selecting either or both adds the
         // single "Meta" entry once.
-        if (include("Facebook") || include("Instagram")) x["Meta"] = ct => RunMetaCorrectionRoutineAsync(workspace: workspace, trigger: "schedule refresh", cancellationToken: ct);
-        if (include("TikTok")) x["TikTok"] = ct => RunTikTokCorrectionRoutineAsync(workspace: workspace, trigger: "schedule refresh", cancellationToken: ct);
+        if (include("Facebook") || include("Instagram")) x["Meta"] = refresh.RefreshMetaAsync;
+        if (include("TikTok")) x["TikTok"] = refresh.RefreshTikTokAsync;
         return await ConnectedScheduleRefresh.Run(x, token, progress);
     }
 
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             .ToList();
         if (unresolved.Count == 0) return inventory;
         var opened = await BrowserClient().SendAsync(
-            "openMetaTools", ws, "Facebook", cancellationToken: token);
+            "openMetaTools", ws, "Facebook", null, token);
         var pages = opened.TryGetValue("pages", out var rawPages) && rawPages is System.Collections.IEnumerable
             ? ((System.Collections.IEnumerable)rawPages).Cast<object>()
             .OfType<Dictionary<string, object?>>().ToList()

@@ -95,8 +95,8 @@ namespace SolleRia
                     // Cancellation is checked again between the refresh and the read.
                     token.ThrowIfCancellationRequested();
                     return await Task.Run(() => ScheduleConformanceReader.Read(stateCopy, workspace,
-                        from, through, platformChecked: false, desiredPlatform: target,
-                        failures: failures, demo: false), token);
+                        from, through, referenceRefreshFailed: false, target: target,
+                        failedRefreshes: failures), token);
                 });
                 // A missing snapshot, or a workspace switched during the await, drops the result
                 // without showing it.

@@ -84,7 +84,7 @@ namespace SolleRia
     }
     if(!result.Verified&&result.OperationId==request.OperationId&&YouTubePreviewSource.Matches(result,source,request.WorkspaceId,request.ChannelId,result.RemoteId))
     {
-     try{await Task.Run(()=>ApplyTags(new List<Video>{source},GetDefaultTags(source),false,request.WorkspaceId));}
+     try{await Task.Run(()=>RemoteSourceLinks.LinkOriginal(snapshot,request.WorkspaceId,request.ChannelId,result.RemoteId,source.Id));}
      catch(Exception ex){Store.Log(state,"Could not link the uploaded video for preview: "+ex.Message,request.WorkspaceId);}
     }
     // The calendar is written only when the result is verified and matches this request's

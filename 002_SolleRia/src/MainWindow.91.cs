@@ -83,12 +83,12 @@ namespace SolleRia
                     {
                         if (UiNotice.Show(manager, "Allow upload and edit access for " + identity.DisplayName + "?", "YouTube publishing", MessageBoxButton.YesNo, MessageBoxImage.None, "Continue to Google") != MessageBoxResult.Yes)
                             return;
-                        AccountIdentity connected = await manager.MetaOperation<AccountIdentity>("Connect YouTube", "Approve this channel in your browser.", cancel => manager.ConnectYouTubeForScheduling(cancel), null, null, null);
+                        AccountIdentity connected = await manager.MetaOperation<AccountIdentity>("Connect YouTube", "Approve this channel in your browser.", cancel => AccountConnections.EnableYouTubeSchedulingAsync(workspace, cancel), null, null, null);
                         // The workspace can change during the browser approval, so it is checked again
                         // before the batch starts.
                         if (connected is null || manager.Wid != workspace) return;
                     }
-                    await manager.StartAutomaticBatch(chosen, identity.ChannelId, brandedMetadata, true);
+                    await manager.StartAsync(chosen, identity.ChannelId, brandedMetadata, true);
                     return;
                 }
                 // Hashes are taken now, before any await, so the post work is tied to the versions the
@@ -101,7 +101,7 @@ namespace SolleRia
                     TextBlock progress = null;
                     // The lambda captures the variable, so the TextBlock that the setter callback
                     // assigns later becomes visible to PrepareBatchCaptions.
-                    string prepared = await manager.MetaOperation<string>("Preparing batch captions", "Checking selected video files.", cancel => manager.PrepareBatchCaptions(chosen, approvedMetadata, progress, cancel), text => progress = text, null, null);
+                    string prepared = await manager.MetaOperation<string>("Preparing batch captions", "Checking selected video files.", cancel => new CaptionPreparation { approval = new MetadataApproval { approvedMetadata = approvedMetadata }, choice = new ChosenVideos { setup = this, chosen = chosen }, setup = this, progress = progress }.PrepareAsync(cancel), text => progress = text, null, null);
                     // Post work is skipped when captions come back null or the workspace changed while
                     // they were prepared.
                     if (prepared == null || workspace != manager.Wid)

@@ -68,7 +68,7 @@ namespace SolleRia
                         // Thrown before the row is marked sending, so the pause reason is this
                         // message and the row is not marked Unconfirmed.
                         if (SupporterAccounts()[row.Platform] != row.Account) throw new InvalidOperationException("Connected account changed.");
-                        SupporterStore.Edit(workspace, row.Key, c => SupporterReplyState.MarkSending(c, text, c.Platform == "YouTube" ? "YouTube workspace app" : settings.MetaBrokerUrl));
+                        SupporterStore.Edit(workspace, row.Key, c => SupporterReplyState.MarkSending(c, text, c.Platform == "YouTube" ? "YouTube workspace app" : MetaConfig()?.BaseUrl));
                         // Set only after the row is marked sending, so any failure from here on,
                         // cancellation included, leaves the row Unconfirmed, because the reply may
                         // already have been posted.
@@ -145,7 +145,7 @@ namespace SolleRia
             var approved = await MetaOperation(
                 "Enable Meta comments & replies",
                 "Approve comment access in MM for the same connected Page and Instagram account. No reply will be sent.",
-                token => meta.UpgradeCommunityAsync(workspace, token));
+                token => meta.RefreshCommentAccessAsync(workspace, token));
             // A null result means no approval. Nothing is refreshed if the workspace or view
             // changed meanwhile.
             if (approved == null || Wid != workspace || !SupporterViewActive) return;

@@ -23,7 +23,7 @@ public partial class MainWindow
             if (!move.TargetUtc.HasValue) { missingZone = true; continue; }
             // The first move that is not confirmed ends the review, leaving it and every later
             // move pending.
-            if (!await ReviewVisualRemoteMove(move.Platform, move.Account, move.RemoteId, move.BeforeUtc, move.RequireTargetUtc())) return;
+            if (!await MoveCalendarReleaseAsync(move.Platform, move.Account, move.RemoteId, move.BeforeUtc, move.RequireTargetUtc())) return;
             StoreBoardMoves(boardMoves.Except(new[] { move }).ToList());
         }
         if (missingZone && workspace == Wid) BoardNotice("An older pending move needs a time zone. Open its platform details and choose a time.");
@@ -93,7 +93,7 @@ public partial class MainWindow
                 // Lets the "Checking" status paint before the remote check starts.
                 await Dispatcher.Yield(DispatcherPriority.Background);
                 DateTime targetUtc = request.RequireTargetUtc();
-                bool confirmed = await ReviewVisualRemoteMove(request.Platform, request.Account, request.RemoteId, request.BeforeUtc, targetUtc);
+                bool confirmed = await MoveCalendarReleaseAsync(request.Platform, request.Account, request.RemoteId, request.BeforeUtc, targetUtc);
                 if (confirmed) StoreBoardMoves(boardMoves.Except(new[] { request }).ToList());
                 boardEvidenceRows = null;
                 // A null RemoteId counts as not local.
@@ -127,9 +127,9 @@ public partial class MainWindow
     }
 
 
-    private async void LaunchVisualScheduleDestination(string workspace, string videoId, string platform, DateTime targetLocal)
+    private async void ReviewVisualScheduleDestination(string workspace, string videoId, string platform, DateTime targetLocal)
     {
-        await StartVisualScheduleDestination(workspace, videoId, platform, targetLocal, true);
+        await OpenVisualReviewCoreAsync(workspace, videoId, platform, targetLocal, true);
     }
 
 }

@@ -170,7 +170,7 @@ namespace SolleRia
             Button verify = Button("Verify saved changes", async () => { w.Close(); await ApplyCorrectionSelection(plan, pending, zone, true); });
             verify.Visibility = pending.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             Button cancel = Button("Close", () => w.Close(), false);
-            Panel.Children.Add(body);
+            OverlayPanel(w).Children.Add(body);
             Actions(w, cancel, verify, apply);
             render();
             w.ShowDialog();

@@ -174,20 +174,12 @@ Border NativeMediaThumbnail(string workspace,string platform,string account,stri
 void LinkNativeSource(string platform,string account,string remote,string observation){
     if(demo){UiNotice.Show(this,"Source linking is disabled in demo mode.","Demonstration mode");return;}
     var workspace=Wid;
-    ChooseCommandVideo("Link the exact source video",async video=>{
+    ChooseCommandVideo("Link the exact source video",video=>{
         // The workspace captured before the chooser opened is the one linked, even if the view
         // changes meanwhile.
-        if(video==null || !Guid.TryParse(workspace,out var workspaceId)){SetStatus("Link needs a verified local source");return;}
-        var found=await Task.Run(()=>{
-            var hit=AccountRemoteEvidenceMatcher.Find(Db.Portable,SupportDirectory,workspaceId,platform,account,remote,observation);
-            // The evidence must point at the very video the user chose. A match on another video
-            // links nothing.
-            return hit==null || hit.Value.Video.Id!=video.Id ? null : new RemoteReceipt(hit.Value.Receipt,hit.Value.Preview,hit.Value.Observation,hit.Value.Video);
-        });
-        if(found==null){SetStatus("Link needs a verified local source");return;}
-        var ok=await Task.Run(()=>Db.LinkRemoteReceipt(Platform.IsMac,found));
-        // The library is reloaded only when the same workspace is still shown.
-        SetStatus(ok && !NativePlayback.Closed?"Source linked locally":"Source link did not finish");if(Wid==workspace)Load();
+        if(video==null){SetStatus("Link needs a verified local source");return;}
+        // The chosen file is checked against its reviewed import and confirmed before the link is saved.
+        AskToLinkSourceVideo(workspace,platform,account,remote,observation,video);
     });
 }
 /// <summary>
@@ -221,11 +213,10 @@ async Task<System.Windows.Media.Imaging.BitmapSource?> YouTubeThumbnail(string w
         ?? (await VerifyYouTubePostedThumbnail(workspace,post) is {} verified ? await DownloadYouTubeThumbnail(key,verified) : null);
 }
 async Task<Video?> ResolveRemoteSource(RemoteScheduledPost post,bool recoverUpload=false){
-    // An existing link is preferred, but either path must still pass the hash check against the
-    // post's content hash.
-    var linked=await Task.Run(()=>new OwnYouTubeLinkEvidenceMatcher(Db.Portable).Linked(post.WorkspaceId,post.AccountId,post.RemoteId));
-    var value=linked!=null?linked.Video:await Task.Run(()=>new OwnYouTubeLinkEvidenceMatcher(Db.Portable).Find(post));
-    return CurrentSourceMatches(value,post.ContentHash) ? value : null;
+    // An existing link is preferred and the upload receipt is read only when recovery is asked
+    // for; either way the file must still pass the hash check against its imported version.
+    var value=await ResolvePostSourceAsync(post,recoverUpload);
+    return value!=null && await Task.Run(()=>CurrentSourceMatches(value,value.Hash)) ? value : null;
 }
 Border RemoteMediaThumbnail(RemoteScheduledPost post,double height){
     // A post without a workspace uses the current one. viewWorkspace is kept separately to detect
@@ -321,7 +312,7 @@ void LinkRemoteSource(RemoteScheduledPost post){
     }};
     query.TextChanged+= (_,_)=>fill();fill();
     var actions=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right,Margin=new(0,16,0,0)};
-    var link=Button("Link selected source",()=>{if(list.SelectedItem is ListBoxItem item)BindRemoteSource(post,(Video)item.Tag,w);},true,false);
+    var link=Button("Link selected source",()=>{if(list.SelectedItem is ListBoxItem item)LinkSelectedSource(w,post,(Video)item.Tag);},true,false);
     // Linking stays disabled until a row is selected.
     link.IsEnabled=false;list.SelectionChanged+=(_,_)=>link.IsEnabled=list.SelectedItem!=null;
     actions.Children.Add(link);

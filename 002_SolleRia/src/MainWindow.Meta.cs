@@ -25,7 +25,8 @@ namespace SolleRia
         }
 
         /// <summary>The Instagram local jobs of every workspace, kept under the data folder.</summary>
-        internal InstagramLocalJobRepository InstagramJobs() { return new InstagramLocalJobRepository(Path.Combine(Store.DataDirectory, "instagram-local-jobs")); }
+        internal InstagramLocalJobRepository InstagramJobs() { return instagramJobs ?? (instagramJobs = new InstagramLocalJobRepository(Path.Combine(Store.DataDirectory, "instagram-local-jobs"))); }
+        InstagramLocalJobRepository instagramJobs;
         /// <summary>The journal of Facebook Reel publishing operations.</summary>
         internal MetaPublishingJournal FacebookJournal() { return new MetaPublishingJournal(Path.Combine(Store.DataDirectory, "facebook-publishing")); }
     }

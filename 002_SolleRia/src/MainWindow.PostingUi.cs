@@ -198,11 +198,11 @@ public partial class MainWindow
         catch (Exception ex) { Logs.Write("FacebookRefresh", ex.Message); }
         try
         {
-            var tiktok = new TikTokLocalJobRepository(Wid);
-            foreach (var job in tiktok.Load().Where(j => j.PublishId.StartsWith("preflight:", StringComparison.OrdinalIgnoreCase) && j.State != TikTokLocalJobState.ReconciliationRequired && j.State != TikTokLocalJobState.Published && j.State != TikTokLocalJobState.DeletedLocally && j.OperationSource != TikTokOperationSource.NativeInbox))
+            var tiktok = TikTokJobs();
+            foreach (var job in tiktok.Read(workspace).Where(j => (j.PublishId ?? "").StartsWith("preflight:", StringComparison.OrdinalIgnoreCase) && j.Status != TikTokLocalJobState.ReconciliationRequired && j.Status != TikTokLocalJobState.Published && j.Status != TikTokLocalJobState.DeletedLocally && j.OperationSource != TikTokOperationSource.NativeInbox))
             { if (Wid != workspace) return; await Publisher.RefreshSavedTikTokUploadAsync(state, workspace, job.Id); }
-            if (Wid != workspace) return; foreach (var id in tiktok.Load().Where(j => j.State != TikTokLocalJobState.Published && j.State != TikTokLocalJobState.DeletedLocally && j.State != TikTokLocalJobState.PublishedUnverified && j.State != TikTokLocalJobState.MediaMissing).Select(j => j.Id).ToList()) { if (Wid != workspace) return; await Publisher.RefreshUnreviewedTikTokUploadAsync(state, workspace, id); }
-            if (Wid != workspace) return; foreach (var job in tiktok.Load().Where(j => j.State == TikTokLocalJobState.Applying)) { if (Wid != workspace) return; await Publisher.RefreshSavedTikTokUploadAsync(state, workspace, job.Id); }
+            if (Wid != workspace) return; foreach (var id in tiktok.Read(workspace).Where(j => j.Status != TikTokLocalJobState.Published && j.Status != TikTokLocalJobState.DeletedLocally && j.Status != TikTokLocalJobState.PublishedUnverified && j.Status != TikTokLocalJobState.MediaMissing).Select(j => j.Id).ToList()) { if (Wid != workspace) return; await Publisher.RefreshUnreviewedTikTokUploadAsync(state, workspace, id); }
+            if (Wid != workspace) return; foreach (var job in tiktok.Read(workspace).Where(j => j.Status == TikTokLocalJobState.Applying)) { if (Wid != workspace) return; await Publisher.RefreshSavedTikTokUploadAsync(state, workspace, job.Id); }
         }
         catch (Exception ex) { Logs.Write("TikTokRefresh", ex.Message); }
         // Saved posts are reviewed and the overlay redrawn only if the workspace is still the one

@@ -50,12 +50,12 @@ namespace SolleRia
             string beforeKey = string.Join("|", before.Select(j => j.Id + ":" + j.Status));
             var after = await repository.RunDueAsync(workspace,
                     (id, ct) => client.GetInstagramPublishingGrantAsync(id, ct),
-                    instagramId => new InstagramPublishingService(workspace: workspace, instagramId: instagramId,
-                        graphVersion: config.GraphVersion,
-                        transport: new MetaBrokerHttpTransport(), binaryTransport: new InstagramBinaryTransport()),
-                    clock: () => DateTime.UtcNow,
-                    cancellationToken: token,
-                    recover: (request, end, mark, ticket) => ShareInstagramFromMM(client, browser, request, end, mark, ticket, token))
+                    instagramId => new InstagramPublishingService(workspace, instagramId,
+                        config.GraphVersion,
+                        new MetaBrokerHttpTransport(), new InstagramBinaryTransport()),
+                    utcClock: () => DateTime.UtcNow,
+                    ct: token,
+                    browserShare: (request, end, mark, ticket) => ShareInstagramFromMM(client, browser, request, end, mark, ticket, token))
                 .ConfigureAwait(false);
             if (await ReconcileInstagramFeed(workspace, after, client, repository, token).ConfigureAwait(false))
                 return "Instagram confirmed publication. The library and calendar are updated.";
@@ -133,13 +133,13 @@ namespace SolleRia
         {
             var grant = await client.GetInstagramPublishingGrantAsync(workspace, ct);
             var service = new InstagramPublishingService(
-                workspace: workspace, instagramId: identity.InstagramId, graphVersion: config.GraphVersion,
-                transport: new MetaBrokerHttpTransport(), binaryTransport: new InstagramBinaryTransport());
+                workspace, identity.InstagramId, config.GraphVersion,
+                new MetaBrokerHttpTransport(), new InstagramBinaryTransport());
             return await InstagramJobs().ShareReviewedDraftAsync(
-                workspace: workspace, localJobId: job.Id, caption: caption,
-                reviewedDraftToken: review, grant: grant, service: service,
+                workspace: workspace, jobId: job.Id, caption: caption,
+                reviewedToken: review, grant: grant, service: service,
                 share: (request, deadline, mark, ticket) => ShareInstagramFromMM(client, browser, request, deadline, mark, ticket, ct),
-                cancellationToken: ct);
+                ct: ct);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace SolleRia
                     linked.Token.ThrowIfCancellationRequested();
                     // NativeAsync runs on the UI thread. Unwrap waits for the inner task it
                     // returns.
-                    Dictionary<string, object> result = await Dispatcher.InvokeAsync(() => session.NativeAsync(command, requestedWorkspace, pageId, requestedAccount, payload, linked.Token)).Task.Unwrap();
+                    Dictionary<string, object> result = await Dispatcher.InvokeAsync(() => session.InvokeAsync(command, requestedWorkspace, pageId, requestedAccount, payload, linked.Token)).Task.Unwrap();
                     // Checked again because the session may have ended while the command ran.
                     linked.Token.ThrowIfCancellationRequested();
                     return result;

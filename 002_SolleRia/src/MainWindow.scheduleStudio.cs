@@ -92,7 +92,7 @@ namespace SolleRia
         }
 
         // Saved TikTok sessions opened for the correction live only as long as the run.
-        private async Task<UnifiedCorrectionExecutionResult> ExecuteUnifiedCorrectionAsync(string workspace, UnifiedCorrectionPlan plan, CancellationToken token, IEnumerable<string> ids, List<IUnifiedCorrectionAdapter> adapters, bool includeTikTok, Func<Task<UnifiedCorrectionExecutionResult>> execute)
+        private async Task<UnifiedCorrectionExecutionResult> RunWithTikTokCorrectionSessions(string workspace, UnifiedCorrectionPlan plan, CancellationToken token, IEnumerable<string> ids, List<IUnifiedCorrectionAdapter> adapters, bool includeTikTok, Func<Task<UnifiedCorrectionExecutionResult>> execute)
         {
             // The loader adds each session it opens to this list, so the finally block disposes
             // even sessions opened before a failure.

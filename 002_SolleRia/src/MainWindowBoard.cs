@@ -106,7 +106,7 @@ namespace SolleRia
             // prefix, ignoring case) are also skipped.
             foreach(ScheduledPost platformPost in card.Rows.Where(p=>card.Local>LocalNow()&&!demo&&!p.Verified&&string.IsNullOrEmpty(p.RemoteId)&&!boardDraft.IsChanged(p.Id)&&!card.PlatformProof.Any(proof=>proof.StartsWith($"{p.Platform} ",StringComparison.OrdinalIgnoreCase))))
             {ScheduledPost destination=platformPost;add($"Review {platformPost.Platform}", $"Review {platformPost.Platform} publishing",()=>ReviewVisualScheduleDestination(Wid,destination.VideoId,destination.Platform,DisplayLocal(destination)));}
-            panel.Children.Add(actions);return UiNotice.CreateFrame(panel);
+            panel.Children.Add(actions);return (Border)UiNotice.CreateFrame(panel);
         }
         void BoardShowPanel(WrapPanel panel,DateTime local)
         {

@@ -74,7 +74,7 @@ namespace SolleRia
         // A pending send offers a delivery check instead of a resend.
         if (!sent && sending)
         {
-            var check = ProcessingButton("Check delivery", () => SupporterStore.Reconcile(Wid, comment.Key));
+            var check = ProcessingButton("Check delivery", () => RefreshSupporters());
             CompactSupporterAction(check);
             check.HorizontalAlignment = HorizontalAlignment.Left;
             check.ToolTip = "Look for your reply on the platform";
@@ -206,9 +206,8 @@ namespace SolleRia
         confirm.Owner = owner; confirm.ShowHeaderBrand = true;
         var panel = new StackPanel { Margin = new Thickness(24) };
         panel.Children.Add(Text("Review the exact platform and text before Midnight publishes this public reply.", 13, Ink));
-        var previewd = ScaledControlFill(88, AppearancePreferences.Brush("SurfaceAlt"));
-        previewd.ToolTip = "Profile photo"; ApplyAvatar(previewd, null, null, false);
-        panel.Children.Add(new Border { BorderBrush = AppearancePreferences.Brush("Border"), BorderThickness = new Thickness(1), Margin = new Thickness(0, 14, 0, 18), Child = new DockPanel { Margin = new Thickness(12), Children = { previewd, new Canvas { Width = 11 }, SupporterTextPanel(SupporterAccount(row.Platform), row.Platform, TrusteeSummary(row.PageId), comment, DateTime.Now, row.SentText) } } });
+        // The reply as it will be posted, under the connected account's profile.
+        panel.Children.Add(new Border { BorderBrush = AppearancePreferences.Brush("Border"), BorderThickness = new Thickness(1), Margin = new Thickness(0, 14, 0, 18), Child = new DockPanel { Margin = new Thickness(12), Children = { SupporterCreatorProfile(row, Text(row.Platform + " · " + SupporterReplyState.SanitizeDraft(row.Draft), 13, Ink)) } } });
         var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
         buttons.Children.Add(Button("Cancel", () => confirm.Close()));
         // The busy flag is raised before the dialog closes, so no draft or send can start in
@@ -233,14 +232,12 @@ namespace SolleRia
             var settings = state.SettingsFor(workspace);
             // Only YouTube, Facebook and Instagram can send; any other platform fails before a
             // request is made.
-            if (row.Platform != "YouTube" && row.Platform != "Facebook" && row.Platform != "Instagram") throw new NotSupportedException(ReplyPlatformLabel(row.Platform) + " public reply sending is not available in this app release.");
-            if (!CredentialMeta.HasReplyAccess(settings, row.Platform)) throw new NotSupportedException("Reconnect " + ProviderProfile(row.Platform) + " using the browser to grant public reply permission.");
-            // Instagram uses a different token overload from YouTube and Facebook.
-            string token = row.Platform == "Instagram" ? Live.TrusteeToken(settings) : Live.TrusteeToken(settings, 0);
-            if (string.IsNullOrWhiteSpace(token)) throw new InvalidOperationException("Add an access token for " + ProviderProfile(row.Platform) + ".");
-            if (row.Platform == "YouTube") sentId = await YouTubeCommentReplyClient.Post(token, row.ParentCommentId, text);
-            else if (row.Platform == "Facebook") sentId = await FacebookCommentReplyClient.Post(token, row.ParentCommentId, text);
-            else sentId = await InstagramCommentReplyClient.Post(token, settings.ProviderAccountId, row.ParentCommentId, text);
+            if (row.Platform != "YouTube" && row.Platform != "Facebook" && row.Platform != "Instagram") throw new NotSupportedException(row.Platform + " public reply sending is not available in this app release.");
+            // The connected accounts send: YouTube through the workspace's Google connection,
+            // Facebook and Instagram through its Meta connection.
+            sentId = row.Platform == "YouTube"
+                ? await AccountConnections.SendCommentReplyAsync(workspace, row, text, System.Threading.CancellationToken.None)
+                : await MetaClient().SendCommentReplyAsync(workspace, row, text, System.Threading.CancellationToken.None);
             provider = "";
             sentId = sentId ?? "";
             sentText = text.Trim();

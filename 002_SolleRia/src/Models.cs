@@ -13,6 +13,8 @@ namespace SolleRia
     {
         public string Id { get; set; }
         public string Name { get; set; }
+        // Set once the caption editor has explained AI draft credits in this workspace.
+        public bool? AiCaptionExplanationShown { get; set; }
     }
 
     public class Video
@@ -195,6 +197,9 @@ namespace SolleRia
         public bool AutoInspectVideos { get; set; }
         public bool DesktopChatEnabled { get; set; }
         public bool AutoDraftWithDesktopChat { get; set; }
+        public bool PerformPublishingActionsWithDesktopChat { get; set; }
+        // The workspace these settings belong to; set when the workspace's settings are handed out.
+        public string WorkspaceId { get; set; }
         public bool AiServiceChosen { get; set; }
         public long AiConnectionRevision { get; set; }
         public DateTime? AiConnectionVerifiedUtc { get; set; }
@@ -325,6 +330,8 @@ namespace SolleRia
         public List<ActivityEntry> Activity { get; set; }
         // The media worker's last report for a post.
         public WorkerResult Worker { get; set; }
+        // Posting-service outages in a row; ServiceDowntimePolicy reads it.
+        public int ServiceDowntimeCount { get; set; }
         public Settings Settings { get; set; }
         public Dictionary<string, Settings> WorkspaceSettings { get; set; }
         /// <summary>The folder the library and its per-workspace data live in.</summary>
@@ -341,6 +348,7 @@ namespace SolleRia
                 result = workspaceId == ActiveWorkspaceId ? Settings : new Settings();
                 WorkspaceSettings[workspaceId] = result;
             }
+            result.WorkspaceId = workspaceId;
             return result;
         }
         public static string NormalizeWorkspaceName(string name)
@@ -375,6 +383,7 @@ namespace SolleRia
             Settings next;
             if (!WorkspaceSettings.TryGetValue(id, out next)) { next = new Settings(); WorkspaceSettings[id] = next; }
             ActiveWorkspaceId = id;
+            next.WorkspaceId = id;
             Settings = next;
         }
     }

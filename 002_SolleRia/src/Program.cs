@@ -82,7 +82,7 @@ namespace SolleRia
                 }
                 Integrations.Attach();
                 NativeBrand.Initialize();
-                Application app = new Application();
+                Application app = new App();
                 AppearancePreferences.Initialize(app, args.Contains("--smoke-test") || args.Contains("--demo"), args.Contains("--dark"));
                 // These styles are merged into application resources, so they reach every
                 // ComboBox, ComboBoxItem and CheckBox without a key. The colours come from the

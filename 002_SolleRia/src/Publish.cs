@@ -19,6 +19,14 @@ namespace SolleRia {
     public ExternalScheduleSnapshot() {
       Reservations = new List<ExternalScheduleReservation>();
     }
+
+    /// <summary>
+    /// A complete read whose range holds the local date; a missing bound is open, as in
+    /// Engine's coverage check.
+    /// </summary>
+    public bool Covers(DateTime localDate) {
+      return Complete && !(FromLocalDate.HasValue && localDate.Date < FromLocalDate.Value) && !(ThroughLocalDate.HasValue && localDate.Date > ThroughLocalDate.Value);
+    }
   }
 
   public static class SourceMetadata {

@@ -68,6 +68,12 @@ namespace SolleRia
         /// another upload would post the video again.
         /// </summary>
         [ScriptIgnore] public bool WillRepeatExternally { get { return PublishId != null; } }
+        /// <summary>
+        /// The saved request's workspace, target and caption, as the job list shows them.
+        /// </summary>
+        [ScriptIgnore] public string WorkspaceId { get { return Request.WorkspaceId; } }
+        [ScriptIgnore] public DateTime TargetUtc { get { return Request.TargetUtc; } }
+        [ScriptIgnore] public string Caption { get { return Request.Caption; } }
     }
 
     /// <summary>

@@ -144,6 +144,9 @@ namespace SolleRia
         public string RemoteId { get; set; }
         public DateTime UpdatedUtc { get; set; }
         public string Message { get; set; }
+        /// <summary>An earlier outcome on the account is unconfirmed and must be read back before another post.</summary>
+        [System.Web.Script.Serialization.ScriptIgnore]
+        public bool AccountIdentityRevalidationRequired { get { return Status == "NeedsVerification"; } }
     }
 
     internal sealed class InstagramJobVault

@@ -162,5 +162,16 @@ namespace SolleRia.Tests
             Assert.Contains("maximum number of videos", refused.Message);
             Assert.Equal(Local(Day(3).AddHours(9)), draft.Rows.Single(r => r.Id == id).LocalTime);
         }
+
+        [Fact]
+        public void ScheduleRead_CoversOnlyCompleteReadsWithinItsRange()
+        {
+            var tomorrow = new DateTime(2024, 5, 2);
+            Assert.True(new ExternalScheduleSnapshot { Complete = true, FromLocalDate = tomorrow.AddDays(-1), ThroughLocalDate = tomorrow }.Covers(tomorrow.AddHours(19)));
+            // A missing bound is open, as in the plan check; an incomplete read covers nothing.
+            Assert.True(new ExternalScheduleSnapshot { Complete = true, ThroughLocalDate = tomorrow }.Covers(tomorrow));
+            Assert.False(new ExternalScheduleSnapshot { Complete = true, FromLocalDate = tomorrow.AddDays(-7), ThroughLocalDate = tomorrow.AddDays(-1) }.Covers(tomorrow));
+            Assert.False(new ExternalScheduleSnapshot { Complete = false, FromLocalDate = tomorrow, ThroughLocalDate = tomorrow }.Covers(tomorrow));
+        }
     }
 }

@@ -303,5 +303,50 @@ namespace SolleRia.Tests
             // Another creator's comment never reaches the provider.
             Assert.Throws<UnauthorizedAccessException>(() => SupporterDraftAssistant.Snapshot(row, settings, "someone-else"));
         }
+
+        SupporterComment Comment(string id, string text) { return new SupporterComment { Workspace = workspace, Account = "UC1", Platform = "YouTube", Id = id, Author = "Maya", Text = text, CanReply = true, CreatedUtc = DateTime.UtcNow.AddHours(-1) }; }
+
+        [Fact]
+        public async Task DraftMissing_DraftsOnlyUnsentCommentsWithoutADraft()
+        {
+            storeFiles.Add(InboxFile()); storeFiles.Add(InboxFile() + ".bak");
+            var source = new SupporterSource { Platform = "YouTube", Account = "UC1", Complete = true, Comments = new List<SupporterComment> { Comment("c1", "Great clip"), Comment("c2", "Answered"), Comment("c3", "Drafted") } };
+            SupporterStore.Merge(workspace, source);
+            SupporterStore.Edit(workspace, "YouTube|UC1|c2", c => { c.SentId = "r2"; c.SentText = "Thanks"; });
+            SupporterStore.Edit(workspace, "YouTube|UC1|c3", c => c.Draft = "Kept draft");
+            provider.Answer = "Thank you, Maya!";
+
+            string error;
+            int drafted = await SupporterRunner.DraftMissingAsync(workspace, Ollama(), CancellationToken.None, out error);
+
+            Assert.Null(error);
+            Assert.Equal(1, drafted);
+            Assert.Single(provider.Requests);
+            var saved = SupporterStore.Load(workspace).Comments.ToDictionary(c => c.Id);
+            Assert.Equal("Thank you, Maya!", saved["c1"].Draft);
+            Assert.Equal("Ollama", saved["c1"].DraftProvider);
+            Assert.Null(saved["c2"].Draft);
+            Assert.Equal("Kept draft", saved["c3"].Draft);
+        }
+
+        [Fact]
+        public async Task DraftMissing_WithoutAProviderOrWithAnEmptyAnswer_DraftsNothing()
+        {
+            storeFiles.Add(InboxFile()); storeFiles.Add(InboxFile() + ".bak");
+            SupporterStore.Merge(workspace, new SupporterSource { Platform = "YouTube", Account = "UC1", Complete = true, Comments = new List<SupporterComment> { Comment("c1", "Great clip") } });
+
+            string error;
+            int drafted = await SupporterRunner.DraftMissingAsync(workspace, new Settings(), CancellationToken.None, out error);
+            Assert.Equal(0, drafted);
+            Assert.Contains("Connect an AI provider", error);
+            Assert.Empty(provider.Requests);
+
+            // An empty answer fails the run and marks the comment for attention, with no draft.
+            provider.Answer = "  ";
+            await Assert.ThrowsAsync<InvalidOperationException>(() => SupporterRunner.DraftMissingAsync(workspace, Ollama(), CancellationToken.None, out error));
+            var row = SupporterStore.Load(workspace).Comments.Single();
+            Assert.True(row.NeedsAttention);
+            Assert.Null(row.Draft);
+        }
     }
 }
