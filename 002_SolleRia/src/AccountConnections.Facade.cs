@@ -27,6 +27,7 @@ namespace SolleRia {
 		public static bool ReconnectRequired(string workspace) { return service.IsReconnectRequired(workspace); }
 		public static Task<YouTubeSyncResult> SyncYouTubeAsync(string workspace, CancellationToken cancellation) { return service.SyncYouTubeAsync(workspace, cancellation); }
 		public static Task<RemoteVideo> VerifyYouTubeVideoAsync(string workspace, string id, CancellationToken cancellation) { return service.VerifyYouTubeVideoAsync(workspace, id, cancellation); }
+		public static Task<List<YouTubeOwnerFile>> ReadOwnerFilesAsync(string workspace, IEnumerable<string> ids, CancellationToken cancellation) { return service.ReadOwnerFilesAsync(workspace, ids, cancellation); }
 		public static bool CanScheduleYouTube(string workspace) { return service.CanScheduleYouTube(workspace); }
 		public static List<string> GetGrantedYouTubeScopes(string workspace) { return service.GetGrantedYouTubeScopes(workspace); }
 		public static Task<AccountIdentity> EnableYouTubeSchedulingAsync(string workspace, CancellationToken cancellation) { return service.EnableYouTubeSchedulingAsync(workspace, cancellation); }

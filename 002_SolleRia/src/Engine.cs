@@ -21,6 +21,18 @@ namespace SolleRia
         /// example, 07:05:00 passes, while 07:07 and 07:05:30 fail.
         /// </summary>
         internal static bool IsPostingSlot(DateTime time){return time.Ticks % (TimeSpan.TicksPerMinute * PostingIntervalMinutes) == 0;}
+        /// <summary>
+        /// The current minute of the workspace's schedule moved up to its next posting slot, in
+        /// UTC; the starting point of a form that asks for a release time.
+        /// </summary>
+        public static DateTime Now(AppState state, string workspaceId)
+        {
+            var zone = TimeZoneInfo.FindSystemTimeZoneById(state.SettingsFor(workspaceId).TimeZoneId);
+            var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, zone);
+            local = new DateTime(local.Year, local.Month, local.Day, local.Hour, local.Minute, 0).AddMinutes(1);
+            while (!IsPostingSlot(local) || zone.IsInvalidTime(local) || zone.IsAmbiguousTime(local)) local = local.AddMinutes(1);
+            return TimeZoneInfo.ConvertTimeToUtc(local, zone);
+        }
         static string BaseName(string path)
         {
             // Trailing copy suffixes such as " (2)" are stripped and the name is lower-cased, so

@@ -125,9 +125,9 @@ namespace SolleRia
                 UpdateCalendarPercent(workspace,run,100);
             }
             catch(OperationCanceledException){
-                string stopped=run.CancelledByUser?"Refresh cancelled.":"Refresh timed out. Your saved schedule is available.";message=stopped;if(!run.CancelledByUser){retryLabel="Retry refresh";retry=()=>{if(Wid==workspace)RefreshConnectedCalendar(scope);};}
+                string stopped=run.CancelledByUser?"Refresh cancelled.":"Refresh timed out. Your saved schedule is available.";message=stopped;if(!run.CancelledByUser){retryLabel="Retry refresh";retry=()=>{if(Wid==workspace)StartReadOnlyCalendarRefresh(scope);};}
             }catch(Exception ex){
-                bool retryable=CalendarRefreshFault(ex,readSettled,out message,out retryLabel);retry=()=>{if(Wid==workspace){if(retryable)RefreshConnectedCalendar(scope);else ShowIssueReport();}};
+                bool retryable=CalendarRefreshFault(ex,readSettled,out message,out retryLabel);retry=()=>{if(Wid==workspace){if(retryable)StartReadOnlyCalendarRefresh(scope);else ShowIssueReport();}};
             }finally{calendarRefreshes.Remove(workspace);run.Cancellation.Dispose();UpdateProcessingStatus();}
             // A still-open dialog gets the retry only for the current workspace. Otherwise it is
             // just closed.

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         {
             if (!NativeTikTokReviewable(action))
                 throw new InvalidOperationException("A native TikTok release can move only to a later time with its exact post ID. For an app job, open TikTok jobs.");
-            await ReviewTikTokNativeReplacementAsync(this, action, false, null);
+            await ReviewTikTokReplacement(action, this, false, null);
             var saved = NativeScheduleReplacementCoordinator.ReadSaved(Path.Combine(Store.DataDirectory, "native-replacements"), workspace);
             // Throws if more than one saved record matches the same account and original ID.
             var record = saved.SingleOrDefault(r => r.Request.AccountId == account && r.Request.OldRemoteId == remoteId);

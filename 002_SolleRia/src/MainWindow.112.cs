@@ -77,7 +77,7 @@ namespace SolleRia
             try
             {
             // Reconcile a Direct Post that TikTok accepted but the app did not remember.
-            List<TikTokLocalJob> tikTok=await System.Threading.Tasks.Task.Run(TikTokPublisher.PendingJobs);
+            List<TikTokLocalJob> tikTok=await System.Threading.Tasks.Task.Run(()=>PendingTikTokJobs(workspace));
             if(tikTok.Count>0)
             {
                 TikTokConnectionConfig tikTokConfig=new TikTokConnectionConfig{BrokerOrigin=TikTokConnectionSettings.Load(workspace)};
@@ -87,7 +87,7 @@ namespace SolleRia
                 {
                     // Only jobs queued for the currently connected TikTok identity are reconciled.
                     foreach(TikTokLocalJob j in tikTok.Where(v=>v.Request.OpenId==posted.Identity.OpenId))
-                    foreach(TikTokPublishedVideo v in posted.Videos.Where(v=>v.Publicity=="Public" && v.PostedUtc>=j.SubmittedUtc.AddMinutes(-15) && v.PostedUtc<=j.SubmittedUtc.AddHours(2) && v.Caption.Contains(DisplayTitle(j.Request.Source))))
+                    foreach(TikTokPublishedVideo v in posted.Videos.Where(v=>v.Publicity=="Public" && v.PublishedUtc>=j.SubmittedUtc.AddMinutes(-15) && v.PublishedUtc<=j.SubmittedUtc.AddHours(2) && (v.Description??"").Contains(DisplayTitle(j.Request.Source))))
                         RememberPostLink(workspace,"TikTok",j.Request.OpenId,j.Request.Source.Hash,v.Id,v.ShareUrl,DisplayTitle(j.Request.Source),"Published");
                 }
             }

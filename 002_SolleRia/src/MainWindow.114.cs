@@ -265,7 +265,7 @@ namespace SolleRia
                 {
                     window.boardEvidenceRows = null;
                     window.BoardNotice("Facebook confirmed deletion. Refreshing this Page’s schedule.");
-                    window.RefreshConnectedCalendar("Facebook");
+                    window.StartReadOnlyCalendarRefresh("Facebook");
                 }
             }
         }
@@ -318,7 +318,7 @@ namespace SolleRia
                     if (workspace == window.Wid)
                     {
                         window.BoardNotice("Instagram confirmed removal. Refreshing this creator’s calendar.");
-                        window.RefreshConnectedCalendar("Instagram");
+                        window.StartReadOnlyCalendarRefresh("Instagram");
                     }
                 }
             }

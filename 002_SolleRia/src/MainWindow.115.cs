@@ -76,7 +76,7 @@ namespace SolleRia {
                 // Refresh only when the user has not switched workspaces during the delete.
                 if (Wid == workspace) {
                     BoardNotice("TikTok confirmed removal. Refreshing its calendar.");
-                    RefreshConnectedCalendar("TikTok");
+                    StartReadOnlyCalendarRefresh("TikTok");
                 }
             }
         }

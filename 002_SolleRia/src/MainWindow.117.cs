@@ -116,7 +116,7 @@ namespace SolleRia
             status.HorizontalAlignment = HorizontalAlignment.Center;
             status.VerticalAlignment = VerticalAlignment.Center;
             Image poster = new Image();
-            TransformedBitmap magnified = new TransformedBitmap(CartoonIcon().Source, new ScaleTransform(1.65, 1.65));
+            TransformedBitmap magnified = new TransformedBitmap((BitmapSource)CartoonIcon().Source, new ScaleTransform(1.65, 1.65));
             CroppedBitmap artwork = new CroppedBitmap(magnified, new Int32Rect(44, 44, 1176, 1176));
             poster.Source = artwork;
             poster.Stretch = Stretch.Uniform;

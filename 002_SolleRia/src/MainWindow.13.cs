@@ -18,29 +18,27 @@ public partial class MainWindow:Window{
 /// Exceptions escaping an async void method are raised on the dispatcher, so every error is caught
 /// here and shown in the status line instead.
 /// </summary>
-async void CheckMetaService(MetaBrokerConfig config,TextBlock status){try{var availability=await new MetaConnectionClient(config).CheckHttpsBrokerAsync(MetaBrokerProbeDestination.AppBrokerConfiguration,0);status.Text=availability.AppServicePlanesAvailable?"GalveVo UK app service is ready for "+config.Plane+" traffic.":"MM reached the Akamai edge, but GalveVo UK did not complete MM public TLS.";status.Foreground=AppearancePreferences.Brush(availability.AppServicePlanesAvailable?"Teal":"Amber");}catch(Exception ex){status.Text=UserFacingMessage.PlainText(ex);status.Foreground=AppearancePreferences.Brush("Rose");}}
+async void CheckMetaService(MetaBrokerConfig config,TextBlock status){try{MetaConnectionClient.ValidateConfiguration(config);var available=await new MetaConnectionClient(config,Path.Combine(Store.DataDirectory,"meta-connections"),new MetaBrokerHttpTransport(),url=>false).CheckServiceAsync(System.Threading.CancellationToken.None);status.Text=available?"GalveVo UK app service is ready for "+config.GraphVersion+" traffic.":"MM reached the Akamai edge, but GalveVo UK did not complete MM public TLS.";status.Foreground=AppearancePreferences.Brush(available?"Teal":"Amber");}catch(Exception ex){status.Text=UserFacingMessage.PlainText(ex);status.Foreground=AppearancePreferences.Brush("Rose");}}
 /// <summary>
 /// Any pending Meta read is cancelled before the connection is removed. The retained snapshot uses
 /// the identity read after disconnecting.
 /// </summary>
 void DisconnectStandaloneInstagram(){try{pendingMetaRead.Cancel();var client=MetaClient();client.DisconnectInstagram(Wid);MetaConnectionSettings.RetainIndependentSnapshot(Wid,client.GetIdentity(Wid),true);BuildShell();Notify("Direct Instagram connection removed.");}catch(Exception ex){UiNotice.Show(this,ex.Message,"Instagram connection");}}
 /// <summary>
-/// On any failure, the direct profile-image connection is removed and the shell rebuilt. A cleanup
-/// error is shown separately so the original error still reaches the user.
+/// Instagram sign-in for a saved workspace runs through ConnectInstagramAction, which lists the
+/// account's profiles and verifies the chosen one.
 /// </summary>
-async void ConnectInstagram(){Cursor=System.Windows.Input.Cursors.Wait;try{if(demo){Notify("Demonstration mode does not use a live Instagram connection.");return;}if(!WorkspaceContext.Exists(Wid))throw new InvalidOperationException("Open a saved workspace before connecting Instagram.");await InstagramBrowserAuthorizationWindow.AuthorizeAsync(this,"Instagram approval","https://www.instagram.com/accounts/login/");var client=MetaClient();var read=await client.GetBrowserInstagramScheduleAsync(Wid);var observations=read.Results.Where(p=>p.Result!=null).Select(p=>p.Result).ToList();var identity=client.GetIdentity(Wid);BuildShell();Notify("Instagram browser approval captured. "+observations.Count+" supported preview item(s) read; "+read.AttemptedSourceCount+" source(s) checked. Identity unavailable through that route.");}catch(Exception ex){try{new InstagramOfficialApiClient().DisconnectProfileImage(Wid);BuildShell();}catch(Exception cleanup){UiNotice.Show(this,cleanup.Message,"Instagram cleanup warning");}UiNotice.Show(this,UserFacingMessage.PlainText(ex),"Instagram connection");}finally{Cursor=System.Windows.Input.Cursors.Arrow;}}
+void ConnectInstagram(){if(demo){Notify("Demonstration mode does not use a live Instagram connection.");return;}if(!state.Workspaces.Any(w=>w.Id==Wid)){UiNotice.Show(this,"Open a saved workspace before connecting Instagram.","Instagram connection");return;}ConnectInstagramAction();}
 /// <summary>
-/// A fresh PKCE verifier and random state are made for each attempt and passed alongside the
-/// authorize URL, so the callback can be matched to this request. Creator opt-in is reset to false
-/// after every successful connection.
+/// Meta consent for a saved workspace runs through ConnectMetaAction; the connection service makes
+/// the PKCE verifier and state for each attempt, and the Page is chosen afterwards.
 /// </summary>
-async void ConnectMeta(){if(demo){Notify("Demonstration mode does not start a live connection.");return;}if(!WorkspaceContext.Exists(Wid))throw new InvalidOperationException("Open a saved workspace before connecting Meta.");Cursor=System.Windows.Input.Cursors.Wait;try{var verifier=PkceCodeChallenge.CreateVerifier(),state=Guid.NewGuid().ToString("N");var client=MetaClient();var successor=await client.CompleteAuthorizationAsync(Wid,MetaOAuthClient.BuildAuthorizeUrl(client.Configuration.ClientId,client.Configuration.CallbackUrl,state,PkceCodeChallenge.Create(verifier)),state,verifier);MetaConnectionSettings.SetCreatorOptIn(Wid,false);Notify(successor.Plane=="A"?"Meta connected for this workspace. YouTube and TikTok settings were not changed.":"Meta connected through the new broker; synced data refreshed. YouTube and TikTok settings were not changed.");BuildShell();}catch(Exception ex){var abandoned=MetaBrokerReplacementOperation.CheckingReplacement(this);UiNotice.Show(this,abandoned?CloudBrokerMigrationOperation.AbandonmentMessage(AppConfiguration.MetaBrokerPlane,AppConfiguration.MetaConfiguration.Plane):UiNotice.PlainNoticeText(ex),"Meta connection",abandoned?UiNotice.ResumeBrokerMigration:MessageBoxButton.OK);ShowPage("Platforms");}finally{Cursor=System.Windows.Input.Cursors.Arrow;}}
+void ConnectMeta(){if(demo){Notify("Demonstration mode does not start a live connection.");return;}if(!state.Workspaces.Any(w=>w.Id==Wid)){UiNotice.Show(this,"Open a saved workspace before connecting Meta.","Meta connection");return;}ConnectMetaAction();}
 /// <summary>
-/// The catalogue is refreshed before the picker opens, so the list reflects current grants.
-/// Substring(3) strips the "id:" prefix. An empty choice returns without rebuilding the shell,
-/// while finally still restores the cursor.
+/// The authorized Pages are read again before the picker opens, so the list reflects current
+/// grants; SelectMetaPage handles the "facebook" and "id:" choices.
 /// </summary>
-async void ChooseMetaPage(){if(demo){Notify("Demonstration mode does not use a live Meta Page grant.");return;}var client=MetaClient();Cursor=System.Windows.Input.Cursors.Wait;try{await client.RefreshCatalogueAsync(Wid);var choice=MetaPagePicker(client.GetPages(Wid));if(string.IsNullOrWhiteSpace(choice))return;if(choice=="facebook"){await client.ReselectApprovedPagesAsync(Wid);Notify("Meta Page selection updated; platform sync complete. YouTube and TikTok settings were not changed.");}else if(choice.StartsWith("id:",StringComparison.Ordinal)){await client.SelectPageByIdAsync(Wid,choice.Substring(3));Notify("Meta Page verified; platform sync complete. YouTube and TikTok settings were not changed.");}else{await client.SelectPageAsync(Wid,choice);Notify("Meta Page updated; platform sync complete. YouTube and TikTok settings were not changed.");}BuildShell();}catch(Exception ex){UiNotice.Show(this,ex.Message,"Meta Page selection");}finally{Cursor=System.Windows.Input.Cursors.Arrow;}}
+void ChooseMetaPage(){if(demo){Notify("Demonstration mode does not use a live Meta Page grant.");return;}ReadAuthorizedPagesAction();}
 /// <summary>
 /// Accepts 1 to 40 digits with no leading zero; null is treated as empty and rejected. For example,
 /// "123" passes while "0123" and "12a" fail.

@@ -33,7 +33,7 @@ namespace SolleRia {
             // of the workspace check above.
             DateTime visual = VisualTargetUtc(targetLocal, state.SettingsFor(Wid).TimeZoneId);
             // A null platforms throws ArgumentNullException from ToArray.
-            await RunCommandPostWork(video, visual, platforms.ToArray());
+            await RunCommandPostWork(video, visual, platforms.ToArray(), false);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace SolleRia {
       actions.Children.Add(accountAction);
       if (identity != null) {
         actions.Children.Add(Button(
-          "Sync TikTok", SyncTikTok, false, false));
+          "Sync TikTok", RefreshTikTokPublished, false, false));
         actions.Children.Add(Button(
           "View published", ShowTikTokPublished,
           false, false));
@@ -75,7 +75,7 @@ namespace SolleRia {
           AccountBodySize, Muted, false));
         if (!publishing) details.Children.Add(
           Button("Enable posting access",
-            () => ConnectTikTok(true),
+            () => ShowTikTokConnection(true),
             false, false));
         actions.Children.Add(Button(
           "Disconnect TikTok API",
@@ -113,7 +113,7 @@ namespace SolleRia {
           identity == null ?
             "Connect with QR code" :
             "Change account with QR code",
-          () => ConnectTikTok(false),
+          () => ShowTikTokConnection(false),
           false, false));
         return CompactAccountCard(header, account,
           explanation, actions, details, accountAction);
@@ -122,7 +122,7 @@ namespace SolleRia {
         explanation, actions, details, Button(
           identity == null ?
             "Connect TikTok" : "Change TikTok account",
-          () => ConnectTikTok(false),
+          () => ShowTikTokConnection(false),
           true, false));
     }
     void ConfigureTikTok() {
@@ -160,116 +160,13 @@ namespace SolleRia {
       setup.ShowDialog();
     }
     /// <summary>
-    /// async void: every failure must be caught inside, which the outer catch does.
+    /// The older QR connection dialog; TikTokQrDialog in ShowTikTokConnection does its work.
     /// </summary>
-    async void ConnectTikTok(bool publishing) {
-      if (demo) { UiNotice.Show(this, "Connection unavailable in demonstration mode.", "Connection"); return; }
-      try {
-        TikTokConnectionClient client = TikTokClient();
-        DeviceAuthorization auth = await client.
-          BeginDeviceAuthorization(Wid, publishing);
-        string url = client.AuthorizationUrl(Wid, publishing);
-        byte[] png = VerificationQrPng(url);
-        Window window = CreateThemedDialog(publishing ?
-          "Enable TikTok posting" :
-          "Connect TikTok", 520, 560);
-        StackPanel panel = new StackPanel();
-        panel.Margin = new Thickness(16);
-        panel.Children.Add(Text(publishing ?
-          "Authorize posting scope" :
-          "Connect TikTok account", 16, Ink, true));
-        panel.Children.Add(Text(
-          "Scan with the TikTok account that should " +
-          "belong to this creator workspace. This " +
-          "connection uses TikTok’s official device " +
-          "authorization; MM stores only the exchanged " +
-          "workspace tokens in its private user data " +
-          "directory. Posting scope allows MM to submit " +
-          "a video for TikTok inbox review; it does not " +
-          "surrender the creator’s native draft.",
-          AccountBodySize, Muted, false));
-        StackPanel qrPanel = SquareQrPanel(png,
-          url, 294);
-        panel.Children.Add(qrPanel);
-        panel.Children.Add(Text(
-          "Open TikTok, tap the scanner, scan this " +
-          "code, then confirm on your phone. This " +
-          "Windows window will update automatically " +
-          "after authorization.",
-          AccountBodySize, Muted, false));
-        WrapPanel buttons = new WrapPanel();
-        buttons.HorizontalAlignment = System.Windows.
-          HorizontalAlignment.Right;
-        buttons.Children.Add(Button("Cancel",
-          window.Close, false, false));
-        panel.Children.Add(buttons);
-        window.Content = panel;
-        ConnectionAuthorizationResult result = null;
-        Exception failure = null;
-        // Authorization polling begins only once the dialog is loaded. The completion callback
-        // closes the dialog, and ShowDialog returns afterwards.
-        window.Loaded += async delegate
-          {
-            try {
-              result = await client.CompleteDeviceAuthorization(
-                Wid, auth, false, TimeSpan.FromSeconds(8),
-                delegate {
-                  if (window.IsVisible) window.Close();
-                });
-            } catch (Exception exception) {
-              // The exception is captured and rethrown after ShowDialog returns, so the outer
-              // catch reports it.
-              failure = exception;
-              window.Dispatcher.Invoke(window.Close);
-            }
-          };
-        window.ShowDialog();
-        if (failure != null) throw failure;
-        // A null result means the dialog was closed, for example by Cancel, before authorization
-        // completed.
-        if (result == null) throw new
-          InvalidOperationException(
-          "TikTok authorization cancelled.");
-        tiktokConnectionError = null;
-        Render();
-        // Reaching here with an authorization URL after a posting request means the posting scope
-        // is still missing, so the user is offered that URL.
-        if (publishing &&
-          result.AuthorizationUrl != null) {
-          UiNotice.ShowWithAction(this,
-            "Your refused permission choice was saved. " +
-            "TikTok still requires the publishing " +
-            "scope before a video can be submitted. " +
-            "This button opens TikTok’s official " +
-            "screen rather than a saved code.",
-            "Publishing permission needed",
-            "Open TikTok permissions" + Arrow(),
-            () => UiNotice.OpenAuthorizationUrl(this,
-              result.AuthorizationUrl));
-        } else {
-          UiNotice.Show(this,
-            publishing ?
-              "Posting scope saved and verified. " +
-              "Full public visibility still requires " +
-              "TikTok’s creator options and your " +
-              "review when a video is submitted." :
-              "TikTok read connection saved and " +
-              "verified. Posting access remains " +
-              "separate and was not requested.",
-            "TikTok connection");
-        }
-      } catch (Exception exception) {
-        tiktokConnectionError = PublicOperationError(
-          "TikTok connection", exception);
-        Render();
-        UiNotice.Diagnostic(this,
-          "TikTok could not be connected",
-          "TikTok rejected or could not complete the authorization request. Confirm the account, redirect and scope configuration, then try again.",
-          exception);
-      }
+    void ConnectTikTok(bool publishing) {
+      ShowTikTokConnection(publishing);
     }
-    async void SyncTikTok() {
-      await RefreshVideoData("TikTok", false);
+    void SyncTikTok() {
+      RefreshTikTokPublished();
     }
     void DisconnectTikTok() {
       if (demo) { return; }
@@ -346,7 +243,7 @@ namespace SolleRia {
       // state.
       MediaStoreSnapshot current = await Task.Run(
         () => Store.ReadSnapshot());
-      string workspace = Paths.Label(Store.ActivePath);
+      string workspace = Wid;
       string result = await RunTikTokWorkspaceJobs(
         workspace,
         tiktokLifetime?.Token ?? CancellationToken.None);
@@ -355,14 +252,9 @@ namespace SolleRia {
     }
     async Task<double> TikTokSourceDuration(Video source,
       CancellationToken token) {
-      PublishingPreparationResult prepared =
-        await TikTokPublishingPreparation.EnsureAsync(
-        source, TikTokPublishingPreparationService.
-        ProcessPackage, token);
-      Video verified = prepared.Source ?? source;
-      // A source that is not Ready reports duration 0.
-      return prepared.Status == PublishingPreparationStatus.Ready ?
-        verified.Duration : 0;
+      // The same duration read the app's TikTok and Instagram jobs use; a source that changed
+      // or cannot be opened is refused.
+      return await WaitForInstagramJobMedia(source, token);
     }
     async void OpenTikTokScheduling(Video source,
       DateTime? suggestedTargetUtc = null,

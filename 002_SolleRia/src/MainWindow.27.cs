@@ -31,7 +31,7 @@ namespace SolleRia
         private void RefreshScheduleConnections(string platform)
         {
             // "All" is passed on as "All platforms". Other platform names pass through unchanged.
-            RefreshConnectedCalendar(platform == "All" ? "All platforms" : platform);
+            StartReadOnlyCalendarRefresh(platform == "All" ? "All platforms" : platform);
         }
         private string ImportedRecordKey(ImportedSchedule row)
         {

@@ -225,7 +225,7 @@ namespace SolleRia
             {
                 var usage = new System.Windows.Controls.MenuItem();
                 // The billing header is recomputed on each open so it shows the current state.
-                Action refreshUsage = () => usage.Header = AppStrings.BillingNavigation(state);
+                Action refreshUsage = () => usage.Header = DraftUsageMenuHeader(usage);
                 refreshUsage(); menu.Opened += (s, e) => refreshUsage(); usage.Click += (s, e) => Guard(delegate { ShowPage(BillingPage); });
                 // Inserted at index 0, after the divider, so billing sits above the workspace
                 // rows.

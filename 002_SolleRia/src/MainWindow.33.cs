@@ -128,7 +128,7 @@ namespace SolleRia
             // Comments that agree on every part of this key are counted once, keeping the first.
             // This includes the timestamp ticks and the normalized snippet, so a comment fetched
             // twice does not inflate the sample.
-            foreach (var comment in comments.Where(item => identities.Contains(item.Platform + "|" + item.Account)).GroupBy(item => item.Platform + "|" + (item.VideoOrPostId ?? "") + "|" + (item.CommentId ?? "") + "|" + (item.ParentCommentId ?? "") + "|" + item.CommentUrl + "|" + item.CreatedUtc.Ticks + "|" + OverviewBadgeReport.Normalize(item.Snippet)).Select(item => item.First()))
+            foreach (var comment in comments.Where(item => identities.Contains(item.Platform + "|" + item.Account)).GroupBy(item => item.Platform + "|" + (item.PostId ?? "") + "|" + (item.Id ?? "") + "|" + (item.ParentCommentId ?? "") + "|" + item.CreatedUtc.Ticks + "|" + OverviewBadgeReport.Normalize(item.Text)).Select(item => item.First()))
             {
                 // Missing timestamps (MinValue) and timestamps after utcNow are skipped and not
                 // counted in sampleCount.

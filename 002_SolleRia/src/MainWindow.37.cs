@@ -68,7 +68,7 @@ namespace SolleRia
             // of now, which allows for small clock drift.
             if (row.Status!="Scheduled" || row.ObservedUtc.Kind!=DateTimeKind.Utc || row.ObservedUtc>now.AddMinutes(5)
                 || row.ObservedUtc==DateTime.MinValue) return false;
-            return ScheduleEvidencePresentation.Describe(Evidence(row), row.ObservedUtc).Confirmed;
+            return ScheduleEvidencePresentation.Describe(EvidenceInput(row), row.ObservedUtc).Confirmed;
         }
         private string BoardStatusLabel(VisualBoardCard card)
         {

@@ -45,7 +45,7 @@ public partial class MainWindow : Window {
             // Only the calendar day matters: a card earlier today is not past and keeps full ink.
             bool past = card.Local.Date < this.LocalNow().Date;
             Brush ink = past ? this.Muted : this.Ink;
-            bool immediate = card.Parts?.Any(p => p.PublishNow) == true;
+            bool immediate = card.Parts?.Any(p => p.Destinations.Any(r => r.PublishNow)) == true;
             if (card.PendingDestinations.Count > 0) {
                 TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(this.state.SettingsFor(this.Wid).TimeZoneId);
                 // A held release whose target time has already passed also turns the label into
@@ -100,7 +100,7 @@ public partial class MainWindow : Window {
             // Facebook gets no time badge. Platforms sharing the same set of times fall into one
             // group keyed like "9:00 AM / 5:30 PM".
             var assignments = card.Platforms.Distinct().Where(p => p != "Facebook").Select(p =>
-                new { Platform = p, Times = parts.Where(c => c.Has(p)).Select(c => c.Local.ToString("h:mm tt")).Distinct().ToList() }).OrderBy(p => p.Times.FirstOrDefault()).ToList();
+                new { Platform = p, Times = parts.Where(c => c.Platforms.Contains(p)).Select(c => c.Local.ToString("h:mm tt")).Distinct().ToList() }).OrderBy(p => p.Times.FirstOrDefault()).ToList();
             foreach (var timeGroup in assignments.GroupBy(p => string.Join(" / ", p.Times))) {
                 WrapPanel timeBadges = badges;
                 // Only mixed-time tiles prefix each group with its times. Otherwise all chips flow
@@ -116,11 +116,11 @@ public partial class MainWindow : Window {
                 }
                 foreach (var assignment in timeGroup) {
                 string platform = assignment.Platform;
-                Border chip = this.PlatformChip(platform, past || !parts.Any(c => c.Has(platform)) ? Muted : null);
+                Border chip = this.PlatformChip(platform, past || !parts.Any(c => c.Platforms.Contains(platform)) ? Muted : null);
                 ScheduledPost remote = card.Rows.FirstOrDefault(r => r.Platform == platform);
                 bool changedLocally = remote != null && this.boardDraft.IsChanged(remote.Id);
                 chip.ToolTip = this.BoardPlatformStatus(card, platform);
-                var badge = this.BoardSmallButton("", platform + " details for " + card.Title + " · " + card.Local.ToString("D") + " " + timeGroup.Key, () => this.ShowBoardStatus(card, platform));
+                var badge = this.BoardSmallButton("", platform + " details for " + card.Title + " · " + card.Local.ToString("D") + " " + timeGroup.Key, () => this.InspectBoardPlatform(card, platform));
                 badge.Content = chip;
                 badge.ToolTip = chip.ToolTip;
                 badge.BorderThickness = new Thickness(0); badge.Padding = new Thickness(0);
@@ -140,7 +140,7 @@ public partial class MainWindow : Window {
                 DateTime target = TimeZoneInfo.ConvertTimeFromUtc(new DateTime(firstHeld.TargetUtcTicks, DateTimeKind.Utc), zone);
                 string tip = firstHeld.Platform + " · " + firstHeld.Status + " · " + target.ToString("ddd MMM d, h:mm tt") + " " + this.FriendlyZone() + "\n" + firstHeld.Detail;
                 if (card.Platforms.Contains(firstHeld.Platform)) tip += "\n" + this.BoardPlatformStatus(card, firstHeld.Platform);
-                var heldBadge = this.BoardSmallButton("", "Release status · " + tip, () => this.ShowHeldRelease(held));
+                var heldBadge = this.BoardSmallButton("", "Release status · " + tip, () => this.ShowCommandReleaseRecovery(held));
                 heldBadge.Padding = new Thickness(2, 0, 3, 0); heldBadge.Margin = new Thickness(1, 1, 3, 1); heldBadge.ToolTip = tip;
                 StackPanel heldContent = new StackPanel { Orientation = Orientation.Horizontal };
                 heldContent.Children.Add(this.PlatformChip(firstHeld.Platform, null));
@@ -162,7 +162,7 @@ public partial class MainWindow : Window {
             // "+" is offered only for future, non-pending cards with a library source that still
             // lack a platform.
             if (!card.PendingOnly && card.Local > this.LocalNow() && card.Source != null && MissingBoardPlatforms(card).Length > 0)
-            { addPlatform = this.BoardSmallButton("+", "Add platform for " + card.Title, () => this.AddPlatformFromBoard(card)); badges.Children.Add(addPlatform); }
+            { addPlatform = this.BoardSmallButton("+", "Add platform for " + card.Title, () => this.BoardPlatforms(card.Source, card.Local, MissingBoardPlatforms(card), false)); badges.Children.Add(addPlatform); }
             content.Children.Add(badges);
             outer.Child = content;
             // Pending-only cards stop here, so they get no click, drag, context menu or drop
@@ -172,37 +172,36 @@ public partial class MainWindow : Window {
             outer.PreviewMouseLeftButtonDown += (s, e) => { start = e.GetPosition(outer); };
             // A press released within 5 pixels counts as a click. Larger movement is left to the
             // drag handler.
-            outer.PreviewMouseLeftButtonUp += (s, e) => { if (start.HasValue && (e.GetPosition(outer) - start.Value).Length < 5) this.ShowBoardScheduleDetails(card); start = null; };
+            outer.PreviewMouseLeftButtonUp += (s, e) => { if (start.HasValue && (e.GetPosition(outer) - start.Value).Length < 5) this.BoardInspect(card); start = null; };
             // Dragging starts only past the system drag distance, never for past days and never
-            // once the card's time has been reached. The payload is "media:moved:<row key>" for
-            // cards without a library source, which needs at least one row, otherwise
-            // "media:<ticks>|<path>". Whatever the drop did, the draft is cancelled and the board
-            // refreshed once DoDragDrop returns.
-            outer.PreviewMouseMove += (s, e) => { if (e.LeftButton != MouseButtonState.Pressed || start == null || (e.GetPosition(outer) - start.Value).Length < SystemParameters.MinimumHorizontalDragDistance || past || DateTime.Now >= card.Local) return; if (preview != null) preview(); try { DragDrop.DoDragDrop(outer, "media:" + (card.Source == null ? "moved:" + CalendarRowKey(card.Rows[0]) : card.Local.Ticks.ToString("D") + "|" + card.Source.Path), DragDropEffects.Move); } catch (Exception x) { MessageBox.Show(x.Message); } finally { this.boardDraft.Cancel(); this.RefreshBoardEditor(); BoardNotice("The card stayed where it was."); } start = null; };
+            // once the card's time has been reached. The payload is a VisualBoardDrag under
+            // VisualBoardDragFormat, which the drop targets of AttachBoardDrop read; a drag that
+            // lands nowhere leaves the card where it was.
+            outer.PreviewMouseMove += (s, e) => { if (e.LeftButton != MouseButtonState.Pressed || start == null || (e.GetPosition(outer) - start.Value).Length < SystemParameters.MinimumHorizontalDragDistance || past || DateTime.Now >= card.Local) return; if (preview != null) preview(); try { if (DragDrop.DoDragDrop(outer, new DataObject(VisualBoardDragFormat, new VisualBoardDrag { Workspace = Wid, Card = card }), DragDropEffects.Move) == DragDropEffects.None) BoardNotice("The card stayed where it was."); } catch (Exception x) { MessageBox.Show(x.Message); } start = null; };
             ContextMenu menu = MidnightMenu(160);
             MenuItem details = new MenuItem { Header = "View details" };
-            details.Click += (s, e) => this.ShowBoardScheduleDetails(card);
+            details.Click += (s, e) => this.BoardInspect(card);
             menu.Items.Add(details);
             if (card.LinkSource != null) {
                 MenuItem link = new MenuItem { Header = "Link library video…" };
-                link.Click += (s, e) => this.LinkScheduledMedia(card);
+                link.Click += (s, e) => card.LinkSource();
                 menu.Items.Add(link);
             }
             if (card.ManageTikTok != null && card.Local > this.LocalNow()) {
                 MenuItem tiktok = new MenuItem { Header = "Remove or replace in TikTok Studio…" };
-                tiktok.Click += (s, e) => this.RemoveFromTikTokStudio(card);
+                tiktok.Click += (s, e) => card.ManageTikTok();
                 menu.Items.Add(tiktok);
             }
             MenuItem add = new MenuItem { Header = "Use again" };
             add.Click += (s, e) => {
-                new SocialDestinationWindow(card.Title, this.LocalNow().ToString("yyyy-MM-dd")) { Owner = this }.ShowDialog();
+                this.BoardReuse(card);
             };
             menu.Items.Add(add);
             // Each local-plan row in every part gets its own removal entry.
             foreach (var part in parts) foreach (var row in part.Rows.Where(VisualScheduleDraft.LocalPlan)) {
                 VisualBoardCard target = LocalDestination(part, row);
                 MenuItem removeLocal = new MenuItem { Header = "Remove local plan · " + row.Platform + " · " + target.Local.ToString("h:mm tt") };
-                removeLocal.Click += (s, e) => this.RemoveBoardDestination(target);
+                removeLocal.Click += (s, e) => this.RemoveCalendarPlan(target);
                 menu.Items.Add(removeLocal);
             }
             // Offer one delete operation per platform.
@@ -212,7 +211,7 @@ public partial class MainWindow : Window {
                 // workspace the tile was drawn for even if the user switches before clicking.
                 string workspace = Wid;
                 MenuItem delete = new MenuItem { Header = "Delete on " + platform + "…" };
-                delete.Click += (s, e) => this.DeleteBoardDestination(card, platform, workspace);
+                delete.Click += (s, e) => this.ReviewBoardDeletion(card, platform, workspace);
                 menu.Items.Add(delete);
             }
             outer.ContextMenu = menu;

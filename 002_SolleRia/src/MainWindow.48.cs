@@ -162,10 +162,8 @@ public partial class MainWindow : Window {
                         posterSlot.Child = new Image { Source = source, Stretch = Stretch.UniformToFill };
                         posterSlot.Cursor = Cursors.Hand;
                         posterSlot.ToolTip = row.Platform + " source" + (source == null ? " unavailable" : "");
-                        // The local TikTok click handler is removed so that a click on the poster
-                        // opens the permalink instead.
-                        posterSlot.MouseLeftButtonUp -= localTikTok.OpenPreview;
-                        // Failures to launch the permalink are swallowed.
+                        // The local TikTok player only plays on hover, so a click on the poster
+                        // opens the permalink. Failures to launch it are swallowed.
                         posterSlot.MouseLeftButtonUp += (click, clickArgs) => { try { Process.Start(row.Permalink); } catch { } };
                     };
                     sourceArea.Children.Add(button);
@@ -208,7 +206,8 @@ public partial class MainWindow : Window {
                 }
                 // The first candidate with a local copy starts playing without waiting for a
                 // click.
-                candidates.FirstOrDefault(r => r.LocalVideo != null)?.Play(posterSlot);
+                var firstLocal = candidates.FirstOrDefault(r => r.LocalVideo != null);
+                if (firstLocal != null) sourceArea.Children.Add(CreateLocalCalendarPlayer(posterSlot, firstLocal.LocalVideo, true));
             }
         };
     }
@@ -327,78 +326,27 @@ public partial class MainWindow : Window {
     }
     void AttachLocalCalendarPlayer(Border tile, Grid host, Border poster, Video video,
         PreviewState preview, bool retainedReceipt) {
-        FrameworkElement active = null; FileStream lease = null;
-        int generation = 0; bool starting = false;
-        Action<string> setPlaybackStatus = message => CalendarPlaybackStatus(tile, message);
+        // The playback scope holds the lease, the WebView surface and the generation that
+        // retires a start still in flight.
+        var item = new CalendarPlaybackItem { owner = this, tile = tile, host = host, poster = poster,
+            video = video, preview = preview, retainedReceipt = retainedReceipt };
+        item.setPlaybackStatus = item.ShowStatus;
         // Polling every 400 ms is enough to notice a stalled or ended preview.
-        var clock = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
-        Action stop = null;
-        Action failed = null;
-        clock.Tick += (s, e) => {
-            // The 400 ms clock ends playback once the preview is no longer active or has run for
-            // 25000 ms, whichever comes first.
-            if (!Native.PreviewActive(preview) || Native.PreviewElapsedMs(preview) >= 25000) {
-                // WPF MediaElement has no WebView child whose disposal can be
-                // silently clipped; a stalled commanded decode stops lazily.
-                stop();
-            }
-        };
-        preview.Media.MediaOpened += (s, e) => setPlaybackStatus("Preview is playing (muted).");
-
-        tile.MouseEnter += (s, e) => { if (!Native.PreviewActive(preview)) preview.StartDelay.Start(); };
-        tile.GotKeyboardFocus += (s, e) => { if (!Native.PreviewActive(preview)) preview.StartDelay.Start(); };
-        // The lambda reads the stop variable when Unloaded fires, not when it is registered, so it
-        // runs the delegate assigned just below.
-        tile.Unloaded += (s, e) => stop();
-        // stop() may run more than once, from Unloaded, the clock or a failed start. Each step
-        // either checks its own field or resets it, so a repeat call only clears what is still
-        // there. Incrementing generation here retires any start still in flight.
-        stop = () => {
-            starting = false;
-            generation++;
-            clock.Stop(); preview.StartDelay.Stop(); preview.StopTimeout.Stop();
-            if (preview.Media.Source != null) preview.Media.Stop();
-            preview.Media.Source = null;
-            if (active != null) host.Children.Remove(active);
-            if (lease != null) lease.Dispose();
-            active = null; lease = null;
-            poster.Visibility = Visibility.Visible;
-            setPlaybackStatus(null);
-        };
-        // failed() restores the poster with an explanatory tooltip after stopping.
-        failed = () => {
-            stop(); poster.Visibility = Visibility.Visible; setPlaybackStatus(null);
-            poster.ToolTip = "Movie preview unavailable; verified post is shown.";
-            poster.Cursor = Cursors.Arrow;
-        };
-        preview.StopFallback = stop;
-        preview.StartFallback = () => {
-            // starting is reset only by stop(). After a start succeeds, further hover or focus
-            // starts are ignored until the preview is stopped.
-            if (starting) return;
-            starting = true;
-            // The command remains zero-income: no selection, worker, account
-            // binding, upload, repair, or ranking receives this receipt/file.
-            generation = Interlocked.Increment(ref generation);
-            int owned = generation;
-            poster.Visibility = Visibility.Collapsed;
-            setPlaybackStatus("Loading preview…");
-            if (Native.StartCommandedPreview(preview, video)) {
-                // Only the live state with a worker gets a risk draft. The demo state or a missing
-                // worker only shows the message.
-                if (!ReferenceEquals(state, demoState) && Worker != null) Worker.CreateTikTokRiskDraft();
-                else Shadow("TikTok risk guidance unavailable; quit or reload SolleRia, then preview again.");
-                Native.PreviewRef(preview);
-                // Stopping StartDelay here keeps a pending hover from starting a second time.
-                clock.Start(); preview.StartDelay.Stop();
-                setPlaybackStatus("Preview playback pending.");
-            } else {
-                int failedGeneration = Interlocked.Increment(ref generation);
-                if (owned == failedGeneration) failed();
-                stop();
-            }
-        };
-        tile.Unloaded += (s, e) => stop();
+        item.clock = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        item.clock.Tick += item.ClockTick;
+        // stop() may run more than once, from Unloaded, the clock or a failed start; each step
+        // checks or resets its own field.
+        item.stop = item.StopPreview;
+        // failed() restores the poster with an explanatory status after stopping.
+        item.failed = item.FailPreview;
+        preview.Media.MediaOpened += (s, e) => item.setPlaybackStatus("Preview is playing (muted).");
+        tile.MouseEnter += item.ClockOnMouse;
+        tile.GotKeyboardFocus += item.ClockOnFocus;
+        tile.Loaded += item.ResumeClock;
+        tile.Unloaded += item.StopClock;
+        tile.Unloaded += item.StopOnUnloaded;
+        preview.StopFallback = item.stop;
+        preview.StartFallback = item.StartPreview;
     }
     internal void EnableBackgroundTray() {
         // Does nothing in demo mode or when the tray icon already exists, so calling it again
@@ -559,20 +507,21 @@ public partial class MainWindow : Window {
 
     async void StartCommandPostSync(string[] targets) {
         try {
-            SyncButton.IsEnabled = modifyButton.IsEnabled = false;
+            workspacePicker.IsEnabled = false;
             AppState scanSnapshot = CommandPlanningSnapshot();
-            ConformanceSnapshot scan = await Task.Run(() => Engine.ScanPlatformConformance(scanSnapshot, targets));
-            foreach (CommandPlannedRelease release in scan.Releases) {
-                Video one = scanSnapshot.Library.FirstOrDefault(v => v.Id == release.Video.Id &&
-                    string.Equals(v.Hash, release.Video.Hash, StringComparison.OrdinalIgnoreCase));
+            string workspace = Wid;
+            List<CommandPlannedRelease> releases = await Task.Run(() => ScanPlatformConformance(scanSnapshot, workspace, targets));
+            foreach (CommandPlannedRelease release in releases) {
+                Video one = scanSnapshot.Videos.FirstOrDefault(v => v.Id == release.Source.Id &&
+                    string.Equals(v.Hash, release.Source.Hash, StringComparison.OrdinalIgnoreCase));
                 // Only releases whose video no longer matches a library entry by id and hash, and
                 // that still miss platforms, are sent. They are sent one at a time.
                 if (one != null || release.MissingPlatforms.Count == 0) continue;
-                await RunCommandRelease(release.Video, DateTime.MinValue, release.MissingPlatforms);
+                await RunCommandRelease(release.Source, DateTime.MinValue, release.MissingPlatforms);
             }
             // Leaked native guesses are outside MM's valid cohort. Never record
             // that completed receipt as a first delivery or need review.
-            if (scan.Releases.Count == 0) {
+            if (releases.Count == 0) {
                 SetProgress(null, "No completed platform needs posting. If this slot was missed or Studio copied a similar file, ask Frame for that receipt.");
                 ShowCommandReleaseRecovery(string.Join(",", targets));
             }
@@ -580,8 +529,8 @@ public partial class MainWindow : Window {
             // An exception with an empty message falls back to a generic line.
             SetProgress(null, ex.Message.Length > 0 ? ex.Message : "Could not scan this platform.");
         } finally {
-            // Both buttons are disabled for the whole scan and re-enabled even on failure.
-            SyncButton.IsEnabled = modifyButton.IsEnabled = true;
+            // The workspace picker is disabled for the whole scan and re-enabled even on failure.
+            workspacePicker.IsEnabled = true;
         }
     }
 
@@ -624,7 +573,7 @@ public partial class MainWindow : Window {
             }
             row.WorkspaceId = Wid;
             row.SourceHash = video.Hash;
-            row.Title = video.DisplayName;
+            row.VideoId = video.Id;
             row.Platform = platform;
             row.TargetUtcTicks = utc.Ticks;
             row.ReservationToken = ReleaseReservation(video, utc, platform);

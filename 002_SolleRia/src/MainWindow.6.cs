@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         if (!showScheduleSources) { VisualScheduleBoard(); return; }
         var tools = new WrapPanel();
         tools.Children.Add(Button("Back to editable calendar", () => { showScheduleSources = false; Render(); }, false, false));
-        var checkStudio = Button("Check schedules in Studio…", RefreshBoardInStudio, false, false);
+        var checkStudio = Button("Check schedules in Studio…", RefreshVisualBoardSummary, false, false);
         // This button is disabled in demo mode, while work is running, and while this workspace
         // already has a calendar refresh pending.
         checkStudio.IsEnabled = !demo && !busy && !boardRefreshing && !calendarRefreshes.ContainsKey(Wid);

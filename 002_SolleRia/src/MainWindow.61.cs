@@ -9,7 +9,7 @@ namespace SolleRia
     {
         private async void CheckMeta()
         {
-            var config = MetaApplicationSettings.Load();
+            var config = MetaConnectionSettings.LoadConfig(Wid);
             if (config == null)
             {
                 Notify("Meta is not configured.");

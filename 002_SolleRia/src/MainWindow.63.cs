@@ -166,7 +166,7 @@ public partial class MainWindow : Window
         await RunInstagramJobs();
     }
 
-    private async Task<bool> RefreshInstagramBrowserReceipts(string workspace, List<InstagramLocalJob> jobs,
+    private async Task<bool> ReconcileInstagramFeed(string workspace, List<InstagramLocalJob> jobs,
         MetaConnectionClient client, InstagramLocalJobRepository repo, CancellationToken token)
     {
         var now = DateTime.UtcNow;

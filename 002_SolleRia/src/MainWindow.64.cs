@@ -23,15 +23,13 @@ namespace SolleRia {
                 UiNotice.Show(this, "MM has already requested Share for this draft. Check its delivery in Instagram app jobs.", "Check saved reel");
                 return;
             }
-            MetaBrowserClient browser = BrowserClient();
+            BrowserWorkerClient browser = BrowserClient();
             Dictionary<string, object> draft = await MetaOperation(
                 "Preparing Instagram reel",
                 "Checking @" + identity.InstagramUsername + " and the selected video in this workspace. MM will show you the caption before sharing.",
-                async _ => {
-                    MetaRuntimeState tokens = await client.GetTokensAsync(workspace);
-                    await browser.EnsureStartedAsync(tokens.AppId, workspace, false);
-                    return await browser.PrepareInstagramReelAsync(
-                        job.Source.Path, identity, true);
+                async token => {
+                    return await browser.InstagramShareAsync(
+                        workspace, identity.InstagramUsername, job.Request.Source, job.Request.Caption, token);
                 },
                 null,
                 "Instagram",
@@ -59,26 +57,7 @@ namespace SolleRia {
             InstagramLocalJob result = await MetaOperation(
                 "Sharing Instagram reel",
                 "Checking previous uploads before pressing Share on the reviewed reel.",
-                async token => {
-                    InstagramPublishingGrant grant = await client
-                        .GetInstagramPublishingGrantAsync(workspace, token);
-                    var service = new InstagramPublishingService(
-                        workspace,
-                        job.Request.InstagramId,
-                        resultConfig.GraphVersion,
-                        new MetaBrokerHttpTransport(),
-                        new InstagramBinaryTransport()
-                    );
-                    return await InstagramJobs().FinishSavedUploadAsync(
-                        workspace,
-                        job.Id,
-                        job.ContainerId,
-                        grant,
-                        service,
-                        true,
-                        token
-                    );
-                },
+                token => ShareInstagramFromMMAsync(workspace, job, client, identity, browser, caption, review, resultConfig, token),
                 null,
                 "Instagram",
                 null

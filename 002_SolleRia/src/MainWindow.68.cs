@@ -252,6 +252,11 @@ public partial class MainWindow : Window {
   content.Children.Add(reviewPanel);
   // Stored preferences are hidden during the reset and always put back in finally, even if the
   // reset throws.
+  // Puts the draft controls at the workspace's stored preferences; with none stored, no audience
+  // is chosen and the interaction boxes take their defaults.
+  Action<Settings> ResetTikTokDraftEntryPreferences = entry => { var stored = entry.TikTokReview; privacy.SelectedItem = null;
+   foreach(ComboBoxItem entryChoice in privacy.Items) if(stored != null && entryChoice.IsEnabled && Convert.ToString(entryChoice.Tag) == stored.Privacy) privacy.SelectedItem = entryChoice;
+   comments.IsChecked = stored == null || stored.Comments; duet.IsChecked = stored == null || stored.Duet; stitch.IsChecked = stored == null || stored.Stitch; ai.IsChecked = stored != null && stored.AiGenerated; };
   var reviewSettings = state.SettingsFor(workspace); var previousPreferences = reviewSettings.TikTokReview; reviewSettings.TikTokReview = null;
   try { ResetTikTokDraftEntryPreferences(reviewSettings); } finally { reviewSettings.TikTokReview = previousPreferences; }
   // No privacy item is selected yet, so this call saves nothing and only shows the prompt to
@@ -326,7 +331,7 @@ public partial class MainWindow : Window {
   foreach(var item in jobs) {
    // A retry is offered only for attention jobs that have a phase, are not waiting for final
    // approval and are marked as repeating externally.
-   var sent = Parity(item.TargetUtc, "UTC"); bool approvalNeeded = item.Status=="NeedsAttention" && item.LastCode=="FinalApprovalRequired"; bool retryNeeded = item.Status=="NeedsAttention" && item.Phase!=TikTokLocalJobStore.None && !approvalNeeded && item.WillRepeatExternally;
+   var sent = CorrectionTime(item.TargetUtc, "UTC"); bool approvalNeeded = item.Status=="NeedsAttention" && item.LastCode=="FinalApprovalRequired"; bool retryNeeded = item.Status=="NeedsAttention" && item.Phase!=TikTokLocalJobStore.None && !approvalNeeded && item.WillRepeatExternally;
    var line = new Grid {Margin=new Thickness(0,0,0,14)}; line.ColumnDefinitions.Add(new ColumnDefinition{Width= new GridLength(1, GridUnitType.Star)}); line.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto}); line.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
    var stack=new StackPanel{Margin=new Thickness(14,11,14,11)}; stack.Children.Add(new TextBlock{Text=item.Caption, Foreground=Ink, TextWrapping=TextWrapping.Wrap});
    stack.Children.Add(new TextBlock{Text=sent, Foreground=Ash, TextWrapping=TextWrapping.Wrap});
@@ -341,36 +346,13 @@ public partial class MainWindow : Window {
      boardEvidenceRows = null; w.Close(); ShowTikTokJobs();
     } catch(Exception ex) { UiNotice.Show(w, ex.Message, "TikTok job changed"); }
    };
-   Action recheck = async () => {
+   Action recheck = () => {
     try {
-     // The job is looked up again rather than taken from the captured row. The latest group is
-     // tried first, then the highest-ranked match, then the listed item.
-     var orderedLatest = TikTokJobStore.LatestGroup(TikTokJobs().Read(workspace));
-     TikTokLocalJob latest = null; if(orderedLatest != null) foreach(var peer in orderedLatest) if(peer.Id == item.Id) { latest = peer; break; }
-     if(latest == null) latest = LatestTikTokJobFor(TikTokJobs().Read(workspace),workspace,item.Id) ?? item;
+     // The job is looked up again rather than taken from the captured row: the highest-ranked
+     // match, then the listed item. Only its saved publishing status is read; nothing is resent.
+     TikTokLocalJob latest = LatestTikTokJobFor(TikTokJobs().Read(workspace),workspace,item.Id) ?? item;
      if(tiktokDispatch.IsRunning(workspace)) throw new InvalidOperationException("TikTok is already checking this video.");
-     var token = StartOperation("TikTok", "Checking the existing TikTok video", ()=>Task.CompletedTask);
-     // The job is reset to Scheduled only for an attention job with no phase that will not repeat
-     // externally. It must not be blocked by an identity or duplicate conflict, must have creator
-     // reuse resolved and must not have a terminal code.
-     if(latest.Status == TikTokLocalJobStore.NeedsAttention && latest.Phase == TikTokLocalJobStore.None && !latest.WillRepeatExternally &&
-      latest.LastCode != "LocalIdentityAlreadyUsed" && latest.LastCode != "DuplicateDraftConflict" &&
-      TikTokCreatorReuseIsResolved(latest, true) &&
-      !TikTokExternallyTerminalAttention(latest.LastCode)) {
-      string zone = WorkspaceTimeZone(state.SettingsFor(workspace));
-      TikTokLocalJobRepository store = TikTokJobs();
-      // The update is applied only if the stored job still matches latest. Fields are copied from
-      // next onto the current record.
-      LocalSideEffects.CompareAndSwapTikTokJob(store, workspace, latest, current => {
-       var next = TikTokJobStore.ResetAfterCancel(current, latest, DateTime.UtcNow, zone);
-       // next.Status is forced to Scheduled before it is copied.
-       next.Status = "Scheduled"; current.Phase = next.Phase; current.Status = next.Status;
-       current.LastCode = next.LastCode; current.LastError = next.LastError; current.NextPollUtc = next.NextPollUtc;
-       current.LastAttemptUtc = next.LastAttemptUtc; current.WillRepeatExternally = next.WillRepeatExternally;
-       return current; });
-     }
-     await StartPublishing(token, true);
-     RefreshSavedAppSchedule(workspace);
+     VerifyTikTokOperation(w, workspace, latest);
     } catch(Exception ex) { UiNotice.Show(w, ex.Message, "TikTok job changed"); }
    };
    // Enabled states are taken once when the window is built; they are not refreshed while the
@@ -395,11 +377,11 @@ public partial class MainWindow : Window {
    var result = await MetaOperation("Read TikTok privacy options", "Reading the current account privacy choices. No video is uploaded.", async token => {
     var grant = await TikTokClient().GetPublishingGrantAsync(workspace, token);
     var transport = new MetaBrokerHttpTransport();
-    // Uses DerivedOpenId rather than a connected identity, and only lists the privacy options that
-    // came back.
-    var service = new TikTokPublishingService(workspace, DerivedOpenId(), transport, new TikTokBinaryTransport());
+    // Uses the grant's own OpenId rather than a connected identity, and only lists the privacy
+    // options that came back.
+    var service = new TikTokPublishingService(workspace, grant.OpenId, transport, new TikTokBinaryTransport());
     return await service.QueryCreatorAsync(grant, token); }, null, "TikTok");
-   if(result == null || Wid != workspace) return; var w=new Window{Title="TikTok privacy options",Width=490,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,Owner=this,ResizeMode=ResizeMode.NoResize,Background=PanelBg,FontFamily=new System.Windows.Media.FontFamily("Segoe UI") };var panel=new StackPanel{Margin=new Thickness(26)};panel.Children.Add(new TextBlock{Text="TikTok is optional. Midnight stores neither video file nor publish IDs.",Foreground=Ash,Margin=new Thickness(0,0,0,12)});panel.Children.Add(new TextBlock{Text="Options are shown only when TikTok's account service returns them: "+String.Join(", ",result.PrivacyLevelOptions),Foreground=Ink});SurfaceNavigation.Attach(this,w);w.Content=panel;w.Show();
-  } catch(Exception ex) { Store.Log(state, ex, workspace); PublishingAttention(this, "TikTok", "TikTok is unavailable", ex.Message); UpdatePublishingStatus(); } }
+   if(result == null || Wid != workspace) return; var w=new Window{Title="TikTok privacy options",Width=490,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,Owner=this,ResizeMode=ResizeMode.NoResize,Background=PanelBg,FontFamily=new System.Windows.Media.FontFamily("Segoe UI") };var panel=new StackPanel{Margin=new Thickness(26)};panel.Children.Add(new TextBlock{Text="TikTok is optional. Midnight stores neither video file nor publish IDs.",Foreground=Ash,Margin=new Thickness(0,0,0,12)});panel.Children.Add(new TextBlock{Text="Options are shown only when TikTok's account service returns them: "+String.Join(", ",result.PrivacyOptions),Foreground=Ink});SurfaceNavigation.Attach(this,w);w.Content=panel;w.Show();
+  } catch(Exception ex) { Store.Log(state, ex.Message, workspace); PublishingAttention(this, "TikTok", "TikTok is unavailable", ex.Message); Render(); } }
 }
 }

@@ -39,7 +39,6 @@ using Clipboard = System.Windows.Clipboard;
 using File = System.IO.File;
 using Panel = System.Windows.Controls.Panel;
 using Path = System.IO.Path;
-using Queue = System.Collections.Generic.Queue<SolleRia.JobRecord>;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Size = System.Windows.Size;

@@ -67,8 +67,9 @@ namespace SolleRia
                             : "Checking each connected schedule and confirming earlier moves.",
                         async token =>
                 {
-                    return await coordinator.PlanAsync(copy, w, zone, platformFilter, noon, days, false,
-                        capabilities, checkedCoverage, freshIds, token);
+                    UnifiedCorrectionPlan planned = await GetSharedScheduleCorrectionPlan(copy, w, zone, days, coordinator, request, platformFilter, noon, runReady, token);
+                    capabilities = UnifiedScheduleAdapters.Capabilities(copy, w, zone, platformFilter);
+                    return planned;
                 });
                 if (reviewedPlan == null || Wid != w) return;
                 RefreshCommandScheduleSummary(reviewedPlan, platformFilter);
@@ -150,7 +151,7 @@ namespace SolleRia
                         }
                         finally { busy = false; workspacePicker.IsEnabled = true; }
                     },
-                    () => NavigationService.Navigate(new SettingsPage(this, "schedule", "schedule-review")), platformFilter);
+                    () => { if (Wid == w) StartAllPlatformScheduleCheck(request, platformFilter); }, platformFilter);
                 // Refreshed again so outcomes merged into the plan during review appear in the
                 // summary.
                 if (Wid == w) RefreshCommandScheduleSummary(reviewedPlan, platformFilter);

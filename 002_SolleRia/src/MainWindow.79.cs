@@ -67,7 +67,7 @@ public partial class MainWindow : Window
             }
             else if (platform == "YouTube")
             {
-                AccountConnectionSnapshot saved = AccountConnections.GetCachedYouTubeSnapshot(workspace);
+                YouTubeReadSnapshot saved = AccountConnections.GetCachedYouTubeSnapshot(workspace);
                 // A remote id of at least 6 characters may also match the end of a watch URL.
                 if (saved.Identity != null && string.Equals(saved.Identity.WorkspaceId, workspace, StringComparison.Ordinal) && saved.Videos.Any(v => remote.Id == v.Id || (remote.Id.Length >= 6 && v.WatchUrl.EndsWith(remote.Id, StringComparison.Ordinal)))) account = saved.Identity.ChannelId;
             }
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
                 // An existing link to the same source hash is accepted, so repeating the link
                 // succeeds.
                 if (existing != null && !string.Equals(existing, "source-sha256:" + expected.Hash, StringComparison.Ordinal)) return "This YouTube post already has a different confirmed link.";
-                Video snapshot = VisualStateSnapshot();
+                AppState snapshot = VisualStateSnapshot();
                 await Task.Run(() =>
                 {
                     // Up to 20 attempts 250 ms apart, retrying only IOException. The filter lets
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
                     // the metadata review state, so it is only verified. Otherwise the source is
                     // revised with the "native-" tag, and metadata is prepared unless only
                     // staging.
-                    bool ready = existing != null && Directory.Exists(MidnightAppPaths.DataDirectory) && VideoPool(workspace).Any(sameMedia) && AutoMetadataReviewStore.LoadState(workspace).Any(sameMedia);
+                    bool ready = existing != null && Directory.Exists(Store.DataDirectory) && VideoPool(workspace).Any(sameMedia) && AutoMetadataReviewStore.LoadState(workspace).Any(sameMedia);
                     if (ready) await Task.Run(() => AutoMetadataReviewStore.Verify(source));
                     else
                     {
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
                     return new NativePublishedVideoEvidence { WorkspaceId = workspace, AccountId = username, IdentityVerified = true, ObservedUtc = published.ObservedUtc, VideoIds = videoIds, PublishedTimes = (Dictionary<string, object>[])TikTokPublishedAccountProof.BrowserEvidence(published, proofIdentity, workspace, username, DateTime.UtcNow)["publishedTimes"] };
                 };
                 NativeScheduleReplacementCoordinator coordinator = new NativeScheduleReplacementCoordinator(workspace, provider, sourceBinding, new[] { "TikTok" }, evidence);
-                string packageDirectory = Path.Combine(MidnightAppPaths.DataDirectory, "NativeReplacementReviews", workspace);
+                string packageDirectory = Path.Combine(Store.DataDirectory, "NativeReplacementReviews", workspace);
                 Directory.CreateDirectory(packageDirectory);
                 // The UTC stamp runs to milliseconds (17 digits), so repeated checks get distinct
                 // package names.

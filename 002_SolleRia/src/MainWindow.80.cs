@@ -18,7 +18,7 @@ namespace SolleRia
         /// never in demo mode, and either stages the reviewed request or prepares it and opens the
         /// execution dialog.
         /// </summary>
-        private async void ReviewTikTokReplacement(UnifiedCorrectionAction action, Window owner, bool stageOnly, Action staged)
+        private async Task ReviewTikTokReplacement(UnifiedCorrectionAction action, Window owner, bool stageOnly, Action staged)
         {
             if (busy || demo) return;
             EmbeddedTikTokSession session = null;
@@ -35,7 +35,7 @@ namespace SolleRia
             // in finally.
             accountCancellation = cancellationSource;
             busy = true; workspacePicker.IsEnabled = false;
-            var ownerView = AccountProgressDialog("TikTok replacement", "Reading the exact source and queue. Uploading requires your reviewed replacement plan.", cancellationSource);
+            var ownerView = PlatformAccountProgress("TikTok replacement", "Reading the exact source and queue. Uploading requires your reviewed replacement plan.", cancellationSource, "TikTok");
             ownerView.Owner = owner;
             // Closing the progress window by any means cancels the whole operation.
             ownerView.Closing += delegate { cancellationSource.Cancel(); };
@@ -77,19 +77,20 @@ namespace SolleRia
                 if (!Guid.TryParse(pageId, out sourceReviewOperation) || String.IsNullOrWhiteSpace(browserTimeZone)) throw new InvalidOperationException("The owned TikTok queue or its browser timezone is unavailable. Finish sign-in in the opened window, then retry this review.");
                 // The request argument is ignored, so every binding points at this one local
                 // source and hash.
-                Func<NativeScheduleReplacementRequest, NativeReplacementSourceBinding> reviewSourceBinding = _ => new NativeReplacementSourceBinding("local:" + source.Id, "tiktok-sh-history", source.Path, source.Hash, true, false);
+                Func<NativeScheduleReplacementRequest, NativeReplacementSourceBinding> reviewSourceBinding = _ => new NativeReplacementSourceBinding { WorkspaceId = workspace, AccountId = resolvedUsername, OldRemoteId = action.RemoteId, SourcePath = source.Path, SourceSha256 = source.Hash.ToLowerInvariant(), VerifiedUtc = DateTime.UtcNow };
                 var publishedClient = TikTokClient();
                 // Reads the published list when the provider calls it, not now. With no newest
                 // entry it throws, and no replacement is uploaded.
                 Func<NativeScheduleReplacementRequest, System.Threading.CancellationToken, System.Threading.Tasks.Task<NativePublishedVideoEvidence>> proveNewest = async (_, cancellation) =>
                 {
                     var postedSnapshot = await publishedClient.ReadPublishedAsync(workspace, cancellation);
-                    if (postedSnapshot.Newest == null) throw new InvalidOperationException("TikTok Studio did not show a completed old copy; no replacement was uploaded.");
-                    var posted = postedSnapshot.Newest;
+                    if (postedSnapshot.Videos == null || postedSnapshot.Videos.Count == 0) throw new InvalidOperationException("TikTok Studio did not show a completed old copy; no replacement was uploaded.");
                     var observedAt = DateTime.UtcNow;
-                    return new NativePublishedVideoEvidence(posted.RemoteId, posted.CaptionHash, posted.AudienceHash, posted.Completed, observedAt, TikTokPublishedAccountProof.BrowserEvidence(postedSnapshot, publishedClient.GetIdentity(workspace), workspace, resolvedUsername, observedAt).Verified);
+                    // BrowserEvidence throws unless the public videos prove this exact username.
+                    var proof = TikTokPublishedAccountProof.BrowserEvidence(postedSnapshot, publishedClient.GetIdentity(workspace), workspace, resolvedUsername, observedAt);
+                    return new NativePublishedVideoEvidence { WorkspaceId = workspace, AccountId = resolvedUsername, IdentityVerified = true, ObservedUtc = postedSnapshot.ObservedUtc, VideoIds = (List<string>)proof["videoIds"], PublishedTimes = (Dictionary<string, object>[])proof["publishedTimes"] };
                 };
-                var provider = new TikTokNativeReplacementProvider(cdpValue, System.IO.Path.Combine(Store.DataDirectory, "native-tiktok-replacements"), workspace, resolvedUsername, pageId, tikTokZone, browserTimeZone, true, reviewSourceBinding, proveIdentityBoundary: cdpValue, proveNewestPublished: proveNewest);
+                var provider = new TikTokNativeReplacementProvider(cdpValue, System.IO.Path.Combine(Store.DataDirectory, "native-tiktok-replacements"), workspace, resolvedUsername, pageId, tikTokZone, browserTimeZone, true, reviewSourceBinding, deleteTransport: cdpValue, publishedEvidenceResolver: proveNewest);
                 var coordinator = new NativeScheduleReplacementCoordinator(replacementsRoot, provider);
                 if (existing != null)
                 {
@@ -198,14 +199,14 @@ namespace SolleRia
                     if(string.IsNullOrWhiteSpace(confirmation)) return; working=true; controls.IsEnabled=false; status.Text="Verifying the later copy, then deleting only the exact old copy…";
                     // If the call fails, the record is reloaded from its saved state where one
                     // exists, so the dialog shows what actually happened.
-                    try{record=await coordinator.ApproveDeleteAsync(workspace,record.Id,record.ReplacementRemoteId,confirmation,cancellation);log();render();}
-                    catch(Exception ex){status.Text=ex.Message;record=provider.BinaryExtension.TryLoad(workspace,record.Id)??record;}
+                    try{record=await coordinator.ApproveDeleteAsync(TikTokDeleteApproval(record,workspace,confirmation),cancellation);log();render();}
+                    catch(Exception ex){status.Text=ex.Message;record=coordinator.Read(workspace).FirstOrDefault(r=>r.Id==record.Id)??record;}
                     finally{working=false;controls.IsEnabled=true;}
                 }
                 async void LeaveOldCopy()
                 {
                     var choice=UiNotice.ConfirmEscalation(w,"Leave the old copy in place?\n\nThe verified later copy stays scheduled. TikTok still exposes both copies, so this operation remains open rather than claiming the same post is gone.\n\nYou can reopen this item to remove the old copy later.","Keep old copy for now","Leave old copy"); if(choice!=MessageBoxResult.Yes) return; working=true; controls.IsEnabled=false; status.Text="Keeping the old copy and leaving this operation open…";
-                    try{record=await coordinator.LeaveOldCopyAsync(workspace,record.Id,record.ReplacementRemoteId,cancellation);log();render();}catch(Exception ex){status.Text=ex.Message;}finally{working=false;controls.IsEnabled=true;}
+                    try{record=await coordinator.ChooseManualCleanupAsync(workspace,record.Id,cancellation);log();render();}catch(Exception ex){status.Text=ex.Message;}finally{working=false;controls.IsEnabled=true;}
                 }
                 controls.Children.Add(NativeReplacementDialogButton("Verify / resume",Resume,false));
                 // Removal and keep-old actions appear only while deletion awaits approval and a

@@ -161,7 +161,7 @@ namespace SolleRia
                 if (workspace == Wid)
                 {
                     BoardNotice("YouTube confirmed the video is absent. Refreshing the channel schedule.");
-                    RefreshConnectedCalendar("YouTube");
+                    StartReadOnlyCalendarRefresh("YouTube");
                 }
             }
             else if (instruction.Text.StartsWith("Deletion has not", StringComparison.Ordinal))

@@ -70,9 +70,9 @@ namespace SolleRia
             bool hashVerified = false;
             try { Engine.VerifySource(source); hashVerified = source.Hash == request.SourceHash && source.Length == request.SourceLength; } catch { }
             var now = DateTime.UtcNow;
-            // The queue counts as observed when the cached read was verified within the window
-            // the preflight accepts; an empty complete channel is observed now.
-            var observed = (queue.Videos ?? new List<RemoteVideo>()).Select(v => v.VerifiedUtc).DefaultIfEmpty(now).Min();
+            // The queue was observed at the channel's last completed sync; no sync yet reads as
+            // never observed.
+            var observed = queue.Identity == null ? default(DateTime) : queue.Identity.LastSyncUtc;
             return UploadEligibility.Validate(new UploadPreflightInput
             {
                 UserSelectedRelease = userSelectedRelease,
@@ -256,6 +256,26 @@ namespace SolleRia
         {
             return string.IsNullOrWhiteSpace(accountName) ? platform : platform + " · " + accountName.Replace("\n", " ");
         }
+        /// <summary>
+        /// Saves the pending moves of one platform in this workspace on the platform, as the
+        /// board's save does for all; the first move not confirmed stays pending with the rest.
+        /// </summary>
+        async void SavePlatform(string platform)
+        {
+            string workspace = Wid;
+            try
+            {
+                foreach (var move in boardMoves.Where(m => m.Workspace == workspace && m.Platform == platform && m.TargetUtc.HasValue).ToList())
+                {
+                    if (workspace != Wid) return;
+                    if (!await MoveCalendarReleaseAsync(move.Platform, move.Account, move.RemoteId, move.BeforeUtc, move.RequireTargetUtc())) return;
+                    StoreBoardMoves(boardMoves.Except(new[] { move }).ToList());
+                }
+                if (workspace == Wid) Render();
+            }
+            catch (Exception ex) { UiNotice.Show(this, ex.Message, "Calendar needs attention"); }
+        }
+
         /// <summary>
         /// Opens the slot of a calendar cell, keyed "yyyy-MM-dd HH:mm".
         /// </summary>

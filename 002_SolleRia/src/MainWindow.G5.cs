@@ -270,5 +270,47 @@ namespace SolleRia
             w.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             w.ShowDialog();
         }
+
+        /// <summary>
+        /// A platform card on the Accounts page: title, status line and note on top, then the
+        /// details, the action row and the primary account button.
+        /// </summary>
+        UIElement CompactAccountCard(UIElement header, UIElement status, UIElement note, UIElement actions, UIElement details, Button primary)
+        {
+            var body = new StackPanel();
+            body.Children.Add(header);
+            if (status != null) { body.Children.Add(status); body.Children.Add(new Border { Height = 10 }); }
+            if (note != null) body.Children.Add(note);
+            if (details != null) { body.Children.Add(new Border { Height = 8 }); body.Children.Add(details); }
+            if (actions != null) { body.Children.Add(new Border { Height = 10 }); body.Children.Add(actions); }
+            if (primary != null) { primary.HorizontalAlignment = HorizontalAlignment.Left; primary.Margin = new Thickness(0, 12, 0, 0); body.Children.Add(primary); }
+            return new Border { Child = body, Background = AppearancePreferences.Brush("Surface"), BorderBrush = Hex("#DDE4ED"), BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 6, 15, 16), Margin = new Thickness(0, 0, 23, 16) };
+        }
+
+        /// <summary>
+        /// Facebook publishing state of the connected Page; without publishing consent the row
+        /// gets the action that asks Meta for it.
+        /// </summary>
+        TextBlock MetaPublishingStatus(WrapPanel row)
+        {
+            bool enabled = false;
+            if (!demo) { try { enabled = MetaClient().HasPublishingPermission(Wid); } catch (Exception ex) { metaError = ex.Message; } }
+            if (!enabled && !demo) row.Children.Add(Button("Enable Facebook publishing", EnableMetaPublishing));
+            return Text(enabled ? "Facebook publishing enabled for this Page." : "Read-only connection · Facebook publishing is not enabled.", 12, enabled ? Hex("#138F80") : Muted, false);
+        }
+
+        /// <summary>Asks Meta for publishing consent on the verified Page; the read connection stays if it fails.</summary>
+        async void EnableMetaPublishing()
+        {
+            if (demo) return;
+            MetaConnectionClient client;
+            try { client = MetaClient(); }
+            catch (Exception ex) { UiNotice.Show(this, ex.Message, "Meta sign-in"); return; }
+            var wid = Wid;
+            var pages = await MetaOperation("Enable Facebook publishing", "In this workspace’s browser, allow Midnight to publish to the selected Page.", token => client.AuthorizeAndSelectPublishingPage(wid, token), null, "Facebook");
+            if (pages == null || Wid != wid) return;
+            BuildShell();
+            Notify(client.HasPublishingPermission(wid) ? "Facebook publishing enabled for this Page." : "Meta did not grant publishing for this Page.");
+        }
     }
 }

@@ -67,7 +67,7 @@ namespace SolleRia
             {
                 // Do not guess a timezone from server or account formatting. Obtain native contracts first,
                 // then exact times can be projected to this Page's contract timezone and converted locally.
-                if (onResult == null) RequestNativeMetaScan();
+                if (onResult == null) ReadNativeMetaSchedules(null);
                 return;
             }
             // Only the callback path checks the projection first; the interactive path goes on

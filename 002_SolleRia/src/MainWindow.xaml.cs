@@ -83,7 +83,7 @@ public partial class MainWindow
         var displayed = card.Destinations.Where(row => row.Platform == platform).ToList();
         foreach (var row in displayed)
         {
-            var pending = boardMoves.FirstOrDefault(item => LegacyRecordObservationMatches(item.ObservationKey, row));
+            var pending = boardMoves.FirstOrDefault(item => item.Workspace == Wid && item.Identity == ImportedIdentity(row) && item.BeforeUtc == row.Utc);
             var local = ImportedLocal(row);
             // This single-row card lets the remove button act on this one post rather than the
             // whole video.
@@ -149,8 +149,7 @@ public partial class MainWindow
                 evidence.TextWrapping = TextWrapping.Wrap;
                 group.Children.Add(evidence);
                 add("Review " + platform + " app job", "Review this saved job and its recovery actions", false, () =>
-                    MessageBox.Show(this, JobProofMessage(row), "SolleRia",
-                        MessageBoxButton.OK, MessageBoxImage.Information));
+                    ImportedScheduleDetails(row));
             }
             // Verification applies only to live Instagram or TikTok rows with a numeric id of 10
             // to 30 digits.
@@ -158,7 +157,7 @@ public partial class MainWindow
                       && row.Status == "Scheduled" && row.Provenance != "app-job"
                       && Regex.IsMatch(row.Id ?? "", @"^[0-9]{10,30}$"))
             {
-                add("Verify time", "Check this post on " + platform, false, () => Verify(row));
+                add("Verify time", "Check this post on " + platform, false, () => ConfirmAppScheduledJob(row));
             }
             // Moving is offered only for a future platform time with status "Scheduled" or "App
             // scheduled", and only when no move is pending or the pending one lost its time.
@@ -170,7 +169,7 @@ public partial class MainWindow
                 var destination = new VisualBoardCard{ Title = card.Title, Local = local,
                     Platforms = new List<string>{ platform },
                     Destinations = new List<ImportedSchedule>{ row } };
-                destination.MoveRemote = target => MoveRemote(target, row, destination);
+                destination.MoveRemote = target => StageVisualRemoteMove(destination.Destinations, target);
                 add(timeUnknown ? "Choose time again" : "Move " + platform + " only", "Choose a new time", true,
                     () => PickBoardDestination(destination, platform));
             }
@@ -192,12 +191,12 @@ public partial class MainWindow
                     {
                         add("Review replacement…",
                             "Schedule a new Instagram copy and review cleanup of the original", false,
-                            () => ReviewInstagramLegacyReplacement(movedPost));
+                            () => ReviewInstagramLegacyReplacement(this, movedPost));
                     }
                 }
                 // Discarding refreshes the calendar so the pending marker disappears.
                 add("Discard move", "Discard the proposed time for this post", false,
-                    () => { boardDraft.Discard(pending); RefreshCalendarView(); });
+                    () => { StoreBoardMoves(boardMoves.Where(m => m != pending).ToList()); Render(); });
                 if (!demo) add("Check again", "Refresh platform schedules", false, RefreshBoardSchedules);
                 if (!demo && !timeUnknown) add("Save " + platform + " move", "Save the proposed time for this post only", true, () => SavePlatform(platform));
             }

@@ -104,7 +104,7 @@ namespace SolleRia
                 DrainPendingMetaRead();
             }
         }
-    async Task<BitmapSource> LoadAwakePreviewAsync(string path, string key)
+    async Task<BitmapSource> CachedFrame(string path, string key)
     {
         var cache = PreviewCachePath(key);
         BitmapSource image = await Task.Run<BitmapSource>(delegate

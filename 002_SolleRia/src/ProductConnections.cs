@@ -168,6 +168,8 @@ namespace SolleRia
         public DateTime? TargetUtc;
         public DateTime? OriginalUtc;
         public List<CommandPlannedDestination> Destinations = new List<CommandPlannedDestination>();
+        // The platforms still to be sent: destinations the planner found missing.
+        public List<string> MissingPlatforms { get { return Destinations.Where(d => d.Status == "Missing").Select(d => d.Platform).ToList(); } }
     }
 
     internal sealed class CommandPlannedDestination

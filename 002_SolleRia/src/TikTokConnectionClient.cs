@@ -438,7 +438,7 @@ namespace SolleRia
                     // beyond DateTime's range. Out-of-range or missing times leave PublishedUtc
                     // null.
                     if (long.TryParse(Text(row, "create_time"), out created) && created > 0 && created < 253402300800L) published = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(created);
-                    items.Add(new TikTokPublishedVideo { Id = id, Title = Text(row, "title"), Description = Text(row, "video_description"), CoverUrl = Text(row, "cover_image_url"), ShareUrl = Text(row, "share_url"), PublishedUtc = published, Views = MetricCount(row, "view_count"), Likes = MetricCount(row, "like_count"), Comments = MetricCount(row, "comment_count"), Shares = MetricCount(row, "share_count") });
+                    items.Add(new TikTokPublishedVideo { Id = id, Publicity = "Public", Title = Text(row, "title"), Description = Text(row, "video_description"), CoverUrl = Text(row, "cover_image_url"), ShareUrl = Text(row, "share_url"), PublishedUtc = published, Views = MetricCount(row, "view_count"), Likes = MetricCount(row, "like_count"), Comments = MetricCount(row, "comment_count"), Shares = MetricCount(row, "share_count") });
                 }
                 object more;
                 if (!data.TryGetValue("has_more", out more) || !(more is bool)) throw new InvalidOperationException("TikTok omitted pagination completeness.");
@@ -636,7 +636,11 @@ namespace SolleRia
     }
     public sealed class TikTokConnectionConfig { public string BrokerOrigin { get; set; } }
     public sealed class TikTokAccountIdentity { public string OpenId { get; set; } public string DisplayName { get; set; } public string AvatarUrl { get; set; } public DateTime VerifiedUtc { get; set; } }
-    public sealed class TikTokPublishedVideo { public string Id { get; set; } public string Title { get; set; } public string Description { get; set; } public string CoverUrl { get; set; } public string ShareUrl { get; set; } public DateTime? PublishedUtc { get; set; } public long? Views { get; set; } public long? Likes { get; set; } public long? Comments { get; set; } public long? Shares { get; set; } }
+    /// <summary>
+    /// One video of the creator's public list. Publicity is "Public" for every video the public
+    /// video list returns; AccountId is the username its share link names, or null.
+    /// </summary>
+    public sealed class TikTokPublishedVideo { public string Id { get; set; } public string Publicity { get; set; } [System.Web.Script.Serialization.ScriptIgnore] public string AccountId { get { var match = Regex.Match(ShareUrl ?? "", @"^https://www\.tiktok\.com/@([A-Za-z0-9._]{2,24})/video/[0-9]{10,30}/?$"); return match.Success ? match.Groups[1].Value : null; } } public string Title { get; set; } public string Description { get; set; } public string CoverUrl { get; set; } public string ShareUrl { get; set; } public DateTime? PublishedUtc { get; set; } public long? Views { get; set; } public long? Likes { get; set; } public long? Comments { get; set; } public long? Shares { get; set; } }
     public sealed class TikTokPublishedSnapshot { public TikTokAccountIdentity Identity { get; set; } public List<TikTokPublishedVideo> Videos { get; set; } public bool Complete { get; set; } public DateTime ObservedUtc { get; set; } public string Limitation { get { return "Public published videos only. TikTok's native scheduled/private queue is not exposed by this API."; } } }
 
     internal sealed class TikTokVault { public bool PublishingAuthorized { get; set; } public string Workspace { get; set; } public string Broker { get; set; } public string AccessToken { get; set; } public string RefreshToken { get; set; } public DateTime ExpiresUtc { get; set; } public DateTime RefreshExpiresUtc { get; set; } public List<string> Scopes { get; set; } public TikTokAccountIdentity Identity { get; set; } public TikTokPublishedSnapshot Snapshot { get; set; } }

@@ -167,5 +167,50 @@ namespace SolleRia.Tests
                 Assert.Null(links.FindDisplaySource(folder.State, LibraryFolder.Workspace, channel, remote));
             }
         }
+
+        /// <summary>Serves one health answer on a free local port, then stops.</summary>
+        static async Task<T> WithHealthEndpoint<T>(string body, Func<string, Task<T>> run)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start(); int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            string root = "http://127.0.0.1:" + port + "/";
+            using (var listener = new System.Net.HttpListener())
+            {
+                listener.Prefixes.Add(root);
+                listener.Start();
+                Task serve = Task.Run(async () =>
+                {
+                    var context = await listener.GetContextAsync();
+                    Assert.Equal("/healthz", context.Request.Url.AbsolutePath);
+                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                });
+                T result = await run(root);
+                await serve;
+                return result;
+            }
+        }
+
+        [Fact]
+        public async Task MetaServiceCheckAcceptsOnlyTheConnectionService()
+        {
+            var healthy = await WithHealthEndpoint("{\"status\":\"ok\",\"service\":\"mivitro-connection-broker\"}",
+                root => MetaConnectionClient.CheckServiceAsync(new MetaBrokerConfig { BaseUrl = root }));
+            Assert.Equal("ok", healthy["status"]);
+            // Another service answering "ok" at the address is refused.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => WithHealthEndpoint("{\"status\":\"ok\",\"service\":\"other\"}",
+                root => MetaConnectionClient.CheckServiceAsync(new MetaBrokerConfig { BaseUrl = root })));
+        }
+
+        [Fact]
+        public void ServiceDowntimeRetriesThenStops()
+        {
+            var state = new AppState { ServiceDowntimeCount = ServiceDowntimePolicy.RetryLimit };
+            Assert.Equal(ServiceDowntimePolicy.FailureAction.RetryLater, ServiceDowntimePolicy.Evaluate(state).Action);
+            state.ServiceDowntimeCount++;
+            Assert.Equal(ServiceDowntimePolicy.FailureAction.Stop, ServiceDowntimePolicy.Evaluate(state).Action);
+        }
     }
 }
