@@ -116,7 +116,7 @@ namespace SolleRia
                             !string.IsNullOrEmpty(result.ownerPhoto))
                         {
                             var cached = CreatorPhotoCache.StudioPhoto(workspace);
-                            if (cached == result.ownerPhoto) SetCachedCreatorPhoto(sidebarCreatorAvatar, workspace, new Uri(cached));
+                            if (cached == result.ownerPhoto) LoadCreatorPhoto(sidebarCreatorAvatar, workspace, new Uri(cached));
                         }
                     }
                     if (result.rows != null && !string.IsNullOrWhiteSpace(result.owner) && (platform != "YouTube" || result.fingerprint != null))

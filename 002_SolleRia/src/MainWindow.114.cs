@@ -181,7 +181,7 @@ namespace SolleRia
                 {
                     try
                     {
-                        VideoReviewMetadata draft = await editor.pka.ReviewSourceOnce(editor.video, editor.pka.state.Settings, default(CancellationToken), retryAttempt);
+                        VideoReviewMetadata draft = await editor.pka.ReviewSourceAsync(editor.video, editor.pka.state.Settings, default(CancellationToken), retryAttempt);
                         // The result is discarded unless the editor is still in the shell on the
                         // Overview page of the same workspace.
                         if (!ReferenceEquals(editor.owner.Parent, editor.pka.shell) || editor.pka.page != "Overview" || editor.pka.Wid != editor.video.WorkspaceId) return;

@@ -111,7 +111,7 @@ namespace SolleRia {
             // Saved before dispatch for the same reason as the move path.
             Save();
             var end = row;
-            RecordCommandDelivery(end, await DispatchMissingPost(workspace, release.Source, row.Platform, row.AccountId, target, token));
+            RecordCommandDelivery(end, await DispatchSync(workspace, release.Source, row.Platform, row.AccountId, target, token));
         }
 }
 }

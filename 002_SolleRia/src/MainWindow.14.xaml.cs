@@ -73,7 +73,7 @@ public partial class MainWindow : Window {
             if(libraryPage){
                 // With no scheduled videos, earliest falls back to start. The backfill loop then
                 // begins one week before oldest and adds nothing.
-                DateTime earliest=state.Videos.Where(video=>video.WorkspaceId==workspace&&video.ScheduledUtc.HasValue).Select(video=>TimeZoneInfo.ConvertTimeFromUtc(video.ScheduledUtc.Value,displayZone).Date).DefaultIfEmpty(start).Min();
+                DateTime earliest=state.Posts.Where(post=>post.WorkspaceId==workspace&&!string.IsNullOrEmpty(post.LocalTime)).Select(post=>TimeZoneInfo.ConvertTimeFromUtc(Engine.ToUtc(post.LocalTime,post.TimeZoneId),displayZone).Date).DefaultIfEmpty(start).Min();
                 DateTime oldest=PlannerSunday(earliest);
                 int remaining=12;
                 // This walks back at most 12 weeks, skipping weeks that were completed less than

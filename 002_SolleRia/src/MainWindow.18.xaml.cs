@@ -22,7 +22,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using SolleRia.Resources;
 
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
@@ -122,7 +121,7 @@ namespace SolleRia
                     catch (OperationCanceledException) { throw; }
                     catch (Exception ex) { metaVerifyError = "Checked the connected account. Meta Planner check: " + ex.Message; }
                 }
-                var inboxCoverage = await Task.Run(() => InboxOwnedCoverageEvidence(new UIStateProjection(state).InboxItems), token);
+                var inboxCoverage = await Task.Run(() => InboxCoverageReader.Read(state, workspace, platforms), token);
                 // Returns null, not an empty list, when the workspace changed or another recovery
                 // pass holds busy, so callers must handle null.
                 if (Wid != workspace || recoveryOnly && busy) return null;
@@ -188,7 +187,7 @@ namespace SolleRia
                                     busy = true;
                                     workspacePicker.IsEnabled = false;
                                 }
-                                await ProcessCommandDestination(state, snapshot, plan.Item1, plan.Item2, row, failed, token);
+                                await ProcessDestination(state, snapshot, plan.Item1, plan.Item2, row, failed, token);
                                 // Only rows that were scheduled and carry a target time release
                                 // their slot.
                                 if (row.TargetUtcTicks > 0 && (row.Status == "Scheduled" || row.Status == "Scheduled in MM"))

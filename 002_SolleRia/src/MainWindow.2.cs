@@ -230,6 +230,10 @@ namespace SolleRia
                 chatPipe?.Dispose();
                 pendingMetaRead.Dispose();
             };
+            // The first scan waits for the first tick; a running studio read is found by its
+            // workspace key.
+            DateTime lastScan = DateTime.MinValue;
+            Func<StudioReadTarget> activeStudioReadTarget = () => demo ? null : activeStudioReads.Where(k => k.StartsWith(Wid + "|", StringComparison.Ordinal)).Select(k => new StudioReadTarget { Workspace = Wid, View = page }).FirstOrDefault();
             timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
             // The timer does not wait for this async handler. If one pass takes longer than 30
             // seconds, the next tick can start while it is still running. The empty catch keeps

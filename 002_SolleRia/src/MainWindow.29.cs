@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         bool metaNeeded = accounts["Instagram"] != "" || accounts["Facebook"] != "";
         if (metaNeeded)
         {
-            var connect = Button("Connect Meta comments", EnableSupporterMetaAccess);
+            var connect = Button("Connect Meta comments", EnableMetaComments);
             connect.IsEnabled = !supporterWorking; connect.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             details.Children.Add(connect);
         }
@@ -157,42 +157,6 @@ public partial class MainWindow : Window
         if (supporterLoadedWorkspace != Wid && !supporterWorking) { supporterLoadedWorkspace = Wid; Dispatcher.BeginInvoke(new Action(async () => { supporterWorking = true; Render(); try { await RefreshSupporters(); } finally { supporterWorking = false; Render(); UpdateSupporterRefreshStatus(); } })); }
     }
 
-    private async void EnableSupporterMetaAccess()
-    {
-        // Only one Meta connection attempt runs at a time.
-        if (supporterWorking) return;
-        supporterWorking = true; supporterNotice = "Connecting Facebook and Instagram comments…"; Render(); UpdateSupporterRefreshStatus();
-        string error = "";
-        // The connection refresh runs off the UI thread. Its positional fields 0 to 4 are
-        // facebook, facebookName, instagram, instagramName and token.
-        var values = await Task.Run(() => AccountConnections.Refresh(Wid, out error));
-        string facebook = Field(values, 0), facebookName = Field(values, 1), instagram = Field(values, 2), instagramName = Field(values, 3), token = Field(values, 4);
-        if (!string.IsNullOrEmpty(token))
-        {
-            AccountConnections.SaveMetaComment(Wid, facebook, facebookName, instagram, instagramName, token);
-            supporterNotice = "Meta comments are connected. Refreshing now…";
-            // supporterWorking stays true through this scan, which keeps the actions disabled and
-            // blocks the initial-scan trigger in the render.
-            await RefreshSupporters();
-            supporterWorking = false; Render(); UpdateSupporterRefreshStatus();
-            return;
-        }
-        if (!(AddChannel("auto", "Auto detect channel type") is { } socials))
-        {
-            supporterWorking = false; supporterNotice = "Meta comments were not connected."; Render(); UpdateSupporterRefreshStatus();
-            return;
-        }
-        await socials.WaitForNavigationAsync(false);
-        if (socials.IsClosed)
-        {
-            supporterWorking = false; supporterNotice = "Meta comments were not connected."; Render(); UpdateSupporterRefreshStatus();
-            return;
-        }
-        // Nothing is refreshed here. The user finishes sign-in in the opened window and then
-        // presses Refresh.
-        supporterWorking = false; supporterNotice = "Complete the Facebook/Instagram sign-in in the opened window, then Refresh. Comments use your connected Meta comment-management access — nothing is sent unless you reply."; Render(); UpdateSupporterRefreshStatus();
-    }
-
     private string SupporterViewSignature(string workspace)
     {
         return InboxSignature(SupporterStore.Load(workspace));
@@ -207,62 +171,10 @@ public partial class MainWindow : Window
             serializer.Serialize(inbox.Sources.Select(s => new { s.Platform, s.Account, s.Complete, s.Message }).OrderBy(s => s.Platform).ToList());
     }
 
-    private async Task<SupporterSource> TikTokCommentAvailability(string workspace, string account, bool refresh, CancellationToken token)
-    {
-        var products = await CloudConnectionClient.FetchAccountProductsAsync(workspace, AccountConnections.LoadSettings(Wid).CloudServerUrl, account);
-        SupporterSource source;
-        // An error product gives its own message, a present product fetches comments, and a
-        // missing product gives reconnect guidance. All three outcomes are saved.
-        if (products.TryGetValue("tiktok-comments", out var product) && product.Status == "error")
-            source = new SupporterSource { Platform = "TikTok", Account = account, Complete = false, Message = product.Message };
-        else if (products.ContainsKey("tiktok-comments"))
-            source = await CloudSupporterClient.FetchCommentsAsync(workspace, account, refresh, token);
-        else
-            source = new SupporterSource { Platform = "TikTok", Account = account, Complete = false, Message = "Create a new DeepLink in TechHub, then reconnect this account to enable comments." };
-        TechHubIntegration.SaveSourceStatus(workspace, state.Settings.CloudServerUrl, source);
-        return source;
-    }
-
     private void UpdateSupporterRefreshStatus()
     {
         if (supporterRefreshButton is not null) { supporterRefreshButton.Content = supporterRefreshing ? "Refreshing…" : "Refresh"; supporterRefreshButton.IsEnabled = !supporterRefreshing; }
         if (supporterPreviewStatus is not null) supporterPreviewStatus.Text = supporterNotice;
-    }
-
-    private async void CompleteYouTubeConnection()
-    {
-        if (MessageBox.Show("Midnight will close Comments & Replies, delete every Midnight-created public comment on the channel, reset Social Hub comment processing, and open Google's YouTube checkbox screen for a fresh comment authorization. Continue?", "Reconnect YouTube comments", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-        // A cleanup error stops the process before the browser opens.
-        string? closeError = await TechHubIntegration.CloseYouTubeAsync(Wid, AccountConnections.LoadSettings(Wid).CloudServerUrl);
-        if (!string.IsNullOrEmpty(closeError)) { UiNotice.Show(this, closeError!, "YouTube cleanup failed"); return; }
-        TechHubIntegration.OpenBrowser(Wid, state, "Social", "YouTube");
-        supporterNotice = $"{AppPaths.TechHubProduct} is cleaning YouTube comments and waiting for a fresh authorization. The missing comments checkbox will appear automatically.";
-        bool cleaned = false; string cleanupError = "";
-        // Polls up to 60 times at 2 s intervals, about 2 minutes. Cleanup counts as done only when
-        // the product reports an error starting "Comments scope still missing"; the latest
-        // non-empty message is kept for reporting.
-        for (int attempt = 0; attempt < 60; attempt++)
-        {
-            await Task.Delay(2000);
-            var products = await CloudConnectionClient.FetchAccountProductsAsync(Wid, AccountConnections.LoadSettings(Wid).CloudServerUrl, YouTubeConnectionClient.MidnightWorkspaceId(Wid));
-            if (products.TryGetValue("youtube", out var product) && product.Status == "error" && product.Message.StartsWith("Comments scope still missing")) { cleaned = true; break; }
-            if (products.TryGetValue("youtube", out product) && !string.IsNullOrEmpty(product.Message)) cleanupError = product.Message;
-        }
-        if (!cleaned)
-        {
-            // One final read gives the most current message. The function then returns without
-            // opening the authorization window.
-            var products = await CloudConnectionClient.FetchAccountProductsAsync(Wid, AccountConnections.LoadSettings(Wid).CloudServerUrl, YouTubeConnectionClient.MidnightWorkspaceId(Wid));
-            cleanupError = products.TryGetValue("youtube", out var product) && !string.IsNullOrEmpty(product.Message) ? product.Message : cleanupError;
-            supporterNotice = $"YouTube cleanup is still running: {cleanupError}"; return;
-        }
-        // Keep YouTube analytics connected during the required disconnect. Request comment
-        // management here from the new authorization; never fall back to the solid consent path.
-        var popup = AddChannel("youtube", "Connect a YouTube channel");
-        if (popup is null) { supporterNotice = "YouTube comments were not re-authorized."; return; }
-        await popup.WaitForNavigationAsync(false);
-        if (popup.IsClosed) { supporterNotice = "YouTube comments were not re-authorized."; return; }
-        await RefreshSupporters();
     }
 
     private void CompactSupporterAction(Button button)

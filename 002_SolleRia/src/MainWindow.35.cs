@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         discard.IsEnabled = !visualBoardSaving && (boardDraft.HasChanges || VisualRemoteMovesPending); discard.ToolTip = "Restore this workspace’s calendar to its last save."; nav.Children.Add(discard);
         // "Save cleared plans" shows only when the draft has changes, nothing is left to clear,
         // and no remote moves wait.
-        var saveButton = ProcessingButton(boardDraft.HasChanges && !boardDraft.CanClearPlans && !VisualRemoteMovesPending ? "Save cleared plans" : "Save changes", SaveBoardChangesAsync, true);
+        var saveButton = ProcessingButton(boardDraft.HasChanges && !boardDraft.CanClearPlans && !VisualRemoteMovesPending ? "Save cleared plans" : "Save changes", SaveBoardPlansAsync, true);
         saveButton.IsEnabled = !visualBoardSaving && (boardDraft.HasChanges || VisualRemoteMovesPending); nav.Children.Add(saveButton);
         saveProgress = new ProgressBar { Width = 42, Height = 6, Margin = new Thickness(8, 0, 2, 8), VerticalAlignment = VerticalAlignment.Center, IsIndeterminate = visualBoardSaving, Visibility = visualBoardSaving ? Visibility.Visible : Visibility.Collapsed }; nav.Children.Add(saveProgress);
         string caption = saveStatusWorkspace == Wid ? saveStatus : "";

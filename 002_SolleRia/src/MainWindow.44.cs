@@ -387,44 +387,13 @@ namespace SolleRia
             actions.Children.Add(ProcessingButton("Choose image",async delegate{
                 var pick=new Microsoft.Win32.OpenFileDialog{Title="Choose a thumbnail image",Filter="Images|"+AppConfig.ImageExtensions+"|All files|*.*",CheckFileExists=true};
                 if(pick.ShowDialog(owner)!=true)return;
-                var result=await YouTubeThumbnailClient.PrepareAsync(pick.FileName,owner.LocalAppDataFolder());
+                var result=await YouTubeThumbnailClient.PrepareAsync(pick.FileName,Store.DataDirectory);
                 local=result.LocalPath;credential=result.Credential;filename.Text=result.Filename+" ("+result.Detail+")";
                 preview.Source=BitmapFrame.Create(new Uri(result.LocalPath));preview.Visibility=WinVisibility.Visible;remove.Visibility=WinVisibility.Visible;
             },false,false));actions.Children.Add(remove);
             var control=Stack(new UIElement[]{Text("Custom thumbnail (optional)",12,Ink,true),preview,actions,filename});
             control.Margin=new Thickness(0,6,0,8);form.Children.Add(control);
             return delegate{if(local==null)return null;return new YouTubeThumbnailImage(local,credential);};
-        }
-
-        async Task ApplyYouTubeThumbnail(YouTubeUploadRequest request,string remote)
-        {
-            string local=request.ThumbnailLocalPath;string credential=request.ThumbnailCredential;
-            // When only a credential is stored, the local copy is looked up through it in the
-            // folder of the remote path.
-            if(local==null&&!string.IsNullOrWhiteSpace(credential))
-            {
-                var verified=await YouTubeThumbnailClient.VerifyLocalAsync(credential,Path.GetDirectoryName(remote));
-                local=verified;
-            }
-            if(local!=null)
-            {
-                UploadScreen("YouTube thumbnail","Setting your uploaded thumbnail...");
-                try{await YouTubeApi.SetThumbnailAsync(remote,local);}
-                finally{if(!string.IsNullOrWhiteSpace(request.ThumbnailStaleRoot)&&Directory.Exists(request.ThumbnailStaleRoot))try{YouTubeThumbnailClient.RemoveCreatorCopy(Path.Combine(request.ThumbnailStaleRoot,Path.GetFileName(local??"thumbnail.png")));}catch{}}
-                // A custom thumbnail ends here, so the automatic-thumbnail path never runs after
-                // it.
-                return;
-            }
-            if(!string.IsNullOrWhiteSpace(request.AutoThumbnailStatus))
-            {
-                var thread=new ManualResetEvent(false);Exception failure=null;
-                // Browser extraction runs on its own STA thread. Any failure is captured and
-                // rethrown on the calling thread after the wait.
-                var sta=new Thread(delegate(){try{BrowserUpload.Extract(new[]{new AuthStep("https://studio.youtube.com/","Midnight sets the creator copy of the video’s first frame as the YouTube thumbnail.")},delegate(Dictionary<string,AuthProfileResult> profiles,string workDirectory){AuthProfileResult target;if(profiles==null||!profiles.TryGetValue("studio.youtube.com",out target)||target==null)throw new InvalidOperationException("MM could not prepare the creator thumbnail.");YouTubeThumbnailClient.EnableAuto(target,remote,request.AutoThumbnailStatus);},ProcessingWindow.Current);}catch(Exception error){failure=error;}finally{thread.Set();}});
-                // WaitOne blocks the calling thread until the STA thread signals, whether it
-                // succeeded or failed.
-                sta.SetApartmentState(ApartmentState.STA);sta.Start();thread.WaitOne();if(failure!=null)throw failure;
-            }
         }
 
         void ReviewPostReceipt(ActivityEntry entry,bool expanded)

@@ -20,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Web.Script.Serialization;
-using ClipboardOpenLinkProbe;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using QRCoder;

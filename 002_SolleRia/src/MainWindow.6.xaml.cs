@@ -48,7 +48,7 @@ namespace SolleRia{
    finally{if(progress.IsLoaded)progress.Close();busy=false;workspacePicker.IsEnabled=true;accountCancellation=null;cancellation.Dispose();}
    // Runs after the finally block, so busy is already cleared and the progress window closed
    // before reconnecting. It is skipped if another workspace became current meanwhile.
-   if(fromReconnect&&Wid==workspaceId)CompleteYouTubeConnection();
+   if(fromReconnect&&Wid==workspaceId)ConnectYouTubeCommentsAndAnalytics();
   }
   /// <summary>
   /// SyncYouTube is started only after the finally block resets busy; called earlier, its busy

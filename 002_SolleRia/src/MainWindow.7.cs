@@ -91,12 +91,6 @@ public partial class MainWindow : Window {
   /// yield DateTime.MinValue.
   /// </summary>
   DateTime MasterLocal(MasterEntry item){return item.Utc.HasValue?TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(item.Utc.Value,DateTimeKind.Utc),TimeZoneInfo.FindSystemTimeZoneById(state.Settings.TimeZoneId)):StudioCalendarCache.Day(item.Provenance,item.DateText).GetValueOrDefault();}
-  async void SetCachedCreatorPhoto(Border avatar,string workspace,Uri uri){byte[]data=await StudioCalendarCache.GetCreatorPhotoAsync(workspace,uri);if(data==null||avatar.Clip==null)return;
-    var bitmap=new BitmapImage();bitmap.CacheOption=BitmapCacheOption.OnLoad;
-    // OnLoad reads the whole stream during EndInit, so the stream can be disposed. Freezing lets
-    // the bitmap cross threads.
-    using(var stream=new System.IO.MemoryStream(data)){bitmap.BeginInit();bitmap.CacheOption=BitmapCacheOption.OnLoad;bitmap.StreamSource=stream;bitmap.EndInit();bitmap.Freeze();}
-    avatar.Child=new Image{Source=bitmap,Stretch=Stretch.UniformToFill};}
   Border CreatorAvatar(string name,string url,double size,string workspace=null) {
     // The first letters of up to two words, e.g. "Example creator" gives "EC". A null name gives
     // "C".
@@ -107,7 +101,7 @@ public partial class MainWindow : Window {
     Uri imageUri; if(!demo&&Uri.TryCreate(url,UriKind.Absolute,out imageUri)&&imageUri.Scheme=="https") {
       // With a workspace, the photo arrives asynchronously through the cache. Until then the
       // initials show.
-      if(workspace!=null)SetCachedCreatorPhoto(avatar,workspace,imageUri);else try{
+      if(workspace!=null)LoadCreatorPhoto(avatar,workspace,imageUri);else try{
     avatar.Child=new Image{Source=new BitmapImage(imageUri),Stretch=Stretch.UniformToFill};}
     catch{}
     }

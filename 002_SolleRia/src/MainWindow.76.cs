@@ -32,11 +32,11 @@ namespace SolleRia
                 token.ThrowIfCancellationRequested();
                 var request = saved.Request;
                 // A correction whose source video is no longer in state is skipped.
-                // SingleOrDefault throws if two videos share the id.
-                var video = state.Videos.SingleOrDefault(v => v.Id == request.SourceVideoId); if (video == null) continue;
+                // SingleOrDefault throws if two videos of the workspace share the source hash.
+                var video = state.Videos.SingleOrDefault(v => v.WorkspaceId == workspace && string.Equals(v.Hash, request.SourceSha256, StringComparison.OrdinalIgnoreCase)); if (video == null) continue;
                 // Source validation runs on the thread pool so hashing does not block the UI
                 // thread.
-                var source = CopyReviewSource(video); await Task.Run(() => CropGuard.ValidateSourceCandidate(source.FileSha256));
+                var source = CopyReviewSource(video); await Task.Run(() => VerifyReviewSourceHash(source, request.SourceSha256));
                 EmbeddedTikTokSession s;
                 // The session joins the caller's list as soon as it opens, so the caller still
                 // holds it if a later correction throws.
@@ -46,10 +46,11 @@ namespace SolleRia
                 // This is checked after the awaits above, because the active workspace can change
                 // while they run. The page id must be a GUID and the zone must be non-blank.
                 if (Wid != workspace || !Guid.TryParse(page, out var creator) || string.IsNullOrWhiteSpace(zone)) throw new InvalidOperationException("Open the exact saved TikTok creator session before verifying this replacement.");
-                // The verifier builds a fresh provider on each call. That provider gets no
-                // verifier of its own and only reads published videos, using one shared client.
-                var client = TikTokClient(); Func<NativeScheduleReplacementRequest, CancellationToken, Task<NativePublishedVideoEvidence>> verifier = async (r, t) => await new TikTokNativeReplacementProvider(command, Path.Combine(Store.DataDirectory, "native-tiktok-replacements"), Wid, request.AccountId, page, state.SettingsFor(Wid).TimeZoneId, zone, true, item => new NativeReplacementSourceBinding { VideoPath = source.ProjectCopyPath, VideoId = null, ManifestPath = source.ProjectCopyManifestPath, FileSha256 = source.FileSha256, AudioHash = source.AudioHash, AudioSource = null, CoverPath = null, Title = source.Title, Description = source.Description, Hashtags = source.Hashtags }, client: client, replacementCommand: command).PublishedVideos(r, t);
-                var provider = new TikTokNativeReplacementProvider(command, Path.Combine(Store.DataDirectory, "native-tiktok-replacements"), workspace, request.AccountId, page, state.SettingsFor(workspace).TimeZoneId, zone, true, item => new NativeReplacementSourceBinding { VideoPath = source.ProjectCopyPath, VideoId = null, ManifestPath = source.ProjectCopyManifestPath, FileSha256 = source.FileSha256, AudioHash = source.AudioHash, AudioSource = null, CoverPath = null, Title = source.Title, Description = source.Description, Hashtags = source.Hashtags }, null, command, verifier);
+                // The verifier reads the creator's published videos when the provider asks, using
+                // one shared client; the binding points at this one local source and hash.
+                var client = TikTokClient(); Func<NativeScheduleReplacementRequest, NativeReplacementSourceBinding> binding = item => new NativeReplacementSourceBinding { WorkspaceId = workspace, AccountId = request.AccountId, OldRemoteId = request.OldRemoteId, SourcePath = source.Path, SourceSha256 = source.Hash.ToLowerInvariant(), VerifiedUtc = DateTime.UtcNow };
+                Func<NativeScheduleReplacementRequest, CancellationToken, Task<NativePublishedVideoEvidence>> verifier = async (r, t) => { var posted = await client.ReadPublishedAsync(workspace, t); if (posted.Videos == null || posted.Videos.Count == 0) throw new InvalidOperationException("TikTok Studio did not show a completed old copy; no replacement was uploaded."); var proof = TikTokPublishedAccountProof.BrowserEvidence(posted, client.GetIdentity(workspace), workspace, request.AccountId, DateTime.UtcNow); return new NativePublishedVideoEvidence { WorkspaceId = workspace, AccountId = request.AccountId, IdentityVerified = true, ObservedUtc = posted.ObservedUtc, VideoIds = (List<string>)proof["videoIds"], PublishedTimes = (Dictionary<string, object>[])proof["publishedTimes"] }; };
+                var provider = new TikTokNativeReplacementProvider(command, Path.Combine(Store.DataDirectory, "native-tiktok-replacements"), workspace, request.AccountId, page, state.SettingsFor(workspace).TimeZoneId, zone, true, binding, null, command, verifier);
                 // The coordinator and the adapter share the same provider instance.
                 adapters.Add(new TikTokUnifiedReplacementAdapter(request, new NativeScheduleReplacementCoordinator(Path.Combine(Store.DataDirectory, "native-replacements"), provider), provider));
             }

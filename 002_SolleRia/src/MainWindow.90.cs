@@ -306,7 +306,7 @@ namespace SolleRia
                         // Review runs on a copy so the original can be compared afterwards for
                         // changes made during the await.
                         Video copy = setup.manager.CopyReviewSource(video);
-                        VideoReviewMetadata metadata = await setup.manager.ReviewSourceOnce(copy, approval.approvedMetadata, token, null);
+                        VideoReviewMetadata metadata = await setup.manager.ReviewSourceAsync(copy, approval.approvedMetadata, token, null);
                         // This rejects a workspace switch, any edit to the source fields, and
                         // metadata for another video, workspace or hash. Nothing is applied to
                         // that video.

@@ -150,7 +150,7 @@ namespace SolleRia
                         token.ThrowIfCancellationRequested();
                         stage = "AI review";
                         showProgress("Writing title, caption and tags · " + current.SourceName, completed);
-                        VideoReviewMetadata review = await ReviewSourceOnce(reviewSource, settings, token, null);
+                        VideoReviewMetadata review = await ReviewSourceAsync(reviewSource, settings, token, null);
                         token.ThrowIfCancellationRequested();
                         string reviewAttemptId = repo.BeginPaidReview(workspace, plan.Id, current.Id, current.SourceHash).ReviewAttemptId;
                         // A mismatch throws while the stage is still "AI review", so it is flagged

@@ -22,7 +22,7 @@ namespace SolleRia
             // not reach it.
             Settings settings = CopyPublishingSettings(approvedSettings);
             BatchRepository repo = BatchStore();
-            BatchPublishingPlan result = await AutomaticBatchProgress(plan.Items.Count, (token, progress) => ExecuteAutomaticBatch(plan, workspace, settings, repo, resumeSafe, token, progress));
+            BatchPublishingPlan result = await AutomaticBatchProgress(plan.Items.Count, (token, progress) => ProcessAutomaticBatchAsync(workspace, settings, repo, plan, resumeSafe, token, progress));
             if (Wid == workspace)
             {
                 try

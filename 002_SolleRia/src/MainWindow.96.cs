@@ -38,7 +38,7 @@ namespace SolleRia {
         var source=CopyReviewSource(video);
         try{
           Notify("Inspecting new video "+(prepared+need+1)+" / "+candidates.Count+" · preparing title and tags automatically");
-          var review=await ReviewSourceOnce(video,settings,CancellationToken.None);
+          var review=await ReviewSourceAsync(video,settings,CancellationToken.None,null);
           if(metadataClosing||Wid!=workspace) break;
           // The draft is applied only if the video is still listed, its hash matches the reviewed
           // hash and its inputs are unchanged. Otherwise it counts as needing attention.

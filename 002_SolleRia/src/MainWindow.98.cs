@@ -48,7 +48,7 @@ namespace SolleRia
             try
             {
                 if (platform == "TikTok")
-                    return await TikTokCommentAvailability(workspace, account, manual, token);
+                    return await RefreshTikTokSupporters(workspace, account, manual, token);
                 if (platform == "YouTube")
                     return await AccountConnections.ReadCommentsAsync(workspace, token, since);
                 if (meta == null)

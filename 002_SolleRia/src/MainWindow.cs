@@ -184,7 +184,7 @@ namespace SolleRia {
     string masterScope;
     bool masterFocused;
     readonly List<WorkspaceScheduleView> demoMasterViews = new List<WorkspaceScheduleView>();
-    DateTime week = Sunday(DateTime.Today);
+    DateTime week = PlannerSunday(DateTime.Today);
     bool demo;
     bool operationBusy;
     bool compactCalendar;
@@ -428,7 +428,7 @@ namespace SolleRia {
     Dictionary<string, HashSet<DateTime>> replaceablePlanTimes = new Dictionary<string, HashSet<DateTime>>();
     TextBlock boardHintLabel;
     Border boardInspector;
-    DateTime boardFirstDay = Sunday(DateTime.Today);
+    DateTime boardFirstDay = PlannerSunday(DateTime.Today);
     string boardMessageWorkspace, boardMessage;
     string saveStatus;
     TextBlock saveStatusLabel;

@@ -100,7 +100,7 @@ namespace SolleRia
             try
             {
                 if (includeTikTok)
-                    adapters.AddRange(await LoadSavedTikTokCorrectionAdapters(workspace, plan, token, ids, sessions));
+                    adapters.AddRange(await TikTokReplacementAdaptersAsync(workspace, plan, ids, sessions, token));
                 return await execute();
             }
             finally

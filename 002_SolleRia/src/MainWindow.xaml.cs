@@ -157,7 +157,7 @@ public partial class MainWindow
                       && row.Status == "Scheduled" && row.Provenance != "app-job"
                       && Regex.IsMatch(row.Id ?? "", @"^[0-9]{10,30}$"))
             {
-                add("Verify time", "Check this post on " + platform, false, () => ConfirmAppScheduledJob(row));
+                add("Verify time", "Check this post on " + platform, false, () => StartVerifyImportedSchedule(workspace, row));
             }
             // Moving is offered only for a future platform time with status "Scheduled" or "App
             // scheduled", and only when no move is pending or the pending one lost its time.
