@@ -151,7 +151,7 @@ namespace SolleRia
             var caption = StudioCaption(selected, false, "TikTok");
             Func<CoreWebView2, CancellationToken, Action<string>, Task> prepareAndSave = async (core, token, report) =>
             {
-                string draftCaption = await AttachEmbeddedTikTokDraftAsync(core, workspace, handle, selected, token, report);
+                string draftCaption = await PrepareDraftAsync(core, workspace, handle, selected, token, report);
                 await PrepareEmbeddedTikTokCaptionAsync(core, caption, draftCaption, brand.TrimStart('#'), token, report);
             };
             bool opened = RunEmbeddedStudioDraft(workspace, "TikTok", "https://www.tiktok.com/tiktokstudio/upload",

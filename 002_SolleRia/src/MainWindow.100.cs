@@ -35,7 +35,7 @@ namespace SolleRia
             // X maps start to left and end to width. Y maps zero to bottom and max to top. Max is
             // at least 1, so all-zero views stay on the baseline.
             Point At(AnalyticsObservation p)=>new(left+(p.ObservedUtc-start).TotalSeconds/(end-start).TotalSeconds*(width-left),bottom-p.Views!.Value/max*(bottom-top));
-            var line=new Polyline{Stroke=Brush("Amber"),StrokeThickness=2.5,StrokeLineJoin=PenLineJoin.Round};foreach(var point in drawn){Point p=At(point);line.Points.Add(p);var dot=new Ellipse{Width=12,Height=12,Fill=Brush("Amber"),Stroke=Brush("CharcoalBorder"),StrokeThickness=1,Cursor=Cursors.Hand};Canvas.SetLeft(dot,p.X-6);Canvas.SetTop(dot,p.Y-6);dot.MouseEnter+=(_,_)=>ToolTipText="Views · "+WhenUtc(point.ObservedUtc)+"\n"+point.Views!.Value.ToString("N0")+" · "+(point.Tracked?"tracked":"unknown sibling metric");g.Children.Add(dot);}
+            var line=new Polyline{Stroke=Brush("Amber"),StrokeThickness=2.5,StrokeLineJoin=PenLineJoin.Round};foreach(var point in drawn){Point p=At(point);line.Points.Add(p);var dot=new Ellipse{Width=12,Height=12,Fill=Brush("Amber"),Stroke=Brush("CharcoalBorder"),StrokeThickness=1,Cursor=Cursors.Hand};Canvas.SetLeft(dot,p.X-6);Canvas.SetTop(dot,p.Y-6);dot.MouseEnter+=(_,_)=>dot.ToolTip="Views · "+WhenUtc(point.ObservedUtc)+"\n"+point.Views!.Value.ToString("N0")+" · "+(point.Tracked?"tracked":"unknown sibling metric");g.Children.Add(dot);}
             // Count-2 and Count-1 refer to the two labels just added, so the order of these adds
             // matters.
             g.Children.Add(line);g.Children.Add(new TextBlock{Text="0 views",Foreground=Brush("FrameMuted"),FontSize=11});g.Children.Add(new TextBlock{Text=max.ToString("N0")+" views",Foreground=Brush("FrameMuted"),FontSize=11});Canvas.SetLeft(g.Children[g.Children.Count-2],0);Canvas.SetTop(g.Children[g.Children.Count-2],bottom-10);Canvas.SetLeft(g.Children[g.Children.Count-1],0);Canvas.SetTop(g.Children[g.Children.Count-1],top-6);
@@ -78,7 +78,7 @@ namespace SolleRia
             if(visualBoardSaving||boardRefreshing){Notify("A calendar check is already running.");return;}
             bool wantsMetaPlatforms=IncludesSchedulePlatform(scope,"Facebook")||IncludesSchedulePlatform(scope,"Instagram");
             bool studioDayNeedsHarvest=wantsMetaPlatforms&&(page=="Master Calendar"
-                ? state.Workspaces.Any(x=>VisibleColumns().Any(p=>IncludesSchedulePlatform(scope,p)&&Cache.Get(x.Id,p)==null))
+                ? state.Workspaces.Any(x=>VisibleColumns().Any(p=>IncludesSchedulePlatform(scope,p)&&!EmbeddedPlannerCache.SignedInRows(x.Id).Any(r=>r.Platform==p)))
                 : StudioConfirmation(workspace,"Facebook")!=null);
             bool plannerRefresh=PlannerWorkspaces().Any(w=>StudioCalendarCache.Platforms.Any(p=>IncludesSchedulePlatform(scope,p)&&StudioConfirmation(w,p)!=null));
             if(studioDayNeedsHarvest) StartPlannerRefresh(true);

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
                 throw new InvalidOperationException("Refresh this exact platform post and original time before moving it.");
             if (platform == "Facebook")
             {
-                await VerifyFacebookCorrectionFacts(workspace, platform, new List<UnifiedCorrectionFact> { fact }, token);
+                await SyncFacebookScheduleTruthAsync(workspace, platform, new List<UnifiedCorrectionFact> { fact }, token);
                 if (!fact.ApiVerified)
                     throw new InvalidOperationException("Facebook has not verified the exact editable Graph video for this schedule.");
             }

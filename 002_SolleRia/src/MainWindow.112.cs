@@ -69,7 +69,7 @@ namespace SolleRia
                     }
                     // The fresh feed is saved only if it is newer than the stored snapshot, so an
                     // older read never overwrites a newer one.
-                    if(changed){MetaSnapshot c=MetaConnectionSettings.LoadSnapshot(workspace); if(c==null||c.ObservedUtc<feed.ObservedUtc) meta.SaveCurrentRead(workspace,feed,null); RefreshSavedAppSchedule(workspace);}
+                    if(changed){MetaReadSnapshot c=MetaConnectionSettings.LoadSnapshot(workspace); if(c==null||c.ObservedUtc<feed.ObservedUtc) meta.SaveCurrentRead(workspace,feed,null); RefreshSavedAppSchedule(workspace);}
                 }
             }
             }

@@ -10,8 +10,8 @@ namespace SolleRia
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Closure of an older SetupMetadataPage (the live one is in MainWindow.46.cs): pka is the
-        /// window, owner the setup overlay, the other fields are that method's locals.
+        /// Closure of SetupMetadataPage (MainWindow.G3b.cs): pka is the window, owner the setup
+        /// overlay, the other fields are that method's locals.
         /// </summary>
         private sealed partial class atx
         {

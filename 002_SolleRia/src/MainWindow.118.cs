@@ -31,7 +31,7 @@ namespace SolleRia {
         // minutes instead.
         nextCommandRecoveryUtc = DateTime.UtcNow.AddMinutes(2);
         if (!CommandDeliveries.Any(r => !r.Finished && !r.RecoveryPaused && r.NextCheckUtc <= DateTime.UtcNow)) return false;
-        try { await RunCommandPostWork(null, null, BoardPlatformNames, true, null); }
+        try { await RunCommandReleases(null, null, BoardPlatformNames, true, null); }
         catch (Exception ex) { Store.Log(state, "Release recovery will retry: " + ex.Message, Wid); nextCommandRecoveryUtc = DateTime.UtcNow.AddMinutes(10); }
         return true;
     }
@@ -59,7 +59,7 @@ namespace SolleRia {
                     }
                 }
                 if (row.Moving || row.Status == "Manual") { SetReleaseResult(row, row.Status == "Manual" ? "Manual" : "Check delivery", "Waiting for the exact source and time to appear in the platform schedule."); return; }
-                var match = await CheckMissingPostDelivery(workspace, release.Source, row.Platform, row.AccountId, new DateTime(row.TargetUtcTicks, DateTimeKind.Utc), token);
+                var match = await CheckDelivery(workspace, release.Source, row.Platform, row.AccountId, new DateTime(row.TargetUtcTicks, DateTimeKind.Utc), token);
                 RecordCommandDelivery(row, match);
                 return;
             }

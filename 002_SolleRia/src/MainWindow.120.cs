@@ -79,7 +79,7 @@ namespace SolleRia
                 {
                     // The pending job's inputs no longer match the current ones, so the delivery
                     // is checked instead of starting a new upload next to it.
-                    return await CheckMissingPostDelivery(workspace, source, platform, accountId, targetUtc, token);
+                    return await CheckDelivery(workspace, source, platform, accountId, targetUtc, token);
                 }
                 // Checked again after the journal work, which may have awaited.
                 if (workspace != Wid) return "Needs attention · The active creator changed before upload.";
@@ -109,7 +109,7 @@ namespace SolleRia
             if (original != null)
             {
                 request = AccountConnections.GetYouTubeUploadRequest(workspace, original.OperationId);
-                if (request == null || !SameYouTubeSyncIntent(request, workspace, source, channel, target)) return await CheckMissingPostDelivery(workspace, source, "YouTube", channel, target, token);
+                if (request == null || !SameYouTubeSyncIntent(request, workspace, source, channel, target)) return await CheckDelivery(workspace, source, "YouTube", channel, target, token);
                 if (!AccountConnections.CurrentSyncUpload(request)) return "Check delivery · The original YouTube upload record needs recovery.";
                 YouTubeUploadResult verified;
                 try

@@ -22,7 +22,7 @@ namespace SolleRia {
         private async void RunAllScheduleCandidates(string[] targets) {
             // Exceptions raised here reach the UI synchronization context, because async void
             // cannot be awaited.
-            await RunCommandPostWork(null, null, targets, false, null);
+            await RunCommandReleases(null, null, targets, false, null);
         }
 
         /// <summary>Runs the post-work step for one video of the active workspace at its scheduled time on the given platforms.</summary>
@@ -33,7 +33,7 @@ namespace SolleRia {
             // of the workspace check above.
             DateTime visual = VisualTargetUtc(targetLocal, state.SettingsFor(Wid).TimeZoneId);
             // A null platforms throws ArgumentNullException from ToArray.
-            await RunCommandPostWork(video, visual, platforms.ToArray(), false);
+            await RunCommandReleases(video, visual, platforms.ToArray(), false);
         }
     }
 }

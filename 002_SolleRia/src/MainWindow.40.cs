@@ -208,13 +208,10 @@ namespace SolleRia
             back = Button("Back", delegate { linking = null; search.Text = ""; next.Content = tab == allVideos ? "Use selected video" : "Continue"; render(true); }, false, false);
             var import = Button("Import original…", delegate
                 {
-                    var chosen = PickMedia("Import the original full-resolution source (MP4 recommended)", "Video or motion graphics (*.mp4;*.mov;*.mkv;*.webm;*.graffiti;*.graffitirafa;*.zip)|*.mp4;*.mov;*.mkv;*.webm;*.graffiti;*.graffitirafa;*.zip");
-                    if (chosen == null) return;
-                    var source = CopySourcesForUpload(new[] { chosen }, dialog, null);
-                    // The choice is only accepted when exactly one new non-library source results
-                    // from the copy. Otherwise the dialog stays open.
-                    if (source.Count != 1 || source[0].IsLibrary) return;
-                    selected(LocalEquivalent(videos, source[0].Path)); dialog.Close();
+                    // The choice is only accepted when the chosen file is newly imported into the
+                    // library; a file already there, or a failed import, leaves the dialog open.
+                    ChooseVideoFiles("Import the original full-resolution source (MP4 recommended)", false, dialog,
+                        video => { selected(video); dialog.Close(); });
                 }, false, false);
             footer.Children.Add(import);
             back.Visibility = Visibility.Collapsed;
@@ -392,9 +389,8 @@ namespace SolleRia
                 {
                     var selected = checks.Where(c => c.IsChecked == true).Select(c => (string)c.Tag).ToList();
                     if (selected.Count == 0) { Lightbox("Choose a platform", "Select at least one platform to add this draft card."); return; }
-                    if (demo) { AddBoardDraft(video.Id, local, selected); BoardNotice(DisplayTitle(video) + " added to planning context."); RenderBoard(); }
-                    else RunBoardSave(add, "Scheduled",
-                        async () => await DataCommands.AddScheduledAsync(DataSyncScope.Full(), Wid, video.Id, local, selected));
+                    if (demo) { AddBoardDraft(video.Id, local, selected); BoardNotice(DisplayTitle(video) + " added to planning context."); Render(); }
+                    else GuardedAsync(async () => { AddBoardDraft(video.Id, local, selected); await SaveBoardPlansAsync(); });
                 });
             var preview = new StackPanel { Margin = new Thickness(0, 4, 0, 2) };
             var updateAdd = new Action(() =>
@@ -429,9 +425,7 @@ namespace SolleRia
                 // are removed.
                 var current = DateTime.UtcNow; var destinations = checks.Where(c => c.IsChecked == true).Select(c => (string)c.Tag).Distinct().ToList();
                 if (destinations.Count == 0) { Lightbox("Choose a platform", "Select at least one platform to post this video."); return; }
-                var destinationRows = destinations.Select(name0 => new ScheduledPost { WorkspaceId = Wid, VideoId = video.Id, Platform = name0,
-                    PlannedAt = current.ToLocalTime(), Status = "Queued" }).ToList();
-                ConfirmPost(video, null, current, destinationRows, true, null, destinationRows.Select(r => r.Platform).ToList())(true);
+                ShowDestinationPicker(video, destinations, true);
             });
             postNow.MinHeight = 36; postNow.Padding = new Thickness(12, 8, 12, 8); postNow.Margin = new Thickness(0, 0, 8, 0);
             buttons.Children.Add(postNow);

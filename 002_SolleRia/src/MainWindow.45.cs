@@ -208,21 +208,19 @@ namespace SolleRia
                 .ReadForDisplay(a, workspace, new[] { "YouTube", "Instagram", "Facebook", "TikTok" })
                 .ToDictionary(c => c.VideoId);
             var rows = videos.Select(v => new {
-                id = v.VideoId, hash = v.Hash, title = v.Title, caption = StudioCaption(v),
+                id = v.Id, hash = v.Hash, title = v.Title, caption = StudioCaption(v),
                 modified = v.ModifiedUtc.ToString("o"), thumb = WebThumb(v), aiGenerated = v.AiGenerated,
-                coverage = coverageByVideo.ContainsKey(v.VideoId) ? CompanionCoverageObject(coverageByVideo[v.VideoId]) : null
+                coverage = coverageByVideo.ContainsKey(v.Id) ? CompanionCoverageObject(coverageByVideo[v.Id]) : null
             }).ToArray();
             var chips = new List<object>();
             var aliases = CalendarDuplicateObservations.FromCache(workspace, schedule.Items);
             var earlier = CalendarEarlierObservations.FromCache(workspace, schedule.Items);
             var entries = new List<MasterEntry>();
-            foreach (var item in schedule.Items.Where(i => i.Tombstone == null))
+            foreach (var item in schedule.Items.Where(i => !i.HiddenFromCalendar && i.Status != "Cancelled" && i.Status != "Deleted"))
             {
                 var group = item.Provenance != "app-job"
                     ? CalendarRemoteIdentity.SourceGroup(item.Platform, item.RemoteId, item.Permalink, candidateId =>
-                        schedule.Items.FirstOrDefault(entry => entry.Provenance != "app-job" && entry.Tombstone == null &&
-                            CalendarRemoteIdentity.GroupingCandidate(item.Platform, item.RemoteId, item.Permalink, entry.RemoteId, entry.Permalink) &&
-                            CalendarRemoteIdentity.Candidate(item.Platform, item.RemoteId, item.AccountId, item.Permalink, entry.RemoteId, entry.AccountId, entry.Permalink))?.Id)
+                        NativeMediaGroups.Lookup(workspace, item.Platform, item.AccountId, candidateId, item.ObservationKey))
                     : item.ObservationKey;
                 entries.Add(new MasterEntry
                 {
@@ -239,7 +237,7 @@ namespace SolleRia
                 var label = OverviewBadgeReport.Normalize(entry.Title);
                 // Taking two matches is enough to tell a unique title from an ambiguous one. Only
                 // a single match rebinds the entry.
-                var matches = videos.Where(v => OverviewBadgeReport.CalendarTitleMatchesCanonical(v.Title, label)).Take(2).ToList();
+                var matches = videos.Where(v => label.Length > 0 && OverviewBadgeReport.Normalize(v.Title) == label).Take(2).ToList();
                 if (matches.Count == 1)
                 {
                     var stableGroup = "source-sha256:" + matches[0].Hash;
@@ -265,7 +263,7 @@ namespace SolleRia
             }
             foreach (var p in a.Posts.Where(p => p.WorkspaceId == workspace))
             {
-                var video = videos.FirstOrDefault(v => v.VideoId == p.VideoId);
+                var video = videos.FirstOrDefault(v => v.Id == p.VideoId);
                 try { add(Engine.ToUtc(p.LocalTime, p.TimeZoneId), video == null ? "Local plan" : video.Title, "plan:" + p.VideoId, p.Platform, "Local plan · " + p.Status); }
                 catch (ArgumentException) { schedule.Issues.Add("A local plan has an invalid release time."); }
             }

@@ -13,18 +13,6 @@ namespace SolleRia
 {
     public partial class MainWindow : Window
     {
-        private async Task SendRequest(bool inCommands, TextBox input)
-        {
-            if (inCommands)
-            {
-                await CommandRequest(input.Text);
-            }
-            else
-            {
-                await SendChat();
-            }
-        }
-
         private async void ShowThumbnail(Border thumb, string workspace, RemoteVideo video)
         {
             RemoteScheduledPost post = new RemoteScheduledPost();

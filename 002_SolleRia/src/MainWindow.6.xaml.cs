@@ -70,7 +70,7 @@ namespace SolleRia{
     // current identity. A missing identity on either side also rejects it, and nothing is saved.
     if(current==null || snapshot.Identity==null || snapshot.Identity.PageId!=current.PageId || snapshot.Identity.InstagramId!=current.InstagramId)throw new InvalidOperationException("The read data does not match this workspace’s selected Page.");
     client.SaveCurrentRead(workspaceId,snapshot,null);
-    await Task.Run(()=>client.WriteInteractionsCsv());
+    await Task.Run(()=>client.WriteInteractionsCsv(workspaceId,snapshot));
     await ReconcileLocalTitlesAsync(workspaceId);
     // The cache is written even if the user switched workspaces, but the views refresh only for
     // the one still shown.

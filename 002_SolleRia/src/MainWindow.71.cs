@@ -13,7 +13,7 @@ namespace SolleRia
         /// the filter covers Instagram, the plan has an Instagram ScheduleUpdate, a reviewed host
         /// loads and ownership evidence exists.
         /// </summary>
-        async Task PrepareReviewedInstagramCorrections(string workspace, string zone, string filter, UnifiedCorrectionPlan plan, List<UnifiedCorrectionFact> facts, List<UnifiedCorrectionCapability> capabilities, CancellationToken token, UnifiedCorrectionAction pickedPost) {
+        async Task PrepareReviewedInstagramActions(AppState snapshot, string workspace, string zone, string filter, UnifiedCorrectionPlan plan, List<UnifiedCorrectionFact> facts, List<UnifiedCorrectionCapability> capabilities, CancellationToken token, UnifiedCorrectionAction pickedPost = null) {
             if (filter == "All platforms" || filter == "Instagram") {
                 if (plan.Actions.Any(a => a.Platform == "Instagram" && a.Kind == "ScheduleUpdate")) {
                     InstagramReviewedHost host = await LoadReviewedInstagramHost(workspace, zone, token);
@@ -24,16 +24,16 @@ namespace SolleRia
                         if (ownership != null) {
                             NativeScheduleBatch evidence = NativeScheduleObservations.Load(workspace, "Instagram", identity.InstagramId);
                             // First pass: every Instagram update for this account, except one
-                            // aimed at PageOrUserId, is blocked with its evidence reason. Nothing
+                            // aimed at the account itself, is blocked with its evidence reason. Nothing
                             // stays Prepared unless the second pass below prepares it again.
-                            foreach (UnifiedCorrectionAction action in plan.Actions.Where(a => a.Platform == "Instagram" && a.AccountId == identity.InstagramId && a.RemoteId != identity.PageOrUserId && a.Kind == "ScheduleUpdate")) {
+                            foreach (UnifiedCorrectionAction action in plan.Actions.Where(a => a.Platform == "Instagram" && a.AccountId == identity.InstagramId && a.RemoteId != identity.InstagramId && a.Kind == "ScheduleUpdate")) {
                                 action.Status = "Blocked";
                                 action.BlockedReason = InstagramNativeFactIdentity.MissingReason(action.ObservationKey, evidence, ownership);
                                 action.RequiredAction = action.BlockedReason;
                             }
                             // Only videos with current native control rows are transitional. Exact facts
                             // present without current control rows stay blocked as missing/partial.
-                            foreach (UnifiedCorrectionAction action in plan.Actions.Where(a => a.Platform == "Instagram" && a.AccountId == identity.InstagramId && a.RemoteId != identity.PageOrUserId && a.Kind == "ScheduleUpdate").ToList()) {
+                            foreach (UnifiedCorrectionAction action in plan.Actions.Where(a => a.Platform == "Instagram" && a.AccountId == identity.InstagramId && a.RemoteId != identity.InstagramId && a.Kind == "ScheduleUpdate").ToList()) {
                                 // After the first pass every candidate is Blocked, so only those
                                 // whose reason is exactly one of these four texts go on. Matching
                                 // is by whole string, so rewording a reason in MissingReason
@@ -46,12 +46,12 @@ namespace SolleRia
                                 }.Contains(action.BlockedReason)) continue;
                                 // The picked calendar post may match a fact of any kind, but only
                                 // when its media key is the exact post key and Schedule is its
-                                // only field. Every other action needs a Video fact.
+                                // only field. Every other action needs a media-confirmed fact.
                                 bool exactCalendarPost = action == pickedPost && action.MediaKey == "instagram-post:" + action.AccountId + ":" + action.RemoteId && action.Fields.Count == 1 && action.Fields[0] == "Schedule";
                                 // The fact's time must equal OldUtc within one second, with both
                                 // sides compared in UTC. OldUtc must have a value here.
-                                if (!facts.Any(f => f.Platform == "Instagram" && f.AccountId == identity.InstagramId && f.ObjectId == action.RemoteId && (exactCalendarPost || f.Kind == "Video") && f.ScheduledUtc.HasValue && Math.Abs((f.ScheduledUtc.Value.ToUniversalTime() - action.OldUtc.Value.ToUniversalTime()).TotalSeconds) < 1)) continue;
-                                List<MetaNativeScheduleRecord> native = ownership.Records.Where(r => r.Platform == "Instagram" && r.AccountId == identity.InstagramId && r.RemoteId == action.RemoteId && Math.Abs((r.ScheduledUtc - action.OldUtc.Value.ToUniversalTime()).TotalSeconds) < 1).ToList();
+                                if (!facts.Any(f => f.Platform == "Instagram" && f.AccountId == identity.InstagramId && f.RemoteId == action.RemoteId && (exactCalendarPost || f.MediaConfirmed) && f.ScheduledUtc.HasValue && Math.Abs((f.ScheduledUtc.Value.ToUniversalTime() - action.OldUtc.Value.ToUniversalTime()).TotalSeconds) < 1)) continue;
+                                List<MetaNativeScheduleRecord> native = ownership.Records.Where(r => r.Platform == "Instagram" && r.AccountId == identity.InstagramId && r.NativePostId == action.RemoteId && r.ScheduledUtc.HasValue && Math.Abs((r.ScheduledUtc.Value - action.OldUtc.Value.ToUniversalTime()).TotalSeconds) < 1).ToList();
                                 // Only the exact native control can support a reviewed caption rewrite.
                                 if (native.Count != 1 || string.IsNullOrWhiteSpace(native[0].Caption)) continue;
                                 // Keep the old Id so dependents pointing at it can be relinked
@@ -114,7 +114,7 @@ namespace SolleRia
                                     // of Kind Utc and a status other than Failed.
                                     if (live.PageId == policy.PageId && live.VideoId == policy.VideoId && live.Published == false && live.ScheduledUtc.HasValue && live.ScheduledUtc.Value.Kind == DateTimeKind.Utc && live.ScheduledUtc.Value > DateTime.UtcNow && live.Status != "Failed") {
                                         UnifiedCorrectionAction correction = new UnifiedCorrectionAction { WorkspaceId = workspace, Platform = "Facebook", AccountId = policy.PageId, RemoteId = policy.VideoId, ObservationKey = "facebook-disposable:" + policy.NativePostId, Kind = "ScheduleUpdate", Title = policy.Caption, OriginalCaption = policy.Caption, OldUtc = live.ScheduledUtc, NewUtc = policy.TargetUtc, ObservedUtc = live.ObservedUtc, Status = "Blocked", BlockedReason = "The disposable Facebook target day needs native capacity verification.", RequiredAction = "Disposable Facebook test only. Review the exact existing copy and later target; fresh native capacity and old-time readback are required before editing." };
-                                        bool ready = await RefreshFacebookTargetCapacity(snapshot, workspace, zone, correction, token);
+                                        bool ready = await FacebookScheduleApplicable(snapshot, workspace, zone, correction, token);
                                         // Only a successful capacity refresh turns the blocked
                                         // correction into Prepared.
                                         if (ready) { correction.Status = "Prepared"; correction.BlockedReason = null; }

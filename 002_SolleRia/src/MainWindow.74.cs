@@ -48,7 +48,7 @@ namespace SolleRia {
                 }
                 FacebookGraphVideoInventoryResult facebookPreflight = null;
                 try {
-                    facebookPreflight = await VerifyFacebookCorrectionFacts(workspace, platformFilter, facts, token);
+                    facebookPreflight = await SyncFacebookScheduleTruthAsync(workspace, platformFilter, facts, token);
                 } catch (OperationCanceledException) {
                     throw;
                 } catch {
@@ -88,14 +88,14 @@ namespace SolleRia {
                 }
                 if (noon) {
                     try {
-                        await AppendDisposableFacebookAction(copy, workspace, zone, platformFilter, built, capabilities, token);
+                        await AddDisposableFacebookCorrection(copy, workspace, zone, platformFilter, built, capabilities, token);
                     } catch (OperationCanceledException) {
                         throw;
                     } catch (Exception ex) {
                         built.RefreshWarnings.Add("Facebook test: " + ex.Message);
                     }
                     try {
-                        await AppendDisposableInstagramAction(copy, workspace, zone, platformFilter, built, capabilities, token);
+                        await ComposeUnifiedCorrectionPlanAsync(copy, workspace, zone, platformFilter, built, capabilities, token);
                     } catch (OperationCanceledException) {
                         throw;
                     } catch (Exception ex) {
@@ -103,7 +103,7 @@ namespace SolleRia {
                     }
                 }
                 if (IncludesSchedulePlatform(platformFilter, "TikTok")) {
-                    ReplacementLedger rl = NativeScheduleReplacementCoordinator.ReadSaved(Path.Combine(Store.DataDirectory, "native-replacements"), workspace);
+                    List<NativeScheduleReplacementRecord> rl = NativeScheduleReplacementCoordinator.ReadSaved(Path.Combine(Store.DataDirectory, "native-replacements"), workspace);
                     TikTokSavedCorrectionComposition.Append(built, rl);
                 }
                 return built;

@@ -41,8 +41,8 @@ namespace SolleRia
                 // The session joins the caller's list as soon as it opens, so the caller still
                 // holds it if a later correction throws.
                 if (!opened.TryGetValue(request.AccountId, out s)) { s = await OpenEmbeddedTikTokAsync(this, workspace, request.AccountId, token); sessions.Add(s); opened.Add(request.AccountId, s); }
-                var command = EmbeddedReplacementCommand(s, workspace, request.AccountId);
-                var page = s.PageId; var zone = await ReadEmbeddedTikTokZone(s);
+                var command = new NativeTikTokCommand(TikTokNativeCommand(s, workspace, request.AccountId));
+                var page = s.PageId; var zone = await ReadTikTokQueueTimeZoneAsync(s);
                 // This is checked after the awaits above, because the active workspace can change
                 // while they run. The page id must be a GUID and the zone must be non-blank.
                 if (Wid != workspace || !Guid.TryParse(page, out var creator) || string.IsNullOrWhiteSpace(zone)) throw new InvalidOperationException("Open the exact saved TikTok creator session before verifying this replacement.");

@@ -69,10 +69,10 @@ namespace SolleRia
                 // session.
                 if (workspace != Wid) return;
                 session = await OpenEmbeddedTikTokAsync(owner, workspace, resolvedUsername, cancellationSource.Token);
-                var cdpValue = EmbeddedReplacementCommand(session, workspace, resolvedUsername);
+                var cdpValue = new NativeTikTokCommand(TikTokNativeCommand(session, workspace, resolvedUsername));
                 var pageId = session.PageId;
                 var tikTokZone = state.SettingsFor(workspace).TimeZoneId;
-                var browserTimeZone = await ReadEmbeddedTikTokZone(session);
+                var browserTimeZone = await ReadTikTokQueueTimeZoneAsync(session);
                 Guid sourceReviewOperation;
                 if (!Guid.TryParse(pageId, out sourceReviewOperation) || String.IsNullOrWhiteSpace(browserTimeZone)) throw new InvalidOperationException("The owned TikTok queue or its browser timezone is unavailable. Finish sign-in in the opened window, then retry this review.");
                 // The request argument is ignored, so every binding points at this one local

@@ -166,7 +166,7 @@ namespace SolleRia
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
             var verify = new Button { Content = "Verify", Padding = new Thickness(9, 4, 9, 5) };
             // Verify closes the review without approving the batch.
-            verify.Click += async (s, e) => { w.Close(); await VerifySharedBatch(plan); };
+            verify.Click += async (s, e) => { w.Close(); await VerifySharedMetaBatchAsync(plan); };
             var approve = new Button { Content = "Approve", Padding = new Thickness(9, 4, 9, 5), Margin = new Thickness(6, 0, 0, 0) };
             approve.Click += async (s, e) => {
                 try
@@ -175,7 +175,7 @@ namespace SolleRia
                     // the message appears in the dialog and the batch does not run.
                     SharedBatches().Approve(plan.WorkspaceId, plan.Id, SharedBatchRules.Immutable(plan), native.IsChecked == true, appJobs.IsChecked == true, DateTime.UtcNow);
                     w.Close();
-                    await RunSharedMetaBatch(plan);
+                    await AwaitSharedMetaBatchAsync(plan);
                 }
                 catch (Exception ex) { status.Text = ex.Message; }
             };

@@ -28,7 +28,7 @@ namespace SolleRia
                 return () => showTab(name);
             }
     
-            async Task PublishBatch()
+            public async Task PublishBatch()
             {
                 if (manager.demo)
                 {
@@ -109,7 +109,7 @@ namespace SolleRia
                         return;
                     }
                 }
-                await manager.RunCommandPostWork(null, null, selectedDestinations, false, hashes);
+                await manager.RunCommandReleases(null, null, selectedDestinations, false, hashes);
             }
         }
     }

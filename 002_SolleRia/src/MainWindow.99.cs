@@ -42,7 +42,7 @@ public partial class MainWindow
                 }
                 if (current()) DrawAnalyticsDashboard();
                 List<StudioPeriodReport> reports = platform == "YouTube" ? await ReadYouTubeStudioAnalytics(w, days, current)
-                    : platform == "TikTok" ? await ReadTikTokStudioPeriods(w, days, current)
+                    : platform == "TikTok" ? await TikTokExport(w, days, current)
                     : await MetaExport(w, days, current);
                 if (!current()) return;
                 foreach (StudioPeriodReport report in reports ?? new List<StudioPeriodReport>())

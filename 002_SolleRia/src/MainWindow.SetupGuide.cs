@@ -126,7 +126,7 @@ public partial class MainWindow
         DockPanel.SetDock(footerFrame, Dock.Bottom);
         page.Children.Add(footerFrame);
         // Step 1 has no earlier step, so it gets no Back button.
-        if (step > 1) { var back = Button("Back", () => ShowSetupFormStep(step - 1), false); DockPanel.SetDock(back, Dock.Left); footer.Children.Add(back); }
+        if (step > 1) { var back = Button("Back", () => GoToSetupStep(step - 1), false); DockPanel.SetDock(back, Dock.Left); footer.Children.Add(back); }
         var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right }; footer.Children.Add(actions);
         var content = new StackPanel { Margin = new(0, 16, 0, 0) }; page.Children.Add(new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         // Indexed by step - 1, so this must have one title per entry in SetupSteps.
@@ -159,7 +159,7 @@ public partial class MainWindow
                 Save();
                 // If the provider flow reports failure, the guide stays on step 3 with the
                 // provisional save.
-                if (!await AppWindow.Current.StartProviderFlow(state.Settings.Provider == "OpenAI" ? "openai" : "local"))
+                if (!await StartProviderFlow(state.Settings.Provider == "OpenAI" ? "openai" : "local"))
                     return;
                 GoToSetupStep(4);
             }, false);
@@ -187,7 +187,7 @@ public partial class MainWindow
                     connectionHint.Text = "Midnight is asking the AI service to answer one test request.";
                     bool success = false;
                     string friendlyFailure = "Midnight could not reach the selected AI service. Check the address or key, then try again.";
-                    try { success = await AppWindow.Current.VerifyProvider(state.Settings.Provider == "OpenAI", friendlyFailure); }
+                    try { success = await VerifyProvider(state.Settings.Provider == "OpenAI", friendlyFailure); }
                     finally
                     {
                         connect.IsEnabled = verify.IsEnabled = connect.IsHitTestVisible = verify.IsHitTestVisible = true;
@@ -246,7 +246,7 @@ public partial class MainWindow
             footer.Children.Add(actions);
             header.Children.Remove(skip);
             var close = Button("Close guide", () => ReviewSetupGuide(0), false); DockPanel.SetDock(close, Dock.Right); header.Children.Insert(0, close);
-            actions.Children.Add(Button(step == 1 ? "Next" : "Back", () => ShowSetupFormStep(step - 1), true));
+            actions.Children.Add(Button(step == 1 ? "Next" : "Back", () => ReviewSetupGuide(step - 1), true));
         }
         // Applied after every branch, review included, so action spacing stays uniform.
         foreach (Button button in actions.Children.OfType<Button>()) button.Margin = new(8, 0, 0, 0);

@@ -49,7 +49,9 @@ namespace SolleRia
                 var recoveredFrom = new Dictionary<string, string>();
                 var scanTask = Task.Run(delegate
                 {
-                    return ResumeScanBackup(snapshot, recoveredFrom) + Engine.ScanFolder(snapshot, workspaceId, recoveredFrom);
+                    // The same scan as DoAutoTickAsync; no scan backup to resume exists anywhere in
+                    // the code, so the folder scan alone counts the imports.
+                    return Engine.ScanFolder(snapshot, workspaceId, recoveredFrom);
                 });
                 int imported = await scanTask, merged = MergeFolderScan(state, snapshot, workspaceId, initialActivityCount, recoveredFrom);
                 if (imported > 0 || merged > 0)

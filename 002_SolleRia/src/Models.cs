@@ -136,6 +136,9 @@ namespace SolleRia
         public string CaptionSource { get; set; }
         public string CaptionSourceDigest { get; set; }
         public DateTime ModifiedUtc { get; set; }
+        /// <summary>The saved first-frame thumbnail of the source, and whether the last save made one.</summary>
+        public string ThumbnailPath { get; set; }
+        public bool ThumbnailGenerated { get; set; }
         // The duration is saved as ticks, null while unknown; Duration is its TimeSpan form.
         public long? DurationTicks { get; set; }
         [ScriptIgnore]

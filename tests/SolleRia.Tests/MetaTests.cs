@@ -119,6 +119,18 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public async Task InteractionsCsv_ListsThePublishedPostsOfTheRead()
+        {
+            var client = Client(new MetaGraph());
+            await ConnectAndSelect(client);
+            MetaReadSnapshot snapshot = await client.ReadSnapshotAsync(Workspace, CancellationToken.None);
+            string[] lines = File.ReadAllLines(client.WriteInteractionsCsv(Workspace, snapshot));
+            Assert.Equal("Platform,Post id,Published (UTC),Views,Likes,Comments,Link", lines[0]);
+            // Published Facebook and Instagram posts only; the scheduled post has no interactions yet.
+            Assert.Equal(new[] { Page + "_6", "7777" }, lines.Skip(1).Select(line => line.Split(',')[1]));
+        }
+
+        [Fact]
         public async Task PublishFacebookVideo_SchedulesTheReelWithTheVerifiedPageGrant()
         {
             var graph = new MetaGraph();
