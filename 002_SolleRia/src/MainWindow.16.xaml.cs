@@ -88,7 +88,7 @@ namespace SolleRia
                 Video source = null;
                 try
                 {
-                    source = await owner.MasterPlayableSource(rows);
+                    source = await owner.ResolveMasterExactSourceAsync(rows);
                 }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
@@ -98,7 +98,7 @@ namespace SolleRia
                 {
                     try
                     {
-                        source = await owner.LibraryCopyPreview(rows);
+                        source = await owner.StudioTikTokCalendarSummaryAsync(rows);
                         libraryMatch = source != null;
                     }
                     catch (IOException) { }

@@ -49,9 +49,9 @@ namespace SolleRia
                 ct.ThrowIfCancellationRequested();
                 source.CheckMetadataSource();
                 AutoMetadataReviewStore.Verify(source);
-                var matches = future.Where(r => SharedBatchRules.SameYouTubeRelease(
-                    DisplayTitle(source), source.Date, approvedSettings.TimeZoneId,
-                    approvedSettings.DefaultTime, r.Title, r.PublishAtUtc)).ToList();
+                // A release matches through its source link to this exact source and hash.
+                var matches = future.Where(r => { var linked = RemoteSourceLinks.ResolveForSource(
+                    state, workspace, channel, r.Id, source); return linked != null && linked.Id == source.Id; }).ToList();
                 // Zero or several matches abort the whole selection. Nothing is stored, because
                 // the batch is created only after every source is matched.
                 if (matches.Count != 1)

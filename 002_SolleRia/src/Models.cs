@@ -333,8 +333,6 @@ namespace SolleRia
         public List<ActivityEntry> Activity { get; set; }
         // The media worker's last report for a post.
         public WorkerResult Worker { get; set; }
-        // Posting-service outages in a row; ServiceDowntimePolicy reads it.
-        public int ServiceDowntimeCount { get; set; }
         public Settings Settings { get; set; }
         public Dictionary<string, Settings> WorkspaceSettings { get; set; }
         /// <summary>The folder the library and its per-workspace data live in.</summary>

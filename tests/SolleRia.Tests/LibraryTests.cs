@@ -203,14 +203,5 @@ namespace SolleRia.Tests
             await Assert.ThrowsAsync<InvalidOperationException>(() => WithHealthEndpoint("{\"status\":\"ok\",\"service\":\"other\"}",
                 root => MetaConnectionClient.CheckServiceAsync(new MetaBrokerConfig { BaseUrl = root })));
         }
-
-        [Fact]
-        public void ServiceDowntimeRetriesThenStops()
-        {
-            var state = new AppState { ServiceDowntimeCount = ServiceDowntimePolicy.RetryLimit };
-            Assert.Equal(ServiceDowntimePolicy.FailureAction.RetryLater, ServiceDowntimePolicy.Evaluate(state).Action);
-            state.ServiceDowntimeCount++;
-            Assert.Equal(ServiceDowntimePolicy.FailureAction.Stop, ServiceDowntimePolicy.Evaluate(state).Action);
-        }
     }
 }
