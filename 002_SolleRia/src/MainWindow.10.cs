@@ -173,7 +173,7 @@ namespace SolleRia
                 // A calendar tile whose media already opened resumes directly, with no frame work
                 // or messages.
                 if (calendarFallback && preview.Opened) { preview.UseFallback = false; StartPreview(preview); return; }
-                preview.PlaybackSource = calendarFallback ? "Remote metadata" : DisplayName(video.Path);
+                preview.PlaybackSource = calendarFallback ? "Remote metadata" : video.DisplayName;
                 preview.VerificationRunning = verifyOnHover;
                 // Keep the already captured first frame visible while FFmpeg opens
                 // the media and extracts its second frame. Replacing the frame
@@ -183,7 +183,7 @@ namespace SolleRia
                 // the duration. A video with no duration counts as not short.
                 if (video.Duration.HasValue && video.Duration.Value.TotalSeconds < 8 || calendarFallback) ApplyFrame(poster, video, false);
                 else request = 0;
-                if (calendarFallback && string.IsNullOrWhiteSpace(video.VisualFingerprint))
+                if (calendarFallback && string.IsNullOrWhiteSpace(video.ThumbnailPath))
                     PreviewMessage(poster, "Extracting video frame…");
                 if (!preview.Opened) PreviewMessage(poster, verifyOnHover ? "Preparing verification preview…" : "Preparing playback…");
                 // Hovering should not wait for the second-frame extractor. Start the
@@ -213,7 +213,7 @@ namespace SolleRia
             thumb.LostKeyboardFocus += delegate { PausePreview(preview); };
             if (!verifyOnHover && handleClick) {
                 thumb.Cursor = Cursors.Hand;
-                thumb.PreviewMouseLeftButtonDown += delegate { OpenPreview(video, stage, preview, 0); };
+                thumb.PreviewMouseLeftButtonDown += delegate { Guard(delegate { OpenFile(video.Path); }); };
             }
             // Only the tile that owns the shared active preview closes it. Unloading other tiles
             // leaves the playing one alone.

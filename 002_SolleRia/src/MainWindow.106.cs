@@ -12,7 +12,7 @@ namespace SolleRia
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Closure of an older ShowEmbeddedStudio (the live one is in MainWindow.42.cs); the
+        /// The page run of ShowEmbeddedStudio (MainWindow.G6d.cs), which builds the window; the
         /// fields are that method's parameters and locals.
         /// </summary>
         private sealed partial class StudioWindowSession

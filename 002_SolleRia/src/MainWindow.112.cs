@@ -28,22 +28,22 @@ namespace SolleRia
             // would reach the UI dispatcher instead of a caller.
             try
             {
-            List<YouTubeUploadResult> youTube=await System.Threading.Tasks.Task.Run(()=>YouTubePublisher.RecoverSubmittedResults(workspace));
+            List<YouTubeUploadResult> youTube=workspace==Wid?await VerifyYouTubeUploadsAsync():new List<YouTubeUploadResult>();
             foreach(YouTubeUploadResult r in youTube)
-                RememberPostLink(workspace,"YouTube",r.ChannelId,r.SourceHash,r.RemoteId,null,DisplayTitle(state.Videos.First(v=>v.SourceHash==r.SourceHash)),YouTubeReceiptLabel(r));
+                RememberPostLink(workspace,"YouTube",r.ChannelId,r.SourceHash,r.RemoteId,null,DisplayTitle(state.Videos.First(v=>v.Hash==r.SourceHash)),YouTubeReceiptLabel(r));
             }
             catch(Exception) { }
             try
             {
-            List<MetaPublishingJob> facebook=await System.Threading.Tasks.Task.Run(()=>MetaPublisher.RecoverSubmittedJobs(workspace));
+            List<MetaPublishingJob> facebook=await System.Threading.Tasks.Task.Run(()=>SubmittedFacebookJobs(workspace));
             foreach(MetaPublishingJob j in facebook) RememberPostLink(workspace,"Facebook",j.PageId,j.SourceHash,j.VideoId,null,j.Title,j.PublishNow?"Published":"Scheduled");
             }
             catch(Exception) { }
             try
             {
-            List<InstagramLocalJob> instagram=await System.Threading.Tasks.Task.Run(()=>InstagramPublisher.PendingJobs(workspace));
-            instagramAttention[workspace]=instagram.Where(j=>string.IsNullOrWhiteSpace(j.LastError)).ToList(); DrawUploadOverlay();
-            List<InstagramLocalJob> needsLink=instagram.Where(j=>j.WaitingForInstagramDecision).ToList();
+            List<InstagramLocalJob> instagram=await System.Threading.Tasks.Task.Run(()=>InstagramJobs().Read(workspace).Where(j=>j.Status=="NeedsVerification").ToList());
+            instagramAttention[workspace]=instagram.Where(j=>string.IsNullOrWhiteSpace(j.RemoteId)).ToList(); DrawUploadOverlay();
+            List<InstagramLocalJob> needsLink=instagram.Where(InstagramLocalJobRepository.AwaitsBrowserReceipt).ToList();
             if(needsLink.Count>0)
             {
                 // A Reconnect on another page must not reclassify Instagram's separately
@@ -54,13 +54,13 @@ namespace SolleRia
                 if(feed!=null && feed.Identity!=null && feed.InstagramPublished!=null && feed.InstagramPublished.Items!=null)
                 {
                     bool changed=false;
-                    foreach(InstagramLocalJob j in needsLink.Where(v=>v.Request.AccountId==feed.Identity.AccountId))
+                    foreach(InstagramLocalJob j in needsLink.Where(v=>v.Request.InstagramId==feed.Identity.InstagramId))
                     {
                         // A reel is only linked if its caption matches exactly and it was taken
                         // within 15 minutes either side of submission. For a job submitted at
                         // 10:00, a reel taken at 9:50 or 10:14 matches, but one taken at 10:16
                         // does not.
-                        MetaObservedPost railway=feed.InstagramPublished.Items.FirstOrDefault(f=>f.MediaKind=="reel" && f.Caption==j.Request.Caption && (f.TakenAtUtc-j.SubmittedUtc).Duration()<=TimeSpan.FromMinutes(15));
+                        MetaObservedPost railway=feed.InstagramPublished.Items.FirstOrDefault(f=>f.IsVideo && f.Caption==j.Request.Caption && (f.PublishedUtc-j.BrowserShareUtc)?.Duration()<=TimeSpan.FromMinutes(15));
                         if(railway!=null)
                         {
                             changed=true;
@@ -92,23 +92,6 @@ namespace SolleRia
                 }
             }
             } catch(Exception) { }
-        }
-        private void PickPlaylists(string workspace,string channel)
-        {
-            // Works on a copy of the saved list, which is written back only when a checkbox is
-            // toggled.
-            HashSet<string> selected=new HashSet<string>(settings.YouTubePlaylists.ContainsKey(channel)?settings.YouTubePlaylists[channel]:new List<string>());
-            StackPanel options=new StackPanel();
-            TextBlock status=new TextBlock{Foreground=Brush("Muted"),Margin=new Thickness(0,6,0,0),Text="Open this panel to load this channel’s playlists. Loaded names are cached here for quiet, offline scheduling checks."};
-            Expander expander=null;
-            bool loaded=false,loading=false; CancellationTokenSource cancel=new CancellationTokenSource(); AddPanel(options); AddPanelActions(expander);
-            expander=CollapsiblePanel("Playlists · "+selected.Count+" selected",options);
-            // The loaded and loading flags allow one fetch at a time. A failed fetch leaves loaded
-            // false, so expanding the panel again retries it. Saved playlists missing from the
-            // fetched list are still listed, marked unavailable, so they can be unchecked.
-            expander.Expanded+=async delegate{if(loaded||loading||demo)return;loading=true;status.Text="Loading this channel’s playlists…";try{Dictionary<string,string> choices=await AccountConnections.ListChannelPlaylists(workspace,channel,cancel.Token); if(!cancel.IsCancellationRequested){TextBox search=Input("");search.ToolTip="Search playlists";AutomationProperties.SetName(search,"Search playlists");options.Children.Add(search);StackPanel rows=new StackPanel();options.Children.Add(new ScrollViewer{Content=rows,MaxHeight=150,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});Func<string,string> label=k=>choices.ContainsKey(k)?choices[k]:k;foreach(string key in choices.Keys.Concat(selected).Distinct().OrderBy(label)){string k=key;CheckBox check=new CheckBox{Content=choices.ContainsKey(k)?choices[k]:("Unavailable playlist · "+k),IsChecked=selected.Contains(k),Margin=new Thickness(0,3,0,2)};RoutedEventHandler toggle=delegate{if(check.IsChecked==true)selected.Add(k);else selected.Remove(k);settings.YouTubePlaylists[channel]=selected.OrderBy(x=>x).ToList();Save();expander.Header="Playlists · "+selected.Count+" selected";}; check.Checked+=toggle;check.Unchecked+=toggle;rows.Children.Add(check);}search.TextChanged+=delegate{foreach(CheckBox candidate in rows.Children)candidate.Visibility=candidate.Content.ToString().IndexOf(search.Text,StringComparison.OrdinalIgnoreCase)>=0?Visibility.Visible:Visibility.Collapsed;};status.Text=choices.Count==0?"No playlists found on this channel.":"Selections are saved for this channel.";loaded=true;}}catch(OperationCanceledException){}catch(Exception ex){status.Text=ex.Message+" Close and reopen Playlists to retry.";}finally{loading=false;}};
-            // Cancels a playlist fetch that is still pending when the window closes.
-            Closed+=delegate{cancel.Cancel();};
         }
         private List<PostingTimeWindow> ReadPostingTimeWindows(string workspace,string[] names,TimeZoneInfo zone)
         {

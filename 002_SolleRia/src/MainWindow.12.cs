@@ -261,7 +261,7 @@ public partial class MainWindow : Window
                 row.Children.Add(Button("View data", () => ShowMetaData(platform)));
                 // Shown on both Meta cards whenever an Instagram account is linked, not only on
                 // the Instagram card.
-                if (!string.IsNullOrWhiteSpace(identity.InstagramId)) row.Children.Add(Button("Read scheduled posts", () => RequestWorkspaceStudioRead(platform), false, true));
+                if (!string.IsNullOrWhiteSpace(identity.InstagramId)) row.Children.Add(Button("Read scheduled posts", () => ReadStudioSchedule(platform), false, true));
                 if (instagram) row.Children.Add(Button("Review scheduled copies", ReviewSavedInstagramCopies));
             }
             if (connected) row.Children.Add(Button("Check browser access", () => CheckStudioAccess(platform)));

@@ -89,7 +89,7 @@ static bool ManagedSignInAllowed(string platform){return platform=="Instagram"||
 /// Ignored in demo mode or while busy. Any command other than "open", including "list", starts a
 /// studio read.
 /// </summary>
-void BrowserOperation(string platform,string command){if(demo||busy)return;if(command=="open")OpenLibraryStudio(Wid,platform,null,true);else RequestWorkspaceStudioRead(platform);}
+void BrowserOperation(string platform,string command){if(demo||busy)return;if(command=="open")OpenLibraryStudio(Wid,platform,null,true);else ReadStudioSchedule(platform);}
 /// <summary>
 /// The count shown sums items across all cached TikTok batches.
 /// </summary>

@@ -113,7 +113,7 @@ namespace SolleRia
 
         void ReadBrowserTikTok()
         {
-            RequestWorkspaceStudioRead("TikTok");
+            ReadStudioSchedule("TikTok");
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace SolleRia
 
         void ReadBrowserYouTube()
         {
-            RequestWorkspaceStudioRead("YouTube");
+            ReadStudioSchedule("YouTube");
         }
 
         public void BrowserObservationForSmoke()

@@ -295,7 +295,7 @@ namespace SolleRia
             video.CheckMetadataSource();
             if (platform == "Facebook") OpenFacebookPublishing(video, null, now);
             else if (platform == "TikTok") QueryReviewedTikTokCreator(video, null, now, null).ContinueWith(t => PublishingAttention(this, "TikTok", "TikTok posting access", t.Exception.GetBaseException().Message), System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
-            else if (platform == "YouTube") PublishYouTubeDialog(video, now);
+            else if (platform == "YouTube") PublishExistingYouTubeVideoAsync(video, now);
             else if (platform == "Instagram" && !now) OpenInstagramScheduling(video, false, null);
             else if (platform == "Instagram") OpenInstagramPostNow(video);
         }

@@ -116,7 +116,7 @@ namespace SolleRia
                     actions.Children.Add(Button("Check TikTok schedule", delegate { dialog.Close(); ReadBrowserTikTok(); }, false, false));
                 else if (target == "YouTube")
                     actions.Children.Add(Button("Check YouTube schedule", delegate { dialog.Close(); ReadBrowserYouTube(); }, false, false));
-                else actions.Children.Add(Button("Check " + target + " schedule", delegate { dialog.Close(); RequestWorkspaceStudioRead(target); }, false, false));
+                else actions.Children.Add(Button("Check " + target + " schedule", delegate { dialog.Close(); ReadStudioSchedule(target); }, false, false));
             }
             panel.Children.Add(actions);
             panel.Children.Add(Text("Facebook and Instagram: Midnight reads the visible native schedule and exact post details. TikTok: Midnight reads the visible Studio schedule. Partial queues and unmatched videos remain unverified. No post will be changed.", AccountBodySize, Muted, false));

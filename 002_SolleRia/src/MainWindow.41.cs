@@ -98,7 +98,7 @@ public partial class MainWindow:Window{
    if(tikTok!=null)item.ManageTikTok=()=>{if(demo||Wid!=workspaceId||busy)return;
      // The workspace is checked again after opening, because the user may have switched workspaces
      // while the queue was opening.
-     try{if(OpenWorkspaceTikTokQueue(workspaceId,tikTok.AccountId)&&Wid==workspaceId)RequestWorkspaceStudioRead("TikTok");}
+     try{if(OpenWorkspaceTikTokQueue(workspaceId,tikTok.AccountId)&&Wid==workspaceId)ReadStudioSchedule("TikTok");}
      catch(Exception ex){BoardNotice("Could not open TikTok Studio. "+ex.Message);}};
    // Only cards whose copies are all still scheduled in the future can be dragged.
    if(records.All(r=>r.Utc.HasValue&&r.Utc.Value>DateTime.UtcNow&&(r.Status=="Scheduled"||r.Status=="App scheduled")))

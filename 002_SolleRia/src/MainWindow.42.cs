@@ -21,7 +21,8 @@ public partial class MainWindow : Window {
     /// <summary>
     /// Clears a workspace's Studio browser session. If clearing through WebView2 fails, the cookie,
     /// storage and cache folders are deleted by name instead. Both paths remove the confirmation
-    /// file, then mark matching accounts disconnected and force a planner refresh.
+    /// file, which signs the studio account out in the app, then clear its calendar and force a
+    /// planner refresh.
     /// </summary>
     internal async Task SignOutStudioSessionAsync(string workspace, string platform) {
         string profile = StudioProfileFolder(workspace,platform), path = StudioConfirmationFile(workspace, platform);
@@ -30,7 +31,6 @@ public partial class MainWindow : Window {
             if (Directory.Exists(profile)) { CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, profile); WebView2 web = new WebView2(); await web.EnsureCoreWebView2Async(environment); await web.CoreWebView2.Profile.ClearBrowsingDataAsync(); }
             File.Delete(path);
         } catch { foreach (string name in new[]{"Network\\Cookies","Cookies","Local Storage","Session Storage","IndexedDB","Service Worker","Code Cache","GPUCache","Cache_Data"}) DeletePath(Path.Combine(profile,name)); File.Delete(path); }
-        foreach (var item in state.Accounts.Where(a => a.Workspace == workspace && a.Platform == platform)) item.Connected = false;
         StudioCalendarCache.Clear(workspace, platform);
         // Both planner maps are emptied so the forced refresh reads again instead of reusing
         // statuses from the signed-in session. Save and Render run only once the window is loaded.
@@ -83,6 +83,9 @@ public partial class MainWindow : Window {
                     if(target.Scheme=="https" && target.IsDefaultPort && target.UserInfo=="" && Uri.Compare(target,callback,UriComponents.HttpRequestUrl,UriFormat.SafeUnescaped,StringComparison.OrdinalIgnoreCase)==0) { returned=true; window.Close(); }
                     else if(target.Scheme!="https" || (target.Host!="www.facebook.com" && target.Host!="business.facebook.com" && (platform!="Instagram" || target.Host!="api.instagram.com") && (!StudioPermissions.WebSupports("facebook",platform) || !dialogHosts.Contains(target.Host)))) { e.Cancel=true; }
                 };
+                // A page element that goes full screen maximises the helper window, and leaving full
+                // screen restores it.
+                EventHandler<object> fullscreen=delegate{ window.WindowState=core.ContainsFullScreenElement ? WindowState.Maximized : WindowState.Normal; };
                 core.ContainsFullScreenElementChanged+=fullscreen;
                 // Cancellation is checked again after the handlers are attached, so a cancelled
                 // operation never loads the page.
@@ -92,78 +95,6 @@ public partial class MainWindow : Window {
             } catch(Exception ex) { LogUnexpected("Prepare " + platform + " permission helper",ex); window.Close(); }
         };
         window.Show(); return true;
-    }
-    void ShowEmbeddedStudio(string workspace, string platform, string url, bool signInOnly) {
-        // First throws when the workspace id is not in the list.
-        string creator=CalendarWorkspaceName(state.Workspaces.First(w=>w.Id==workspace));
-        Window window=Dialog(platform + " · " + creator,Math.Min(1120,Math.Max(360,ActualWidth-40)),780);
-        DockPanel root=new DockPanel{Margin=new Thickness(12)}; DockPanel header=new DockPanel{Margin=new Thickness(0,0,0,10)};
-        bool closed=false, signedIn=false, checking=false; var monitor=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(300)}; WebView2 web=new WebView2();
-        string offeredOwner=null, approvedOwner=null;
-        Button back=Button("← Back",delegate{ if(web.CoreWebView2!=null && web.CoreWebView2.CanGoBack) web.CoreWebView2.GoBack(); },false,false); back.IsEnabled=false;
-        DockPanel.SetDock(back,Dock.Left); header.Children.Add(back);
-        Button useChannel=Button("Use this channel",delegate{ signedIn=true; window.Close(); },false,false); useChannel.Visibility=Visibility.Collapsed;
-        string expectedOwner=platform=="YouTube" ? BoundYouTubeChannel(workspace) : null;
-        if(signInOnly && platform=="YouTube") { AddChannelSwitcher(header,web); DockPanel.SetDock(useChannel,Dock.Left); header.Children.Add(useChannel); }
-        TextBlock status=Text("Opening " + platform + "…",12,Muted,false); status.VerticalAlignment=VerticalAlignment.Center; header.Children.Add(status);
-        DockPanel.SetDock(header,Dock.Top); root.Children.Add(header);
-        ProgressBar loading=new ProgressBar{IsIndeterminate=true,Height=4,Foreground=Lime,Margin=new Thickness(0,0,0,4)}; AutomationProperties.SetName(loading,"Loading Studio page"); DockPanel.SetDock(loading,Dock.Top); root.Children.Add(loading);
-        ulong navigation=0; bool popupMessage=false; int activeSignInPopups=0; Task composerTask=Task.FromResult(true);
-        root.Children.Add(web); window.Content=root;
-        // The using block disposes the WebView when the window closes.
-        window.Closed+=delegate{monitor.Stop();using(web){}};
-        window.Loaded+=async delegate{
-            try {
-                Directory.CreateDirectory(StudioProfileFolder(workspace,platform));
-                // Unlike the popups, this uses the persistent per-workspace profile, so the
-                // sign-in survives between windows.
-                CoreWebView2Environment environment=await CoreWebView2Environment.CreateAsync(null,StudioProfileFolder(workspace,platform),StudioEnvironmentOptions());
-                await web.EnsureCoreWebView2Async(environment); CoreWebView2 core=web.CoreWebView2; await core.Profile.AddBrowserExtensionAsync(StudioExtensionPath); ConfigureStudioCore(core);
-                void prepareDialog(CoreWebView2ScriptDialogOpeningEventArgs e) {
-                    // Adds two rules to the popup's: the workspace must still be current, and
-                    // TikTok confirmations are answered only in sign-in mode.
-                    try{ if(closed || Wid!=workspace || (platform=="TikTok" && signInOnly==false)) return;
-                        Uri frameUri; if(!Uri.TryCreate(e.Uri,UriKind.Absolute,out frameUri) || frameUri.Scheme!="https") return;
-                        string family=frameUri.Host=="studio.youtube.com" ? "youtube" : frameUri.Host=="www.tiktok.com" ? "tiktok" : (frameUri.Host=="www.instagram.com" || frameUri.Host=="business.facebook.com" || frameUri.Host=="graph.instagram.com") ? "meta" : null;
-                        if(family==null || !frameUri.AbsolutePath.EndsWith("/confirm_dialog.php",StringComparison.OrdinalIgnoreCase) || !StudioPermissions.Allows(family,"publish")) return;
-                        // The handler already runs on the UI thread, so Invoke answers
-                        // synchronously, before the deferral completes.
-                        CoreWebView2ScriptDialogKind kind=e.Kind; Dispatcher.Invoke(delegate{ if(!closed && Wid == workspace){ if(kind==CoreWebView2ScriptDialogKind.Confirm) e.Accept(); else if(kind==CoreWebView2ScriptDialogKind.Prompt){ e.ResultText="exists"; e.Accept(); } } }); }
-                    catch(Exception ex){ LogUnexpected("Review " + platform + " Studio confirmation",ex); }
-                }
-                core.ScriptDialogOpening+=delegate(object s,CoreWebView2ScriptDialogOpeningEventArgs e){CoreWebView2Deferral held=e.GetDeferral();try{prepareDialog(e);}finally{held.Complete();}};
-                SafeLink(core); await PublishRequestedContentAsync(platform, core);
-                core.NewWindowRequested+=delegate(object sender,CoreWebView2NewWindowRequestedEventArgs e){
-                    // Denied sources get Handled set, which blocks the window entirely.
-                    if(!StudioPermissions.Allow(sender as CoreWebView2,platform)) { e.Handled=true; return; }
-                    // When the permission helper declines, Handled stays false and WebView2
-                    // applies its default new-window handling.
-                    if(IsMetaPermissionRequest(platform, e.Uri)) { e.Handled=OpenMetaPermissionsInMM(workspace,e.Uri); return; }
-                    bool facebookBusiness = platform=="Facebook" && dialogHosts.Contains(new Uri(e.Uri,UriKind.Absolute).Host); string popupPlatform = facebookBusiness ? "Facebook" : platform;
-                    e.Handled = platform=="YouTube" || facebookBusiness;
-                    // finishRecheck runs after the popup is adopted. For YouTube it clears the
-                    // cached calendar, then checks on a pool thread whether delegated access
-                    // includes the bound channel, with an empty string when none is bound. Only
-                    // then does it show "Use this channel" and restart the embedded calendar under
-                    // a new generation. For Facebook it restarts the calendar at once and confirms
-                    // consent in the background. If the approved owner changed, both owner fields
-                    // are cleared, the business user index is dropped and page approval is
-                    // requested again; otherwise user options are requested. The extra
-                    // ContinueWith(delegate{}) lets StartComposer run after earlier composer work
-                    // even when that work faulted.
-                    if(platform=="YouTube" || facebookBusiness) { void finishRecheck() { if(platform=="YouTube") { StudioCalendarCache.Clear(workspace,"YouTube"); Task.Run(delegate{ try { if(YouTubeDelegation.ConfirmedAccess(workspace).Contains(expectedOwner ?? "",StringComparer.Ordinal)) Dispatcher.BeginInvoke(new Action(delegate{ if(!closed) useChannel.Visibility=Visibility.Visible; navigation=CalendarGeneration(workspace,platform); StartEmbeddedCalendar(workspace,platform,web.CoreWebView2,status,navigation); })); } catch(Exception ex) { LogUnexpected("Read YouTube channel identity",ex); } }); } else if(facebookBusiness) { StudioCalendarCache.Clear(workspace,"Facebook"); navigation=CalendarGeneration(workspace,platform); var business=web.CoreWebView2; StartEmbeddedCalendar(workspace,platform,business,status,navigation); Task ownerTask=Task.Run(() => ConfirmCompletedConsent(workspace)).ContinueWith(t=>{ Dispatcher.BeginInvoke(new Action(delegate{ if(closed || Wid!=workspace || userType.SelectedIndex!=1) return; if(t.IsFaulted) return; if(approvedOwner != null && t.Result != approvedOwner) { offeredOwner=null; approvedOwner=null; ClearFacebookBusinessUserIndex(workspace); RequestAsset(business,"facebook","requestPageApproval",FacebookRequest()); ownerStatus.Text="Choose a connection to continue."; return; } offeredOwner=t.Result == null ? null : approvedOwner ?? offeredOwner; RequestAsset(business,"facebook","requestUserOptions",FacebookRequest()); }));}); composerTask=composerTask.ContinueWith(delegate{}).ContinueWith(t=>{StartComposer("Facebook",business,"requestUserIndex"); return ownerTask;}).Unwrap(); } }
-                        // onClosed reloads the Studio URL after a non-sign-in popup, and hides
-                        // "Use this channel" again after a YouTube sign-in popup.
-                        if(!StudioPermissions.Allow(core,popupPlatform)) e.Handled=true; else OpenStudioPopup(window,core,e,popupPlatform,signInOnly,finishRecheck,delegate{if(!signInOnly && !closed) web.CoreWebView2.Navigate(url);else if(signInOnly && !closed && platform=="YouTube") useChannel.Visibility=Visibility.Collapsed;}); }
-                    else e.Handled=true;
-                };
-                core.Navigate(url);
-                status.Text="Checking " + platform + "…";
-            } catch(Exception ex) { LogUnexpected(platform + " embedded Studio", ex); window.Close(); }
-        };
-        // Notifies only when "Use this channel" closed the window and the workspace is unchanged.
-        window.ShowDialog();
-        if(signedIn && Wid==workspace) Notify(platform + " browser sign-in confirmed for this workspace.");
     }
     /// <summary>
     /// Merges cached browser-visible TikTok rows with native batches for the same account. When an
@@ -191,57 +122,6 @@ public partial class MainWindow : Window {
             DateTime start=DateTime.UtcNow; var items=await ProviderReadinessRunner.CompleteTikTokItemsBounded(TikTokReviewBatches(workspace),(ready,complete,code,message)=>Dispatcher.Invoke(()=>progress(complete?"Ready: "+ready.Count+(ready.Count==1?" scheduled item.":" scheduled items."):message??"Browser-visible TikTok Studio"),DispatcherPriority.Normal,token),token,7000).TimeoutAfter(TimeSpan.FromSeconds(20),"TikTok content did not become ready.");
             Logger.Write("Opened validated TikTok Studio content review in "+(DateTime.UtcNow-start).TotalMilliseconds+"ms", null, true);
         },"TikTok Studio · @"+account,true);
-    }
-    async void RequestWorkspaceStudioRead(string platform) {
-        // The workspace and operation are captured once. An empty workspace or an already
-        // cancelled operation does nothing.
-        string workspace=Wid; var cancellation=accountCancellation; if(cancellation==null || cancellation.IsCancellationRequested || workspace.Length == 0) return;
-        var started=DateTime.UtcNow;
-        await RunWithStudioProfileOwnership(workspace, platform, "workspace read", cancellation.Token, async token => {
-            Interlocked.Exchange(ref provider.ProviderController, null);
-            string data=await ReadWorkspaceStudioAsync(workspace,platform,token), reason=null;
-            if(platform != "Facebook")
-                reason=StrictDomainReadiness(platform,data);
-            else {
-                // The Facebook probe comes back as a quoted JSON string and is unescaped by hand
-                // before deserializing. An outcome outside the four known values throws.
-                switch(new JavaScriptSerializer().Deserialize<FacebookFilterProbe>(data.Trim('"').Replace("\\\"","\"").Replace("\\n","\n").Replace("\\r","\r").Replace("\\\\","\\")).Outcome) {
-                    case "verified": reason="verified"; break;
-                    case "reject": reason=null; break;
-                    case "ambiguous-selector": reason="Publishing unchanged because the Facebook playlist selector read an unsafe state"; break;
-                    case "ambiguous-background": reason="Publishing unchanged because Facebook returned later ready metadata"; break;
-                    default: throw new InvalidOperationException("Facebook Publishing filter did not return a classified result.");
-                }
-            }
-            return new{platform,data,reason};
-        }, result => {
-            // The batch is cached and snapshotted before the completeness check, so quarantined
-            // reads are still stored.
-            NativeScheduleBatch batch=StudioCalendarCache.Save(workspace,BatchFromStudio(result.data,result.platform),result.platform); StudioSnapshotRepository.Save(batch);
-            // A read is complete only when Facebook says "verified", or another platform's
-            // readiness check returns no reason. A Facebook "reject" leaves the reason null and so
-            // counts as incomplete.
-            bool complete=result.reason=="verified" || (result.platform!="Facebook" && result.reason==null);
-            if(!complete){ if(cancellation==accountCancellation) Logger.Write("Quarantined " + result.platform + " read: " + result.reason, null, true); return; }
-            else {
-                string account=batch.AccountId;
-                string success=result.platform + " ready for " + batch.Items.Count + " scheduled items.";
-                Dispatcher.BeginInvoke(new Action(delegate {
-                    // UI updates are dropped when the workspace changed or a newer account
-                    // operation replaced this one.
-                    if(cancellation!=accountCancellation || Wid != workspace) return;
-                    NativeCalendarStatus(batch, complete, result.reason);
-                    if(page=="Calendar" || page=="Master Calendar" || page=="Video inbox" || page=="Overview") { if(cancellation==accountCancellation && Wid==workspace) Render(); }
-                    if(result.platform!="Facebook") Notify(success);
-                }));
-            }
-        }, async () => {
-            string data=platform=="TikTok" ? await TikTokLightTransient.ReadBoundedAsync() : await OpenLightStudioAccountRead(workspace, platform, accountCancellation.Token);
-            NativeScheduleBatch batch=StudioCalendarCache.Save(workspace,BatchFromStudio(data,platform),platform); StudioSnapshotRepository.Save(batch);
-            string reason=BatchQuarantine(batch)??"Browser-visible read did not return a scheduled-post list";
-            if(reason != null) { if(cancellation==accountCancellation) Logger.Write("Quarantined " + platform + " account read: " + reason, null, true); }
-            else if(platform=="Facebook") Logger.Write("Facebook account read excluded Shorts category post scope.");
-        });
     }
     /// <summary>
     /// Requires a non-blank node id and a rooted path to an existing file. Exactly one file is set.

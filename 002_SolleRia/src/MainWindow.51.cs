@@ -131,6 +131,8 @@ public partial class MainWindow : Window {
  /// </summary>
  private bool IsDueDestination(CommandReleaseDestination r) { return r.WorkspaceId == Wid && !r.Finished && !r.RecoveryPaused && r.NextCheckUtc <= DateTime.UtcNow; }
  internal class PreviewState { public Grid Host; public Border Poster; public MediaElement Media; public string Path; public bool Hovered, Opened; public Action StartFallback, StopFallback; public bool UseFallback;
+  // What the hovered tile plays (the video's name, or remote metadata), and whether a verification hover runs.
+  public string PlaybackSource; public bool VerificationRunning;
   // A 180 ms hover delay before the fallback starts, and a 25 s limit after which it stops.
   public readonly System.Windows.Threading.DispatcherTimer StartDelay = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
   public readonly System.Windows.Threading.DispatcherTimer StopTimeout = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(25) };

@@ -23,7 +23,7 @@ namespace SolleRia
 {
     public partial class MainWindow : Window
     {
-        private async Task ScheduleYouTubeUpload(Video video, RemoteVideo repost, bool anotherCopy, bool postNow, DateTime? repostUtc)
+        private async Task PublishYouTubeDialogCore(Video video, RemoteVideo repost, DateTime? repostUtc, bool postNow, bool anotherCopy)
         {
             // A busy window, a null video or a video from another workspace returns without a
             // message.
@@ -51,7 +51,7 @@ namespace SolleRia
                 if (pending == null && repost == null)
                 {
                     var snapshot = VisualStateSnapshot();
-                    channelVideos = await MetaOperation("Checking existing YouTube copies", "Matching this file against the selected channel before opening review.", token => Task.Run(() => YouTubeAccount.Videos(snapshot, workspace, identity.ChannelId, token)), null, "YouTube", null);
+                    channelVideos = await MetaOperation("Checking existing YouTube copies", "Matching this file against the selected channel before opening review.", token => Task.Run(() => YouTubeSourceCopies(snapshot, workspace, identity.ChannelId, video, token)), null, "YouTube", null);
                     // A null result or a workspace switch during the check abandons the dialog.
                     if (channelVideos == null || Wid != workspace) return;
                 }
@@ -81,7 +81,7 @@ namespace SolleRia
                 {
                     if (postNow)
                     {
-                        await PublishExistingYouTubeNow(video, earliest);
+                        await PublishYouTubeNowAsync(video, earliest);
                         return;
                     }
                     UiNotice.Show(this, "This video already has a future YouTube upload. Open its calendar card to move that scheduled copy. A repost creates another copy of a published video; it does not replace a scheduled upload.", "Already scheduled on YouTube");
@@ -149,7 +149,7 @@ namespace SolleRia
             body.Children.Add(fileDetails);
             // In recovery no new thumbnail is offered, and the playlists are the saved ones.
             Func<YouTubeThumbnailImage> selectedThumbnail = recovery ? (() => null) : AddYouTubeThumbnailPicker(w, body);
-            Func<List<string>> playlistSelection = recovery ? () => original.Playlists : AddPlaylistPicker(w, body, workspace, identity.ChannelId);
+            Func<List<string>> playlistSelection = recovery ? () => original.PlaylistIds : AddPlaylistPicker(w, body, workspace, identity.ChannelId);
             // The list is copied so that the source list is never changed here. A null list
             // becomes empty.
             var keywordTags = new List<string>((recovery ? original.Tags : repost != null ? repost.Tags : video.SeoTags) ?? new List<string>());
@@ -186,10 +186,12 @@ namespace SolleRia
             day.TextChanged += (_, __) => updateTiming();
             time.TextChanged += (_, __) => updateTiming();
             Grid.SetColumn(timeBox, 1); dateRow.Children.Add(timeBox); body.Children.Add(dateRow);
+            // A time picked from the suggestions; the default-times flag stays off in this dialog.
+            var displayedTimes = new Dictionary<string, DateTime>(); bool postingOrderUsesDefaultYouTubeTimes = false;
             StackPanel timing = recovery ? new StackPanel() : PostingTimePanel(new[] { "YouTube" }, readFriendlyLocal, value => displayedTimes["YouTube"] = value, !repostUtc.HasValue, timeSource, false); body.Children.Add(timing);
             // The panel is rebuilt on each change. It stays empty for post now, for an unreadable
             // date or time, or when the default YouTube times are in use.
-            updateTiming = () => { var panel = timing as StackPanel; if (panel != null) panel.Children.Clear(); time.BorderBrush = nowChoice.IsChecked == true || postingOrderUsesDefaultYouTubeTimes ? Border : Line; if (nowChoice.IsChecked == true || readFriendlyLocal() == null || postingOrderUsesDefaultYouTubeTimes) return; if (panel != null) panel.Children.Add(PostingTimePanel(new[] { "YouTube" }, readFriendlyLocal, value => displayedTimes["YouTube"] = value, !repostUtc.HasValue, timeSource, false)); };
+            updateTiming = () => { var panel = timing as StackPanel; if (panel != null) panel.Children.Clear(); time.BorderBrush = nowChoice.IsChecked == true || postingOrderUsesDefaultYouTubeTimes ? Theme.BorderStrong : Line; if (nowChoice.IsChecked == true || readFriendlyLocal() == null || postingOrderUsesDefaultYouTubeTimes) return; if (panel != null) panel.Children.Add(PostingTimePanel(new[] { "YouTube" }, readFriendlyLocal, value => displayedTimes["YouTube"] = value, !repostUtc.HasValue, timeSource, false)); };
             nowChoice.Checked += (_, __) => { updateTiming(); ResizeDialogForContent(w, grid); };
             nowChoice.Unchecked += (_, __) => { updateTiming(); ResizeDialogForContent(w, grid); };
             // First render, before any edit has fired a handler.
@@ -221,6 +223,8 @@ namespace SolleRia
             var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right }; Grid.SetRow(buttons, 2); grid.Children.Add(buttons);
             var cancel = Button("Close", w.Close, false, false); cancel.Margin = new Thickness(8, 0, 0, 0);
             Func<Task> afterReview = null;
+            // Which button closed the review: true verifies, false uploads or resumes, null does nothing.
+            bool? qaResult = null; string qaChannel = null;
             // Resume is offered only when the saved status is exactly "ReadyToResume". Verify is
             // always offered.
             if (recovery) { buttons.Children.Add(Button("Verify existing upload", () => { qaResult = true; w.Close(); }, false, false)); if (saved.Status == "ReadyToResume") buttons.Children.Add(Button("Resume this upload", () => { qaResult = false; w.Close(); }, true, false)); }
@@ -235,6 +239,11 @@ namespace SolleRia
                     // timing.
                     if (savedThumbnail != null && !Confirm("Post now stays fast by skipping your custom thumbnail. A matching saved YouTube thumbnail may still be checked, but yours will not be uploaded. Continue?", "Skip thumbnail check")) return;
                 }
+                // The reviewed fields become one upload request; a missing choice keeps the review open.
+                bool now = nowChoice.IsChecked == true; DateTime? chosen = displayedTimes.ContainsKey("YouTube") ? displayedTimes["YouTube"] : readFriendlyLocal();
+                var request = new YouTubeUploadRequest { OperationId = Guid.NewGuid().ToString("N"), WorkspaceId = workspace, ChannelId = identity.ChannelId, SourcePath = video.Path, SourceHash = video.Hash, SourceLength = video.Length, Title = title.Text.Trim(), Description = description.Text, PublishNow = now, MadeForKids = audience.SelectedIndex == 0 ? (bool?)null : audience.SelectedIndex == 2, AiGenerated = synthetic.SelectedIndex == 0 ? (bool?)null : synthetic.SelectedIndex == 2, Tags = keywordTags, PlaylistIds = playlistSelection(), RepostOfRemoteId = repost == null ? null : repost.Id, RepostReviewed = repostReview.IsChecked == true, RepostSourceHash = repost == null ? null : video.Hash, RepostTimeZoneId = repost == null ? null : zone, AnotherCopyAcknowledged = anotherCopy, AcknowledgedUploadOperationId = acknowledgedOperation, ThumbnailPath = now || savedThumbnail == null ? null : savedThumbnail.LocalPath, ThumbnailHash = now || savedThumbnail == null ? null : savedThumbnail.Credential };
+                if (!ReviewedYouTubeUploadReady(w, request, chosen, zone)) return;
+                afterReview = () => { Upload(video, request, duplicateReview.IsChecked == true, false); return Task.CompletedTask; };
                 ReplaceUtilityWindowWithWorkspaceLock(w, "The destination is open. Close it before Midnight verifies or saves learning.");
                 // Topmost is cleared so that the destination window can be brought in front.
                 w.Topmost = false;
@@ -244,6 +253,8 @@ namespace SolleRia
                 w.Close();
             }, true, false));
             buttons.Children.Add(cancel);
+            // Recovery hands the saved request back to the upload runner: verify reads it, resume continues it.
+            if (recovery) afterReview = () => { if (qaResult != null) Upload(video, original, true, qaResult == true); return Task.CompletedTask; };
             w.ShowDialog();
             if (afterReview != null && workspace == Wid) await afterReview();
         }

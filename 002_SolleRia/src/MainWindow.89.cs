@@ -54,32 +54,29 @@ namespace SolleRia
                     // The refreshed read is saved only after it matches the reviewed accounts.
                     client.SaveCurrentRead(workspace, snapshot);
                     InboxCoverageCacheReader cacheReader = new InboxCoverageCacheReader(Store.DataDirectory);
-                    // A copy counts as matching by YouTube id (exact case) or by media hash (any
-                    // case).
+                    // A copy counts as matching by the exact source id and hash (any case).
                     InboxVideoCoverage coverage = cacheReader.Read(state, workspace, new[] { d.Platform }).FirstOrDefault(v => {
-                        return (v.YouTubeId != null && string.Equals(v.YouTubeId, p.YouTubeId, StringComparison.Ordinal)) ||
-                            (v.MediaHash != null && string.Equals(v.MediaHash, p.MediaHash, StringComparison.OrdinalIgnoreCase));
+                        return v.VideoId == row.Source.Id && string.Equals(v.SourceHash, row.Source.Hash, StringComparison.OrdinalIgnoreCase);
                     });
                     InboxPlatformCoverage covered = coverage == null ? null : coverage.Platforms.FirstOrDefault(v => {
-                        // The identity fingerprint is checked against the refreshed Page only for
-                        // Facebook; Instagram passes null.
-                        return string.Equals(v.Platform, d.Platform, StringComparison.Ordinal) && CoveredOn(v, d.AccountId) &&
-                            InboxCoverageCache.IdentityMatches(coverage.Fingerprint, v, d.Platform == "Facebook" ? snapshot.Identity : null);
+                        // Only a Scheduled or Published copy on this exact account counts.
+                        return string.Equals(v.Platform, d.Platform, StringComparison.Ordinal) && v.AccountId == d.AccountId &&
+                            (v.Status == "Scheduled" || v.Status == "Published");
                     });
                     if (covered != null) return new SharedBatchOutcome { WorkspaceId = workspace, Platform = d.Platform, AccountId = d.AccountId, SourceHash = row.Source.Hash, TargetUtc = row.TargetUtc, State = "AlreadyCovered", RemoteId = (covered.RemoteIds ?? new List<string>()).FirstOrDefault(), Message = "Fresh source matching found an existing destination copy. No duplicate upload sent." };
                     // This filters by the plan's source platform and channel, not by the
                     // destination, so capacity comes from the source's observed schedule.
-                    List<ImportedSchedule> observed = ImportedSchedules().Where(v => v.Platform == p.Platform && v.AccountId == p.ChannelId).ToList();
+                    List<ImportedSchedule> observed = ImportedSchedules().Where(v => v.Platform == "YouTube" && v.AccountId == p.ChannelId).ToList();
                     TimeZoneInfo zone = TimeZoneInfo.FindSystemTimeZoneById(p.TimeZoneId);
                     DateTime day = TimeZoneInfo.ConvertTimeFromUtc(row.TargetUtc, zone).Date;
                     // Only future releases with a target count, bucketed by their local date in
                     // the plan's time zone. Releases sharing an Id count once; ObservationKey
                     // stands in when the Id is empty. For example, two rows with one Id on that
                     // day count as one release.
-                    List<ImportedSchedule> imported = observed.Where(v => !v.IsPast && v.TargetUtc.HasValue && string.Equals(TimeZoneInfo.ConvertTimeFromUtc(v.TargetUtc.Value, zone).Date.ToString("yyyy-MM-dd"), day.ToString("yyyy-MM-dd"), StringComparison.Ordinal)).GroupBy(v => string.IsNullOrEmpty(v.Id) ? v.ObservationKey : v.Id).Select(g => g.First()).ToList();
+                    List<ImportedSchedule> imported = observed.Where(v => v.Utc > DateTime.UtcNow && string.Equals(TimeZoneInfo.ConvertTimeFromUtc(v.Utc.Value, zone).Date.ToString("yyyy-MM-dd"), day.ToString("yyyy-MM-dd"), StringComparison.Ordinal)).GroupBy(v => string.IsNullOrEmpty(v.Id) ? v.ObservationKey : v.Id).Select(g => g.First()).ToList();
                     // Two distinct releases that day, or any capacity-limit marker, block the
                     // destination before any grant or upload is requested.
-                    if (imported.Count >= 2 || imported.Any(v => v.kind == "Capacity limit" || v.kind == "capacity-limit")) return new SharedBatchOutcome { WorkspaceId = workspace, Platform = d.Platform, AccountId = d.AccountId, SourceHash = row.Source.Hash, TargetUtc = row.TargetUtc, State = "Blocked", Message = "Observed native or app-managed releases already occupy this time or daily capacity. No upload sent." };
+                    if (imported.Count >= 2 || imported.Any(v => v.Status == "Capacity limit" || v.Status == "capacity-limit")) return new SharedBatchOutcome { WorkspaceId = workspace, Platform = d.Platform, AccountId = d.AccountId, SourceHash = row.Source.Hash, TargetUtc = row.TargetUtc, State = "Blocked", Message = "Observed native or app-managed releases already occupy this time or daily capacity. No upload sent." };
                     if (d.Platform == "Instagram") {
                         InstagramPublishingGrant grant = await client.GetInstagramPublishingGrantAsync(workspace, token);
                         if (grant.InstagramId != d.AccountId) throw new InvalidOperationException("Instagram consent returned another account.");

@@ -177,7 +177,7 @@ namespace SolleRia
                 row.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
                 // The thumbnail is skipped when the library no longer holds a video with this
                 // exact id.
-                var video = Videos.FirstOrDefault(v=>v!=null&&string.Equals(v.Id,item.VideoId,StringComparison.Ordinal));
+                var video = Videos.FirstOrDefault(v=>v!=null&&string.Equals(v.Id,item.SourceVideoId,StringComparison.Ordinal));
                 if(video!=null){var th=Thumbnail(video,62,false,true,false,false);th.MaxWidth=58;row.Children.Add(th);}
                 var text = Stack(
                     Text(string.IsNullOrWhiteSpace(item.Title)?item.SourceName:item.Title,13,Ink,true),
@@ -187,7 +187,7 @@ namespace SolleRia
                 Grid.SetColumn(text,1);row.Children.Add(text);
                 // Details prefers the session detail, falls back to a message derived from the
                 // reason code, and appends the PostX message when one exists.
-                var details=Button("Details",()=>{var detail=batchProblemDetails.TryGetValue(plan.Id+"|"+item.Id,out string value)?value:UploadToYouTube.Message(new Exception(item.ReasonCode??""));ShowThemedInput("Details",detail+(item.PostX==null||string.IsNullOrWhiteSpace(item.PostX.Message)?"":"\n"+item.PostX.Message),"OK");},false);
+                var details=Button("Details",()=>{var detail=batchProblemDetails.TryGetValue(plan.Id+"|"+item.Id,out string value)?value:WorkerProblemMessage(new Exception(item.ReasonCode??""));ShowThemedInput("Details",detail+(item.PostX==null||string.IsNullOrWhiteSpace(item.PostX.Message)?"":"\n"+item.PostX.Message),"OK");},false);
                 Grid.SetColumn(details,2);row.Children.Add(details);
                 stack.Children.Add(Card(row,new Thickness(9)));
             }
@@ -200,7 +200,7 @@ namespace SolleRia
             if(plan.Items.Any(i=>!string.IsNullOrWhiteSpace(i.UploadAttemptId)&&i.State!="Scheduled"))actions.Children.Add(ProcessingButton("Verify interrupted uploads",async()=>{w.Close();await VerifyBatchUploads(plan);},false));
             // The report closes before running. After a failed run it reopens with the latest
             // saved batch for this workspace and BatchId, or with the given plan if none is found.
-            if(plan.Items.Any(i=>i.State=="Queued"||i.State=="MetadataReady")){var resume=ProcessingButton("Resume remaining safe videos",async()=>{w.Close();var approved=CopyPublishingSettings(plan.Settings);bool ok=await RunAutomaticBatch(plan,approved,true);if(!ok)ShowBatchReport(state.Batches.LastOrDefault(candidate=>candidate!=null&&candidate.WorkspaceId==Wid&&candidate.BatchId==plan.BatchId)??plan);},false);resume.ToolTip="Use the current AI connection for waiting clips. Uncertain AI attempts and uploads are skipped, never repeated.";actions.Children.Add(resume);}
+            if(plan.Items.Any(i=>i.State=="Queued"||i.State=="MetadataReady")){var resume=ProcessingButton("Resume remaining safe videos",async()=>{w.Close();var approved=CopyPublishingSettings(state.SettingsFor(plan.WorkspaceId));bool ok=await RunAutomaticBatch(plan,approved,true,false);if(!ok)ShowBatchReport(BatchStore().Load(plan.WorkspaceId,plan.Id)??plan);},false);resume.ToolTip="Use the current AI connection for waiting clips. Uncertain AI attempts and uploads are skipped, never repeated.";actions.Children.Add(resume);}
             actions.Children.Add(Button("Done",w.Close,true));
             Grid.SetRow(actions,2);root.Children.Add(actions);
             w.ShowDialog();

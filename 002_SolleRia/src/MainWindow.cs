@@ -417,7 +417,7 @@ namespace SolleRia {
     readonly Dictionary<string,List<Point>> dashboardPreviousPoints = new Dictionary<string,List<Point>>();
     readonly Dictionary<string,double> dashboardPreviousBars = new Dictionary<string,double>();
     readonly Dictionary<string,Color> dashboardPreviousHeat = new Dictionary<string,Color>();
-    static readonly string[] BoardPlatformNames = { };
+    static readonly string[] BoardPlatformNames = { "YouTube", "Instagram", "Facebook", "TikTok" };
     readonly Dictionary<string, VisualScheduleDraft> boardDrafts = new Dictionary<string, VisualScheduleDraft>();
     VisualScheduleDraft boardDraft;
     VisualBoardDrag boardPick;
