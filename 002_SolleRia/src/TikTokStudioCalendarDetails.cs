@@ -62,7 +62,7 @@ namespace SolleRia
         {
             if (controller == null)
             {
-                using (var reader = new StreamReader(typeof(MainWindow).Assembly.GetManifestResourceStream("Midnight.TikTokStudioCalendarDetail.js"))) script = reader.ReadToEnd();
+                using (var reader = new StreamReader(typeof(TikTokStudioCalendarDetails).Assembly.GetManifestResourceStream("Midnight.TikTokStudioCalendarDetail.js"))) script = reader.ReadToEnd();
                 host = new NativeWindow();
                 host.CreateHandle(new CreateParams());
                 controller = await environment.CreateCoreWebView2ControllerAsync(host.Handle);
