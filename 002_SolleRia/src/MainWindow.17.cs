@@ -47,7 +47,7 @@ namespace SolleRia
             // local results. The button below switches back.
             if (ConnectedIdentity() != null && !analyticsLocal)
             {
-                YouTubeAnalytics();
+                AnalyticsDashboard();
                 return;
             }
             if (ConnectedIdentity() != null)

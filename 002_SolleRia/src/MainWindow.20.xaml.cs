@@ -54,7 +54,7 @@ public static class LocalTitleReconciliation
     public static bool NeedsTitle(Video video) { return video != null && (string.IsNullOrWhiteSpace(video.Title) || Regex.IsMatch(video.Title.Trim(), @"^Untitled video(?:\s+\d+)?$", RegexOptions.IgnoreCase)); }
     // Titles may be synchronized only for the exact imported source bytes. Ordinary
     // path/size/timestamp evidence is never title-authoritative.
-    static bool Current(Video v)
+    internal static bool Current(Video v)
     {
         // A video qualifies only if it is not flagged for review, its file exists and its stored
         // hash is 64 lowercase hex digits, the same format line 63 produces.

@@ -144,7 +144,7 @@ namespace SolleRia
                 string username = identity.InstagramUsername.TrimStart('@'), caption = draft.Text;
                 RunEmbeddedStudioDraft(workspace, "Instagram",
                     "https://www.instagram.com/" + Uri.EscapeDataString(username) + "/",
-                    (core, token, status) => PrepareEmbeddedInstagramDraft(core, workspace, username, video, caption, token, status),
+                    (core, token, status) => EnterDraftStepAsync(core, workspace, username, video, caption, token, status),
                     "Instagram draft ready. Review the video and caption.");
                 if (Wid == workspace) RegisterStudioReturn(workspace, "Instagram", true);
             }
@@ -157,17 +157,17 @@ namespace SolleRia
             {
                 if (name == "TikTok") AddVideoMenuAction(menu, "Upload this video in Studio", "upload", "Opens with this file attached", () => PrepareTikTokStudioVideo(video));
                 else if (name == "Instagram") AddVideoMenuAction(menu, "Upload this video on Instagram", "upload", "Opens a draft with your saved text", () => PrepareInstagramVideo(video));
-                else AddVideoMenuAction(menu, "Upload this video", "upload", "Review and schedule on " + name + " in Midnight", () => OpenPlatformAction(name, "Upload"));
+                else AddVideoMenuAction(menu, "Upload this video", "upload", "Review and schedule on " + name + " in Midnight", () => OpenDestinationReview(video, name, false));
                 // The first known post id opens that post; without a matching post the studio
                 // opens at its default page.
-                AddVideoMenuAction(menu, "Open " + StudioLabel(name), "share", "Browse your posts", () => OpenPlatformAction(name, match != null && match.PostIds.Count > 0 ? match.PostIds.First() : null));
+                AddVideoMenuAction(menu, "Open " + StudioLabel(name), "share", "Browse your posts", () => OpenLibraryStudio(video.WorkspaceId, name, match));
                 if (name != "Instagram" || (video.SeoTags != null && video.SeoTags.Count > 0)) menu.Items.Add(MenuDivider());
-                if (name == "TikTok") AddVideoMenuAction(menu, "Schedule on " + name, "calendar", null, delegate { PrepareScheduleVideo(video, name, true); });
-                AddVideoMenuAction(menu, "Post now on " + name, "upload", null, delegate { PrepareScheduleVideo(video, name, false); });
+                if (name == "TikTok") AddVideoMenuAction(menu, "Schedule on " + name, "calendar", null, delegate { OpenDestinationReview(video, name, false); });
+                AddVideoMenuAction(menu, "Post now on " + name, "upload", null, delegate { OpenDestinationReview(video, name, true); });
                 // Only the most recent receipt with a saved link for this file and platform adds a
                 // copy action.
-                foreach (var receipt in state.Activity.Where(a => LocalPath.Same(a.VideoPath, video.Path) && a.Platform == name && !string.IsNullOrWhiteSpace(a.PlatformLink)).OrderByDescending(a => a.Utc).Take(1))
-                    AddVideoMenuAction(menu, "Copy post link", "share", "Copy the most recent saved link", () => CopyClipboard(receipt.PlatformLink));
+                foreach (var receipt in state.Activity.Where(a => a.WorkspaceId == video.WorkspaceId && a.PostSourceHash == video.Hash && a.PostPlatform == name && !string.IsNullOrWhiteSpace(a.PostUrl)).OrderByDescending(a => a.Utc).Take(1))
+                    AddVideoMenuAction(menu, "Copy post link", "share", "Copy the most recent saved link", () => CopyClipboard(receipt.PostUrl));
                 if (name == "YouTube" && !demo)
                 {
                     var identity = ConnectedIdentity();
@@ -177,10 +177,10 @@ namespace SolleRia
                         var saved = AccountConnections.GetYouTubeUploadRequest(video.WorkspaceId, receipt.OperationId);
                         if (saved != null && saved.PlaylistIds != null && saved.PlaylistIds.Count > 0)
                             AddVideoMenuAction(menu, "Apply saved playlists", "upload", "Add this existing video to its selected playlists", delegate
-                            { Task.Run(delegate { Instance.AddSavedPlaylists(video.WorkspaceId, receipt, saved.PlaylistIds); }); });
+                            { Task.Run(() => AccountConnections.ApplyUploadPlaylists(saved, receipt.RemoteId, System.Threading.CancellationToken.None)); });
                         if (saved != null && !string.IsNullOrEmpty(saved.ThumbnailHash))
                             AddVideoMenuAction(menu, "Apply saved thumbnail", "upload", "Apply the reviewed image to this YouTube video", delegate
-                            { Task.Run(delegate { Instance.ApplySavedYouTubeMedia(video.WorkspaceId, receipt, saved, video.Path); }); });
+                            { Task.Run(() => AccountConnections.ApplySavedThumbnailAsync(saved, receipt.RemoteId, System.Threading.CancellationToken.None)); });
                     }
                 }
                 if (video.SeoTags != null && video.SeoTags.Count > 0) AddVideoMenuAction(menu, "Copy search keywords", "caption-text", null, delegate { CopyClipboard(string.Join(" ", video.SeoTags)); });

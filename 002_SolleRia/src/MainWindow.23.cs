@@ -75,9 +75,9 @@ namespace SolleRia
 
         private async Task<string> LinkPickerOriginalAsync(string workspace, string platform, MetaObservedPost remote, Video original)
         {
-            var settings = state.SettingsFor(workspace);
-            // A completed refresh is required before candidates are scored.
-            if (settings.LastKnownUtc == null) throw MeridianException.Recoverable("Refresh before selecting an original video.");
+            // Only a post read back from the platform can be linked, so candidates are scored
+            // against a completed refresh.
+            if (remote == null || string.IsNullOrWhiteSpace(remote.Id)) throw MeridianException.Recoverable("Refresh before selecting an original video.");
             // Only positive scores are kept, highest first.
             var candidates = state.Videos.Where(v => v.WorkspaceId == workspace).Select(v => (video: v, score: VideoRelinkCandidateMatcher.Score(v, remote, platform)))
                 .Where(x => x.score > 0).OrderByDescending(x => x.score).Select(x => x.video).ToList();
@@ -101,7 +101,7 @@ namespace SolleRia
                 var score = VideoRelinkCandidateMatcher.Score(clip, remote, platform);
                 // For example, 75 shows "Possible match". Scores from 1 to 49 show no label.
                 string confidence = score >= 90 ? "Likely match" : score >= 70 ? "Possible match" : score >= 50 ? "Weak match" : "";
-                stack.Children.Add(Button((confidence == "" ? "" : confidence + " · ") + DisplayTitle(clip) + " · " + clip.DurationText, () => { selected = clip.Id; dialog.Close(); }, align: HorizontalAlignment.Stretch));
+                var pick = Button((confidence == "" ? "" : confidence + " · ") + DisplayTitle(clip) + " · " + clip.DurationText, () => { selected = clip.Id; dialog.Close(); }); pick.HorizontalAlignment = HorizontalAlignment.Stretch; stack.Children.Add(pick);
             }
             dialog.Content = JobListLayout(stack, dialog); dialog.ShowDialog();
             // Closing the dialog without choosing links nothing.
@@ -109,16 +109,16 @@ namespace SolleRia
             // Single requires exactly one workspace video with the chosen id, and throws
             // otherwise.
             var video = state.Videos.Single(v => v.WorkspaceId == workspace && v.Id == selected);
-            // The hash runs off the UI thread and must equal the saved remote fingerprint. A
-            // mismatch throws before LinkToMedia, so nothing is linked or persisted.
-            if (await Task.Run(() => VideoFileIdentity.ComputeSha256(video.Path, true)) != remote.SourceHash)
+            // The hash runs off the UI thread and must equal the file's imported fingerprint. A
+            // mismatch throws before LinkOriginal, so nothing is linked or persisted.
+            if (await Task.Run(() => NativeMediaPreview.ComputeSha256(video.Path)) != video.Hash)
                 throw new MeridianException("This file has different bytes from the saved media fingerprint, so it was not linked.", true, UsageCopy.ReconnectDifferentFileHelp);
-            await Task.Run(() => PlatformPublishing(workspace, settings).LinkToMedia(platform, remote, video));
-            // The link is rebuilt into state and persisted before the sync starts, so the refresh
-            // sees the reconnected file.
-            state = RebuildDisplayState(); Persist(); RefreshChrome();
+            await Task.Run(() => NativeMediaGroups.LinkOriginal(workspace, platform, remote.AccountId, remote.Id, video.Hash));
+            // The state is saved and the library badges redrawn before the sync starts, so the
+            // refresh sees the reconnected file.
+            Save(); if (refreshInboxBadges != null) refreshInboxBadges();
             Notify(UsageCopy.ReconnectedMissingAsset + " · Facebook data refresh started");
-            await SyncPage(false, false);
+            SyncMeta();
             return video.Id;
         }
 

@@ -37,7 +37,7 @@ namespace SolleRia
                 ? "No linked professional Instagram account."
                 : "Linked Instagram: @" + existing.InstagramUsername;
             if (UiNotice.Show(this, "Enable publishing permission for " + existing.PageName + "?\n\n" + linked + "\n\nMeta opens in MM to request Page post management and Instagram content publishing permissions, alongside existing read access. The selected Page and linked Instagram must stay the same.\n\nThis authorizes the connection only. It does not upload, schedule, delete, promote or spend money. If consent fails or is cancelled, your existing read connection stays intact.", "Enable Meta publishing", MessageBoxButton.YesNo, MessageBoxImage.Question, "Continue to Meta") != MessageBoxResult.Yes) return;
-            var grants = await MetaOperation("Enable Meta publishing", "Complete the additional permissions in MM. No posts are being created.", token => client.UpgradePublishingAsync(workspace, token));
+            var grants = await MetaOperation("Enable Meta publishing", "Complete the additional permissions in MM. No posts are being created.", token => client.AuthorizeAndSelectPublishingPage(workspace, token));
             // A null result means consent failed or was cancelled. A workspace switch during
             // consent also stops here, so the read connection and the UI are left as they were.
             if (grants == null || Wid != workspace) return;
@@ -45,7 +45,7 @@ namespace SolleRia
             // The identity is read again after the upgrade because consent could have selected a
             // different Page or Instagram account. Any mismatch counts as unverified, even when
             // permissions were granted.
-            if (current == null || current.PageId != existing.PageId || current.InstagramId != existing.InstagramId || !client.IsPublishingAuthorized(workspace))
+            if (current == null || current.PageId != existing.PageId || current.InstagramId != existing.InstagramId || !client.HasPublishingPermission(workspace))
             {
                 UiNotice.Show(this, "Publishing permission was not verified for the same Page and linked Instagram. No posting action was performed.", "Meta publishing needs attention");
                 return;
@@ -120,13 +120,13 @@ namespace SolleRia
         {
             var defaults = snapshot.Settings ?? new Settings();
             var job = FacebookJournal().Load(workspace, identity.PageId, acknowledgedOperation);
-            var window = PublishingDialog("Publish to Facebook", 650, 720);
+            var window = PlatformDialog("Facebook", "Publish to Facebook", 650, 720);
             bool running = false;
             // Closing the window while an upload runs cancels the shared token. A fixture window
             // never runs, so it gets no handler.
             if (!fixture) window.Closing += (s, a) => { if (running && accountCancellation != null) accountCancellation.Cancel(); };
             var form = new StackPanel { Margin = new Thickness(28) };
-            var title = TextField(FileStem(video.Path)); var caption = TextField(defaults.AutomaticCaption ? "" : (video.Caption ?? "")); caption.AcceptsReturn = true; caption.TextWrapping = TextWrapping.Wrap; caption.MinHeight = 130;
+            var title = TextField(System.IO.Path.GetFileNameWithoutExtension(video.Path)); var caption = TextField(defaults.AutomaticCaption ? "" : (video.Caption ?? "")); caption.AcceptsReturn = true; caption.TextWrapping = TextWrapping.Wrap; caption.MinHeight = 130;
             // The suggested time is held in UTC and shown in local time, in the same format as the
             // field label.
             var target = TextField(suggestedTargetUtc == null ? "" : suggestedTargetUtc.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
@@ -145,11 +145,11 @@ namespace SolleRia
             form.Children.Add(now);
             timing.Children.Add(Field("New York schedule (YYYY-MM-DD HH:mm)", target)); form.Children.Add(timing);
             if (job != null) form.Children.Add(new TextBlock { Text = "You have an unfinished Facebook upload. Continue it to check for the existing video upload before creating another.", Foreground = Brushes.White, FontWeight = FontWeights.Bold });
-            var button = Button("Publish to Facebook", MainPanel); form.Children.Add(button);
-            var cancel = Button("Cancel", OutlinePanel); cancel.Visibility = Visibility.Collapsed; form.Children.Add(cancel);
+            var button = Button("Publish to Facebook", delegate { }, true, true); form.Children.Add(button);
+            var cancel = Button("Cancel", delegate { }, false, true); cancel.Visibility = Visibility.Collapsed; form.Children.Add(cancel);
             var anotherCopy = new CheckBox { Content = "Another Facebook copy on the next attempt", IsChecked = false, Foreground = Brushes.White, Margin = new Thickness(0, 6, 0, 6), Visibility = Visibility.Collapsed };
             form.Children.Add(anotherCopy);
-            var status = StatusLine(); form.Children.Add(status); form.Children.Add(new TextBlock { Text = "MM must stay open through verification. Published posts come from Meta, including posts you publish directly on Facebook or Instagram.", Opacity = .75, Foreground = Brushes.White, Margin = new Thickness(0, 12, 0, 0) });
+            var status = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) }; form.Children.Add(status); form.Children.Add(new TextBlock { Text = "MM must stay open through verification. Published posts come from Meta, including posts you publish directly on Facebook or Instagram.", Opacity = .75, Foreground = Brushes.White, Margin = new Thickness(0, 12, 0, 0) });
             window.Content = new ScrollViewer { Content = form };
             Action rememberChoices = () =>
             {
@@ -165,9 +165,9 @@ namespace SolleRia
             {
                 title.Text = job.Title;
                 caption.Text = job.Caption;
-                ai.IsChecked = job.Ai;
+                ai.IsChecked = job.AiGenerated;
                 manual.IsChecked = job.ManualDisclosure;
-                target.Text = job.AuthorizedTargetUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+                target.Text = job.TargetUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
                 now.IsChecked = job.PublishNow;
                 title.IsEnabled = caption.IsEnabled = ai.IsEnabled = manual.IsEnabled = target.IsEnabled = now.IsEnabled = false;
                 // An ambiguous job has an unknown server outcome, so the button checks status

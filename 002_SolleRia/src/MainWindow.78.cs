@@ -14,11 +14,11 @@ public partial class MainWindow : Window {
     if (Wid != workspace) return;
     var config = MetaConfig(); if (config == null) throw new InvalidOperationException("Meta setup is unavailable.");
     var client = MetaClient();
-    var known = ImportedSchedules().Where(fact => fact.WorkspaceId == workspace && Core.IsUnambiguousPlatformId(fact.RemoteId) && String.Equals(fact.Platform, "Facebook", StringComparison.OrdinalIgnoreCase) && String.Equals(fact.AccountId, identity.PageId, StringComparison.Ordinal)).Select(fact => { var f = new UploadExistingFact(); f.State = "Verified " + fact.Status.ToLowerInvariant(); f.RemoteId = fact.RemoteId; f.Page = identity.PageName; f.PlatformPageId = identity.PageId; f.ScheduledUtc = (DateTime)fact.ScheduledUtc; return f; }).ToList();
+    var known = ImportedSchedules().Where(fact => Wid == workspace && !String.IsNullOrWhiteSpace(fact.Id) && String.Equals(fact.Platform, "Facebook", StringComparison.OrdinalIgnoreCase) && String.Equals(fact.AccountId, identity.PageId, StringComparison.Ordinal)).Select(fact => { var f = new UploadExistingFact(); f.WorkspaceId = workspace; f.Platform = "Facebook"; f.AccountId = identity.PageId; f.Status = fact.Status; f.RemoteId = fact.Id; f.ObservationKey = fact.ObservationKey; f.ScheduledUtc = fact.Utc; f.ObservedUtc = fact.ObservedUtc; return f; }).ToList();
     string operation = existing == null ? null : existing.OperationId;
     MetaPublishingJob job = await MetaOperation<MetaPublishingJob>(publishNow ? "Publishing Facebook Reel" : "Scheduling Facebook Reel", publishNow ? "Uploading and waiting for Facebook to confirm publication." : "Verifying the selected Page and source. Uploading does not mean scheduled until Facebook confirms the exact future target.", async token => {
-      bool sourceCurrent = await Task.Run(() => FacebookSourceCurrent(video), token);
-      List<InboxVideoCoverage> coverage = await Task.Run(() => InboxCoverage(workspace), token);
+      bool sourceCurrent = await Task.Run(() => LocalTitleReconciliation.Current(video), token);
+      List<InboxVideoCoverage> coverage = await Task.Run(() => InboxCoverageReader.Read(state, workspace, new[] { "Facebook" }), token);
       bool covered = coverage.Any(item => FacebookCoverageMatches(item, video, identity));
       // Source coverage only blocks a fresh release. When resuming, the job's own earlier upload
       // would otherwise count against it.
@@ -47,10 +47,10 @@ public partial class MainWindow : Window {
       // An empty operation means the failure happened before anything was prepared.
       status.Text = String.IsNullOrEmpty(operation) ? "Scheduling did not start. Review the message before trying again." : "Operation " + operation + " needs a status check before another upload. Its journal and source are preserved.";
       if (operation != null) {
-        form.Children.Add(Button("View saved operation", () => PublishingJourney(window), false, false));
+        form.Children.Add(Button("View saved operation", () => ShowFacebookSavedOperation(FacebookJournal().Load(workspace, identity.PageId, operation), identity), false, false));
         // Buttons are matched by caption, so renaming either caption leaves it enabled. Disabling
         // them prevents a second upload while the saved operation is unresolved.
-        foreach (Button b in FindFacebookButtons(window.Content as DependencyObject)) { if (Convert.ToString(b.Content) == "Publish Reel" || Convert.ToString(b.Content) == "Continue saved upload") b.IsEnabled = false; }
+        foreach (Button b in FindFacebookButtons(window.Content as DependencyObject)) { if (Convert.ToString(b.Content) == "Publish to Facebook" || Convert.ToString(b.Content) == "Continue upload") b.IsEnabled = false; }
       }
       return;
     }

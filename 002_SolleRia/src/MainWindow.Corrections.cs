@@ -175,5 +175,22 @@ namespace SolleRia
             render();
             w.ShowDialog();
         }
+
+        /// <summary>
+        /// Checks a reviewed YouTube move against a fresh read before it is sent: the account's
+        /// schedule must be complete, the post must still stand at the reviewed time, and the new
+        /// time must keep the planner's fifteen-minute lead and stay free. Throws to refuse.
+        /// </summary>
+        void ValidateCorrectionTarget(ScheduleCorrectionAction action, ConformanceSnapshot snapshot, string zone, DateTime nowUtc)
+        {
+            if (!snapshot.Coverage.Any(c => c.Platform == action.Platform && c.AccountId == action.AccountId && c.Complete && c.IdentityCurrent))
+                throw new InvalidOperationException("A fresh, complete " + action.Platform + " schedule could not be read. Nothing was changed.");
+            if (!snapshot.Entries.Any(e => e.Platform == action.Platform && e.AccountId == action.AccountId && e.RemoteId == action.RemoteId && e.ScheduledUtc == action.OldUtc))
+                throw new InvalidOperationException("\"" + (action.Title ?? action.RemoteId) + "\" changed on " + action.Platform + " after review. Review a fresh plan.");
+            if (action.NewUtc.Value <= nowUtc.AddMinutes(15))
+                throw new InvalidOperationException("The new time " + CorrectionTime(action.NewUtc, zone) + " needs at least fifteen minutes lead time.");
+            if (snapshot.Entries.Any(e => e.Platform == action.Platform && e.AccountId == action.AccountId && e.RemoteId != action.RemoteId && e.ScheduledUtc == action.NewUtc.Value))
+                throw new InvalidOperationException("Another post is already scheduled at " + CorrectionTime(action.NewUtc, zone) + ".");
+        }
     }
 }

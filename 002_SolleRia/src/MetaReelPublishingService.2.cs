@@ -23,6 +23,8 @@ namespace SolleRia
         public string Caption { get; set; }
         public string Title { get; set; }
         public bool AiGenerated { get; set; }
+        // The form's choice to apply Meta's AI-content label now, shown again when the job is resumed.
+        public bool ManualDisclosure { get; set; }
         public bool PublishNow { get; set; }
         public string VideoId { get; set; }
         public string UploadUrl { get; set; }

@@ -147,6 +147,9 @@ namespace SolleRia
             get { return DurationTicks.HasValue ? TimeSpan.FromTicks(DurationTicks.Value) : (TimeSpan?)null; }
             set { DurationTicks = value.HasValue ? value.Value.Ticks : (long?)null; }
         }
+        /// <summary>The length as m:ss, or h:mm:ss from an hour up; "length unknown" while not read.</summary>
+        [ScriptIgnore]
+        public string DurationText { get { return !Duration.HasValue ? "length unknown" : Duration.Value.ToString(Duration.Value.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss"); } }
         /// <summary>The title when one is set, otherwise the imported file name.</summary>
         [ScriptIgnore]
         public string DisplayName { get { return !string.IsNullOrWhiteSpace(Title) ? Title.Trim() : Name ?? System.IO.Path.GetFileNameWithoutExtension(Path ?? ""); } }
@@ -213,6 +216,8 @@ namespace SolleRia
         public List<string> SetupTones { get; set; }
         public string SetupVideoId { get; set; }
         public TikTokReviewPreferences TikTokReview { get; set; }
+        // While set, publishing forms leave the caption empty instead of filling in the saved one.
+        public bool AutomaticCaption { get; set; }
         public bool? FacebookDisclosureDefault { get; set; }
         public bool FacebookAllowAnotherCopy { get; set; }
         public bool? InstagramAllowAnotherCopy { get; set; }
