@@ -164,6 +164,22 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public void ProbeMasterRead()
+        {
+            string a = "probe-a-" + Guid.NewGuid().ToString("N"), b = "probe-b-" + Guid.NewGuid().ToString("N");
+            var now = DateTime.UtcNow.AddSeconds(-1);
+            foreach (var w in new[] { a, b })
+                NativeScheduleObservations.Save(new NativeScheduleBatch { WorkspaceId = w, Platform = "TikTok", AccountId = "acct-" + w, ObservedUtc = now, Provenance = "platform-api",
+                    Items = { new NativeScheduledItem { RemoteId = "r-" + w, Title = w, Status = "Scheduled", ScheduledUtc = now.AddDays(2), ObservedUtc = now, Provenance = "platform-api", SourceIdentityKind = "platform-id" } } });
+            try
+            {
+                var views = WorkspaceScheduleReader.ReadMany(new[] { a, b }, Zone);
+                foreach (var v in views) { Console.WriteLine("VIEW " + v.WorkspaceId + " items=" + string.Join(",", v.Items.Select(i => i.RemoteId))); foreach (var i in v.Issues) Console.WriteLine("  ISSUE " + i); }
+            }
+            finally { foreach (var w in new[] { a, b }) NativeScheduleObservations.Forget(w, "TikTok", "acct-" + w); }
+        }
+
+        [Fact]
         public void ScheduleRead_CoversOnlyCompleteReadsWithinItsRange()
         {
             var tomorrow = new DateTime(2024, 5, 2);
