@@ -165,7 +165,7 @@ namespace SolleRia {
     /// </summary>
     public static Func<string, AppState, Task<string>> AiResponder;
     public static Func<Video, AppState, Task<string>> CaptionGenerator;
-    public static Action<Window, AppState> ConfigureAi;
+    public static Action<Window, AppState> ConfigureAi = Integrations.Configure;
     Brush Navy, Lime, Ink, Muted, Paper;
     AppState state;
     Grid shell;

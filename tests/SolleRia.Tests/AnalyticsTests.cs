@@ -1,13 +1,21 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using Xunit;
 
 namespace SolleRia.Tests
 {
     /// <summary>
-    /// Analytics: observation history, studio period reports and best posting times.
+    /// Analytics: report refresh, the dashboard's period figures, observation history and best
+    /// posting times.
     /// </summary>
     public class AnalyticsTests
     {
@@ -18,6 +26,32 @@ namespace SolleRia.Tests
             string dir = Path.Combine(Path.GetTempPath(), "solleria-analytics-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>
+        /// FakeGoogle with YouTube Analytics' reports added: one row a day of the asked period
+        /// (100 views on the first day, one more each day), one country and one audience group.
+        /// </summary>
+        sealed class ReportingGoogle : IAccountTransport
+        {
+            public readonly FakeGoogle Google = new FakeGoogle();
+            public Task<AccountHttpReply> SendAsync(string method, Uri uri, Dictionary<string, string> headers, string body, CancellationToken cancellation)
+            {
+                if (uri.Host != "youtubeanalytics.googleapis.com") return Google.SendAsync(method, uri, headers, body, cancellation);
+                string bearer;
+                if (!headers.TryGetValue("Authorization", out bearer) || bearer != "Bearer " + Google.Access) return Task.FromResult(new AccountHttpReply { StatusCode = 401, Body = "{}" });
+                var query = Forms.Parse(uri.Query);
+                DateTime start = DateTime.ParseExact(query["startDate"], "yyyy-MM-dd", CultureInfo.InvariantCulture), end = DateTime.ParseExact(query["endDate"], "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                object[] rows = query["dimensions"] == "day" ? Enumerable.Range(0, (end - start).Days + 1).Select(i => (object)new object[] { start.AddDays(i).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), 100 + i, 5, 2, 1 }).ToArray()
+                    : query["dimensions"] == "country" ? new object[] { new object[] { "DE", 400 } }
+                    : new object[] { new object[] { "age25-34", "female", 60.5 } };
+                return Task.FromResult(new AccountHttpReply { StatusCode = 200, Body = new JavaScriptSerializer().Serialize(new { rows = rows }) });
+            }
+        }
+
+        static string Hex(string text)
+        {
+            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
         }
 
         // Three posts at 16:30 with 1000 views and three at 9:00 with the given views, all in the
@@ -73,6 +107,81 @@ namespace SolleRia.Tests
             Assert.NotNull(window);
             Assert.Equal(20, window.Hour);
             Assert.False(window.FromPosts);
+        }
+
+        [Fact]
+        public async Task RefreshStoresThePeriodReportAndRecordsTheChannelTotals()
+        {
+            // AnalyticsData.RefreshAsync reads through the process-wide AccountConnections service,
+            // whose transport is the real HTTP one, so the steps it takes are run here one by one:
+            // the account service over the app's own account folder (where Load reads the cached
+            // channel) with Google answered by ReportingGoogle.
+            string workspace = "w-refresh-" + Guid.NewGuid().ToString("N");
+            var google = new ReportingGoogle();
+            google.Google.Scope = AccountConnectionService.ReadScope + " " + AccountConnectionService.AnalyticsScope;
+            google.Google.AddVideo("aaaaaaaaaaa", "public", null, DateTime.UtcNow.AddDays(-3));
+            var service = new AccountConnectionService(Path.Combine(Store.DataDirectory, "accounts"), google, (w, url) =>
+            {
+                var query = Forms.Parse(new Uri(url).Query);
+                google.Google.Challenge = query["code_challenge"]; google.Google.RedirectUri = query["redirect_uri"];
+                Task.Run(async () => { using (var client = new HttpClient()) await client.GetAsync(query["redirect_uri"] + "?state=" + Uri.EscapeDataString(query["state"]) + "&code=" + Uri.EscapeDataString(google.Google.Code)); });
+                return true;
+            });
+            var reports = new AnalyticsReportStore(TempDirectory());
+            try
+            {
+                await service.ConnectYouTubeAsync(workspace, new GoogleOAuthConfig { ClientId = "123-abc.apps.googleusercontent.com", ClientSecret = "GOCSPX-secret" }, CancellationToken.None);
+                await service.SyncYouTubeAsync(workspace, CancellationToken.None);
+                // Load, the refresh's first step, records the cached channel totals in the history.
+                AnalyticsDashboardData data = AnalyticsData.Load(workspace, 7);
+                // The 7-day period RefreshAsync asks for ends the YouTube reporting day before today;
+                // with no earlier report the answer is saved as it came.
+                DateTime end = AnalyticsData.ReportingToday("YouTube", DateTime.UtcNow).AddDays(-1);
+                AnalyticsReportData report = await service.ReadAnalyticsReportsAsync(workspace, end.AddDays(-6), end, CancellationToken.None);
+                reports.Write(workspace, data.Sources[0].AccountId, null, 7, end, AnalyticsData.MergeYouTubeRefresh(null, report));
+
+                AnalyticsReportData saved = reports.Read<AnalyticsReportData>(workspace, FakeGoogle.Channel, null, 7, end);
+                Assert.Equal(Enumerable.Range(100, 7).Select(v => (long)v), saved.Daily.Select(p => p.Views));
+                Assert.Equal(end, saved.Daily.Last().Date);
+                Assert.Equal(400, saved.Regions.Single(r => r.Label == "DE").Value);
+                Assert.Equal(60.5, saved.Audience.Single(a => a.Label == "age25-34 female").Value);
+                Assert.Equal("YouTube analytics are current.", saved.Status);
+                AnalyticsObservation point = new AnalyticsHistoryStore(Path.Combine(Store.DataDirectory, "analytics-observations")).Read(workspace).Single();
+                Assert.Equal(FakeGoogle.Channel, point.AccountId);
+                Assert.Equal(new long?[] { 1200, 34, 3, 1 }, new[] { point.Views, point.Followers, point.Likes, point.Comments });
+                Assert.Equal(point.ObservedUtc, data.Sources[0].Observed.Single().ObservedUtc);
+            }
+            finally
+            {
+                service.Disconnect(workspace, "YouTube");
+                File.Delete(Path.Combine(Store.DataDirectory, "accounts", "google-clients", Hex(workspace).ToLowerInvariant() + ".json"));
+                File.Delete(Path.Combine(Store.DataDirectory, "analytics-observations", Hex(workspace) + ".json"));
+            }
+        }
+
+        [Fact]
+        public void DashboardShowsTheSavedReportOfTheChosenPeriodForTheConnectedChannel()
+        {
+            var store = new AnalyticsReportStore(TempDirectory());
+            string workspace = "w-period-" + Guid.NewGuid().ToString("N");
+            DateTime end = AnalyticsData.ReportingToday("YouTube", DateTime.UtcNow).AddDays(-1);
+            var report = new AnalyticsReportData { AccountId = "UC1", StartDate = end.AddDays(-6), EndDate = end, ReceivedUtc = DateTime.UtcNow, Status = "YouTube analytics are current.", DailyReadSucceeded = true };
+            report.Daily.Add(new AnalyticsDailyPoint { Platform = "YouTube", AccountId = "UC1", Date = end, Views = 40 });
+            store.Write(workspace, "UC1", null, 7, end, report);
+            var data = new AnalyticsDashboardData { WorkspaceId = workspace };
+            foreach (string platform in new[] { "YouTube", "Instagram", "TikTok", "Facebook" }) data.Sources.Add(new AnalyticsSourceData { Platform = platform, WorkspaceId = workspace });
+            data.Sources[0].Connected = true; data.Sources[0].AccountId = "UC1";
+            // A fresh launch restores the saved 7-day report and shows its figures for that period;
+            // the 28-day period has no report yet and shows none.
+            AnalyticsData.RestoreSavedReports(data, 7, store);
+            AnalyticsDashboardData shown = AnalyticsData.ApplyReports(data, 7);
+            Assert.Equal(40, shown.Daily.Single().Views);
+            Assert.Equal("YouTube analytics are current.", shown.ReportStatus);
+            AnalyticsData.RestoreSavedReports(data, 28, store);
+            Assert.Empty(AnalyticsData.ApplyReports(data, 28).Daily);
+            // Another connected channel never shows this channel's figures.
+            data.Sources[0].AccountId = "UC2";
+            Assert.Empty(AnalyticsData.ApplyReports(data, 7).Daily);
         }
 
         [Fact]

@@ -10,7 +10,8 @@ namespace SolleRia.Tests
 {
     /// <summary>
     /// The calendar jobs: the visual scheduler's draft, filling empty dates, batch planning with its
-    /// saved release times, the command delivery record written ahead, and the posting rules.
+    /// saved release times, the command delivery record written ahead, the master calendar read
+    /// across workspaces, a command release planned, and the posting rules.
     /// </summary>
     public class CalendarTests : IDisposable
     {
@@ -164,19 +165,61 @@ namespace SolleRia.Tests
         }
 
         [Fact]
-        public void ProbeMasterRead()
+        public void MasterCalendarReadsTwoWorkspacesAndKeepsThemApart()
         {
-            string a = "probe-a-" + Guid.NewGuid().ToString("N"), b = "probe-b-" + Guid.NewGuid().ToString("N");
-            var now = DateTime.UtcNow.AddSeconds(-1);
-            foreach (var w in new[] { a, b })
-                NativeScheduleObservations.Save(new NativeScheduleBatch { WorkspaceId = w, Platform = "TikTok", AccountId = "acct-" + w, ObservedUtc = now, Provenance = "platform-api",
-                    Items = { new NativeScheduledItem { RemoteId = "r-" + w, Title = w, Status = "Scheduled", ScheduledUtc = now.AddDays(2), ObservedUtc = now, Provenance = "platform-api", SourceIdentityKind = "platform-id" } } });
+            // Both creators hold the same TikTok account and post id in their native caches, each
+            // with its own caption; the master calendar reads them through the shared reader.
+            string first = "master-a-" + Guid.NewGuid().ToString("N"), second = "master-b-" + Guid.NewGuid().ToString("N");
+            var folder = Path.Combine(Store.DataDirectory, "native-schedule-observations");
+            var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+            var observed = DateTime.UtcNow.AddMinutes(-1);
             try
             {
-                var views = WorkspaceScheduleReader.ReadMany(new[] { a, b }, Zone);
-                foreach (var v in views) { Console.WriteLine("VIEW " + v.WorkspaceId + " items=" + string.Join(",", v.Items.Select(i => i.RemoteId))); foreach (var i in v.Issues) Console.WriteLine("  ISSUE " + i); }
+                foreach (var workspace in new[] { first, second })
+                    NativeScheduleObservations.Save(new NativeScheduleBatch { WorkspaceId = workspace, Platform = "TikTok", AccountId = "creator",
+                        ObservedUtc = observed, Provenance = "platform-api", Complete = true,
+                        Items = { new NativeScheduledItem { RemoteId = "7300", SourceIdentityKind = "platform-id", Title = "caption " + workspace, Status = "Scheduled",
+                            ScheduledUtc = new DateTime(2030, 1, 11, 14, 0, 0, DateTimeKind.Utc), ObservedUtc = observed, Provenance = "platform-api" } } });
+                // Under Mono the Studio and Planner caches (which name MainWindow) fail to load and
+                // only add an issue each; the rest of the read goes on.
+                var views = WorkspaceScheduleReader.ReadMany(new[] { first, second, first }, Zone);
+                Assert.Equal(new[] { first, second }, views.Select(v => v.WorkspaceId));
+                foreach (var view in views)
+                {
+                    var item = Assert.Single(view.Items);
+                    Assert.Equal(view.WorkspaceId, item.WorkspaceId);
+                    Assert.Equal("caption " + view.WorkspaceId, item.Title);
+                    Assert.Equal("2030-01-11 09:00:00", item.LocalTime);
+                    Assert.True(item.Verified);
+                    Assert.False(item.Partial);
+                }
             }
-            finally { foreach (var w in new[] { a, b }) NativeScheduleObservations.Forget(w, "TikTok", "acct-" + w); }
+            finally { if (Directory.Exists(folder)) foreach (var file in Directory.GetFiles(folder).Except(before)) File.Delete(file); }
+        }
+
+        [Fact]
+        public void CommandReleaseIsPlannedIntoTheFirstSlotWithRoom()
+        {
+            var now = new DateTime(2030, 1, 10, 12, 0, 0, DateTimeKind.Utc);
+            const string channel = "UC-creator";
+            var video = Source("release");
+            var state = State(video);
+            // The checked period's first day already holds another video at 09:00, its daily cap.
+            var scan = new ConformanceSnapshot {
+                Result = new ScheduleConformanceResult { WorkspaceId = Workspace, TimeZoneId = Zone },
+                Coverage = new List<ConformanceCoverage> { new ConformanceCoverage { WorkspaceId = Workspace, Platform = "YouTube", AccountId = channel,
+                    Complete = true, IdentityCurrent = true, ObservedUtc = now.AddMinutes(-5) } },
+                Entries = new List<ConformanceScheduleEntry> { new ConformanceScheduleEntry { WorkspaceId = Workspace, Platform = "YouTube", AccountId = channel,
+                    RemoteId = "other", Title = "Other", Status = "Scheduled", ScheduledUtc = new DateTime(2030, 1, 11, 14, 0, 0, DateTimeKind.Utc), ObservedUtc = now.AddMinutes(-5) } },
+                From = new DateTime(2030, 1, 11), Through = new DateTime(2030, 1, 12) };
+            var inventory = new List<InboxVideoCoverage> { new InboxVideoCoverage { WorkspaceId = Workspace, VideoId = video.Id, SourceHash = video.Hash,
+                Platforms = new List<InboxPlatformCoverage> { new InboxPlatformCoverage { Platform = "YouTube", AccountId = channel, Status = "Missing" } } } };
+            var release = Assert.Single(CommandPostPlanner.Build(state, Workspace, scan, inventory, new[] { "YouTube" }, now, video));
+            // 09:00 on the second day in New York.
+            Assert.Equal(new DateTime(2030, 1, 12, 14, 0, 0, DateTimeKind.Utc), release.TargetUtc);
+            Assert.Equal(release.TargetUtc, release.OriginalUtc);
+            Assert.Equal(channel, Assert.Single(release.Destinations).AccountId);
+            Assert.Equal(new[] { "YouTube" }, release.MissingPlatforms);
         }
 
         [Fact]
