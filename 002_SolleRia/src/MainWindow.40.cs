@@ -170,6 +170,9 @@ namespace SolleRia
             root.Children.Add(list);
 
             SchedulerPickerItem linking = null;
+            // Rows show view counts only on the two ranking tabs.
+            var rowScope = new SchedulerPickerScope { owner = this, workspace = workspace };
+            list.BuildRow = item => new SchedulerPickerScope.PickerRowScope { picker = rowScope, ranking = linking == null && (tab == "Poor performers" || tab == highPerformers) }.BuildRow(item);
             var writing = false;
             bool closed = false, cacheFailed = false;
             var lifetime = new CancellationTokenSource();

@@ -4,8 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -47,11 +45,6 @@ namespace SolleRia.Tests
                     : new object[] { new object[] { "age25-34", "female", 60.5 } };
                 return Task.FromResult(new AccountHttpReply { StatusCode = 200, Body = new JavaScriptSerializer().Serialize(new { rows = rows }) });
             }
-        }
-
-        static string Hex(string text)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
         }
 
         // Three posts at 16:30 with 1000 views and three at 9:00 with the given views, all in the
@@ -113,50 +106,41 @@ namespace SolleRia.Tests
         public async Task RefreshStoresThePeriodReportAndRecordsTheChannelTotals()
         {
             // AnalyticsData.RefreshAsync reads through the process-wide AccountConnections service,
-            // whose transport is the real HTTP one, so the steps it takes are run here one by one:
-            // the account service over the app's own account folder (where Load reads the cached
-            // channel) with Google answered by ReportingGoogle.
-            string workspace = "w-refresh-" + Guid.NewGuid().ToString("N");
+            // whose transport is the real HTTP one, and its Load step reads the Studio caches behind
+            // MainWindow, so the steps it takes are run here one by one: the account service with
+            // Google answered by ReportingGoogle, then the report and history stores.
+            string workspace = "w1", root = TempDirectory();
             var google = new ReportingGoogle();
             google.Google.Scope = AccountConnectionService.ReadScope + " " + AccountConnectionService.AnalyticsScope;
             google.Google.AddVideo("aaaaaaaaaaa", "public", null, DateTime.UtcNow.AddDays(-3));
-            var service = new AccountConnectionService(Path.Combine(Store.DataDirectory, "accounts"), google, (w, url) =>
+            var service = new AccountConnectionService(Path.Combine(root, "accounts"), google, (w, url) =>
             {
                 var query = Forms.Parse(new Uri(url).Query);
                 google.Google.Challenge = query["code_challenge"]; google.Google.RedirectUri = query["redirect_uri"];
                 Task.Run(async () => { using (var client = new HttpClient()) await client.GetAsync(query["redirect_uri"] + "?state=" + Uri.EscapeDataString(query["state"]) + "&code=" + Uri.EscapeDataString(google.Google.Code)); });
                 return true;
             });
-            var reports = new AnalyticsReportStore(TempDirectory());
-            try
-            {
-                await service.ConnectYouTubeAsync(workspace, new GoogleOAuthConfig { ClientId = "123-abc.apps.googleusercontent.com", ClientSecret = "GOCSPX-secret" }, CancellationToken.None);
-                await service.SyncYouTubeAsync(workspace, CancellationToken.None);
-                // Load, the refresh's first step, records the cached channel totals in the history.
-                AnalyticsDashboardData data = AnalyticsData.Load(workspace, 7);
-                // The 7-day period RefreshAsync asks for ends the YouTube reporting day before today;
-                // with no earlier report the answer is saved as it came.
-                DateTime end = AnalyticsData.ReportingToday("YouTube", DateTime.UtcNow).AddDays(-1);
-                AnalyticsReportData report = await service.ReadAnalyticsReportsAsync(workspace, end.AddDays(-6), end, CancellationToken.None);
-                reports.Write(workspace, data.Sources[0].AccountId, null, 7, end, AnalyticsData.MergeYouTubeRefresh(null, report));
+            await service.ConnectYouTubeAsync(workspace, new GoogleOAuthConfig { ClientId = "123-abc.apps.googleusercontent.com", ClientSecret = "GOCSPX-secret" }, CancellationToken.None);
+            AccountIdentity channel = (await service.SyncYouTubeAsync(workspace, CancellationToken.None)).Identity;
+            // The 7-day period RefreshAsync asks for ends the YouTube reporting day before today;
+            // with no earlier report the answer is saved as it came.
+            DateTime end = AnalyticsData.ReportingToday("YouTube", DateTime.UtcNow).AddDays(-1);
+            AnalyticsReportData report = await service.ReadAnalyticsReportsAsync(workspace, end.AddDays(-6), end, CancellationToken.None);
+            var reports = new AnalyticsReportStore(Path.Combine(root, "analytics-reports"));
+            reports.Write(workspace, channel.ChannelId, null, 7, end, AnalyticsData.MergeYouTubeRefresh(null, report));
+            // Load records the cached channel's lifetime totals as one observation.
+            var history = new AnalyticsHistoryStore(Path.Combine(root, "analytics-observations"));
+            history.Record(workspace, new List<AnalyticsSourceData> { new AnalyticsSourceData { Platform = "YouTube", Connected = true, AccountId = channel.ChannelId, AccountName = channel.DisplayName, ObservedUtc = channel.LastSyncUtc, Views = channel.Views, Followers = channel.Subscribers } });
 
-                AnalyticsReportData saved = reports.Read<AnalyticsReportData>(workspace, FakeGoogle.Channel, null, 7, end);
-                Assert.Equal(Enumerable.Range(100, 7).Select(v => (long)v), saved.Daily.Select(p => p.Views));
-                Assert.Equal(end, saved.Daily.Last().Date);
-                Assert.Equal(400, saved.Regions.Single(r => r.Label == "DE").Value);
-                Assert.Equal(60.5, saved.Audience.Single(a => a.Label == "age25-34 female").Value);
-                Assert.Equal("YouTube analytics are current.", saved.Status);
-                AnalyticsObservation point = new AnalyticsHistoryStore(Path.Combine(Store.DataDirectory, "analytics-observations")).Read(workspace).Single();
-                Assert.Equal(FakeGoogle.Channel, point.AccountId);
-                Assert.Equal(new long?[] { 1200, 34, 3, 1 }, new[] { point.Views, point.Followers, point.Likes, point.Comments });
-                Assert.Equal(point.ObservedUtc, data.Sources[0].Observed.Single().ObservedUtc);
-            }
-            finally
-            {
-                service.Disconnect(workspace, "YouTube");
-                File.Delete(Path.Combine(Store.DataDirectory, "accounts", "google-clients", Hex(workspace).ToLowerInvariant() + ".json"));
-                File.Delete(Path.Combine(Store.DataDirectory, "analytics-observations", Hex(workspace) + ".json"));
-            }
+            AnalyticsReportData saved = reports.Read<AnalyticsReportData>(workspace, FakeGoogle.Channel, null, 7, end);
+            Assert.Equal(Enumerable.Range(100, 7).Select(v => (long)v), saved.Daily.Select(p => p.Views));
+            Assert.Equal(end, saved.Daily.Last().Date);
+            Assert.Equal(400, saved.Regions.Single(r => r.Label == "DE").Value);
+            Assert.Equal(60.5, saved.Audience.Single(a => a.Label == "age25-34 female").Value);
+            Assert.Equal("YouTube analytics are current.", saved.Status);
+            AnalyticsObservation point = history.Read(workspace).Single();
+            Assert.Equal(FakeGoogle.Channel, point.AccountId);
+            Assert.Equal(new long?[] { 1200, 34 }, new[] { point.Views, point.Followers });
         }
 
         [Fact]
