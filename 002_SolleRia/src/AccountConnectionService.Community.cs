@@ -15,11 +15,6 @@ namespace SolleRia {
 	public sealed partial class AccountConnectionService {
 		const string AnalyticsApi = "https://youtubeanalytics.googleapis.com/v2/reports";
 
-		/// <summary>The upload record of a source in the app's account folder; see GetPendingUpload.</summary>
-		public static YouTubeUploadResult ReadUploadResult(string workspace, string channel, string hash) {
-			return new AccountConnectionService(Path.Combine(Store.DataDirectory, "accounts"), new AccountHttpTransport(), url => false).GetPendingUpload(workspace, channel, hash);
-		}
-
 		/// <summary>
 		/// The desktop client of this workspace, else one saved for another creator, else the one
 		/// bundled with the app; null when none is set up.
@@ -200,15 +195,5 @@ namespace SolleRia {
 			if (vault != null && vault.Videos != null) { vault.Videos = vault.Videos.Where(v => v.Id != video).ToList(); SaveVault(workspace, vault); }
 			return true;
 		}
-	}
-
-	/// <summary>PKCE verifiers and their S256 challenges for the app's OAuth sign-ins.</summary>
-	public static class PkceCodeChallenge {
-		public static string CreateVerifier() {
-			var data = new byte[48];
-			using (var random = System.Security.Cryptography.RandomNumberGenerator.Create()) random.GetBytes(data);
-			return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-		}
-		public static string Create(string verifier) { return AccountConnectionService.PkceChallenge(verifier); }
 	}
 }

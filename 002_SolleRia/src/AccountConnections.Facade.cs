@@ -34,12 +34,6 @@ namespace SolleRia {
 		public static Task<YouTubeScheduleChangeResult> ApplyYouTubeScheduleChangeAsync(YouTubeScheduleChange change, CancellationToken cancellation) { return service.ApplyYouTubeScheduleChangeAsync(change, cancellation); }
 		public static Task<YouTubeScheduleChangeResult> VerifyYouTubeScheduleChangeAsync(YouTubeScheduleChange change, CancellationToken cancellation) { return service.VerifyYouTubeScheduleChangeAsync(change, cancellation); }
 		public static YouTubeUploadResult GetPendingUpload(string workspace, string channel, string hash) { return service.GetPendingUpload(workspace, channel, hash); }
-		/// <summary>An upload of this source was started and YouTube has not confirmed it yet.</summary>
-		public static bool HasPendingUpload(string workspace, string channel, string hash) { var pending = service.GetPendingUpload(workspace, channel, hash); return pending != null && !pending.Verified; }
-		/// <summary>The unconfirmed upload stopped (interrupted or left for review) rather than still running.</summary>
-		public static bool IsRecoverablePendingUpload(string workspace, string channel, string hash) { var pending = service.GetPendingUpload(workspace, channel, hash); return pending != null && !pending.Verified && (pending.Status == "ReadyToResume" || pending.Status == "NeedsVerification"); }
-		/// <summary>"active" for a usable connection, "reconnect_required" when Google ended it, else "not_connected".</summary>
-		public static string AuthorizationStatus(string platform, string workspace) { if (platform != "YouTube" || service.GetIdentity(workspace, platform) == null) return "not_connected"; return service.IsReconnectRequired(workspace) ? "reconnect_required" : "active"; }
 		public static YouTubeUploadRequest GetYouTubeUploadRequest(string workspace, string operation) { return service.GetYouTubeUploadRequest(workspace, operation); }
 		public static Task<YouTubeUploadResult> UploadYouTubeVideoAsync(YouTubeUploadRequest request, CancellationToken cancellation, IProgress<YouTubeUploadProgress> progress = null) { return service.UploadYouTubeVideoAsync(request, cancellation, progress); }
 		public static Task<YouTubeUploadResult> VerifyYouTubeUploadAsync(YouTubeUploadRequest request, CancellationToken cancellation) { return service.VerifyYouTubeUploadAsync(request, cancellation); }

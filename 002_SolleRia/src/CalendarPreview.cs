@@ -36,19 +36,4 @@ namespace SolleRia
         public List<string> Warnings { get; set; }
         public CalendarRefreshResult() { TitlesByPayload = new Dictionary<string, string>(); Warnings = new List<string>(); }
     }
-
-    /// <summary>
-    /// The time a native schedule settled on, as the platform showed it. Only a reliable identity
-    /// is used for readiness; an empty one is not.
-    /// </summary>
-    public sealed class CalendarSnapshotIdentity
-    {
-        public bool Reliable { get; set; }
-        public DateTime? ScheduledUtc { get; set; }
-        public TimeSpan? ScheduledUtcOffset { get; set; }
-        public DateTime? ComposeCommittedAt { get; set; }
-        public DateTime? VisibleObservedAt { get; set; }
-        public string TimezoneId { get; set; }
-        public string TimezoneFingerprint { get; set; }
-    }
 }

@@ -136,9 +136,10 @@ namespace SolleRia
             // selected heights cover the first row of a normal desktop workspace.
             Width = 1600; Height = 1000; MinWidth = 640; MinHeight = 420;
             // The first fit uses a default work area because no window handle exists yet. The
-            // SourceInitialized fit repeats it once the window knows its own monitor.
+            // SourceInitialized fit repeats it once the window knows its own monitor. A startup
+            // window is parked offscreen and fitted by the splash, so it is not moved here.
             UiNotice.FitInitialDialog(this, UiNotice.DialogWorkArea(null));
-            SourceInitialized += (_, __) => UiNotice.FitInitialDialog(this, UiNotice.DialogWorkArea(this));
+            SourceInitialized += (_, __) => { if (!startupPreparing) UiNotice.FitInitialDialog(this, UiNotice.DialogWorkArea(this)); };
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             Background = Paper;
             FontFamily = BrandFont("Inter");

@@ -8,31 +8,6 @@ using Button = System.Windows.Controls.Button;
 
 namespace SolleRia {
     /// <summary>
-    /// Progress of a worker step from 0 to 1, written by the worker and read by the UI poll.
-    /// </summary>
-    sealed class ProgressState {
-        double value;
-        volatile bool done;
-        /// <summary>
-        /// Set when the step ends, so the poll stops.
-        /// </summary>
-        public bool Done { get { return done; } set { done = value; } }
-        public double Value { get { return System.Threading.Volatile.Read(ref value); } set { System.Threading.Volatile.Write(ref this.value, Math.Max(0, Math.Min(1, value))); } }
-    }
-
-    /// <summary>
-    /// The upload worker's browser download: bytes so far (negative when the WebView2 runtime is
-    /// missing) and percent done.
-    /// </summary>
-    sealed class WorkerDownloadStatus { public long BytesReceived; public double Percent; }
-    delegate void DownloadProgress(WorkerDownloadStatus progress);
-    /// <summary>
-    /// A step of preparing the upload worker, with its percent and label.
-    /// </summary>
-    sealed class WorkerStartupStatus { public double Percent; public string Label; }
-    delegate void StartupProgress(WorkerStartupStatus progress);
-
-    /// <summary>
     /// The small window of a folder or account step in progress; closing it cancels the step.
     /// </summary>
     sealed class FolderProgress : Window { }
@@ -128,21 +103,6 @@ namespace SolleRia {
         void ProcessingLabelClick(object sender, MouseButtonEventArgs e) { processingClick?.Invoke(); }
 
         /// <summary>
-        /// Ends a foreground operation that BeginProcessingAsync started.
-        /// </summary>
-        void FinishProcessing() { SetBusy(false); }
-
-        /// <summary>
-        /// Marks the window busy with a status, then yields once so the strip is drawn before the
-        /// work starts.
-        /// </summary>
-        async Task BeginProcessingAsync(string status) {
-            SetBusy(true);
-            ProcessingStatus = status;
-            await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
-        }
-
-        /// <summary>
         /// A slim meter; NaN starts it indeterminate, a number sets it (0–100).
         /// </summary>
         ProgressBar ProcessingMeter(double value) {
@@ -150,19 +110,6 @@ namespace SolleRia {
             if (double.IsNaN(value)) meter.IsIndeterminate = true; else meter.Value = value;
             return meter;
         }
-
-        /// <summary>
-        /// Disables a dialog's actions while its request runs, and keeps the dialog from closing
-        /// meanwhile.
-        /// </summary>
-        void SetControlsEnabled(Window dialog, WrapPanel actions, bool enabled) {
-            actions.IsEnabled = enabled;
-            dialog.Cursor = enabled ? null : Cursors.AppStarting;
-            dialog.Closing -= KeepOpenWhileWorking;
-            if (!enabled) dialog.Closing += KeepOpenWhileWorking;
-        }
-
-        static void KeepOpenWhileWorking(object sender, System.ComponentModel.CancelEventArgs e) { e.Cancel = true; }
 
         /// <summary>
         /// Runs an async action under Guard's rules: refused while busy; a failure is recorded for
@@ -216,15 +163,6 @@ namespace SolleRia {
                 processingConsents.Add(key);
             }
             await work();
-        }
-
-        /// <summary>
-        /// The previous operation's task, finished or not; a faulted one counts as stopped. The
-        /// caller polls IsCompleted with its own time limit.
-        /// </summary>
-        static Task CancelOperationAsync(Task previous) {
-            if (previous == null) return Task.CompletedTask;
-            return previous.ContinueWith(_ => { }, TaskScheduler.Default);
         }
     }
 }

@@ -166,11 +166,5 @@ namespace SolleRia
             if (hovered && linked != null && !linked.NeedsReview && File.Exists(linked.Path)) preview.Play(linked.Path);
             else stop();
         }
-
-        /// <summary>Tells the user that imported posts are changed with Modify on the item.</summary>
-        void ShowModifyImportedPostsNotice()
-        {
-            Notify("Imported posts keep the platform's own copy. To change one, press Modify on the item.");
-        }
     }
 }

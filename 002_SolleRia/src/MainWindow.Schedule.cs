@@ -13,10 +13,7 @@ namespace SolleRia
 {
     public partial class MainWindow : Window
     {
-        // Saved workspace slots are 24-hour clock times, with or without a leading zero.
-        static readonly string[] SlotFormats = { "H:mm", "HH:mm" };
-        // The current command post run: a newer run raises runId and cancels the older one.
-        int runId;
+        // The current command post run: a newer run cancels the older one.
         CancellationTokenSource cancellationSource = new CancellationTokenSource();
 
         /// <summary>
@@ -28,12 +25,6 @@ namespace SolleRia
             return string.IsNullOrEmpty(scope) || scope == "All platforms" || string.Equals(scope, platform, StringComparison.Ordinal);
         }
 
-        /// <summary>The board rows of a workspace: its local plans that are not cancelled or deleted.</summary>
-        List<ScheduledPost> ReadBoardRows(string workspace)
-        {
-            return state.Posts.Where(p => p.WorkspaceId == workspace && p.Status != "Cancelled" && p.Status != "Deleted").ToList();
-        }
-
         /// <summary>The rows of the board in time order in the workspace zone.</summary>
         sealed class BoardRows { public List<ScheduledPost> items; }
         static BoardRows Build(IEnumerable<ScheduledPost> rows, Settings settings)
@@ -41,18 +32,6 @@ namespace SolleRia
             // A row whose stored time cannot be read keeps its place after the readable ones.
             Func<ScheduledPost, DateTime> at = p => { try { return Engine.ToUtc(p.LocalTime, p.TimeZoneId ?? settings.TimeZoneId); } catch (ArgumentException) { return DateTime.MaxValue; } catch (TimeZoneNotFoundException) { return DateTime.MaxValue; } };
             return new BoardRows { items = (rows ?? Enumerable.Empty<ScheduledPost>()).OrderBy(at).ThenBy(p => p.Platform, StringComparer.Ordinal).ToList() };
-        }
-
-        /// <summary>
-        /// Writes a workspace's board rows back in place of its stored ones and saves; rows of
-        /// other workspaces and cancelled rows stay as they are.
-        /// </summary>
-        void SaveBoardRows(string workspace, List<ScheduledPost> rows)
-        {
-            var kept = state.Posts.Where(p => p.WorkspaceId != workspace || p.Status == "Cancelled" || p.Status == "Deleted").ToList();
-            kept.AddRange(rows.Where(p => p.WorkspaceId == workspace));
-            state.Posts = kept;
-            Save();
         }
 
         async void OpenVideoBatch(IEnumerable<string> platforms)

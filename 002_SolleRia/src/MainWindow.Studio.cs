@@ -19,9 +19,6 @@ namespace SolleRia
     {
         static readonly JavaScriptSerializer JS = new JavaScriptSerializer();
 
-        /// <summary>The state a running post command works on; null while none runs.</summary>
-        AppState Worker;
-
         /// <summary>
         /// The unpacked browser extension that ships beside the app and is loaded into every
         /// embedded Studio profile.
@@ -30,18 +27,6 @@ namespace SolleRia
 
         /// <summary>The page's panel; dialogs opened from it take its window as owner.</summary>
         DependencyObject Page { get { return (DependencyObject)content ?? this; } }
-
-        /// <summary>
-        /// The Studio view shown: "schedule" on the calendars, "home" on the overview, otherwise the
-        /// page's own name.
-        /// </summary>
-        string studioPage { get { return page == "Calendar" || page == "Master Calendar" ? "schedule" : page == "Overview" ? "home" : page; } }
-
-        /// <summary>Only the overview shows board rows outside the calendars, so only it is drawn again.</summary>
-        void RenderStudioPage()
-        {
-            if (page == "Overview") Render();
-        }
 
         /// <summary>Opens an app view by the name a row action gives; "Library" is the video inbox.</summary>
         void Navigate(string view)
@@ -165,30 +150,6 @@ namespace SolleRia
                         MessageBoxButton.YesNo, MessageBoxImage.None, "Sign in") != MessageBoxResult.Yes) return;
                 open = true;
             }
-        }
-
-        // The newest embedded calendar read of each workspace and platform.
-        readonly Dictionary<string, ulong> embeddedCalendars = new Dictionary<string, ulong>();
-
-        /// <summary>
-        /// Reads the workspace's schedule for the embedded Studio window under its navigation
-        /// generation and shows the outcome in the window's status line. A later start replaces an
-        /// earlier one, whose outcome is then dropped, and so does a closed page.
-        /// </summary>
-        async void StartEmbeddedCalendar(string workspace, string platform, CoreWebView2 core, TextBlock status, ulong generation)
-        {
-            if (core == null || demo) return;
-            string key = workspace + "|" + platform;
-            embeddedCalendars[key] = generation;
-            status.Text = "Reading " + platform + " calendar…";
-            string outcome;
-            try { outcome = await ReadWorkspaceStudioAsync(workspace, platform, CancellationToken.None); }
-            catch (OperationCanceledException) { return; }
-            catch (Exception ex) { LogUnexpected(platform + " embedded calendar", ex); outcome = platform + " calendar could not be read. " + ex.Message; }
-            ulong newest;
-            if (!embeddedCalendars.TryGetValue(key, out newest) || newest != generation || !status.IsLoaded) return;
-            embeddedCalendars.Remove(key);
-            status.Text = outcome;
         }
 
         /// <summary>

@@ -88,21 +88,6 @@ namespace SolleRia {
         }
 
         /// <summary>
-        /// A page notice card; attention notices get the warning edge, and an action button when
-        /// a label and action are given.
-        /// </summary>
-        UIElement Notice(string message, bool attention, string actionLabel, Action action) {
-            var body = new DockPanel();
-            if (!string.IsNullOrEmpty(actionLabel) && action != null) {
-                var button = Button(actionLabel, action);
-                button.VerticalAlignment = VerticalAlignment.Center; button.Margin = new Thickness(12, 0, 0, 0);
-                DockPanel.SetDock(button, Dock.Right); body.Children.Add(button);
-            }
-            body.Children.Add(Text(message, 12, attention ? AppearancePreferences.Brush("Warning") : Muted, attention));
-            return new Border { Background = AppearancePreferences.Brush("SurfaceAlt"), BorderBrush = attention ? AppearancePreferences.Brush("Warning") : AppearancePreferences.Brush("Border"), BorderThickness = new Thickness(attention ? 3 : 1, 1, 1, 1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 10), Margin = new Thickness(0, 0, 0, 12), Child = body };
-        }
-
-        /// <summary>
         /// The status line under the page.
         /// </summary>
         void SetStatus(string message) { Notify(message); }
@@ -118,12 +103,6 @@ namespace SolleRia {
 
         void Say(string message) { Notify(message); }
         void Toast(string message) { Notify(message); }
-        void ShowSavedToast(string message) { Notify((message ?? "").Trim()); }
-
-        /// <summary>
-        /// A background problem: kept in the log and shown on the status line, without a dialog.
-        /// </summary>
-        void Shadow(string message) { Logs.Write("Background", message); Notify(message); }
 
         /// <summary>
         /// Records an unexpected failure for the log and the next issue report.
@@ -139,32 +118,9 @@ namespace SolleRia {
         void Log(string workspace, string code, string message) { Store.Log(state, message, workspace); Logs.Write(code, message); Save(); }
 
         /// <summary>
-        /// A failure told in words that are safe to show and to save beside a job; the full error
-        /// is logged.
-        /// </summary>
-        string PublicOperationError(string context, Exception error) {
-            LogUnexpected(context, error);
-            string text = UserFacingMessage.PlainText(error);
-            return string.IsNullOrWhiteSpace(text) ? context : context + " · " + text;
-        }
-
-        /// <summary>
         /// The media worker's failure as one line for the progress strip.
         /// </summary>
         string WorkerProblemMessage(Exception error) { return ErrorLog.UserMessage(error); }
-
-        /// <summary>
-        /// An account authorization state ("active", "reconnect_required", "not_connected") in
-        /// words.
-        /// </summary>
-        static string ProviderStatus(string status) {
-            switch (status) {
-                case "active": return "the connection is active.";
-                case "reconnect_required": return "the connection has expired; reconnect the account.";
-                case "not_connected": return "no account is connected.";
-                default: return string.IsNullOrEmpty(status) ? "the connection state is unknown." : status + ".";
-            }
-        }
 
         /// <summary>
         /// Runs a UI action; a failure is shown instead of thrown. True when the action finished.
@@ -236,10 +192,6 @@ namespace SolleRia {
             return input;
         }
 
-        Expander CollapsiblePanel(string title, StackPanel content) {
-            return new Expander { Header = title, Content = content, Margin = new Thickness(0, 0, 0, 12), Foreground = Ink };
-        }
-
         Button ThemedPrimaryButton(string label) { return Button(label, () => { }, true); }
 
         /// <summary>
@@ -264,24 +216,6 @@ namespace SolleRia {
             time.BorderBrush = timeOk ? Line : AppearancePreferences.Brush("Danger");
             if (!dayOk || !timeOk) return null;
             return DateTime.SpecifyKind(date.Date + clock.TimeOfDay, DateTimeKind.Unspecified);
-        }
-
-        /// <summary>
-        /// A square QR code from its PNG bytes, with the address below it for copying.
-        /// </summary>
-        StackPanel SquareQrPanel(byte[] png, string url, int size) {
-            var image = new System.Windows.Media.Imaging.BitmapImage();
-            using (var stream = new System.IO.MemoryStream(png)) {
-                image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.StreamSource = stream; image.EndInit();
-            }
-            image.Freeze();
-            var panel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 12) };
-            var code = new Image { Source = image, Width = size, Height = size, Stretch = Stretch.Uniform };
-            RenderOptions.SetBitmapScalingMode(code, BitmapScalingMode.NearestNeighbor);
-            panel.Children.Add(new Border { Background = Brushes.White, Padding = new Thickness(12), CornerRadius = new CornerRadius(8), Child = code, HorizontalAlignment = HorizontalAlignment.Center });
-            var link = Text(url, 11, Muted, false, size + 24); link.HorizontalAlignment = HorizontalAlignment.Center; link.Margin = new Thickness(0, 8, 0, 0); link.ToolTip = url;
-            panel.Children.Add(link);
-            return panel;
         }
 
         static string Plural(int count, string noun) { return count + " " + noun + (count == 1 ? "" : "s"); }
@@ -310,15 +244,6 @@ namespace SolleRia {
             if (string.IsNullOrEmpty(text)) return;
             try { System.Windows.Clipboard.SetText(text); Notify("Copied."); }
             catch (System.Runtime.InteropServices.COMException) { Notify("The clipboard is busy. Try copying again."); }
-        }
-
-        /// <summary>
-        /// Keeps an embedded page in its own window: new windows open in the default browser
-        /// instead, and only https navigation is allowed.
-        /// </summary>
-        void SafeLink(CoreWebView2 core) {
-            core.NewWindowRequested += (_, e) => { e.Handled = true; OpenUrl(e.Uri); };
-            core.NavigationStarting += (_, e) => { if (!e.Uri.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && e.Uri != "about:blank") e.Cancel = true; };
         }
 
         /// <summary>

@@ -7,15 +7,7 @@ namespace SolleRia
     /// </summary>
     public static class TikTokLocalJobState
     {
-        public const string Scheduled = "AppScheduled";
-        /// <summary>Initialization or bytes may be in flight.</summary>
-        public const string Applying = "Uploading";
-        /// <summary>TikTok accepted the bytes; publication is not confirmed yet.</summary>
-        public const string PublishedUnverified = "Processing";
         public const string Published = "Published";
-        /// <summary>A request may have reached TikTok; only readback may go on.</summary>
-        public const string ReconciliationRequired = "NeedsVerification";
-        public const string NeedsAttention = "NeedsAttention";
         public const string DeletedLocally = "Cancelled";
     }
 
@@ -28,7 +20,6 @@ namespace SolleRia
         /// No dispatch stage recorded: nothing was sent to TikTok.
         /// </summary>
         public const string None = null;
-        public const string NeedsAttention = TikTokLocalJobState.NeedsAttention;
         static readonly string[] Order = new[]
         {
             "AppScheduled", "Checking", "Initializing", "Uploading", "Processing",

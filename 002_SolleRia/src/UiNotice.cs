@@ -127,27 +127,6 @@ namespace SolleRia {
         }
 
         /// <summary>
-        /// A notice with one extra action; the action runs after the notice closes.
-        /// </summary>
-        internal static void ShowWithAction(Window owner, string message, string title, string actionLabel, Action action) {
-            if (Show(owner, message, title, MessageBoxButton.OKCancel, MessageBoxImage.None, actionLabel) == MessageBoxResult.OK) action();
-        }
-
-        /// <summary>
-        /// Opens a provider's authorization page in the default browser; only https addresses are
-        /// opened.
-        /// </summary>
-        internal static void OpenAuthorizationUrl(Window owner, string url) {
-            Uri address;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out address) || address.Scheme != Uri.UriSchemeHttps) {
-                Show(owner, "The authorization address is not a secure web address, so it was not opened.", "Authorization");
-                return;
-            }
-            try { Process.Start(new ProcessStartInfo(address.AbsoluteUri) { UseShellExecute = true }); }
-            catch (Exception ex) { Show(owner, ex.Message, "Authorization"); }
-        }
-
-        /// <summary>
         /// The explanation first, then the plain error text as the detail.
         /// </summary>
         internal static void Diagnostic(Window owner, string title, string explanation, Exception exception) {
