@@ -125,6 +125,16 @@ namespace SolleRia
         }
 
         /// <summary>
+        /// Whether the accepted licence holds the workspace and includes the feature. Only reads;
+        /// Feature remains the check that refuses.
+        /// </summary>
+        public static bool Includes(string workspaceId, string feature)
+        {
+            lock (gate)
+                return licence != null && licence.Features != null && workspaceId != null && workspaces.Contains(workspaceId) && licence.Features.Contains(feature, StringComparer.Ordinal);
+        }
+
+        /// <summary>
         /// Binds a platform account, given as { platform, account id }, to the licensed workspace.
         /// </summary>
         public static void Bind(string workspaceId, string[] accountIdentity)

@@ -16,6 +16,26 @@ namespace SolleRia
     public partial class MainWindow : Window
     {
         /// <summary>
+        /// A muted browser of the Studio environment in host, a NativeWindow that is never shown,
+        /// so it stays off screen. Permissions, popups, host objects and web messages are all
+        /// refused, so the Studio page cannot reach the app.
+        /// </summary>
+        internal static async Task<CoreWebView2Controller> OffscreenStudioController(CoreWebView2Environment environment, NativeWindow host, int width, int height)
+        {
+            // The controller needs a parent window handle.
+            host.CreateHandle(new CreateParams());
+            var controller = await environment.CreateCoreWebView2ControllerAsync(host.Handle);
+            controller.Bounds = new System.Drawing.Rectangle(0, 0, width, height);
+            var core = controller.CoreWebView2;
+            core.IsMuted = true;
+            core.PermissionRequested += (s, e) => e.State = CoreWebView2PermissionState.Deny;
+            core.Settings.AreHostObjectsAllowed = false;
+            core.Settings.IsWebMessageEnabled = false;
+            core.NewWindowRequested += (s, e) => e.Handled = true;
+            return controller;
+        }
+
+        /// <summary>
         /// Reads one platform's Studio content list for start..end in a hidden WebView2 and caches
         /// the posts under workspace. It writes studioReadStatus[rangeKey] on success or failure.
         /// It returns silently once the cache generation or the planner range moves on.
@@ -33,20 +53,9 @@ namespace SolleRia
                 var environment = await StudioEnvironmentAsync(workspace, platform);
                 if (platform == "TikTok") tiktokDetails = new TikTokStudioCalendarDetails(environment);
                 host = new NativeWindow();
-                // The controller needs a parent window handle. This NativeWindow is never shown,
-                // so the browser stays off screen.
-                host.CreateHandle(new CreateParams());
-                controller = await environment.CreateCoreWebView2ControllerAsync(host.Handle);
+                controller = await OffscreenStudioController(environment, host, 1500, 950);
                 controller.IsVisible = true;
-                controller.Bounds = new System.Drawing.Rectangle(0, 0, 1500, 950);
                 var core = controller.CoreWebView2;
-                core.IsMuted = true;
-                // Permissions, popups, host objects and web messages are all refused, so the
-                // Studio page cannot reach the app.
-                core.PermissionRequested += (s, e) => e.State = CoreWebView2PermissionState.Deny;
-                core.Settings.AreHostObjectsAllowed = false;
-                core.Settings.IsWebMessageEnabled = false;
-                core.NewWindowRequested += (s, e) => e.Handled = true;
                 // Tracks pages reached by URL. With the cap of 8 below, pagination by URL cannot
                 // loop forever.
                 var opened = new HashSet<string>();

@@ -64,17 +64,7 @@ namespace SolleRia
             {
                 using (var reader = new StreamReader(typeof(TikTokStudioCalendarDetails).Assembly.GetManifestResourceStream("Midnight.TikTokStudioCalendarDetail.js"))) script = reader.ReadToEnd();
                 host = new NativeWindow();
-                host.CreateHandle(new CreateParams());
-                controller = await environment.CreateCoreWebView2ControllerAsync(host.Handle);
-                controller.Bounds = new System.Drawing.Rectangle(0, 0, 1200, 900);
-                var core = controller.CoreWebView2;
-                core.IsMuted = true;
-                // As for the content list, the page may not ask for permissions, open windows or
-                // reach the app.
-                core.PermissionRequested += (s, e) => e.State = CoreWebView2PermissionState.Deny;
-                core.Settings.AreHostObjectsAllowed = false;
-                core.Settings.IsWebMessageEnabled = false;
-                core.NewWindowRequested += (s, e) => e.Handled = true;
+                controller = await MainWindow.OffscreenStudioController(environment, host, 1200, 900);
             }
             var serializer = new JavaScriptSerializer();
             var page = "https://www.tiktok.com/@" + Uri.EscapeDataString(owner.TrimStart('@')) + "/video/" + Uri.EscapeDataString(remoteId);
