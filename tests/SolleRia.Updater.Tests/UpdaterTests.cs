@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
-using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -49,9 +48,7 @@ namespace SolleRia.Tests
             var files = new List<object>();
             foreach (string file in Directory.GetFiles(Stage, "*", SearchOption.AllDirectories))
                 files.Add(new { Path = file.Substring(Stage.Length + 1).Replace('/', '\\'), Size = new FileInfo(file).Length, Sha256 = UpdateClient.Sha256(file) });
-            byte[] payload = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { Product = "SolleRia", Channel = "stable", Version = "0.2.0", Build = 2027010101, Files = files }));
-            string envelope = new JavaScriptSerializer().Serialize(new { Payload = Convert.ToBase64String(payload), Signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) });
-            File.WriteAllText(Path.Combine(Transaction, "manifest.json"), envelope);
+            File.WriteAllText(Path.Combine(Transaction, "manifest.json"), LocalFeed.Sign(key, new { Product = "SolleRia", Channel = "stable", Version = "0.2.0", Build = 2027010101, Files = files }));
         }
 
         public void SaveJournal(string state)
