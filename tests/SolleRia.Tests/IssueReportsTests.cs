@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -21,8 +20,7 @@ namespace SolleRia.Tests
         /// </summary>
         static async Task<string> Receive(Func<Task> send, int status, string reply)
         {
-            var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            int port = Loopback.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();

@@ -171,9 +171,7 @@ namespace SolleRia.Tests
         /// <summary>Serves one health answer on a free local port, then stops.</summary>
         static async Task<T> WithHealthEndpoint<T>(string body, Func<string, Task<T>> run)
         {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start(); int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            string root = "http://127.0.0.1:" + port + "/";
+            string root = "http://127.0.0.1:" + Loopback.FreePort() + "/";
             using (var listener = new System.Net.HttpListener())
             {
                 listener.Prefixes.Add(root);

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -31,16 +30,10 @@ namespace SolleRia.Tests
 
         public AiProvider()
         {
-            Address = "http://127.0.0.1:" + FreePort();
+            Address = "http://127.0.0.1:" + Loopback.FreePort();
             listener.Prefixes.Add(Address + "/");
             listener.Start();
             Task.Run(Serve);
-        }
-
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port;
         }
 
         async Task Serve()
@@ -191,7 +184,7 @@ namespace SolleRia.Tests
         [Fact]
         public async Task AutomaticReview_ProviderUnreachable_StopsTheRunAndHoldsTheSource()
         {
-            var settings = Ollama(); settings.ProviderEndpoint = "http://127.0.0.1:" + AiProvider.FreePort();
+            var settings = Ollama(); settings.ProviderEndpoint = "http://127.0.0.1:" + Loopback.FreePort();
             var video = Import();
             var vault = new AutoMetadataReviewRepository(Path.Combine(root, "automatic-metadata"));
             string attempt = vault.Begin(workspace, video.Hash);
@@ -297,7 +290,7 @@ namespace SolleRia.Tests
             var empty = await Assert.ThrowsAsync<InvalidOperationException>(() => Integrations.DraftSupporterReply(settings, workspace, row));
             Assert.Contains("empty reply", empty.Message);
 
-            settings.ProviderEndpoint = "http://127.0.0.1:" + AiProvider.FreePort();
+            settings.ProviderEndpoint = "http://127.0.0.1:" + Loopback.FreePort();
             var unreachable = await Assert.ThrowsAsync<InvalidOperationException>(() => Integrations.DraftSupporterReply(settings, workspace, row));
             Assert.Contains("could not be reached", unreachable.Message);
             // Another creator's comment never reaches the provider.
