@@ -400,8 +400,8 @@ namespace SolleRia
             return style;
         }
         /// <summary>
-        /// Runs action off the UI thread and reports its outcome on the dispatcher. The button
-        /// reads "Working…" until then.
+        /// Runs action on the window's thread and awaits it there; the actions push their slow work
+        /// off the UI thread. The button reads "Working…" until then.
         /// </summary>
         private Button ProcessingButton(string label, Func<Task> action, bool primary = false, bool allowWhileBusy = false)
         {
@@ -415,7 +415,7 @@ namespace SolleRia
             // Per-button flag. A second click while running shows a popup instead of starting the
             // action again.
             bool running = false;
-            Action click = () =>
+            Action click = async () =>
             {
                 if (running)
                 {
@@ -424,34 +424,27 @@ namespace SolleRia
                 }
                 running = true;
                 button.IsEnabled = false; button.Content = buttonLabel + "  Working…";
-                _ = Task.Run(() =>
+                Exception error = null;
+                // Exceptions are captured and shown once the action ends.
+                try { await operation(); }
+                catch (Exception ex) { error = ex; }
+                // A dialog's button is not rebuilt by a render, so it is restored here.
+                running = false;
+                button.IsEnabled = true; button.Content = buttonLabel;
+                if (error != null)
                 {
-                    Exception error = null;
-                    // The action is started from a pool thread, so its synchronous part never
-                    // blocks the UI. Exceptions are captured and shown on the dispatcher.
-                    try { operation().GetAwaiter().GetResult(); }
-                    catch (Exception ex) { error = ex; }
-                    Dispatcher.BeginInvoke(new Action(() =>
-                    {
-                        // Reset on the UI thread, where click reads it, so no cross-thread access
-                        // occurs.
-                        running = false;
-                        if (error != null)
-                        {
-                            CaptureReportContext("Background task", null, error.Message);
-                            Notify(error.Message);
-                        }
-                        // Any other page or week re-renders plainly. On the current Library week,
-                        // its view state is carried across the render.
-                        if (page != "Library" || week.Date != CurrentLibraryWeek()) Render();
-                        else
-                        {
-                            var keep = RememberLibraryView();
-                            Render();
-                            RestoreLibraryView(keep);
-                        }
-                    }));
-                });
+                    CaptureReportContext("Background task", null, error.Message);
+                    Notify(error.Message);
+                }
+                // Any other page or week re-renders plainly. On the current Library week,
+                // its view state is carried across the render.
+                if (page != "Library" || week.Date != CurrentLibraryWeek()) Render();
+                else
+                {
+                    var keep = RememberLibraryView();
+                    Render();
+                    RestoreLibraryView(keep);
+                }
             };
             button = Button(buttonLabel, click, primary, allowWhileBusy);
             return button;

@@ -159,7 +159,7 @@ namespace SolleRia
                 case "schedule a video": case "schedule one post": case "schedule one video": return "Schedule a post";
                 case "review & schedule": return BatchScheduleLabel;
                 // Both the straight and the curly apostrophe spellings are listed.
-                case "tomorrow": case "show tomorrow schedule": case "show tomorrow's schedule": case "show tomorrow’s schedule": return "Show tomorrow";
+                case "tomorrow": case "show tomorrow": case "show tomorrow schedule": case "show tomorrow's schedule": case "show tomorrow’s schedule": return "Show tomorrow";
                 case "plan": return "Fill empty dates";
                 case "audit": case "check schedule": case "check daily posting coverage": return "Check daily coverage";
                 case "sync": case "refresh accounts": return "Sync accounts";
@@ -196,7 +196,9 @@ namespace SolleRia
             // The release-sync check runs before the label lookup, so its phrases never fall
             // through to ChatCommands.
             string label = IsReleaseSyncRequest(phrase) ? "Sync existing posts" : CommandLabel(action);
-            if (label != null)
+            // A label whose job no card does is not a local command, like a null label.
+            var card = label == null ? null : CommandCardFor(label);
+            if (card != null)
             {
                 // Only these three commands accept a multi-platform list.
                 if (scopeMatch.Success && label == "Sync existing posts") RunQuickCommand(label, () => StartCommandPostSync(platforms));
@@ -207,9 +209,8 @@ namespace SolleRia
                     // Several named platforms without an all-platforms phrase are refused. This
                     // still returns true because the request was handled.
                     if (scopeMatch.Success && platforms.Length > 1 && !allPlatforms) { Notify("Choose one platform or all platforms for this command."); return true; }
-                    // Every label reaching this line needs a CommandCards entry, or First throws.
                     // Cards receive one platform name or "All platforms".
-                    var card = CommandCards.First(c => c.Label == label); string selected = scopeMatch.Success ? allPlatforms ? "All platforms" : platforms.Single() : scope; RunQuickCommand(label, () => card.Open(this, selected));
+                    string selected = scopeMatch.Success ? allPlatforms ? "All platforms" : platforms.Single() : scope; RunQuickCommand(label, () => card.Open(this, selected));
                 }
                 return true;
             }

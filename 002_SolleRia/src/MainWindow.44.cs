@@ -223,7 +223,7 @@ namespace SolleRia
                     // The modal confirmation can stay open for any length of time, so the same
                     // checks are repeated after the creator answers.
                     if(Wid!=workspace||!state.Settings.DesktopChatEnabled||busy)return;
-                    ShowPage("Command Center");Action quick;if(chatCommandActions.TryGetValue(command,out quick))Guard(delegate(){RunQuickCommand(command,quick);});
+                    ShowPage("Command Center");Action quick;if(chatCommandActions.TryGetValue(CommandCardFor(command)?.Label??command,out quick))Guard(delegate(){RunQuickCommand(command,quick);});
                 }finally{commandWaiting=false;}
             }));
             return new{status="Awaiting creator in MM",command=command};

@@ -206,8 +206,7 @@ namespace SolleRia
             root.Children.Add(footer);
             footer.Children.Add(Button("AI batch history", setup.OpenHistory));
             footer.Children.Add(Button("Cancel", w.Close));
-            // The window's thread runs the batch, because the setup reads the dialog's controls.
-            var start = ProcessingButton("Schedule selected videos", () => Dispatcher.InvokeAsync(async () =>
+            var start = ProcessingButton("Schedule selected videos", async () =>
             {
                 UploadExistingFact[] uploadFacts = null;
                 try
@@ -231,7 +230,7 @@ namespace SolleRia
                     await setup.PublishBatch();
                 }
                 finally { if (uploadFacts != null) DeleteFileIfExists(TroubleshootingPage.BatchFactsPath()); }
-            }).Task.Unwrap(), true);
+            }, true);
             footer.Children.Add(start);
             setup.destinations = destinations; setup.count = count; setup.checks = checks; setup.emptyTab = emptyTab;
             setup.platformPanels = platformPanels; setup.tabButtons = tabButtons; setup.fbAi = fbAi; setup.audience = audience;

@@ -67,19 +67,15 @@ namespace SolleRia
         }
 
         /// <summary>
-        /// Sends the assistant box's text as a request and clears the box. ProcessingButton runs
-        /// this on a pool thread, so the box is read on the window's thread.
+        /// Sends the assistant box's text as a request and clears the box.
         /// </summary>
-        Task SendAssistantAsync(TextBox input)
+        async Task SendAssistantAsync(TextBox input)
         {
-            return Dispatcher.InvokeAsync(async () =>
-            {
-                string request = input.Text.Trim();
-                if (request.Length == 0) return;
-                input.Clear();
-                commandDrafts.Remove(Wid);
-                await RunRequestAsync(request);
-            }).Task.Unwrap();
+            string request = input.Text.Trim();
+            if (request.Length == 0) return;
+            input.Clear();
+            commandDrafts.Remove(Wid);
+            await RunRequestAsync(request);
         }
 
         /// <summary>

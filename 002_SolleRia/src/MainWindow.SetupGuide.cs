@@ -114,7 +114,7 @@ public partial class MainWindow
         var page = new DockPanel { Margin = new(22, 20, 22, 20), MaxWidth = 1080 }; Grid.SetColumn(page, 1); frame.Children.Add(page);
         var header = new DockPanel();
         Action? keepCaptionDraft = null;
-        var skip = Button("Finish later", () => ShowPage("Home"), false); DockPanel.SetDock(skip, Dock.Right); header.Children.Add(skip);
+        var skip = Button("Finish later", () => ShowPage("Overview"), false); DockPanel.SetDock(skip, Dock.Right); header.Children.Add(skip);
         var pageStatus = Text("Workspace setup   ·   " + step + " of " + SetupSteps.Length, AccountBodySize, Muted, true);
         pageStatus.VerticalAlignment = VerticalAlignment.Center;
         skip.Margin = new(0);

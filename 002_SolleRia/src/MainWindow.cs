@@ -343,8 +343,22 @@ namespace SolleRia {
         new CommandCard("upload", ShareBatchRunner.UploadVerb + "...", ShareBatchRunner.UploadGlossary, (w,p)=>w.ImportBatch(ShareBatchRunner.Upload), true),
         new CommandCard("share", ShareBatchRunner.ShareVerb + "...", ShareBatchRunner.ShareGlossary, (w,p)=>w.ImportBatch(ShareBatchRunner.Share), true),
         new CommandCard("check", "Review planner", "Confirm the shown records really exist.", (w,p)=>w.StartPlannerRefresh(true), true),
-        new CommandCard("edit", "Review and save", "Check drafts before saving them.", (w,p)=>w.ShowPage("Overview"), true)
+        new CommandCard("edit", "Review and save", "Check drafts before saving them.", (w,p)=>w.ShowPage("Overview"), true),
+        new CommandCard("accounts", "Connect Meta business", "Connect Facebook Pages and Instagram through Meta.", (w,p)=>w.ConnectMeta(), true),
+        new CommandCard("clock", "Show tomorrow", "See tomorrow’s scheduled videos.", (w,p)=>w.ShowTomorrow(p), true),
+        new CommandCard("plan", "Fill empty dates", "Plan videos onto days with nothing scheduled.", (w,p)=>w.FillEmptyDates(p), true),
+        new CommandCard("check", "Check daily coverage", "Compare the planned schedule with each platform.", (w,p)=>w.StartScheduleConformance(null, p), true),
+        new CommandCard("sync", "Sync accounts", "Read the connected accounts’ schedules again.", (w,p)=>w.StartReadOnlyCalendarRefresh(p), true),
+        new CommandCard("command", "Pending destinations", "No destinations are waiting.", (w,p)=>w.ShowCommandReleaseRecovery(p), true),
+        new CommandCard("caption-text", "Improve captions", "Choose a video and improve its caption.", (w,p)=>w.CommandImproveCaption(), true),
+        new CommandCard("calendar", "Schedule a post", "Schedule one video on the chosen platforms.", (w,p)=>w.StartCommandSchedulePost(PlatformsInScope(p)), true),
+        new CommandCard("sync", "Sync existing posts", "Match posts already on the platforms with the library.", (w,p)=>w.StartCommandPostSync(PlatformsInScope(p)), true)
     };
+    /// <summary>
+    /// The card a command label names: its own label ignoring case, the batch label without its
+    /// "...", or "Import files" for the chat phrase "import". Null when no card does that job.
+    /// </summary>
+    static CommandCard CommandCardFor(string label) => Array.Find(CommandCards, c => string.Equals(c.Label, label == "import" ? "Import files" : label, StringComparison.OrdinalIgnoreCase) || c.Label == label + "...");
     // Tokenizable command phrases; anything else sends normally.
     static readonly string[] ChatCommands = { "import", "save captions", "connect instagram", "connect meta business", "connect facebook", "connect tiktok", "connect youtube", "prepare schedule" };
     readonly Dictionary<Button, string> runningButtonActions = new Dictionary<Button, string>();
@@ -482,7 +496,7 @@ namespace SolleRia {
     readonly HashSet<string> dismissedUploadIssues = new HashSet<string>();
     readonly Dictionary<string, string> overlayPhotos = new Dictionary<string, string>();
     readonly Dictionary<string, TcpListener> companionListeners = new Dictionary<string, TcpListener>(StringComparer.OrdinalIgnoreCase);
-    static readonly string[] SetupSteps = { "Connect", "Captions", "Metadata", "Review" };
+    static readonly string[] SetupSteps = { "Connect", "Captions", "Metadata", "Review", "Caption" };
     int setupReviewStep;
     Grid setupOverlay;
     Func<Video, string, string, bool> acceptSetupChatDraft;
