@@ -356,11 +356,11 @@ namespace SolleRia {
 			return ConnectAsync(workspace, GetGoogleConfig(workspace), new[] { ReadScope, ManageScope, UploadScope }, true, cancellation);
 		}
 		/// <summary>
-		/// Adds the analytics scope. Completing a new connection (connecting) asks it together with
-		/// read access; otherwise the connected channel must come back.
+		/// Adds the analytics scope. Completing a connection (connecting) asks it together with the
+		/// read, manage and upload access the Accounts card checks; otherwise the connected channel must come back.
 		/// </summary>
 		public Task<AccountIdentity> EnableYouTubeAnalyticsAsync(string workspace, CancellationToken cancellation, bool connecting) {
-			return ConnectAsync(workspace, GetGoogleConfig(workspace), new[] { ReadScope, AnalyticsScope }, !connecting, cancellation);
+			return ConnectAsync(workspace, GetGoogleConfig(workspace), connecting ? new[] { ReadScope, ManageScope, UploadScope, AnalyticsScope } : new[] { ReadScope, AnalyticsScope }, !connecting, cancellation);
 		}
 		async Task<AccountIdentity> ConnectAsync(string workspace, GoogleOAuthConfig config, string[] scopes, bool sameChannel, CancellationToken cancellation) {
 			if (config == null) throw new InvalidOperationException("Set up the Google desktop client for YouTube first.");

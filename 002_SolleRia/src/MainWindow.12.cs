@@ -200,7 +200,7 @@ public partial class MainWindow : Window
             var key = workspace + "|" + new System.Uri(config.BaseUrl).AbsoluteUri + "|" + config.AppId + "|" + config.GraphVersion;
             if (metaClient == null || metaClientKey != key)
             {
-                metaClient = new MetaConnectionClient(config, Path.Combine(Store.DataDirectory, "meta-connections"), new MetaBrokerHttpTransport(),
+                metaClient = new MetaConnectionClient(config, Path.Combine(Store.DataDirectory, "meta-connections"), new MetaBrokerHttpTransport(new System.Uri(config.BaseUrl)),
                     url => OpenMetaPermissionsInMM(workspace, url));
                 metaClientKey = key;
             }

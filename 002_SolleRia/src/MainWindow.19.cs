@@ -197,7 +197,7 @@ namespace SolleRia {
       tiktokTimer.Interval = TimeSpan.FromSeconds(20);
       // Tick failures become an alert; the timer keeps running.
       tiktokTimer.Tick += async delegate {
-        try { await RunTikTokJobs(); }
+        try { await RunDueTikTokJobsIfUseful(); }
         catch (Exception) {
           UiNotice.ShowDurableAlert(this,
             "TikTok could not be reached",

@@ -59,13 +59,14 @@ public partial class MainWindow : Window {
   // The same zone is used later to convert the typed target back to UTC.
   string zone = WorkspaceTimeZone(state.SettingsFor(Wid));
   var target = new TextBox { Text = FormatUser(suggestedTargetUtc ?? Engine.Now(state, Wid), zone), MinHeight = 32, VerticalContentAlignment = VerticalAlignment.Center};
-  var timing = new StackPanel { Orientation = Orientation.Horizontal};
+  var timing = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0,0,0,8)};
   var an = postNow ? new RadioButton { Content = "Post now", IsChecked = true } : null;
   if(an != null) {
    timing.Children.Add(an);
    timing.Children.Add(new RadioButton { Content = "Schedule", Margin = new Thickness(16,0,0,0)});
   }
-  var now = new CheckBox { Content = "Post as soon as TikTok accepts", Visibility = Visibility.Collapsed};
+  // Follows the shown Post now / Schedule choice; the job's PublishNow and target are read from it.
+  var now = new CheckBox { Content = "Post as soon as TikTok accepts", IsChecked = postNow, Visibility = Visibility.Collapsed};
   var caption = new TextBox { Text = source.Title, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 150, VerticalScrollBarVisibility = ScrollBarVisibility.Auto};
   var privacy = new ComboBox { MinHeight = 34, Margin = new Thickness(0,8,0,0)};
   Style disclosureStyle = null;
@@ -224,20 +225,21 @@ public partial class MainWindow : Window {
    // preset is picked.
    var when = new ComboBox { Width = 132, MinHeight = 30, Margin = new Thickness(0,0,14,0), IsEditable = true, Text = target.Text};
    var when2 = new ComboBox { Width = 132, MinHeight = 30, IsEditable = true, Text = target.Text};
-   foreach(var it in new[]{ "7:00 am", "7:05 am", "7:10 am", "12:00 pm", "6:00 pm", "7:00 pm" }) {
+   foreach(var it in new[]{ "07:00", "07:05", "07:10", "12:00", "18:00", "19:00" }) {
     when.Items.Add(new ComboBoxItem { Content = it }); when2.Items.Add(new ComboBoxItem { Content = it });
    }
-   when.SelectionChanged += (_,__) => { if(when.SelectedItem != null) target.Text = Convert.ToString(((ComboBoxItem)when.SelectedItem).Content); update(); };
-   when2.SelectionChanged += (_,__) => { if(when2.SelectedItem != null) target.Text = Convert.ToString(((ComboBoxItem)when2.SelectedItem).Content); update(); };
+   // A preset keeps the target's date, so the text stays in the "yyyy-MM-dd HH:mm" form ReadTimingField reads.
+   when.SelectionChanged += (_,__) => { if(when.SelectedItem != null) target.Text = target.Text.Substring(0, 11) + Convert.ToString(((ComboBoxItem)when.SelectedItem).Content); update(); };
+   when2.SelectionChanged += (_,__) => { if(when2.SelectedItem != null) target.Text = target.Text.Substring(0, 11) + Convert.ToString(((ComboBoxItem)when2.SelectedItem).Content); update(); };
    // The text box stays collapsed. The two combo boxes write a preset into it, and update parses
    // that text.
    target.Visibility = Visibility.Collapsed;
-   ((RadioButton)timing.Children[0]).Checked += (_,__) => { publishWhen.IsEnabled = true; publishWhen.Visibility = Visibility.Visible; update(); };
+   ((RadioButton)timing.Children[0]).Checked += (_,__) => { now.IsChecked = true; publishWhen.IsEnabled = true; publishWhen.Visibility = Visibility.Visible; update(); };
    var ti = timing.Children[1] as RadioButton;
    ti.Name = "PostTimeRadio";
-   ti.Checked += (_,__) => { publishWhen.IsEnabled = true; publishWhen.Visibility = Visibility.Visible; update(); };
+   ti.Checked += (_,__) => { now.IsChecked = false; publishWhen.IsEnabled = true; publishWhen.Visibility = Visibility.Visible; update(); };
    publishWhen.Children.Add(target); publishWhen.Children.Add(new TextBlock { Text = "or", Margin = new Thickness(0,0,0,0), Style = (Style)FindResource("Label") }); publishWhen.Children.Add(when2); publishWhen.Children.Add(when);
-   content.Children.Add(publishWhen);
+   content.Children.Add(timing); content.Children.Add(publishWhen);
   } else content.Children.Add(now);
   content.Children.Add(new TextBlock { Text = "CAPTION", FontSize = 10, FontWeight = FontWeights.SemiBold,
     Foreground = Ash, Margin = new Thickness(0,16,0,5)});

@@ -49,7 +49,7 @@ namespace SolleRia
             // run to detect changes.
             string beforeKey = string.Join("|", before.Select(j => j.Id + ":" + j.Status));
             var after = await repository.RunDueAsync(workspace,
-                    (id, ct) => client.GetInstagramPublishingGrantAsync(id, ct),
+                    (id, ct) => client.GetInstagramPublishingGrantAsync(workspace, ct),
                     instagramId => new InstagramPublishingService(workspace, instagramId,
                         config.GraphVersion,
                         new MetaBrokerHttpTransport(), new InstagramBinaryTransport()),

@@ -26,13 +26,16 @@ namespace SolleRia{
     /// Sends one graph request with redirects turned off and the response body capped by size, so a
     /// large or redirected reply cannot pull in unbounded data.
     /// </summary>
-    public sealed class MetaBrokerHttpTransport:IAccountTransport{
+    public class MetaBrokerHttpTransport:IAccountTransport,MetaPublisher{
+        readonly Uri service;
+        /// <summary>service is the Meta connection service's origin, to which RequestMetaAsync posts.</summary>
+        public MetaBrokerHttpTransport(Uri service=null){this.service=service;}
         internal static int ResponseLimit(string method,Uri uri){
             // Only HTTPS GETs to graph.facebook.com may return up to 4 MiB (4194304 bytes); every
             // other request is capped at 64 KiB (65536 bytes).
             return method=="GET"&&uri.Scheme=="https"&&uri.Host=="graph.facebook.com"?4194304:65536;
         }
-        public async Task<AccountHttpReply> SendAsync(string method,Uri uri,Dictionary<string,string> headers,string body,CancellationToken cancellation){
+        public virtual async Task<AccountHttpReply> SendAsync(string method,Uri uri,Dictionary<string,string> headers,string body,CancellationToken cancellation){
             ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
             var handler=new HttpClientHandler();
             handler.AllowAutoRedirect=false;
@@ -68,6 +71,16 @@ namespace SolleRia{
                     return new AccountHttpReply{StatusCode=(int)response.StatusCode,Body=Encoding.UTF8.GetString(bytes.ToArray())};
                 }
             }
+        }
+        /// <summary>
+        /// Posts the operation to /v1/meta/{operation} on the service with the fields as JSON (or the
+        /// given body) under the scope's idempotency key; a 2xx answer succeeds, any other carries the
+        /// service's "error" text.
+        /// </summary>
+        public async Task<MetaServiceSnapshot> RequestMetaAsync(string operation,string workspace,VaultScope scope,string body,Dictionary<string,string> fields,CancellationToken cancellation,int attempt){
+            var reply=await SendAsync("POST",new Uri(service,"/v1/meta/"+operation),new Dictionary<string,string>{{"Idempotency-Key",scope.IdempotencyKey}},body??new JavaScriptSerializer().Serialize(fields),cancellation).ConfigureAwait(false);
+            bool ok=reply.StatusCode>=200&&reply.StatusCode<300;
+            return new MetaServiceSnapshot{State=ok?MetaServiceRequestState.Succeeded:MetaServiceRequestState.Failed,Body=reply.Body,Error=ok?"":MetaServiceJson.String(MetaServiceJson.Dictionary(reply.Body),"error")};
         }
     }
 

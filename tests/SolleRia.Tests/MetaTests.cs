@@ -23,10 +23,12 @@ namespace SolleRia.Tests
 
         /// <summary>
         /// Answers like the connection service and graph.facebook.com for one Page (1111) with a
-        /// linked Instagram account (2222); each request is logged as "METHOD path?query".
+        /// linked Instagram account (2222); each request is logged as "METHOD path?query". It is the
+        /// broker transport with its HTTP answered here, so the Meta service's requests come here too.
         /// </summary>
-        sealed class MetaGraph : IAccountTransport, IMetaBinaryUploadTransport, IInstagramBinaryTransport
+        sealed class MetaGraph : MetaBrokerHttpTransport, IMetaBinaryUploadTransport, IInstagramBinaryTransport
         {
+            public MetaGraph() : base(new Uri(Config.BaseUrl)) { }
             public readonly List<string> Log = new List<string>();
             public string[] Permissions = { "pages_show_list", "pages_read_engagement", "instagram_basic", "pages_manage_posts", "instagram_content_publish" };
             public string Purpose = "read";
@@ -35,7 +37,7 @@ namespace SolleRia.Tests
             static AccountHttpReply Ok(object body) { return new AccountHttpReply { StatusCode = 200, Body = new JavaScriptSerializer().Serialize(body) }; }
             static object List(params object[] rows) { return new { data = rows }; }
 
-            public Task<AccountHttpReply> SendAsync(string method, Uri uri, Dictionary<string, string> headers, string body, CancellationToken cancellation)
+            public override Task<AccountHttpReply> SendAsync(string method, Uri uri, Dictionary<string, string> headers, string body, CancellationToken cancellation)
             {
                 string path = uri.AbsolutePath;
                 Log.Add(method + " " + path + uri.Query);
@@ -43,6 +45,7 @@ namespace SolleRia.Tests
                 if (custom != null) return Task.FromResult(custom);
                 if (uri.Host == "connect.example.test")
                 {
+                    if (path == "/v1/meta/ConnectionStart") return Task.FromResult(Ok(new { sessionId = "session-1" }));
                     if (path == "/v1/meta/start") return Task.FromResult(Ok(new { handoffId = Handoff, authorizationUrl = "https://www.facebook.com/v21.0/dialog/oauth?client_id=424242&state=s", expiresInSeconds = 600, purpose = Purpose }));
                     long expires = (long)(DateTime.UtcNow.AddDays(60) - new DateTime(1970, 1, 1)).TotalSeconds;
                     return Task.FromResult(Ok(new { status = "ready", purpose = Purpose, grant = new { accessToken = "EAAuser" + Purpose, expiresAt = expires } }));
@@ -131,6 +134,17 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public async Task DeleteReviewedFacebookPost_ReachesTheMetaServiceThroughTheBrokerTransport()
+        {
+            var graph = new MetaGraph();
+            var client = Client(graph);
+            await ConnectAndSelect(client);
+            graph.Log.Clear();
+            Assert.True(await client.DeleteReviewedFacebookPostAsync(Workspace, Page, Page + "_6", true, DateTime.UtcNow, CancellationToken.None));
+            Assert.Equal(new[] { "POST /v1/meta/ConnectionStart", "POST /v1/meta/DeleteReviewedFacebookPost" }, graph.Log.Where(l => l.StartsWith("POST", StringComparison.Ordinal)));
+        }
+
+        [Fact]
         public async Task PublishFacebookVideo_SchedulesTheReelWithTheVerifiedPageGrant()
         {
             var graph = new MetaGraph();
@@ -155,19 +169,25 @@ namespace SolleRia.Tests
         public async Task DueInstagramJob_StopsAtTheLicenceBeforeAnyInstagramWrite()
         {
             var graph = new MetaGraph();
+            var client = Client(graph);
+            await ConnectAndSelect(client);
+            graph.Purpose = "publish";
+            await client.AuthorizeAndSelectPublishingPage(Workspace, CancellationToken.None);
+            graph.Log.Clear();
             var jobs = new InstagramLocalJobRepository(Path.Combine(root, "instagram-jobs"));
             DateTime now = DateTime.UtcNow, target = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddHours(2);
             var request = new InstagramJobRequest { OperationId = "op-1", WorkspaceId = Workspace, InstagramId = Instagram, Source = Source(), Caption = "Reel", TargetUtc = target, DuplicateReviewConfirmed = true, CapacityReviewConfirmed = true, ApplicationSchedulingAcknowledged = true };
             jobs.Queue(request, now, "UTC");
 
             List<InstagramLocalJob> run = await jobs.RunDueAsync(Workspace,
-                (id, ct) => Task.FromResult(new InstagramPublishingGrant(Workspace, Page, id, "EAApage", DateTime.UtcNow.AddDays(1), DateTime.UtcNow)),
+                (id, ct) => client.GetInstagramPublishingGrantAsync(Workspace, ct), // as the window's runner builds it
                 id => new InstagramPublishingService(Workspace, id, "v21.0", graph, graph),
                 () => target.AddMinutes(-5), CancellationToken.None);
             InstagramLocalJob job = run.Single();
             Assert.Equal("NeedsAttention", job.Status);
             Assert.Null(job.LastDispatchStage);
             Assert.Null(job.ContainerId);
+            Assert.Contains("GET /v21.0/me/accounts", graph.Log.Select(l => l.Split('?')[0])); // the workspace's grant was verified
             Assert.DoesNotContain(graph.Log, l => l.StartsWith("POST", StringComparison.Ordinal));
         }
 

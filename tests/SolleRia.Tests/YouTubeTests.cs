@@ -230,6 +230,11 @@ namespace SolleRia.Tests
             Assert.Equal(config.ClientId, again.GetGoogleConfig("ws1").ClientId);
             Assert.False(again.CanScheduleYouTube("ws1"));
             Assert.Null(again.GetIdentity("ws2", "YouTube"));
+            // The card's "Complete connection" (AccountConnections.CompleteYouTubeConnectionAsync) asks for what publishing and analytics need.
+            google.Scope = null; // a token reply without scope grants what was asked
+            await Service(opened).EnableYouTubeAnalyticsAsync("ws1", CancellationToken.None, true);
+            Assert.Equal(new[] { AccountConnectionService.ReadScope, AccountConnectionService.ManageScope, AccountConnectionService.UploadScope, AccountConnectionService.AnalyticsScope }, Forms.Parse(new Uri(opened[1]).Query)["scope"].Split(' '));
+            Assert.True(again.CanScheduleYouTube("ws1"));
             Assert.DoesNotContain(Directory.GetFiles(root, "*", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("1//refresh"));
         }
 
