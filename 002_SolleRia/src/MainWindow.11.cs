@@ -93,7 +93,7 @@ public partial class MainWindow : Window {
   toolbar.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
   var actions=new WrapPanel();
   actions.Children.Add(Button("+ Import videos",Import,true));actions.Children.Add(Button(BatchScheduleLabel,AutomaticPublishingDialog,false));
-  if(!string.IsNullOrWhiteSpace(state.Settings.Folder))actions.Children.Add(Button("Refresh folder",Scan,false));
+  if(!string.IsNullOrWhiteSpace(state.Settings.Folder))actions.Children.Add(Button("Refresh folder",()=>ScanNewVideosAsync(true),false));
   actions.Children.Add(LibraryFolderOptions());
   actions.Children.Add(LibraryStudiosButton());SpaceToolbarButtons(actions);
   toolbar.Children.Add(actions);

@@ -242,8 +242,8 @@ namespace SolleRia
         }
         private void ChooseFolder()
         {
-            // The folder is saved before Scan runs, so the scan works from the persisted choice.
-            using (Forms.FolderBrowserDialog d = new Forms.FolderBrowserDialog()) if (d.ShowDialog() == Forms.DialogResult.OK) { state.Settings.Folder = d.SelectedPath; Save(); Scan(); }
+            // The folder is saved before it is scanned, so the scan works from the persisted choice.
+            using (Forms.FolderBrowserDialog d = new Forms.FolderBrowserDialog()) if (d.ShowDialog() == Forms.DialogResult.OK) { state.Settings.Folder = d.SelectedPath; Save(); ScanNewVideosAsync(true); }
         }
 
         public static void MergeFolderScan(AppState current, AppState snapshot, string workspaceId, int activityBefore)

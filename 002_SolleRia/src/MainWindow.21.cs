@@ -262,7 +262,7 @@ namespace SolleRia
             button.Click += delegate {
                 ContextMenu menu = new ContextMenu{ Background = AppearancePreferences.Brush("Surface"), Foreground = Ink };
                 MenuItem choose = new MenuItem{ Header = "Choose video folder" }; choose.Click += delegate { Guard(ChooseFolder); }; menu.Items.Add(choose);
-                MenuItem scan = new MenuItem{ Header = "Scan video folder" }; scan.Click += delegate { Guard(Scan); }; menu.Items.Add(scan);
+                MenuItem scan = new MenuItem{ Header = "Scan video folder" }; scan.Click += delegate { Guard(() => ScanNewVideosAsync(true)); }; menu.Items.Add(scan);
                 button.ContextMenu = menu; menu.PlacementTarget = button; menu.IsOpen = true;
             };
             return button;

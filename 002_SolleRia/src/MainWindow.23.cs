@@ -241,7 +241,8 @@ namespace SolleRia
             {
                 case "read tiktok": case "sync tiktok browser": Guard(ReadBrowserTikTok); break;
                 case "read youtube": case "sync youtube browser": Guard(ReadBrowserYouTube); break;
-                case "scan": case "scan folder": Guard(Scan); break;
+                case "scan": Guard(Scan); break;
+                case "scan folder": Guard(() => ScanNewVideosAsync(true)); break;
                 case "unscheduled": case "show unscheduled videos": OpenLibraryView("Needs upload"); break;
                 case "usual posting times": case "posting times": ShowPage("Settings"); break;
                 default: return false;

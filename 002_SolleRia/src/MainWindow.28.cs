@@ -235,10 +235,7 @@ public partial class MainWindow {
         if (!demo) { Button refresh = ProcessingButton(supporterRefreshing ? "Refreshing…" : "Refresh", async () => {
             // Ignores clicks while a refresh is already running.
             if (supporterRefreshing) return;
-            await RefreshWithProgress(() => RequireProcessingConsent("Supporters", "Read YouTube comments across the selected video range", delegate {
-                RefreshSupporterViews();
-                return Task.CompletedTask;
-            }));
+            await RefreshWithProgress(() => RequireProcessingConsent("Supporters", "Read YouTube comments across the selected video range", RefreshSupportersNow));
         });
             refresh.ToolTip = "Refresh comments now"; supporterRefreshButton = refresh; refresh.IsEnabled = !supporterRefreshing; refresh.VerticalAlignment = VerticalAlignment.Center; DockPanel.SetDock(refresh, Dock.Right); title.Children.Add(refresh); }
         // First throws if Wid names no workspace in state.

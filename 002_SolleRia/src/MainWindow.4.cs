@@ -207,6 +207,9 @@ namespace SolleRia
         {
             if (content == null) return;
             UpdateProcessingStatus();
+            // The pages read the connected platforms, so each draw takes them from the workspace's
+            // current identities.
+            connectedCreatorPlatforms = displayConnectedPlatforms = ConnectedCreatorPlatforms(ConnectedIdentity(), MetaIdentity(), TikTokIdentity());
             ScrollViewer viewport = content.Parent as ScrollViewer;
             // The key and the version number are captured so the deferred scroll restore below can
             // tell whether this render is still the current one.

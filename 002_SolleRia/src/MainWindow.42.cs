@@ -290,7 +290,7 @@ public partial class MainWindow : Window {
             plannerChecks[check]=DateTime.UtcNow; plannerReading.Add(workspace);
             plannerRanges[range]="Reading Meta Planner · " + start.ToString("MMM d") + " – " + end.ToString("MMM d");
             string target=workspace;
-            Dispatcher.BeginInvoke(new Action(delegate{ ReadSignedInPlanner(target,start,end); }));
+            Dispatcher.BeginInvoke(new Action(delegate{ SyncMetaPlanner(target,start,end); }));
         }
     }
     /// <summary>

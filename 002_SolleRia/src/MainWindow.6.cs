@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         actionsPrimary.Children.Add(Button("Prepare empty dates", Plan, true));
         actionsPrimary.Children.Add(Button("Run audit", Audit, false));
         bottom.Children.Add(actionsPrimary);
-        var acc = Text("0 publishing accounts connected", AccountBodySize, Muted);
+        var acc = Text(connectedCreatorPlatforms.Count + (connectedCreatorPlatforms.Count == 1 ? " publishing account connected" : " publishing accounts connected"), AccountBodySize, Muted);
         acc.HorizontalAlignment = HorizontalAlignment.Right; acc.VerticalAlignment = VerticalAlignment.Center; bottom.Children.Add(acc);
         content.Children.Add(bottom);
         if (!Videos.Any()) Notify("Start here: Add videos, then prepare empty dates. Your original files stay untouched.");

@@ -107,7 +107,7 @@ namespace SolleRia
                 snapshot.Activity.Clear();
                 var first=LocalNow().Date.AddDays(1);
                 Notify("Checking saved schedules before preparing local plans…");
-                var reservations=await Task.Run(()=>ScheduleSnapshots(workspace));
+                var reservations=await Task.Run(()=>PlanningSnapshots(snapshot,workspace,first,30));
                 await Task.Run(()=>Engine.AutoFill(snapshot,workspace,30,reservations));
                 // Results are thrown away without saving if the workspace switched or its posts
                 // changed.

@@ -71,8 +71,7 @@ UIElement ImportedScheduleCard(ImportedSchedule post,bool compact){
             cardContent=details;
         }
         else{
-            var previewRows=PreviewRows(Wid,new[]{post});
-            var tile=CalendarTilePreview(previewRows,compact?50:78,null);
+            var tile=NativeMediaThumbnail(Wid,post.Platform,post.AccountId,post.Id,post.ObservationKey,compact?50:78);
             tile.Width=compact?28:44;
             var details=new Grid();
             details.ColumnDefinitions.Add(new(){Width=new(compact?34:50)}); details.ColumnDefinitions.Add(new());

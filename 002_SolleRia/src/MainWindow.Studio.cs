@@ -151,48 +151,5 @@ namespace SolleRia
                 open = true;
             }
         }
-
-        /// <summary>
-        /// Reads the Meta Planner of start..end through the workspace's signed-in browser and
-        /// records its status under the range key. The workspace's reading mark is cleared on
-        /// every outcome; a result whose Facebook session changed meanwhile is dropped.
-        /// </summary>
-        async Task ReadSignedInPlanner(string workspace, DateTime start, DateTime end)
-        {
-            string range = RangeKey(workspace, start, end), file = StudioConfirmationFile(workspace, "Facebook");
-            string confirmation = StudioConfirmation(workspace, "Facebook");
-            DateTime stamp = File.GetLastWriteTimeUtc(file);
-            string status;
-            try
-            {
-                MetaReadIdentity identity = null;
-                MetaBrokerConfig config = MetaConnectionSettings.LoadConfig(workspace);
-                if (config != null) identity = new MetaConnectionClient(config, Path.Combine(Store.DataDirectory, "meta-connections"), new MetaBrokerHttpTransport(), url => false).GetIdentity(workspace);
-                if (identity == null || string.IsNullOrWhiteSpace(identity.InstagramId) || string.IsNullOrWhiteSpace(identity.PageId))
-                    status = "Connect Meta in Accounts to read the Planner.";
-                else
-                {
-                    var opened = await BrowserClient().SendAsync("openMetaTools", workspace, "Facebook", null, CancellationToken.None);
-                    var pages = opened.TryGetValue("pages", out object rows) && rows is System.Collections.IEnumerable
-                        ? ((System.Collections.IEnumerable)rows).Cast<object>().OfType<Dictionary<string, object>>().ToList() : new List<Dictionary<string, object>>();
-                    string browserPage = pages.Select(p => InspectionText(p, "pageId")).FirstOrDefault(p => !string.IsNullOrWhiteSpace(p));
-                    if (browserPage == null) status = "Sign in to Facebook in MM to read the Planner.";
-                    else
-                    {
-                        // The client reads at most 35 dates, so a month view is cut to its first 35.
-                        DateTime through = end > start.AddDays(34) ? start.AddDays(34) : end;
-                        var read = await BrowserClient().ReadMetaPlannerRangeAsync(workspace, browserPage, identity.InstagramId, identity.PageId, start, through, CancellationToken.None);
-                        object cards;
-                        int count = read.TryGetValue("cards", out cards) && cards is System.Collections.ICollection ? ((System.Collections.ICollection)cards).Count : 0;
-                        status = "Meta Planner · " + count + (count == 1 ? " post" : " posts") + " · " + start.ToString("MMM d") + " – " + through.ToString("MMM d");
-                    }
-                }
-            }
-            catch (Exception ex) { status = "Meta Planner could not be read. " + ex.Message; }
-            finally { plannerReading.Remove(workspace); }
-            if (!PlannerSessionStillCurrent(workspace, stamp, confirmation)) { plannerRanges.Remove(range); return; }
-            plannerRanges[range] = status;
-            if (workspace == Wid && OnPlannerCalendar()) Render();
-        }
     }
 }

@@ -52,7 +52,7 @@ namespace SolleRia
                     plannerReading.Add(workspace);
                     plannerChecks[rangeKey] = DateTime.UtcNow;
                     plannerRanges[rangeKey] = "Reading Meta Planner…";
-                    await ReadSignedInPlanner(workspace, start, end);
+                    await SyncMetaPlanner(workspace, start, end);
                 }
                 else
                 {

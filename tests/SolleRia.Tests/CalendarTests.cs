@@ -82,13 +82,25 @@ namespace SolleRia.Tests
             // Tomorrow already holds a plan, so it is not topped up.
             state.Posts.Add(new ScheduledPost { Id = "p0", WorkspaceId = Workspace, VideoId = planned.Id, Platform = "YouTube",
                 LocalTime = Local(Day(1).AddHours(18)), TimeZoneId = Zone, Status = "Prepared", RemoteId = "" });
-            int created = Engine.AutoFill(state, Workspace, 3);
-            Assert.Equal(2, created);
-            var added = state.Posts.Where(p => p.Id != "p0").OrderBy(p => p.LocalTime).ToList();
+            // Instagram's queue already holds the day after tomorrow, read as "Run audit" reads it.
+            state.Settings.Platforms.Add("Instagram");
+            var now = DateTime.UtcNow.AddMinutes(-1);
+            var booked = ExternalScheduleAudit.Project(Workspace, new ConformanceSnapshot {
+                Result = new ScheduleConformanceResult { Findings = new List<ConformanceFinding>() }, From = Day(1), Through = Day(3),
+                Coverage = new List<ConformanceCoverage> { new ConformanceCoverage { WorkspaceId = Workspace, Platform = "Instagram", AccountId = "ig",
+                    Complete = true, IdentityCurrent = true, ObservedUtc = now } },
+                Entries = new List<ConformanceScheduleEntry> { new ConformanceScheduleEntry { WorkspaceId = Workspace, Platform = "Instagram", AccountId = "ig",
+                    RemoteId = "1790", Status = "Scheduled", ScheduledUtc = TimeZoneInfo.ConvertTimeToUtc(Day(2).AddHours(12), zone), ObservedUtc = now } } }, zone, DateTime.UtcNow);
+            int created = Engine.AutoFill(state, Workspace, 3, booked);
+            Assert.Equal(4, created);
+            var added = state.Posts.Where(p => p.Id != "p0" && p.Platform == "YouTube").OrderBy(p => p.LocalTime).ToList();
             // One post a day at the first slot, oldest source first; the unreviewed one is left out.
             Assert.Equal(new[] { Local(Day(2).AddHours(9)), Local(Day(3).AddHours(9)) }, added.Select(p => p.LocalTime));
             Assert.Equal(new[] { oldest.Id, newer.Id }, added.Select(p => p.VideoId));
             Assert.All(added, p => { Assert.Equal("Prepared", p.Status); Assert.False(p.Verified); });
+            // The booked Instagram day is left to its queue.
+            Assert.Equal(new[] { Local(Day(1).AddHours(9)), Local(Day(3).AddHours(9)) },
+                state.Posts.Where(p => p.Platform == "Instagram").Select(p => p.LocalTime).OrderBy(t => t));
         }
 
         [Fact]
