@@ -277,11 +277,9 @@ public partial class MainWindow {
         // No widening button while loading or when every filter is already at its widest.
         if (loading || (supporterDays == 0 && supporterPlatform == "All" && supporterStatus == "All")) return;
         Button show = Button("Show all conversations", async delegate {
-            int days = supporterDays;
             await RequireProcessingConsent("Supporters", "Read YouTube comments across the selected video range", delegate {
-                // Puts back the range in effect at click time if it was narrowed meanwhile; all
-                // history (0) is left alone.
-                if (supporterDays != 0 && supporterDays < days) supporterDays = days;
+                // Resets days, platform and status and reads the comments again.
+                ClearSupporterFilters();
                 return Task.CompletedTask;
             });
         });

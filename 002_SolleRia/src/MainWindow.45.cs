@@ -209,14 +209,16 @@ namespace SolleRia
                 .ToDictionary(c => c.VideoId);
             var rows = videos.Select(v => new {
                 id = v.Id, hash = v.Hash, title = v.Title, caption = StudioCaption(v),
-                modified = v.ModifiedUtc.ToString("o"), thumb = WebThumb(v), aiGenerated = v.AiGenerated,
+                modified = v.ModifiedUtc.ToString("o"), thumb = WebThumb(v), aiGenerated = v.AiGenerated, version = WebVideoVersion(v),
                 coverage = coverageByVideo.ContainsKey(v.Id) ? CompanionCoverageObject(coverageByVideo[v.Id]) : null
             }).ToArray();
             var chips = new List<object>();
             var aliases = CalendarDuplicateObservations.FromCache(workspace, schedule.Items);
             var earlier = CalendarEarlierObservations.FromCache(workspace, schedule.Items);
             var entries = new List<MasterEntry>();
-            foreach (var item in schedule.Items.Where(i => !i.HiddenFromCalendar && i.Status != "Cancelled" && i.Status != "Deleted"))
+            // Undated items, duplicate observations and items already kept as an earlier time are left out.
+            foreach (var item in schedule.Items.Where(i => i.ScheduledUtc.HasValue && !aliases.Contains(i) && !earlier.ContainsKey(i)
+                && !i.HiddenFromCalendar && i.Status != "Cancelled" && i.Status != "Deleted"))
             {
                 var group = item.Provenance != "app-job"
                     ? CalendarRemoteIdentity.SourceGroup(item.Platform, item.RemoteId, item.Permalink, candidateId =>

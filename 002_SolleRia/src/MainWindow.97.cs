@@ -29,10 +29,11 @@ namespace SolleRia
             if (mode != "Draft" && mode != "Send") return;
             DesktopLicense.Feature(workspace, "autoReply");
             SupporterInbox inbox = await Task.Run(() => SupporterStore.Load(workspace));
-            // At most the ten newest queued comments are taken per batch. Rows held back for
-            // missing context are skipped.
+            // At most the ten newest queued comments that the automation policy allows are taken
+            // per batch. Rows held back for missing context are skipped.
             List<SupporterComment> rows = inbox.Comments
-                .Where(c => c.Status == "Queued" && c.RetryReason != "Missing context")
+                .Where(c => c.Status == "Queued" && c.RetryReason != "Missing context"
+                    && SupporterAutomation.Eligible(c, inbox, accounts, mode, DateTime.UtcNow))
                 .OrderByDescending(c => c.CreatedUtc)
                 .Take(10).ToList();
             // Counts rows drafted, and in Send mode also sent and confirmed. No summary notice

@@ -257,26 +257,6 @@ namespace SolleRia
             return string.IsNullOrWhiteSpace(accountName) ? platform : platform + " · " + accountName.Replace("\n", " ");
         }
         /// <summary>
-        /// Saves the pending moves of one platform in this workspace on the platform, as the
-        /// board's save does for all; the first move not confirmed stays pending with the rest.
-        /// </summary>
-        async void SavePlatform(string platform)
-        {
-            string workspace = Wid;
-            try
-            {
-                foreach (var move in boardMoves.Where(m => m.Workspace == workspace && m.Platform == platform && m.TargetUtc.HasValue).ToList())
-                {
-                    if (workspace != Wid) return;
-                    if (!await MoveCalendarReleaseAsync(move.Platform, move.Account, move.RemoteId, move.BeforeUtc, move.RequireTargetUtc())) return;
-                    StoreBoardMoves(boardMoves.Except(new[] { move }).ToList());
-                }
-                if (workspace == Wid) Render();
-            }
-            catch (Exception ex) { UiNotice.Show(this, ex.Message, "Calendar needs attention"); }
-        }
-
-        /// <summary>
         /// Opens the slot of a calendar cell, keyed "yyyy-MM-dd HH:mm".
         /// </summary>
         void QuickAddVideo(string key)

@@ -198,7 +198,7 @@ public partial class MainWindow
                 add("Discard move", "Discard the proposed time for this post", false,
                     () => { StoreBoardMoves(boardMoves.Where(m => m != pending).ToList()); Render(); });
                 if (!demo) add("Check again", "Refresh platform schedules", false, RefreshBoardSchedules);
-                if (!demo && !timeUnknown) add("Save " + platform + " move", "Save the proposed time for this post only", true, () => SavePlatform(platform));
+                if (!demo && !timeUnknown) add("Save " + platform + " move", "Save the proposed time for this post only", true, () => _ = SaveSingleBoardMove(pending));
             }
             if (actions.Children.Count > 0) panel.Children.Add(actions);
             else box.Margin = new Thickness(0, 0, 0, 8);

@@ -15,9 +15,7 @@ namespace SolleRia {
         [ScriptIgnore] public List<AnalyticsObservation> Observed { get { return observed ?? (observed = new List<AnalyticsObservation>()); } set { observed = value; } }
         List<AnalyticsObservation> observed;
         // Lifetime totals observed on this computer for a connected account.
-        [ScriptIgnore] public bool ObservedTotals { get { return Connected && Views.HasValue; } }
-        // Daily report points count only for a connected account.
-        [ScriptIgnore] public bool ConfirmedDaily { get { return Connected; } } }
+        [ScriptIgnore] public bool ObservedTotals { get { return Connected && Views.HasValue; } } }
     public sealed class AnalyticsObservation : AnalyticsSourceData {
         // Views were observed together with the sibling metrics likes and comments.
         [ScriptIgnore] public bool Tracked { get { return Likes.HasValue && Comments.HasValue; } }

@@ -323,6 +323,24 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public void Automation_TakesOnlyCommentsThePolicyAllowsForItsMode()
+        {
+            var drafted = Comment("c2", "Drafted"); drafted.Draft = "Kept draft";
+            var locked = Comment("c3", "Locked"); locked.CanReply = false;
+            var inbox = new SupporterInbox { Workspace = workspace };
+            SupporterStore.MergeInto(inbox, new SupporterSource { Platform = "YouTube", Account = "UC1", Complete = true, ReceivedUtc = DateTime.UtcNow, Comments = new List<SupporterComment> { Comment("c1", "Great clip"), drafted, locked } });
+            Func<string, string, string[]> eligible = (mode, account) => inbox.Comments
+                .Where(c => SupporterAutomation.Eligible(c, inbox, new Dictionary<string, string> { { "YouTube", account } }, mode, DateTime.UtcNow))
+                .Select(c => c.Id).OrderBy(id => id).ToArray();
+
+            // Draft mode skips a drafted row; Send mode skips one that cannot be replied to.
+            Assert.Equal(new[] { "c1", "c3" }, eligible("Draft", "UC1"));
+            Assert.Equal(new[] { "c1", "c2" }, eligible("Send", "UC1"));
+            // Rows of an account no longer connected are not taken.
+            Assert.Empty(eligible("Send", "UC2"));
+        }
+
+        [Fact]
         public async Task DraftMissing_WithoutAProviderOrWithAnEmptyAnswer_DraftsNothing()
         {
             storeFiles.Add(InboxFile()); storeFiles.Add(InboxFile() + ".bak");
