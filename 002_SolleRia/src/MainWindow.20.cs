@@ -55,7 +55,7 @@ public partial class MainWindow : Window {
       // become buttons.
       if (!NativeInstagramReviewable(action)) continue;
       var caption = InspectionText(item, "caption");
-      var control = Button("", () => ReviewInstagramNativeControls(dialog, action));
+      var control = Button("", () => CheckInstagramScheduleControls(dialog, action));
       control.Content = Stack(Text(string.IsNullOrWhiteSpace(caption)?"Instagram post":caption, 13, Ink, true),
         Text(InspectionText(item,"observedDateText"),12,Muted,false));
       control.HorizontalContentAlignment = HorizontalAlignment.Stretch;
@@ -202,11 +202,11 @@ public partial class MainWindow : Window {
     // is checked again on click.
     if(item.Kind=="RequiresUpload")
       if((item.Platform=="Instagram"||item.Platform=="Facebook")&&item.NewUtc!=null&&item.NewUtc.Value>DateTime.UtcNow.AddMinutes(15))
-        detailAction(item.Platform=="Instagram"?"Review app schedule":"Review Facebook upload",()=>{if(future())ReviewUnifiedUpload(owner,item);});
+        detailAction(item.Platform=="Instagram"?"Review app schedule":"Review Facebook upload",()=>{if(future())CreateReviewedUpload(owner,item);});
     if(FacebookLegacyReviewable(item))
       detailAction("Review later Facebook release",()=>{if(future())ReviewFacebookLegacyReplacement(owner,item);});
     if(NativeInstagramReviewable(item))
-      detailAction("Check Instagram controls",()=>ReviewInstagramNativeControls(owner,item));
+      detailAction("Check Instagram controls",()=>CheckInstagramScheduleControls(owner,item));
     if(InstagramLegacyReviewable(item))
       detailAction("Review later app release",()=>{if(future())ReviewInstagramLegacyReplacement(owner,item);});
     if(item.Platform=="TikTok"){

@@ -56,16 +56,5 @@ namespace SolleRia
             MetaScheduleReadBinding ready = pendingMetaRead.TakeWhenIdle(Wid, identity.PageId, identity.InstagramId, IsLoaded, busy);
             if (ready != null) ReadNativeMetaSchedules(null);
         }
-
-        /// <summary>
-        /// Refreshes the connected accounts' read caches for a workspace after its folder check;
-        /// accounts whose read failed are logged for review.
-        /// </summary>
-        async Task RefreshConnectedEvidence(string workspace)
-        {
-            if (demo || Wid != workspace) return;
-            List<string> failed = await RefreshAllPlatformReadCaches(workspace, CancellationToken.None, "All platforms");
-            if (failed.Count > 0) Store.Log(state, "Account reads needing review: " + string.Join(", ", failed), workspace);
-        }
     }
 }

@@ -163,25 +163,6 @@ namespace SolleRia
             }
         }
 
-        /// <summary>The library video a correction's media key ("source-sha256:&lt;hash&gt;") names, or null.</summary>
-        Video CorrectionSource(UnifiedCorrectionAction action)
-        {
-            if (action == null || string.IsNullOrEmpty(action.MediaKey)) return null;
-            return Videos.FirstOrDefault(v => !v.RemovedFromLibrary && !string.IsNullOrEmpty(v.Hash) && "source-sha256:" + v.Hash == action.MediaKey);
-        }
-
-        /// <summary>
-        /// A date that needs a new upload opens the platform's own publishing review with its
-        /// source and proposed time; nothing is uploaded without that review.
-        /// </summary>
-        void ReviewUnifiedUpload(Window owner, UnifiedCorrectionAction action)
-        {
-            Video source = CorrectionSource(action);
-            if (source == null || action.WorkspaceId != Wid) { UiNotice.Show(owner, "Link the exact source video for this date in the library first.", "Upload review"); return; }
-            if (action.Platform == "Instagram") OpenInstagramScheduling(source, false, action.NewUtc);
-            else if (action.Platform == "Facebook") OpenFacebookPublishing(source, action.NewUtc, false);
-        }
-
         /// <summary>
         /// The Facebook replacement records of a creator's Page; a replacement is bound to the
         /// native copy only while that copy is still linked to the request's exact source.
@@ -311,34 +292,6 @@ namespace SolleRia
                 dialog.Content = JobListLayout(stack, dialog); dialog.ShowDialog();
             }
             catch (Exception ex) { UiNotice.Show(owner, ex.Message, "Instagram cleanup reviews"); }
-        }
-
-        /// <summary>
-        /// Reads a scheduled Instagram post through the signed-in browser and shows its current
-        /// time and whether Instagram offers a reschedule for it; nothing is changed.
-        /// </summary>
-        async void ReviewInstagramNativeControls(Window owner, UnifiedCorrectionAction action)
-        {
-            if (demo || busy) return;
-            string workspace = Wid;
-            try
-            {
-                MetaReadIdentity identity = MetaIdentity();
-                if (!NativeInstagramReviewable(action) || identity == null || identity.InstagramId != action.AccountId)
-                    throw new InvalidOperationException("Connect the same professional Instagram account first.");
-                var opened = await BrowserClient().SendAsync("openMetaTools", workspace, "Facebook", null, CancellationToken.None);
-                var pages = opened.TryGetValue("pages", out object rows) && rows is System.Collections.IEnumerable ? ((System.Collections.IEnumerable)rows).Cast<object>().OfType<Dictionary<string, object>>().ToList() : new List<Dictionary<string, object>>();
-                string browserPage = pages.Select(p => InspectionText(p, "pageId")).FirstOrDefault(p => !string.IsNullOrWhiteSpace(p));
-                if (browserPage == null) throw new InvalidOperationException("Sign in to Facebook in MM to check Instagram's controls.");
-                var transport = new InstagramNativeBrowserTransport(workspace, identity.InstagramId, identity.PageId, browserPage, BrowserClient(), z => z == "UTC" ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(state.SettingsFor(workspace).TimeZoneId));
-                InstagramNativeScheduleProof proof = await transport.ReadAsync(action, CancellationToken.None);
-                if (Wid != workspace) return;
-                string zone = state.SettingsFor(workspace).TimeZoneId;
-                string message = (proof.IsScheduled ? "Scheduled for " + CorrectionTime(proof.ScheduledUtc, zone) : "Instagram does not show this post as scheduled.")
-                    + "\n" + (proof.CanReschedule ? "Instagram offers a reschedule for this post." : "Instagram offers no reschedule for this post; review a later app release instead.");
-                UiNotice.Show(owner, message, "Instagram controls");
-            }
-            catch (Exception ex) { if (Wid == workspace) UiNotice.Show(owner, ex.Message, "Instagram controls"); }
         }
     }
 

@@ -295,22 +295,8 @@ namespace SolleRia
         {
             bool enabled = false;
             if (!demo) { try { enabled = MetaClient().HasPublishingPermission(Wid); } catch (Exception ex) { metaError = ex.Message; } }
-            if (!enabled && !demo) row.Children.Add(Button("Enable Facebook publishing", EnableMetaPublishing));
+            if (!enabled && !demo) row.Children.Add(Button("Enable Facebook publishing", reAuthMeta));
             return Text(enabled ? "Facebook publishing enabled for this Page." : "Read-only connection · Facebook publishing is not enabled.", 12, enabled ? Hex("#138F80") : Muted, false);
-        }
-
-        /// <summary>Asks Meta for publishing consent on the verified Page; the read connection stays if it fails.</summary>
-        async void EnableMetaPublishing()
-        {
-            if (demo) return;
-            MetaConnectionClient client;
-            try { client = MetaClient(); }
-            catch (Exception ex) { UiNotice.Show(this, ex.Message, "Meta sign-in"); return; }
-            var wid = Wid;
-            var pages = await MetaOperation("Enable Facebook publishing", "In this workspace’s browser, allow Midnight to publish to the selected Page.", token => client.AuthorizeAndSelectPublishingPage(wid, token), null, "Facebook");
-            if (pages == null || Wid != wid) return;
-            BuildShell();
-            Notify(client.HasPublishingPermission(wid) ? "Facebook publishing enabled for this Page." : "Meta did not grant publishing for this Page.");
         }
     }
 }

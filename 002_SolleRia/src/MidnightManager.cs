@@ -60,7 +60,7 @@ namespace SolleRia
                     if (imported > 0) { Notify(imported + " new videos found in the watched folder."); QueueImportedMetadata(workspaceId); }
                 }
                 if (!activeUploads.Any(delegate(UploadActivity work) { return string.Equals(work.Workspace, workspaceId, StringComparison.OrdinalIgnoreCase) && !work.Delivered; }))
-                    await RefreshConnectedEvidence(workspaceId);
+                    await RunAutomaticEvidenceRefreshAsync(workspaceId);
                 var sourceActivity = snapshot.Activity.Skip(initialActivityCount).Where(delegate(ActivityEntry entry)
                 {
                     return string.Equals(entry.WorkspaceId, workspaceId, StringComparison.OrdinalIgnoreCase) && entry.Platform != null && entry.Platform.Contains("Upload");
