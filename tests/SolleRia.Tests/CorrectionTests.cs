@@ -222,6 +222,20 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public void InstagramGrant_OfAVerifiedMove_IsRetiredAndTheOthersStay()
+        {
+            Directory.CreateDirectory(root);
+            string file = Path.Combine(root, "instagram-native-reviewed-grants.json");
+            string verified = new string('a', 32), other = new string('b', 32);
+            File.WriteAllText(file, "{\"version\":1,\"grants\":[{\"operationId\":\"" + verified + "\"},{\"operationId\":\"" + other + "\"}]}");
+
+            InstagramReviewedHost.RetireVerifiedGrant(root, verified);
+
+            Assert.DoesNotContain(verified, File.ReadAllText(file));
+            Assert.Contains(other, File.ReadAllText(file));
+        }
+
+        [Fact]
         public async Task Replacement_ALaterTikTokCopyIsCreatedOnceAndRecordedPendingCleanup()
         {
             Directory.CreateDirectory(root);
