@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace SolleRia
 {
@@ -32,11 +31,6 @@ namespace SolleRia
 			this.currentBuild = currentBuild;
 		}
 
-		private static JavaScriptSerializer Json()
-		{
-			return new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 };
-		}
-
 		/// <summary>
 		/// Verifies the envelope's signature with this client's key and returns the release it
 		/// signs, with Envelope and VerifiedPayload set. With no key nothing can be checked, so
@@ -45,7 +39,7 @@ namespace SolleRia
 		internal UpdateRelease Verify(string envelopeText)
 		{
 			if (String.IsNullOrEmpty(publicKeyXml)) throw new InvalidOperationException("Updates are not configured: no signing key is set.");
-			Dictionary<string, object> envelope = Json().Deserialize<Dictionary<string, object>>(envelopeText);
+			Dictionary<string, object> envelope = UpdateInstaller.Json().Deserialize<Dictionary<string, object>>(envelopeText);
 			object payload, signature;
 			if (envelope == null || !envelope.TryGetValue("Payload", out payload) || !envelope.TryGetValue("Signature", out signature) || !(payload is string) || !(signature is string))
 				throw new InvalidDataException("The update manifest is not signed.");
@@ -57,7 +51,7 @@ namespace SolleRia
 					throw new InvalidDataException("The update manifest signature is not valid.");
 			}
 			string text = Encoding.UTF8.GetString(data);
-			UpdateRelease release = Json().Deserialize<UpdateRelease>(text);
+			UpdateRelease release = UpdateInstaller.Json().Deserialize<UpdateRelease>(text);
 			if (release == null || release.Files == null) throw new InvalidDataException("The signed update manifest lists no files.");
 			release.Envelope = envelopeText;
 			release.VerifiedPayload = text;
@@ -78,7 +72,7 @@ namespace SolleRia
 		private static void CheckStage(string transaction, UpdateRelease release)
 		{
 			string stage = Path.Combine(transaction, "application");
-			if (!Directory.Exists(stage) || IsLink(stage)) throw new InvalidDataException("The staged update folder is missing.");
+			if (!Directory.Exists(stage) || UpdateInstaller.IsLink(stage)) throw new InvalidDataException("The staged update folder is missing.");
 			Dictionary<string, UpdateFile> expected = new Dictionary<string, UpdateFile>(StringComparer.OrdinalIgnoreCase);
 			foreach (UpdateFile file in release.Files)
 			{
@@ -186,7 +180,7 @@ namespace SolleRia
 			string install = InstallFolder(installDirectory);
 			string transaction = staging.TransactionDirectory;
 			string path = Path.Combine(transaction, "transaction.json");
-			UpdateTransaction tx = new UpdateTransaction { Install = install, Stage = Path.Combine(transaction, "application"), Backup = Path.Combine(transaction, "previous"), Health = Path.Combine(transaction, "health"), Nonce = Guid.NewGuid().ToString("N"), ProcessId = processId, State = "ready" };
+			UpdateTransaction tx = new UpdateTransaction { Install = install, Stage = staging.StageDirectory, Backup = Path.Combine(transaction, "previous"), Health = Path.Combine(transaction, "health"), Nonce = Guid.NewGuid().ToString("N"), ProcessId = processId, State = "ready" };
 			UpdateInstaller.Validate(tx, path);
 			if (Directory.Exists(tx.Backup)) throw new IOException("This update was already applied once. Download it again.");
 			if (File.Exists(tx.Health)) File.Delete(tx.Health);
@@ -206,7 +200,7 @@ namespace SolleRia
 		public static void AcknowledgeStartup(string transactionPath, string nonce)
 		{
 			string path = Path.GetFullPath(transactionPath);
-			UpdateTransaction tx = Json().Deserialize<UpdateTransaction>(File.ReadAllText(path));
+			UpdateTransaction tx = UpdateInstaller.Json().Deserialize<UpdateTransaction>(File.ReadAllText(path));
 			UpdateInstaller.Validate(tx, path);
 			if (tx.Nonce != nonce) throw new InvalidDataException("This update start does not belong to the pending update.");
 			string temp = tx.Health + ".tmp";
@@ -227,17 +221,12 @@ namespace SolleRia
 			return String.Join(Path.DirectorySeparatorChar.ToString(), parts);
 		}
 
-		private static bool IsLink(string path)
-		{
-			return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
-		}
-
 		private static void CheckFolder(string root, string folder, Dictionary<string, UpdateFile> expected)
 		{
 			// Links are refused before a folder is entered, so the walk never leaves the stage.
 			foreach (string entry in Directory.GetFileSystemEntries(folder))
 			{
-				if (IsLink(entry)) throw new InvalidDataException("Linked files are not allowed in an update.");
+				if (UpdateInstaller.IsLink(entry)) throw new InvalidDataException("Linked files are not allowed in an update.");
 				if (Directory.Exists(entry)) { CheckFolder(root, entry, expected); continue; }
 				string name = entry.Substring(root.Length + 1);
 				UpdateFile file;

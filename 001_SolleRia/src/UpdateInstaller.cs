@@ -46,7 +46,7 @@ namespace SolleRia
         {
             using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(path).ToLowerInvariant()))).Replace("-", "").Substring(0, 24);
         }
-        private static JavaScriptSerializer Json()
+        internal static JavaScriptSerializer Json()
         {
             return new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 };
         }
@@ -79,7 +79,11 @@ namespace SolleRia
             // expected tree.
             string[] folders = new string[] { transaction, install, t.Stage, t.Backup };
             foreach (string folder in folders)
-                if (Directory.Exists(folder) && (File.GetAttributes(folder) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Linked update folders are unsupported.");
+                if (Directory.Exists(folder) && IsLink(folder)) throw new InvalidDataException("Linked update folders are unsupported.");
+        }
+        internal static bool IsLink(string path)
+        {
+            return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
         }
         internal static bool Apply(string path, Action<int> wait, Func<string, string, Process> launch, Func<string, string, bool> health)
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -18,13 +17,6 @@ namespace SolleRia.Tests
     public class AnalyticsTests
     {
         static readonly DateTime Now = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
-
-        static string TempDirectory()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "solleria-analytics-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
 
         /// <summary>
         /// FakeGoogle with YouTube Analytics' reports added: one row a day of the asked period
@@ -109,17 +101,11 @@ namespace SolleRia.Tests
             // whose transport is the real HTTP one, and its Load step reads the Studio caches behind
             // MainWindow, so the steps it takes are run here one by one: the account service with
             // Google answered by ReportingGoogle, then the report and history stores.
-            string workspace = "w1", root = TempDirectory();
+            string workspace = "w1", root = TempFolder.Create("solleria-analytics-");
             var google = new ReportingGoogle();
             google.Google.Scope = AccountConnectionService.ReadScope + " " + AccountConnectionService.AnalyticsScope;
             google.Google.AddVideo("aaaaaaaaaaa", "public", null, DateTime.UtcNow.AddDays(-3));
-            var service = new AccountConnectionService(Path.Combine(root, "accounts"), google, (w, url) =>
-            {
-                var query = Forms.Parse(new Uri(url).Query);
-                google.Google.Challenge = query["code_challenge"]; google.Google.RedirectUri = query["redirect_uri"];
-                Task.Run(async () => { using (var client = new HttpClient()) await client.GetAsync(query["redirect_uri"] + "?state=" + Uri.EscapeDataString(query["state"]) + "&code=" + Uri.EscapeDataString(google.Google.Code)); });
-                return true;
-            });
+            var service = new AccountConnectionService(Path.Combine(root, "accounts"), google, (w, url) => google.Google.SignIn(url, false));
             await service.ConnectYouTubeAsync(workspace, new GoogleOAuthConfig { ClientId = "123-abc.apps.googleusercontent.com", ClientSecret = "GOCSPX-secret" }, CancellationToken.None);
             AccountIdentity channel = (await service.SyncYouTubeAsync(workspace, CancellationToken.None)).Identity;
             // The 7-day period RefreshAsync asks for ends the YouTube reporting day before today;
@@ -146,7 +132,7 @@ namespace SolleRia.Tests
         [Fact]
         public void DashboardShowsTheSavedReportOfTheChosenPeriodForTheConnectedChannel()
         {
-            var store = new AnalyticsReportStore(TempDirectory());
+            var store = new AnalyticsReportStore(TempFolder.Create("solleria-analytics-"));
             string workspace = "w-period-" + Guid.NewGuid().ToString("N");
             DateTime end = AnalyticsData.ReportingToday("YouTube", DateTime.UtcNow).AddDays(-1);
             var report = new AnalyticsReportData { AccountId = "UC1", StartDate = end.AddDays(-6), EndDate = end, ReceivedUtc = DateTime.UtcNow, Status = "YouTube analytics are current.", DailyReadSucceeded = true };
@@ -171,7 +157,7 @@ namespace SolleRia.Tests
         [Fact]
         public void HistoryRecordsEachObservationOnce()
         {
-            var store = new AnalyticsHistoryStore(TempDirectory());
+            var store = new AnalyticsHistoryStore(TempFolder.Create("solleria-analytics-"));
             var observed = new AnalyticsSourceData { Platform = "YouTube", AccountId = "UC1", ObservedUtc = Now, Views = 50, Likes = 4, Comments = 1, Connected = true };
             var unobserved = new AnalyticsSourceData { Platform = "TikTok", Status = "Not connected" };
             List<AnalyticsObservation> first = store.Record("w1", new List<AnalyticsSourceData> { observed, unobserved });

@@ -39,12 +39,6 @@ namespace SolleRia.Tests
             };
         }
 
-        static string Root()
-        {
-            string root = Path.Combine(Path.GetTempPath(), "mm-worker-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root); return root;
-        }
-
         /// <summary>True while a process on this machine was started with the marker in its command line.</summary>
         static bool Running(string marker)
         {
@@ -64,7 +58,7 @@ namespace SolleRia.Tests
         [Fact]
         public async Task AnswersAnAllowedCommandAsASignedOutBrowser()
         {
-            string root = Root(); int starts = 0;
+            string root = TempFolder.Create("mm-worker-"); int starts = 0;
             using (var client = new BrowserWorkerClient(() => { starts++; return Start(root); }, TimeSpan.FromSeconds(20)))
             {
                 var opened = await client.SendAsync("openMetaTools", "w1", "Facebook", null, CancellationToken.None);
@@ -85,7 +79,7 @@ namespace SolleRia.Tests
         [Fact]
         public async Task RefusedCommandsNeverReachTheWorker()
         {
-            string root = Root(); int starts = 0;
+            string root = TempFolder.Create("mm-worker-"); int starts = 0;
             using (var client = new BrowserWorkerClient(() => { starts++; return Start(root); }, TimeSpan.FromSeconds(20)))
             {
                 await Assert.ThrowsAsync<ArgumentException>(() => client.SendAsync("evaluate", "w1", "YouTube", null, CancellationToken.None));
@@ -107,7 +101,7 @@ namespace SolleRia.Tests
         public async Task ATimeoutStopsTheWorkerAndTheNextCommandStartsANewOne()
         {
             var roots = new List<string>();
-            using (var client = new BrowserWorkerClient(() => { string root = Root(); roots.Add(root); return Start(root); }, TimeSpan.FromSeconds(4)))
+            using (var client = new BrowserWorkerClient(() => { string root = TempFolder.Create("mm-worker-"); roots.Add(root); return Start(root); }, TimeSpan.FromSeconds(4)))
             {
                 // The sign-in window waits for a sign-in that never comes here.
                 var late = await Assert.ThrowsAsync<InvalidOperationException>(() => client.CheckStudioAccessAsync("w1", "YouTube", "", "Channel", CancellationToken.None, true));
@@ -126,7 +120,7 @@ namespace SolleRia.Tests
         {
             var roots = new List<string>();
             // The first worker's replies are altered on the way: "ok" is no longer a boolean.
-            using (var client = new BrowserWorkerClient(() => { string root = Root(); roots.Add(root); return Start(root, roots.Count == 1 ? "sed -u s/\\\"ok\\\":true/\\\"ok\\\":1/" : null); }, TimeSpan.FromSeconds(20)))
+            using (var client = new BrowserWorkerClient(() => { string root = TempFolder.Create("mm-worker-"); roots.Add(root); return Start(root, roots.Count == 1 ? "sed -u s/\\\"ok\\\":true/\\\"ok\\\":1/" : null); }, TimeSpan.FromSeconds(20)))
             {
                 var broken = await Assert.ThrowsAsync<InvalidOperationException>(() => client.SendAsync("open", "w1", "YouTube", null, CancellationToken.None));
                 Assert.Contains("invalid response", broken.Message);

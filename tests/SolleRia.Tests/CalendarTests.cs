@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Xunit;
 
 namespace SolleRia.Tests
@@ -28,9 +27,7 @@ namespace SolleRia.Tests
             string path = Path.Combine(root, id + ".mp4");
             File.WriteAllBytes(path, System.Text.Encoding.UTF8.GetBytes("video " + id));
             File.SetLastWriteTimeUtc(path, new DateTime(2024, 1, 1, 12, 0, 0, DateTimeKind.Utc).AddMinutes(-minutesOld));
-            string hash;
-            using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLowerInvariant();
-            return new Video { Id = id, WorkspaceId = Workspace, Path = path, Name = id + ".mp4", Title = id, Hash = hash,
+            return new Video { Id = id, WorkspaceId = Workspace, Path = path, Name = id + ".mp4", Title = id, Hash = UpdateClient.Sha256(path),
                 Length = new FileInfo(path).Length, ModifiedUtc = File.GetLastWriteTimeUtc(path) };
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -143,13 +142,7 @@ namespace SolleRia.Tests
         async Task<AccountConnectionService> ConnectedYouTube(FakeGoogle google)
         {
             google.Scope = "https://www.googleapis.com/auth/youtube.readonly https://www.googleapis.com/auth/youtube.force-ssl https://www.googleapis.com/auth/youtube.upload";
-            var service = new AccountConnectionService(Path.Combine(root, "accounts"), google, (workspace, url) =>
-            {
-                var query = Forms.Parse(new Uri(url).Query);
-                google.Challenge = query["code_challenge"]; google.RedirectUri = query["redirect_uri"];
-                Task.Run(async () => { using (var client = new System.Net.Http.HttpClient()) await client.GetAsync(query["redirect_uri"] + "?state=" + Uri.EscapeDataString(query["state"]) + "&code=" + Uri.EscapeDataString(google.Code) + "&scope=" + Uri.EscapeDataString(query["scope"])); });
-                return true;
-            }, google);
+            var service = new AccountConnectionService(Path.Combine(root, "accounts"), google, (workspace, url) => google.SignIn(url), google);
             await service.ConnectYouTubeAsync("ws1", new GoogleOAuthConfig { ClientId = "123-abc.apps.googleusercontent.com", ClientSecret = "GOCSPX-secret" }, CancellationToken.None);
             return service;
         }
@@ -241,7 +234,7 @@ namespace SolleRia.Tests
             Directory.CreateDirectory(root);
             var source = Path.Combine(root, "clip.mp4");
             var bytes = new byte[4096]; new Random(3).NextBytes(bytes); File.WriteAllBytes(source, bytes);
-            string hash; using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+            string hash = UpdateClient.Sha256(source);
             var request = new NativeScheduleReplacementRequest { OperationId = "op-1", WorkspaceId = "ws1", Platform = "TikTok", AccountId = "night.drive", OldRemoteId = "7400000000000000001", OldTargetUtc = At(3, 12), NewTargetUtc = At(5, 18), SourcePath = source, SourceSha256 = hash, Title = "Night drive", Caption = "Night drive #fyp", DisclosureJson = "{}", ReplacementSettingsJson = "{}", ReplacementSettingsReviewed = true, KnownOriginalJson = "{\"id\":\"7400000000000000001\"}", TargetCoverageReviewed = true };
             var tiktok = new FakeTikTokSchedule();
             var replacements = new NativeScheduleReplacementCoordinator(Path.Combine(root, "native-replacements"), tiktok);

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -20,35 +18,16 @@ namespace SolleRia.Tests
         /// </summary>
         static async Task<string> Receive(Func<Task> send, int status, string reply)
         {
-            int port = Loopback.FreePort();
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
             string previous = Environment.GetEnvironmentVariable("MM_ISSUE_RECEIVER");
-            Environment.SetEnvironmentVariable("MM_ISSUE_RECEIVER", "http://127.0.0.1:" + port + "/v1/reports");
             try
             {
-                var served = Task.Run(async () =>
+                return await Loopback.AnswerOnce("/v1/reports", status, reply, root =>
                 {
-                    var context = await listener.GetContextAsync();
-                    string body;
-                    using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
-                    Assert.Equal("/v1/reports", context.Request.Url.AbsolutePath);
-                    context.Response.StatusCode = status;
-                    var bytes = Encoding.UTF8.GetBytes(reply);
-                    context.Response.ContentType = "application/json";
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                    return body;
+                    Environment.SetEnvironmentVariable("MM_ISSUE_RECEIVER", root + "v1/reports");
+                    return send();
                 });
-                await send();
-                return await served;
             }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MM_ISSUE_RECEIVER", previous);
-                listener.Close();
-            }
+            finally { Environment.SetEnvironmentVariable("MM_ISSUE_RECEIVER", previous); }
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -34,11 +33,6 @@ namespace SolleRia.Tests
             return path;
         }
 
-        public static string Sha256(string path)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLowerInvariant();
-        }
-
         public void Dispose() { try { Directory.Delete(Root, true); } catch (IOException) { } }
     }
 
@@ -52,7 +46,7 @@ namespace SolleRia.Tests
                 string first = folder.Write("first.mp4", "first video"), second = folder.Write("second.mov", "second video");
                 Assert.Equal(2, Engine.ImportFiles(folder.State, LibraryFolder.Workspace, new[] { first, second }));
                 var videos = folder.State.Videos;
-                Assert.Equal(new[] { LibraryFolder.Sha256(first), LibraryFolder.Sha256(second) }, videos.Select(v => v.Hash));
+                Assert.Equal(new[] { UpdateClient.Sha256(first), UpdateClient.Sha256(second) }, videos.Select(v => v.Hash));
                 Assert.All(videos, v => Assert.False(v.NeedsReview));
                 Assert.Equal("first", videos[0].Name);
 
@@ -66,7 +60,7 @@ namespace SolleRia.Tests
                 // A new file through the explicit import comes back as its library entry.
                 string third = folder.Write("third.webm", "third video");
                 var imported = await Engine.Import(folder.State, third, LibraryFolder.Workspace, CancellationToken.None);
-                Assert.Equal(LibraryFolder.Sha256(third), imported.Hash);
+                Assert.Equal(UpdateClient.Sha256(third), imported.Hash);
                 Assert.Same(imported, folder.State.Videos.Last());
             }
         }
@@ -134,7 +128,7 @@ namespace SolleRia.Tests
                 Assert.Contains("changed after import", refused.Message);
                 Engine.ApproveVersion(folder.State, LibraryFolder.Workspace, replacement.Id);
                 Assert.False(replacement.NeedsReview);
-                Assert.Equal(LibraryFolder.Sha256(path), replacement.Hash);
+                Assert.Equal(UpdateClient.Sha256(path), replacement.Hash);
                 Assert.Contains(folder.State.Activity, a => a.Message == "Approved reviewed version: launch");
                 Engine.ValidateNewPlan(folder.State, LibraryFolder.Workspace, replacement.Id, "YouTube", "2099-01-02 07:00", "UTC");
             }
@@ -171,24 +165,9 @@ namespace SolleRia.Tests
         /// <summary>Serves one health answer on a free local port, then stops.</summary>
         static async Task<T> WithHealthEndpoint<T>(string body, Func<string, Task<T>> run)
         {
-            string root = "http://127.0.0.1:" + Loopback.FreePort() + "/";
-            using (var listener = new System.Net.HttpListener())
-            {
-                listener.Prefixes.Add(root);
-                listener.Start();
-                Task serve = Task.Run(async () =>
-                {
-                    var context = await listener.GetContextAsync();
-                    Assert.Equal("/healthz", context.Request.Url.AbsolutePath);
-                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
-                    context.Response.ContentType = "application/json";
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                });
-                T result = await run(root);
-                await serve;
-                return result;
-            }
+            T result = default(T);
+            await Loopback.AnswerOnce("/healthz", 200, body, async root => { result = await run(root); });
+            return result;
         }
 
         [Fact]

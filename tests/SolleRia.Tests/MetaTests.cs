@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -90,8 +89,7 @@ namespace SolleRia.Tests
             Directory.CreateDirectory(root);
             string path = Path.Combine(root, "clip.mp4");
             File.WriteAllBytes(path, Enumerable.Range(0, 4096).Select(i => (byte)i).ToArray());
-            string hash; using (SHA256 sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLowerInvariant();
-            return new Video { Id = "v1", WorkspaceId = Workspace, Path = path, Hash = hash, Length = 4096, ModifiedUtc = new FileInfo(path).LastWriteTimeUtc };
+            return new Video { Id = "v1", WorkspaceId = Workspace, Path = path, Hash = UpdateClient.Sha256(path), Length = 4096, ModifiedUtc = new FileInfo(path).LastWriteTimeUtc };
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Xunit;
 
 namespace SolleRia.Tests
@@ -23,8 +22,7 @@ namespace SolleRia.Tests
             Directory.CreateDirectory(root);
             string path = Path.Combine(root, "clip.mp4");
             File.WriteAllBytes(path, Enumerable.Range(0, 4096).Select(i => (byte)(i * 7)).ToArray());
-            string hash; using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLowerInvariant();
-            return new Video { Id = "v1", WorkspaceId = Workspace, Path = path, Title = "Clip", Hash = hash, Length = 4096, ModifiedUtc = File.GetLastWriteTimeUtc(path) };
+            return new Video { Id = "v1", WorkspaceId = Workspace, Path = path, Title = "Clip", Hash = UpdateClient.Sha256(path), Length = 4096, ModifiedUtc = File.GetLastWriteTimeUtc(path) };
         }
 
         [Fact]

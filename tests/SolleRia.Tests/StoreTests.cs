@@ -11,13 +11,6 @@ namespace SolleRia.Tests
     /// </summary>
     public class StoreTests
     {
-        static string TempFolder()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "solleria-store-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         [Fact]
         public void SelfTestPasses()
         {
@@ -27,7 +20,7 @@ namespace SolleRia.Tests
         [Fact]
         public void SaveAndLoadKeepTwoWorkspacesApart()
         {
-            string dir = TempFolder();
+            string dir = TempFolder.Create("solleria-store-");
             try
             {
                 var state = new AppState();
@@ -64,7 +57,7 @@ namespace SolleRia.Tests
         [Fact]
         public void SaveFromAnOutdatedCopyIsRefused()
         {
-            string dir = TempFolder();
+            string dir = TempFolder.Create("solleria-store-");
             try
             {
                 // The first load of an empty folder seeds the library.
@@ -82,7 +75,7 @@ namespace SolleRia.Tests
         [Fact]
         public void BackupIsUsedWhenTheSavedFileIsDamaged()
         {
-            string dir = TempFolder();
+            string dir = TempFolder.Create("solleria-store-");
             try
             {
                 AppState state = Store.LoadFrom(dir);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -218,13 +217,7 @@ namespace SolleRia.Tests
         async Task<AccountConnectionService> ConnectedYouTube(CommentsGoogle google)
         {
             google.Google.Scope = "https://www.googleapis.com/auth/youtube.readonly https://www.googleapis.com/auth/youtube.force-ssl";
-            var service = new AccountConnectionService(Path.Combine(root, "accounts"), google, (ws, url) =>
-            {
-                var query = Forms.Parse(new Uri(url).Query);
-                google.Google.Challenge = query["code_challenge"]; google.Google.RedirectUri = query["redirect_uri"];
-                Task.Run(async () => { using (var client = new HttpClient()) await client.GetAsync(query["redirect_uri"] + "?state=" + Uri.EscapeDataString(query["state"]) + "&code=" + Uri.EscapeDataString(google.Google.Code) + "&scope=" + Uri.EscapeDataString(query["scope"])); });
-                return true;
-            }, google.Google);
+            var service = new AccountConnectionService(Path.Combine(root, "accounts"), google, (ws, url) => google.Google.SignIn(url), google.Google);
             await service.ConnectYouTubeAsync(workspace, new GoogleOAuthConfig { ClientId = "123-abc.apps.googleusercontent.com", ClientSecret = "GOCSPX-secret" }, CancellationToken.None);
             return service;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -146,9 +145,7 @@ namespace SolleRia.Tests
             string path = Path.Combine(root, "clip.mp4");
             var bytes = Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
             File.WriteAllBytes(path, bytes);
-            string hash;
-            using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
-            return new Video { Id = "clip", WorkspaceId = Workspace, Path = path, Length = size, Hash = hash, ModifiedUtc = File.GetLastWriteTimeUtc(path) };
+            return new Video { Id = "clip", WorkspaceId = Workspace, Path = path, Length = size, Hash = UpdateClient.Sha256(path), ModifiedUtc = File.GetLastWriteTimeUtc(path) };
         }
         TikTokPostRequest Request(Video source)
         {

@@ -120,6 +120,19 @@ namespace SolleRia.Tests
         }
         public string Scope = "https://www.googleapis.com/auth/youtube.readonly";
 
+        /// <summary>
+        /// The browser's part of the sign-in: reads the consent URL the service opens and follows
+        /// Google's redirect back to its loopback address with the code and state, and the scope
+        /// unless withScope is false.
+        /// </summary>
+        public bool SignIn(string url, bool withScope = true)
+        {
+            var query = Forms.Parse(new Uri(url).Query);
+            Challenge = query["code_challenge"]; RedirectUri = query["redirect_uri"];
+            Task.Run(async () => { using (var client = new HttpClient()) await client.GetAsync(query["redirect_uri"] + "?state=" + Uri.EscapeDataString(query["state"]) + "&code=" + Uri.EscapeDataString(Code) + (withScope ? "&scope=" + Uri.EscapeDataString(query["scope"]) : "")); });
+            return true;
+        }
+
         public Task<YouTubeUploadReply> SendAsync(string method, Uri uri, Dictionary<string, string> headers, byte[] body, string contentType, CancellationToken cancellation)
         {
             Calls.Add(method + " " + uri.GetLeftPart(UriPartial.Path));
@@ -171,19 +184,13 @@ namespace SolleRia.Tests
         readonly GoogleOAuthConfig config = new GoogleOAuthConfig { ClientId = "123-abc.apps.googleusercontent.com", ClientSecret = "GOCSPX-secret" };
         public void Dispose() { try { Directory.Delete(root, true); } catch (IOException) { } }
 
-        /// <summary>
-        /// The browser's part of the sign-in: reads the consent URL the service opens and follows
-        /// Google's redirect back to its loopback address with the code and state.
-        /// </summary>
+        /// <summary>The service with its sign-in answered by FakeGoogle.SignIn; opened collects the consent URLs.</summary>
         AccountConnectionService Service(List<string> opened = null)
         {
             return new AccountConnectionService(Path.Combine(root, "accounts"), google, (workspace, url) =>
             {
                 if (opened != null) opened.Add(url);
-                var query = Forms.Parse(new Uri(url).Query);
-                google.Challenge = query["code_challenge"]; google.RedirectUri = query["redirect_uri"];
-                Task.Run(async () => { using (var client = new HttpClient()) await client.GetAsync(query["redirect_uri"] + "?state=" + Uri.EscapeDataString(query["state"]) + "&code=" + Uri.EscapeDataString(google.Code) + "&scope=" + Uri.EscapeDataString(query["scope"])); });
-                return true;
+                return google.SignIn(url);
             }, google) { ChunkSize = 256 * 1024 };
         }
 
@@ -201,7 +208,7 @@ namespace SolleRia.Tests
             var path = Path.Combine(root, "clip.mp4");
             var data = new byte[length]; new Random(7).NextBytes(data);
             File.WriteAllBytes(path, data);
-            using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+            hash = UpdateClient.Sha256(path);
             return path;
         }
 

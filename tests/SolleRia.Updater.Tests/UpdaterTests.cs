@@ -51,11 +51,17 @@ namespace SolleRia.Tests
             File.WriteAllText(Path.Combine(Transaction, "manifest.json"), LocalFeed.Sign(key, new { Product = "SolleRia", Channel = "stable", Version = "0.2.0", Build = 2027010101, Files = files }));
         }
 
-        public void SaveJournal(string state)
+        /// <summary>The id of a process that has already exited, as the closed app's.</summary>
+        public static int ExitedProcessId()
         {
             Process gone = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false });
             gone.WaitForExit();
-            File.WriteAllText(Journal, new JavaScriptSerializer().Serialize(new UpdateTransaction { Install = Install, Stage = Stage, Backup = Path.Combine(Transaction, "previous"), Health = Path.Combine(Transaction, "health"), Nonce = Nonce, ProcessId = gone.Id, State = state }));
+            return gone.Id;
+        }
+
+        public void SaveJournal(string state)
+        {
+            File.WriteAllText(Journal, new JavaScriptSerializer().Serialize(new UpdateTransaction { Install = Install, Stage = Stage, Backup = Path.Combine(Transaction, "previous"), Health = Path.Combine(Transaction, "health"), Nonce = Nonce, ProcessId = ExitedProcessId(), State = state }));
         }
 
         public UpdateTransaction ReadJournal()
