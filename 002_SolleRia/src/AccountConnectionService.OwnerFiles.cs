@@ -22,9 +22,7 @@ namespace SolleRia {
 				var list = await ApiAsync(workspace, "GET", "videos?part=snippet,fileDetails&id=" + string.Join(",", wanted.Skip(i).Take(50)), null, "read the uploaded file names", cancellation).ConfigureAwait(false);
 				DateTime observed = DateTime.UtcNow;
 				foreach (var item in Items(list)) {
-					object snippetValue, detailsValue;
-					var snippet = item.TryGetValue("snippet", out snippetValue) ? snippetValue as Dictionary<string, object> : null;
-					var details = item.TryGetValue("fileDetails", out detailsValue) ? detailsValue as Dictionary<string, object> : null;
+					var snippet = Map(item, "snippet"); var details = Map(item, "fileDetails");
 					if (snippet == null || Text(snippet, "channelId") != vault.Identity.ChannelId) continue;
 					long size;
 					files.Add(new YouTubeOwnerFile { WorkspaceId = workspace, ChannelId = vault.Identity.ChannelId, RemoteId = Text(item, "id"), Title = Text(snippet, "title"),

@@ -119,7 +119,8 @@ namespace SolleRia {
 				var guardPath = GuardPath(workspace, request.ChannelId, request.SourceHash);
 				var guard = ReadJson<YouTubeUploadSourceGuard>(guardPath);
 				if (guard != null && guard.OperationId != request.OperationId) {
-					var prior = GetPendingUpload(workspace, request.ChannelId, request.SourceHash);
+					var owner = ReadJournal(workspace, guard.OperationId);
+					var prior = owner == null ? null : owner.Result;
 					if (prior != null && !IsReviewedRepostOriginalGuard(request, prior) && !IsAcknowledgedCopyGuard(request, prior))
 						throw new InvalidOperationException("This file already has a YouTube upload. Verify it before sending another copy.");
 				}
@@ -205,7 +206,6 @@ namespace SolleRia {
 					}
 					catch (YouTubeAuthorizationException) { throw; }
 					catch (Exception error) {
-						SaveJournal(journal);
 						ResultOf(journal, "ReadyToResume", "The upload stopped after " + journal.BytesConfirmed + " of " + total + " bytes and resumes from there.");
 						SaveJournal(journal);
 						if (error is OperationCanceledException && cancellation.IsCancellationRequested) throw;

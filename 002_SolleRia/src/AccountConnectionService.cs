@@ -110,16 +110,17 @@ namespace SolleRia {
 		}
 		public List<RemoteVideo> GetCachedYouTubeVideos(string workspace) { var vault = LoadVault(workspace); return vault == null || vault.Videos == null ? new List<RemoteVideo>() : vault.Videos.ToList(); }
 		/// <summary>The cache counts as complete only after a sync recorded that it read every upload.</summary>
-		public bool IsYouTubeCacheComplete(string workspace) { var vault = LoadVault(workspace); return vault != null && vault.Identity != null && vault.CacheCompletenessRecorded && !vault.LastSyncIncomplete; }
-		public YouTubeReadSnapshot GetCachedYouTubeSnapshot(string workspace) {
-			var vault = LoadVault(workspace);
+		static bool CacheComplete(GoogleAccountVault vault) { return vault != null && vault.Identity != null && vault.CacheCompletenessRecorded && !vault.LastSyncIncomplete; }
+		static YouTubeReadSnapshot SnapshotOf(GoogleAccountVault vault) {
 			if (vault == null) return new YouTubeReadSnapshot { Videos = new List<RemoteVideo>() };
-			return new YouTubeReadSnapshot { Identity = vault.Identity, Videos = (vault.Videos ?? new List<RemoteVideo>()).ToList(), Complete = vault.Identity != null && vault.CacheCompletenessRecorded && !vault.LastSyncIncomplete };
+			return new YouTubeReadSnapshot { Identity = vault.Identity, Videos = (vault.Videos ?? new List<RemoteVideo>()).ToList(), Complete = CacheComplete(vault) };
 		}
+		public bool IsYouTubeCacheComplete(string workspace) { return CacheComplete(LoadVault(workspace)); }
+		public YouTubeReadSnapshot GetCachedYouTubeSnapshot(string workspace) { return SnapshotOf(LoadVault(workspace)); }
 		/// <summary>Like the cached snapshot, but complete only when the last sync also read the current upload queue.</summary>
 		public YouTubeReadSnapshot GetUploadQueueSnapshot(string workspace) {
-			var snapshot = GetCachedYouTubeSnapshot(workspace);
 			var vault = LoadVault(workspace);
+			var snapshot = SnapshotOf(vault);
 			snapshot.Complete = snapshot.Complete && vault != null && vault.CurrentUploadQueueComplete;
 			return snapshot;
 		}

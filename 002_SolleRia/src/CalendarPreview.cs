@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -24,16 +22,5 @@ namespace SolleRia
             AutomationProperties.SetName(this, label);
             Child = new TextBlock { Text = "▶", FontSize = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         }
-    }
-
-    /// <summary>What a calendar refresh read back from the connected accounts.</summary>
-    public sealed class CalendarRefreshResult
-    {
-        public int Checked { get; set; }
-        public int Updated { get; set; }
-        // Platform titles keyed by the planned post's payload.
-        public Dictionary<string, string> TitlesByPayload { get; set; }
-        public List<string> Warnings { get; set; }
-        public CalendarRefreshResult() { TitlesByPayload = new Dictionary<string, string>(); Warnings = new List<string>(); }
     }
 }

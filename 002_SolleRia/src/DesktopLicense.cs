@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using SolleRia.Licensing;
 
@@ -66,7 +64,7 @@ namespace SolleRia
             {
                 var current = licence;
                 if (current == null) return "unlicensed";
-                using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(current.Account))).Replace("-", "").Substring(0, 16).ToLowerInvariant();
+                return UnifiedScheduleCorrection.Hash(current.Account).Substring(0, 16);
             }
         }
 

@@ -409,7 +409,6 @@ namespace SolleRia
             }
             return issues;
         }
-        public static void Save(AppState state) { Store.Save(state); }
         public static string SelfTest()
         {
             int passed = 0;

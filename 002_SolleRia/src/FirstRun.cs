@@ -94,8 +94,7 @@ namespace SolleRia
         /// </summary>
         public static bool NeedsReview(Video video, Settings settings)
         {
-            if (settings == null || !settings.AutoInspectVideos || video == null || video.NeedsReview ||
-                string.IsNullOrWhiteSpace(video.WorkspaceId) || !Regex.IsMatch(video.Hash ?? "", "^[a-fA-F0-9]{64}$"))
+            if (settings == null || !settings.AutoInspectVideos || !ReviewedVersion(video))
                 return true;
             try
             {
@@ -105,12 +104,18 @@ namespace SolleRia
             catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException) { return true; }
         }
 
+        // A reviewed source version: not flagged for review, in a workspace, with a SHA-256 hash.
+        static bool ReviewedVersion(Video video)
+        {
+            return video != null &&
+                !video.NeedsReview &&
+                !string.IsNullOrWhiteSpace(video.WorkspaceId) &&
+                Regex.IsMatch(video.Hash ?? "", "^[a-fA-F0-9]{64}$");
+        }
+
         public static void Verify(Video video)
         {
-            if (video == null ||
-                video.NeedsReview ||
-                string.IsNullOrWhiteSpace(video.WorkspaceId) ||
-                !Regex.IsMatch(video.Hash ?? "", "^[a-fA-F0-9]{64}$"))
+            if (!ReviewedVersion(video))
                 throw new InvalidOperationException("Choose a reviewed source version.");
 
             // Length and the stored write time are checked first, so an edited file is refused
@@ -586,14 +591,20 @@ namespace SolleRia
                 throw new InvalidOperationException("This reply changed. Refresh and review its current state before continuing.");
         }
 
+        // The comment can be replied to, has a draft, and belongs to the connected account.
+        static void RequireReplyAccess(SupporterComment current, string connectedAccount)
+        {
+            if (!current.CanReply || string.IsNullOrWhiteSpace(current.Draft) ||
+                string.IsNullOrEmpty(connectedAccount) || current.Account != connectedAccount)
+                throw new InvalidOperationException("Reply access or the connected account changed. Reconnect before sending.");
+        }
+
         // Mark the reply as sending before the platform attempt, so an ambiguous
         // transport failure cannot later replay the text.
         public static void Begin(SupporterComment current, SupporterComment expected, string workspace, string connectedAccount)
         {
             RequireEditable(current, expected, workspace);
-            if (!current.CanReply || string.IsNullOrWhiteSpace(current.Draft) ||
-                string.IsNullOrEmpty(connectedAccount) || current.Account != connectedAccount)
-                throw new InvalidOperationException("Reply access or the connected account changed. Reconnect before sending.");
+            RequireReplyAccess(current, connectedAccount);
             // Once SendState is set, RequireEditable and Eligible both refuse this comment, so the
             // same text cannot be sent again.
             current.SendState = "Sending";
@@ -634,15 +645,20 @@ namespace SolleRia
             return error.Message + " Nothing was sent.";
         }
 
-        // The manual send: the row must still be current and replyable from the connected account.
-        public static void Prepare(SupporterComment current, string connectedAccount)
+        // A send may start only while the comment is still on the platform and nothing was sent
+        // or is being checked for it.
+        static void RequireUnsent(SupporterComment current)
         {
             if (current.Missing) throw new InvalidOperationException("This comment is no longer on the platform. Refresh comments.");
             if (!string.IsNullOrEmpty(current.SentId) || !string.IsNullOrEmpty(current.SendState))
                 throw new InvalidOperationException("This reply was already sent or is being checked. Refresh before continuing.");
-            if (!current.CanReply || string.IsNullOrWhiteSpace(current.Draft) ||
-                string.IsNullOrEmpty(connectedAccount) || current.Account != connectedAccount)
-                throw new InvalidOperationException("Reply access or the connected account changed. Reconnect before sending.");
+        }
+
+        // The manual send: the row must still be current and replyable from the connected account.
+        public static void Prepare(SupporterComment current, string connectedAccount)
+        {
+            RequireUnsent(current);
+            RequireReplyAccess(current, connectedAccount);
             current.SendState = "Sending";
         }
 
@@ -654,9 +670,7 @@ namespace SolleRia
         // The automatic send: the exact text is kept with the row before the platform call.
         public static void MarkSending(SupporterComment current, string text, string route)
         {
-            if (current.Missing) throw new InvalidOperationException("This comment is no longer on the platform. Refresh comments.");
-            if (!string.IsNullOrEmpty(current.SentId) || !string.IsNullOrEmpty(current.SendState))
-                throw new InvalidOperationException("This reply was already sent or is being checked. Refresh before continuing.");
+            RequireUnsent(current);
             current.Draft = text;
             current.SendRoute = route;
             current.SendState = "Sending";

@@ -31,7 +31,7 @@ internal static async Task<string> Send(Uri address,string json){using(var body=
 /// <summary>
 /// The running app's version and build number, as the "build" detail starts.
 /// </summary>
-internal static string AppVersion(){return "0.1.14 ("+2026110901+")";}
+internal static string AppVersion(){return UpdateTrust.CurrentVersion+" ("+UpdateTrust.CurrentBuild+")";}
 /// <summary>
 /// A report can be sent only when a valid receiver is configured.
 /// </summary>

@@ -130,21 +130,6 @@ namespace SolleRia
         private static IEnumerable<string> Placeholders(string text) { return Regex.Matches(text, @"(?<!\{)\{([0-9]+)(?:[^{}]*)\}(?!\})").Cast<Match>().Select(m=>m.Groups[1].Value).OrderBy(x=>x); }
         private static LanguagePackage Clone(LanguagePackage p) { return new LanguagePackage { SchemaVersion = p.SchemaVersion, Culture = p.Culture, NativeName = p.NativeName, Strings = new Dictionary<string,string>(p.Strings) }; }
     }
-    public static class Localization
-    {
-        /// <summary>The text for the UI language: Chinese when the UI culture is Chinese, else English.</summary>
-        public static string UiText(string english, string chinese)
-        {
-            return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh" && !string.IsNullOrEmpty(chinese) ? chinese : english;
-        }
-
-        /// <summary>The platform's display name, whatever the case it is given in.</summary>
-        public static string DisplayPlatform(string platform)
-        {
-            return new[] { "YouTube", "TikTok", "Instagram", "Facebook" }.FirstOrDefault(p => string.Equals(p, platform, StringComparison.OrdinalIgnoreCase)) ?? platform ?? "";
-        }
-    }
-
     public static class AppearancePreferences
     {
         public static string Mode { get; private set; }

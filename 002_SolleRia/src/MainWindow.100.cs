@@ -25,7 +25,7 @@ namespace SolleRia
             // back to the caller's order, and only the newest 80 are kept. With 80 points the
             // stride is 3, which draws indices 0, 3, …, 78 plus 79, so 28 dots.
             List<AnalyticsObservation> series=rows.Where(p=>p.Views.HasValue&&p.ObservedUtc!=default(DateTime)).OrderBy(p=>p.ObservedUtc,Comparer<DateTime>.Create(DateTime.Compare)).ThenBy(p=>p,sort).TakeLastCompatible(80).ToList();
-            var border=new Border{CornerRadius=new CornerRadius(8),Margin=new Thickness(0,16,0,0),Height=220,Background=new SolidColorBrush(Color.FromRgb(9,13,16)),BorderBrush=BrushFrom("#18363A"),BorderThickness=new Thickness(1),Cursor=System.Windows.Input.Cursors.Arrow,Padding=new Thickness(12)};
+            var border=new Border{CornerRadius=new CornerRadius(8),Margin=new Thickness(0,16,0,0),Height=220,Background=new SolidColorBrush(Color.FromRgb(9,13,16)),BorderBrush=FrozenBrush("#18363A"),BorderThickness=new Thickness(1),Cursor=System.Windows.Input.Cursors.Arrow,Padding=new Thickness(12)};
             // A line needs at least two points, so fewer than two show a message instead.
             if(series.Count<2){border.Child=new TextBlock{Text="No chartable "+title+" yet.",TextAlignment=TextAlignment.Center,Foreground=Brush("FrameSoft"),VerticalAlignment=VerticalAlignment.Center};return border;}
             // Bound recorded ranges to keep resize and hover work proportional to the user's history.

@@ -124,7 +124,7 @@ namespace SolleRia
                     yield return "Reading " + platform + " Studio…";
                 }
         }
-        static async Task<string> ReadStudioDocument(CoreWebView2 core, string script)
+        internal static async Task<string> ReadStudioDocument(CoreWebView2 core, string script)
         {
             try { return await core.ExecuteScriptAsync(script); }
             catch (COMException error) when (error.HResult == unchecked((int)0x8007139F)) { return "null"; }

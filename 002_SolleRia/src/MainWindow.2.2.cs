@@ -152,7 +152,7 @@ namespace SolleRia
                 }
 
                 pendingMetaRead.Cancel();
-                var account = await MetaOperation<MetaReadIdentity>("Verify selected Page", "Checking the selected Page and any linked professional Instagram identity through Meta.", workspace => page.StartsWith("id:", StringComparison.Ordinal) ? client.SelectPageAsync(wid, page.Substring(3), workspace) : client.SelectPageAsync(wid, page, workspace));
+                var account = await MetaOperation<MetaReadIdentity>("Verify selected Page", "Checking the selected Page and any linked professional Instagram identity through Meta.", workspace => client.SelectPageAsync(wid, page.StartsWith("id:", StringComparison.Ordinal) ? page.Substring(3) : page, workspace));
                 if (account != null && Wid == wid) { BuildShell(); SyncMeta(); }
                 return;
             }

@@ -378,12 +378,15 @@ namespace SolleRia
                 };
                 host.Children.Add(player);
                 string pending = null, cached = null;
+                // A ready local file is remembered and played; the source is set only when it
+                // changes.
+                Action<string> playFile = path => { cached = path; if (player.Source == null || player.Source.LocalPath != path) player.Source = new Uri(path); player.Play(); };
                 Action failed = () => {
                     // A failure is ignored once playback runs from a local file or video frames
                     // exist.
                     if ((player.Source != null && player.Source.IsFile) || player.HasVideo) return;
                     player.Stop(); player.Visibility = Visibility.Collapsed;
-                    Action retry = () => MetaMedia.PlayPreview(video, cached, path => { cached = path; if (player.Source == null || player.Source.LocalPath != path) player.Source = new Uri(path); player.Play(); },
+                    Action retry = () => MetaMedia.PlayPreview(video, cached, playFile,
                         path => pending = path, () => player.Source != null ? player.Source.LocalPath : null,
                         onStart: () => player.Visibility = Visibility.Visible,
                         onFailure: () => { status.Visibility = Visibility.Visible; });
@@ -392,7 +395,7 @@ namespace SolleRia
                     status.Children.Add(BoardSmallButton("Open on Instagram", null, () => StartGuardedOpen(post.Permalink)));
                 };
                 Action play = () => { player.Visibility = Visibility.Visible;
-                    MetaMedia.PlayPreview(video, cached, path => { cached = path; if (player.Source == null || player.Source.LocalPath != path) player.Source = new Uri(path); player.Play(); }, path => pending = path,
+                    MetaMedia.PlayPreview(video, cached, playFile, path => pending = path,
                         () => player.Source != null ? player.Source.LocalPath : null, failed: failed); };
                 Action stop = () => { player.Stop(); player.Visibility = Visibility.Collapsed; };
                 host.MouseEnter += delegate { play(); }; host.MouseLeave += delegate { stop(); };

@@ -133,13 +133,6 @@ public partial class MainWindow : Window {
  internal class PreviewState { public Grid Host; public Border Poster; public MediaElement Media; public string Path; public bool Hovered, Opened; public Action StartFallback, StopFallback; public bool UseFallback;
   // What the hovered tile plays (the video's name, or remote metadata), and whether a verification hover runs.
   public string PlaybackSource; public bool VerificationRunning;
-  // A 180 ms hover delay before the fallback starts, and a 25 s limit after which it stops.
-  public readonly System.Windows.Threading.DispatcherTimer StartDelay = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
-  public readonly System.Windows.Threading.DispatcherTimer StopTimeout = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(25) };
-  public PreviewState() {
-   StartDelay.Tick += delegate { StartDelay.Stop(); if (StartFallback != null) StartFallback(); };
-   StopTimeout.Tick += delegate { StopTimeout.Stop(); if (StopFallback != null) StopFallback(); };
-  }
  }
  sealed class LibraryViewState {
   public string Query = "";
@@ -156,12 +149,8 @@ public partial class MainWindow : Window {
   public DateTime? Utc;
   public RemoteScheduledPost YouTube;
   public Video LocalVideo;
-  // The library file shown for this row in the calendar preview, when one matches.
-  public Video DisplayCopy;
   public bool Local, Partial, Verified;
   public DateTime ObservedUtc;
-  /// <summary>The Studio cover when there is one, else the planner's.</summary>
-  public string CoverUrl { get { return !string.IsNullOrWhiteSpace(StudioCoverUrl) ? StudioCoverUrl : PlannerCoverUrl; } }
  }
  class ImportedSchedule { public string StudioClock, DisplayCopyFileName, StudioOriginalFileName, StudioCoverUrl, PlannerCoverUrl, ReceiptGroup, Platform, AccountId, AccountName, Id, ObservationKey, Title, Status, Provenance, DateText, Url, EarlierReason; public DateTime? Utc; public DateTime ObservedUtc; public bool Partial, Verified, PublishNow; public RemoteScheduledPost YouTube; }
  sealed class TomorrowTarget { internal ImportedSchedule Row; internal Video Source, Poster; internal string LinkedGroup; }

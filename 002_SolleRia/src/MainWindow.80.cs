@@ -14,6 +14,32 @@ namespace SolleRia
     public partial class MainWindow : Window
     {
         /// <summary>
+        /// The request argument is ignored, so every binding points at this one local source and
+        /// hash.
+        /// </summary>
+        private static Func<NativeScheduleReplacementRequest, NativeReplacementSourceBinding> TikTokReviewSourceBinding(string workspace, string accountId, string oldRemoteId, Video source)
+        {
+            return _ => new NativeReplacementSourceBinding { WorkspaceId = workspace, AccountId = accountId, OldRemoteId = oldRemoteId, SourcePath = source.Path, SourceSha256 = source.Hash.ToLowerInvariant(), VerifiedUtc = DateTime.UtcNow };
+        }
+
+        /// <summary>
+        /// Reads the published list when the provider calls it, not now. With no published video
+        /// it throws, and no replacement is uploaded.
+        /// </summary>
+        private static Func<NativeScheduleReplacementRequest, CancellationToken, Task<NativePublishedVideoEvidence>> TikTokPublishedEvidence(TikTokConnectionClient client, string workspace, string accountId)
+        {
+            return async (_, cancellation) =>
+            {
+                var postedSnapshot = await client.ReadPublishedAsync(workspace, cancellation);
+                if (postedSnapshot.Videos == null || postedSnapshot.Videos.Count == 0) throw new InvalidOperationException("TikTok Studio did not show a completed old copy; no replacement was uploaded.");
+                var observedAt = DateTime.UtcNow;
+                // BrowserEvidence throws unless the public videos prove this exact username.
+                var proof = TikTokPublishedAccountProof.BrowserEvidence(postedSnapshot, client.GetIdentity(workspace), workspace, accountId, observedAt);
+                return new NativePublishedVideoEvidence { WorkspaceId = workspace, AccountId = accountId, IdentityVerified = true, ObservedUtc = postedSnapshot.ObservedUtc, VideoIds = (List<string>)proof["videoIds"], PublishedTimes = (Dictionary<string, object>[])proof["publishedTimes"] };
+            };
+        }
+
+        /// <summary>
         /// Reviews moving one scheduled TikTok post to a later release. It runs once at a time,
         /// never in demo mode, and either stages the reviewed request or prepares it and opens the
         /// execution dialog.
@@ -75,21 +101,9 @@ namespace SolleRia
                 var browserTimeZone = await ReadTikTokQueueTimeZoneAsync(session);
                 Guid sourceReviewOperation;
                 if (!Guid.TryParse(pageId, out sourceReviewOperation) || String.IsNullOrWhiteSpace(browserTimeZone)) throw new InvalidOperationException("The owned TikTok queue or its browser timezone is unavailable. Finish sign-in in the opened window, then retry this review.");
-                // The request argument is ignored, so every binding points at this one local
-                // source and hash.
-                Func<NativeScheduleReplacementRequest, NativeReplacementSourceBinding> reviewSourceBinding = _ => new NativeReplacementSourceBinding { WorkspaceId = workspace, AccountId = resolvedUsername, OldRemoteId = action.RemoteId, SourcePath = source.Path, SourceSha256 = source.Hash.ToLowerInvariant(), VerifiedUtc = DateTime.UtcNow };
+                var reviewSourceBinding = TikTokReviewSourceBinding(workspace, resolvedUsername, action.RemoteId, source);
                 var publishedClient = TikTokClient();
-                // Reads the published list when the provider calls it, not now. With no newest
-                // entry it throws, and no replacement is uploaded.
-                Func<NativeScheduleReplacementRequest, System.Threading.CancellationToken, System.Threading.Tasks.Task<NativePublishedVideoEvidence>> proveNewest = async (_, cancellation) =>
-                {
-                    var postedSnapshot = await publishedClient.ReadPublishedAsync(workspace, cancellation);
-                    if (postedSnapshot.Videos == null || postedSnapshot.Videos.Count == 0) throw new InvalidOperationException("TikTok Studio did not show a completed old copy; no replacement was uploaded.");
-                    var observedAt = DateTime.UtcNow;
-                    // BrowserEvidence throws unless the public videos prove this exact username.
-                    var proof = TikTokPublishedAccountProof.BrowserEvidence(postedSnapshot, publishedClient.GetIdentity(workspace), workspace, resolvedUsername, observedAt);
-                    return new NativePublishedVideoEvidence { WorkspaceId = workspace, AccountId = resolvedUsername, IdentityVerified = true, ObservedUtc = postedSnapshot.ObservedUtc, VideoIds = (List<string>)proof["videoIds"], PublishedTimes = (Dictionary<string, object>[])proof["publishedTimes"] };
-                };
+                var proveNewest = TikTokPublishedEvidence(publishedClient, workspace, resolvedUsername);
                 var provider = new TikTokNativeReplacementProvider(cdpValue, System.IO.Path.Combine(Store.DataDirectory, "native-tiktok-replacements"), workspace, resolvedUsername, pageId, tikTokZone, browserTimeZone, true, reviewSourceBinding, deleteTransport: cdpValue, publishedEvidenceResolver: proveNewest);
                 var coordinator = new NativeScheduleReplacementCoordinator(replacementsRoot, provider);
                 if (existing != null)

@@ -48,8 +48,7 @@ namespace SolleRia
         string CorrectionTime(DateTime? utc, string zone)
         {
             if (!utc.HasValue) return "No time set";
-            var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc.Value, DateTimeKind.Utc), TimeZoneInfo.FindSystemTimeZoneById(zone));
-            return local.ToString("ddd, MMM d · h:mm tt", CultureInfo.InvariantCulture);
+            return Local(utc.Value, zone).ToString("ddd, MMM d · h:mm tt", CultureInfo.InvariantCulture);
         }
 
         static ScheduleEvidenceInput EvidenceInput(ImportedSchedule r)

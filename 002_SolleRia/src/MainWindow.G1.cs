@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -40,9 +39,7 @@ namespace SolleRia
         /// </summary>
         static string PreviewCachePath(string key)
         {
-            string digest;
-            using (var sha = SHA256.Create()) digest = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(key))).Replace("-", "").ToLowerInvariant();
-            return Path.Combine(Store.DataDirectory, "preview-cache", digest + ".png");
+            return Path.Combine(Store.DataDirectory, "preview-cache", Sha256Hex(Encoding.UTF8.GetBytes(key)) + ".png");
         }
 
         /// <summary>
@@ -51,6 +48,7 @@ namespace SolleRia
         /// </summary>
         void DrainPendingMetaRead()
         {
+            if (!pendingMetaRead.HasPending) return;
             MetaReadIdentity identity = MetaIdentity();
             if (identity == null) { pendingMetaRead.Cancel(); return; }
             MetaScheduleReadBinding ready = pendingMetaRead.TakeWhenIdle(Wid, identity.PageId, identity.InstagramId, IsLoaded, busy);

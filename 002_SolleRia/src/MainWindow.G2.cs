@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -204,7 +203,7 @@ namespace SolleRia
         /// </summary>
         static string SaveThumbnailKey(string workspace, string account, string remote)
         {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(workspace + "|" + account + "|" + remote))).Replace("-", "").ToLowerInvariant();
+            return Sha256Hex(Encoding.UTF8.GetBytes(workspace + "|" + account + "|" + remote));
         }
         /// <summary>
         /// Shows a post's saved thumbnail, downloading it first when it is not saved yet. Only an

@@ -45,13 +45,11 @@ namespace SolleRia
         {
             if (to == null || from == to) return;
             var order = SupporterOrder();
+            int index = order.IndexOf(from);
             if (!order.Remove(from) || order.IndexOf(to) < 0) return;
-            order.Insert(order.IndexOf(to) + (after > 0 ? 1 : 0), from);
-            var previous = state.Settings.SupporterPlatformOrder;
-            state.Settings.SupporterPlatformOrder = order;
-            // As with the arrow moves, a failed save restores the previous order.
-            try { supporterOffsets.Clear(); Save(); supporterFocusPlatform = from; Render(); }
-            catch (Exception ex) { state.Settings.SupporterPlatformOrder = previous; UiNotice.Show(this, ex.Message, "Column order could not be saved"); }
+            supporterOffsets.Clear();
+            // The arrow move takes it from here, so a failed save restores the previous order.
+            MoveSupporterPlatform(from, order.IndexOf(to) + (after > 0 ? 1 : 0) - index);
         }
 
         /// <summary>Shows only this platform's comments on the supporters page.</summary>

@@ -80,27 +80,24 @@ namespace SolleRia
 
         /// <summary>
         /// Publishes the exact saved container of an interrupted post-now job after the user
-        /// confirms it, or reads back the saved outcome of any other unconfirmed job. Nothing is
+        /// confirms it. Callers open it only for a job CanFinishSavedUpload accepts. Nothing is
         /// uploaded again.
         /// </summary>
         async void ReviewSavedInstagramUpload(InstagramLocalJob job)
         {
             string workspace = job.Request.WorkspaceId;
             if (demo || Wid != workspace) return;
-            bool finish = InstagramLocalJobRepository.CanFinishSavedUpload(job);
-            if (finish && UiNotice.Show(this, "Instagram holds the saved upload of “" + DisplayTitle(job.Request.Source) + "”. Publish this exact upload now? No new upload is made.", "Review saved Instagram upload", MessageBoxButton.YesNo, MessageBoxImage.None, "Publish saved upload") != MessageBoxResult.Yes) return;
+            if (UiNotice.Show(this, "Instagram holds the saved upload of “" + DisplayTitle(job.Request.Source) + "”. Publish this exact upload now? No new upload is made.", "Review saved Instagram upload", MessageBoxButton.YesNo, MessageBoxImage.None, "Publish saved upload") != MessageBoxResult.Yes) return;
             try
             {
                 var client = MetaClient();
                 var config = MetaConfig();
-                var saved = await MetaOperation(finish ? "Publish saved Instagram upload" : "Verify Instagram outcome",
+                var saved = await MetaOperation("Publish saved Instagram upload",
                     "Reading the saved container/media identity. No upload is repeated.", async token =>
                     {
                         InstagramPublishingGrant grant = await client.GetInstagramPublishingGrantAsync(workspace, token);
                         var service = new InstagramPublishingService(workspace, job.Request.InstagramId, config.GraphVersion, new MetaBrokerHttpTransport(), new InstagramBinaryTransport());
-                        return finish
-                            ? await InstagramJobs().FinishSavedUploadAsync(workspace, job.Id, job.ContainerId, grant, service, true, token)
-                            : await InstagramJobs().VerifyAsync(workspace, job.Id, grant, service, token);
+                        return await InstagramJobs().FinishSavedUploadAsync(workspace, job.Id, job.ContainerId, grant, service, true, token);
                     }, null, "Instagram");
                 if (saved == null || Wid != workspace) return;
                 RefreshSavedAppSchedule(workspace);

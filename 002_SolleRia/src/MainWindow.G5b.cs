@@ -86,9 +86,7 @@ namespace SolleRia
         /// </summary>
         static void AddCalibratedFacebookReference(string workspace, string zone, List<UnifiedCorrectionFact> facts)
         {
-            var config = MetaConnectionSettings.LoadConfig(workspace);
-            if (config == null) return;
-            var identity = new MetaConnectionClient(config, System.IO.Path.Combine(Store.DataDirectory, "meta-connections"), new MetaBrokerHttpTransport(), url => false).GetIdentity(workspace);
+            var identity = new CachedWorkspaceScheduleSource().MetaIdentity(workspace);
             if (identity == null) return;
             var fact = FacebookPlannerTimeZoneCalibration.ProjectReference(MetaNativeScheduleEvidence.Load(workspace, identity.PageId, identity.InstagramId), workspace, identity.PageId, identity.InstagramId, zone, DateTime.UtcNow);
             if (fact != null) facts.Add(fact);
@@ -102,7 +100,7 @@ namespace SolleRia
         /// </summary>
         private async void CollectPublishedLinks(string workspace)
         {
-            if (demo) return;
+            if (demo || Wid != workspace) return;
             // After each await the user may have switched workspace; every such check stops the
             // collection for the stale one.
             try

@@ -61,7 +61,7 @@ namespace SolleRia
         void RememberPublishingChoices(Window w, string platform)
         {
             if (platform != "YouTube") return;
-            var controls = Descendants(w.Content as DependencyObject).ToList();
+            var controls = LogicalItems(w).ToList();
             var audience = controls.OfType<ComboBox>().FirstOrDefault(c => AutomationProperties.GetName(c) == "YouTube audience declaration");
             var synthetic = controls.OfType<ComboBox>().FirstOrDefault(c => AutomationProperties.GetName(c) == "Altered or synthetic media disclosure");
             var unlinked = controls.OfType<CheckBox>().FirstOrDefault(c => (c.Content as string ?? "").StartsWith("Allow upload when older videos", StringComparison.Ordinal));
@@ -72,14 +72,6 @@ namespace SolleRia
             settings.AutoPublishAiGenerated = synthetic.SelectedIndex == 2;
             settings.AutoPublishAllowUnlinked = unlinked != null && unlinked.IsChecked == true;
             Save();
-        }
-
-        static IEnumerable<DependencyObject> Descendants(DependencyObject root)
-        {
-            if (root == null) yield break;
-            yield return root;
-            foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
-                foreach (var item in Descendants(child)) yield return item;
         }
 
         /// <summary>A button that saves the review's current choices as defaults without uploading.</summary>

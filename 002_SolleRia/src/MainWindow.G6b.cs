@@ -117,7 +117,7 @@ namespace SolleRia
         /// </summary>
         IEnumerable<string> VisibleColumns()
         {
-            return masterPlatform == "All platforms" ? new[] { "YouTube", "Instagram", "Facebook", "TikTok" } : new[] { masterPlatform };
+            return PlatformsInScope(masterPlatform);
         }
 
         /// <summary>An observation time as the chart's hover readout shows it, in the PC's zone.</summary>

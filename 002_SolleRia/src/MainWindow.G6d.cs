@@ -66,7 +66,7 @@ namespace SolleRia
         // may open.
         static readonly HashSet<string> dialogHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "www.facebook.com", "business.facebook.com" };
 
-        static string StudioScript(string name)
+        internal static string StudioScript(string name)
         {
             using (var reader = new StreamReader(typeof(MainWindow).Assembly.GetManifestResourceStream("Midnight." + name))) return reader.ReadToEnd();
         }

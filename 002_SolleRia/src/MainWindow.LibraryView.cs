@@ -51,7 +51,7 @@ namespace SolleRia
             return Task.CompletedTask;
         }
 
-        void Lightbox(string title, string message) { UiNotice.Show(this, message, title, MessageBoxButton.OK, MessageBoxImage.Information); }
+        void Lightbox(string title, string message) { Message(title, message); }
 
         void Message(string title, string message) { UiNotice.Show(this, message, title, MessageBoxButton.OK, MessageBoxImage.Information); }
 

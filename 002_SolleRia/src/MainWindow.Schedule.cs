@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,9 +11,6 @@ namespace SolleRia
 {
     public partial class MainWindow : Window
     {
-        // The current command post run: a newer run cancels the older one.
-        CancellationTokenSource cancellationSource = new CancellationTokenSource();
-
         /// <summary>
         /// Whether a platform falls in a command's scope: "All platforms" (or no scope) covers
         /// every platform, any other scope only itself.
@@ -23,15 +18,6 @@ namespace SolleRia
         internal static bool IncludesSchedulePlatform(string scope, string platform)
         {
             return string.IsNullOrEmpty(scope) || scope == "All platforms" || string.Equals(scope, platform, StringComparison.Ordinal);
-        }
-
-        /// <summary>The rows of the board in time order in the workspace zone.</summary>
-        sealed class BoardRows { public List<ScheduledPost> items; }
-        static BoardRows Build(IEnumerable<ScheduledPost> rows, Settings settings)
-        {
-            // A row whose stored time cannot be read keeps its place after the readable ones.
-            Func<ScheduledPost, DateTime> at = p => { try { return Engine.ToUtc(p.LocalTime, p.TimeZoneId ?? settings.TimeZoneId); } catch (ArgumentException) { return DateTime.MaxValue; } catch (TimeZoneNotFoundException) { return DateTime.MaxValue; } };
-            return new BoardRows { items = (rows ?? Enumerable.Empty<ScheduledPost>()).OrderBy(at).ThenBy(p => p.Platform, StringComparer.Ordinal).ToList() };
         }
 
         async void OpenVideoBatch(IEnumerable<string> platforms)
@@ -58,17 +44,6 @@ namespace SolleRia
             Save();
             nextCommandRecoveryUtc = DateTime.MinValue;
             GuardedAsync(async () => { await RunDueCommandRecovery(); });
-        }
-
-        // A platform handoff of a command post is queued with the platform.
-        void Queued(string label)
-        {
-            SetProgress(100, label + " is queued for release.");
-        }
-
-        static void Push(StackPanel panel, UIElement element)
-        {
-            if (element != null) panel.Children.Add(element);
         }
 
         /// <summary>

@@ -25,9 +25,6 @@ namespace SolleRia
         /// </summary>
         static string StudioExtensionPath { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "studio-extension"); } }
 
-        /// <summary>The page's panel; dialogs opened from it take its window as owner.</summary>
-        DependencyObject Page { get { return (DependencyObject)content ?? this; } }
-
         /// <summary>Opens an app view by the name a row action gives; "Library" is the video inbox.</summary>
         void Navigate(string view)
         {

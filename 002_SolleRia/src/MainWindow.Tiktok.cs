@@ -31,13 +31,6 @@ namespace SolleRia
             if (demo) return null;
             try { return TikTokClient().GetIdentity(Wid); } catch (Exception) { return null; }
         }
-        private sealed partial class EmbeddedTikTokSession
-        {
-            /// <summary>
-            /// The workspace this session was opened for.
-            /// </summary>
-            public string OwnerWorkspaceId { get { return workspace; } }
-        }
         private async Task<TikTokLocalJob> VerifyTikTokRecoveryAsync(string workspace, TikTokLocalJob item, CancellationToken token)
         {
             var grant = await TikTokClient().GetPublishingGrantAsync(workspace, token);

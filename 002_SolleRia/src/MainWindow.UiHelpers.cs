@@ -19,9 +19,6 @@ namespace SolleRia {
             { "Amber", "#F2A93B" }, { "CharcoalBorder", "#2B3338" }, { "FrameMuted", "#8A99A6" },
             { "FrameSoft", "#C9D3DB" }, { "Line", "#243036" }
         };
-        Window workDialog;
-        TextBlock workDialogDetail, workDialogNote, workDialogEstimate;
-        ProgressBar workDialogMeter;
 
         /// <summary>
         /// A light-theme colour; in Dark mode the known light neutrals map to their theme tokens.
@@ -31,11 +28,7 @@ namespace SolleRia {
         /// <summary>
         /// A fixed colour shared by every window, so it is frozen.
         /// </summary>
-        static Brush FrozenBrush(string hex) {
-            var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
-            brush.Freeze();
-            return brush;
-        }
+        static Brush FrozenBrush(string hex) { return Theme.Frozen(hex); }
 
         /// <summary>
         /// 0xRRGGBB as an opaque brush.
@@ -47,18 +40,25 @@ namespace SolleRia {
         /// </summary>
         static Brush Brush(string name) { return FramePalette.TryGetValue(name, out string hex) ? FrozenBrush(hex) : AppearancePreferences.Brush(name); }
 
-        static Brush BrushFrom(string hex) { return FrozenBrush(hex); }
-
         Brush Ash { get { return AppearancePreferences.Brush("Muted"); } }
         Brush PanelBg { get { return AppearancePreferences.Brush("Surface"); } }
         Brush Accent { get { return AppearancePreferences.Brush("Accent"); } }
         Brush Line { get { return AppearancePreferences.Brush("Border"); } }
 
+        // BrandFont's families by font name.
+        static readonly Dictionary<string, FontFamily> brandFonts = new Dictionary<string, FontFamily>(StringComparer.Ordinal);
+
         /// <summary>
-        /// The bundled brand fonts beside the executable, with the system UI font as fallback.
+        /// The bundled brand fonts beside the executable, with the system UI font as fallback;
+        /// each family is made once and then shared.
         /// </summary>
         static FontFamily BrandFont(string name) {
-            return new FontFamily(new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "fonts") + System.IO.Path.DirectorySeparatorChar), "./#" + name + ", Segoe UI");
+            lock (brandFonts) {
+                FontFamily family;
+                if (!brandFonts.TryGetValue(name, out family))
+                    brandFonts[name] = family = new FontFamily(new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "fonts") + System.IO.Path.DirectorySeparatorChar), "./#" + name + ", Segoe UI");
+                return family;
+            }
         }
 
         /// <summary>
@@ -70,11 +70,6 @@ namespace SolleRia {
             field.Children.Add(caption); field.Children.Add(input);
             return field;
         }
-
-        /// <summary>
-        /// The value at index, or empty text when there is none.
-        /// </summary>
-        static string Field(IEnumerable<string> values, int index) { return values == null ? "" : values.ElementAtOrDefault(index) ?? ""; }
 
         TextBox TextField(string value) { return Input(value); }
 
@@ -91,15 +86,6 @@ namespace SolleRia {
         /// The status line under the page.
         /// </summary>
         void SetStatus(string message) { Notify(message); }
-
-        /// <summary>
-        /// Status of a running step; a working step also shows in the processing strip.
-        /// </summary>
-        void SetStatus(string title, string message, bool working) {
-            string text = string.IsNullOrEmpty(title) ? message : title + " · " + message;
-            if (working) ProcessingStatus = text;
-            Notify(text);
-        }
 
         void Say(string message) { Notify(message); }
         void Toast(string message) { Notify(message); }
@@ -244,43 +230,6 @@ namespace SolleRia {
             if (string.IsNullOrEmpty(text)) return;
             try { System.Windows.Clipboard.SetText(text); Notify("Copied."); }
             catch (System.Runtime.InteropServices.COMException) { Notify("The clipboard is busy. Try copying again."); }
-        }
-
-        /// <summary>
-        /// The small "working" window of a long step. Empty title and texts close it; each call
-        /// otherwise updates the one open window.
-        /// </summary>
-        void WorkDialog(string title, string detail, string note, string estimate) {
-            if (string.IsNullOrEmpty(title) && string.IsNullOrEmpty(detail)) {
-                if (workDialog != null) { var closing = workDialog; workDialog = null; closing.Close(); }
-                return;
-            }
-            if (workDialog == null) {
-                workDialog = Dialog(title, 420, 220);
-                workDialog.SizeToContent = SizeToContent.Height; workDialog.ShowActivated = false;
-                var body = new StackPanel { Margin = new Thickness(20) };
-                workDialogDetail = Text("", 13, Ink, true); workDialogNote = Text("", 12, Muted); workDialogEstimate = Text("", 11, Muted);
-                workDialogNote.Margin = new Thickness(0, 8, 0, 0); workDialogEstimate.Margin = new Thickness(0, 8, 0, 0);
-                workDialogMeter = ProcessingMeter(double.NaN);
-                body.Children.Add(workDialogDetail); body.Children.Add(workDialogMeter); body.Children.Add(workDialogNote); body.Children.Add(workDialogEstimate);
-                ((FrameworkElement)body.Children[1]).Margin = new Thickness(0, 10, 0, 0); ((FrameworkElement)body.Children[1]).Width = double.NaN;
-                workDialog.Content = body;
-                var opened = workDialog;
-                workDialog.Closed += delegate { if (workDialog == opened) workDialog = null; };
-                workDialog.Show();
-            }
-            workDialog.Title = title;
-            workDialogDetail.Text = detail ?? ""; workDialogNote.Text = note ?? ""; workDialogEstimate.Text = estimate ?? "";
-        }
-
-        /// <summary>
-        /// The working window with a measured step: fraction (0–1) fills its meter and progress
-        /// tells what is being waited for. May be called from a worker thread.
-        /// </summary>
-        void WaitDialog(string title, string detail, string note, string estimate, double fraction, string progress) {
-            if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(new Action(() => WaitDialog(title, detail, note, estimate, fraction, progress))); return; }
-            WorkDialog(title, detail, note, string.IsNullOrEmpty(progress) ? estimate : estimate + " · " + progress);
-            if (workDialogMeter != null) { workDialogMeter.IsIndeterminate = false; workDialogMeter.Value = Math.Max(0, Math.Min(1, fraction)) * 100; }
         }
 
         /// <summary>

@@ -101,7 +101,7 @@ namespace SolleRia
         /// <summary>64 lowercase hex characters of the SHA-256 of the text.</summary>
         static string Digest(string value)
         {
-            using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value))).Replace("-", "").ToLowerInvariant();
+            return UnifiedScheduleCorrection.Hash(value);
         }
         /// <summary>
         /// Rejects blank names, names over 128 characters and names with control characters; the

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -63,7 +61,7 @@ namespace SolleRia
         public string Sha256()
         {
             string canonical = string.Join("\n", new[] { Kind, PageId, PostId, PostUrl, State, IdempotencyKey, ReviewedUtc.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture) }.Select(v => v ?? ""));
-            using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(canonical))).Replace("-", "").ToLowerInvariant();
+            return UnifiedScheduleCorrection.Hash(canonical);
         }
     }
 
@@ -123,7 +121,7 @@ namespace SolleRia
         internal static string ProviderGenerationDigest(MetaCapabilitySnapshot capability, MetaReadIdentity identity)
         {
             string text = (identity.PageId ?? "") + "|" + (identity.InstagramId ?? "") + "|" + string.Join(",", capability.Permissions.OrderBy(p => p, StringComparer.Ordinal));
-            using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
+            return UnifiedScheduleCorrection.Hash(text);
         }
     }
 }

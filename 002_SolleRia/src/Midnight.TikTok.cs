@@ -155,31 +155,6 @@ namespace SolleRia
         {
             return Read(workspace).FirstOrDefault(j => j.Id == id);
         }
-        /// <summary>
-        /// The workspace's saved jobs, read under the workspace lease.
-        /// </summary>
-        internal TikTokJobVault Snapshot(string workspace)
-        {
-            using (Lease(workspace)) return Load(workspace);
-        }
-        /// <summary>
-        /// Writes back an edited copy of a saved job. The saved request, which the job ID is the
-        /// fingerprint of, is kept as it is.
-        /// </summary>
-        public void Save(TikTokLocalJob job)
-        {
-            string workspace = job.Request.WorkspaceId;
-            using (Lease(workspace))
-            {
-                var vault = Load(workspace);
-                var saved = vault.Jobs.SingleOrDefault(j => j.Id == job.Id);
-                if (saved == null) throw new InvalidOperationException("The TikTok job changed. Refresh its status.");
-                var edited = Copy(job);
-                edited.Request = saved.Request; edited.LegacyRequest = saved.LegacyRequest;
-                vault.Jobs[vault.Jobs.IndexOf(saved)] = edited;
-                Save(vault);
-            }
-        }
         internal List<TikTokLocalJob> ReadForDisplay(string workspace)
         {
             return Load(workspace).Jobs;

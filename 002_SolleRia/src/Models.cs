@@ -172,13 +172,6 @@ namespace SolleRia
         // publishing command records ("scheduled") beside the display Status.
         public string Sha256 { get; set; }
         public string State { get; set; }
-        // Set when the user fixed this post's time by hand on the platform; the command run
-        // prefers that row for the same source and platform.
-        public bool ManuallyScheduled { get; set; }
-        // The screenshot taken once the platform showed the final scheduled post, and whether the
-        // command's signed outcome checked out.
-        public string FinalVerifiedScreenshotPath { get; set; }
-        public bool SignatureVerified { get; set; }
     }
 
     public class Settings
@@ -188,8 +181,6 @@ namespace SolleRia
         // Source folders the user chose to ignore.
         public List<string> IgnoredSourceFolders { get; set; }
         public string TimeZoneId { get; set; }
-        // The library page last shown (zero-based).
-        public int InboxPage { get; set; }
         public List<string> Slots { get; set; }
         public int MaxPerDay { get; set; }
         public List<string> Platforms { get; set; }
@@ -203,7 +194,6 @@ namespace SolleRia
         public bool AutoInspectVideos { get; set; }
         public bool DesktopChatEnabled { get; set; }
         public bool AutoDraftWithDesktopChat { get; set; }
-        public bool PerformPublishingActionsWithDesktopChat { get; set; }
         // The workspace these settings belong to; set when the workspace's settings are handed out.
         public string WorkspaceId { get; set; }
         public bool AiServiceChosen { get; set; }
@@ -265,7 +255,6 @@ namespace SolleRia
         public string Message { get; set; }
         public string WorkspaceId { get; set; }
         public string Platform { get; set; }
-        public string PlatformLink { get; set; }
     }
 
     public class BoardMoveRequest
@@ -336,12 +325,8 @@ namespace SolleRia
         public List<BoardMoveRequest> PendingCalendarMoves { get; set; }
         public List<CommandReleaseDestination> CommandReleaseDestinations { get; set; }
         public List<ActivityEntry> Activity { get; set; }
-        // The media worker's last report for a post.
-        public WorkerResult Worker { get; set; }
         public Settings Settings { get; set; }
         public Dictionary<string, Settings> WorkspaceSettings { get; set; }
-        /// <summary>The folder the library and its per-workspace data live in.</summary>
-        [ScriptIgnore] public string WorkspaceRoot { get { return Store.DataDirectory; } }
         [ScriptIgnore] public Workspace ActiveWorkspace { get { return Workspaces.FirstOrDefault(w => w.Id == ActiveWorkspaceId); } }
         public void Save() { Store.Save(this); }
         public Settings SettingsFor(string workspaceId)
@@ -758,7 +743,6 @@ namespace SolleRia
         private readonly AppState state;
         public MediaStoreSnapshot(AppState state) { this.state = state; }
         public string Fingerprint { get { return state.LoadedFingerprint; } }
-        public List<Video> GetCatalog() { return state.Videos ?? new List<Video>(); }
     }
 
     public class ExternalScheduleReservation

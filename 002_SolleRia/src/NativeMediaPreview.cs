@@ -34,8 +34,6 @@ namespace SolleRia
                 this.host = host; this.poster = poster; this.cached = cached;
             }
 
-            internal bool Playing { get { return media != null && playing != null; } }
-
             /// <summary>
             /// Plays the file muted in a loop, or the cached preview made for it when there is one.
             /// A missing file leaves the poster showing.

@@ -33,8 +33,6 @@ namespace SolleRia
         public List<string> PlaylistIds { get; set; }
         public string ThumbnailPath { get; set; }
         public string ThumbnailHash { get; set; }
-        // Folder of a temporary creator copy of the thumbnail, removed once it is applied.
-        public string ThumbnailStaleRoot { get; set; }
         /// <summary>
         /// Category 22 is the default, and Tags starts empty so callers can add to it without a
         /// null check.

@@ -39,7 +39,7 @@ namespace SolleRia
             {
                 token.ThrowIfCancellationRequested();
                 string expectedEdit = row.Edited, draft;
-                try { draft = await SupporterDraftAssistant.GenerateAsync(SupporterDraftAssistant.Prompt(settings, row), SupporterDraftAssistant.Snapshot(row, settings, workspace)).ConfigureAwait(false); }
+                try { draft = await Integrations.DraftSupporterReply(settings, workspace, row).ConfigureAwait(false); }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
                     SupporterStore.Edit(workspace, row.Key, c => { c.NeedsAttention = true; c.DeliveryError = SupporterReplyState.GenerationFailure(ex); });

@@ -41,11 +41,11 @@ namespace SolleRia
     public static class TikTokPrivacyPolicy
     {
         /// <summary>
-        /// One of the four levels TikTok's posting API names.
+        /// One of the four levels TikTok's posting API names, the ones the publishing service sends.
         /// </summary>
         public static bool Permitted(string value)
         {
-            return value == "PUBLIC_TO_EVERYONE" || value == "MUTUAL_FOLLOW_FRIENDS" || value == "FOLLOWER_OF_CREATOR" || value == "SELF_ONLY";
+            return Array.IndexOf(TikTokPublishingService.Privacy, value) >= 0;
         }
         /// <summary>
         /// A level someone other than the creator can see; Only me stays listed but disabled.
@@ -54,6 +54,9 @@ namespace SolleRia
         {
             return Permitted(value) && value != "SELF_ONLY";
         }
+        /// <summary>
+        /// The level's name as the app shows it; the review preferences' summary uses it too.
+        /// </summary>
         public static string Label(string value)
         {
             switch (value)

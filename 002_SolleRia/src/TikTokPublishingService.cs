@@ -14,7 +14,7 @@ namespace SolleRia
 {
     public sealed class TikTokPublishingService
     {
-        private static readonly string[] Privacy = new string[] 
+        internal static readonly string[] Privacy = new string[] 
         {
             "PUBLIC_TO_EVERYONE", "MUTUAL_FOLLOW_FRIENDS", "FOLLOWER_OF_CREATOR", "SELF_ONLY"
         };

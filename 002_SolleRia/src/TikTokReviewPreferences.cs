@@ -14,10 +14,7 @@ namespace SolleRia {
         public bool AiGenerated { get; set; }
         public string Summary() {
             var parts = new List<string>();
-            if(Privacy == "PUBLIC_TO_EVERYONE") parts.Add("Everyone");
-            if(Privacy == "MUTUAL_FOLLOW_FRIENDS") parts.Add("Friends");
-            if(Privacy == "FOLLOWER_OF_CREATOR") parts.Add("Followers");
-            if(Privacy == "SELF_ONLY") parts.Add("Only me");
+            if(TikTokPrivacyPolicy.Permitted(Privacy)) parts.Add(TikTokPrivacyPolicy.Label(Privacy));
             if(Comments) parts.Add("Comments");
             if(Duet) parts.Add("Duet");
             if(Stitch) parts.Add("Stitch");

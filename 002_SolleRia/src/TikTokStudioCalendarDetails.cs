@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -62,7 +60,7 @@ namespace SolleRia
         {
             if (controller == null)
             {
-                using (var reader = new StreamReader(typeof(TikTokStudioCalendarDetails).Assembly.GetManifestResourceStream("Midnight.TikTokStudioCalendarDetail.js"))) script = reader.ReadToEnd();
+                script = MainWindow.StudioScript("TikTokStudioCalendarDetail.js");
                 host = new NativeWindow();
                 controller = await MainWindow.OffscreenStudioController(environment, host, 1200, 900);
             }
@@ -73,10 +71,8 @@ namespace SolleRia
             for (int attempt = 0; attempt < 30 && active(); attempt++)
             {
                 await Task.Delay(500);
-                string answer;
-                // As in ReadStudioDocument, a page that is still navigating answers nothing yet.
-                try { answer = serializer.Deserialize<string>(await controller.CoreWebView2.ExecuteScriptAsync(read)); }
-                catch (COMException error) when (error.HResult == unchecked((int)0x8007139F)) { continue; }
+                // A page that is still navigating answers null, so the next attempt reads again.
+                string answer = serializer.Deserialize<string>(await MainWindow.ReadStudioDocument(controller.CoreWebView2, read));
                 DateTimeOffset time;
                 if (DateTimeOffset.TryParse(answer, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out time))
                     return time.UtcDateTime.ToString("o", CultureInfo.InvariantCulture);

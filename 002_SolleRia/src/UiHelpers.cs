@@ -39,8 +39,8 @@ namespace SolleRia {
         internal static ImageSource Symbol() {
             if (symbol != null) return symbol;
             var group = new DrawingGroup();
-            group.Children.Add(new GeometryDrawing(Frozen("#CBF755"), null, Geometry.Parse("M 34,4 A 26,26 0 1 0 58,40 A 20,20 0 1 1 34,4 Z")));
-            group.Children.Add(new GeometryDrawing(Frozen("#EDF2F8"), null, Geometry.Parse("M 46,10 L 48,16 L 54,18 L 48,20 L 46,26 L 44,20 L 38,18 L 44,16 Z")));
+            group.Children.Add(new GeometryDrawing(Theme.Frozen("#CBF755"), null, Geometry.Parse("M 34,4 A 26,26 0 1 0 58,40 A 20,20 0 1 1 34,4 Z")));
+            group.Children.Add(new GeometryDrawing(Theme.Frozen("#EDF2F8"), null, Geometry.Parse("M 46,10 L 48,16 L 54,18 L 48,20 L 46,26 L 44,20 L 38,18 L 44,16 Z")));
             var image = new DrawingImage(group);
             image.Freeze();
             return symbol = image;
@@ -52,17 +52,11 @@ namespace SolleRia {
         internal static ImageSource Mark() {
             if (mark != null) return mark;
             var group = new DrawingGroup();
-            group.Children.Add(new GeometryDrawing(Frozen("#101F35"), null, new EllipseGeometry(new Point(32, 32), 32, 32)));
+            group.Children.Add(new GeometryDrawing(Theme.Frozen("#101F35"), null, new EllipseGeometry(new Point(32, 32), 32, 32)));
             group.Children.Add(new ImageDrawing(Symbol(), new Rect(10, 10, 44, 44)));
             var image = new DrawingImage(group);
             image.Freeze();
             return mark = image;
-        }
-
-        static Brush Frozen(string hex) {
-            var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
-            brush.Freeze();
-            return brush;
         }
     }
 
@@ -126,7 +120,10 @@ namespace SolleRia {
         /// </summary>
         internal static Brush BorderStrong { get { return AppearancePreferences.Brush("Muted"); } }
 
-        static Brush Frozen(string hex) {
+        /// <summary>
+        /// A fixed colour as a frozen brush, so every window and thread can share it.
+        /// </summary>
+        internal static Brush Frozen(string hex) {
             var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
             brush.Freeze();
             return brush;

@@ -16,11 +16,6 @@ namespace SolleRia {
     /// </summary>
     internal static class UiNotice {
         /// <summary>
-        /// A button set outside MessageBoxButton's own values: Yes resumes the broker migration,
-        /// No leaves it abandoned.
-        /// </summary>
-        internal const MessageBoxButton ResumeBrokerMigration = (MessageBoxButton)100;
-        /// <summary>
         /// Longest text a typed confirmation accepts.
         /// </summary>
         internal const int InspectionModalLimit = 64;
@@ -91,8 +86,7 @@ namespace SolleRia {
                 if (primary) button.IsDefault = true;
                 actions.Children.Add(button);
             };
-            if (buttons == ResumeBrokerMigration) { add("Keep abandoned", MessageBoxResult.No, false); add(affirmative ?? "Resume migration", MessageBoxResult.Yes, true); }
-            else if (buttons == MessageBoxButton.OKCancel) { add("Cancel", MessageBoxResult.Cancel, false); add(affirmative ?? "OK", MessageBoxResult.OK, true); }
+            if (buttons == MessageBoxButton.OKCancel) { add("Cancel", MessageBoxResult.Cancel, false); add(affirmative ?? "OK", MessageBoxResult.OK, true); }
             else if (buttons == MessageBoxButton.YesNo) { add("No", MessageBoxResult.No, false); add(affirmative ?? "Yes", MessageBoxResult.Yes, true); }
             else if (buttons == MessageBoxButton.YesNoCancel) { add("Cancel", MessageBoxResult.Cancel, false); add("No", MessageBoxResult.No, false); add(affirmative ?? "Yes", MessageBoxResult.Yes, true); }
             else add(affirmative ?? "OK", MessageBoxResult.OK, true);
@@ -124,14 +118,6 @@ namespace SolleRia {
                 Margin = new Thickness(12), Child = content,
                 Effect = new DropShadowEffect { BlurRadius = 18, ShadowDepth = 3, Opacity = 0.22, Color = Colors.Black }
             };
-        }
-
-        /// <summary>
-        /// The explanation first, then the plain error text as the detail.
-        /// </summary>
-        internal static void Diagnostic(Window owner, string title, string explanation, Exception exception) {
-            string detail = PlainNoticeText(exception);
-            Show(owner, string.IsNullOrWhiteSpace(detail) ? explanation : explanation + "\n\nDetail: " + detail, title, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         /// <summary>
