@@ -91,7 +91,7 @@ namespace SolleRia
             Process newProcess = null;
             using (Mutex mutex = new Mutex(false, "Local\\MidnightUpdate-" + InstallKey(tx.Install)))
             {
-                bool owned = false;
+                bool owned = false, moved = false;
                 try
                 {
                     // An abandoned mutex still grants ownership; the earlier holder died, and the
@@ -104,7 +104,7 @@ namespace SolleRia
                     if (Directory.Exists(tx.Backup) || !Directory.Exists(tx.Install) || !Directory.Exists(tx.Stage)) throw new IOException("Installation folders changed before update.");
                     // Each state is saved before its move, so recovery knows which move may have
                     // started.
-                    tx.State = "moving-old"; Save(path, tx);
+                    tx.State = "moving-old"; Save(path, tx); moved = true;
                     Directory.Move(tx.Install, tx.Backup);
                     tx.State = "moving-new"; Save(path, tx);
                     Directory.Move(tx.Stage, tx.Install);
@@ -121,7 +121,7 @@ namespace SolleRia
                     // The new build is stopped before its folder is moved aside, because a running
                     // executable holds its files.
                     if (newProcess != null) { try { if (!newProcess.HasExited) { newProcess.Kill(); newProcess.WaitForExit(10000); } } catch { } }
-                    if (Directory.Exists(tx.Backup))
+                    if (moved && Directory.Exists(tx.Backup))
                     {
                         try
                         {
@@ -141,7 +141,7 @@ namespace SolleRia
                             try { Save(path, tx); } catch { }
                         }
                     }
-                    else
+                    else if (owned)
                     {
                         tx.State = "failed-before-replace";
                         try { Save(path, tx); } catch { }
