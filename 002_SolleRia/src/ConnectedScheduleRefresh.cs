@@ -20,7 +20,7 @@ namespace SolleRia
             {
                 string failed = null;
                 try { await pair.Value(token).ConfigureAwait(false); }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
                 catch (Exception) { failed = pair.Key; }
                 token.ThrowIfCancellationRequested();
                 int current = Interlocked.Increment(ref done);
