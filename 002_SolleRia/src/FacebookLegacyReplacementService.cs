@@ -42,8 +42,9 @@ namespace SolleRia
             // else runs.
             var r=Copy(input);if(r==null||r.Source==null)throw new ArgumentException("Review the original source.");DirectoryFor(r.WorkspaceId,r.PageId);
             // The new target must be after the old one and between 30 minutes and 28 days from
-            // now, and all three times must be UTC, since their kinds are compared directly.
-            if(nowUtc.Kind!=DateTimeKind.Utc||r.OldTargetUtc.Kind!=DateTimeKind.Utc||r.TargetUtc.Kind!=DateTimeKind.Utc||r.TargetUtc<=r.OldTargetUtc||r.TargetUtc<nowUtc.AddMinutes(30)||r.TargetUtc>nowUtc.AddDays(28)||!Regex.IsMatch(r.OldNativeId??"","^[0-9]{1,40}$")||r.Source.WorkspaceId!=r.WorkspaceId||!r.TargetCapacityReviewed||(!r.OldAbsenceReviewed&&!r.DuplicateRiskAccepted)||string.IsNullOrWhiteSpace(r.Title)||r.Title.Length>255||(r.Caption??"").Length>60000)throw new InvalidOperationException("Review the exact original, later date, metadata, native capacity and manual cleanup risk.");
+            // now, and all three times must be UTC. The caller's kinds are checked, since the copy
+            // reads every time back as UTC.
+            if(nowUtc.Kind!=DateTimeKind.Utc||input.OldTargetUtc.Kind!=DateTimeKind.Utc||input.TargetUtc.Kind!=DateTimeKind.Utc||r.TargetUtc<=r.OldTargetUtc||r.TargetUtc<nowUtc.AddMinutes(30)||r.TargetUtc>nowUtc.AddDays(28)||!Regex.IsMatch(r.OldNativeId??"","^[0-9]{1,40}$")||r.Source.WorkspaceId!=r.WorkspaceId||!r.TargetCapacityReviewed||(!r.OldAbsenceReviewed&&!r.DuplicateRiskAccepted)||string.IsNullOrWhiteSpace(r.Title)||r.Title.Length>255||(r.Caption??"").Length>60000)throw new InvalidOperationException("Review the exact original, later date, metadata, native capacity and manual cleanup risk.");
             if(!sourceBinding(r)||!InstagramPublishingService.VerifySource(r.Source))throw new InvalidOperationException("The exact original-to-source association or source bytes changed.");
             // The record id is the first 32 hex characters of the hash of the whole request, so an
             // identical reviewed intent always maps to the same file.
