@@ -67,8 +67,10 @@ namespace SolleRia
             try
             {
                 // Publishing now uses the current clock as the target, so the slot and window
-                // checks apply only to scheduled times.
+                // checks apply only to scheduled times. Its zone is still looked up here, so an
+                // unknown zone blocks the review instead of throwing in the day check below.
                 target = input.PublishNow ? input.NowUtc : Engine.ToUtc(input.LocalTarget, input.TimeZoneId);
+                if (input.PublishNow) TimeZoneInfo.FindSystemTimeZoneById(input.TimeZoneId);
                 result.TargetUtc = target;
                 if (!input.PublishNow && !Engine.IsPostingSlot(target)) result.Reasons.Add("Choose a five-minute posting time, such as 7:00, 7:05 or 7:10.");
                 if (!input.PublishNow && input.NowUtc.Kind == DateTimeKind.Utc &&
