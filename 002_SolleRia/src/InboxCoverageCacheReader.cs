@@ -315,14 +315,14 @@ namespace SolleRia
             var titleMatchedHashes = new HashSet<string>(state.Videos.Where(v => v.WorkspaceId == workspace && !string.IsNullOrWhiteSpace(v.Title) && usedTitles.Contains(v.Title.Trim())).Select(v => v.Hash));
             foreach (var item in result)
             {
-                // Any match by hash or by title means the video has been posted. The history file
-                // can only confirm "never posted" for a current, unreviewed source that matches
-                // none of these.
+                // Any match by hash or by title means the video has been posted. A history file
+                // that lists posted hashes can only confirm "never posted" for a current,
+                // unreviewed source that matches none of these and is not listed.
                 if (postedHashes.Contains(item.SourceHash) || titleMatchedHashes.Contains(item.SourceHash))
                 {
                     item.NeverPostedConfirmed = false;
                 }
-                else if (!item.SourceNeedsReview && printablePostedHashes.Contains(item.SourceHash))
+                else if (!item.SourceNeedsReview && printablePostedHashes.Count > 0 && !printablePostedHashes.Contains(item.SourceHash))
                     item.NeverPostedConfirmed = CurrentSource(videos.First(v => v.Id == item.VideoId));
             }
             SetMatchedTitles(result, publishedRows);
