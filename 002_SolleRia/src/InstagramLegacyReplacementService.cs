@@ -79,6 +79,9 @@ namespace SolleRia
         }
         public List<InstagramLegacyReplacementRecord> RefreshRecords(string workspace,string account)
         {
+            var d=ScopePath(workspace,account); Directory.CreateDirectory(d);
+            using(var inter=new FileStream(Path.Combine(d,"replacement.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
+            {
             var records=ReadRecords(workspace,account); var currentJobs=jobs.Read(workspace);
             foreach(var record in records){
                 // A job updates the record only when exactly one job matches on operation,
@@ -93,6 +96,7 @@ namespace SolleRia
                 record.UpdatedUtc=clock(); Write(Path.Combine(ScopePath(workspace,account),"replacement-"+Hash(record.JobOperationId).Substring(0,32)+".vault"),record,workspace,account);
             }
             return records;
+            }
         }
         public InstagramLegacyReplacementRecord ConfirmManualCleanup(string workspace,string account,string recordId,string exactOldId,string exactSourceHash,DateTime exactOldTarget,DateTime reviewedUtc)
         {
