@@ -203,7 +203,7 @@ namespace SolleRia
                 }
                 // On the calendar path the player started before the await. It is paused only if
                 // the pointer left while extraction ran.
-                if (!calendarFallback) StartPreview(preview); else if (!thumb.IsMouseOver) PausePreview(preview);
+                if (!calendarFallback) { if (thumb.IsMouseOver || thumb.IsKeyboardFocusWithin) StartPreview(preview); } else if (!thumb.IsMouseOver) PausePreview(preview);
             };
             thumb.MouseEnter += delegate { play(); };
             // Keyboard focus keeps playback running after the pointer leaves. Only losing focus
