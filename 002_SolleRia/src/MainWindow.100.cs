@@ -34,7 +34,7 @@ namespace SolleRia
             var baseline=new Line{X1=left,X2=width-16,Y1=bottom,Y2=bottom,Stroke=Brush("Line"),StrokeThickness=1};g.Children.Add(baseline);
             // X maps start to left and end to width. Y maps zero to bottom and max to top. Max is
             // at least 1, so all-zero views stay on the baseline.
-            Point At(AnalyticsObservation p)=>new(left+(p.ObservedUtc-start).TotalSeconds/(end-start).TotalSeconds*(width-left),bottom-p.Views!.Value/max*(bottom-top));
+            Point At(AnalyticsObservation p)=>new(left+(end>start?(p.ObservedUtc-start).TotalSeconds/(end-start).TotalSeconds:0)*(width-left),bottom-p.Views!.Value/max*(bottom-top));
             var line=new Polyline{Stroke=Brush("Amber"),StrokeThickness=2.5,StrokeLineJoin=PenLineJoin.Round};foreach(var point in drawn){Point p=At(point);line.Points.Add(p);var dot=new Ellipse{Width=12,Height=12,Fill=Brush("Amber"),Stroke=Brush("CharcoalBorder"),StrokeThickness=1,Cursor=Cursors.Hand};Canvas.SetLeft(dot,p.X-6);Canvas.SetTop(dot,p.Y-6);dot.MouseEnter+=(_,_)=>dot.ToolTip="Views · "+WhenUtc(point.ObservedUtc)+"\n"+point.Views!.Value.ToString("N0")+" · "+(point.Tracked?"tracked":"unknown sibling metric");g.Children.Add(dot);}
             // Count-2 and Count-1 refer to the two labels just added, so the order of these adds
             // matters.
