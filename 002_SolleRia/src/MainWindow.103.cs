@@ -153,7 +153,7 @@ namespace SolleRia
                                     linked.Hash == source.Hash;
                             }));
                     if (workspace != Wid) return;
-                    if (cache.Identity == null)
+                    if (cache.Identity?.WorkspaceId != workspace)
                     {
                         await PublishYouTubeDialogCore(source, existing, target, false, false);
                         return;
