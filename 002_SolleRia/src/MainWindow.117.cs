@@ -174,8 +174,8 @@ namespace SolleRia
                             // leaves it in place. The Unloaded handler releases it.
                             cached = staged; staged = null;
                         }
-                        // Source is set once and reused on later hovers.
-                        if (player.Source == null) player.Source = new Uri(cached);
+                        // Source is set once per cached file and reused on later hovers.
+                        if (player.Source == null || player.Source.LocalPath != cached) player.Source = new Uri(cached);
                         player.Visibility = Visibility.Visible;
                         player.Play();
                     }
