@@ -298,9 +298,10 @@ namespace SolleRia
         // The resize handler is attached on load and removed on unload. This keeps the outer
         // viewport's event from holding on to a discarded panel.
         var viewport = content.Parent as ScrollViewer;SizeChangedEventHandler resize = delegate { updateFocus(); };
-        // The order matters: updateFocus aims at column 0. A saved offset then overrides both the
-        // position and the glide target, so the restore is not pulled back.
-        panel.Loaded += delegate { if (viewport != null) viewport.SizeChanged += resize; ready = true; updateFocus(); if (restoreOffset) { scroller.ScrollToHorizontalOffset(savedOffset); destination = savedOffset; } };
+        // The order matters: updateFocus aims at the column nearest the saved offset. A saved
+        // offset then overrides both the position and the glide target, so the restore is not
+        // pulled back.
+        panel.Loaded += delegate { if (viewport != null) viewport.SizeChanged += resize; ready = true; if (restoreOffset) active = Enumerable.Range(0, cards.Count).OrderBy(i => Math.Abs(Math.Max(0, cards[i].TransformToAncestor(lanes).Transform(new Point(0,0)).X - (i == 0 ? 0 : 18)) - savedOffset)).FirstOrDefault(); updateFocus(); if (restoreOffset) { scroller.ScrollToHorizontalOffset(savedOffset); destination = savedOffset; } };
         panel.Unloaded += delegate { if (viewport != null) viewport.SizeChanged -= resize; stop(); };
             supporterBackdrop = panel;
             if (supporterPreviewWindow != null) panel.Effect = new System.Windows.Media.Effects.BlurEffect { Radius = 5 };
