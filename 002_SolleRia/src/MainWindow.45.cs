@@ -193,6 +193,7 @@ namespace SolleRia
             catch (IOException) { return null; }
             catch (ArgumentException) { return null; }
             catch (NotSupportedException) { return null; }
+            catch (OutOfMemoryException) { return null; }
         }
 
         internal static string CompanionSnapshot(string workspace)
