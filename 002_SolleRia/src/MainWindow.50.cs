@@ -57,7 +57,8 @@ namespace SolleRia {
         try {
           var owner=new DesktopLicense.OwnerSecret(browserWorker);
           var active=CaptionEditorPreferences.GetModel();
-          var balance=await ReadDraftBalance();
+          await ReadDraftBalance();
+          var balance=lastDraftBalance;
           if(balance==null) throw new InvalidOperationException(CaptionEditorPreferences.IsProWorkspace(state)?MM.Strings.GetString("AI_Credits_Balance_Unavailable_Connected_Pro"):MM.Strings.GetString("AI_Credits_Balance_Unavailable"));
           // Included and purchased credits count together, so at least one credit in either pool
           // is required.
