@@ -153,7 +153,7 @@ public partial class MainWindow : Window
         body.Children.Add(weekBorder);
         var right2 = new StackPanel(); right2.Children.Add(ManagerPanel()); right2.Children.Add(NewVideosPanel());
         if (calendarCompact) { Grid.SetRow(right2, 1); right2.Margin = new Thickness(55, 20, 0, 0); } else { Grid.SetColumn(right2, 1); right2.Margin = new Thickness(18, -2, 0, 0); }
-        if (!calendarCompact) body.Children.Add(right2);
+        body.Children.Add(right2);
         content.Children.Add(body);
         var bottom = new DockPanel { Margin = new Thickness(55, 13, 0, 0) };
         var actionsPrimary = new StackPanel { Orientation = Orientation.Horizontal };
