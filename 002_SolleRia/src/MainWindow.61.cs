@@ -40,6 +40,7 @@ namespace SolleRia
             if (result != null)
             {
                 status.Text = "Service reachable. Account sign-in and permissions are not verified.";
+                Notify(status.Text);
             }
         }
     }
