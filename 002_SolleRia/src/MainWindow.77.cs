@@ -127,9 +127,10 @@ namespace SolleRia
             if (!fixture) window.Closing += (s, a) => { if (running && accountCancellation != null) accountCancellation.Cancel(); };
             var form = new StackPanel { Margin = new Thickness(28) };
             var title = TextField(System.IO.Path.GetFileNameWithoutExtension(video.Path)); var caption = TextField(defaults.AutomaticCaption ? "" : (video.Caption ?? "")); caption.AcceptsReturn = true; caption.TextWrapping = TextWrapping.Wrap; caption.MinHeight = 130;
-            // The suggested time is held in UTC and shown in local time, in the same format as the
-            // field label.
-            var target = TextField(suggestedTargetUtc == null ? "" : suggestedTargetUtc.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
+            // The suggested time is held in UTC and shown in the workspace's time zone, which the
+            // publication reads it in, in the same format as the field label.
+            var zone = snapshot.SettingsFor(workspace).TimeZoneId;
+            var target = TextField(suggestedTargetUtc == null ? "" : Local(suggestedTargetUtc.Value, zone).ToString("yyyy-MM-dd HH:mm"));
             // When the caller asks to post now, the schedule is hidden and the checkbox is locked,
             // so the user cannot switch to scheduling.
             target.IsEnabled = initialPostNow != true;
@@ -143,7 +144,7 @@ namespace SolleRia
             now.Checked += (s, a) => { timing.Visibility = Visibility.Collapsed; target.IsEnabled = false; };
             now.Unchecked += (s, a) => { timing.Visibility = Visibility.Visible; target.IsEnabled = true; };
             form.Children.Add(now);
-            timing.Children.Add(Field("New York schedule (YYYY-MM-DD HH:mm)", target)); form.Children.Add(timing);
+            timing.Children.Add(Field(FriendlyZone(zone) + " schedule (YYYY-MM-DD HH:mm)", target)); form.Children.Add(timing);
             if (job != null) form.Children.Add(new TextBlock { Text = "You have an unfinished Facebook upload. Continue it to check for the existing video upload before creating another.", Foreground = Brushes.White, FontWeight = FontWeights.Bold });
             var button = Button("Publish to Facebook", delegate { }, true, true); form.Children.Add(button);
             var cancel = Button("Cancel", delegate { }, false, true); cancel.Visibility = Visibility.Collapsed; form.Children.Add(cancel);
@@ -167,7 +168,7 @@ namespace SolleRia
                 caption.Text = job.Caption;
                 ai.IsChecked = job.AiGenerated;
                 manual.IsChecked = job.ManualDisclosure;
-                target.Text = job.TargetUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+                target.Text = Local(job.TargetUtc, zone).ToString("yyyy-MM-dd HH:mm");
                 now.IsChecked = job.PublishNow;
                 title.IsEnabled = caption.IsEnabled = ai.IsEnabled = manual.IsEnabled = target.IsEnabled = now.IsEnabled = false;
                 // An ambiguous job has an unknown server outcome, so the button checks status
