@@ -59,7 +59,7 @@ namespace SolleRia
                 // accept another copy, unless the caller already did. Declining ends here.
                 if (pending != null || repost != null || channelVideos.Count != 0)
                 {
-                    if (!anotherCopy)
+                    if (!anotherCopy && !channelVideos.Any(x => x.PublishAtUtc.HasValue && x.PrivacyStatus != "public"))
                     {
                         // The raw status "NeedsVerification" is shown as "Awaiting confirmation".
                         // Other statuses are shown as they are.
