@@ -101,7 +101,7 @@ namespace SolleRia
             {
                 // The review gets copies, so later edits to the source or settings do not reach a
                 // request already in flight.
-                task = ReviewSourceWithLifetime(CopyReviewSource(source), CopyPublishingSettings(settings), caller, retryAttempt);
+                task = ReviewSourceWithLifetime(CopyReviewSource(source), CopyPublishingSettings(settings), CancellationToken.None, retryAttempt);
                 sourceReviewTasks[key] = task;
             }
             if (caller.CanBeCanceled)
