@@ -63,11 +63,11 @@ namespace SolleRia
                 if (onResult == null) ReadNativeMetaSchedules(null);
                 return;
             }
-            // Only the callback path checks the projection first; the interactive path goes on
-            // without it.
-            if (onResult != null && MetaCalendarVerifiedReference.Project(evidence, workspace, identity.PageId, identity.InstagramId, DateTime.UtcNow) == null)
+            // Both paths check the projection first.
+            if (MetaCalendarVerifiedReference.Project(evidence, workspace, identity.PageId, identity.InstagramId, DateTime.UtcNow) == null)
             {
-                onResult("Instagram · Calendar timezone needs verification");
+                if (onResult != null) onResult("Instagram · Calendar timezone needs verification");
+                else UiNotice.Show(this, "The Instagram calendar timezone needs verification before exact times can be checked.", "Schedule time verification");
                 return;
             }
             DateTime now = DateTime.UtcNow;
