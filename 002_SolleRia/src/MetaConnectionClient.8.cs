@@ -33,6 +33,7 @@ namespace SolleRia
                 // pairs one Page's token with another Page's identity.
                 vault.SelectedPageToken = grant.Token;
                 vault.Identity = identity;
+                vault.PublishingAuthorized = false;
                 SaveCurrent(workspace, vault, generation, cancel);
                 return identity;
             }
