@@ -326,6 +326,8 @@ namespace SolleRia
                         string path = PathFor(key), temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
                         var encoded = ProtectedData.Protect(Encoding.UTF8.GetBytes(value), Entropy(key),
                             DataProtectionScope.CurrentUser);
+                        if (encoded.Length > 4 * 1024 * 1024)
+                            throw new ArgumentException("The native Meta observation is too large to store.");
                         try
                         {
                             // The data is written to a unique temp file and flushed to disk, then
