@@ -405,8 +405,9 @@ namespace SolleRia
             catch (OperationCanceledException) { throw; }
             catch { }
             var readings = await Collection(account + (ig ? "/media" : "/published_posts"), grant.Token, ig ? "id,caption,timestamp" : "id,message,created_time", item => item, token).ConfigureAwait(false);
-            // Unlike the other reads, any partial post read aborts the comment refresh.
-            if (readings.Items == null || !String.IsNullOrEmpty(readings.UnavailableReason)) throw new InvalidOperationException(readings.UnavailableReason ?? "Posts unavailable.");
+            // Unlike the other reads, any partial post read fault other than a capped read aborts
+            // the comment refresh; a capped read goes on as a partial history.
+            if (readings.Items == null || (!readings.Truncated && !String.IsNullOrEmpty(readings.UnavailableReason))) throw new InvalidOperationException(readings.UnavailableReason ?? "Posts unavailable.");
             // Only the first 100 posts are scanned, so more than 100 marks the history partial.
             source.Complete = readings.Complete && readings.Items.Count <= 100;
             foreach (var post in readings.Items.Take(100))
