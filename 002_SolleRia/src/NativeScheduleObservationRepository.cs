@@ -97,7 +97,10 @@ namespace SolleRia
                 if (!ids.Add(IdentityKey(item))) throw new ArgumentException("Duplicate platform schedule identifiers.");
                 if (!new[] { "Scheduled", "Published", "Cancelled", "Unknown" }.Contains(item.Status))
                     throw new ArgumentException("Specify a truthful native schedule status.");
-                Time(item.ObservedUtc);
+                // Rows carried forward keep their original observation time, which can age past
+                // five years while stored; here only the UTC kind is required of an item time.
+                if (item.ObservedUtc.Kind != DateTimeKind.Utc)
+                    throw new ArgumentException("Observation time must be UTC and credible.");
                 // One second of slack lets an item be stamped a moment after its batch.
                 if (item.ObservedUtc > batch.ObservedUtc.AddSeconds(1))
                     throw new ArgumentException("Item observation cannot be newer than its batch.");
@@ -200,6 +203,7 @@ namespace SolleRia
         public void Save(NativeScheduleBatch batch)
         {
             Validate(batch);
+            foreach (var item in batch.Items) Time(item.ObservedUtc);
             string key = Key(batch.WorkspaceId, batch.Platform, batch.AccountId);
             // Round-trip a detached copy before persistence: an invalid candidate may not
             // contaminate the current in-memory cache state.
