@@ -172,10 +172,11 @@ namespace SolleRia {
             try {
             cancellation.ThrowIfCancellationRequested();
             // An old copy removed outside this flow is detected first. A verified absence
-            // completes the record without any approval or delete.
+            // completes the record without any approval or delete, once the replacement has been
+            // read back.
             if(record.CreationDispatched&&!String.IsNullOrEmpty(record.ReplacementRemoteId)&&provider is INativeExternalRemovalRecovery) {
                 var external=await ((INativeExternalRemovalRecovery)provider).ReconcileRemovalAsync(Copy(record.Request),cancellation);
-                if(Absent(record.Request,external)) { Phase(v,record,"Complete","Later replacement verified; exact old copy confirmed unavailable and absent from the native collection."); return Copy(record); }
+                if(Absent(record.Request,external)) { if(record.ReplacementVerifiedUtc==default(DateTime)) { var verified=await provider.VerifyReplacementAsync(Copy(record.Request),record.ReplacementRemoteId,cancellation); CheckReplacement(record,verified); record.ReplacementVerifiedUtc=verified.ObservedUtc; } Phase(v,record,"Complete","Later replacement verified; exact old copy confirmed unavailable and absent from the native collection."); return Copy(record); }
             }
             if(record.DeletionDispatched) { var current=await provider.VerifyOldAbsentAsync(Copy(record.Request),cancellation); var absent=current;
                 // The worker reports the deletion never reached its durable claim. It must match
