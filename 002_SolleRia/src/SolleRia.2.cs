@@ -47,13 +47,15 @@ namespace SolleRia
                 // the file name.
                 string pending = Path.Combine(root, "instagram-delete-" + Digest(Key(workspace) + "|" + account + "|" + media) + ".pending");
                 // A marker means an earlier DELETE may have reached Instagram with an unknown
-                // result, so instead of sending again this re-reads the account's media and
-                // reports success only if a complete, untruncated listing no longer contains the
-                // post.
+                // result, so before sending again this re-reads the account's media, reports
+                // success only if a complete, untruncated listing no longer contains the post, and
+                // clears the marker and sends again only if such a listing still contains it.
                 if (File.Exists(pending))
                 {
                     var observed = await new MetaReadService(transport, version, 20).InstagramMediaAsync(fresh.Identity, fresh.UserToken, cancel).ConfigureAwait(false);
-                    return observed.Complete && !observed.Truncated && observed.Items.All(x => x.Id != media);
+                    if (!observed.Complete || observed.Truncated) return false;
+                    if (observed.Items.All(x => x.Id != media)) return true;
+                    File.Delete(pending);
                 }
                 var target = new Uri("https://graph.facebook.com/" + version + "/" + media);
                 var headers = new Dictionary<string, string>();
