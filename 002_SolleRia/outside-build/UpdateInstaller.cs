@@ -67,7 +67,7 @@ namespace SolleRia
             Process child = null;
             using (Mutex mutex = new Mutex(false, @"Local\MidnightUpdate-" + InstallKey(t.Install)))
             {
-                bool locked = false;
+                bool locked = false, moved = false;
                 try
                 {
                     // An abandoned mutex means a previous holder died; ownership passes to this
@@ -81,7 +81,7 @@ namespace SolleRia
                     if (Directory.Exists(t.Backup) || !Directory.Exists(t.Install) || !Directory.Exists(t.Stage)) throw new IOException("Installation folders changed before update.");
                     // The state is saved before each move so recovery knows which move may have
                     // happened if the process dies mid-step.
-                    t.State = "moving-old"; Save(path,t);
+                    t.State = "moving-old"; Save(path,t); moved = true;
                     Directory.Move(t.Install,t.Backup);
                     t.State = "moving-new"; Save(path,t);
                     Directory.Move(t.Stage,t.Install);
@@ -97,11 +97,12 @@ namespace SolleRia
                 }
                 catch (Exception ex)
                 {
+                    if (!locked) throw;
                     // The failed new version must exit before its folder can be moved aside.
                     if (child != null) { try { if (!child.HasExited) { child.Kill(); child.WaitForExit(10000); } } catch {} }
-                    // A backup exists only after the old install was moved, so its presence is
-                    // what decides whether a rollback is needed.
-                    if (Directory.Exists(t.Backup))
+                    // A rollback is needed only once this run has moved the old install to the
+                    // backup; a backup that was there before belongs to no move of this run.
+                    if (moved && Directory.Exists(t.Backup))
                     {
                         try
                         {
