@@ -58,7 +58,7 @@ namespace SolleRia
                         result.Message = await worker(owner, ct).ConfigureAwait(false);
                         return result;
                     }
-                    catch (OperationCanceledException) { return new AppJobDispatchResult { WorkspaceId = owner }; }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { return new AppJobDispatchResult { WorkspaceId = owner }; }
                     catch (Exception)
                     {
                         // A dispatcher failure must never suggest a retry for a
