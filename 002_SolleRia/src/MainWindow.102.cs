@@ -132,7 +132,7 @@ public partial class MainWindow : Window
                     if (!string.IsNullOrEmpty(r.UnavailableReason)) errors[destination] = r.UnavailableReason;
                 }
             }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
             catch (Exception failure) { if (!closed) errors[destination] = failure.Message; }
             finally
             {

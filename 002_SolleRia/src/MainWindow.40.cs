@@ -247,7 +247,7 @@ namespace SolleRia
                 if (tabName == tab) render(false);
                 PickerMetricReport r = null;
                 try { r = await read(p, lifetime.Token); }
-                catch (OperationCanceledException) { }
+                catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
                 catch (Exception ex) { errors[p] = ex.Message; }
                 running.Remove(p);
                 if (closed) return;
