@@ -63,7 +63,7 @@ namespace SolleRia
             var v=Copy(input); Scope(v.WorkspaceId,v.InstagramId); var now=clock(); if(now.Kind!=DateTimeKind.Utc) throw new InvalidOperationException("Review manual old-copy cleanup and app-open scheduling for this creator first.");
             // The policy review must be in UTC and no more than five minutes old, and it must name
             // revision "ig-manual-cleanup-v1" with both acceptances set.
-            if(v.ReviewedUtc.Kind!=DateTimeKind.Utc || v.ReviewedUtc>now || v.ReviewedUtc<now.AddMinutes(-5) || v.Revision!="ig-manual-cleanup-v1" || !v.ManualOldCleanupAccepted || !v.AppOpenSchedulingAccepted) throw new InvalidOperationException("Review manual old-copy cleanup and app-open scheduling for this creator first.");
+            if(input.ReviewedUtc.Kind!=DateTimeKind.Utc || v.ReviewedUtc>now || v.ReviewedUtc<now.AddMinutes(-5) || v.Revision!="ig-manual-cleanup-v1" || !v.ManualOldCleanupAccepted || !v.AppOpenSchedulingAccepted) throw new InvalidOperationException("Review manual old-copy cleanup and app-open scheduling for this creator first.");
             Write(Path.Combine(ScopePath(v.WorkspaceId,v.InstagramId),"policy.vault"),v,v.WorkspaceId,v.InstagramId);
         }
         /// <summary>
@@ -122,7 +122,7 @@ namespace SolleRia
             // The new target must be after the old one and between 30 minutes and 30 days from
             // now. Without a confirmed absence, the duplicate-release risk must be accepted
             // explicitly.
-            if(now.Kind!=DateTimeKind.Utc || r.OldTargetUtc.Kind!=DateTimeKind.Utc || r.TargetUtc.Kind!=DateTimeKind.Utc || r.TargetUtc<=r.OldTargetUtc || r.TargetUtc<now.AddMinutes(30) || r.TargetUtc>now.AddDays(30) || !Regex.IsMatch(r.OldNativeId??"","^[0-9]{1,40}$") || r.Source.WorkspaceId!=r.WorkspaceId || !r.TargetCapacityReviewed || (!r.OldAbsenceReviewed && !r.DuplicateRiskAccepted)) throw new InvalidOperationException("Review the exact old copy, later date, native capacity and manual cleanup risk.");
+            if(now.Kind!=DateTimeKind.Utc || input.OldTargetUtc.Kind!=DateTimeKind.Utc || input.TargetUtc.Kind!=DateTimeKind.Utc || r.TargetUtc<=r.OldTargetUtc || r.TargetUtc<now.AddMinutes(30) || r.TargetUtc>now.AddDays(30) || !Regex.IsMatch(r.OldNativeId??"","^[0-9]{1,40}$") || r.Source.WorkspaceId!=r.WorkspaceId || !r.TargetCapacityReviewed || (!r.OldAbsenceReviewed && !r.DuplicateRiskAccepted)) throw new InvalidOperationException("Review the exact old copy, later date, native capacity and manual cleanup risk.");
             // This throws for an unknown time zone id before anything is written.
             TimeZoneInfo.FindSystemTimeZoneById(r.TimeZoneId); if(!InstagramPublishingService.VerifySource(r.Source)) throw new InvalidOperationException("The reviewed source bytes changed.");
             var policy=ReadPolicy(r.WorkspaceId,r.InstagramId); if(policy==null || policy.Revision!=r.PolicyRevision || !policy.ManualOldCleanupAccepted || !policy.AppOpenSchedulingAccepted) throw new InvalidOperationException("Accept this creator’s replacement policy first.");
