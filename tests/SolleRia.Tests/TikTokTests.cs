@@ -195,6 +195,15 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public async Task DueJobRunThatTimesOutIsReportedFailed()
+        {
+            // A request that times out inside the creator's run is not the dispatcher's own
+            // cancel, so the run is reported failed rather than as a finished check.
+            var results = await new AppJobDispatcher().RunAsync(new[] { Workspace }, (w, ct) => Task.FromException<string>(new TaskCanceledException("The request timed out.")), CancellationToken.None);
+            Assert.True(results.Single().Failed);
+        }
+
+        [Fact]
         public async Task PublishingServicePublishesAVideoAndConfirmsIt()
         {
             var source = Source(3000); var request = Request(source);

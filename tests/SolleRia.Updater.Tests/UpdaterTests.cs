@@ -114,6 +114,21 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public void LeavesTheInstallAloneWhenABackupIsAlreadyThere()
+        {
+            using (var update = new StagedUpdate(HealthyExe))
+            {
+                // A backup folder that this run did not make stops it before any move, and neither
+                // that folder nor the install is moved.
+                StagedUpdate.Write(Path.Combine(update.Transaction, "previous", "version.txt"), "older");
+                Assert.False(UpdateInstaller.Apply(update.Journal, UpdateInstaller.WaitForProcess, UpdateInstaller.Launch, UpdateInstaller.WaitForHealth));
+                Assert.Equal("old", File.ReadAllText(Path.Combine(update.Install, "version.txt")));
+                Assert.Equal("older", File.ReadAllText(Path.Combine(update.Transaction, "previous", "version.txt")));
+                Assert.Equal("failed-before-replace", update.ReadJournal().State);
+            }
+        }
+
+        [Fact]
         public void RefusesAStageThatDiffersFromTheSignedManifest()
         {
             using (var update = new StagedUpdate(HealthyExe))
