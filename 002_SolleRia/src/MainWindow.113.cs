@@ -25,12 +25,12 @@ namespace SolleRia
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Lifted closure of PostingTimePanel (MainWindow.PostingUi.cs): pda is the window, the other
+    /// Lifted closure of PostingTimePanel (MainWindow.PostingUi.cs): window is the MainWindow, the other
     /// fields are that method's locals and parameters.
     /// </summary>
-    private sealed partial class asr
+    private sealed partial class PostingTimePanelScope
     {
-        public MainWindow pda;
+        public MainWindow window;
         public string[] names;
         public StackPanel panel;
         public string workspace;
@@ -43,9 +43,9 @@ public partial class MainWindow : Window
         public PostingTimeSource source;
         public bool compactPicker;
 
-        internal sealed partial class ass
+        internal sealed partial class SuggestionScope
         {
-            public asr pdc;
+            public PostingTimePanelScope owner;
             public List<PostingTimeWindow> results;
             public TextBlock message;
             public StackPanel choices;
@@ -54,12 +54,12 @@ public partial class MainWindow : Window
             public Action<PostingTimeWindow> use;
             public Action render;
             public DateTime? displayed;
-            public List<PostingTimeWindow> pdg() => pdc.pda.ReadPostingTimeWindows(pdc.workspace, pdc.names, pdc.zone);
+            public List<PostingTimeWindow> ReadWindows() => owner.window.ReadPostingTimeWindows(owner.workspace, owner.names, owner.zone);
 
             public System.Collections.Generic.HashSet<System.DateTime> CollectReservations()
             {
                 var reserved = new System.Collections.Generic.HashSet<System.DateTime>();
-                foreach (ScheduledPost post in System.Linq.Enumerable.Where(pdc.pda.Posts, p => System.Linq.Enumerable.Contains(pdc.names, p.Platform)))
+                foreach (ScheduledPost post in System.Linq.Enumerable.Where(owner.window.Posts, p => System.Linq.Enumerable.Contains(owner.names, p.Platform)))
                 {
                     // If one post has a bad time or time zone id, that post is skipped so the
                     // others still block their slots.
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
                     {
                     }
                 }
-                foreach (MainWindow.ImportedSchedule imported in System.Linq.Enumerable.Where(pdc.pda.ImportedSchedules(), r => System.Linq.Enumerable.Contains(pdc.names, r.Platform) && r.Utc.HasValue && r.Utc.Value >= System.DateTime.UtcNow))
+                foreach (MainWindow.ImportedSchedule imported in System.Linq.Enumerable.Where(owner.window.ImportedSchedules(), r => System.Linq.Enumerable.Contains(owner.names, r.Platform) && r.Utc.HasValue && r.Utc.Value >= System.DateTime.UtcNow))
                 {
                     DateTime utc = imported.Utc.Value;
                     // Imported times are cut down to the whole minute because the set matches
@@ -92,18 +92,18 @@ public partial class MainWindow : Window
             {
                 // A stale board (another workspace, or a hidden panel) must not write a time into
                 // the form.
-                if (!(pdc.pda.Wid == pdc.workspace && pdc.panel.IsVisible))
+                if (!(owner.window.Wid == owner.workspace && owner.panel.IsVisible))
                 {
                     return false;
                 }
-                System.Nullable<System.DateTime> picked = pdc.current.Invoke();
+                System.Nullable<System.DateTime> picked = owner.current.Invoke();
                 System.Nullable<System.DateTime> available;
                 try
                 {
                     // Without a picked date there is nothing to place, so available stays null and
                     // the "choose a valid date" text is shown. Reservations are gathered fresh on
                     // every call.
-                    available = ((!picked.HasValue ? default(System.Nullable<System.DateTime>) : PostingTimeInsights.AvailableTime(insight, picked.Value.Date, pdc.zone, System.DateTime.UtcNow, reservations.Invoke())));
+                    available = ((!picked.HasValue ? default(System.Nullable<System.DateTime>) : PostingTimeInsights.AvailableTime(insight, picked.Value.Date, owner.zone, System.DateTime.UtcNow, reservations.Invoke())));
                 }
                 catch (Exception error)
                 {
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 // time.
                 if (available.HasValue && !(shown.HasValue && (available.HasValue != shown.HasValue || shown.HasValue && available.GetValueOrDefault() != shown.GetValueOrDefault())))
                 {
-                    pdc.source.Apply(insight, available.Value, pdc.apply);
+                    owner.source.Apply(insight, available.Value, owner.apply);
                     message.Visibility = Visibility.Collapsed;
                     return true;
                 }
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
             {
                 System.Collections.Generic.HashSet<System.DateTime> occupied;
                 choices.Children.Clear();
-                System.Nullable<System.DateTime> picked = pdc.current.Invoke();
+                System.Nullable<System.DateTime> picked = owner.current.Invoke();
                 if (!picked.HasValue)
                 {
                     return;
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
                 {
                     if (!(error is OutOfMemoryException))
                     {
-                        choices.Children.Add(pdc.pda.Text("Calendar unavailable. Choose a time manually.", MainWindow.AccountBodySize, pdc.pda.Muted, false));
+                        choices.Children.Add(owner.window.Text("Calendar unavailable. Choose a time manually.", MainWindow.AccountBodySize, owner.window.Muted, false));
                         return;
                     }
                     throw;
@@ -164,10 +164,10 @@ public partial class MainWindow : Window
                 // Windows whose free time falls on the same minute share one card. Windows with no
                 // free time on the picked date (null key) are dropped, and the cards are ordered
                 // by time. The reservation set is read once and reused for every window.
-                System.Collections.Generic.List<System.Linq.IGrouping<System.Nullable<System.DateTime>, PostingTimeWindow>> source = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(System.Linq.Enumerable.GroupBy(results, (PostingTimeWindow insight) => PostingTimeInsights.AvailableTime(insight, picked.Value.Date, pdc.zone, System.DateTime.UtcNow, occupied)), (System.Linq.IGrouping<System.Nullable<System.DateTime>, PostingTimeWindow> g) => g.Key.HasValue), (System.Linq.IGrouping<System.Nullable<System.DateTime>, PostingTimeWindow> g) => g.Key));
+                System.Collections.Generic.List<System.Linq.IGrouping<System.Nullable<System.DateTime>, PostingTimeWindow>> source = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(System.Linq.Enumerable.GroupBy(results, (PostingTimeWindow insight) => PostingTimeInsights.AvailableTime(insight, picked.Value.Date, owner.zone, System.DateTime.UtcNow, occupied)), (System.Linq.IGrouping<System.Nullable<System.DateTime>, PostingTimeWindow> g) => g.Key.HasValue), (System.Linq.IGrouping<System.Nullable<System.DateTime>, PostingTimeWindow> g) => g.Key));
                 if (source.Count == 0)
                 {
-                    choices.Children.Add(pdc.pda.Text("No suggested times available on this date.", MainWindow.AccountBodySize, pdc.pda.Muted, false));
+                    choices.Children.Add(owner.window.Text("No suggested times available on this date.", MainWindow.AccountBodySize, owner.window.Muted, false));
                 }
                 else
                 {
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
                         // exactly. Its button is then disabled so the same time is not applied
                         // twice.
                         bool selected = picked.Value == slot;
-                        System.Windows.Controls.Button button = pdc.pda.BoardSmallButton(selected ? "Selected" : "Use " + label, "Use suggested time " + label, delegate
+                        System.Windows.Controls.Button button = owner.window.BoardSmallButton(selected ? "Selected" : "Use " + label, "Use suggested time " + label, delegate
                         {
                             // A false result means availability changed or the board went stale.
                             // Re-rendering shows the current free slots in place of the old card.
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
                         button.VerticalAlignment = VerticalAlignment.Center;
                         System.Windows.Controls.DockPanel.SetDock(button, Dock.Right);
                         row.Children.Add(button);
-                        var caption = pdc.pda.Text(label + " · " + string.Join(" / ", System.Linq.Enumerable.Select(group, (PostingTimeWindow g) => g.Platform)), 14.0, pdc.pda.Ink, true);
+                        var caption = owner.window.Text(label + " · " + string.Join(" / ", System.Linq.Enumerable.Select(group, (PostingTimeWindow g) => g.Platform)), 14.0, owner.window.Ink, true);
                         caption.VerticalAlignment = VerticalAlignment.Center;
                         row.Children.Add(caption);
                         card.Children.Add(row);
@@ -207,24 +207,24 @@ public partial class MainWindow : Window
                             DateTime start = day.AddHours(entry.Hour);
                             // Each window is shown as four hours from its start hour on the slot's
                             // date. An Hour of 18 reads "6 PM–10 PM".
-                            string span = start.ToString("h tt") + "–" + start.AddHours(4.0).ToString("h tt") + " · " + pdc.pda.FriendlyZone();
-                            System.Windows.Controls.TextBlock spanText = pdc.pda.Text(span, MainWindow.AccountBodySize, pdc.pda.Muted, false);
+                            string span = start.ToString("h tt") + "–" + start.AddHours(4.0).ToString("h tt") + " · " + owner.window.FriendlyZone();
+                            System.Windows.Controls.TextBlock spanText = owner.window.Text(span, MainWindow.AccountBodySize, owner.window.Muted, false);
                             spanText.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
                             card.Children.Add(spanText);
                             System.Windows.Controls.Expander details = new System.Windows.Controls.Expander
                             {
                                 Header = (entry.FromPosts ? "Past post performance" : "Recent comment activity"),
                                 FontSize = MainWindow.AccountBodySize,
-                                Foreground = pdc.pda.Muted,
+                                Foreground = owner.window.Muted,
                                 Margin = new Thickness(0.0, 6.0, 0.0, 0.0)
                             };
-                            System.Windows.Controls.TextBlock evidence = pdc.pda.Text(entry.Evidence, MainWindow.AccountBodySize, pdc.pda.Muted, false);
+                            System.Windows.Controls.TextBlock evidence = owner.window.Text(entry.Evidence, MainWindow.AccountBodySize, owner.window.Muted, false);
                             evidence.Margin = new Thickness(0.0, 5.0, 0.0, 0.0);
                             details.Content = evidence;
                             card.Children.Add(details);
                         }
                         // The compact picker uses tighter padding, 8 by 6 instead of 12 by 8.
-                        System.Windows.Controls.Border border = pdc.pda.Card(card, new Thickness?(pdc.compactPicker ? new Thickness(8.0, 6.0, 8.0, 6.0) : new Thickness(12.0, 8.0, 12.0, 8.0)));
+                        System.Windows.Controls.Border border = owner.window.Card(card, new Thickness?(owner.compactPicker ? new Thickness(8.0, 6.0, 8.0, 6.0) : new Thickness(12.0, 8.0, 12.0, 8.0)));
                         border.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
                         choices.Children.Add(border);
                     }
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
             }
             public void OnSourceChanged()
             {
-                System.Nullable<System.DateTime> picked = pdc.current.Invoke();
+                System.Nullable<System.DateTime> picked = owner.current.Invoke();
                 System.Nullable<System.DateTime> shownNow = displayed;
                 // The cards are rebuilt only when the picked time really differs from the one last
                 // drawn. Plain Changed notifications with the same value are ignored.
@@ -246,8 +246,8 @@ public partial class MainWindow : Window
 
         internal sealed class PrefillState
         {
-            public MainWindow.asr.ass suggestions;
-            public MainWindow.asr owner;
+            public MainWindow.PostingTimePanelScope.SuggestionScope suggestions;
+            public MainWindow.PostingTimePanelScope owner;
             public bool attempted;
             public System.Action fill;
             public void TryPrefill()
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
                 // this workspace, and only if the source agrees for the top result. results[0]
                 // always exists, because the loader returns before this point when the list is
                 // empty.
-                if (!(attempted || !this.owner.panel.IsVisible || this.owner.pda.Wid != this.owner.workspace || !this.owner.source.CanPrefill(this.owner.allowAutomatic, this.suggestions.results[0], this.owner.initial)))
+                if (!(attempted || !this.owner.panel.IsVisible || this.owner.window.Wid != this.owner.workspace || !this.owner.source.CanPrefill(this.owner.allowAutomatic, this.suggestions.results[0], this.owner.initial)))
                 {
                     // This flag is set before the time is applied, so a visibility change raised
                     // while applying cannot start a second prefill.
@@ -286,10 +286,10 @@ public partial class MainWindow : Window
         {
             public int state;
             public System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder;
-            public MainWindow.asr owner;
+            public MainWindow.PostingTimePanelScope owner;
             public System.Windows.Controls.TextBlock heading;
             public Func<System.Collections.Generic.List<PostingTimeWindow>> loader;
-            public MainWindow.asr.ass scope;
+            public MainWindow.PostingTimePanelScope.SuggestionScope scope;
             private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.List<PostingTimeWindow>> awaiter;
             private object stashed;
 
@@ -317,8 +317,8 @@ public partial class MainWindow : Window
                 if (this.state != 0)
                 {
                     this.loader = null;
-                    this.scope = new MainWindow.asr.ass();
-                    this.scope.pdc = this.owner;
+                    this.scope = new MainWindow.PostingTimePanelScope.SuggestionScope();
+                    this.scope.owner = this.owner;
                     // The started flag means one owner loads suggestions only once, even if the
                     // loader is started again.
                     if (this.owner.started)
@@ -330,13 +330,13 @@ public partial class MainWindow : Window
                 try
                 {
                     TaskAwaiter<System.Collections.Generic.List<PostingTimeWindow>> pending;
-                    MainWindow.asr.ass target;
+                    MainWindow.PostingTimePanelScope.SuggestionScope target;
                     if (this.state != 0)
                     {
                         target = this.scope;
                         if (this.loader == null)
                         {
-                            this.loader = this.scope.pdg;
+                            this.loader = this.scope.ReadWindows;
                         }
                         // The loader runs on the thread pool. TaskAwaiter resumes on the captured
                         // synchronization context, so the panel code after the await runs on the
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
                     }
                     else
                     {
-                        target = (MainWindow.asr.ass)this.stashed;
+                        target = (MainWindow.PostingTimePanelScope.SuggestionScope)this.stashed;
                         this.stashed = null;
                         pending = this.awaiter;
                         this.awaiter = default(TaskAwaiter<System.Collections.Generic.List<PostingTimeWindow>>);
@@ -371,29 +371,29 @@ public partial class MainWindow : Window
                     }
                     // The failure text is added only if the panel still belongs to the workspace
                     // that asked.
-                    if (this.owner.panel.IsLoaded && this.owner.workspace == this.owner.pda.Wid)
+                    if (this.owner.panel.IsLoaded && this.owner.workspace == this.owner.window.Wid)
                     {
-                        this.owner.panel.Children.Add(this.owner.pda.Text("Posting history is unavailable. Choose a time manually.", MainWindow.AccountBodySize, this.owner.pda.Muted, false));
+                        this.owner.panel.Children.Add(this.owner.window.Text("Posting history is unavailable. Choose a time manually.", MainWindow.AccountBodySize, this.owner.window.Muted, false));
                     }
                     return false;
                 }
                 // If the panel was unloaded or the workspace switched during the load, the results
                 // are dropped without touching the panel.
-                if (!this.owner.panel.IsLoaded || this.owner.workspace != this.owner.pda.Wid)
+                if (!this.owner.panel.IsLoaded || this.owner.workspace != this.owner.window.Wid)
                 {
                     return false;
                 }
                 if (this.scope.results.Count == 0)
                 {
-                    this.owner.panel.Children.Add(this.owner.pda.Text("No clear posting window in this account’s history yet.", MainWindow.AccountBodySize, this.owner.pda.Muted, false));
+                    this.owner.panel.Children.Add(this.owner.window.Text("No clear posting window in this account’s history yet.", MainWindow.AccountBodySize, this.owner.window.Muted, false));
                     return false;
                 }
-                MainWindow board = this.owner.pda;
+                MainWindow board = this.owner.window;
                 string title = ((this.scope.results.Count == 1) ? "Suggested posting time" : "Suggested posting times");
-                this.heading = board.Text(title, 13.0, this.owner.pda.Ink, true);
+                this.heading = board.Text(title, 13.0, this.owner.window.Ink, true);
                 this.heading.Margin = new Thickness(0.0, 4.0, 0.0, 6.0);
                 this.owner.panel.Children.Add(this.heading);
-                this.scope.message = this.owner.pda.Text("", MainWindow.AccountBodySize, this.owner.pda.Muted, false);
+                this.scope.message = this.owner.window.Text("", MainWindow.AccountBodySize, this.owner.window.Muted, false);
                 this.scope.message.Visibility = Visibility.Collapsed;
                 // These delegates must be set before the first render, because RenderChoices calls
                 // reservations and each card's button calls select.

@@ -10,12 +10,12 @@ namespace SolleRia
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Closure of SetupMetadataPage (MainWindow.G3b.cs): pka is the window, owner the setup
+        /// Closure of SetupMetadataPage (MainWindow.G3b.cs): window is the MainWindow, owner the setup
         /// overlay, the other fields are that method's locals.
         /// </summary>
-        private sealed partial class atx
+        private sealed partial class SetupMetadataEditor
         {
-            public MainWindow pka;
+            public MainWindow window;
             public Grid owner;
             public Video video;
             public StackPanel fields;
@@ -33,7 +33,7 @@ namespace SolleRia
                 // A desktop draft is applied only to the same video object, while the editor is
                 // still in the shell and enabled, and only if title and caption are untouched
                 // since they were first loaded, so it never overwrites the creator's typing.
-                if (!ReferenceEquals(source, video) || !ReferenceEquals(owner.Parent, pka.shell) || !fields.IsEnabled || title.Text != firstTitle || caption.Text != firstCaption)
+                if (!ReferenceEquals(source, video) || !ReferenceEquals(owner.Parent, window.shell) || !fields.IsEnabled || title.Text != firstTitle || caption.Text != firstCaption)
                     return false;
                 draftProvider = "ChatGPT desktop";
                 title.Text = newTitle;
@@ -44,7 +44,7 @@ namespace SolleRia
 
             public async Task GenerateWithDesktopAsync()
             {
-                if (pka.demo)
+                if (window.demo)
                 {
                     feedback.Text = "Open your creator workspace to generate a draft.";
                     return;
@@ -60,13 +60,13 @@ namespace SolleRia
                     {
                         try
                         {
-                            VideoReviewMetadata draft = await GenerateDesktopCaption(pka.CopyReviewSource(video), CopyPublishingSettings(pka.state.Settings), cancel.Token, false);
+                            VideoReviewMetadata draft = await GenerateDesktopCaption(window.CopyReviewSource(video), CopyPublishingSettings(window.state.Settings), cancel.Token, false);
                             // The draft is dropped if the editor left the shell or the workspace
                             // changed while the request ran.
-                            if (!ReferenceEquals(owner.Parent, pka.shell) || pka.Wid != video.WorkspaceId) return;
+                            if (!ReferenceEquals(owner.Parent, window.shell) || window.Wid != video.WorkspaceId) return;
                             // First throws when no workspace has this video's id, and the catch
                             // below shows that message.
-                            fill(Integrations.ApplyChannelBrand(draft, pka.CalendarWorkspaceName(pka.state.Workspaces.First(IsVideoWorkspace))));
+                            fill(Integrations.ApplyChannelBrand(draft, window.CalendarWorkspaceName(window.state.Workspaces.First(IsVideoWorkspace))));
                             feedback.Text = "ChatGPT draft ready to edit.";
                         }
                         catch (OperationCanceledException)
@@ -108,7 +108,7 @@ namespace SolleRia
             public void ContinueToSetup()
             {
                 saveMetadata();
-                pka.GoToSetupStep(SetupSteps.Length + 1);
+                window.GoToSetupStep(SetupSteps.Length + 1);
             }
 
             public void SaveIfChanged()
@@ -127,7 +127,7 @@ namespace SolleRia
 
         private sealed class ProviderDraft
         {
-            public atx editor;
+            public SetupMetadataEditor editor;
             public string service;
             public Button generate;
             public string retryAttempt;
@@ -136,7 +136,7 @@ namespace SolleRia
 
             public void RefreshRetryState()
             {
-                if (editor.pka.demo) return;
+                if (editor.window.demo) return;
                 AutoMetadataReviewRecord record;
                 try
                 {
@@ -152,7 +152,7 @@ namespace SolleRia
                 // A retry id is kept only for a NeedsAttention record, and the connection button
                 // is shown only in that state.
                 retryAttempt = record != null && record.Status == "NeedsAttention" ? record.AttemptId : null;
-                service = editor.pka.state.Settings.Provider;
+                service = editor.window.state.Settings.Provider;
                 generate.Content = (retryAttempt == null ? "Draft with " : "Retry with ") + service;
                 generate.IsEnabled = service != "None";
                 connection.Visibility = retryAttempt == null ? Visibility.Collapsed : Visibility.Visible;
@@ -169,22 +169,22 @@ namespace SolleRia
 
             public async Task GenerateAsync()
             {
-                if (editor.pka.demo)
+                if (editor.window.demo)
                 {
                     editor.feedback.Text = "AI drafts are available in your creator workspace.";
                     return;
                 }
-                editor.pka.acceptSetupChatDraft = null;
+                editor.window.acceptSetupChatDraft = null;
                 editor.setWorking(true);
                 editor.feedback.Text = "Reviewing four frames from your video…";
                 try
                 {
                     try
                     {
-                        VideoReviewMetadata draft = await editor.pka.ReviewSourceAsync(editor.video, editor.pka.state.Settings, default(CancellationToken), retryAttempt);
+                        VideoReviewMetadata draft = await editor.window.ReviewSourceAsync(editor.video, editor.window.state.Settings, default(CancellationToken), retryAttempt);
                         // The result is discarded unless the editor is still in the shell on the
                         // Overview page of the same workspace.
-                        if (!ReferenceEquals(editor.owner.Parent, editor.pka.shell) || editor.pka.page != "Overview" || editor.pka.Wid != editor.video.WorkspaceId) return;
+                        if (!ReferenceEquals(editor.owner.Parent, editor.window.shell) || editor.window.page != "Overview" || editor.window.Wid != editor.video.WorkspaceId) return;
                         editor.fill(draft);
                         editor.feedback.Text = "Draft ready to edit.";
                     }

@@ -183,14 +183,14 @@ namespace SolleRia
         /// <summary>
         /// The setup guide's caption step for its video: title, caption, hashtags and search
         /// keywords, drafted by ChatGPT desktop or the workspace's AI service. The page's state
-        /// lives in an atx and, for the service, a ProviderDraft. Returns the action to run on
+        /// lives in an SetupMetadataEditor and, for the service, a ProviderDraft. Returns the action to run on
         /// leaving the page: it keeps edited text and detaches the draft callbacks, so later
         /// drafts do not write into these fields.
         /// </summary>
         private Action SetupMetadataPage(StackPanel body, WrapPanel actions, Video video)
         {
             body.Children.Add(SetupHint(SourceFilename(video)));
-            var editor = new atx { pka = this, owner = setupOverlay, video = video };
+            var editor = new SetupMetadataEditor { window = this, owner = setupOverlay, video = video };
             editor.fields = new StackPanel { MaxWidth = 660, HorizontalAlignment = HorizontalAlignment.Stretch }; body.Children.Add(editor.fields);
             editor.title = AddField(editor.fields, "Title", video.Title);
             editor.caption = AddField(editor.fields, "Caption", video.Caption);

@@ -337,14 +337,14 @@ public partial class MainWindow
         var zone = TimeZoneInfo.FindSystemTimeZoneById(settings.TimeZoneId);
         // The suggestions loader (MainWindow.113.cs) reads the account history behind the
         // analytics licence and offers the free times of each window on the picked date.
-        var owner = new asr { pda = this, names = names, panel = panel, workspace = workspace, zone = zone,
+        var owner = new PostingTimePanelScope { window = this, names = names, panel = panel, workspace = workspace, zone = zone,
             initial = current(), current = current, apply = apply, allowAutomatic = allowAutomatic,
             source = source, compactPicker = compactPicker };
         // Loaded can fire again when the panel is re-added to the tree; the owner's started flag
         // keeps the load to one run.
         panel.Loaded += (_, _) =>
         {
-            var loader = new asr.SuggestionsLoader { owner = owner, state = -1, builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
+            var loader = new PostingTimePanelScope.SuggestionsLoader { owner = owner, state = -1, builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
             loader.builder.Start(ref loader);
         };
         return panel;
