@@ -17,7 +17,7 @@ namespace SolleRia
     {
         /// <summary>
         /// Per-destination "open in Studio" closure of an older AddMasterVideoActions
-        /// (MainWindow.47.cs): owner is the window, copy and close that method's parameters, and
+        /// (MainWindow.CalendarEntrySources.cs): owner is the window, copy and close that method's parameters, and
         /// key the first row of the destination group, whose link is MasterPostUrl(key).
         /// </summary>
         private sealed partial class StudioPostOpener

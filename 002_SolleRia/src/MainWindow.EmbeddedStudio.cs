@@ -21,7 +21,7 @@ namespace SolleRia
         /// <summary>
         /// Opens the platform's studio page for this workspace in the app's browser, under the
         /// workspace's own profile so the sign-in survives between windows. StudioWindowSession
-        /// (MainWindow.106.cs) runs the page: it hosts popups, watches the sign-in and saves the
+        /// (MainWindow.EmbeddedStudioSession.cs) runs the page: it hosts popups, watches the sign-in and saves the
         /// confirmation; a sign-in-only window closes once the sign-in is confirmed.
         /// </summary>
         void ShowEmbeddedStudio(string workspace, string platform, string url, bool signInOnly)

@@ -12,7 +12,7 @@ namespace SolleRia
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// The page run of ShowEmbeddedStudio (MainWindow.G6d.cs), which builds the window; the
+        /// The page run of ShowEmbeddedStudio (MainWindow.EmbeddedStudio.cs), which builds the window; the
         /// fields are that method's parameters and locals.
         /// </summary>
         private sealed partial class StudioWindowSession

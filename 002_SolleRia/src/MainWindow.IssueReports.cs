@@ -201,7 +201,7 @@ public partial class MainWindow
         result(ticket);
     }
     /// <summary>
-    /// The report form's controls and send state, read by SendReportClick (MainWindow.111.cs).
+    /// The report form's controls and send state, read by SendReportClick (MainWindow.IssueReportSending.cs).
     /// </summary>
     sealed partial class IssueReportForm
     {

@@ -335,7 +335,7 @@ public partial class MainWindow
         var workspace = Wid;
         var settings = state.SettingsFor(workspace);
         var zone = TimeZoneInfo.FindSystemTimeZoneById(settings.TimeZoneId);
-        // The suggestions loader (MainWindow.113.cs) reads the account history behind the
+        // The suggestions loader (MainWindow.PostingTimeSuggestions.cs) reads the account history behind the
         // analytics licence and offers the free times of each window on the picked date.
         var owner = new PostingTimePanelScope { window = this, names = names, panel = panel, workspace = workspace, zone = zone,
             initial = current(), current = current, apply = apply, allowAutomatic = allowAutomatic,

@@ -12,7 +12,7 @@ namespace SolleRia
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Closure of an older BuildSchedulerVideoPicker (the live one is in MainWindow.40.cs); the
+    /// Closure of an older BuildSchedulerVideoPicker (the live one is in MainWindow.SchedulerVideoPicker.cs); the
     /// fields are that method's parameters and locals.
     /// </summary>
     sealed partial class SchedulerPickerScope

@@ -10,7 +10,7 @@ namespace SolleRia
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Closure of SetupMetadataPage (MainWindow.G3b.cs): window is the MainWindow, owner the setup
+        /// Closure of SetupMetadataPage (MainWindow.CaptionEditor.cs): window is the MainWindow, owner the setup
         /// overlay, the other fields are that method's locals.
         /// </summary>
         private sealed partial class SetupMetadataEditor

@@ -76,7 +76,7 @@ namespace SolleRia
 
         /// <summary>
         /// Closure of an older ShowTikTokReplacementExecution (the live one is in
-        /// MainWindow.80.cs); the fields are that method's locals and parameters.
+        /// MainWindow.TikTokReplacementReview.cs); the fields are that method's locals and parameters.
         /// </summary>
         private sealed partial class ReplacementReviewContext
         {

@@ -1,7 +1,7 @@
 // Stand-in for the Windows Runtime namespaces the app's files name in using directives but whose
 // types no code calls (the OS OCR, imaging, capture, speech, credential and crypto engines are
 // not rebuilt). A namespace exists only with a type in it, so each holds one of its types, empty.
-// WinRT.Interop is the C#/WinRT interop namespace, named by MainWindow.63.cs.
+// WinRT.Interop is the C#/WinRT interop namespace, named by MainWindow.InstagramReplacementReview.cs.
 
 namespace Windows.ApplicationModel.DataTransfer { public sealed class DataPackage { } }
 namespace Windows.Devices.Enumeration { public sealed class DeviceInformation { DeviceInformation() { } } }
@@ -15,7 +15,7 @@ namespace Windows.Security.Cryptography.Core { public sealed class HashAlgorithm
 namespace Windows.System.UserProfile { public static class GlobalizationPreferences { } }
 namespace WinRT.Interop { public static class InitializeWithWindow { } }
 
-// Named in aliases only (MainWindow.13.xaml.cs, MainWindow.29.cs).
+// Named in aliases only (MainWindow.FacebookPlannerSample.cs, MainWindow.SupporterCommentsPage.cs).
 namespace Windows.Graphics.Imaging
 {
     public sealed class BitmapEncoder { BitmapEncoder() { } }
