@@ -133,7 +133,7 @@ namespace SolleRia
             // remains CleanupPending.
             if (r.DeletionDispatched) abs = await provider.VerifyOldAbsentAsync(Copy(), ct);
             else if (provider is INativeExternalRemovalRecovery)
-                abs = await ((INativeExternalRemovalRecovery)(object)provider).ReconcileRemovalAsync(Copy(), ct);
+                abs = await ((INativeExternalRemovalRecovery)provider).ReconcileRemovalAsync(Copy(), ct);
             // Absence counts only for the exact old id and time with a fresh, identity-verified,
             // complete read; a failed or partial check leaves the verified copy reported as
             // pending cleanup, not as an error.
