@@ -298,7 +298,7 @@ namespace SolleRia
                 if (!CurrentSource(video)) video.NeedsReview = true;
             if (syncSchedule != null) SetSyncInventoryCompleteness(workspace, sources, syncSchedule, DateTime.UtcNow);
             var result = InboxCoverage.Project(workspace, videos, requiredPlatforms, sources);
-            var printablePostedHashes = new HashSet<string>(StringComparer.Ordinal);
+            var historyPostedHashes = new HashSet<string>(StringComparer.Ordinal);
             // The workspace id is restricted to letters, digits, underscore and hyphen before it
             // becomes part of a file name.
             if (Regex.IsMatch(workspace, @"^[a-zA-Z0-9_-]+$"))
@@ -306,7 +306,7 @@ namespace SolleRia
                 var printed = Path.Combine(root, "creator-posting-history", workspace + ".txt");
                 if (File.Exists(printed))
                     foreach (var hash in File.ReadAllLines(printed))
-                        if (Regex.IsMatch(hash, "^[a-f0-9]{64}$")) printablePostedHashes.Add(hash);
+                        if (Regex.IsMatch(hash, "^[a-f0-9]{64}$")) historyPostedHashes.Add(hash);
             }
             var postedIds = new HashSet<string>(state.Posts.Where(p => p.WorkspaceId == workspace && (p.Status == "Scheduled" || string.Equals(p.Status, "Published", StringComparison.OrdinalIgnoreCase))).Select(p => p.VideoId));
             var postedHashes = new HashSet<string>(videos.Where(v => postedIds.Contains(v.Id)).Select(v => v.Hash));
@@ -322,7 +322,7 @@ namespace SolleRia
                 {
                     item.NeverPostedConfirmed = false;
                 }
-                else if (!item.SourceNeedsReview && printablePostedHashes.Count > 0 && !printablePostedHashes.Contains(item.SourceHash))
+                else if (!item.SourceNeedsReview && historyPostedHashes.Count > 0 && !historyPostedHashes.Contains(item.SourceHash))
                     item.NeverPostedConfirmed = CurrentSource(videos.First(v => v.Id == item.VideoId));
             }
             SetMatchedTitles(result, publishedRows);
