@@ -259,11 +259,14 @@ namespace SolleRia
                 // If capture is lost mid-swipe, the swipe ends without a snap.
                 card.LostMouseCapture += delegate { dragging = false; dragStart = null; };
             }
+        // A column's glide target is taken from laid-out positions, so card margins are
+        // included. Every column but the first leaves an 18 px peek of its left neighbour, and
+        // the target is never below 0.
+        Func<int, double> columnOffset = i => Math.Max(0, cards[i].TransformToAncestor(lanes).Transform(new Point(0,0)).X - (i == 0 ? 0 : 18));
         Action updateFocus = delegate {
             if (cards.Count == 0) return;
             if (previous != null) previous.IsEnabled = active > 0;
             if (next != null) next.IsEnabled = active < cards.Count - 1;
-            double leftPeek = active == 0 ? 0 : 18;
             // The cast relies on every card being created with a ScaleTransform.
             for (int i = 0; i < cards.Count; i++) { cards[i].Opacity = i == active ? 1 : 0.34; cards[i].Effect = i == active ? null : new System.Windows.Media.Effects.BlurEffect { Radius = 3 }; ((ScaleTransform)cards[i].RenderTransform).ScaleX = i == active ? 1 : 0.955; ((ScaleTransform)cards[i].RenderTransform).ScaleY = i == active ? 1 : 0.955; }
             for (int i = 0; i < markers.Count; i++) {
@@ -271,10 +274,7 @@ namespace SolleRia
                 markers[i].Width = current ? 30 : 20;markers[i].Height=current?5:3;
                 markers[i].Background = current ? Ink : Muted;
             }
-            // The target is taken from laid-out positions, so card margins are included. Every
-            // column but the first leaves an 18 px peek of its left neighbour, and the target is
-            // never below 0.
-            destination = Math.Max(0, cards[active].TransformToAncestor(lanes).Transform(new Point(0,0)).X - leftPeek);
+            destination = columnOffset(active);
             // Resetting the tick clock makes the first frame of a new glide measure from now, not
             // from the last glide.
             lastTick = clock.Elapsed.TotalSeconds;
@@ -301,7 +301,7 @@ namespace SolleRia
         // The order matters: updateFocus aims at the column nearest the saved offset. A saved
         // offset then overrides both the position and the glide target, so the restore is not
         // pulled back.
-        panel.Loaded += delegate { if (viewport != null) viewport.SizeChanged += resize; ready = true; if (restoreOffset) active = Enumerable.Range(0, cards.Count).OrderBy(i => Math.Abs(Math.Max(0, cards[i].TransformToAncestor(lanes).Transform(new Point(0,0)).X - (i == 0 ? 0 : 18)) - savedOffset)).FirstOrDefault(); updateFocus(); if (restoreOffset) { scroller.ScrollToHorizontalOffset(savedOffset); destination = savedOffset; } };
+        panel.Loaded += delegate { if (viewport != null) viewport.SizeChanged += resize; ready = true; if (restoreOffset) active = Enumerable.Range(0, cards.Count).OrderBy(i => Math.Abs(columnOffset(i) - savedOffset)).FirstOrDefault(); updateFocus(); if (restoreOffset) { scroller.ScrollToHorizontalOffset(savedOffset); destination = savedOffset; } };
         panel.Unloaded += delegate { if (viewport != null) viewport.SizeChanged -= resize; stop(); };
             supporterBackdrop = panel;
             if (supporterPreviewWindow != null) panel.Effect = new System.Windows.Media.Effects.BlurEffect { Radius = 5 };
