@@ -101,7 +101,7 @@ namespace SolleRia
             {
                 // The review gets copies, so later edits to the source or settings do not reach a
                 // request already in flight.
-                task = ReviewSourceWithLifetime(CopyReviewSource(source), CopyPublishingSettings(settings), CancellationToken.None, retryAttempt);
+                task = ReviewSourceWithLifetime(CopyReviewSource(source), CopyPublishingSettings(settings), retryAttempt);
                 sourceReviewTasks[key] = task;
             }
             if (caller.CanBeCanceled)
@@ -120,9 +120,9 @@ namespace SolleRia
             // caller's copy.
             return RebindReviewedMetadata(metadata, source);
         }
-        private async Task<VideoReviewMetadata> ReviewSourceWithLifetime(Video source, Settings settings, CancellationToken caller, string retryAttempt)
+        private async Task<VideoReviewMetadata> ReviewSourceWithLifetime(Video source, Settings settings, string retryAttempt)
         {
-            using (var work = CancellationTokenSource.CreateLinkedTokenSource(metadataCancellation.Token, caller))
+            using (var work = CancellationTokenSource.CreateLinkedTokenSource(metadataCancellation.Token))
                 return await ReviewSourceCore(source, settings, work.Token, retryAttempt);
         }
         private async Task<VideoReviewMetadata> ReviewSourceCore(Video source, Settings settings, CancellationToken cancellation, string retryAttempt)
