@@ -155,7 +155,7 @@ public partial class MainWindow {
             if (offline != DialogResult.Yes) {
                 Say("Supporter reading period unchanged.");
                 Render();
-                if (offline == DialogResult.No) InitializeCurrentWorkspace();
+                if (offline == DialogResult.Tertiary) InitializeCurrentWorkspace();
                 return;
             }
             if (!await RequireWhitelistedDataUse("Supporters", "Read every YouTube video selected by the one-device availability setting")) {
