@@ -30,7 +30,7 @@ public partial class MainWindow
         page.Children.Add(Text("What were you trying to do?", 12, Ink, true));
         page.Children.Add(message);
         // this.page is the window's page; the local page holds the dialog content.
-        if (!lastIssue.TryGetValue(Wid, out var fields))
+        if (Wid == null || !lastIssue.TryGetValue(Wid, out var fields))
             fields = IssueReports.Details(this.page, "Report issue", null, null);
         // The crash box is shown and pre-checked only when a previous crash exists.
         var crash = demo ? null : IssueReports.Crash();
@@ -100,8 +100,8 @@ public partial class MainWindow
             if (sending)
             {
                 if (received) { dialog.Close(); return; }
-                if (request == null) return;
-                request.AbortCurrent();
+                // A stop before the first request exists still ends the attempt.
+                request?.AbortCurrent();
                 // A null lastPayload means sending never started, so nothing left the device.
                 status.Text = lastPayload == null
                     ? "Report was not sent. It has not left this device."
@@ -123,6 +123,8 @@ public partial class MainWindow
                 var details = include.IsChecked == true ? fields : new Dictionary<string, string>();
                 var payload = await Task.Run(() => IssueReports.Payload(
                     details, message.Text, crash, includesCrash));
+                // A stop while the payload was built sends nothing.
+                if (!sending) return;
                 var cancellation = new System.Threading.CancellationTokenSource();
                 // Callbacks from a stopped or replaced attempt are ignored; the cancellation
                 // source ties each one to this attempt.
