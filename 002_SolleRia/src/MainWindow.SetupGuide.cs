@@ -246,7 +246,7 @@ public partial class MainWindow
             footer.Children.Add(actions);
             header.Children.Remove(skip);
             var close = Button("Close guide", () => ReviewSetupGuide(0), false); DockPanel.SetDock(close, Dock.Right); header.Children.Insert(0, close);
-            actions.Children.Add(Button(step == 1 ? "Next" : "Back", () => ReviewSetupGuide(step - 1), true));
+            actions.Children.Add(Button(step == 1 ? "Next" : "Back", () => ReviewSetupGuide(step == 1 ? 2 : step - 1), true));
         }
         // Applied after every branch, review included, so action spacing stays uniform.
         foreach (Button button in actions.Children.OfType<Button>()) button.Margin = new(8, 0, 0, 0);
