@@ -151,7 +151,7 @@ namespace SolleRia
                 // Yields so the dispatcher can repaint progress between comments.
                 Render(); await Task.Yield();
             }
-            if (string.IsNullOrEmpty(supporterNotice)) supporterNotice = complete == 0 ? "There are no new replies to draft." : "Drafts are ready for review.";
+            if (complete == comments.Count) supporterNotice = complete == 0 ? "There are no new replies to draft." : "Drafts are ready for review.";
         }
         finally { supporterWorking = false; supporterDraftKey = ""; if (Wid == workspace && SupporterViewActive) { RefreshSupporterViews(); Render(); } }
     }
