@@ -76,13 +76,21 @@ namespace SolleRia
                     timeout.CancelAfter(TimeSpan.FromSeconds(15));
                     var buffer = new byte[8192];
                     var count = 0;
-                    do
+                    // Closing the client ends a read that does not observe the token. A silent or
+                    // reset connection is then skipped like a bad request, unless the caller
+                    // cancelled.
+                    try
                     {
-                        var read = await stream.ReadAsync(buffer, count, buffer.Length - count, timeout.Token).ConfigureAwait(false);
-                        if (read == 0) break;
-                        count += read;
+                        using (timeout.Token.Register(client.Close))
+                        do
+                        {
+                            var read = await stream.ReadAsync(buffer, count, buffer.Length - count, timeout.Token).ConfigureAwait(false);
+                            if (read == 0) break;
+                            count += read;
+                        }
+                        while (count < buffer.Length && !Encoding.ASCII.GetString(buffer, 0, count).Contains("\r\n\r\n"));
                     }
-                    while (count < buffer.Length && !Encoding.ASCII.GetString(buffer, 0, count).Contains("\r\n\r\n"));
+                    catch (Exception) when (!ct.IsCancellationRequested) { continue; }
                     var line = Encoding.ASCII.GetString(buffer, 0, count).Split(new[] { "\r\n" }, StringSplitOptions.None)[0];
                     var parts = line.Split(' ');
                     Uri received = null;
@@ -115,9 +123,14 @@ namespace SolleRia
                     var response = Encoding.ASCII.GetBytes("HTTP/1.1 " + (valid ? "200 OK" : "400 Bad Request") +
                         "\r\nContent-Type: text/plain; charset=utf-8\r\nCache-Control: no-store\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n");
                     // The reply is written before the fields are acted on, so the browser always
-                    // gets an answer even when an error or bad code then throws.
-                    await stream.WriteAsync(response, 0, response.Length, ct).ConfigureAwait(false);
-                    await stream.WriteAsync(body, 0, body.Length, ct).ConfigureAwait(false);
+                    // gets an answer even when an error or bad code then throws. A refused client
+                    // that is already gone is skipped too.
+                    try
+                    {
+                        await stream.WriteAsync(response, 0, response.Length, ct).ConfigureAwait(false);
+                        await stream.WriteAsync(body, 0, body.Length, ct).ConfigureAwait(false);
+                    }
+                    catch (Exception) when (!valid && !ct.IsCancellationRequested) { continue; }
                     if (!valid) continue;
                     // An error field after a matching state ends the whole sign-in rather than
                     // waiting for another attempt.

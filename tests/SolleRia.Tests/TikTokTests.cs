@@ -169,6 +169,28 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public async Task SignInCallbackSkipsAConnectionThatResetsBeforeItsRequest()
+        {
+            using (var loop = new TikTokLoopback())
+            {
+                int port = new Uri(loop.RedirectUri).Port;
+                var code = loop.ReceiveCodeAsync("state-1", CancellationToken.None);
+                using (var reset = new System.Net.Sockets.TcpClient())
+                {
+                    await reset.ConnectAsync(System.Net.IPAddress.Loopback, port);
+                    reset.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+                }
+                using (var browser = new System.Net.Sockets.TcpClient())
+                {
+                    await browser.ConnectAsync(System.Net.IPAddress.Loopback, port);
+                    var request = System.Text.Encoding.ASCII.GetBytes("GET /tiktok/callback/?state=state-1&code=abc HTTP/1.1\r\nHost: localhost\r\n\r\n");
+                    await browser.GetStream().WriteAsync(request, 0, request.Length);
+                    Assert.Equal("abc", await code);
+                }
+            }
+        }
+
+        [Fact]
         public async Task DueJobStopsAtTheLicenceReservationBeforeTikTokIsAsked()
         {
             var jobs = new TikTokLocalJobRepository(Path.Combine(root, "jobs"));
