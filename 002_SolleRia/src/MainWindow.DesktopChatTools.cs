@@ -284,9 +284,9 @@ namespace SolleRia
                 install.Click+=async delegate{
                     try{install.IsEnabled=folder.IsEnabled=false;status.Text="Installing plugin…";
                         // The marketplace must be added before the plugin can be installed from
-                        // it. Each call blocks for up to 60 seconds.
-                        RunPluginInstaller(DesktopPluginCli(),"plugin marketplace add \""+catalog+"\"");
-                        RunPluginInstaller(DesktopPluginCli(),"plugin install solleria@midnight-local --scope user");
+                        // it. Each call blocks for up to 60 seconds, off the UI thread.
+                        await Task.Run(()=>RunPluginInstaller(DesktopPluginCli(),"plugin marketplace add \""+catalog+"\""));
+                        await Task.Run(()=>RunPluginInstaller(DesktopPluginCli(),"plugin install solleria@midnight-local --scope user"));
                         display(await check());
                         MessageBox.Show(this,"Start a new ChatGPT chat and turn on MM tools for this workspace.","Plugin installed");
                     }catch(Exception failure){status.Text="Installation stopped: "+failure.Message;}finally{install.IsEnabled=folder.IsEnabled=true;}
