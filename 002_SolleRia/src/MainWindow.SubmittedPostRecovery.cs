@@ -30,7 +30,7 @@ namespace SolleRia
             {
             List<YouTubeUploadResult> youTube=workspace==Wid?await VerifyYouTubeUploadsAsync():new List<YouTubeUploadResult>();
             foreach(YouTubeUploadResult r in youTube)
-                RememberPostLink(workspace,"YouTube",r.ChannelId,r.SourceHash,r.RemoteId,null,DisplayTitle(state.Videos.First(v=>v.Hash==r.SourceHash)),YouTubeReceiptLabel(r));
+                RememberPostLink(workspace,"YouTube",r.ChannelId,r.SourceHash,r.RemoteId,null,DisplayTitle(state.Videos.FirstOrDefault(v=>v.Hash==r.SourceHash)),YouTubeReceiptLabel(r));
             }
             catch(Exception) { }
             try
