@@ -76,9 +76,9 @@ namespace SolleRia
                 // time; a different time sends the user to that operation rather than starting a
                 // second one.
                 if (existing != null && (existing.Request.OldTargetUtc != action.OldUtc || existing.Request.NewTargetUtc != action.NewUtc)) throw new InvalidOperationException("A replacement for this post already has a different saved time. Review the existing operation before choosing another time.");
-                var matches = TikTokReviewBatches(workspace).Where(b => b != null);
-                // The most recently observed queue batch decides which account username is used
-                // for the rest of the run.
+                var matches = TikTokReviewBatches(workspace).Where(b => b != null && b.AccountId == action.AccountId && b.Items.Any(i => i.RemoteId == action.RemoteId && i.ScheduledUtc == action.OldUtc));
+                // Of the queue batches holding this exact username, video ID and old release, the
+                // most recently observed one decides the username used for the rest of the run.
                 var knownQueue = matches.OrderByDescending(b => b.ObservedUtc).FirstOrDefault();
                 if (knownQueue == null) throw new InvalidOperationException("Read this creator’s TikTok queue first. The exact username, video ID and old release must match the proposal.");
                 var resolvedUsername = knownQueue.AccountId;
