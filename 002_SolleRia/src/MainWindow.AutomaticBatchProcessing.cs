@@ -150,9 +150,9 @@ namespace SolleRia
                         token.ThrowIfCancellationRequested();
                         stage = "AI review";
                         showProgress("Writing title, caption and tags · " + current.SourceName, completed);
+                        string reviewAttemptId = repo.BeginPaidReview(workspace, plan.Id, current.Id, current.SourceHash).ReviewAttemptId;
                         VideoReviewMetadata review = await ReviewSourceAsync(reviewSource, settings, token, null);
                         token.ThrowIfCancellationRequested();
-                        string reviewAttemptId = repo.BeginPaidReview(workspace, plan.Id, current.Id, current.SourceHash).ReviewAttemptId;
                         // A mismatch throws while the stage is still "AI review", so it is flagged
                         // as needing verification.
                         if (review.WorkspaceId != workspace || review.VideoId != source.Id || review.SourceHash != current.SourceHash)
