@@ -376,9 +376,9 @@ namespace SolleRia
                 if (index < 0) all.Add(p); else all[index] = p;
             }
             Validate(state, all, changes);
-            // Posts starts empty so the per-video plan check sees only other workspaces' and
-            // unchanged rows; the full list is attached afterwards.
-            var candidate = new AppState { Version = state.Version, Revision = state.Revision, SavedUtc = state.SavedUtc, LoadedFingerprint = state.LoadedFingerprint, ActiveWorkspaceId = state.ActiveWorkspaceId, Workspaces = state.Workspaces, Videos = state.Videos, Posts = new List<ScheduledPost>(), PendingCalendarMoves = state.PendingCalendarMoves, CommandReleaseDestinations = state.CommandReleaseDestinations, Activity = state.Activity.ToList(), Settings = state.Settings, WorkspaceSettings = new Dictionary<string, Settings>(state.WorkspaceSettings) };
+            // Posts leaves out the changed rows so the per-video plan check sees only other
+            // workspaces' and unchanged rows; the full list is attached afterwards.
+            var candidate = new AppState { Version = state.Version, Revision = state.Revision, SavedUtc = state.SavedUtc, LoadedFingerprint = state.LoadedFingerprint, ActiveWorkspaceId = state.ActiveWorkspaceId, Workspaces = state.Workspaces, Videos = state.Videos, Posts = all.Where(x => x.WorkspaceId != WorkspaceId || !changes.Any(c => c.Id == x.Id)).ToList(), PendingCalendarMoves = state.PendingCalendarMoves, CommandReleaseDestinations = state.CommandReleaseDestinations, Activity = state.Activity.ToList(), Settings = state.Settings, WorkspaceSettings = new Dictionary<string, Settings>(state.WorkspaceSettings) };
             foreach (var p in changes.Where(Active).GroupBy(x => x.VideoId).Select(g => g.First()))
             {
                 var video = state.Videos.First(v => v.WorkspaceId == WorkspaceId && v.Id == p.VideoId);

@@ -71,6 +71,20 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public void BoardSaveRefusesASecondSameDayPlanOfAVideoAlreadyStored()
+        {
+            var video = Source("clip");
+            var state = State(video); state.Settings.MaxPerDay = 2;
+            state.Posts.Add(new ScheduledPost { Id = "p1", WorkspaceId = Workspace, VideoId = video.Id, Platform = "YouTube",
+                LocalTime = Local(Day(3).AddHours(9)), TimeZoneId = Zone, Status = "Prepared", RemoteId = "" });
+            var draft = new VisualScheduleDraft(state, Workspace);
+            draft.Add(video.Id, Day(3).AddHours(18), new[] { "YouTube" });
+            var refused = Assert.Throws<InvalidOperationException>(() => draft.Save(state, s => { }));
+            Assert.Contains("already planned", refused.Message);
+            Assert.Single(state.Posts);
+        }
+
+        [Fact]
         public void EmptyDatesAreFilledWithinThePostingRules()
         {
             var planned = Source("planned", 30); var oldest = Source("oldest", 20); var newer = Source("newer", 10);
