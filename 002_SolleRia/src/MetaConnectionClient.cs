@@ -58,7 +58,12 @@ namespace SolleRia
             // The Instagram generation is captured before waiting on the Instagram gate. A
             // disconnect that happens while queued is then detected by the check just after the
             // gate is entered.
-            int instagramGeneration = instagramClient.Generation(workspace);
+            int instagramGeneration = instagramClient.Generation(workspace), pageGeneration = Generation(workspace);
+            // The Page is read first, outside the Instagram gate. Without a standalone Instagram
+            // account its read, which carries the Page's linked Instagram media, is the result.
+            MetaReadSnapshot page = await ReadPageSnapshotAsync(workspace, cancel).ConfigureAwait(false);
+            page.ReadWorkspace = workspace; page.PageGeneration = pageGeneration; page.InstagramGeneration = instagramGeneration;
+            if (!HasStandaloneInstagram(workspace)) return page;
             await instagramClient.ConnectionGate(workspace).WaitAsync(cancel).ConfigureAwait(false);
             MetaConnectionVault instagramVault = null;
             MetaReadIdentity identity;
@@ -76,10 +81,12 @@ namespace SolleRia
                 // known to belong to the same connection the caller started with.
                 if (instagramClient.Generation(workspace) != instagramGeneration) throw new InvalidOperationException("The Instagram account changed. Refresh again.");
                 MetaReadSnapshot instagram = await new MetaReadService(transport, version, 20).ReadStandaloneInstagramAsync(StandaloneGrant(identity.InstagramId, instagramVault.UserToken), cancel).ConfigureAwait(false);
+                // The Page's identity and Facebook post lists are copied over the Instagram read.
                 // The fresh read is always returned. It is persisted only if the caller did not
-                // cancel and no disconnect happened during the network call.
-                instagram.ReadWorkspace = workspace; instagram.PageGeneration = instagram.InstagramGeneration = instagramGeneration;
-                if (!cancel.IsCancellationRequested && instagramClient.Generation(workspace) == instagramGeneration) instagramClient.SaveCurrentRead(workspace, instagram); return instagram;
+                // cancel and no disconnect happened during the network calls.
+                instagram.ReadWorkspace = workspace; instagram.PageGeneration = pageGeneration; instagram.InstagramGeneration = instagramGeneration;
+                instagram.Identity.PageId = page.Identity.PageId; instagram.Identity.PageName = page.Identity.PageName; instagram.FacebookScheduled = page.FacebookScheduled; instagram.FacebookPublished = page.FacebookPublished;
+                if (!cancel.IsCancellationRequested && instagramClient.Generation(workspace) == instagramGeneration && Generation(workspace) == pageGeneration) SaveCurrentRead(workspace, instagram); return instagram;
             }
             finally { instagramClient.ConnectionGate(workspace).Release(); }
         }

@@ -120,6 +120,16 @@ namespace SolleRia.Tests
         }
 
         [Fact]
+        public async Task MetricsRead_WithOnlyAPageConnected_ReadsThePage()
+        {
+            var client = Client(new MetaGraph());
+            await ConnectAndSelect(client);
+            MetaReadSnapshot snapshot = await client.ReadAsync(Workspace, CancellationToken.None);
+            Assert.Equal(Page + "_5", snapshot.FacebookScheduled.Items.Single().Id);
+            Assert.Equal("7777", snapshot.InstagramPublished.Items.Single().Id);
+        }
+
+        [Fact]
         public async Task InteractionsCsv_ListsThePublishedPostsOfTheRead()
         {
             var client = Client(new MetaGraph());
