@@ -262,7 +262,7 @@ public partial class MainWindow : Window {
             : snapshot.Settings.WorkerRetryReserve) + platforms.Length;
         try {
         // The send loop runs only for non-silent commands. A silent retry goes straight to cleanup
-        // and returns.
+        // and returns, unless it has a rollback row to inspect.
         for (; !silentRetry; attempt++) {
             if (stale()) return;
             if (attempt > attemptCap) throw new InvalidOperationException("Worker retry budget exhausted");
@@ -313,7 +313,7 @@ public partial class MainWindow : Window {
             snapshot.Save();
             if (result.Ok) {
                 if (copy != null) {
-                    string expectedCopyPath = Paths.SystemTemp("worker-verified-" + platforms[0].ToLowerInvariant() + "-" + Guid.NewGuid().ToString("N"));
+                    string expectedCopyPath = copy;
                     if (result.RetainedCopyPath != expectedCopyPath) throw new InvalidOperationException("A retained platform copy did not use MM's exact app-owned location.");
                     string expectedSha = Native.ComputeSha256(expectedCopyPath);
                     if (!string.Equals(expectedSha, result.RetainedCopySha256, StringComparison.OrdinalIgnoreCase))
@@ -367,7 +367,7 @@ public partial class MainWindow : Window {
                 }
             }
         }
-        if (silentRetry) return;
+        if (silentRetry && rollbackRow == null) return;
         await Task.Run(() => Engine.Save(snapshot));
         // A future time is durable and verified in MM before it may return
         // beside the exact copy/time/title/comment actions.

@@ -99,8 +99,9 @@ public partial class MainWindow : Window {
         string zone=decode(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",new JavaScriptSerializer().Serialize(new{expression=script,awaitPromise=true,returnByValue=true})));
         // A second decode peels any further levels of quoting, up to 8 in all.
         zone=decode(zone);
-        // The script reports failure as an object with "error". A successful array passes.
-        if(serializer.DeserializeObject(zone) is Dictionary<string,object> failed && failed.ContainsKey("error")) throw new InvalidOperationException("TikTok returned status "+failed["error"]);
+        // The script reports failure as an object with "error", held under the evaluate reply's
+        // result/value. A successful array passes.
+        if(serializer.DeserializeObject(decode(((Dictionary<string,object>)((Dictionary<string,object>)serializer.DeserializeObject(zone))["result"])["value"] as string)) is Dictionary<string,object> failed && failed.ContainsKey("error")) throw new InvalidOperationException("TikTok returned status "+failed["error"]);
         return zone;
     }
     /// <summary>

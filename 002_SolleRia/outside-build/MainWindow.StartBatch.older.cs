@@ -393,7 +393,7 @@ namespace SolleRia
                         assignment[item.Id] = BatchReleaseClock.Hhmm(date); batchReleaseTime = date;
                         pendingDraft = item.Copy(); continue;
                     }
-                    var dayNumber = alreadyScheduled.TryGetValue(item.Id, out var scheduledCount) ? scheduledCount : 0;
+                    var dayNumber = alreadyScheduled.TryGetValue(workspace, out var scheduledCount) ? scheduledCount : 0;
                     // First choice is a workspace slot on which none of the video's existing
                     // platforms already has a fixed release for the same day. Otherwise take the
                     // slot touched by the fewest distinct days, with ties broken by the "HH:mm"
@@ -406,8 +406,8 @@ namespace SolleRia
                             .OrderBy(row => row.used).ThenBy(row => row.candidate).Select(row => row.candidate).FirstOrDefault();
                     // With no workspace times, the video gets no assignment.
                     if (slot == null) continue;
-                    var date2 = availableSlots[slot].Date.AddDays(dayNumber);
-                    assignment[item.Id] = BatchReleaseClock.Hhmm(date2); batchReleaseTime = date2; alreadyScheduled[item.Id] = ++dayNumber;
+                    var date2 = availableSlots[slot].AddDays(dayNumber);
+                    assignment[item.Id] = BatchReleaseClock.Hhmm(date2); batchReleaseTime = date2; alreadyScheduled[workspace] = ++dayNumber;
                 }
                 // batchReleaseTime holds the last time assigned. Here it only tells whether any
                 // video received a time at all.
@@ -503,6 +503,7 @@ namespace SolleRia
                 }
                 catch
                 {
+                    FinishProcessing(); throw;
                 }
                 finally { if (uploadFacts != null) DeleteFileIfExists(TroubleshootingPage.BatchFactsPath()); }
             }, true);

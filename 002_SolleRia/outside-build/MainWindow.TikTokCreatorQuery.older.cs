@@ -477,7 +477,7 @@ namespace SolleRia {
       } catch (Exception exception) {
         // A completed upload is not treated as a failure here. No job state is written, and the
         // caller's handler for this exception refreshes the release.
-        if (IsCompletedTikTokException(exception)) return;
+        if (IsCompletedTikTokException(exception)) throw;
         TikTokLocalJob failed = jobs.Find(Wid, job.Id);
         PublishingErrorDisclosure disclosure =
           PublishingErrorMapper.Disclose(exception);

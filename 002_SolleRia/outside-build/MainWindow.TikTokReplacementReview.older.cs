@@ -302,7 +302,7 @@ public partial class MainWindow : Window
                         if (durable != null && provider.LastReturnedNewRemoteId != null) NativeScheduleStore.SetReplacementRemote(batch, durable.Fingerprint, provider.LastReturnedNewRemoteId);
                         if (durable != null && provider.LastRemoteRecoveryAmbiguous) NativeScheduleStore.SetReplacementStatus(batch, durable.Fingerprint, "remote-recovery-ambiguous", "TikTok returned the replacement, but the returned remote could not be bound to the exact selected schedule slot. Publish evidence has been preserved; inspect the native Schedule before any retry.", DateTime.UtcNow);
                         if (durable != null && renderedTreatment == null && ((bool)action.Item.Data["ReplacementRequiresAudioTreatment"] || (action.Item.Data["AudioTreatment"] != null && (bool)((Dictionary<string, object>)action.Item.Data["AudioTreatment"])["applied"]))) NativeScheduleStore.SetReplacementStatus(batch, durable.Fingerprint, "local-failed", "The recovered app-correction export stopped after TikTok manual publish. Audio correction was not confirmed, so the old media-pair record was not created.", DateTime.UtcNow);
-                        if (provider.LastReturnedNewRemoteId != null || provider.LastRemoteRecoveryAmbiguous) NativeScheduleStore.Save(workspace, batch);
+                        if (durable != null || provider.LastReturnedNewRemoteId != null || provider.LastRemoteRecoveryAmbiguous) NativeScheduleStore.Save(workspace, batch);
                     }
                     catch (Exception recordError)
                     {
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
                         throw new InvalidOperationException("TikTok may already contain the replacement, but its durable remote/recovery record could not be saved. Do not retry until native Schedule is refreshed.", recordError);
                     }
                 }
-                if (renderedTreatment == null) throw new InvalidOperationException("TikTok manual publish was verified, but the recovered app correction could not be exported for local artifact proof.");
+                if (renderedTreatment == null || completedProof == null) throw new InvalidOperationException("TikTok manual publish was verified, but the recovered app correction could not be exported for local artifact proof.");
                 Video newMedia = new Video();
                 newMedia.WorkspaceId = workspace;
                 newMedia.Type = action.Platform;
