@@ -77,8 +77,8 @@ namespace SolleRia
                     var buffer = new byte[8192];
                     var count = 0;
                     // Closing the client ends a read that does not observe the token. A silent or
-                    // reset connection is then skipped like a bad request, unless the caller
-                    // cancelled.
+                    // reset connection is then skipped like a bad request; a caller's cancel is
+                    // reported as such, as for the accept above.
                     try
                     {
                         using (timeout.Token.Register(client.Close))
@@ -90,7 +90,7 @@ namespace SolleRia
                         }
                         while (count < buffer.Length && !Encoding.ASCII.GetString(buffer, 0, count).Contains("\r\n\r\n"));
                     }
-                    catch (Exception) when (!ct.IsCancellationRequested) { continue; }
+                    catch { ct.ThrowIfCancellationRequested(); continue; }
                     var line = Encoding.ASCII.GetString(buffer, 0, count).Split(new[] { "\r\n" }, StringSplitOptions.None)[0];
                     var parts = line.Split(' ');
                     Uri received = null;
@@ -130,7 +130,7 @@ namespace SolleRia
                         await stream.WriteAsync(response, 0, response.Length, ct).ConfigureAwait(false);
                         await stream.WriteAsync(body, 0, body.Length, ct).ConfigureAwait(false);
                     }
-                    catch (Exception) when (!valid && !ct.IsCancellationRequested) { continue; }
+                    catch when (!valid) { ct.ThrowIfCancellationRequested(); continue; }
                     if (!valid) continue;
                     // An error field after a matching state ends the whole sign-in rather than
                     // waiting for another attempt.
