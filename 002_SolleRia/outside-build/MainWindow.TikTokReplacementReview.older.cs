@@ -71,8 +71,9 @@ public partial class MainWindow : Window
                 // A remote id of at least 6 characters may also match the end of a watch URL.
                 if (saved.Identity != null && string.Equals(saved.Identity.WorkspaceId, workspace, StringComparison.Ordinal) && saved.Videos.Any(v => remote.Id == v.Id || (remote.Id.Length >= 6 && v.WatchUrl.EndsWith(remote.Id, StringComparison.Ordinal)))) account = saved.Identity.ChannelId;
             }
-            // Platforms not handled above leave account null and stop here.
-            if (account != remote.AccountId) return "The connected account changed. Refresh its posts and try again.";
+            // Platforms not handled above leave account null and stop here. A TikTok username
+            // matches in any case, and is linked in lower case.
+            if (platform == "TikTok" ? !string.Equals(account, remote.AccountId, StringComparison.OrdinalIgnoreCase) : account != remote.AccountId) return "The connected account changed. Refresh its posts and try again.";
             if (platform == "YouTube")
             {
                 string existing = NativeMediaGroups.Lookup(workspace, platform, account, remote.Id, null);
@@ -82,12 +83,13 @@ public partial class MainWindow : Window
                 AppState snapshot = VisualStateSnapshot();
                 await Task.Run(() =>
                 {
-                    // Up to 20 attempts 250 ms apart, retrying only IOException. The filter lets
-                    // the 20th failure escape, so the caller gets its message after at most 19 ×
-                    // 250 = 4750 ms of waiting.
+                    // The YouTube link is stored with the source link of the original, then the
+                    // state is written. Up to 20 attempts 250 ms apart, retrying only IOException.
+                    // The filter lets the 20th failure escape, so the caller gets its message
+                    // after at most 19 × 250 = 4750 ms of waiting.
                     for (int attempt = 0; attempt < 20; attempt++)
                     {
-                        try { WriteVisualState(snapshot, false); break; }
+                        try { RemoteSourceLinks.LinkOriginal(snapshot, workspace, account, remote.Id, expected.Id); WriteVisualState(snapshot, false); break; }
                         catch (IOException) when (attempt < 19) { Thread.Sleep(250); }
                     }
                 });
@@ -154,15 +156,16 @@ public partial class MainWindow : Window
             // letters, digits, dots or underscores. When no review is stored yet, the slot must
             // still be Scheduled at exactly the old time. A resumed review skips that item check.
             Func<NativeScheduleBatch, bool> currentBatch = b => b.WorkspaceId == workspace && b.AccountId == action.AccountId && Regex.IsMatch(b.AccountId ?? "", "^[A-Za-z0-9._]{2,24}$") && (existing != null || b.Items.Any(v => v.RemoteId == action.RemoteId && v.Status == "Scheduled" && v.ScheduledUtc == action.OldUtc));
+            string binding = null;
+            // A batch that no longer matches, and validation failures, are collected as a
+            // message, not thrown, so they are shown as a warning, the source lock is released
+            // and the session is still disposed.
             if (!currentBatch(batch))
             {
-                throw new InvalidOperationException("The Workspace changed during review.");
+                binding = "The Workspace changed during review.";
             }
             string username = action.AccountId;
-            string binding = null;
-            // Validation failures are collected as a message, not thrown, so they are shown as a
-            // warning and the session is still disposed.
-            if (solo)
+            if (solo && binding == null)
                 try { ValidateNativeReplacement(batch, action, existing); }
                 catch (Exception exception) { binding = exception.Message; }
             if (binding == null)
@@ -193,10 +196,14 @@ public partial class MainWindow : Window
                 if (binding != null)
                 {
                     System.Windows.MessageBox.Show(owner, binding, "Native replacement", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    source.InUse = false;
+                    source.Save();
                     return;
                 }
                 if (session == null)
                 {
+                    source.InUse = false;
+                    source.Save();
                     return;
                 }
                 TikTokConnectionClient publishedClient = session.PublishedClient;
