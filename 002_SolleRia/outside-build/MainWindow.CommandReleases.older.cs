@@ -173,9 +173,10 @@ public partial class MainWindow : Window {
             ? selectedSources[one.Hash] : one.Hash;
         if (!BatchPublishingPlanner.Sha(sourceHash) && !snapshot.Library.Any(v => v.Hash.Equals(sourceHash, StringComparison.OrdinalIgnoreCase)))
             throw new InvalidOperationException("Please reverify the exact chosen Calendar source");
-        // requested is reread as Unspecified. With no requested time, the latest matching
-        // scheduled local time is used, or physicalNow when there is none.
-        DateTime? scheduled = single == null ? (DateTime?)null :
+        // A manual post with no preselected video is sent at physicalNow. Otherwise requested is
+        // reread as Unspecified. With no requested time, the latest matching scheduled local time
+        // is used, or physicalNow when there is none.
+        DateTime? scheduled = single == null ? physicalNow :
             (requested.HasValue ? new DateTime(requested.Value.Ticks, DateTimeKind.Unspecified) :
             snapshot.Accounts.SelectMany(a => a.Scheduled)
                 .Where(p => p.Sha256 == video.Hash && platforms.Contains(p.Platform) && p.State == "scheduled")
@@ -252,8 +253,8 @@ public partial class MainWindow : Window {
         string label = platforms.Length == 1 ? Localization.DisplayPlatform(platforms[0]) : "TikTok & Instagram";
         commandFingerprint = BatchPublishingPlanner.Find(Localization.UiText(
             "Debug E2E Exact Calendar scope " + comparableScope + " at " +
-            (requested ?? new DateTime(single.ModifiedTicks)).Ticks, "Debug E2E 精确日历 平台 范围 " +
-            comparableScope + " 时间 " + (requested ?? new DateTime(single.ModifiedTicks)).Ticks)) != null;
+            (requested ?? new DateTime(one.ModifiedTicks)).Ticks, "Debug E2E 精确日历 平台 范围 " +
+            comparableScope + " 时间 " + (requested ?? new DateTime(one.ModifiedTicks)).Ticks)) != null;
         string finalCopyPath = Logger.GeneratedPreview(one.DisplayName, label, one.Duration);
         // The cap is the retry reserve plus one per platform. A reserve of 2 with two platforms
         // gives 4. Because attempt starts at 0 and only attempt > cap throws, a manual command
@@ -420,9 +421,9 @@ public partial class MainWindow : Window {
                 rollbackRecovered.Add(outcome.Surface);
                 bool instagram = "Instagram".Equals(outcome.Surface, StringComparison.OrdinalIgnoreCase);
                 ReviewSource reviewSource = CalendarNativeReview.ForTikTok(one.Hash, outcome);
-                ReviewFingerprint identity = instagram ? outcome.InstagramFingerprint : null;
+                ReviewFingerprint identity = instagram ? outcome.InstagramFingerprint : new ReviewFingerprint();
                 if (reviewSource != null || identity.FileSha256 == null) Worker.PendingDestinationObservations.Add(new CalendarDestinationObservation { VideoHash = one.Hash, DisplayName = one.DisplayName, Platform = outcome.Surface,
-                    Account = Localization.UiText("Confirmed destination", "已确认的目标"), ScheduledLocal = outcome.ScheduledTime, ScheduledUtc = DateTime.MaxValue, PostId = reviewSource.PostId, Permalink = reviewSource.OpaquePermalink, ParserProfileId = outcome.ParserProfileId, ObservationKey = outcome.ObservationKey, MediaShape = outcome.MediaShape, Stage = outcome.Stage, Resolution = outcome.Resolution, SourceSha = identity.FileSha256, ConversionSha = identity.ShareDerivativeSha256, ChosenSha = identity.VisibleCarrierSha256,
+                    Account = Localization.UiText("Confirmed destination", "已确认的目标"), ScheduledLocal = outcome.ScheduledTime, ScheduledUtc = DateTime.MaxValue, PostId = reviewSource?.PostId, Permalink = reviewSource?.OpaquePermalink, ParserProfileId = outcome.ParserProfileId, ObservationKey = outcome.ObservationKey, MediaShape = outcome.MediaShape, Stage = outcome.Stage, Resolution = outcome.Resolution, SourceSha = identity.FileSha256, ConversionSha = identity.ShareDerivativeSha256, ChosenSha = identity.VisibleCarrierSha256,
                     SourceWidth = identity.SourceWidth, SourceHeight = identity.SourceHeight, SourceFps = identity.SourceFps, SourceBitrate = identity.SourceBitrate,
                     ConversionWidth = identity.ShareDerivativeWidth, ConversionHeight = identity.ShareDerivativeHeight, ConversionFps = identity.ShareDerivativeFps, ConversionBitrate = identity.ShareDerivativeBitrate,
                     ChosenWidth = identity.VisibleCarrierWidth, ChosenHeight = identity.VisibleCarrierHeight, ChosenFps = identity.VisibleCarrierFps, ChosenBitrate = identity.VisibleCarrierBitrate,
