@@ -252,9 +252,17 @@ namespace SolleRia
                     // is asked to save defaults or continue without it.
                     if (audience.SelectedIndex == 0 || synthetic.SelectedIndex == 0)
                     {
-                        var saveDefaults = CreateThemedDialog("Save YouTube defaults", 520, 260); var defaultsPanel = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(20) };
+                        var saveDefaults = CreateThemedDialog("Save YouTube defaults", 520, 340); var defaultsPanel = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(20) };
                         defaultsPanel.Children.Add(Text("YouTube needs these before upload.", 20, Ink, bold: true));
                         defaultsPanel.Children.Add(Text("Save them for future selections, or choose pending for this selection only. Other destinations continue immediately.", 12, Muted));
+                        // The dialog's own choices follow the form's audience and disclosure, so
+                        // both can be set here.
+                        foreach (var combo in new[] { audience, synthetic })
+                        {
+                            var choice = new System.Windows.Controls.ComboBox { ItemsSource = combo.ItemsSource, Margin = new System.Windows.Thickness(0, 10, 0, 0) };
+                            choice.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedIndexProperty, new System.Windows.Data.Binding("SelectedIndex") { Source = combo, Mode = System.Windows.Data.BindingMode.TwoWay });
+                            defaultsPanel.Children.Add(choice);
+                        }
                         var actions = new System.Windows.Controls.WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new System.Windows.Thickness(0,18,0,0) };
                         actions.Children.Add(Button("Cancel", () => saveDefaults.Close())); actions.Children.Add(Button("Pending only", () => { saveDefaults.Tag = "pending"; saveDefaults.Close(); }));
                         actions.Children.Add(Button("Save and continue", () => { if (audience.SelectedIndex == 0 || synthetic.SelectedIndex == 0) { Notify("Choose YouTube's audience and disclosure first."); } else { saveDefaults.Tag = "save"; saveDefaults.Close(); } }));
@@ -496,7 +504,7 @@ namespace SolleRia
                             }
                         }
                     }
-                    return new PlatformVideoDestination(item, 0, platforms.Where(platform => !existingPlatforms[item.Id].Contains(platform)), token);
+                    return new PlatformVideoDestination(item, 0, publications.Values, token);
                 }).Where(video => video != null).ToList();
                 var background = await BeginBackgroundBatchPublishAsync(workspace, settings, batchDestinations, plannedVideos, false, null);
                 if (background != null) { FinishProcessing(); var result = new BatchFinishWindow(background); result.Owner = System.Windows.Window.GetWindow(Page); result.ShowDialog(); BatchReview(); }
