@@ -84,12 +84,14 @@ public partial class MainWindow : Window
                 await Task.Run(() =>
                 {
                     // The YouTube link is stored with the source link of the original, then the
-                    // state is written. Up to 20 attempts 250 ms apart, retrying only IOException.
-                    // The filter lets the 20th failure escape, so the caller gets its message
-                    // after at most 19 × 250 = 4750 ms of waiting.
+                    // state is written.
+                    RemoteSourceLinks.LinkOriginal(snapshot, workspace, account, remote.Id, expected.Id);
+                    // Up to 20 attempts 250 ms apart, retrying only IOException. The filter lets
+                    // the 20th failure escape, so the caller gets its message after at most 19 ×
+                    // 250 = 4750 ms of waiting.
                     for (int attempt = 0; attempt < 20; attempt++)
                     {
-                        try { RemoteSourceLinks.LinkOriginal(snapshot, workspace, account, remote.Id, expected.Id); WriteVisualState(snapshot, false); break; }
+                        try { WriteVisualState(snapshot, false); break; }
                         catch (IOException) when (attempt < 19) { Thread.Sleep(250); }
                     }
                 });
